@@ -1,0 +1,5 @@
+using MelviVia.Reglas.Protocolo;
+
+namespace MelviVia.Cliente.Red;
+
+internal sealed record TramaResultadoGremio(ResultadoOperacionGremioProtocolo Resultado) : TramaDelServidor(TipoMensaje.ResultadoGremio);

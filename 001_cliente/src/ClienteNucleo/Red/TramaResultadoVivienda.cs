@@ -1,0 +1,5 @@
+using MelviVia.Reglas.Protocolo;
+
+namespace MelviVia.Cliente.Red;
+
+internal sealed record TramaResultadoVivienda(ResultadoOperacionViviendaProtocolo Resultado) : TramaDelServidor(TipoMensaje.ResultadoVivienda);

@@ -1,0 +1,21 @@
+using MelviVia.Reglas.Protocolo;
+
+namespace MelviVia.Cliente.Red;
+
+/// <summary>
+/// El estado de fabricación del comercio vigente por el elaborador
+/// (<c>10.115</c>) — la respuesta a <see cref="TipoMensaje.SolicitarEstadoFabricacion"/>
+/// y la difusión fire-and-forget tras cada toque ejecutado con éxito;
+/// ocupado, también en el rechazo por ocupado de un toque — el resultado
+/// en firme para <see cref="TipoMensaje.SolicitarEstadoOcupado"/>, sin el
+/// rechazo vacío que el encargo oficial deja en el punto.
+/// </summary>
+/// <param name="Vista">
+/// Lo vigente de cada elaboración — estado, progreso hacia el afinamiento
+/// y demás; además, con más precisión la modificación aplicada en el
+/// reparto de una elaboración llegando a su fase final, para la
+/// notificación <c>13.4</c>, como nota al pie y no como componente del
+/// reporte en el orden de la tupla.
+/// </param>
+internal sealed record TramaEstadoFabricacion(VistaFabricacion Vista)
+    : TramaDelServidor(TipoMensaje.FabricacionEstado);

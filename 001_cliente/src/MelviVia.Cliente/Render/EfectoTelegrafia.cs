@@ -1,0 +1,12 @@
+namespace MelviVia.Cliente.Render;
+
+/// <summary>
+/// Con qué se anuncia una telegrafía.
+/// </summary>
+public enum EfectoTelegrafia
+{
+    Normal,
+    Esporas,
+    Vendaval,
+    Polvo,
+}

@@ -1,0 +1,3 @@
+namespace MelviVia.Reglas.Arte;
+
+public readonly record struct ColorPieza(byte Pieza, int Rgb);

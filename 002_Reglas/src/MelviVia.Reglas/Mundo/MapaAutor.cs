@@ -1,0 +1,55 @@
+using System.Text.Json;
+
+namespace MelviVia.Reglas.Mundo;
+
+/// <summary>Codificador pequeño para mapas JSON.</summary>
+public sealed class MapaAutor
+{
+    private const string Alfabeto = ".#~Amrfctb";
+    private readonly IReadOnlyList<char> _paleta;
+    private readonly IReadOnlyList<TramoTerrenoAutor> _tramos;
+    private MapaAutor(int ancho, int alto, char relleno, IReadOnlyList<char> paleta, IReadOnlyList<TramoTerrenoAutor> tramos) { Ancho = ancho; Alto = alto; Relleno = relleno; _paleta = paleta; _tramos = tramos; }
+    public int Ancho { get; }
+    public int Alto { get; }
+    public char Relleno { get; }
+
+    public static MapaAutor Comprimir(IEnumerable<string> filas)
+    {
+        var rejilla = filas.ToArray();
+        ValidarFilas(rejilla);
+        var cuentas = Alfabeto.ToDictionary(c => c, _ => 0);
+        foreach (var fila in rejilla)
+            for (var x = 0; x < fila.Length; x++)
+                if (x == 0 || fila[x] != fila[x - 1]) cuentas[fila[x]]++;
+        var relleno = Alfabeto.MaxBy(c => cuentas[c]);
+        var (paleta, tramos) = CompresionTerreno.Comprimir(
+            rejilla.SelectMany((f, y) => f.Index().Where(p => p.Item != relleno).Select(p => (p.Item, p.Index, y))));
+        return new(rejilla[0].Length, rejilla.Length, relleno, paleta, tramos);
+    }
+
+    public string AJson() => JsonSerializer.Serialize(new
+    {
+        ancho = Ancho,
+        alto = Alto,
+        relleno = Relleno.ToString(),
+        tramos = _tramos.Select(t => t.Largo == 1 ? new object[] { _paleta[t.Tipo].ToString(), t.X, t.Y } : new object[] { _paleta[t.Tipo].ToString(), t.X, t.Y, t.Largo })
+    });
+
+    private static char LeerCaracter(JsonElement elemento)
+    {
+        var texto = elemento.GetString();
+        if (texto is null || texto.Length != 1 || !Alfabeto.Contains(texto[0])) throw new InvalidDataException("Caracter de mapa fuera del alfabeto .#~Amrfctb.");
+        return texto[0];
+    }
+
+    private static void ValidarDimensiones(int ancho, int alto)
+    {
+        if (ancho is < 1 or > 2048 || alto is < 1 or > 2048) throw new InvalidDataException("El mapa debe medir entre 1 y 2048 por lado.");
+    }
+
+    private static void ValidarFilas(string[] filas)
+    {
+        ValidarDimensiones(filas.Length == 0 ? 0 : filas[0]?.Length ?? 0, filas.Length);
+        if (filas.Any(f => f is null || f.Length != filas[0].Length || f.Any(c => !Alfabeto.Contains(c)))) throw new InvalidDataException("Las filas del mapa deben tener igual anchura y caracteres validos.");
+    }
+}

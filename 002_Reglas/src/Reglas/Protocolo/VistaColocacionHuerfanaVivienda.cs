@@ -1,0 +1,5 @@
+namespace MelviVia.Reglas.Protocolo;
+
+public sealed record VistaColocacionHuerfanaVivienda(
+    VistaColocacionVivienda Colocacion,
+    MotivoOperacionVivienda Motivo);

@@ -1,0 +1,7 @@
+namespace MelviVia.Cliente.Arranque;
+
+public enum ModoArranqueCliente
+{
+    Real,
+    Fixture
+}

@@ -1,0 +1,13 @@
+namespace MelviVia.Cliente.Arte;
+
+internal enum MuestreoTextura
+{
+    VecinoMasCercano,
+    Lineal
+}
+
+internal enum ClaseTexturaCliente
+{
+    SpriteAnimado,
+    HudOrnamentado
+}

@@ -1,0 +1,9 @@
+namespace MelviVia.Cliente.Interfaz;
+
+internal enum AnclaHud
+{
+    ArribaIzquierda,
+    ArribaDerecha,
+    AbajoCentro,
+    AbajoDerecha
+}

@@ -1,0 +1,62 @@
+using Cliente.Reglas; // RelojVisual
+using Godot;
+using System;
+using System.Linq;
+using MelviVia.Cliente.Interfaz;
+using MelviVia.Cliente.Red;
+using MelviVia.Cliente.Render;
+using MelviVia.Reglas;
+using MelviVia.Reglas.Protocolo;
+using MelviVia.Reglas.Simulacion;
+
+namespace MelviVia.Cliente;
+
+/// <summary>
+/// Cliente gráfico del prototipo.
+/// </summary>
+public partial class Principal : Control
+{
+    // Fixture de encargos: aplica encargos ficticios a la conexión local.
+    private void EncargosDeEjemploFixture()
+    {
+        // Tres encargos: uno recién empezado y dos con todos los objetivos
+        // cumplidos, sobre definiciones reales con al menos dos objetivos.
+        var candidatas = RenderEncargosAlbor.Definiciones.Where(d => d.Objetivos.Count > 1).Take(3).ToArray();
+        if (candidatas.Length < 3) return;
+        string Titulo(string id) => "mision." + id + ".nombre";
+        var espadin = candidatas[0];
+        var torreon = candidatas[1];
+        var halcon = candidatas[2];
+        ((IAplicadorMensajes)_conexion!).Aplicar(new TramaMisiones(new VistaMision[]
+        {
+            new(espadin.Id, espadin.OtorganteId ?? "", Titulo(espadin.Id), "mision." + espadin.Id + ".objetivo2", 1, espadin.Objetivos.Count, false),
+            new(torreon.Id, torreon.OtorganteId ?? "", Titulo(torreon.Id), "mision.entregar", torreon.Objetivos.Count, torreon.Objetivos.Count, false),
+            new(halcon.Id, halcon.OtorganteId ?? "", Titulo(halcon.Id), "mision.entregar", halcon.Objetivos.Count, halcon.Objetivos.Count, true),
+        }, Array.Empty<string>()));
+    }
+
+    // Abre el diario en la pestaña indicada: si el panel ya está visible se
+    // abre desde el HUD; si no, se abre el panel del HUD correspondiente.
+    private void AbrirDiario(int pestana)
+    {
+        _diariosAbiertos++;
+        _panelDiario!.Preferir(pestana);
+        if (_panelDiario.IsVisibleInTree()) _panelDiario.AbrirDesdeHud();
+        else _panelesHud!.Abrir(TipoPanelHud.Diario);
+    }
+
+    // HUD nuevo por defecto; MELVIVIA_HUD_VIEJO=1 recupera el HUD
+    // anterior.
+    private static bool HudDeMaqueta {
+        get {
+            return System.Environment.GetEnvironmentVariable("MELVIVIA_HUD_VIEJO") != "1";
+        }
+    }
+
+    private bool EsTactil {
+        get {
+        return _esTactil;
+    }
+    }
+
+}

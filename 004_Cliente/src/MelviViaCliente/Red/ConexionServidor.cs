@@ -1,0 +1,582 @@
+using System;
+using System.Linq;
+using Godot;
+using MelviVia.Cliente.Logica;
+using MelviVia.Reglas.Economia;
+using MelviVia.Reglas.Grupos;
+using MelviVia.Reglas.Interacciones;
+using MelviVia.Reglas.Mundo;
+using MelviVia.Reglas.Protocolo;
+using MelviVia.Reglas.Social;
+using MelviVia.Reglas.Vivienda;
+using Proto = MelviVia.Reglas.Protocolo.Protocolo;
+
+namespace MelviVia.Cliente.Red;
+
+public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas, IPuertoTramas
+{
+    long IPuertoTramas.MarcaInventario { get => _marcaInventario; set => _marcaInventario = value; }
+
+    bool IPuertoTramas.InventarioEnCurso { get => _inventarioEnCurso; set => _inventarioEnCurso = value; }
+
+    bool IPuertoTramas.InventarioDemandado { get => _inventarioDemandado; set => _inventarioDemandado = value; }
+
+    internal void Procesar(byte[] datos)
+    {
+        TuberiaRecepcion.Procesar(
+            datos,
+            _acceso.Fase,
+            _acceso.Cabeza,
+            new ContextoDecodificacion(Mapa, MiId),
+            this);
+    }
+
+    private void PausarHastaAccesoExplicito()
+    {
+        WebSocketPeer? ws = _ws;
+        _reconexionPermitida = false;
+        _esReintento = false;
+        _acceso.SocketCaido();
+        _personajesAcceso.SocketCaido();
+        _acceso.IrA(FaseConexion.SinConectar);
+        if (ws is null)
+            return;
+        ws.Close(1000, "esperando acceso");
+    }
+
+    private void AplicarBienvenida(TramaBienvenida bienvenida)
+    {
+        if (!Proto.Comprobar(new VersionProtocolo(bienvenida.Mayor, bienvenida.Menor)).Aceptado
+            || bienvenida.Identidad != IdentidadContenido.Cliente)
+        {
+            throw new ProtocoloMalFormadoException("Contenido o versión de servidor incompatible.");
+        }
+
+        Perfil = bienvenida.Perfil ?? PerfilLanzamiento.Completo;
+
+        if (bienvenida.Reloj.EnvioClienteMs >= 0)
+        {
+            if (bienvenida.Reloj.EnvioClienteMs != _saludoEnMs
+                || !RelojServidor.Muestrear(
+                    _saludoEnMs,
+                    (long)Time.GetTicksMsec(),
+                    bienvenida.Reloj.RecibidoServidorMs,
+                    bienvenida.Reloj.EnviadoServidorMs))
+            {
+                throw new ProtocoloMalFormadoException("Respuesta temporal de saludo no correlacionada.");
+            }
+            _siguienteMuestraReloj = Time.GetTicksMsec() + 10_000UL;
+        }
+
+        AccionTrasBienvenida accion = _acceso.RecibirBienvenida(
+            ContextoReanudacion.DesdeMaterial(_esReintento, _tokenReconexion, _correo, _contrasena),
+            this);
+
+        switch (accion)
+        {
+            case AccionTrasBienvenida.Ninguna when _acceso.Cabeza is null && !_acceso.HayPendientes:
+                EmitSignal(SignalName.Conectado);
+                PausarHastaAccesoExplicito();
+                break;
+
+            case AccionTrasBienvenida.Conectado:
+                EmitSignal(SignalName.Conectado);
+                PausarHastaAccesoExplicito();
+                break;
+
+            case AccionTrasBienvenida.ErrorEnvio:
+                Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
+                break;
+
+            case AccionTrasBienvenida.Continuada:
+                EmitSignal(SignalName.EstadoRed, "sesion.estado.autenticando");
+                break;
+
+            case AccionTrasBienvenida.RegistroDisponible:
+                RegistroDisponible?.Invoke();
+                break;
+
+            case AccionTrasBienvenida.Reanudando:
+                EmitSignal(SignalName.EstadoRed, "red.estado.reanudando");
+                if (!EnviarReconexion())
+                    Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
+                break;
+
+            case AccionTrasBienvenida.Autenticando:
+                EmitSignal(SignalName.EstadoRed, "sesion.estado.autenticando");
+                if (!PedirAcceso(_correo, _contrasena))
+                    Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
+                break;
+        }
+    }
+
+    private bool ConsumirCambioContrasena(string motivoClave)
+    {
+        if (!_cambioContrasenaEnVuelo)
+            return false;
+
+        _cambioContrasenaEnVuelo = false;
+        EmitSignal(SignalName.CambioContrasenaRechazado, motivoClave);
+        return true;
+    }
+
+    private void AplicarSesionIniciada(TramaSesionIniciada sesion)
+    {
+        IdentidadSesion identidad = _acceso.RecibirSesionIniciada(sesion.CuentaId, sesion.TokenReconexion);
+        _ambitos.Cerrar(AmbitoSesion.Login);
+        ReprogramarConsultasLimitesGremio();
+        MiId = identidad.CuentaId;
+        _tokenReconexion = identidad.TokenReconexion;
+        _contrasena = string.Empty;
+        _reintentos = 0;
+        _tiempoReconectando = 0;
+        _ultimoRestanteAnunciado = -1;
+        _esReintento = false;
+        _intentosTrasReinicio = null;
+        _reconexionPermitida = true; // a partir de aquí la caída emprende una reanudación
+        EmitSignal(SignalName.SesionIniciada);
+        SesionDisponible?.Invoke();
+    }
+
+    internal void AplicarExpulsion(string motivo) =>
+        Terminar(PoliticaRecepcionProtocolo.Expulsar(motivo));
+
+    internal void RefrescarPlazosTemporales(ulong ahora)
+    {
+        _mundo.RefrescarPlazos(ahora, RelojServidor);
+        // La misma caducidad alimenta la curva del personaje; una sola decisión temporal controla vista y física.
+        _movimiento.RefrescarAceleracion(ahora, RelojServidor);
+        NotificarMundoCambio();
+    }
+
+    void IAplicadorMensajes.Aplicar(TramaDelServidor trama) => _aplicador.Aplicar(trama);
+
+    private static EntidadVista AVista(EntidadRecibida entidad) =>
+        EstadoMundoVisibleCliente.AVista(entidad, Time.GetTicksMsec());
+
+    internal void AplicarEntradaAlMundo(MapaZona mapa, EntidadRecibida propia)
+    {
+        OlvidarMundoAnterior();
+        Mapa = mapa;
+        RejillaMinimapa = null;
+        AplicarEntradaPropia(AVista(propia));
+        if (mapa.Id == ObjetivoCaravanaJunco.ZonaId || mapa.Id == ObjetivoCuevaTroll.ZonaId)
+            Avisos.Emitir(TipoAviso.ObjetivoFijado, mapa.Id == ObjetivoCuevaTroll.ZonaId
+                ? "cueva.troll.entrada"
+                : "caravana.junco.entrada", Time.GetTicksMsec());
+    }
+
+    // ========================================================== grupo (peticiones)
+
+    public void InvitarAlGrupo(long entidadId)
+    {
+        EnviarConEntidad(TipoMensaje.InvitarAlGrupo, entidadId);
+    }
+
+    public void ExpulsarDelGrupo(long entidadId)
+    {
+        EnviarConEntidad(TipoMensaje.ExpulsarDelGrupo, entidadId);
+    }
+
+    // ========================================================== chat
+
+    public void Hablar(CanalChat canal, string texto)
+    {
+        if (string.IsNullOrWhiteSpace(texto)) return;
+        // Comando resuelto aquí mismo: el servidor no adivina a quién va la conversación.
+        if (texto.TrimStart().StartsWith('/'))
+        {
+            ulong ahora = Time.GetTicksMsec();
+            if (ComandoPrivado.Leer(texto) is not (var receptor, var cuerpo))
+            {
+                Avisos.Emitir(TipoAviso.ComandoIncorrecto, ClavesComandoChat, ahora);
+                return;
+            }
+            if (cuerpo.Length == 0)
+            {
+                Avisos.Emitir(TipoAviso.ComandoIncorrecto, "chat.error.privado_sin_texto", ahora);
+                return;
+            }
+            if (ComandoPrivado.Resolver(receptor, Social?.Amigos ?? [], Oidos, MiId) is not (var id, var nombre))
+            {
+                Avisos.Emitir(TipoAviso.ComandoIncorrecto, "chat.error.privado_desconocido", ahora, receptor);
+                return;
+            }
+            // El comando es pasajero: la conversación elegida al pulsar enviar no cambia.
+            CanalChat anterior = CanalActivo;
+            ElegirPrivado(id, nombre);
+            Hablar(CanalChat.Privado, cuerpo);
+            CanalActivo = anterior;
+            return;
+        }
+        if (canal == CanalChat.Privado)
+        {
+            EscritorBinario privado = new(TipoMensaje.MensajePrivado, 8 + 256);
+            privado.EscribirInt64(DestinatarioPrivadoId);
+            privado.EscribirCadena(ReglasChat.Normalizar(texto));
+            Enviar(privado);
+            return;
+        }
+        EscritorBinario escritor = new(TipoMensaje.MensajeChat, 256);
+        escritor.EscribirByte((byte)canal);
+        escritor.EscribirCadena(ReglasChat.Normalizar(texto));
+        Enviar(escritor);
+    }
+
+    public void ElegirPrivado(long cuentaId, string nombre)
+    {
+        _social.ElegirPrivado(cuentaId, nombre);
+        CanalActivo = CanalChat.Privado;
+    }
+
+    // ========================================================== social (peticiones)
+
+    public void PedirAmigos() => Enviar(new EscritorBinario(TipoMensaje.PedirAmigos, 64));
+
+    public void SolicitarAmistad(long cuentaId) =>
+        EnviarConEntidad(TipoMensaje.EnviarSolicitudAmistad, cuentaId);
+
+    public void SolicitarAmistadPorNombre(string nombre) => Enviar(MensajesSociales.SolicitudPorNombre(nombre.Trim()));
+
+    public void AceptarAmistad(long cuentaId) =>
+        EnviarConEntidad(TipoMensaje.AceptarSolicitudAmistad, cuentaId);
+
+    public void RechazarSolicitudAmistad(long cuentaId) =>
+        EnviarConEntidad(TipoMensaje.RechazarSolicitudAmistad, cuentaId);
+
+    public void QuitarAmigo(long cuentaId) =>
+        EnviarConEntidad(TipoMensaje.QuitarAmigo, cuentaId);
+
+    public void ActualizarNotaAmigo(long cuentaId, string nota) =>
+        Enviar(MensajesSociales.ActualizarNota(cuentaId, nota.Trim()));
+
+    /// <summary>Última intención enviable pendiente de confirmación; sin ella, las preferencias
+    /// sociales vigentes.</summary>
+    public PreferenciasSociales PreferenciasSocialesEditables =>
+        _preferenciasSocialesEnVuelo.Ultima(out PreferenciasSociales ultima)
+            ? ultima
+            : Social.Preferencias;
+
+    public void GuardarPreferenciasSociales(PreferenciasSociales preferencias)
+    {
+        if (EnviarConMarca(MensajesSociales.GuardarPreferencias(preferencias), out long marca))
+            _preferenciasSocialesEnVuelo.Apuntar(preferencias, marca);
+        EmitSignal(SignalName.SocialCambio);
+    }
+
+    public void Bloquear(long cuentaId) =>
+        EnviarConEntidad(TipoMensaje.Bloquear, cuentaId);
+
+    public void Desbloquear(long cuentaId) =>
+        EnviarConEntidad(TipoMensaje.Desbloquear, cuentaId);
+
+    public bool EstaBloqueada(long cuentaId) => Bloqueados.Contains(cuentaId);
+
+    public void Denunciar(long cuentaId, MotivoDenuncia motivo)
+    {
+        EscritorBinario escritor = new(TipoMensaje.Denunciar, 64);
+        escritor.EscribirInt64(cuentaId);
+        escritor.EscribirByte((byte)motivo);
+        Enviar(escritor);
+    }
+
+    public void AceptarGrupo()
+    {
+        Enviar(new EscritorBinario(TipoMensaje.AceptarInvitacionGrupo, 64));
+    }
+
+    public void RechazarGrupo()
+    {
+        Enviar(new EscritorBinario(TipoMensaje.RechazarInvitacionGrupo, 64));
+        _social.RechazarInvitacion();
+    }
+
+    public void SalirDelGrupo()
+    {
+        Enviar(new EscritorBinario(TipoMensaje.AbandonarGrupo, 64));
+    }
+
+    public void CambiarReglaBotin(ReglaBotin regla)
+    {
+        EscritorBinario escritor = new(TipoMensaje.CambiarReglaBotin, 64);
+        escritor.EscribirByte((byte)regla);
+        Enviar(escritor);
+    }
+
+    private void EnviarConEntidad(TipoMensaje tipo, long entidadId)
+    {
+        EscritorBinario escritor = new(tipo, 64);
+        escritor.EscribirInt64(entidadId);
+        Enviar(escritor);
+    }
+
+    // ========================================================== socket
+
+    public Error Conectar(string url)
+    {
+        _url = url;
+        _reintentos = 0;
+        _tiempoReconectando = 0;
+        _ultimoRestanteAnunciado = -1;
+        _esReintento = false;
+        _intentosTrasReinicio = null;
+        _reconexionPermitida = true;
+        return AbrirSocket(false);
+    }
+
+    /// <summary>Abre un socket limpio contra <see cref="_url"/>. Descarta siempre el peer anterior.</summary>
+    private Error AbrirSocket(bool esReintento)
+    {
+        _esReintento = esReintento;
+        _motivoEspera = null;
+        _acceso.SocketNuevo();
+        _esperaConexion = 0;
+        _paquetesEntradaAlVencer = null;
+        _ws = new WebSocketPeer { InboundBufferSize = 1_048_576, MaxQueuedPackets = 4096 };
+        _estadoPrevio = WebSocketPeer.State.Closed;
+        Error error = _ws.ConnectToUrl(_url);
+        if (error != Error.Ok)
+            GD.PushError($"[cliente] ConnectToUrl devolvio {error}");
+        if (error != Error.Ok)
+            ProgramarReconexion();
+        return error;
+    }
+
+    private void DescartarPorProtocolo(ProtocoloMalFormadoException motivo)
+    {
+        SecuelaCierre secuela = PoliticaRecepcionProtocolo.Descartar(motivo.Message);
+        GD.PushError($"[cliente] trama rechazada ({motivo.GetType().Name}): {secuela.Diagnostico}");
+        Terminar(secuela);
+    }
+
+    private void ContenerFalloAlAplicar(Exception fallo)
+    {
+        GD.PushError($"[cliente] fallo interno al aplicar una trama ({fallo.GetType().Name}): {fallo.Message}");
+        if (_acceso.EnCuarentena) return;
+
+        _acceso.Cuarentena();
+        SecuelaCierre secuela = PoliticaRecepcionProtocolo.ContenerFalloInterno(fallo.GetType().Name);
+        WebSocketPeer? ws = _ws;
+        _ws = null;
+        _estadoPrevio = WebSocketPeer.State.Closed;
+        ws?.Close(secuela.CodigoCierre, secuela.RazonCierre);
+        try { Terminar(secuela); }
+        catch (Exception cierre) { GD.PushError($"[cliente] la contencion del fallo interno tambien fallo ({cierre.GetType().Name}): {cierre.Message}"); }
+    }
+
+    internal void Terminar(SecuelaCierre secuela)
+    {
+        _paquetesEntradaAlVencer = null;
+        _envioRelojPendiente = null;
+        _ultimaRespuestaServidorMs = null;
+        _marcaInventario = 0;
+        _cambioContrasenaEnVuelo = false;
+        if (secuela.CierraPeer)
+        {
+            WebSocketPeer? ws = _ws;
+            _ws = null;
+            _estadoPrevio = WebSocketPeer.State.Closed;
+            ws?.Close(secuela.CodigoCierre, secuela.RazonCierre);
+        }
+
+        _reconexionPermitida = secuela.ReconexionPermitida;
+        if (!secuela.ConservaCredenciales)
+        {
+            OlvidarSecretos();
+            _correo = "";
+            _acceso.Olvidar();
+        }
+        else
+        {
+            _acceso.SocketCaido();
+        }
+        _personajesAcceso.SocketCaido();
+        _acceso.IrA(secuela.Fase);
+        EnMundo = false;
+        _ultimoPasoMs = null;
+        _ambitos.Cerrar(AmbitoSesion.Login);
+        NotificarMundoCambio();
+
+        if (secuela.EsFinal)
+        {
+            _intentosTrasReinicio = null;
+            NotificarAccesoFallido(secuela.ClaveEstado, true);
+            return;
+        }
+
+        ProgramarReconexion();
+
+        // Sólo si seguimos reconectando; la espera programada nunca se acorta.
+        if (_acceso.Fase == FaseConexion.Reconectando)
+        {
+            _esperaReconexion = Math.Max(_esperaReconexion, secuela.EsperaReconexion);
+            if (secuela.ClaveEstado.Length > 0) MostrarMotivoEspera(secuela.ClaveEstado);
+        }
+    }
+
+    private void MostrarMotivoEspera(string clave)
+    {
+        // Repetir el mismo motivo no se anuncia de nuevo; uno distinto sí se muestra.
+        if (_motivoEspera == clave)
+            return;
+
+        _motivoEspera = clave;
+        EmitSignal(SignalName.EstadoRed, clave);
+    }
+
+    // ========================================================== vivienda (peticiones)
+
+    public void PedirViviendasPropias() =>
+        Enviar(MensajesVivienda.Consultar(new PeticionViviendasPropias()));
+
+    public void PedirViviendasGremio(long gremioId) =>
+        Enviar(MensajesVivienda.Consultar(new PeticionViviendasGremio(gremioId)));
+
+    public void PedirFichaVivienda(long viviendaId)
+    {
+        _vivienda.ViviendaId = viviendaId;
+        Enviar(MensajesVivienda.Consultar(new PeticionFichaVivienda(viviendaId)));
+        Enviar(MensajesVivienda.Consultar(new PeticionEstadoPagoVivienda(viviendaId)));
+        Enviar(MensajesVivienda.Consultar(new PeticionPermisosVivienda(viviendaId)));
+    }
+
+    public void PedirInteriorVivienda(long viviendaId)
+    {
+        if (EnviarConMarca(MensajesVivienda.Consultar(new PeticionInteriorVivienda(viviendaId)), out long marca))
+            _vivienda.AnotarConsultaInterior(viviendaId, marca);
+    }
+
+    public void PedirEstadoPagoVivienda(long viviendaId) =>
+        Enviar(MensajesVivienda.Consultar(new PeticionEstadoPagoVivienda(viviendaId)));
+
+    public void PedirPermisosVivienda(long viviendaId) =>
+        Enviar(MensajesVivienda.Consultar(new PeticionPermisosVivienda(viviendaId)));
+
+    public void PedirDepositoPersonalVivienda()
+    {
+        if (EnviarConMarca(MensajesVivienda.Deposito(new PeticionListarDepositoPersonalVivienda()), out long marca))
+            _vivienda.AnotarConsultaDeposito(false, 0, marca);
+    }
+
+    public void PedirDepositoGremioVivienda(long gremioId)
+    {
+        if (EnviarConMarca(MensajesVivienda.Deposito(new PeticionListarDepositoGremioVivienda(gremioId)), out long marca))
+            _vivienda.AnotarConsultaDeposito(true, gremioId, marca);
+    }
+
+    public void AdquirirViviendaPersonal(string plantillaId, string puertaId, string motivo) =>
+        Enviar(MensajesVivienda.Propiedad(new PeticionAdquirirViviendaPersonal(plantillaId, puertaId, motivo)));
+
+    public void AdquirirSedeVivienda(long gremioId, string plantillaId, string puertaId, string motivo) =>
+        Enviar(MensajesVivienda.Propiedad(new PeticionAdquirirSedeVivienda(gremioId, plantillaId, puertaId, motivo)));
+
+    public void AdquirirViviendaSingular() =>
+        Enviar(MensajesVivienda.Propiedad(new PeticionAdquirirViviendaSingular()));
+
+    public void RenunciarVivienda(long viviendaId, string motivo) =>
+        Enviar(MensajesVivienda.Propiedad(new PeticionRenunciarVivienda(viviendaId, motivo)));
+
+    public void PagarVivienda(long viviendaId, string motivo) =>
+        Enviar(MensajesVivienda.Propiedad(new PeticionPagarVivienda(viviendaId, motivo)));
+
+    public void EntrarVivienda(long viviendaId, string motivo)
+    {
+        if (!EnviarConMarca(MensajesVivienda.Transito(new PeticionEntrarVivienda(viviendaId, motivo)), out long marca))
+            return;
+        _vivienda.AnotarEntrada(viviendaId, marca);
+    }
+
+    public void SalirVivienda() =>
+        Enviar(MensajesVivienda.Transito(new PeticionSalirVivienda()));
+
+    public void ColocarEnVivienda(long viviendaId, long instanciaId, long cantidad, CategoriaColocacionVivienda categoria,
+        string zonaId, int x, int y, int ocupacion, bool bloqueaPaso, bool emiteLuz, string motivo) =>
+        Enviar(MensajesVivienda.Colocacion(new PeticionColocarVivienda(
+            viviendaId, instanciaId, cantidad, categoria, zonaId, x, y, ocupacion, bloqueaPaso, emiteLuz, motivo)));
+
+    public void MoverEnVivienda(long viviendaId, long colocacionId, CategoriaColocacionVivienda categoria,
+        string zonaId, int x, int y, int ocupacion, bool bloqueaPaso, bool emiteLuz, string motivo) =>
+        Enviar(MensajesVivienda.Colocacion(new PeticionMoverColocacionVivienda(
+            viviendaId, colocacionId, categoria, zonaId, x, y, ocupacion, bloqueaPaso, emiteLuz, motivo)));
+
+    public void RecogerDeVivienda(long colocacionId, long cantidad, string motivo) =>
+        Enviar(MensajesVivienda.Colocacion(new PeticionRecogerColocacionVivienda(colocacionId, cantidad, motivo)));
+
+    public void GestionarPermisoVivienda(AccionGestionPermisoVivienda accion, long viviendaId,
+        SolicitudPermisoViviendaProtocolo permiso, string motivo) =>
+        Enviar(MensajesVivienda.Permiso(new PeticionGestionarPermisoVivienda(accion, viviendaId, permiso, motivo)));
+
+    public void RecuperarDepositoVivienda(long depositoId, long cantidad, string motivo) =>
+        Enviar(MensajesVivienda.Deposito(new PeticionRecuperarDepositoVivienda(depositoId, cantidad, motivo)));
+
+    // ========================================================== vivienda (respuestas)
+
+    internal void RecibirDatosVivienda(DatosVivienda datos)
+    {
+        _vivienda.RecibirDatos(datos);
+        EmitSignal(SignalName.ViviendaCambio);
+    }
+
+    internal void ReiniciarVivienda()
+    {
+        _vivienda.Reiniciar();
+        EmitSignal(SignalName.ViviendaCambio);
+    }
+
+    internal void RecibirResultadoVivienda(ResultadoOperacionViviendaProtocolo resultado)
+    {
+        _vivienda.RecibirResultado(resultado);
+        if (resultado.Motivo != MotivoOperacionVivienda.Ninguno)
+        {
+            EmitSignal(SignalName.ViviendaCambio);
+            return;
+        }
+
+        // Tras un éxito se refresca lo que la operación haya podido cambiar.
+        switch (resultado.Operacion)
+        {
+            case OperacionVivienda.AdquirirPersonal:
+            case OperacionVivienda.AdquirirSede:
+            case OperacionVivienda.AdquirirSingular:
+                PedirViviendasPropias();
+                PedirFichaVivienda(resultado.ViviendaId);
+                break;
+
+            case OperacionVivienda.Renunciar:
+                PedirViviendasPropias();
+                break;
+
+            case OperacionVivienda.Pagar:
+                PedirEstadoPagoVivienda(resultado.ViviendaId);
+                Enviar(MensajesVivienda.Consultar(new PeticionFichaVivienda(resultado.ViviendaId)));
+                break;
+
+            case OperacionVivienda.Colocar:
+            case OperacionVivienda.Mover:
+            case OperacionVivienda.Recoger:
+            {
+                long viviendaId = InteriorVivienda?.ViviendaId ?? resultado.ViviendaId;
+                if (DentroVivienda && viviendaId > 0)
+                    PedirInteriorVivienda(viviendaId);
+                PedirInventario();
+                PedirContenedor(0);
+                break;
+            }
+
+            case OperacionVivienda.ConcederPermiso:
+            case OperacionVivienda.RevocarPermiso:
+                PedirPermisosVivienda(resultado.ViviendaId);
+                break;
+
+            case OperacionVivienda.RecuperarDeposito:
+                if (DepositoEsGremio)
+                    PedirDepositoGremioVivienda(DepositoGremioId);
+                else
+                    PedirDepositoPersonalVivienda();
+                PedirInventario();
+                PedirContenedor(0);
+                break;
+        }
+        EmitSignal(SignalName.ViviendaCambio);
+    }
+}

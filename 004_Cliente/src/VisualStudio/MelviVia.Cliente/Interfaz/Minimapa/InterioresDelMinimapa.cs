@@ -1,0 +1,3 @@
+namespace MelviVia.Cliente.Interfaz;
+
+public readonly record struct SituacionMarcaMinimapa(float X, float Y, bool Dentro, float DireccionX, float DireccionY);
