@@ -1,0 +1,922 @@
+// Sustituto del motor Godot: Node, SceneTree, Viewport, Window, CanvasItem, CanvasLayer, Node2D y Tween.
+// Árbol de nodos con el ciclo de vida del motor (_EnterTree padre antes que hijos, _Ready hijos antes que padre, una vez),
+// _Process/_PhysicsProcess, llamadas diferidas y QueueFree al final del cuadro. Sin renderizador: el dibujo se descarta
+// salvo los textos de DrawString, que se guardan por CanvasItem para el volcado de pantalla del anfitrión.
+namespace Godot;
+
+public partial class Node : GodotObject
+{
+    public new class SignalName : GodotObject.SignalName
+    {
+        public static readonly StringName Ready = "ready";
+        public static readonly StringName TreeEntered = "tree_entered";
+        public static readonly StringName TreeExiting = "tree_exiting";
+        public static readonly StringName TreeExited = "tree_exited";
+        public static readonly StringName ChildEnteredTree = "child_entered_tree";
+        public static readonly StringName ChildExitingTree = "child_exiting_tree";
+        public static readonly StringName Renamed = "renamed";
+    }
+
+    public const long NotificationEnterTree = 10;
+    public const long NotificationExitTree = 11;
+    public const long NotificationMovedInParent = 12;
+    public const long NotificationReady = 13;
+    public const long NotificationParented = 18;
+    public const long NotificationUnparented = 19;
+    public const long NotificationTranslationChanged = 2010;
+
+    private readonly List<Node> _hijos = new();
+    private readonly HashSet<Node> _internos = new();
+    private readonly HashSet<Node> _traseros = new();
+    private Node? _padre;
+    private SceneTree? _arbol;
+    private bool _listo;
+    private StringName _nombre = "";
+    internal bool EnColaLiberar;
+
+    public event Action? Ready;
+    public event Action? TreeEntered;
+    public event Action? TreeExiting;
+    public event Action? TreeExited;
+    public event Action? Renamed;
+
+    public StringName Name
+    {
+        get => _nombre;
+        set { _nombre = value; Renamed?.Invoke(); }
+    }
+    public int ProcessPriority { get; set; }
+    public ProcessModeEnum ProcessMode { get; set; }
+    public string SceneFilePath { get; set; } = "";
+
+    public virtual void _EnterTree() { }
+    public virtual void _ExitTree() { }
+    public virtual void _Ready() { }
+    public virtual void _Process(double delta) { }
+    public virtual void _PhysicsProcess(double delta) { }
+    public virtual void _Input(InputEvent @event) { }
+    public virtual void _ShortcutInput(InputEvent @event) { }
+    public virtual void _UnhandledInput(InputEvent @event) { }
+    public virtual void _UnhandledKeyInput(InputEvent @event) { }
+    public virtual string[] _GetConfigurationWarnings() => [];
+
+    public SceneTree GetTree() => _arbol ?? throw new InvalidOperationException("El nodo no está en el árbol.");
+    public bool IsInsideTree() => _arbol != null;
+    public bool IsNodeReady() => _listo;
+    public Node GetParent() => _padre!;
+    public T GetParent<T>() where T : class => (_padre as T)!;
+    public Viewport GetViewport()
+    {
+        for (Node? n = this; n != null; n = n._padre) if (n is Viewport v) return v;
+        return null!;
+    }
+    public Window GetWindow()
+    {
+        for (Node? n = this; n != null; n = n._padre) if (n is Window w) return w;
+        return null!;
+    }
+
+    private IEnumerable<Node> Visibles(bool includeInternal) => includeInternal ? _hijos : _hijos.Where(h => !_internos.Contains(h));
+    internal List<Node> HijosTodos => _hijos;
+
+    public Collections.Array<Node> GetChildren(bool includeInternal = false) => new(Visibles(includeInternal));
+    public int GetChildCount(bool includeInternal = false) => Visibles(includeInternal).Count();
+    public Node GetChild(int idx, bool includeInternal = false)
+    {
+        var lista = Visibles(includeInternal).ToList();
+        if (idx < 0) idx += lista.Count;
+        return idx >= 0 && idx < lista.Count ? lista[idx] : null!;
+    }
+    public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (GetChild(idx, includeInternal) as T)!;
+    public int GetIndex(bool includeInternal = false) => _padre == null ? -1 : _padre.Visibles(includeInternal).ToList().IndexOf(this);
+    public bool IsAncestorOf(Node node)
+    {
+        for (var n = node?._padre; n != null; n = n._padre) if (n == this) return true;
+        return false;
+    }
+    public Node GetNodeOrNull(NodePath path) => BuscarRuta(path)!;
+    public T GetNodeOrNull<T>(NodePath path) where T : class => (BuscarRuta(path) as T)!;
+    public Node GetNode(NodePath path) => BuscarRuta(path) ?? throw new InvalidOperationException($"Nodo no encontrado: {path}");
+    public T GetNode<T>(NodePath path) where T : class => (GetNode(path) as T)!;
+    public bool HasNode(NodePath path) => BuscarRuta(path) != null;
+    private Node? BuscarRuta(string ruta)
+    {
+        Node? n = this;
+        if (ruta.StartsWith('/')) { n = _arbol?.Root; ruta = ruta.TrimStart('/'); if (ruta.StartsWith("root")) ruta = ruta[4..].TrimStart('/'); }
+        foreach (var parte in ruta.Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (n == null) return null;
+            n = parte == ".." ? n._padre : parte == "." ? n : n._hijos.FirstOrDefault(h => h.Name == parte);
+        }
+        return n;
+    }
+    public NodePath GetPath()
+    {
+        var partes = new List<string>();
+        for (Node? n = this; n != null; n = n._padre) partes.Insert(0, n.Name);
+        return "/" + string.Join("/", partes);
+    }
+    public NodePath GetPathTo(Node node, bool useUniquePath = false)
+    {
+        var mios = new List<Node>(); for (Node? n = this; n != null; n = n._padre) mios.Add(n);
+        var suyos = new List<Node>(); for (Node? n = node; n != null; n = n._padre) suyos.Add(n);
+        var comun = mios.FirstOrDefault(suyos.Contains);
+        if (comun == null) return new NodePath();
+        var partes = new List<string>();
+        foreach (var n in mios) { if (n == comun) break; partes.Add(".."); }
+        var bajada = new List<string>();
+        foreach (var n in suyos) { if (n == comun) break; bajada.Insert(0, n.Name); }
+        partes.AddRange(bajada);
+        return partes.Count == 0 ? "." : string.Join("/", partes);
+    }
+
+    public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
+    {
+        if (node._padre != null) { GD.PushError($"No se puede añadir '{node.Name}': ya tiene padre."); return; }
+        if (node == this) return;
+        NombreValido(node);
+        switch (@internal)
+        {
+            case InternalMode.Front:
+                _hijos.Insert(_hijos.Count(h => _internos.Contains(h) && !_traseros.Contains(h)), node); _internos.Add(node); break;
+            case InternalMode.Back:
+                _hijos.Add(node); _internos.Add(node); _traseros.Add(node); break;
+            default:
+                _hijos.Insert(_hijos.Count - _traseros.Count, node); break;
+        }
+        node._padre = this;
+        node._Notification((int)NotificationParented);
+        HijoAnadido(node);
+        if (_arbol != null)
+        {
+            node.EntrarArbol(_arbol);
+            node.PrepararListo();
+        }
+    }
+
+    private void NombreValido(Node node)
+    {
+        string baseNombre = node.Name.IsEmpty ? $"@{node.GetType().Name}@{node.GetInstanceId()}" : node.Name;
+        string nombre = baseNombre;
+        int i = 2;
+        while (_hijos.Any(h => h != node && h.Name == nombre)) nombre = baseNombre + i++;
+        node._nombre = nombre;
+    }
+
+    /// <summary>Avisos a la clase al cambiar sus hijos (los contenedores se recolocan).</summary>
+    internal virtual void HijoAnadido(Node node) { }
+    internal virtual void HijoQuitado(Node node) { }
+
+    public void RemoveChild(Node node)
+    {
+        if (node._padre != this) { GD.PushError("RemoveChild: no es hijo de este nodo."); return; }
+        if (_arbol != null) node.SalirArbol();
+        _hijos.Remove(node);
+        _internos.Remove(node);
+        _traseros.Remove(node);
+        node._padre = null;
+        node._Notification((int)NotificationUnparented);
+        HijoQuitado(node);
+    }
+
+    public void AddSibling(Node sibling, bool forceReadableName = false)
+    {
+        _padre?.AddChild(sibling, forceReadableName);
+        _padre?.MoveChild(sibling, GetIndex() + 1);
+    }
+
+    public void Reparent(Node newParent, bool keepGlobalTransform = true)
+    {
+        _padre?.RemoveChild(this);
+        newParent.AddChild(this);
+    }
+
+    public void MoveChild(Node childNode, int toIndex)
+    {
+        if (childNode._padre != this) return;
+        _hijos.Remove(childNode);
+        if (toIndex < 0) toIndex += _hijos.Count + 1;
+        _hijos.Insert(Math.Clamp(toIndex, 0, _hijos.Count), childNode);
+        childNode._Notification((int)NotificationMovedInParent);
+        HijoAnadido(childNode);
+    }
+
+    internal void EntrarArbol(SceneTree arbol)
+    {
+        _arbol = arbol;
+        _Notification((int)NotificationEnterTree);
+        AlEntrarArbol();
+        _EnterTree();
+        TreeEntered?.Invoke();
+        arbol.AvisarNodoAnadido(this);
+        foreach (var h in _hijos.ToList()) if (h._padre == this) h.EntrarArbol(arbol);
+    }
+
+    internal void PrepararListo()
+    {
+        foreach (var h in _hijos.ToList()) if (h._padre == this && h._arbol != null) h.PrepararListo();
+        if (_arbol == null) return;
+        _Notification((int)NotificationReady);
+        if (!_listo)
+        {
+            _listo = true;
+            _Ready();
+        }
+        Ready?.Invoke();
+        ReanudarEsperas(SignalName.Ready, []);
+    }
+
+    internal void SalirArbol()
+    {
+        for (int i = _hijos.Count - 1; i >= 0; i--) if (i < _hijos.Count) _hijos[i].SalirArbol();
+        TreeExiting?.Invoke();
+        _ExitTree();
+        _Notification((int)NotificationExitTree);
+        AlSalirArbol();
+        var arbol = _arbol;
+        _arbol = null;
+        TreeExited?.Invoke();
+        arbol?.AvisarNodoQuitado(this);
+    }
+
+    internal virtual void AlEntrarArbol() { }
+    internal virtual void AlSalirArbol() { }
+
+    public void QueueFree()
+    {
+        if (Liberado || EnColaLiberar) return;
+        EnColaLiberar = true;
+        SceneTree.ColaLiberar.Add(this);
+    }
+    public bool IsQueuedForDeletion() => EnColaLiberar;
+
+    internal override void LiberarAhora()
+    {
+        if (Liberado) return;
+        _padre?.RemoveChild(this);
+        foreach (var h in _hijos.ToList()) h.LiberarAhora();
+        base.LiberarAhora();
+    }
+
+    public Tween CreateTween()
+    {
+        var t = new Tween(this);
+        SceneTree.Tweens.Add(t);
+        return t;
+    }
+
+    /// <summary>Todos los nodos del subárbol en orden de árbol (preorden).</summary>
+    internal IEnumerable<Node> Recorrer(bool incluirInternos = true)
+    {
+        yield return this;
+        foreach (var h in _hijos.ToList())
+            if (incluirInternos || !_internos.Contains(h))
+                foreach (var n in h.Recorrer(incluirInternos)) yield return n;
+    }
+
+    internal void PropagarNotificacion(int what)
+    {
+        _Notification(what);
+        foreach (var h in _hijos.ToList()) h.PropagarNotificacion(what);
+    }
+
+    public void PropagateNotification(int what) => PropagarNotificacion(what);
+    public void SetProcess(bool enable) { }
+    public void SetPhysicsProcess(bool enable) { }
+    public void SetProcessInput(bool enable) { }
+    public void SetProcessUnhandledInput(bool enable) { }
+
+    public override string ToString() => string.IsNullOrEmpty(Name) ? base.ToString() : Name;
+}
+
+/// <summary>Bucle principal y árbol de escena. El anfitrión lo crea, añade el nodo de inicio a <see cref="Root"/>
+/// y llama a <see cref="Fotograma"/> por cada cuadro.</summary>
+public partial class SceneTree : GodotObject
+{
+    public new class SignalName : GodotObject.SignalName
+    {
+        public static readonly StringName ProcessFrame = "process_frame";
+        public static readonly StringName PhysicsFrame = "physics_frame";
+        public static readonly StringName NodeAdded = "node_added";
+        public static readonly StringName NodeRemoved = "node_removed";
+        public static readonly StringName TreeChanged = "tree_changed";
+    }
+
+    public delegate void NodeAddedEventHandler(Node node);
+    public delegate void NodeRemovedEventHandler(Node node);
+    public event Action? ProcessFrame;
+    public event Action? PhysicsFrame;
+    public event Action? TreeChanged;
+    public event NodeAddedEventHandler? NodeAdded;
+    public event NodeRemovedEventHandler? NodeRemoved;
+
+    internal static SceneTree? Actual;
+    internal static readonly List<Node> ColaLiberar = new();
+    internal static readonly List<Tween> Tweens = new();
+    private static readonly Queue<Action> Diferidas = new();
+    private readonly ContextoJuego _contexto = new();
+
+    public Window Root { get; }
+    public bool AutoAcceptQuit { get; set; } = true;
+    public bool QuitOnGoBack { get; set; } = true;
+    public bool Paused { get; set; }
+
+    /// <summary>Código pedido con <see cref="Quit"/>; null mientras nadie pidió salir.</summary>
+    public int? CodigoSalida { get; private set; }
+    /// <summary>Cuadros ejecutados.</summary>
+    public ulong Cuadros { get; private set; }
+
+    public SceneTree() : this(new Vector2I(1152, 648)) { }
+
+    public SceneTree(Vector2I tamanoVentana)
+    {
+        Actual = this;
+        SynchronizationContext.SetSynchronizationContext(_contexto);
+        Root = new Window { Name = "root" };
+        Root.EsRaiz = true;
+        Root.Size = tamanoVentana;
+        Root.EntrarArbol(this);
+        Root.PrepararListo();
+    }
+
+    public void Quit(int exitCode = 0) { CodigoSalida ??= exitCode; }
+
+    public Node CurrentScene { get; set; } = null!;
+
+    public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
+    {
+        var t = new SceneTreeTimer { TimeLeft = timeSec };
+        _temporizadores.Add(t);
+        return t;
+    }
+    private readonly List<SceneTreeTimer> _temporizadores = new();
+
+    internal void AvisarNodoAnadido(Node n) { NodeAdded?.Invoke(n); TreeChanged?.Invoke(); }
+    internal void AvisarNodoQuitado(Node n) { NodeRemoved?.Invoke(n); TreeChanged?.Invoke(); }
+
+    /// <summary>Encola una llamada para el final del cuadro (cola de mensajes del motor).</summary>
+    internal static void Diferir(Action accion) => Diferidas.Enqueue(accion);
+
+    private static void VaciarDiferidas()
+    {
+        int guarda = 100000;
+        while (Diferidas.Count > 0 && guarda-- > 0) Ejecutar(Diferidas.Dequeue());
+    }
+
+    private static void Ejecutar(Action a)
+    {
+        try { a(); }
+        catch (Exception e) { GD.PushError(e.ToString()); }
+    }
+
+    /// <summary>Un cuadro del motor: continuaciones pendientes, física, señal process_frame, _Process, tweens,
+    /// llamadas diferidas, liberaciones de QueueFree, colocación de controles, dibujo y frame_post_draw.</summary>
+    public void Fotograma(double delta = 1.0 / 60.0)
+    {
+        if (SynchronizationContext.Current != _contexto) SynchronizationContext.SetSynchronizationContext(_contexto);
+        Actual = this;
+        _contexto.Ejecutar();
+        VaciarDiferidas();
+        Control.ColocarArbol(Root);
+
+        PhysicsFrame?.Invoke();
+        ReanudarEsperas(SignalName.PhysicsFrame, []);
+        foreach (var n in Ordenados()) if (n.IsInsideTree() && !n.Liberado) EjecutarNodo(() => n._PhysicsProcess(delta));
+        VaciarDiferidas();
+
+        ProcessFrame?.Invoke();
+        ReanudarEsperas(SignalName.ProcessFrame, []);
+        foreach (var n in Ordenados()) if (n.IsInsideTree() && !n.Liberado) EjecutarNodo(() => n._Process(delta));
+        foreach (var t in Tweens.ToList()) t.Avanzar(delta);
+        AvanzarAudio(delta);
+        Tweens.RemoveAll(t => !t.IsValid());
+        foreach (var t in _temporizadores.ToList()) t.Avanzar(delta);
+        _temporizadores.RemoveAll(t => t.TimeLeft <= 0);
+        VaciarDiferidas();
+        LiberarCola();
+        _contexto.Ejecutar();
+        VaciarDiferidas();
+        LiberarCola();
+
+        Control.ColocarArbol(Root);
+        CanvasItem.DibujarArbol(Root);
+        RenderingServer.EmitirFramePostDraw();
+        Cuadros++;
+        Engine.CuadrosProceso = Cuadros;
+    }
+
+    private static void EjecutarNodo(Action a)
+    {
+        try { a(); }
+        catch (Exception e) { GD.PushError(e.ToString()); }
+    }
+
+    private List<Node> Ordenados() => Root.Recorrer().OrderBy(n => n.ProcessPriority).ToList();
+
+    private static void LiberarCola()
+    {
+        while (ColaLiberar.Count > 0)
+        {
+            var lista = ColaLiberar.ToList();
+            ColaLiberar.Clear();
+            foreach (var n in lista) { n.EnColaLiberar = false; Ejecutar(n.LiberarAhora); }
+        }
+    }
+
+    /// <summary>Pasa un evento de entrada por la ventana raíz (_Input, _GuiInput del control, _UnhandledInput).</summary>
+    public void InyectarEntrada(InputEvent evento)
+    {
+        Control.ColocarArbol(Root);
+        Root.PushInput(evento);
+        VaciarDiferidas();
+    }
+
+    /// <summary>Volcado de la pantalla como texto: controles visibles y textos dibujados con DrawString.</summary>
+    public string Volcar() => Volcado.Generar(Root);
+}
+
+public partial class SceneTreeTimer : RefCounted
+{
+    public event Action? Timeout;
+    public double TimeLeft { get; set; }
+    internal void Avanzar(double delta)
+    {
+        if (TimeLeft <= 0) return;
+        TimeLeft -= delta;
+        if (TimeLeft <= 0) { Timeout?.Invoke(); ReanudarEsperas("timeout", []); }
+    }
+}
+
+public partial class Viewport : Node
+{
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName SizeChanged = "size_changed";
+        public static readonly StringName GuiFocusChanged = "gui_focus_changed";
+    }
+    public delegate void GuiFocusChangedEventHandler(Control node);
+    public event Action? SizeChanged;
+    public event GuiFocusChangedEventHandler? GuiFocusChanged;
+
+    private bool _manejado;
+    internal Control? Foco;
+    private Control? _focoRaton;
+    private Vector2 _raton;
+
+    public bool Disable3D { get; set; }
+    public bool TransparentBg { get; set; }
+    public bool UseHdr2D { get; set; }
+    public DefaultCanvasItemTextureFilter CanvasItemDefaultTextureFilter { get; set; } = DefaultCanvasItemTextureFilter.Linear;
+    public Msaa Msaa2D { get; set; }
+    public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
+    public bool GuiEmbedSubwindows { get; set; } = true;
+
+    internal virtual Vector2 TamanoVisible => Vector2.Zero;
+    internal void AvisarTamano() { SizeChanged?.Invoke(); ReanudarEsperas(SignalName.SizeChanged, []); }
+
+    public Rect2 GetVisibleRect() => new(Vector2.Zero, TamanoVisible);
+    public Vector2 GetMousePosition() => _raton;
+    public Control GuiGetFocusOwner() => Foco!;
+    public void GuiReleaseFocus() => Foco?.ReleaseFocus();
+    public void SetInputAsHandled() => _manejado = true;
+    public bool IsInputHandled() => _manejado;
+    public ViewportTexture GetTexture() => new(this);
+
+    internal void CambiarFoco(Control? nuevo)
+    {
+        if (Foco == nuevo) return;
+        var viejo = Foco;
+        Foco = nuevo;
+        viejo?.AvisarFoco(false);
+        if (nuevo != null) { nuevo.AvisarFoco(true); GuiFocusChanged?.Invoke(nuevo); }
+    }
+
+    /// <summary>Reparte un evento como el motor: _Input (orden inverso de árbol), el control enfocado o el que está
+    /// bajo el puntero (_GuiInput, subiendo por sus padres), y por último _UnhandledInput.</summary>
+    public void PushInput(InputEvent @event, bool inLocalCoords = false)
+    {
+        _manejado = false;
+        if (@event is InputEventMouse m) _raton = m.Position;
+        if (@event is InputEventKey k) Input.AnotarTecla(k);
+        if (@event is InputEventMouseButton mbt) Input.AnotarBoton(mbt);
+        var nodos = Recorrer(false).ToList();
+        for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
+            if (nodos[i].IsInsideTree()) nodos[i]._Input(@event);
+        if (!_manejado) EntradaGui(@event);
+        if (!_manejado && @event is InputEventKey)
+            for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
+                if (nodos[i].IsInsideTree()) nodos[i]._ShortcutInput(@event);
+        for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
+            if (nodos[i].IsInsideTree()) nodos[i]._UnhandledInput(@event);
+        if (!_manejado && @event is InputEventKey)
+            for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
+                if (nodos[i].IsInsideTree()) nodos[i]._UnhandledKeyInput(@event);
+    }
+
+    private void EntradaGui(InputEvent ev)
+    {
+        switch (ev)
+        {
+            case InputEventMouseButton mb:
+            {
+                Control? destino = mb.Pressed ? Control.BuscarEnPunto(this, mb.Position) : (_focoRaton ?? Control.BuscarEnPunto(this, mb.Position));
+                if (mb.Pressed)
+                {
+                    _focoRaton = destino;
+                    if (destino != null && destino.FocusMode != Control.FocusModeEnum.None && mb.ButtonIndex == MouseButton.Left) destino.GrabFocus();
+                }
+                else _focoRaton = null;
+                if (destino != null) Control.EntregarRaton(destino, mb, this);
+                break;
+            }
+            case InputEventMouse mm:
+            {
+                var destino = _focoRaton ?? Control.BuscarEnPunto(this, mm.Position);
+                if (destino != null) Control.EntregarRaton(destino, mm, this);
+                break;
+            }
+            case InputEventKey:
+            {
+                for (var c = Foco; c != null && !_manejado; c = c.GetParent() as Control)
+                    c.LlamarGuiInput(ev);
+                if (!_manejado && ev is InputEventKey { Pressed: true, Keycode: Key.Tab } tab && Foco != null)
+                {
+                    Control.MoverFoco(this, Foco, tab.ShiftPressed ? -1 : 1);
+                    _manejado = true;
+                }
+                break;
+            }
+        }
+    }
+}
+
+public partial class SubViewport : Viewport
+{
+    public Vector2I Size { get; set; } = new(512, 512);
+    public ClearMode RenderTargetClearMode { get; set; }
+    public UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
+    internal override Vector2 TamanoVisible => Size;
+}
+
+public partial class Window : Viewport
+{
+    public new class SignalName : Viewport.SignalName
+    {
+        public static readonly StringName CloseRequested = "close_requested";
+        public static readonly StringName VisibilityChanged = "visibility_changed";
+        public static readonly StringName AboutToPopup = "about_to_popup";
+    }
+    public event Action? CloseRequested;
+    public event Action? VisibilityChanged;
+    public event Action? AboutToPopup;
+    public event Action? FocusEntered;
+    public event Action? FocusExited;
+
+    internal bool EsRaiz;
+    private bool _visible = true;
+    private Vector2I _tamano = new(100, 100);
+    private readonly Dictionary<string, object> _temas = new();
+
+    public Window() { }
+
+    public string Title { get; set; } = "";
+    public Vector2I Position { get; set; }
+    public Vector2I Size
+    {
+        get => _tamano;
+        set { if (_tamano == value) return; _tamano = value; AvisarTamano(); }
+    }
+    public Vector2I MinSize { get; set; }
+    public Vector2I MaxSize { get; set; }
+    public Vector2I ContentScaleSize { get; set; }
+    public float ContentScaleFactor { get; set; } = 1f;
+    public ModeEnum Mode { get; set; }
+    public bool Exclusive { get; set; }
+    public bool Transient { get; set; }
+    public bool Unresizable { get; set; }
+    public bool Borderless { get; set; }
+    public bool AlwaysOnTop { get; set; }
+    public bool PopupWindow { get; set; }
+    public bool WrapControls { get; set; }
+    public Theme? Theme { get; set; }
+
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            if (_visible == value) return;
+            _visible = value;
+            if (!value && Foco != null) Foco.ReleaseFocus();
+            VisibilityChanged?.Invoke();
+            ReanudarEsperas(SignalName.VisibilityChanged, []);
+            foreach (var n in Recorrer().OfType<CanvasItem>()) n.QueueRedraw();
+        }
+    }
+    public void Show() => Visible = true;
+    public void Hide() => Visible = false;
+    public bool HasFocus() => _visible;
+    public void GrabFocus() { }
+    public bool IsEmbedded() => !EsRaiz;
+
+    internal override Vector2 TamanoVisible => _tamano;
+
+    public void Popup(Rect2I? rect = null)
+    {
+        if (rect is Rect2I r) { Position = r.Position; if (r.Size != Vector2I.Zero) Size = r.Size; }
+        AboutToPopup?.Invoke();
+        Visible = true;
+    }
+    public void PopupCentered(Vector2I? minsize = null)
+    {
+        var min = minsize ?? Vector2I.Zero;
+        var tam = new Vector2I(Math.Max(_tamano.X, min.X), Math.Max(_tamano.Y, min.Y));
+        var padre = GetParent()?.GetViewport()?.TamanoVisible ?? Vector2.Zero;
+        Popup(new Rect2I((Vector2I)((padre - tam) / 2), tam));
+    }
+    public void PopupCenteredRatio(float ratio = 0.8f)
+    {
+        var padre = GetParent()?.GetViewport()?.TamanoVisible ?? Vector2.Zero;
+        var tam = (Vector2I)(padre * ratio);
+        Popup(new Rect2I((Vector2I)((padre - tam) / 2), tam));
+    }
+
+    internal void PedirCierre() { CloseRequested?.Invoke(); ReanudarEsperas(SignalName.CloseRequested, []); }
+
+    public void AddThemeColorOverride(StringName name, Color color) => _temas["c:" + name] = color;
+    public void AddThemeConstantOverride(StringName name, int constant) => _temas["k:" + name] = constant;
+    public void AddThemeFontSizeOverride(StringName name, int fontSize) => _temas["s:" + name] = fontSize;
+    public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _temas["b:" + name] = stylebox;
+    public void AddThemeFontOverride(StringName name, Font font) => _temas["f:" + name] = font;
+
+    public virtual Vector2 _GetContentsMinimumSize() => Vector2.Zero;
+    public Vector2 GetContentsMinimumSize()
+    {
+        var min = _GetContentsMinimumSize();
+        foreach (var c in GetChildren(true).OfType<Control>().Where(c => c.Visible))
+            min = min.Max(c.GetCombinedMinimumSize() + c.Position.Max(Vector2.Zero));
+        return min;
+    }
+    public void ResetSize() => Size = (Vector2I)GetContentsMinimumSize();
+    public void MoveToCenter() { }
+}
+
+public partial class ViewportTexture : Texture2D
+{
+    private readonly Viewport _vista;
+    internal ViewportTexture(Viewport vista) { _vista = vista; }
+    public override int GetWidth() => (int)_vista.TamanoVisible.X;
+    public override int GetHeight() => (int)_vista.TamanoVisible.Y;
+    /// <summary>Sin renderizador: una imagen transparente del tamaño de la vista.</summary>
+    public override Image GetImage() => Image.CreateEmpty(Math.Max(1, GetWidth()), Math.Max(1, GetHeight()), false, Image.Format.Rgba8);
+}
+
+public partial class CanvasLayer : Node
+{
+    public int Layer { get; set; } = 1;
+    public bool Visible { get; set; } = true;
+    public Vector2 Offset { get; set; }
+    public bool FollowViewportEnabled { get; set; }
+    public void Show() => Visible = true;
+    public void Hide() => Visible = false;
+}
+
+public partial class CanvasItem : Node
+{
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName Draw = "draw";
+        public static readonly StringName VisibilityChanged = "visibility_changed";
+        public static readonly StringName Hidden = "hidden";
+        public static readonly StringName ItemRectChanged = "item_rect_changed";
+    }
+    public const long NotificationDraw = 30;
+    public const long NotificationVisibilityChanged = 31;
+    public const long NotificationEnterCanvas = 32;
+    public const long NotificationExitCanvas = 33;
+    public const long NotificationTransformChanged = 2000;
+
+    public event Action? Draw;
+    public event Action? VisibilityChanged;
+    public event Action? Hidden;
+    public event Action? ItemRectChanged;
+
+    private bool _visible = true;
+    private bool _redibujar = true;
+    private bool _dibujando;
+    private List<string> _textos = new();
+    private List<string> _textosEnCurso = new();
+
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            if (_visible == value) return;
+            _visible = value;
+            AlCambiarVisibilidad();
+            _Notification((int)NotificationVisibilityChanged);
+            VisibilityChanged?.Invoke();
+            ReanudarEsperas(SignalName.VisibilityChanged, []);
+            if (!value) Hidden?.Invoke();
+            QueueRedraw();
+        }
+    }
+    public Color Modulate { get; set; } = Colors.White;
+    public Color SelfModulate { get; set; } = Colors.White;
+    public int ZIndex { get; set; }
+    public bool ZAsRelative { get; set; } = true;
+    public bool ShowBehindParent { get; set; }
+    public bool TopLevel { get; set; }
+    public bool YSortEnabled { get; set; }
+    public uint LightMask { get; set; } = 1;
+    public Material? Material { get; set; }
+    public bool UseParentMaterial { get; set; }
+    public TextureFilterEnum TextureFilter { get; set; }
+    public TextureRepeatEnum TextureRepeat { get; set; }
+    public ClipChildrenMode ClipChildren { get; set; }
+
+    public virtual void _Draw() { }
+
+    public void Show() => Visible = true;
+    public void Hide() => Visible = false;
+    public bool IsVisibleInTree()
+    {
+        if (!IsInsideTree()) return false;
+        for (Node? n = this; n != null; n = n.GetParent())
+        {
+            if (n is CanvasItem ci && !ci._visible) return false;
+            if (n is CanvasLayer cl) return cl.Visible;
+            if (n is Window w) return w.Visible;
+        }
+        return true;
+    }
+
+    internal virtual void AlCambiarVisibilidad() { }
+
+    public void QueueRedraw() => _redibujar = true;
+
+    /// <summary>Textos de DrawString del último _Draw (para el volcado).</summary>
+    public IReadOnlyList<string> TextosDibujados => _textos;
+
+    internal static void DibujarArbol(Node raiz)
+    {
+        foreach (var ci in raiz.Recorrer().OfType<CanvasItem>().ToList())
+        {
+            if (!ci._redibujar || !ci.IsInsideTree() || !ci.IsVisibleInTree()) continue;
+            ci._redibujar = false;
+            ci._textosEnCurso = new();
+            ci._dibujando = true;
+            try
+            {
+                ci._Notification((int)NotificationDraw);
+                ci._Draw();
+                ci.Draw?.Invoke();
+            }
+            catch (Exception e) { GD.PushError(e.ToString()); }
+            finally { ci._dibujando = false; }
+            ci._textos = ci._textosEnCurso;
+        }
+    }
+
+    internal override void AlEntrarArbol() => _redibujar = true;
+
+    public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? new Rect2();
+    public virtual Vector2 PosicionGlobalLienzo => Vector2.Zero;
+    public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
+    public Vector2 GetLocalMousePosition() => GetGlobalMousePosition() - PosicionGlobalLienzo;
+    public Transform2D GetGlobalTransform() => new(0f, PosicionGlobalLienzo);
+    public Transform2D GetCanvasTransform() => new(0f, Vector2.Zero);
+
+    // Dibujo: se acepta y se descarta (no hay renderizador), salvo los textos de DrawString.
+    public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) { }
+    public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
+    public void DrawCircle(Vector2 position, float radius, Color color) { }
+    public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[]? uvs = null, Texture2D? texture = null) { }
+    public void DrawColoredPolygon(ReadOnlySpan<Vector2> points, Color color, ReadOnlySpan<Vector2> uvs, Texture2D texture) { }
+    public void DrawDashedLine(Vector2 from, Vector2 to, Color color, float width = -1f, float dash = 2f, bool aligned = true, bool antialiased = false) { }
+    public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1f, bool antialiased = false) { }
+    public void DrawMultiline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
+    public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[]? uvs = null, Texture2D? texture = null) { }
+    public void DrawPolygon(ReadOnlySpan<Vector2> points, ReadOnlySpan<Color> colors, ReadOnlySpan<Vector2> uvs, Texture2D texture) { }
+    public void DrawPolyline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
+    public void DrawPolyline(ReadOnlySpan<Vector2> points, Color color, float width, bool antialiased) { }
+    public void DrawPolylineColors(Vector2[] points, Color[] colors, float width = -1f, bool antialiased = false) { }
+    public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
+    public void DrawRect(Rect2 rect, Color color, bool filled, float width) { }
+    public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = null) { }
+    public void DrawSetTransformMatrix(Transform2D xform) { }
+    public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
+    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) { }
+    public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
+    public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
+    public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
+    {
+        if (_dibujando && !string.IsNullOrEmpty(text)) _textosEnCurso.Add(text);
+    }
+    public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int size = 1, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
+    public void DrawMultilineString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int maxLines = -1, Color? modulate = null, TextServer.LineBreakFlag brkFlags = TextServer.LineBreakFlag.Mandatory | TextServer.LineBreakFlag.WordBound, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
+    {
+        if (_dibujando && !string.IsNullOrEmpty(text)) _textosEnCurso.Add(text);
+    }
+}
+
+public partial class Node2D : CanvasItem
+{
+    public Vector2 Position { get; set; }
+    public Vector2 Scale { get; set; } = Vector2.One;
+    public float Rotation { get; set; }
+    public Vector2 GlobalPosition
+    {
+        get => PosicionGlobalLienzo;
+        set => Position = value - (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
+    }
+    public override Vector2 PosicionGlobalLienzo => Position + (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
+    public Vector2 ToLocal(Vector2 globalPoint) => globalPoint - PosicionGlobalLienzo;
+    public Vector2 ToGlobal(Vector2 localPoint) => localPoint + PosicionGlobalLienzo;
+}
+
+public readonly struct Transform2D
+{
+    public readonly Vector2 X;
+    public readonly Vector2 Y;
+    public readonly Vector2 Origin;
+    public Transform2D(float rotation, Vector2 origin) { X = new Vector2(MathF.Cos(rotation), MathF.Sin(rotation)); Y = new Vector2(-MathF.Sin(rotation), MathF.Cos(rotation)); Origin = origin; }
+    public static Transform2D Identity => new(0f, Vector2.Zero);
+}
+
+public partial class Material : Resource { }
+
+public partial class Tweener : RefCounted { }
+public partial class PropertyTweener : Tweener { }
+public partial class CallbackTweener : Tweener { }
+
+/// <summary>Interpolación de propiedades por pasos en secuencia; avanza tras los _Process del cuadro.</summary>
+public partial class Tween : RefCounted
+{
+    public event Action? Finished;
+    private readonly Node _dueno;
+    private readonly List<Paso> _pasos = new();
+    private int _actual;
+    private bool _valido = true;
+
+    private sealed class Paso
+    {
+        public GodotObject? Objeto;
+        public string Propiedad = "";
+        public Variant Destino;
+        public double Duracion;
+        public double Tiempo;
+        public Variant? Origen;
+        public Callable? Llamada;
+    }
+
+    internal Tween(Node dueno) { _dueno = dueno; }
+    public bool IsValid() => _valido;
+    public bool IsRunning() => _valido && _actual < _pasos.Count;
+    public void Kill() => _valido = false;
+    public void Stop() => _valido = false;
+
+    public PropertyTweener TweenProperty(GodotObject @object, NodePath property, Variant finalVal, double duration)
+    {
+        _pasos.Add(new Paso { Objeto = @object, Propiedad = property, Destino = finalVal, Duracion = duration });
+        return new PropertyTweener();
+    }
+    public CallbackTweener TweenCallback(Callable callback)
+    {
+        _pasos.Add(new Paso { Llamada = callback });
+        return new CallbackTweener();
+    }
+
+    internal void Avanzar(double delta)
+    {
+        if (!_valido) return;
+        if (!GodotObject.IsInstanceValid(_dueno) || !_dueno.IsInsideTree()) { _valido = false; return; }
+        while (_actual < _pasos.Count && delta >= 0)
+        {
+            var p = _pasos[_actual];
+            if (p.Llamada is Callable c) { c.Call(); _actual++; continue; }
+            if (p.Objeto == null || !GodotObject.IsInstanceValid(p.Objeto)) { _actual++; continue; }
+            var prop = p.Objeto.GetType().GetProperty(Pascal(p.Propiedad));
+            if (prop == null) { _actual++; continue; }
+            p.Origen ??= Variant.DeObjeto(prop.GetValue(p.Objeto));
+            p.Tiempo += delta;
+            double t = p.Duracion <= 0 ? 1 : Math.Min(1, p.Tiempo / p.Duracion);
+            var origen = p.Origen.Value;
+            object valor = origen.Obj switch
+            {
+                double a => (object)(a + (p.Destino.AsDouble() - a) * t),
+                Vector2 a => a.Lerp(p.Destino.AsVector2(), (float)t),
+                Color a => a.Lerp(p.Destino.AsColor(), (float)t),
+                _ => p.Destino.Obj!,
+            };
+            prop.SetValue(p.Objeto, Variant.DeObjeto(valor).ConvertirA(prop.PropertyType));
+            if (t < 1) return;
+            delta = p.Tiempo - p.Duracion;
+            _actual++;
+        }
+        if (_actual >= _pasos.Count) { _valido = false; Finished?.Invoke(); }
+    }
+
+    private static string Pascal(string snake) => string.Concat(snake.Split('_').Select(s => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..]));
+}
