@@ -4,7 +4,7 @@ using MelviVia.Reglas.Social;
 
 /// <summary>Vista actualizada de un contenedor.</summary>
 internal sealed record TramaContenedor(MelviVia.Reglas.Protocolo.VistaContenedor Vista)
-    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.EstadoContenedor);
+    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.Contenedor);
 
 /// <summary>El servidor confirma que un movimiento de items entre contenedores se ejecutó.</summary>
 internal sealed record TramaMovimientoContenedorConfirmado(
@@ -25,12 +25,12 @@ internal sealed record TramaDijo(CanalChat Canal, long Quien, string Nombre, str
 
 /// <summary>Un mensaje de chat llegó desde el servidor (estructura completa).</summary>
 internal sealed record TramaChatRecibido(MelviVia.Reglas.Social.MensajeChat Mensaje)
-    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.Chat);
+    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.MensajeChatRecibido);
 
 /// <summary>Lista de cuentas bloqueadas por el jugador.</summary>
 internal sealed record TramaBloqueados(IReadOnlyList<long> Cuentas)
-    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.ListaBloqueados);
+    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.Bloqueados);
 
 /// <summary>El servidor confirmó que la denuncia se levantó (id devuelto).</summary>
 internal sealed record TramaDenunciaRecibida(long DenunciaId)
-    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.ResultadoDenunciaEnviada);
+    : TramaDelServidor(MelviVia.Reglas.Protocolo.TipoMensaje.DenunciaRecibida);

@@ -60,6 +60,17 @@ public sealed class CanalAvisos
         return cual != null && ahoraMs < (traducir == null ? cual.HastaMs : cual.HastaMsLeyendo(traducir)) ? cual : null;
     }
 
+    /// <summary>
+    /// Deja el aviso como el último recibido y, si su tipo sale en la banda, en ella.
+    /// </summary>
+    public AvisoCliente Emitir(TipoAviso tipo, string clave, ulong ahoraMs, params object[] argumentos)
+    {
+        var aviso = new AvisoCliente(tipo, clave, argumentos, ahoraMs);
+        Ultimo = aviso;
+        if (ParidadAvisos.Tabla[tipo].SinBandaPorque == null) _banda = aviso;
+        return aviso;
+    }
+
     /// <summary>Para el salto a otra zona: la anterior ya no tiene nada que decir aquí.</summary>
     public void Olvidar()
     {

@@ -97,7 +97,7 @@ public sealed class EstadoGremioCliente
 
     internal void RecibirDatos(DatosGremio datos)
     {
-        if (datos.Motivo != MotivoOperacionGremio.Ninguno)
+        if (datos.Motivo != MotivoOperacionGremio.Permitida)
         {
             UltimoResultadoGremio = null;
             UltimoMotivoGremio = datos.Motivo;
@@ -146,14 +146,14 @@ public sealed class EstadoGremioCliente
     {
         UltimoResultadoGremio = resultado;
         UltimoMotivoGremio = resultado.Motivo;
-        if (resultado.Motivo != MotivoOperacionGremio.Ninguno) return;
+        if (resultado.Motivo != MotivoOperacionGremio.Permitida) return;
         switch (resultado.Operacion)
         {
             case OperacionGremio.Crear:
-            case OperacionGremio.Afiliarse:
+            case OperacionGremio.AceptarInvitacion:
                 GremioId = resultado.GremioId;
                 break;
-            case OperacionGremio.Abandonar:
+            case OperacionGremio.Salir:
             case OperacionGremio.Disolver:
                 VaciarVista();
                 break;

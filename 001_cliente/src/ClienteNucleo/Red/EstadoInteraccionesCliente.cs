@@ -7,7 +7,7 @@ namespace MelviVia.Cliente.Red;
 /// </summary>
 public sealed class EstadoInteraccionesCliente
 {
-    private AccionInteraccion _accionApuntada;
+    private AccionInteraccion? _accionApuntada;
 
     public VistaExamen? Examen { get; set; }
     public SolicitudConfirmacionInteraccion? Confirmacion { get; set; }
@@ -32,7 +32,7 @@ public sealed class EstadoInteraccionesCliente
     public event Action? Reiniciado;
 
     public void Apuntar(ObjetivoInteraccion objeto,
-        AccionInteraccion accion = AccionInteraccion.ModoObjetivo)
+        AccionInteraccion accion = AccionInteraccion.UsarConObjetivo)
     {
         ObjetoApuntado = objeto;
         _accionApuntada = accion;
@@ -41,7 +41,7 @@ public sealed class EstadoInteraccionesCliente
     public void CancelarApuntado()
     {
         ObjetoApuntado = null;
-        _accionApuntada = AccionInteraccion.Desconocida;
+        _accionApuntada = null;
     }
 
     /// <summary>Completa el modo objetivo con la casilla recibida por la presentación.</summary>
@@ -52,7 +52,7 @@ public sealed class EstadoInteraccionesCliente
         if (_accionApuntada == AccionInteraccion.Mover &&
             objetivo.Tipo != TipoObjetivoInteraccion.Casilla)
             return null;
-        AccionInteraccion accion = _accionApuntada;
+        AccionInteraccion accion = _accionApuntada!.Value;
         CancelarApuntado();
         return new PeticionInteraccion(accion, origen, objetivo);
     }

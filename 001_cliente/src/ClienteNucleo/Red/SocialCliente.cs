@@ -52,7 +52,7 @@ public sealed class EstadoSocialCliente
             case TramaDijo dijo:
                 Oir(new(dijo.Canal, dijo.Quien, dijo.Nombre, dijo.Texto,
                         DateTimeOffset.Now, 0, "", RecibidoMs: 0),
-                    conBurbuja: dijo.Canal == CanalChat.ALocal, ahoraMs);
+                    conBurbuja: dijo.Canal == CanalChat.Proximidad, ahoraMs);
                 return true;
             case TramaBloqueados bloqueados:
                 Bloqueados = bloqueados.Cuentas;

@@ -11,8 +11,8 @@ internal sealed record TramaCorreccionPosicion(
     int X,
     int Y,
     Direccion Orientacion,
-    long? Secuencia,
-    int Aceleracion,
-    long DuracionAceleracionMs,
-    PlazoServidor Plazo)
+    long? Secuencia = null,
+    int Aceleracion = 0,
+    long DuracionAceleracionMs = 0,
+    PlazoServidor Plazo = default)
     : TramaDelServidor(TipoMensaje.CorreccionPosicion);

@@ -18,5 +18,5 @@ internal sealed record TramaDanoAplicado(
     long ObjetivoId,
     int Cantidad,
     Afinidad Afinidad,
-    TipoDano TipoGolpe = TipoDano.CuerpoACuerpo)
+    TipoDano TipoGolpe = TipoDano.Corte)
     : TramaDelServidor(TipoMensaje.DanoAplicado);

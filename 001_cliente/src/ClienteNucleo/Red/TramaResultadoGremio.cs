@@ -2,4 +2,4 @@ using MelviVia.Reglas.Protocolo;
 
 namespace MelviVia.Cliente.Red;
 
-internal sealed record TramaResultadoGremio(ResultadoOperacionGremioProtocolo Resultado) : TramaDelServidor(TipoMensaje.ResultadoGremio);
+internal sealed record TramaResultadoGremio(ResultadoOperacionGremioProtocolo Resultado) : TramaDelServidor(TipoMensaje.ResultadoOperacionGremio);

@@ -2,4 +2,4 @@ using MelviVia.Reglas.Protocolo;
 
 namespace MelviVia.Cliente.Red;
 
-internal sealed record TramaResultadoVivienda(ResultadoOperacionViviendaProtocolo Resultado) : TramaDelServidor(TipoMensaje.ResultadoVivienda);
+internal sealed record TramaResultadoVivienda(ResultadoOperacionViviendaProtocolo Resultado) : TramaDelServidor(TipoMensaje.ResultadoOperacionVivienda);

@@ -86,7 +86,7 @@ public sealed class EstadoViviendaCliente
             EntradaPendiente = _consultasInterior.FirstOrDefault(c => c.Entrada).ViviendaId;
         }
         UltimoMotivoVivienda = datos.Motivo;
-        if (datos.Motivo != MotivoOperacionVivienda.Ninguno)
+        if (datos.Motivo != MotivoOperacionVivienda.Permitida)
         {
             UltimoResultadoVivienda = entrada is { Entrada: true } fallo
                 ? new(OperacionVivienda.Entrar, datos.Motivo, fallo.ViviendaId, 0, 0, Guid.Empty, null, 0, 0, 0)
@@ -125,7 +125,7 @@ public sealed class EstadoViviendaCliente
                     ViviendaHabitadaId = viviendaInterior.ViviendaId;
                     UltimoResultadoVivienda = new(
                         OperacionVivienda.Entrar,
-                        MotivoOperacionVivienda.Ninguno,
+                        MotivoOperacionVivienda.Permitida,
                         viviendaInterior.ViviendaId,
                         0,
                         0,
@@ -147,22 +147,22 @@ public sealed class EstadoViviendaCliente
         UltimoResultadoVivienda = resultado;
         UltimoMotivoVivienda = resultado.Motivo;
         if (resultado.Operacion == OperacionVivienda.Salir &&
-            resultado.Motivo == MotivoOperacionVivienda.SistemaOcupado)
+            resultado.Motivo == MotivoOperacionVivienda.NoEstaEnVivienda)
         {
             OlvidarInterior();
         }
-        if (resultado.Motivo != MotivoOperacionVivienda.Ninguno)
+        if (resultado.Motivo != MotivoOperacionVivienda.Permitida)
         {
             return;
         }
         switch (resultado.Operacion)
         {
-            case OperacionVivienda.Crear:
-            case OperacionVivienda.AmpliarSinPagar:
-            case OperacionVivienda.AmpliarPagando:
+            case OperacionVivienda.AdquirirPersonal:
+            case OperacionVivienda.AdquirirSedeGremio:
+            case OperacionVivienda.AdquirirSingular:
                 ViviendaId = resultado.ViviendaId;
                 break;
-            case OperacionVivienda.Eliminar when ViviendaId == resultado.ViviendaId:
+            case OperacionVivienda.Renunciar when ViviendaId == resultado.ViviendaId:
                 FichaVivienda = null;
                 EstadoPagoVivienda = null;
                 PermisosVivienda = Array.Empty<VistaPermisoVivienda>();

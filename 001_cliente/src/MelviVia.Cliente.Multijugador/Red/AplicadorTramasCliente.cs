@@ -268,8 +268,8 @@ internal sealed class AplicadorTramasCliente
                     ? string.Format(_p.Tr("caida.vencedor"), _p.Tr(caida.Vencedor)) + " " + perdida
                     : perdida;
                 _p.EstadoSocial.Oir(
-                    new MensajeChatVista(CanalChat.Local, 0, _p.Tr("caida.chat"), texto,
-                        DateTimeOffset.Now, 0, "", 0), surtenEfecto: false, _p.AhoraMs);
+                    new MensajeChatVista(CanalChat.Proximidad, 0, _p.Tr("caida.chat"), texto,
+                        DateTimeOffset.Now, 0, "", 0), conBurbuja: false, _p.AhoraMs);
                 _p.AvisarCaida(caida);
                 _p.NotificarMundoCambio();
                 return;
@@ -333,11 +333,11 @@ internal sealed class AplicadorTramasCliente
                 ulong momento = _p.AhoraMs;
                 switch (mejora.Resultado)
                 {
-                    case ResultadoMejora.Subida:
+                    case ResultadoMejora.Subio:
                         _p.Avisos.Emitir(TipoAviso.MejoraSubida, "equipo.aviso.mejora_subida", momento,
                             mejora.Despues, mejora.Probabilidad);
                         break;
-                    case ResultadoMejora.Fallida:
+                    case ResultadoMejora.Fallo:
                         _p.Avisos.Emitir(TipoAviso.MejoraFallida, "equipo.aviso.mejora_fallida", momento,
                             mejora.Probabilidad, mejora.Despues);
                         break;
@@ -387,7 +387,7 @@ internal sealed class AplicadorTramasCliente
                 return;
 
             case TramaObjetoSueloCambio cambio:
-                if (cambio.Cambio == TipoCambioSuelo.Desaparece)
+                if (cambio.Cambio == TipoCambioSuelo.Baja)
                     _p.ObjetosSueloEditables.Remove(cambio.Objeto.Id);
                 else
                     _p.ObjetosSueloEditables[cambio.Objeto.Id] = cambio.Objeto;
@@ -423,7 +423,7 @@ internal sealed class AplicadorTramasCliente
                 return;
             case TramaChatRecibido { Mensaje: var oido }:
             {
-                bool cartel = oido.CuentaId == 0 && oido.Nombre == "mundo.cartel" && oido.Canal == CanalChat.Local;
+                bool cartel = oido.CuentaId == 0 && oido.Nombre == "mundo.cartel" && oido.Canal == CanalChat.Proximidad;
                 if (cartel)
                 {
                     _p.Avisos.Emitir(TipoAviso.Cartel, oido.Texto, _p.AhoraMs);
@@ -443,7 +443,7 @@ internal sealed class AplicadorTramasCliente
                 _p.EstadoSocial.Oir(
                     new MensajeChatVista(oido.Canal, oido.CuentaId, oido.Nombre, oido.Texto,
                         oido.Momento, oido.DestinatarioId, oido.DestinatarioNombre, 0),
-                    surtenEfecto: oido.Canal == CanalChat.Local && !cartel,
+                    conBurbuja: oido.Canal == CanalChat.Proximidad && !cartel,
                     _p.AhoraMs);
                 return;
             }
@@ -497,7 +497,7 @@ internal sealed class AplicadorTramasCliente
                 bool esCaravana = completada.Resultado.MensajeClave.StartsWith("caravana.junco.", StringComparison.Ordinal);
                 // La acción completada genérica no se avisa.
                 if (esCaravana || completada.Resultado.MensajeClave != "interaccion.aviso.accion_completada")
-                    _p.Avisos.Emitir(esCaravana ? TipoAviso.LugarCambia : TipoAviso.AccionCompletada, completada.Resultado.MensajeClave, _p.AhoraMs);
+                    _p.Avisos.Emitir(esCaravana ? TipoAviso.Narrativa : TipoAviso.ResultadoInteraccion, completada.Resultado.MensajeClave, _p.AhoraMs);
                 if (esCaravana)
                     _p.NotificarMundoCambio();
                 _p.Senal(SenalConexion.InteraccionCambio);

@@ -16,7 +16,7 @@ namespace MelviVia.Cliente.Red;
 /// evento) y el diálogo compuesto, si lo hay.
 /// </param>
 internal sealed record TramaConfirmacionInteraccion(SolicitudConfirmacionInteraccion Solicitud)
-    : TramaDelServidor(TipoMensaje.InteraccionConfirmacionDelServidor);
+    : TramaDelServidor(TipoMensaje.ConfirmacionInteraccionRequerida);
 
 /// <summary>
 /// El resultado de una interacción completada del lado del servidor —

@@ -18,4 +18,4 @@ namespace MelviVia.Cliente.Red;
 /// reporte en el orden de la tupla.
 /// </param>
 internal sealed record TramaEstadoFabricacion(VistaFabricacion Vista)
-    : TramaDelServidor(TipoMensaje.FabricacionEstado);
+    : TramaDelServidor(TipoMensaje.EstadoFabricacion);

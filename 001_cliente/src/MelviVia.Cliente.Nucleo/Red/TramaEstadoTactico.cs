@@ -19,4 +19,4 @@ namespace MelviVia.Cliente.Red;
 /// configuración.
 /// </param>
 internal sealed record TramaEstadoTactico(ConfiguracionTactica Tactica)
-    : TramaDelServidor(TipoMensaje.TacticaEstado);
+    : TramaDelServidor(TipoMensaje.EstadoTactico);

@@ -18,4 +18,4 @@ namespace MelviVia.Cliente.Red;
 /// asignada por la respuesta correcta.
 /// </param>
 internal sealed record TramaExamen(VistaExamen Vista)
-    : TramaDelServidor(TipoMensaje.InteraccionExamen);
+    : TramaDelServidor(TipoMensaje.Examen);

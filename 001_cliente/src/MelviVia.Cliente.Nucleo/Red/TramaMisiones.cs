@@ -19,4 +19,4 @@ namespace MelviVia.Cliente.Red;
 internal sealed record TramaMisiones(
     System.Collections.Generic.IReadOnlyList<VistaMision> Misiones,
     System.Collections.Generic.IReadOnlyList<string> Aceptables)
-    : TramaDelServidor(TipoMensaje.MisionesEstado);
+    : TramaDelServidor(TipoMensaje.EstadoMisiones);

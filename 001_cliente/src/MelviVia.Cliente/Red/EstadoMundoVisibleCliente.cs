@@ -86,7 +86,7 @@ public sealed class EstadoMundoVisibleCliente
             _telegrafias.Remove(id);
         MelviVia.Reglas.Mundo.Direccion dir =
             (MelviVia.Reglas.Mundo.Direccion)(((int)orientacion + 4) % 8);
-        bool avanzoPorGolpe = v.Forma == FormaCriatura.Barrida && v.ImpactoPrevistoMs > 0
+        bool avanzoPorGolpe = v.Forma == FormaCriatura.AcechadorJunco && v.ImpactoPrevistoMs > 0
             && ahoraMs >= v.ImpactoPrevistoMs
             && ahoraMs - v.ImpactoPrevistoMs < 1500
             && destino == v.Posicion.Desplazar(dir);
@@ -257,7 +257,7 @@ public sealed class EstadoMundoVisibleCliente
                 aviso.Tamano),
             ImpactaEnMs = impactaEnMs,
             VenceServidorMs = aviso.Plazo.VenceMs,
-            OndaHielo = emisor is not null && emisor.Forma == FormaCriatura.Helada,
+            OndaHielo = emisor is not null && emisor.Forma == FormaCriatura.GuardianEscarcha,
             Efecto = emisor is null ? EfectoTelegrafia.Normal : EfectosTelegrafia.De(emisor.Forma),
             RespetaVision = emisor is not null
                 && SecuenciaAnimacion.TieneEspecialAnimado(emisor.Forma)
@@ -289,7 +289,7 @@ public sealed class EstadoMundoVisibleCliente
         // su último frame no reaparezca.
         if (_otras.TryGetValue(estado.ObjetivoId, out EntidadVista? criatura)
             && SecuenciaAnimacion.TieneEspecialAnimado(criatura.Forma)
-            && (estado.TipoEstado == TipoEstadoCombate.Paralizado || estado.TipoEstado == TipoEstadoCombate.Silenciado && SecuenciaAnimacion.TieneAvanceEspecial(criatura.Forma)))
+            && (estado.TipoEstado == TipoEstadoCombate.Aturdimiento || estado.TipoEstado == TipoEstadoCombate.Silencio && SecuenciaAnimacion.TieneAvanceEspecial(criatura.Forma)))
         {
             criatura.Especial.Interrumpir();
             criatura.UltimoGolpeMs = 0;

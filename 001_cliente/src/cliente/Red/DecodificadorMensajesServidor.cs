@@ -37,9 +37,9 @@ internal static class DecodificadorMensajesServidor
                 return new TramaRelojServidor(MensajesAcceso.LeerMuestra(ref l));
             case TipoMensaje.ObjetivoConfirmado:
                 return new TramaObjetivoConfirmado(MensajesObjetivo.Leer(ref l));
-            case TipoMensaje.EntradaRechazada:
+            case TipoMensaje.Rechazo:
                 return new TramaRechazo(l.LeerCadena(MaximoClave));
-            case TipoMensaje.Sesion:
+            case TipoMensaje.SesionIniciada:
                 return new TramaSesionIniciada(l.LeerInt64(), l.LeerCadena(MaximoToken));
             case TipoMensaje.Expulsado:
                 return new TramaExpulsado(l.LeerCadena(MaximoClave));
@@ -168,7 +168,7 @@ internal static class DecodificadorMensajesServidor
             case TipoMensaje.CorreccionPosicion:
                 return new TramaCorreccionPosicion(
                     l.LeerInt32(), l.LeerInt32(), l.LeerEnum<Direccion>("orientacion de una correccion"));
-            case TipoMensaje.CorreccionPosicionRemota:
+            case TipoMensaje.MovimientoConfirmado:
             {
                 long secuencia = l.LeerInt64();
 
@@ -229,7 +229,7 @@ internal static class DecodificadorMensajesServidor
                 return new TramaVidaEntidad(l.LeerInt64(), l.LeerInt32(), l.LeerInt32());
             case TipoMensaje.AccionRechazada:
                 return new TramaAccionRechazada(l.LeerCadena(1024));
-            case TipoMensaje.PropioCae:
+            case TipoMensaje.Caida:
             {
                 string causa = l.LeerCadena(MaximoToken);
                 long experienciaPerdida = l.LeerInt64();
@@ -294,57 +294,57 @@ internal static class DecodificadorMensajesServidor
 
                 return new TramaHabilidadesPropias(habilidades);
             }
-            case TipoMensaje.DetallesHabilidades:
+            case TipoMensaje.DetallesHabilidadesPropias:
                 return new TramaDetallesHabilidades(
                     MensajesHabilidades.LeerDetalles(ref l));
-            case TipoMensaje.EstadoRecargas:
+            case TipoMensaje.EstadoRecargasHabilidad:
                 return new TramaEstadoRecargas(MensajesHabilidades.Leer(ref l));
             case TipoMensaje.ObjetosSuelo:
                 return new TramaObjetosSuelo(MensajesObjetosSuelo.LeerInstantanea(ref l));
-            case TipoMensaje.ObjetoSueloCambia:
+            case TipoMensaje.ObjetoSueloCambio:
             {
                 (TipoCambioSuelo cambio, ObjetoSueloVista objeto) = MensajesObjetosSuelo.LeerCambio(ref l);
 
                 return new TramaObjetoSueloCambio(cambio, objeto);
             }
-            case TipoMensaje.ContenedorAbierto:
+            case TipoMensaje.Contenedor:
                 return new TramaContenedor(MensajesContenedores.LeerInstantanea(ref l));
-            case TipoMensaje.ContenedorActualizado:
+            case TipoMensaje.MovimientoContenedorConfirmado:
                 return new TramaMovimientoContenedorConfirmado(
                     MensajesContenedores.LeerConfirmacion(ref l));
             case TipoMensaje.EstadoGrupo:
                 return new TramaEstadoGrupo(MensajesGrupo.LeerEstado(ref l));
             case TipoMensaje.InvitacionGrupo:
                 return new TramaInvitacionGrupo(l.LeerInt64(), l.LeerCadena(1024));
-            case TipoMensaje.ChatRecibido:
+            case TipoMensaje.Dijo:
             {
                 (CanalChat canal, long remitente, string nombre, string texto) = MensajesChat.LeerDijo(ref l);
 
                 return new TramaDijo(canal, remitente, nombre, texto);
             }
-            case TipoMensaje.ItemMostrado:
+            case TipoMensaje.MensajeChatRecibido:
                 return new TramaChatRecibido(
                     MensajesChat.LeerRecibido(ref l));
-            case TipoMensaje.PromocionBloqueos:
+            case TipoMensaje.Bloqueados:
                 return new TramaBloqueados(MensajesChat.LeerBloqueados(ref l));
-            case TipoMensaje.Denunciada:
+            case TipoMensaje.DenunciaRecibida:
                 return new TramaDenunciaRecibida(l.LeerInt64());
             case TipoMensaje.EstadoSocial:
                 return new TramaEstadoSocial(
                     MensajesSociales.LeerEstado(ref l));
-            case TipoMensaje.AccionSocial:
+            case TipoMensaje.AccionSocialConfirmada:
                 return new TramaAccionSocialConfirmada(
                     l.LeerCadena(1024));
-            case TipoMensaje.Misiones:
+            case TipoMensaje.EstadoMisiones:
             {
                 EstadoMisiones estado = MensajesMisiones.Leer(ref l);
 
                 return new TramaMisiones(estado.Misiones, estado.Aceptables);
             }
-            case TipoMensaje.PresenciaInteraccion:
+            case TipoMensaje.Examen:
                 return new TramaExamen(
                     MensajesInteracciones.LeerVistaExamen(ref l));
-            case TipoMensaje.SolicitudConfirmacion:
+            case TipoMensaje.ConfirmacionInteraccionRequerida:
                 return new TramaConfirmacionInteraccion(
                     MensajesInteracciones.LeerSolicitudConfirmacion(ref l));
             case TipoMensaje.InteraccionCompletada:
@@ -353,22 +353,22 @@ internal static class DecodificadorMensajesServidor
             case TipoMensaje.EstadoTactico:
                 return new TramaEstadoTactico(
                     MensajesTacticos.LeerEstado(ref l));
-            case TipoMensaje.Subasta:
+            case TipoMensaje.Mercado:
                 return new TramaMercado(MensajesMercado.LeerInstantanea(ref l));
-            case TipoMensaje.EstadoOficio:
+            case TipoMensaje.EstadoFabricacion:
                 return new TramaEstadoFabricacion(MensajesFabricacion.LeerEstado(ref l));
-            case TipoMensaje.ResultadoOficio:
+            case TipoMensaje.ResultadoFabricacion:
                 return new TramaResultadoFabricacion(MensajesFabricacion.LeerResultado(ref l));
-            case TipoMensaje.OperacionComercial:
+            case TipoMensaje.OperacionMercadoConfirmada:
                 return new TramaOperacionMercadoConfirmada(
                     MensajesMercado.LeerConfirmacion(ref l));
             case TipoMensaje.Tienda:
                 return new TramaTienda(MensajesTienda.LeerVista(ref l));
-            case TipoMensaje.ResultadoGremio:
+            case TipoMensaje.ResultadoOperacionGremio:
                 return new TramaResultadoGremio(MensajesGremios.LeerResultado(ref l));
             case TipoMensaje.DatosGremio:
                 return new TramaDatosGremio(MensajesGremios.LeerDatos(ref l));
-            case TipoMensaje.ResultadoVivienda:
+            case TipoMensaje.ResultadoOperacionVivienda:
                 return new TramaResultadoVivienda(MensajesVivienda.LeerResultado(ref l));
             case TipoMensaje.DatosVivienda:
                 return new TramaDatosVivienda(MensajesVivienda.LeerDatos(ref l));

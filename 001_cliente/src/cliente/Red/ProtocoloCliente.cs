@@ -20,10 +20,10 @@ internal sealed record TramaHabilidadesPropias(
     IReadOnlyList<string> Habilidades) : TramaDelServidor(TipoMensaje.HabilidadesPropias);
 
 internal sealed record TramaDetallesHabilidades(
-    IReadOnlyList<DetalleHabilidadProtocolo> Detalles) : TramaDelServidor(TipoMensaje.DetallesHabilidades);
+    IReadOnlyList<DetalleHabilidadProtocolo> Detalles) : TramaDelServidor(TipoMensaje.DetallesHabilidadesPropias);
 
 internal sealed record TramaEstadoRecargas(
-    EstadoRecargasHabilidad Estado) : TramaDelServidor(TipoMensaje.EstadoRecargas);
+    EstadoRecargasHabilidad Estado) : TramaDelServidor(TipoMensaje.EstadoRecargasHabilidad);
 
 internal sealed record TramaObjetosSuelo(
     IReadOnlyList<ObjetoSueloVista> Objetos) : TramaDelServidor(TipoMensaje.ObjetosSuelo);

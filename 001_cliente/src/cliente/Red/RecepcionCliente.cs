@@ -31,23 +31,23 @@ internal static class PoliticaRecepcionProtocolo
     internal static bool FaseAdmite(TipoMensaje tipo, FaseConexion fase) => fase switch
     {
         FaseConexion.EsperandoBienvenida =>
-            tipo is TipoMensaje.AccesoOk or TipoMensaje.InicioSesionDenegado,
+            tipo is TipoMensaje.Bienvenida or TipoMensaje.Rechazo,
         FaseConexion.EsperandoReconexion or FaseConexion.EsperandoAutenticacion =>
-            tipo is TipoMensaje.AccesoOk or TipoMensaje.InicioSesionDenegado
-                 or TipoMensaje.InicioSesionOk,
+            tipo is TipoMensaje.Bienvenida or TipoMensaje.Rechazo
+                 or TipoMensaje.SesionIniciada,
         FaseConexion.Conectada =>
-            tipo is TipoMensaje.AccesoOk or TipoMensaje.InicioSesionDenegado,
-        FaseConexion.EnSesion => tipo != TipoMensaje.InicioSesionOk,
+            tipo is TipoMensaje.Bienvenida or TipoMensaje.Rechazo,
+        FaseConexion.EnSesion => tipo != TipoMensaje.SesionIniciada,
         _ => false,
     };
 
     internal static bool CorrelacionAdmite(
         TipoMensaje tipo, PeticionAcceso? cabeza, FaseConexion fase) => tipo switch
         {
-            TipoMensaje.AccesoOk =>
-                cabeza is PeticionAcceso.Entrada or PeticionAcceso.Creacion,
-            TipoMensaje.InicioSesionOk => cabeza == PeticionAcceso.Acceso,
-            TipoMensaje.InicioSesionDenegado => cabeza is not null || fase == FaseConexion.EnSesion,
+            TipoMensaje.Bienvenida =>
+                cabeza is PeticionAcceso.Saludo or PeticionAcceso.Alta,
+            TipoMensaje.SesionIniciada => cabeza == PeticionAcceso.Acceso,
+            TipoMensaje.Rechazo => cabeza is not null || fase == FaseConexion.EnSesion,
             _ => true,
         };
 
@@ -63,17 +63,25 @@ internal static class PoliticaRecepcionProtocolo
         return VeredictoTrama.Aceptada;
     }
 
+    /// <summary>Por qué se rechaza una trama: su tipo, el veredicto, la fase y la petición en cabeza.</summary>
+    internal static string Diagnostico(
+        VeredictoTrama veredicto, ReadOnlySpan<byte> trama, FaseConexion fase, PeticionAcceso? cabeza) =>
+        Acotar(trama.Length == 0
+            ? $"trama {veredicto} en fase {fase}"
+            : $"trama {(TipoMensaje)trama[0]} ({trama.Length} byte(s)): {veredicto} en fase {fase}, "
+              + $"cabeza {cabeza?.ToString() ?? "ninguna"}");
+
     internal static SecuelaCierre Descartar(string diagnostico) => new(
-        FaseConexion.Desconectada, Reintentar: false,
-        VolverAIniciarSesion: false, GuardarPerfil: true,
-        ClaveToast: "red.error.protocolo", Diagnostico: Acotar(diagnostico),
-        CodigoCierre: 1002, Motivo: "protocolo", RestaurarBordeSano: true);
+        FaseConexion.Desconectada, ReconexionPermitida: false,
+        ConservaCredenciales: false, CierraPeer: true,
+        ClaveEstado: "red.error.protocolo", Diagnostico: Acotar(diagnostico),
+        CodigoCierre: 1002, RazonCierre: "protocolo", EsFinal: true);
 
     internal static SecuelaCierre Expulsar(string motivoClave) => new(
-        FaseConexion.Desconectada, Reintentar: false,
-        VolverAIniciarSesion: false, GuardarPerfil: true,
-        ClaveToast: motivoClave, Diagnostico: "",
-        CodigoCierre: 1000, Motivo: "expulsado", RestaurarBordeSano: true);
+        FaseConexion.Desconectada, ReconexionPermitida: false,
+        ConservaCredenciales: false, CierraPeer: true,
+        ClaveEstado: motivoClave, Diagnostico: "",
+        CodigoCierre: 1000, RazonCierre: "expulsado", EsFinal: true);
 
     internal static SecuelaCierre? CierreDelServidor(int codigo, string razon, int intentoTrasReinicio = 0) => codigo switch
     {
@@ -88,86 +96,86 @@ internal static class PoliticaRecepcionProtocolo
     };
 
     internal static SecuelaCierre VersionIncompatible() => new(
-        FaseConexion.Desconectada, Reintentar: false,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "red.error.version_incompatible", Diagnostico: "",
-        CodigoCierre: 1000, Motivo: "red.error.version_incompatible",
-        RestaurarBordeSano: true);
+        FaseConexion.Desconectada, ReconexionPermitida: false,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "red.error.version_incompatible", Diagnostico: "",
+        CodigoCierre: 1000, RazonCierre: "red.error.version_incompatible",
+        EsFinal: true);
 
     internal static readonly System.Collections.Immutable.ImmutableArray<double>
         EsperasTrasReinicio = [5.0, 10.0, 20.0, 30.0];
 
     internal static SecuelaCierre CerradoPorInactividad() => new(
-        FaseConexion.Desconectada, Reintentar: true,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "red.error.inactividad", Diagnostico: "",
-        CodigoCierre: 1000, Motivo: "red.error.inactividad",
-        RestaurarBordeSano: false);
+        FaseConexion.Desconectada, ReconexionPermitida: true,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "red.error.inactividad", Diagnostico: "",
+        CodigoCierre: 1000, RazonCierre: "red.error.inactividad",
+        EsFinal: false);
 
     internal static SecuelaCierre SesionCerrada() => new(
-        FaseConexion.Desconectada, Reintentar: false,
-        VolverAIniciarSesion: false, GuardarPerfil: true,
-        ClaveToast: "sesion.cerrada_por_jugador", Diagnostico: "",
-        CodigoCierre: 1000, Motivo: "sesion cerrada por el jugador",
-        RestaurarBordeSano: true);
+        FaseConexion.Desconectada, ReconexionPermitida: false,
+        ConservaCredenciales: false, CierraPeer: true,
+        ClaveEstado: "sesion.cerrada_por_jugador", Diagnostico: "",
+        CodigoCierre: 1000, RazonCierre: "sesion cerrada por el jugador",
+        EsFinal: true);
 
     internal static SecuelaCierre ContrasenaCambiada() => new(
-        FaseConexion.Desconectada, Reintentar: false,
-        VolverAIniciarSesion: false, GuardarPerfil: true,
-        ClaveToast: "sesion.aviso.contrasena_cambiada", Diagnostico: "",
-        CodigoCierre: 1000, Motivo: "sesion.aviso.contrasena_cambiada",
-        RestaurarBordeSano: true);
+        FaseConexion.Desconectada, ReconexionPermitida: false,
+        ConservaCredenciales: false, CierraPeer: true,
+        ClaveEstado: "sesion.aviso.contrasena_cambiada", Diagnostico: "",
+        CodigoCierre: 1000, RazonCierre: "sesion.aviso.contrasena_cambiada",
+        EsFinal: true);
 
     internal static SecuelaCierre EsperarSitioTrasReinicio() => new(
-        FaseConexion.Desconectada, Reintentar: true,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "red.aviso.servidor_lleno",
+        FaseConexion.Desconectada, ReconexionPermitida: true,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "red.aviso.servidor_lleno",
         Diagnostico: "", CodigoCierre: 1001,
-        Motivo: "red.error.servidor_lleno", RestaurarBordeSano: false);
+        RazonCierre: "red.error.servidor_lleno", EsFinal: false);
 
     internal static bool InsistenciaAgotada(bool trasReinicio, double reconectando, double tope) =>
         !trasReinicio && reconectando >= tope;
 
     internal static SecuelaCierre DemasiadasOrdenes() => new(
-        FaseConexion.Desconectada, Reintentar: true,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "red.error.demasiadas_ordenes", Diagnostico: "",
+        FaseConexion.Desconectada, ReconexionPermitida: true,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "red.error.demasiadas_ordenes", Diagnostico: "",
         CodigoCierre: 4008,
-        Motivo: "red.error.demasiadas_ordenes",
-        RestaurarBordeSano: false,
-        Espera: EsperaTrasDemasiadasOrdenes);
+        RazonCierre: "red.error.demasiadas_ordenes",
+        EsFinal: false,
+        EsperaReconexion: EsperaTrasDemasiadasOrdenes);
 
     internal static SecuelaCierre ConexionLenta() => new(
-        FaseConexion.Desconectada, Reintentar: true,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "red.error.conexion_lenta", Diagnostico: "",
+        FaseConexion.Desconectada, ReconexionPermitida: true,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "red.error.conexion_lenta", Diagnostico: "",
         CodigoCierre: 4010,
-        Motivo: "red.error.conexion_lenta",
-        RestaurarBordeSano: false,
-        Espera: EsperaTrasConexionLenta);
+        RazonCierre: "red.error.conexion_lenta",
+        EsFinal: false,
+        EsperaReconexion: EsperaTrasConexionLenta);
 
     internal static double EsperaTrasReinicio(int intento) =>
         EsperasTrasReinicio[Math.Clamp(intento, 0, EsperasTrasReinicio.Length - 1)];
 
     internal static SecuelaCierre ServidorReiniciando(int intento) => new(
-        FaseConexion.Desconectada, Reintentar: true,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "red.aviso.servidor_reiniciando",
+        FaseConexion.Desconectada, ReconexionPermitida: true,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "red.aviso.servidor_reiniciando",
         Diagnostico: "", CodigoCierre: 4009,
-        Motivo: "red.aviso.servidor_reiniciando", RestaurarBordeSano: false,
-        Espera: EsperaTrasReinicio(intento));
+        RazonCierre: "red.aviso.servidor_reiniciando", EsFinal: false,
+        EsperaReconexion: EsperaTrasReinicio(intento));
 
     internal static SecuelaCierre ContenerFalloInterno(string diagnostico) => new(
-        FaseConexion.Desconectada, Reintentar: true,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "", Diagnostico: Acotar(diagnostico),
-        CodigoCierre: 1011, Motivo: "fallo interno", RestaurarBordeSano: false);
+        FaseConexion.Desconectada, ReconexionPermitida: true,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "", Diagnostico: Acotar(diagnostico),
+        CodigoCierre: 1011, RazonCierre: "fallo interno", EsFinal: false);
 
     internal static SecuelaCierre PerderPorEnvio() => new(
-        FaseConexion.Desconectada, Reintentar: true,
-        VolverAIniciarSesion: true, GuardarPerfil: true,
-        ClaveToast: "", Diagnostico: "",
-        CodigoCierre: 1001, Motivo: "envio fallido", RestaurarBordeSano: false);
+        FaseConexion.Desconectada, ReconexionPermitida: true,
+        ConservaCredenciales: true, CierraPeer: true,
+        ClaveEstado: "", Diagnostico: "",
+        CodigoCierre: 1001, RazonCierre: "envio fallido", EsFinal: false);
 
     internal static void ExigirConsumoTotal(ref LectorBinario lector, TipoMensaje tipo)
     {
@@ -186,81 +194,59 @@ internal static class PoliticaRecepcionProtocolo
     internal static readonly System.Collections.Generic.IReadOnlySet<TipoMensaje> HaciaElServidor =
         new System.Collections.Generic.HashSet<TipoMensaje>
         {
-            TipoMensaje.PegarMensaje, TipoMensaje.Atacar, TipoMensaje.RegalarObjeto,
-            TipoMensaje.EnviarCreateUser, TipoMensaje.Tirar, TipoMensaje.ConfigurarServidor,
-            TipoMensaje.PromoverAdmin, TipoMensaje.EliminarPersonaje, TipoMensaje.CrearTeleport,
-            TipoMensaje.BorrarTeleport, TipoMensaje.Online, TipoMensaje.Quit,
-            TipoMensaje.Uptime, TipoMensaje.PedirServidor, TipoMensaje.PedirDimensiones,
-            TipoMensaje.SolicitarInvocacion, TipoMensaje.SubirNivel,
-            TipoMensaje.SolicitarEntrenador, TipoMensaje.Entrenar,
-            TipoMensaje.MeditarFeromonas, TipoMensaje.MeditarPodos,
-            TipoMensaje.Enlistarse, TipoMensaje.ElegirNavegacion,
-            TipoMensaje.OtorgarCriaturaComerciable, TipoMensaje.CanjearPorCredito,
-            TipoMensaje.ActualizarTienda, TipoMensaje.ConfigurarServidorDefinitivo,
-            TipoMensaje.ConfigurarMision, TipoMensaje.BonificarExperiencia,
-            TipoMensaje.AccionArmada, TipoMensaje.SeleccionarBoveda,
-            TipoMensaje.Atesorar, TipoMensaje.Desatesorar,
-            TipoMensaje.AtesorarMochila, TipoMensaje.DepositarBoveda,
-            TipoMensaje.RecuperarBoveda, TipoMensaje.DepositarOroBoveda,
-            TipoMensaje.RecuperarOroBoveda, TipoMensaje.ArrojarBuleto,
-            TipoMensaje.TomarBuleto, TipoMensaje.ActualizarConcede,
-            TipoMensaje.ActualizarNombreBando, TipoMensaje.ActualizarEstadoGuerra,
-            TipoMensaje.PedirPerfilDeBando, TipoMensaje.Inmovilizar,
-            TipoMensaje.Comerciar, TipoMensaje.CanjearBucima,
-            TipoMensaje.AprenderHechizo, TipoMensaje.AdquirirEnVigencia,
-            TipoMensaje.RankingRondas, TipoMensaje.SolicitarBazarChat,
-            TipoMensaje.PedirEspecieEnEntrenamiento, TipoMensaje.ConsultarEsbirrosVivos,
-            TipoMensaje.ConsultarArca,
-            TipoMensaje.AtesorarientoEnArca, TipoMensaje.RecuperarDeArca,
-            TipoMensaje.LeerLibreta, TipoMensaje.ConsultarRanking,
-            TipoMensaje.PedirListadoObjetosDescanso,
-            TipoMensaje.ElegirObjetoDescanso, TipoMensaje.SoltarObjetoDeDescanso,
-            TipoMensaje.IntercambiarObjetosDescanso, TipoMensaje.PedirDetallesDeObjeto,
-            TipoMensaje.ConsultarPerfil,
-            TipoMensaje.ChatGlobal, TipoMensaje.ChatComerciantes, TipoMensaje.ChatRealeza,
-            TipoMensaje.TomarObjeto, TipoMensaje.SoltarObjeto, TipoMensaje.ListDrop,
-            TipoMensaje.DropearTodo, TipoMensaje.UsarObjeto, TipoMensaje.SeleccionarObjeto,
-            TipoMensaje.MejorarObjeto,
-            TipoMensaje.Consultar
+            TipoMensaje.Hola, TipoMensaje.Registrar, TipoMensaje.Autenticar, TipoMensaje.Reconectar,
+            TipoMensaje.Mover, TipoMensaje.FijarObjetivo, TipoMensaje.UsarHabilidad,
+            TipoMensaje.PedirInventario, TipoMensaje.Equipar, TipoMensaje.Desequipar, TipoMensaje.Reparar,
+            TipoMensaje.Mejorar, TipoMensaje.Restaurar, TipoMensaje.InvitarAlGrupo, TipoMensaje.AceptarGrupo,
+            TipoMensaje.RechazarGrupo, TipoMensaje.SalirDelGrupo, TipoMensaje.ExpulsarDelGrupo,
+            TipoMensaje.CambiarReglaBotin, TipoMensaje.Hablar, TipoMensaje.Bloquear, TipoMensaje.Desbloquear,
+            TipoMensaje.Denunciar, TipoMensaje.PedirMercado, TipoMensaje.PublicarOrdenMercado,
+            TipoMensaje.CancelarOrdenMercado, TipoMensaje.HablarPrivado, TipoMensaje.PedirAmigos,
+            TipoMensaje.SolicitarAmistad, TipoMensaje.AceptarAmistad, TipoMensaje.RechazarSolicitudAmistad,
+            TipoMensaje.QuitarAmigo, TipoMensaje.ActualizarPreferenciasSociales, TipoMensaje.PedirContenedor,
+            TipoMensaje.MoverObjetoContenedor, TipoMensaje.Examinar, TipoMensaje.Interactuar,
+            TipoMensaje.ConfirmarInteraccion, TipoMensaje.ConfigurarTactica, TipoMensaje.ConsultarGremio,
+            TipoMensaje.ConsultarLimitesGremio, TipoMensaje.ConsultarInvitacionesGremio,
+            TipoMensaje.CrearGremio, TipoMensaje.ActuarSobreGremio, TipoMensaje.ActuarSobreMiembroGremio,
+            TipoMensaje.AsignarRangoGremio, TipoMensaje.CrearRangoGremio, TipoMensaje.CambiarNombreRangoGremio,
+            TipoMensaje.CambiarPermisosRangoGremio, TipoMensaje.EliminarRangoGremio,
+            TipoMensaje.ConfigurarLimiteGremio, TipoMensaje.QuitarLimiteGremio,
+            TipoMensaje.TransferirAlmacenGremio, TipoMensaje.GestionarPropiedadVivienda,
+            TipoMensaje.TransitarVivienda, TipoMensaje.GestionarColocacionVivienda,
+            TipoMensaje.GestionarPermisoVivienda, TipoMensaje.GestionarDepositoVivienda,
+            TipoMensaje.ConsultarVivienda, TipoMensaje.SolicitarAmistadPorNombre,
+            TipoMensaje.ActualizarNotaAmigo, TipoMensaje.PedirObjetosSuelo,
+            TipoMensaje.ReordenarObjetoContenedor, TipoMensaje.PedirPersonajes, TipoMensaje.CrearPersonaje,
+            TipoMensaje.SeleccionarPersonaje, TipoMensaje.MoverConSecuencia, TipoMensaje.ConsultarFabricacion,
+            TipoMensaje.EjecutarFabricacion, TipoMensaje.SincronizarReloj, TipoMensaje.CambiarContrasena,
+            TipoMensaje.PersonalizarApariencia, TipoMensaje.ComprarEnTienda, TipoMensaje.VenderEnTienda,
+            TipoMensaje.UsarEncargo
         };
 
     internal static readonly System.Collections.Generic.IReadOnlySet<TipoMensaje> HaciaElCliente =
         new System.Collections.Generic.HashSet<TipoMensaje>
         {
-            TipoMensaje.BienvenidaOk, TipoMensaje.BienvenidaDenegada,
-            TipoMensaje.ReconexionOk, TipoMensaje.ReconexionDenegada,
-            TipoMensaje.AccesoDenegado, TipoMensaje.AccesoOk,
-            TipoMensaje.AutenticacionEnCurso,
-            TipoMensaje.InicioSesionOk, TipoMensaje.InicioSesionDenegado,
-            TipoMensaje.VersionServidor,
-            TipoMensaje.EnInventario, TipoMensaje.ExpulsadoPorAdmin,
-            TipoMensaje.EnviarListas, TipoMensaje.TiempoServidor,
-            TipoMensaje.CreateUserOk, TipoMensaje.CreateUserDenegado,
-            TipoMensaje.EnviarDatos, TipoMensaje.MostrarListaEspecies,
-            TipoMensaje.RompioAtaque, TipoMensaje.RompioMagia,
-            TipoMensaje.CambiarHMI, TipoMensaje.CuentaAtras,
-            TipoMensaje.EnviarUserOro, TipoMensaje.ActualizarDefMagicaDef,
-            TipoMensaje.SubeSky, TipoMensaje.BajaSky,
-            TipoMensaje.SEGUIR, TipoMensaje.ParalizaOK, TipoMensaje.QuitParalisis,
-            TipoMensaje.ActualizarStatusDeCombate,
-            TipoMensaje.ActualizarVidaYMana, TipoMensaje.ActualizarCantidadDeTrabajadores,
-            TipoMensaje.ClanDisponible, TipoMensaje.VboSiClan,
-            TipoMensaje.ImperialDisponible, TipoMensaje.VboSiImperial,
-            TipoMensaje.ActualizarEstado, TipoMensaje.ActualizarEstadoY,
-            TipoMensaje.IncrementoStats,
-            TipoMensaje.CambiarItem, TipoMensaje.ActualizarCantidadDeTodosItemsBoveda,
-            TipoMensaje.PuedePasar, TipoMensaje.NoPuedePasar, TipoMensaje.TirarItem,
-            TipoMensaje.CambioDimensiones, TipoMensaje.NoEmparejar,
-            TipoMensaje.EmparejandoHastaX, TipoMensaje.RestarCantidadItemObservado,
-            TipoMensaje.SigueEnBusquedaDeDimensiones,
-            TipoMensaje.Teleporter, TipoMensaje.MarcadoCriminalmente,
-            TipoMensaje.DispararCriminalmente, TipoMensaje.NoDispararCriminalmente,
-            TipoMensaje.ActualizarJP, TipoMensaje.ActualizarNivel,
-            TipoMensaje.ActualizarMochila, TipoMensaje.ActualizarPretendidoCercania,
-            TipoMensaje.ActualizarPosicionPersonajeObservado,
-            TipoMensaje.ActualizarDatosDePersonajeObservado,
-            TipoMensaje.ActualizarMunicionPorPersonajeObservado,
-            TipoMensaje.ActualizarFlechaPorLaQueSeConcede,
-            TipoMensaje.ActualizarExpProgreso, TipoMensaje.InformarItemAConsumir
+            TipoMensaje.Bienvenida, TipoMensaje.Rechazo, TipoMensaje.SesionIniciada, TipoMensaje.Expulsado,
+            TipoMensaje.MundoEntrado, TipoMensaje.EntidadAparece, TipoMensaje.EntidadSeMueve,
+            TipoMensaje.EntidadDesaparece, TipoMensaje.CorreccionPosicion, TipoMensaje.DanoAplicado,
+            TipoMensaje.TelegrafiaAnunciada, TipoMensaje.EntidadMuere, TipoMensaje.EstadoPropio,
+            TipoMensaje.VidaEntidad, TipoMensaje.AccionRechazada, TipoMensaje.JefeCambiaFase,
+            TipoMensaje.JefeCanaliza, TipoMensaje.JefeCanalizacionRota, TipoMensaje.BotinConcedido,
+            TipoMensaje.Inventario, TipoMensaje.EquipoPropio, TipoMensaje.AtributosPropios,
+            TipoMensaje.ResultadoMejora, TipoMensaje.EstadoGrupo, TipoMensaje.InvitacionGrupo,
+            TipoMensaje.Dijo, TipoMensaje.Bloqueados, TipoMensaje.DenunciaRecibida,
+            TipoMensaje.HabilidadesPropias, TipoMensaje.EstadoCombate, TipoMensaje.Mercado,
+            TipoMensaje.OperacionMercadoConfirmada, TipoMensaje.MensajeChatRecibido, TipoMensaje.EstadoSocial,
+            TipoMensaje.AccionSocialConfirmada, TipoMensaje.Contenedor,
+            TipoMensaje.MovimientoContenedorConfirmado, TipoMensaje.Examen,
+            TipoMensaje.ConfirmacionInteraccionRequerida, TipoMensaje.InteraccionCompletada,
+            TipoMensaje.EstadoTactico, TipoMensaje.ResultadoOperacionGremio, TipoMensaje.DatosGremio,
+            TipoMensaje.ResultadoOperacionVivienda, TipoMensaje.DatosVivienda, TipoMensaje.ObjetosSuelo,
+            TipoMensaje.EstadoRecargasHabilidad, TipoMensaje.DetallesHabilidadesPropias,
+            TipoMensaje.MundoEntradoPorChunks, TipoMensaje.ChunkMundo, TipoMensaje.ChunkMundoOlvidado,
+            TipoMensaje.RejillaMinimapa, TipoMensaje.ListaPersonajes, TipoMensaje.MovimientoConfirmado,
+            TipoMensaje.EstadoFabricacion, TipoMensaje.ResultadoFabricacion, TipoMensaje.EstadoMisiones,
+            TipoMensaje.RelojServidor, TipoMensaje.ObjetivoConfirmado, TipoMensaje.ObjetoSueloCambio,
+            TipoMensaje.AparienciaCambiada, TipoMensaje.Tienda, TipoMensaje.Caida
         };
 }

@@ -1,3 +1,5 @@
+using MelviVia.Cliente.Red;
+
 namespace MelviVia.Cliente;
 
 /// <summary>Reparte un evento de entrada por una cadena de atendedores en

@@ -131,7 +131,9 @@ internal sealed partial class NucleoAcceso
         return new ResultadoVaciado(enviados, _pendientes.Count, altaEnviada, accesoEnviado);
     }
 
-    internal PeticionAcceso? ConsumirBienvenida() => ConsumirCabezaSi(static p => p is PeticionAcceso.Alta or PeticionAcceso.Bienvenida);
+    internal PeticionAcceso? ConsumirBienvenida() => ConsumirCabezaSi(static p => p is PeticionAcceso.Alta or PeticionAcceso.Saludo);
+
+    internal bool ConsumirSesionIniciada() => ConsumirCabezaSi(static p => p == PeticionAcceso.Acceso) is not null;
 
     /// <summary>Lo reclama cualquier peticion en vuelo.</summary>
     internal PeticionAcceso? ConsumirRechazo() => ConsumirCabezaSi(static _ => true);
@@ -171,7 +173,7 @@ internal sealed partial class NucleoAcceso
         if (proposito == PeticionAcceso.Alta)
             return AccionTrasBienvenida.RegistroConfirmado;
 
-        if (proposito == PeticionAcceso.Bienvenida && !altaDelVaciado)
+        if (proposito == PeticionAcceso.Saludo && !altaDelVaciado)
         {
             if (contexto.EsReintento && contexto.HayToken) return AccionTrasBienvenida.Reanudar;
 
@@ -185,7 +187,7 @@ internal sealed partial class NucleoAcceso
             }
         }
 
-        if (proposito == PeticionAcceso.Bienvenida)
+        if (proposito == PeticionAcceso.Saludo)
             Fase = FaseConexion.Conectada;
 
         return AccionTrasBienvenida.Ninguna;

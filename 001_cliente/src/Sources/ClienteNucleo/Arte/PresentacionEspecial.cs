@@ -54,7 +54,7 @@ public sealed class PresentacionEspecial
         if (SecuenciaAnimacion.TieneAvanceEspecial(forma) &&
             !_avanzo &&
             Desde > 0 &&
-            Aviso is { Forma: FormaTelegrafia.Sacudida } aviso &&
+            Aviso is { Forma: FormaTelegrafia.Linea } aviso &&
             origen == aviso.Origen &&
             ahora >= Impacto &&
             ahora - Impacto <= ToleranciaImpactoMs &&
@@ -63,7 +63,7 @@ public sealed class PresentacionEspecial
             Posicion estimado = origen;
             int pasos = Math.Min(
                 aviso.Tamano,
-                forma == FormaCriatura.ToroAlado ? 2 : 3);
+                forma == FormaCriatura.ArpiaVendaval ? 2 : 3);
             for (int i = 0; i < pasos; i++)
             {
                 estimado = estimado.Desplazar(aviso.Direccion);
@@ -83,7 +83,7 @@ public sealed class PresentacionEspecial
 
     /// <summary>Curva corta del desplazamiento sin alterar su posición lógica.</summary>
     public static float ElevacionAvance(FormaCriatura forma, ulong ahora, ulong avanceDesde) =>
-        forma == FormaCriatura.ToroAlado &&
+        forma == FormaCriatura.ArpiaVendaval &&
         avanceDesde > 0 &&
         ahora >= avanceDesde &&
         ahora - avanceDesde < MsAvance

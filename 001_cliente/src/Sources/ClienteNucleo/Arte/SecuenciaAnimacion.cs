@@ -24,10 +24,10 @@ public static class SecuenciaAnimacion
         return forma switch
         {
             _ when FormasNpc.EsNpc(forma) => 1333,
-            FormaCriatura.BestiaTierra => 750,
-            FormaCriatura.BestiaGelida => 1417,
-            FormaCriatura.PequenaBestia => 1167,
-            FormaCriatura.ToroAlado => 833,
+            FormaCriatura.JabaliPedernal => 750,
+            FormaCriatura.GuardianEscarcha => 1417,
+            FormaCriatura.MiconidoEsporoso => 1167,
+            FormaCriatura.ArpiaVendaval => 833,
             FormaCriatura.Lobo => 1000,
             _ => diagonal ? 1178 : 833,
         };
@@ -47,27 +47,27 @@ public static class SecuenciaAnimacion
 
     /// <summary>Indica si la forma es una de las dos bestias elementales.</summary>
     public static bool EsBestiaElemental(FormaCriatura forma) =>
-        forma is FormaCriatura.BestiaTierra or FormaCriatura.BestiaGelida;
+        forma is FormaCriatura.JabaliPedernal or FormaCriatura.GuardianEscarcha;
 
     /// <summary>Indica si una forma tiene la preparación animada tratada por el cliente.</summary>
     public static bool TienePreparacionAnimada(FormaCriatura forma) =>
-        forma is FormaCriatura.BestiaVenenosa or
-            FormaCriatura.BestiaTierra or
-            FormaCriatura.BestiaGelida or
+        forma is FormaCriatura.EscorpionAmbar or
+            FormaCriatura.JabaliPedernal or
+            FormaCriatura.GuardianEscarcha or
             FormaCriatura.Lobo or
-            FormaCriatura.ToroAlado or
-            FormaCriatura.PequenaBestia;
+            FormaCriatura.ArpiaVendaval or
+            FormaCriatura.MiconidoEsporoso;
 
     /// <summary>Indica si la forma es una de las tres especialidades regionales con presentación de especial.</summary>
     public static bool EsRegional(FormaCriatura forma) =>
-        forma is FormaCriatura.Lobo or FormaCriatura.ToroAlado or FormaCriatura.PequenaBestia;
+        forma is FormaCriatura.Lobo or FormaCriatura.ArpiaVendaval or FormaCriatura.MiconidoEsporoso;
 
     /// <summary>Indica si una forma tiene la presentación del especial tratada por el cliente.</summary>
     public static bool TieneEspecialAnimado(FormaCriatura forma) => EsBestiaElemental(forma) || EsRegional(forma);
 
     /// <summary>Indica si el especial de la forma avanza hacia su objetivo.</summary>
     public static bool TieneAvanceEspecial(FormaCriatura forma) =>
-        forma is FormaCriatura.Lobo or FormaCriatura.ToroAlado;
+        forma is FormaCriatura.Lobo or FormaCriatura.ArpiaVendaval;
 
     /// <summary>
     /// Indica si se anima el golpe que acaba de recibirse. La bestia de tierra sólo lo anima
@@ -75,9 +75,9 @@ public static class SecuenciaAnimacion
     /// </summary>
     public static bool DebeAnimarGolpe(FormaCriatura forma, TipoDano tipo) => forma switch
     {
-        FormaCriatura.BestiaTierra => tipo == TipoDano.Cortante,
-        FormaCriatura.BestiaGelida => tipo == TipoDano.Roma,
-        FormaCriatura.PequenaBestia => tipo == TipoDano.Roma,
+        FormaCriatura.JabaliPedernal => tipo == TipoDano.Corte,
+        FormaCriatura.GuardianEscarcha => tipo == TipoDano.Contundencia,
+        FormaCriatura.MiconidoEsporoso => tipo == TipoDano.Contundencia,
         _ => true,
     };
 

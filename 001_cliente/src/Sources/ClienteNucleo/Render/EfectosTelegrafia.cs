@@ -13,8 +13,8 @@ public static class EfectosTelegrafia
     {
         return forma switch
         {
-            FormaCriatura.PequenaBestia => EfectoTelegrafia.Esporas,
-            FormaCriatura.ToroAlado => EfectoTelegrafia.Vendaval,
+            FormaCriatura.MiconidoEsporoso => EfectoTelegrafia.Esporas,
+            FormaCriatura.ArpiaVendaval => EfectoTelegrafia.Vendaval,
             FormaCriatura.Lobo => EfectoTelegrafia.Polvo,
             _ => EfectoTelegrafia.Normal,
         };

@@ -12,7 +12,7 @@ internal static class TuberiaRecepcion
 	internal static TramaDelServidor Decodificar(System.ReadOnlySpan<byte> datos, FaseConexion fase, PeticionAcceso? cabeza, ContextoDecodificacion contexto)
 	{
 		VeredictoTrama veredicto = PoliticaRecepcionProtocolo.Evaluar(datos, fase, cabeza);
-		if (veredicto != VeredictoTrama.Admitida)
+		if (veredicto != VeredictoTrama.Aceptada)
 		{
 			throw new ProtocoloMalFormadoException(PoliticaRecepcionProtocolo.Diagnostico(veredicto, datos, fase, cabeza));
 		}
