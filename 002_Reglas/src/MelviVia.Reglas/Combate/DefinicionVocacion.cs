@@ -1,5 +1,4 @@
 using MelviVia.Reglas.Mundo;
-using MelviVia.Reglas.Personajes;
 
 namespace MelviVia.Reglas.Combate;
 

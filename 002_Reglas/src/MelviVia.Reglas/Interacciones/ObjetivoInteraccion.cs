@@ -2,19 +2,6 @@ using MelviVia.Reglas.Mundo;
 
 namespace MelviVia.Reglas.Interacciones;
 
-/// <summary>Tipos de destino que puede solicitar un iniciador autoritativo.</summary>
-public enum TipoObjetivoInteraccion : byte
-{
-    /// <summary>No hay ningún destino seleccionado.</summary>
-    Ninguno = 0,
-    /// <summary>Identifica una entidad por su identificador.</summary>
-    Entidad = 1,
-    /// <summary>Identifica una casilla concreta.</summary>
-    Casilla = 2,
-    /// <summary>Identifica un objeto concreto del inventario por su instancia.</summary>
-    ObjetoInventario = 3
-}
-
 /// <summary>Destino de una interacción: entidad, casilla u objeto de inventario.</summary>
 public readonly record struct ObjetivoInteraccion(TipoObjetivoInteraccion Tipo, long Id, Posicion Posicion)
 {

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using MelviVia.Reglas.Assets;
 using MelviVia.Reglas.Mundo;
 
 namespace MelviVia.Reglas.Interacciones;
@@ -70,6 +69,33 @@ public sealed record DefinicionObjetivoRecoleccion(
                     $"El objetivo '{Id}' tiene una casilla no transitable: {posicion}.");
             }
         }
+    }
+
+    /// <summary>
+    /// Lee una definición publicada: <c>version</c> (1), <c>id</c>, <c>zona</c>, <c>piso</c>,
+    /// <c>entrega</c> {x, y}, <c>puntos</c> [{id, bit, numero, x, y}], <c>monedas</c>, <c>clave</c> y
+    /// <c>habilitada</c>; y la valida contra el registro de identidades (sin él, el publicado).
+    /// </summary>
+    public static DefinicionObjetivoRecoleccion DesdeJson(string json, RegistroObjetivosRecoleccion? registro)
+    {
+        using var doc = JsonDocument.Parse(json);
+        var e = doc.RootElement;
+        ExigirClaves(e, "version", "id", "zona", "piso", "entrega", "puntos", "monedas", "clave", "habilitada");
+        if (e.GetProperty("version").GetInt32() != 1) throw new InvalidDataException("Versión de objetivo desconocida.");
+        var piso = checked((sbyte)e.GetProperty("piso").GetInt32());
+        Posicion Casilla(JsonElement c) => new(c.GetProperty("x").GetInt32(), c.GetProperty("y").GetInt32(), piso);
+        ExigirClaves(e.GetProperty("entrega"), "x", "y");
+        var puntos = e.GetProperty("puntos").EnumerateArray().Select(p =>
+        {
+            ExigirClaves(p, "id", "bit", "numero", "x", "y");
+            return new PuntoObjetivoRecoleccion(p.GetProperty("id").GetString()!, p.GetProperty("bit").GetInt32(),
+                p.GetProperty("numero").GetInt32(), Casilla(p));
+        }).ToArray();
+        var objetivo = new DefinicionObjetivoRecoleccion(e.GetProperty("id").GetString()!, e.GetProperty("zona").GetString()!,
+            piso, Casilla(e.GetProperty("entrega")), puntos, e.GetProperty("monedas").GetInt32(),
+            e.GetProperty("clave").GetString()!, e.GetProperty("habilitada").GetBoolean());
+        objetivo.Validar(registro ?? CatalogoObjetivosRecoleccion.IdentidadesPublicadas);
+        return objetivo;
     }
 
     internal static bool EsIdentificador(string? valor) =>

@@ -28,3 +28,7 @@ public sealed record PeticionMovimientoContenedor(
 
 /// <summary>Confirmación de un movimiento entre contenedores.</summary>
 public sealed record ConfirmacionMovimientoContenedor(long ContenedorOrigenId, long ContenedorDestinoId);
+
+/// <summary>Petición de llevar un objeto a otra posición del orden manual de su contenedor.</summary>
+public sealed record PeticionReordenamientoContenedor(
+    long InstanciaId, long ContenedorId, int PosicionDestino);

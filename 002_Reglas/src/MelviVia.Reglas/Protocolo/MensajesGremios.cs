@@ -261,7 +261,7 @@ public static class MensajesGremios
     public static EscritorBinario Ficha(DatosFichaGremio datos)
     {
         var mensaje = EmpezarDatos(datos);
-        if (datos.Motivo != MotivoOperacionGremio.Correcta)
+        if (datos.Motivo != MotivoOperacionGremio.Permitida)
         {
             return mensaje;
         }
@@ -290,7 +290,7 @@ public static class MensajesGremios
     public static EscritorBinario Rangos(DatosRangosGremio datos)
     {
         var mensaje = EmpezarDatos(datos);
-        if (datos.Motivo != MotivoOperacionGremio.Correcta)
+        if (datos.Motivo != MotivoOperacionGremio.Permitida)
         {
             return mensaje;
         }
@@ -312,7 +312,7 @@ public static class MensajesGremios
     public static EscritorBinario Limites(DatosLimitesGremio datos)
     {
         var mensaje = EmpezarDatos(datos);
-        if (datos.Motivo != MotivoOperacionGremio.Correcta)
+        if (datos.Motivo != MotivoOperacionGremio.Permitida)
         {
             return mensaje;
         }
@@ -334,7 +334,7 @@ public static class MensajesGremios
     public static EscritorBinario Existencias(DatosExistenciasGremio datos)
     {
         var mensaje = EmpezarDatos(datos);
-        if (datos.Motivo != MotivoOperacionGremio.Correcta)
+        if (datos.Motivo != MotivoOperacionGremio.Permitida)
         {
             return mensaje;
         }
@@ -352,7 +352,7 @@ public static class MensajesGremios
     public static EscritorBinario Invitaciones(DatosInvitacionesGremio datos)
     {
         var mensaje = EmpezarDatos(datos);
-        if (datos.Motivo != MotivoOperacionGremio.Correcta)
+        if (datos.Motivo != MotivoOperacionGremio.Permitida)
         {
             return mensaje;
         }
@@ -379,7 +379,7 @@ public static class MensajesGremios
     {
         TipoDatosGremio tipo = lector.LeerEnum<TipoDatosGremio>("tipo de datos de gremio");
         MotivoOperacionGremio motivo = lector.LeerEnum<MotivoOperacionGremio>("motivo de datos de gremio");
-        if (motivo != MotivoOperacionGremio.Correcta)
+        if (motivo != MotivoOperacionGremio.Permitida)
         {
             return DatosVacios(tipo, motivo);
         }

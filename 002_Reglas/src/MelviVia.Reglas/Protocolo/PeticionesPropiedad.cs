@@ -1,5 +1,3 @@
-using MelviVia.Datos;
-using MelviVia.Datos.GremiosPropiedad;
 
 namespace MelviVia.Reglas.Protocolo;
 

@@ -10,6 +10,8 @@ public enum CanalChat : byte
     Comercio,
     Grupo,
     Privado,
+    /// <summary>Avisos del mundo o del servidor, sin remitente jugador.</summary>
+    Sistema,
 }
 
 /// <summary>Categorías retenidas por el filtro del lenguaje.</summary>

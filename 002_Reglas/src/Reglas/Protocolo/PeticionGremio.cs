@@ -10,3 +10,6 @@ public abstract record PeticionGremio;
 public sealed record PeticionConsultaGremio(
     ConsultaGremio Consulta,
     long GremioId) : PeticionGremio;
+
+/// <summary>Pide las invitaciones pendientes del personaje.</summary>
+public sealed record PeticionInvitacionesGremio : PeticionGremio;

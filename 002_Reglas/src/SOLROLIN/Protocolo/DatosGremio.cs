@@ -41,4 +41,4 @@ public abstract record DatosGremio(
 /// <summary>Respuesta con la ficha de un gremio y el motivo del resultado.</summary>
 public sealed record DatosFichaGremio(
     MotivoOperacionGremio MotivoResultado,
-    VistaFichaGremio? Ficha) : DatosGremio(TipoDatosGremio.FichaGremio, MotivoResultado);
+    VistaFichaGremio? Ficha) : DatosGremio(TipoDatosGremio.Ficha, MotivoResultado);

@@ -223,7 +223,7 @@ public static class MensajesVivienda
         m.EscribirByte((byte)d.Motivo);
         // Un motivo que no deja nada que contar no lleva columnas: la
         // señal queda desnuda y nadie interpreta huecos.
-        if (d.Motivo != MotivoOperacionVivienda.Atendida)
+        if (d.Motivo != MotivoOperacionVivienda.Permitida)
             return m;
         switch (d)
         {
@@ -261,7 +261,7 @@ public static class MensajesVivienda
     {
         var t = l.LeerEnum<TipoDatosVivienda>("tipo de datos de vivienda");
         var motivo = l.LeerEnum<MotivoOperacionVivienda>("motivo de datos de vivienda");
-        if (motivo != MotivoOperacionVivienda.Atendida)
+        if (motivo != MotivoOperacionVivienda.Permitida)
             return DatosVacios(t, motivo);
         return t switch
         {

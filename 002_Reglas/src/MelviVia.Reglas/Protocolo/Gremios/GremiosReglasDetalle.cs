@@ -1,17 +1,12 @@
-using MelviVia.Configuracion;
-using MelviVia.Datos;
-using MelviVia.Datos.GremiosPropiedad;
-using MelviVia.Galders;
 using MelviVia.Reglas;
 using MelviVia.Reglas.Gremios;
 using MelviVia.Reglas.Mundo;
-using MelviVia.Reglas.Mundo.Instanciado;
 
 namespace MelviVia.Reglas.Protocolo;
 
 public sealed record DatosRangosGremio(MotivoOperacionGremio MotivoResultado, IReadOnlyList<VistaRangoGremio> Rangos) : DatosGremio(TipoDatosGremio.Rangos, MotivoResultado);
 
-public sealed record DatosLimitesGremio(MotivoOperacionGremio MotivoResultado, IReadOnlyList<VistaLimiteRetiradaGremio> Limites) : DatosGremio(TipoDatosGremio.Limites, MotivoResultado);
+public sealed record DatosLimitesGremio(MotivoOperacionGremio MotivoResultado, IReadOnlyList<VistaLimiteRetiradaGremio> Limites) : DatosGremio(TipoDatosGremio.LimitesRetirada, MotivoResultado);
 
 public sealed record DatosExistenciasGremio(MotivoOperacionGremio MotivoResultado, IReadOnlyList<VistaExistenciaAlmacenGremio> Existencias) : DatosGremio(TipoDatosGremio.Existencias, MotivoResultado);
 

@@ -6,7 +6,7 @@ public sealed record ArgumentoExamen(
     long Numero = 0)
 {
     public static ArgumentoExamen Clave(string clave) =>
-        new(TipoArgumentoExamen.Clave, clave);
+        new(TipoArgumentoExamen.ClaveTraduccion, clave);
 
     public static ArgumentoExamen DeUsuario(string texto) =>
         new(TipoArgumentoExamen.TextoUsuario, texto);

@@ -17,6 +17,6 @@ public sealed record PreferenciasSociales(
         true,
         true,
         false,
-        CategoriasFiltroLenguaje.Ofensivo | CategoriasFiltroLenguaje.Odio
+        CategoriasFiltroLenguaje.InsultoFuerte | CategoriasFiltroLenguaje.VulgaridadLeve
     );
 }
