@@ -535,7 +535,7 @@ public static class CoherenciaZona
             var pos = new Posicion(casilla.Item1, casilla.Item2, zona.Piso);
             var desdeAqui = desde[casilla.Item2 * zona.Ancho + casilla.Item1] + 1;
             foreach (var dir in Direcciones.Todas)
-                if (ReglasMovimiento.Comprobar(zona.Colision, pos, dir, null) == ResultadoMovimiento.Valido)
+                if (ReglasMovimiento.Comprobar(zona.Colision, pos, dir, null) == ReglasMovimiento.Resultado.Permitido)
                 {
                     var siguiente = pos.Desplazar(dir);
                     var indice = siguiente.Y * zona.Ancho + siguiente.X;

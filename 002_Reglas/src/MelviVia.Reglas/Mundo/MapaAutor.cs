@@ -35,6 +35,31 @@ public sealed class MapaAutor
         tramos = _tramos.Select(t => t.Largo == 1 ? new object[] { _paleta[t.Tipo].ToString(), t.X, t.Y } : new object[] { _paleta[t.Tipo].ToString(), t.X, t.Y, t.Largo })
     });
 
+    /// <summary>
+    /// Las filas del mapa desde su JSON: el objeto que escribe <see cref="AJson"/>
+    /// (ancho, alto, relleno y tramos [c, x, y] o [c, x, y, largo]) o, en mapas
+    /// antiguos, la lista de filas tal cual.
+    /// </summary>
+    public static string[] Expandir(JsonElement mapa)
+    {
+        if (mapa.ValueKind == JsonValueKind.Array)
+        {
+            var filas = mapa.EnumerateArray().Select(f => f.GetString()!).ToArray();
+            ValidarFilas(filas);
+            return filas;
+        }
+        int ancho = mapa.GetProperty("ancho").GetInt32(), alto = mapa.GetProperty("alto").GetInt32();
+        ValidarDimensiones(ancho, alto);
+        var rejilla = Enumerable.Range(0, alto).Select(_ => Enumerable.Repeat(LeerCaracter(mapa.GetProperty("relleno")), ancho).ToArray()).ToArray();
+        foreach (var tramo in mapa.GetProperty("tramos").EnumerateArray())
+        {
+            int x = tramo[1].GetInt32(), y = tramo[2].GetInt32(), largo = tramo.GetArrayLength() == 4 ? tramo[3].GetInt32() : 1;
+            if (y < 0 || y >= alto || x < 0 || largo < 1 || largo > ancho - x) throw new InvalidDataException($"El tramo ({x},{y}) x{largo} queda fuera del mapa {ancho}x{alto}.");
+            Array.Fill(rejilla[y], LeerCaracter(tramo[0]), x, largo);
+        }
+        return rejilla.Select(f => new string(f)).ToArray();
+    }
+
     private static char LeerCaracter(JsonElement elemento)
     {
         var texto = elemento.GetString();

@@ -162,3 +162,13 @@ public sealed record ReferenciaChunkMapa(
     CoordenadaChunk Propietario,
     CoordenadaChunk Destino,
     string Tipo);
+
+/// <summary>Lo que se publica de un chunk sin sus casillas: identidad, versión, huella y medida.</summary>
+public sealed record DescriptorChunkMapa(
+    string Id,
+    CoordenadaChunk Coordenada,
+    int Version,
+    int VersionEsquema,
+    string Hash,
+    int Ancho,
+    int Alto);

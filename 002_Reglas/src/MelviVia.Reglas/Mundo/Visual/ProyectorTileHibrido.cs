@@ -54,7 +54,7 @@ public static class ProyectorTileHibrido
                 continue;
             }
             Anadir(celdas, ocupadas, new CeldaTileProyectada(
-                EstratoTile.TerrenoBase, celda.X, celda.Y, decision.Clave));
+                EstratoTile.Terreno, celda.X, celda.Y, decision.Clave));
             relevados.Add((celda.X, celda.Y));
 
             // Si la pieza declara una base y esa base está en el atlas, su pie también
@@ -69,7 +69,7 @@ public static class ProyectorTileHibrido
             if (atlas.Contiene(clavePie))
             {
                 Anadir(celdas, ocupadas, new CeldaTileProyectada(
-                    EstratoTile.TerrenoCubierto, celda.X, celda.Y, clavePie));
+                    EstratoTile.Base, celda.X, celda.Y, clavePie));
             }
         }
 
@@ -197,7 +197,7 @@ public static class ProyectorTileHibrido
             return false;
         }
         // Sólo las capas base y frente caben en un tile.
-        return pieza.Capas.All(capa => capa is CapaVisual.Base or CapaVisual.Frente);
+        return pieza.Capas.All(capa => capa is CapaVisual.Decal or CapaVisual.Frente);
     }
 
     /// <summary>El chunk donde cae un punto del mundo, con división entera hacia abajo.</summary>

@@ -109,6 +109,11 @@ public enum MotivoNoTile : byte
     AnclaNoCelular = 4,
     PiezaNoElegible = 5,
     FaltaEnAtlas = 6,
+    Vacia = 7,
+    FueraRecintoJugable = 8,
+    SueloFalso = 9,
+    ModuloHeredado = 10,
+    Piletin = 11,
 }
 
 public enum NivelRiesgo : byte
