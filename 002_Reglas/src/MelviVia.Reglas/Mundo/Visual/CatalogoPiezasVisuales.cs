@@ -59,14 +59,14 @@ public sealed class CatalogoPiezasVisuales
     /// <summary>SHA-256 (hex en minúsculas) de la forma canónica del catálogo.</summary>
     public string HuellaSha256 { get; }
 
-    /// <summary>Lee un JSON por pieza de <paramref name="carpetaPiezas"/> y la identidad de su JSONL.</summary>
+    /// <summary>Lee un JSON por pieza de <paramref name="carpetaPiezas"/> (y sus subcarpetas) y la identidad de su JSONL.</summary>
     public static CatalogoPiezasVisuales DesdeDirectorio(string carpetaPiezas, string rutaJsonlIdentidad)
     {
         ArgumentException.ThrowIfNullOrEmpty(carpetaPiezas);
         ArgumentException.ThrowIfNullOrEmpty(rutaJsonlIdentidad);
         var registro = RegistroIdentidadPiezasVisuales.DesdeJsonl(rutaJsonlIdentidad);
         var piezas = new List<PiezaJson>();
-        foreach (var ruta in Directory.EnumerateFiles(carpetaPiezas, "*.json").Order(StringComparer.Ordinal))
+        foreach (var ruta in Directory.EnumerateFiles(carpetaPiezas, "*.json", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
             piezas.Add(LeerPieza(File.ReadAllText(ruta), ruta));
         return Construir(registro, File.ReadAllText(rutaJsonlIdentidad), piezas);
     }
