@@ -6,7 +6,7 @@ namespace MelviVia.Cliente.Render;
 
 /// <summary>
 /// Un polígono de la silueta, vista desde arriba: pares x, y en radios de la figura, con +x hacia
-/// donde mira. Las piezas de sombra van debajo y se pintan más oscuras (patas, alas).
+/// donde mira. Las piezas de sombra se pintan más oscuras (patas, alas, motas).
 /// </summary>
 internal sealed record PiezaForma(float[] Puntos, bool Sombra = false);
 
