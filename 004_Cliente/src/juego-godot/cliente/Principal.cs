@@ -31,8 +31,6 @@ public partial class Principal : Control
     private string? _zonaRutaClic;
     private int _recalculosClic;
     private ulong _ultimoAvanceClicMs;
-    private readonly Queue<W.Mundo.Posicion> _rutaClic = new();
-    private readonly ColaAnuncios _anuncios = new();
     private IReadOnlyList<W.Protocolo.VistaMision>? _misionesVistas;
     private int _nivelVisto;
     private const int ColumnasBolsa = 5;
@@ -41,9 +39,6 @@ public partial class Principal : Control
     private const int Escala = 3;
     internal const int Casilla = 32 * Escala;
 
-    private Rect2 RectLienzo => new(Vector2.Zero, Size);
-    private static bool HudDeMaqueta => Godot.OS.GetCmdlineUserArgs().Contains("--aspecto-hud");
-    private bool EsTactil => _esTactil;
     internal ConexionServidor _conexion = null!;
     internal FlujoEntrada _flujoEntrada = null!;
     internal Label _estado = null!;
@@ -79,7 +74,7 @@ public partial class Principal : Control
 
     internal Texture2D? _panelEquipoTactil;
     internal Texture2D? _parchesEquipoOcupadoTactil;
-    internal (int indice, Vector2 posicion, double segundos, bool lienzo)? _toqueContextual;
+    internal (int Indice, Vector2 Posicion, double TranscurridoSegundos, bool Abierto)? _toqueContextual;
     private const double EsperaMenuContextual = 0.55;
 
     private string? _zonaDelPaso;
@@ -151,10 +146,10 @@ public partial class Principal : Control
     internal ImageTexture? _minimapa;
     private W.Mundo.MapaZona? _mapaDelMinimapa;
     internal MinimapaFotograma _minimapaFotograma;
-    private Red.EnrutadorEntrada<InputEvent>? _rutasCreadas;
+    private EnrutadorEntrada<InputEvent>? _rutasCreadas;
 
     /// <summary>Empieza a andar por la ruta mas corta hasta <paramref name="destino"/> (o hasta una casilla a su lado); si ya se esta alli, llama enseguida a <paramref name="alLlegar"/>.</summary>
-    internal bool AndarHasta(W.Mundo.Posicion destino, bool alLado, Action? alLlegar)
+    internal bool AndarHasta(W.Mundo.Posicion destino, bool alLado, Action? alLlegar = null)
     {
         CancelarRutaClic();
         var mapa = _conexion.Mapa;
