@@ -68,13 +68,13 @@ public partial class Principal : Control
     private DecisionEntrada RutaSinMundoAntesDeLaGui(InputEvent evento)
     {
         if (this._conexion != null && this._conexion.EnMundo) return DecisionEntrada.Seguir;
-        CancelarArrastre(); CancelarEntradaCliente(); DesactivarMundo(); return DecisionEntrada.AvanzarSinGui;
+        CancelarArrastre(); CancelarEntradaCliente(); DesactivarMundo(); return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaMenuTactilAbierto(InputEvent evento)
     {
         if (!(this._tactil?.MenuAbierto ?? false)) return DecisionEntrada.Seguir;
-        return DecisionEntrada.AvanzarSinGui;
+        return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaToqueContextual(InputEvent evento)
@@ -91,7 +91,7 @@ public partial class Principal : Control
     private DecisionEntrada RutaControlesNativos(InputEvent evento)
     {
         if (!((evento is InputEventMouseButton evMouse && evMouse.Pressed) || (evento is InputEventScreenTouch evTouch && evTouch.Pressed)) || !(PunteroSobreInteracciones(evento) || PunteroSobreTacticas(evento))) return DecisionEntrada.Seguir;
-        return DecisionEntrada.AvanzarSinGui;
+        return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaEstadoDeLaBarra(InputEvent evento)
@@ -102,13 +102,13 @@ public partial class Principal : Control
     private DecisionEntrada RutaPanelDePrimerNivel(InputEvent evento)
     {
         if (!this._panelesHud.HayPanelAbierto) return DecisionEntrada.Seguir;
-        if (!EsTactil && evento is InputEventMouseButton evMouse && evMouse.Pressed && evMouse.ButtonIndex == MouseButton.Left) { Vector2 posicion = PuntoDeToque(evento); if (Activa().RielIzquierdo.HasPoint(posicion) && TocarMarco(posicion)) return DecisionEntrada.Consumir; } return DecisionEntrada.AvanzarSinGui;
+        if (!EsTactil && evento is InputEventMouseButton evMouse && evMouse.Pressed && evMouse.ButtonIndex == MouseButton.Left) { Vector2 posicion = PuntoDeToque(evento); if (Activa().RielIzquierdo.HasPoint(posicion) && TocarMarco(posicion)) return DecisionEntrada.Consumir; } return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaSuperposiciones(InputEvent evento)
     {
         if (!(evento is InputEventMouseButton evSuper && evSuper.Pressed && PunteroSobreSuperposicion(evSuper.Position))) return DecisionEntrada.Seguir;
-        return DecisionEntrada.AvanzarSinGui;
+        return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaMochila(InputEvent evento)
@@ -133,7 +133,7 @@ public partial class Principal : Control
     {
         if (PosicionDeToque(evento).HasValue) return DecisionEntrada.Seguir;
         if (!(EsTactil && this._conexion.BolsaAbierta && evento is InputEventMouseButton evMacroBolsa && evMacroBolsa.Pressed && evMacroBolsa.ButtonIndex == MouseButton.Left && RectPanelBolsa().HasPoint(evMacroBolsa.Position)))
-            return DecisionEntrada.AvanzarSinGui;
+            return DecisionEntrada.Soltar;
         return DecisionEntrada.Consumir;
     }
 
@@ -203,27 +203,27 @@ public partial class Principal : Control
 
     private DecisionEntrada RutaSinConexion(InputEvent evento)
     {
-        if (this._conexion is { }) return DecisionEntrada.Seguir; return DecisionEntrada.AvanzarSinGui;
+        if (this._conexion is { }) return DecisionEntrada.Seguir; return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaSinMundoTrasLaGui(InputEvent evento)
     {
         if (this._conexion.EnMundo) return DecisionEntrada.Seguir;
-        CancelarEntradaCliente(); DesactivarMundo(); return DecisionEntrada.AvanzarSinGui;
+        CancelarEntradaCliente(); DesactivarMundo(); return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaControlesNativosTrasLaGui(InputEvent evento)
     {
         if (!(PunteroSobreInteracciones(evento) || PunteroSobreTacticas(evento))) return DecisionEntrada.Seguir;
-        return DecisionEntrada.AvanzarSinGui;
+        return DecisionEntrada.Soltar;
     }
 
     private DecisionEntrada RutaToqueTactil(InputEvent evento)
     {
         if (!EsTactil) return DecisionEntrada.Seguir;
-        if (evento is InputEventScreenTouch touchUi) { AtenderToqueTactil(touchUi.Index, touchUi.Position, touchUi.Pressed); return DecisionEntrada.AvanzarSinGui; }
+        if (evento is InputEventScreenTouch touchUi) { AtenderToqueTactil(touchUi.Index, touchUi.Position, touchUi.Pressed); return DecisionEntrada.Soltar; }
         if (evento is InputEventMouseButton mouseUi && mouseUi.ButtonIndex == MouseButton.Left)
-            { AtenderToqueTactil(-1, mouseUi.Position, mouseUi.Pressed); return DecisionEntrada.AvanzarSinGui; }
+            { AtenderToqueTactil(-1, mouseUi.Position, mouseUi.Pressed); return DecisionEntrada.Soltar; }
         return DecisionEntrada.Seguir;
     }
 
@@ -236,7 +236,7 @@ public partial class Principal : Control
 
     private DecisionEntrada RutaSoloTeclas(InputEvent evento)
     {
-        if (!(evento is InputEventKey evTecla && evTecla.Pressed && !evTecla.Echo)) return DecisionEntrada.AvanzarSinGui;
+        if (!(evento is InputEventKey evTecla && evTecla.Pressed && !evTecla.Echo)) return DecisionEntrada.Soltar;
         return DecisionEntrada.Seguir;
     }
 
@@ -245,9 +245,9 @@ public partial class Principal : Control
     private DecisionEntrada RutaAccesoInicialConF6(InputEvent evento)
     {
         if (Tecla(evento).Keycode != Key.F6) return DecisionEntrada.Seguir;
-        if (this._menuJuego == null || this._conexion == null || !this._conexion.EnMundo) return DecisionEntrada.AvanzarSinGui;
+        if (this._menuJuego == null || this._conexion == null || !this._conexion.EnMundo) return DecisionEntrada.Soltar;
         if (this._menuJuego.Visible) this._menuJuego.Cerrar(); else this._menuJuego.Abrir();
-        if (!IsInsideTree()) return DecisionEntrada.AvanzarSinGui;
+        if (!IsInsideTree()) return DecisionEntrada.Soltar;
         return DecisionEntrada.Consumir;
     }
 
@@ -273,7 +273,7 @@ public partial class Principal : Control
                 AlternarDiario(0); break;
             case PoliticaTecladoPanelAbierto.Decision.AlternarDiario:
                 AlternarDiario(1); break;
-            default: return DecisionEntrada.AvanzarSinGui;
+            default: return DecisionEntrada.Soltar;
         }
         return DecisionEntrada.Consumir;
     }
@@ -281,7 +281,7 @@ public partial class Principal : Control
     private DecisionEntrada RutaTecladoDelChat(InputEvent evento)
     {
         if (!this._conexion.ChatAbierto) return DecisionEntrada.Seguir;
-        if (Tecla(evento).Keycode != Key.Escape) return DecisionEntrada.AvanzarSinGui;
+        if (Tecla(evento).Keycode != Key.Escape) return DecisionEntrada.Soltar;
         CerrarEntrada(); return DecisionEntrada.Consumir;
     }
 }

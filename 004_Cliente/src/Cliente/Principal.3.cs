@@ -26,39 +26,39 @@ public partial class Principal : Control
                     else if (_conexion.BolsaAbierta) _conexion.BolsaAbierta = false;
                     else if (_conexion.ObjetivoId != null) _conexion.FijarObjetivo(null);
                     else if (_conexion.EnMundo) _menuJuego.Abrir();
-                    return DecisionEntrada.NoConsumidaAlMundo;
+                    return DecisionEntrada.Soltar;
                 case Key.Enter:
                 case Key.KpEnter:
-                    if (!_conexion.EnMundo) return DecisionEntrada.NoConsumidaAlMundo;
+                    if (!_conexion.EnMundo) return DecisionEntrada.Soltar;
                     AbrirEntrada();
-                    return DecisionEntrada.Atendida;
+                    return DecisionEntrada.Consumir;
                 case Key.Tab:
                     // Con Mayúsculas cambia el canal del chat; sin ellas pasa al siguiente objetivo.
                     if (tecla.ShiftPressed)
                         _conexion.CanalActivo = (CanalChat)(((int)_conexion.CanalActivo + 1) % Enum.GetValues<CanalChat>().Length);
                     else _conexion.SiguienteObjetivo();
-                    return DecisionEntrada.Atendida;
+                    return DecisionEntrada.Consumir;
                 case Key.Space:
                     _conexion.UsarHabilidad(0);
-                    return DecisionEntrada.Atendida;
+                    return DecisionEntrada.Consumir;
                 case Key.G:
                     _conexion.GrupoAbierto = !_conexion.GrupoAbierto;
-                    return DecisionEntrada.Atendida;
+                    return DecisionEntrada.Consumir;
                 case Key.L:
                     if (_conexion.EnGrupo) _conexion.SalirDelGrupo();
-                    else return DecisionEntrada.NoConsumidaAlMundo;
-                    return DecisionEntrada.Atendida;
+                    else return DecisionEntrada.Soltar;
+                    return DecisionEntrada.Consumir;
                 case Key.Y:
                     if (_conexion.Invitacion != null) _conexion.AceptarGrupo();
-                    else return DecisionEntrada.NoConsumidaAlMundo;
-                    return DecisionEntrada.Atendida;
+                    else return DecisionEntrada.Soltar;
+                    return DecisionEntrada.Consumir;
                 case Key.N:
                     if (_conexion.Invitacion != null) _conexion.RechazarGrupo();
-                    else return DecisionEntrada.NoConsumidaAlMundo;
-                    return DecisionEntrada.Atendida;
+                    else return DecisionEntrada.Soltar;
+                    return DecisionEntrada.Consumir;
                 case Key.P:
                     _privacidadAbierta = !_privacidadAbierta;
-                    return DecisionEntrada.Atendida;
+                    return DecisionEntrada.Consumir;
                 case Key.I:
                     _conexion.BolsaAbierta = !_conexion.BolsaAbierta;
                     if (_conexion.BolsaAbierta)
@@ -66,33 +66,33 @@ public partial class Principal : Control
                         _conexion.PedirInventario();
                         _conexion.PedirContenedor(0);
                     }
-                    return DecisionEntrada.Atendida;
+                    return DecisionEntrada.Consumir;
                 case Key.Q:
-                    if (_conexion.BolsaAbierta) _conexion.Desequipar(RanuraEquipo.Mano);
-                    return DecisionEntrada.NoConsumidaAlMundo;
+                    if (_conexion.BolsaAbierta) _conexion.Desequipar(RanuraEquipo.Arma);
+                    return DecisionEntrada.Soltar;
                 case Key.E:
-                    if (_conexion.BolsaAbierta) _conexion.Desequipar(RanuraEquipo.Cuerpo);
-                    return DecisionEntrada.NoConsumidaAlMundo;
+                    if (_conexion.BolsaAbierta) _conexion.Desequipar(RanuraEquipo.Armadura);
+                    return DecisionEntrada.Soltar;
                 case Key.R:
                     if (_conexion.BolsaAbierta && _conexion.PiezaElegida != 0)
-                        _conexion.ActuarSobrePieza(TipoMensaje.UsarObjeto, _conexion.PiezaElegida);
-                    else return DecisionEntrada.NoConsumidaAlMundo;
-                    return DecisionEntrada.Atendida;
+                        _conexion.ActuarSobrePieza(TipoMensaje.Reparar, _conexion.PiezaElegida);
+                    else return DecisionEntrada.Soltar;
+                    return DecisionEntrada.Consumir;
                 case Key.M:
                     if (_conexion.BolsaAbierta && _conexion.PiezaElegida != 0)
-                        _conexion.ActuarSobrePieza(TipoMensaje.MoverDesdeInventario, _conexion.PiezaElegida);
+                        _conexion.ActuarSobrePieza(TipoMensaje.Mejorar, _conexion.PiezaElegida);
                     else if (_conexion.EnMundo) AlternarDiario(0);
-                    else return DecisionEntrada.NoConsumidaAlMundo;
-                    return DecisionEntrada.Atendida;
+                    else return DecisionEntrada.Soltar;
+                    return DecisionEntrada.Consumir;
                 case Key.V:
                     if (_conexion.BolsaAbierta && _conexion.PiezaElegida != 0)
-                        _conexion.ActuarSobrePieza(TipoMensaje.DejarEquipo, _conexion.PiezaElegida);
-                    else return DecisionEntrada.NoConsumidaAlMundo;
-                    return DecisionEntrada.Atendida;
+                        _conexion.ActuarSobrePieza(TipoMensaje.Restaurar, _conexion.PiezaElegida);
+                    else return DecisionEntrada.Soltar;
+                    return DecisionEntrada.Consumir;
                 case Key.J:
                     if (_conexion.EnMundo) AlternarDiario(1);
-                    else return DecisionEntrada.NoConsumidaAlMundo;
-                    return DecisionEntrada.Atendida;
+                    else return DecisionEntrada.Soltar;
+                    return DecisionEntrada.Consumir;
                 default:
                     if (tecla.Keycode >= Key.Key1 && tecla.Keycode <= Key.Key9)
                     {
@@ -103,11 +103,11 @@ public partial class Principal : Control
                         if (resolución.Accion == AccionAtajoNumerico.UsarHabilidad)
                             _conexion.UsarHabilidad(resolución.Indice);
                         else if (resolución.Accion == AccionAtajoNumerico.Equipar) EquiparPorNumero(resolución.Indice);
-                        else return DecisionEntrada.NoConsumidaAlMundo;
+                        else return DecisionEntrada.Soltar;
 
-                        return DecisionEntrada.Atendida;
+                        return DecisionEntrada.Consumir;
                     }
-                    return DecisionEntrada.NoConsumidaAlMundo;
+                    return DecisionEntrada.Soltar;
             }
         }
     }

@@ -212,9 +212,9 @@ public partial class Principal
         {
             var acciones = new (TipoMensaje, string)[]
             {
-                (TipoMensaje.PedirEquipar, Tr("equipo.accion.reparar")),
-                (TipoMensaje.PedirMejorar, Tr("equipo.accion.mejorar")),
-                (TipoMensaje.PedirRestaurarDurabilidad, Tr("equipo.accion.restaurar"))
+                (TipoMensaje.Reparar, Tr("equipo.accion.reparar")),
+                (TipoMensaje.Mejorar, Tr("equipo.accion.mejorar")),
+                (TipoMensaje.Restaurar, Tr("equipo.accion.restaurar"))
             };
             float anchoBoton = (panel.Size.X - 30) / 3;
             int altoBoton = 26;
@@ -345,9 +345,9 @@ public partial class Principal
         {
             var acciones = new (TipoMensaje Tipo, string Rotulo)[]
             {
-                (TipoMensaje.PedirEquipar, Tr("equipo.accion.reparar")),
-                (TipoMensaje.PedirMejorar, Tr("equipo.accion.mejorar")),
-                (TipoMensaje.PedirRestaurarDurabilidad, Tr("equipo.accion.restaurar"))
+                (TipoMensaje.Reparar, Tr("equipo.accion.reparar")),
+                (TipoMensaje.Mejorar, Tr("equipo.accion.mejorar")),
+                (TipoMensaje.Restaurar, Tr("equipo.accion.restaurar"))
             };
             float ancho = (inventario.Size.X - 6) / 3;
             for (int i = 0; i < acciones.Length; i++)

@@ -1,4 +1,3 @@
-using Cliente.Reglas; // RelojVisual
 using Godot;
 using System;
 using System.Linq;
@@ -7,7 +6,6 @@ using MelviVia.Cliente.Red;
 using MelviVia.Cliente.Render;
 using MelviVia.Reglas;
 using MelviVia.Reglas.Protocolo;
-using MelviVia.Reglas.Simulacion;
 
 namespace MelviVia.Cliente;
 

@@ -35,8 +35,8 @@ public partial class Principal : Control
             if (_botonesPanelHud is { Visible: true })
             {
                 var medidas = DisposicionHud.Medir(RectLienzo.Size);
-                var pBotones = medidas.AccesosPanel.Size.X > 0 ? medidas.AccesosPanel : Rect2.Zero;
-                if (pBotones != Rect2.Zero && pBotones.Position.Y < techo)
+                var pBotones = medidas.AccesosPanel.Size.X > 0 ? medidas.AccesosPanel : new Rect2();
+                if (pBotones != new Rect2() && pBotones.Position.Y < techo)
                     derecha = Math.Min(derecha, pBotones.Position.X - 10f);
             }
         }

@@ -9,7 +9,7 @@ namespace MelviVia.Cliente.Red;
 public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas, IPuertoTramas
 {
     // Verdadero si los registros de movimiento se imprimen en la salida estandar.
-    private static readonly bool RegistrarMovimientos = Environment.GetEnvironmentVariable("MELVIVIA_LOG_MOVIMIENTOS") == "1";
+    private static readonly bool RegistrarMovimientos = System.Environment.GetEnvironmentVariable("MELVIVIA_LOG_MOVIMIENTOS") == "1";
 
     private static readonly Func<BotinVista, ulong> VencimientoBotin = botin => botin.DesapareceEnMs;
 

@@ -390,7 +390,7 @@ public partial class Principal
         case InputEventMouseMotion movimiento:
             // Un movimiento sin el botón izquierdo pulsado significa que el soltar
             // se perdió: el gesto termina aquí.
-            if ((movimiento.ButtonMask & MouseButtonMask.Left) == MouseButtonMask.None)
+            if ((movimiento.ButtonMask & MouseButtonMask.Left) == 0)
             {
                 _moviendoMochila = false;
                 _redimensionandoMochila = false;

@@ -68,7 +68,7 @@ public partial class Principal : Control
 
         try
         {
-            _direccionServidor = contextoArranque.Modo == ModoArranqueCliente.RealTelefonico
+            _direccionServidor = contextoArranque.Modo == ModoArranqueCliente.Real
                 ? DireccionDelServidor()
                 : null;
             AplicarIdentidadArranque(contextoArranque, _direccionServidor);

@@ -5,18 +5,12 @@ using System.Net.Sockets;
 using MelviVia.Cliente.Audio;
 using MelviVia.Reglas.Arte;
 using MelviVia.Reglas.Combate;
-using MelviVia.Reglas.Familiares;
 using MelviVia.Reglas.Interacciones;
 using MelviVia.Reglas.Objetos;
 using MelviVia.Reglas.Mundo;
-using MelviVia.Reglas.Entidades;
 using MelviVia.Reglas.Gremios;
-using MelviVia.Reglas.Misiones;
-using MelviVia.Reglas.Objetivos;
 using MelviVia.Reglas.Protocolo;
-using MelviVia.Reglas.Red;
 using MelviVia.Reglas.Social;
-using ObjetivoJuego = MelviVia.Reglas.Objetivos.ObjetivoJuego;
 using MelviVia.Reglas.Vivienda;
 
 namespace MelviVia.Cliente.Red;

@@ -141,11 +141,11 @@ public partial class Principal : Control
         CrearSuperposiciones();
         _lienzo = _superficieMundo;
         _superficiesConstruidas = true;
-        var superficies = new[]
+        (SuperficieMundo, Control)[] superficies =
         {
             (SuperficieMundo.TerrenoTile, (Control)_superficieFondo),
             (SuperficieMundo.Actores, _superficieMundo),
-            (SuperficieMundo.EfectosYHud, _superficieEfectos)
+            (SuperficieMundo.Efectos, _superficieEfectos)
         };
         foreach (var (superficie, control) in superficies)
         {
@@ -170,8 +170,8 @@ public partial class Principal : Control
         _renderPlanoVisual = new RenderPlanoVisual(
             _camara, _stamps, _suelo, 96f,
             (centro, radio, color) => SombraElipse(centro, radio, color),
-            alDibujar: null,
-            alProbarPrimerDibujo: AlDibujarPrimerPropFixture);
+            error: null,
+            alDibujarPrimerProp: AlDibujarPrimerPropFixture);
         _renderEstados = new RenderEstadosCombate(_superficieEfectos, 96f);
         _compositor = new CompositorMundo(
             _pincel, _pintor, () => _conexion, _superficieFondo, _superficieMundo,

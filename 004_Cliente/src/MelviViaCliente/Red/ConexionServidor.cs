@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Godot;
-using MelviVia.Cliente.Logica;
-using MelviVia.Reglas.Economia;
 using MelviVia.Reglas.Grupos;
 using MelviVia.Reglas.Interacciones;
 using MelviVia.Reglas.Mundo;

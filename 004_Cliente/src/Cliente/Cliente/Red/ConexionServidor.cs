@@ -42,7 +42,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         VaciarVistaSocial();
         Mapa = fixture.Mapa; MiId = fixture.Jugador.Id; MiNombre = fixture.Jugador.Nombre;
         MiForma = fixture.Jugador.Forma;
-        _movimiento.Entrar(fixture.Jugador.Posicion, fixture.Jugador.Orientacion, esperaInicial: true);
+        _movimiento.Entrar(fixture.Jugador.Posicion, fixture.Jugador.Orientacion, nuevaSesion: true);
         MiUltimoAtaqueMs = 0;
         _personaje.Aplicar(new TramaEstadoPropio(
             fixture.Jugador.Vida, fixture.Jugador.VidaMaxima,
@@ -83,7 +83,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         }
         _movimiento.Entrar(
             new Posicion(x, y, _movimiento.Posicion.Piso),
-            _movimiento.Orientacion, esperaInicial: true);
+            _movimiento.Orientacion, nuevaSesion: true);
         NotificarMundoCambio();
     }
 
@@ -166,7 +166,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     internal void AplicarEntradaPropia(EntidadVista propia)
     {
-        _movimiento.Entrar(propia.Posicion, propia.Orientacion, esperaInicial: !EnMundo);
+        _movimiento.Entrar(propia.Posicion, propia.Orientacion, nuevaSesion: !EnMundo);
         MiId = propia.Id;
         MiNombre = propia.Nombre;
         MiForma = propia.Forma;
