@@ -231,6 +231,29 @@ public partial class Principal : Control
         _framePostDrawCapturaConectado = true;
     }
 
+    /// <summary>Tras el primer fotograma de una generación de dibujo nueva con los actores de la fixture
+    /// pintados, imprime la metadata de la captura y deja la vista a la espera del siguiente avance.</summary>
+    private void AlFramePostDrawCaptura()
+    {
+        if (_generacionDibujoCaptura == _generacionPostDrawCaptura || !ActoresDeCapturaPintados())
+            return;
+        _generacionPostDrawCaptura = _generacionDibujoCaptura;
+        DesconectarFramePostDrawCaptura();
+        try
+        {
+            var cliente = new Vector2I((int)TamanoLienzo.X, (int)TamanoLienzo.Y);
+            GD.Print($"captura_fixture_metadata vista={_vistaCaptura} " + MetadataCapturaFixture(
+                _fixtureVisualId ?? "", _roisCapturaFixture, cliente,
+                _solicitudFixture.ResolucionAuditoriaHud is not null, PerfilCapturaDeLaFixture()));
+            _esperandoAvanceCaptura = true;
+        }
+        catch (Exception excepcion)
+        {
+            GD.PushError($"Captura de la fixture '{_fixtureVisualId}' invalida: {excepcion.Message}");
+            GetTree().Quit(1);
+        }
+    }
+
     private void AlCerrarCapturaFixture()
     {
         if (!_solicitudFixture.Captura)

@@ -246,6 +246,14 @@ public partial class Principal : Control
         return null;
     }
 
+    /// <summary>Usa el objetivo alcanzado (la casilla de un encargo o de un servicio).</summary>
+    private void InteractuarCon(W.Interacciones.ObjetivoInteraccion objetivo)
+    {
+        _panelInteracciones!.PrepararAccionDirecta();
+        _conexion.Interactuar(new W.Interacciones.PeticionInteraccion(
+            W.Interacciones.AccionInteraccion.Usar, objetivo, W.Interacciones.ObjetivoInteraccion.Ninguno));
+    }
+
     private bool ClicEnCasilla(W.Interacciones.ObjetivoInteraccion casilla)
     {
         var mapa = _conexion.Mapa;

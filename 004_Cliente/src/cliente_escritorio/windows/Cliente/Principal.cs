@@ -263,7 +263,7 @@ public partial class Principal
         }
         // Con un anuncio a la vista, el aviso informativo se calla para no pisarlo.
         (AnuncioCentral Anuncio, float ProgresoCierre)? anuncio = _anuncios.Vigente(ahoraMs);
-        if (anuncio != null && aviso?.Severidad == SeveridadAviso.Info)
+        if (anuncio != null && aviso?.Severidad == SeveridadAviso.Informacion)
         {
             aviso = null;
         }
@@ -274,7 +274,7 @@ public partial class Principal
             Vigor = BarraHud.De(_conexion.Vigor, _conexion.VigorMaximo),
             Experiencia = BarraExperiencia(),
             Nivel = _conexion.Nivel,
-            Orientacion = EstadoDelFotograma()?.Propio?.Orientacion ?? Direccion.Ninguna,
+            Orientacion = EstadoDelFotograma()?.Propio?.Orientacion ?? Direccion.Norte,
             EnCombate = _conexion.EnCombate,
             BolsaAbierta = _conexion.BolsaAbierta,
             MochilaAbierta = _mochilaAbierta,
@@ -306,7 +306,7 @@ public partial class Principal
             ObjetivosMinimapa = ObjetivosEnMinimapa(),
             CaminoMinimapa = _minimapaFotograma.Camino ?? Array.Empty<Vector2>(),
             AvisoAccion = aviso?.Mensaje ?? "",
-            SeveridadAvisoAccion = aviso?.Severidad ?? SeveridadAviso.None,
+            SeveridadAvisoAccion = aviso?.Severidad ?? SeveridadAviso.Informacion,
             TooltipHabilidad = tooltipHabilidad,
             MochilaHover = _mochilaHover,
             TooltipObjeto = tooltipObjeto,
