@@ -353,8 +353,8 @@ public partial class Principal
                 // El paso de una fila se mide en dos maquetas con 1 y 2 filas: su
                 // diferencia es el alto que añade cada fila, sin repetir aquí la
                 // fórmula del alto (cabeza, pie, fila y huecos del colocado).
-                var unaFila = DisposicionMaqueta.Medir(RectLienzo.Size, 1);
-                var dosFilas = DisposicionMaqueta.Medir(RectLienzo.Size, 2);
+                var unaFila = DisposicionMaqueta.Medir(RectLienzo.Size, 1, null);
+                var dosFilas = DisposicionMaqueta.Medir(RectLienzo.Size, 2, null);
                 _altoMochilaUnaFila = unaFila.Mochila.Marco.Size.Y;
                 _pasoAltoMochila = dosFilas.Mochila.Marco.Size.Y - _altoMochilaUnaFila;
                 return true;
@@ -424,7 +424,7 @@ public partial class Principal
             }
 
             _filasMochila = filas;
-            var maquetaRedimensionada = DisposicionMaqueta.Medir(lienzo, _filasMochila);
+            var maquetaRedimensionada = DisposicionMaqueta.Medir(lienzo, _filasMochila, null);
             var tamanoMochila = maquetaRedimensionada.Mochila.Marco.Size;
             _posicionNormalizadaMochila = DisposicionMaqueta.NormalizarPosicionMochila(
                 _posicionMochilaAlRedimensionar,
