@@ -41,7 +41,7 @@ public partial class Principal : Godot.Control
         {
             EntidadVista golpeada = _conexion.Otras.Values.First();
             ((IPuertoTramas)_conexion).MundoVisible.Golpear(new TramaDanoAplicado(
-                _conexion.MiId, golpeada.Id, 7, Afinidad.Fuego, TipoDano.Fisico),
+                _conexion.MiId, golpeada.Id, 7, Afinidad.Normal, TipoDano.Corte),
                 _conexion.MiId, _conexion.MiPosicion, RelojVisualFixtureMs);
         }
         _animacionMinotauroFixture?.Actualizar();
@@ -426,7 +426,7 @@ public partial class Principal : Godot.Control
     }
 
     internal static bool EsPropDecimalSmoke(PropVisual prop) =>
-        prop.Asset == "claro_hierba_01" && prop.Banco == BancoPiezaVisual.B0 && prop.Capa == CapaVisual.ProFondo &&
+        prop.Asset == "claro_hierba_01" && prop.Banco == BancoPiezaVisual.B0 && prop.Capa == CapaVisual.Decal &&
         prop.X == 21.25f && prop.Y == 19.5f && prop.Ancho == 6f && prop.Alto == 6f &&
         prop.AnclaPiesX == 3f && prop.AnclaPiesY == 6f && prop.Variante == 0;
 

@@ -446,7 +446,7 @@ public partial class Principal
         var idArrastrado = _arrastreInstanciaId;
         var posicionArrastrada = _arrastrePosicion;
         RanuraEquipo? sobreMuneco = null;
-        MotivoEquipo motivo = MotivoEquipo.Ninguno;
+        MotivoEquipo motivo = MotivoEquipo.Permitido;
         if (eraArrastre)
         {
             foreach (var (zona, ranura) in _zonasMuneco)
@@ -537,7 +537,7 @@ public partial class Principal
                 return;
             }
 
-            if (motivo == MotivoEquipo.Ninguno)
+            if (motivo == MotivoEquipo.Permitido)
             {
                 _conexion.Equipar(destino, lo.ObjetoId, lo.PiezaId);
             }
@@ -545,9 +545,9 @@ public partial class Principal
             {
                 var aviso = motivo switch
                 {
-                    MotivoEquipo.ObjetoNoSeLleva => Tr("equipo.error.no_se_lleva"),
+                    MotivoEquipo.NoSeLleva => Tr("equipo.error.no_se_lleva"),
                     MotivoEquipo.RanuraEquivocada => Tr("equipo.error.ranura_equivocada"),
-                    MotivoEquipo.SinNivel => Tr("equipo.error.nivel_insuficiente"),
+                    MotivoEquipo.NivelInsuficiente => Tr("equipo.error.nivel_insuficiente"),
                     MotivoEquipo.YaEquipado => Tr("equipo.error.ya_equipado"),
                     _ => Tr("equipo.error.no_lo_tienes"),
                 };
@@ -586,7 +586,7 @@ public partial class Principal
         {
             _panelInteracciones.PrepararAccionDirecta();
             _conexion.Interactuar(new PeticionInteraccion(
-                AccionInteraccion.SoltarEnSuelo,
+                AccionInteraccion.Soltar,
                 ObjetivoInteraccion.ParaObjetoInventario(idArrastrado),
                 ObjetivoInteraccion.ParaCasilla(casillaMundo),
                 VistaBolsa.Libres(lo)));

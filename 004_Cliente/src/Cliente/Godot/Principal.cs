@@ -282,7 +282,7 @@ public partial class Principal : Control
             FuncionesPanelHud.Disponible(tipo, _conexion.Perfil);
         _panelesHud.NoDisponible += _ =>
             _conexion.Avisos.Emitir(
-                TipoAviso.Error,
+                TipoAviso.AccionRechazada,
                 "funcion.error.no_disponible",
                 Time.GetTicksMsec());
 

@@ -83,7 +83,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     }
 
     private double LimiteEsperaDeAcceso() =>
-        PoliticaRecepcionProtocolo.LimiteEsperaDeAcceso(_acceso.Fase, _acceso.Cabeza == PeticionAcceso.Registro);
+        PoliticaRecepcionProtocolo.LimiteEsperaDeAcceso(_acceso.Fase, _acceso.Cabeza == PeticionAcceso.Alta);
 
     private double _esperaConexion;
 
@@ -337,7 +337,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     {
         if (id != 0)
             Interactuar(new PeticionInteraccion(
-                AccionInteraccion.CerrarContainer,
+                AccionInteraccion.Cerrar,
                 ObjetivoInteraccion.ParaObjetoInventario(id),
                 ObjetivoInteraccion.Ninguno,
                 1));
@@ -413,7 +413,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     public void SonarPisadas(ulong ahoraMs, int pasosPorCasilla)
     {
         if (_pisadas.Avanzar(MiMovimientoVisual, ahoraMs, pasosPorCasilla))
-            Sonar(SonidoJuego.PisadaBrasa);
+            Sonar(SonidoJuego.Paso);
     }
 
     /// <summary>pide al servidor la carpeta de recetas de la fábrica que tienes

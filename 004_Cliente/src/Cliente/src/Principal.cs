@@ -86,7 +86,7 @@ public partial class Principal : Control
 					else
 					{
 						bool admitiria = _arrastre.PuedeSoltar(rr, _conexion.Nivel)
-							== MotivoEquipo.Ninguno;
+							== MotivoEquipo.Permitido;
 						_lienzo.DrawRect(
 							hueco.Caja.Grow(1F),
 							admitiria
@@ -210,7 +210,7 @@ public partial class Principal : Control
 				else
 				{
 					bool admitira = _arrastre.PuedeSoltar(ranura, _conexion.Nivel)
-						== MotivoEquipo.Ninguno;
+						== MotivoEquipo.Permitido;
 					_lienzo.DrawRect(
 						marcoHueco.Grow(1F),
 						admitira

@@ -26,10 +26,10 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
             AccionAsignacionRangoGremio.Invitar, GremioId, personajeId, rangoId, motivo)));
     public void CambiarRangoMiembroGremio(long miembroId, long rangoId, string motivo) =>
         Enviar(MensajesGremios.AsignarRango(new PeticionAsignacionRangoGremio(
-            AccionAsignacionRangoGremio.CambiarAsignacion, GremioId, miembroId, rangoId, motivo)));
+            AccionAsignacionRangoGremio.CambiarRango, GremioId, miembroId, rangoId, motivo)));
     public void InvitarJugadorVisibleAGremio(long entidadId, long rangoId, string motivo) =>
         Enviar(MensajesGremios.AsignarRango(new PeticionAsignacionRangoGremio(
-            AccionAsignacionRangoGremio.InvitarVisible, GremioId, entidadId, rangoId, motivo)));
+            AccionAsignacionRangoGremio.InvitarJugadorVisible, GremioId, entidadId, rangoId, motivo)));
     public void CrearRangoGremio(string nombre, Reglas.Gremios.PermisosRangoGremio permisos, string motivo) =>
         Enviar(MensajesGremios.CrearRango(new PeticionCrearRangoGremio(GremioId, nombre, permisos, motivo)));
     public void CambiarNombreRangoGremio(long rangoId, string nombre, string motivo) =>
@@ -43,14 +43,14 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
             AccionConfiguracionLimiteGremio.Declarar, GremioId, rangoId, limite, motivo)));
     public void CambiarLimiteGremio(long rangoId, Reglas.Gremios.LimiteRetiradaGremio limite, string motivo) =>
         Enviar(MensajesGremios.ConfigurarLimite(new PeticionConfigurarLimiteGremio(
-            AccionConfiguracionLimiteGremio.Actualizar, GremioId, rangoId, limite, motivo)));
+            AccionConfiguracionLimiteGremio.Cambiar, GremioId, rangoId, limite, motivo)));
     public void QuitarLimiteGremio(long rangoId, string objetoId, string motivo) =>
         Enviar(MensajesGremios.QuitarLimite(new PeticionQuitarLimiteGremio(GremioId, rangoId, objetoId, motivo)));
     public void DepositarAlmacenGremio(long instanciaId, long cantidad, string motivo) =>
-        TransferirAlmacenGremio(AccionTransferenciaAlmacenGremio.Colocar,
+        TransferirAlmacenGremio(AccionTransferenciaAlmacenGremio.Depositar,
             instanciaId, cantidad, motivo);
     public void RetirarAlmacenGremio(long existenciaId, long cantidad, string motivo) =>
-        TransferirAlmacenGremio(AccionTransferenciaAlmacenGremio.Extraer,
+        TransferirAlmacenGremio(AccionTransferenciaAlmacenGremio.Retirar,
             existenciaId, cantidad, motivo);
     private void TransferirAlmacenGremio(
         AccionTransferenciaAlmacenGremio accion, long existenciaId, long cantidad, string motivo) =>
@@ -72,7 +72,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     private void RecibirResultadoGremio(ResultadoOperacionGremioProtocolo resultado)
     {
         _gremio.RecibirResultado(resultado);
-        if (resultado.Motivo != MotivoOperacionGremio.Ninguno)
+        if (resultado.Motivo != MotivoOperacionGremio.Permitida)
         {
             EmitSignal(SignalName.GremioCambio);
             return;
@@ -83,15 +83,15 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
                 PedirGremio(resultado.GremioId);
                 PedirInvitacionesGremio();
                 break;
-            case OperacionGremio.AceptarFundacionEnGremio or OperacionGremio.Rechazar:
+            case OperacionGremio.RechazarInvitacion:
                 PedirInvitacionesGremio();
                 break;
-            case OperacionGremio.Abandonar:
+            case OperacionGremio.Salir:
                 PedirInvitacionesGremio();
                 break;
-            case OperacionGremio.Disolver or OperacionGremio.Expropiar:
+            case OperacionGremio.Disolver:
                 Enviar(MensajesGremios.Consultar(new PeticionConsultaGremio(
-                    ConsultaGremio.Huerfanos, resultado.GremioId)));
+                    ConsultaGremio.Existencias, resultado.GremioId)));
                 PedirContenedor(0L);
                 PedirInventario();
                 break;
@@ -224,7 +224,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     public bool PedirApariencia(AparienciaPersonaje apariencia)
     {
         var escritor = new MelviVia.Reglas.Protocolo.EscritorBinario(
-            MelviVia.Reglas.Protocolo.TipoMensaje.PedirCambioApariencia, 64);
+            MelviVia.Reglas.Protocolo.TipoMensaje.PersonalizarApariencia, 64);
         apariencia.Escribir(escritor);
         return Enviar(escritor);
     }

@@ -23,7 +23,7 @@ public partial class Principal : Control
         {
             var hoja = _sprites.De(muerte.Forma);
             if (hoja is null
-                || !hoja.Estados.TryGetValue(EstadoAnimacion.Muerte, out var datos)
+                || !hoja.Estados.TryGetValue(EstadoAnimacion.Muriendo, out var datos)
                 || !muerte.Visible(ahoraMs, datos.Item2, datos.Item3))
             {
                 _conexion.RetirarMuerteVisible(muerte.Id);
@@ -38,9 +38,9 @@ public partial class Principal : Control
         foreach (var vista in _conexion.Otras.Values)
         {
             var posicion = Deslizada(vista.MovimientoVisual, ahoraMs);
-            if (vista.Forma is not (FormaCriatura.CaballeroOscuro or FormaCriatura.MagoOscuro
-                or FormaCriatura.Capitan or FormaCriatura.Mensajero or FormaCriatura.Lider
-                or FormaCriatura.Anfitrion or FormaCriatura.Pescador)
+            if (vista.Forma is not (FormaCriatura.NpcCapitanaPuerto or FormaCriatura.NpcVigiaCuerno
+                or FormaCriatura.NpcCapatazCantera or FormaCriatura.NpcCopistaBiblioteca
+                or FormaCriatura.NpcTenderoAlbor)
                 && vista.UltimoGolpeMs > 0 && ahoraMs - vista.UltimoGolpeMs < 220)
             {
                 float fuerza = (ahoraMs - vista.UltimoGolpeMs) / 220.0f;
@@ -291,14 +291,14 @@ public partial class Principal : Control
 
     internal void AtenderAmbitoCerrado(AmbitoSesion ambito)
     {
-        if (ambito is AmbitoSesion.Desconectado or AmbitoSesion.Mundo)
+        if (ambito is AmbitoSesion.Conexion or AmbitoSesion.Mapa)
         {
             return;
         }
         _menuSobre = null;
         _avisoEquipo = null;
         CancelarEntradaCliente();
-        if (ambito == AmbitoSesion.Autenticacion && _entrada is not null)
+        if (ambito == AmbitoSesion.Cuenta && _entrada is not null)
         {
             _entrada.Text = "";
         }

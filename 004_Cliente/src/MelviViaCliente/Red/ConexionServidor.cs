@@ -36,7 +36,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         _esReintento = false;
         _acceso.SocketCaido();
         _personajesAcceso.SocketCaido();
-        _acceso.IrA(FaseConexion.SinConectar);
+        _acceso.IrA(FaseConexion.Desconectada);
         if (ws is null)
             return;
         ws.Close(1000, "esperando acceso");
@@ -77,30 +77,30 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
                 PausarHastaAccesoExplicito();
                 break;
 
-            case AccionTrasBienvenida.Conectado:
+            case AccionTrasBienvenida.AnunciarConexion:
                 EmitSignal(SignalName.Conectado);
                 PausarHastaAccesoExplicito();
                 break;
 
-            case AccionTrasBienvenida.ErrorEnvio:
+            case AccionTrasBienvenida.PerderSocket:
                 Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
                 break;
 
-            case AccionTrasBienvenida.Continuada:
+            case AccionTrasBienvenida.AnunciarAcceso:
                 EmitSignal(SignalName.EstadoRed, "sesion.estado.autenticando");
                 break;
 
-            case AccionTrasBienvenida.RegistroDisponible:
+            case AccionTrasBienvenida.RegistroConfirmado:
                 RegistroDisponible?.Invoke();
                 break;
 
-            case AccionTrasBienvenida.Reanudando:
+            case AccionTrasBienvenida.Reanudar:
                 EmitSignal(SignalName.EstadoRed, "red.estado.reanudando");
                 if (!EnviarReconexion())
                     Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
                 break;
 
-            case AccionTrasBienvenida.Autenticando:
+            case AccionTrasBienvenida.Reautenticar:
                 EmitSignal(SignalName.EstadoRed, "sesion.estado.autenticando");
                 if (!PedirAcceso(_correo, _contrasena))
                     Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
@@ -136,6 +136,45 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         SesionDisponible?.Invoke();
     }
 
+    /// <summary>
+    /// El servidor rechaza la petición en cabeza: la de personajes si había una en vuelo; si no, la de acceso,
+    /// que decide si se espera sitio, se avisa, se olvida el token o el acceso falla.
+    /// </summary>
+    private void AplicarRechazo(string motivo)
+    {
+        if (_personajesAcceso.RecibirRechazo() is not null)
+        {
+            NotificarAccesoFallido(motivo);
+            return;
+        }
+        AccionTrasRechazo accion = _acceso.RecibirRechazo(
+            motivo == "sesion.error.token_invalido",
+            !string.IsNullOrEmpty(_correo) && !string.IsNullOrEmpty(_contrasena),
+            _intentosTrasReinicio is not null,
+            motivo == "red.error.servidor_lleno");
+        if (accion.EsperarSitioTrasReinicio)
+        {
+            SecuelaCierre espera = PoliticaRecepcionProtocolo.EsperarSitioTrasReinicio();
+            CambiarAvisoDeLaEspera(espera.ClaveEstado);
+            Terminar(espera);
+        }
+        else if (accion.EsRechazoDeJuego)
+        {
+            Avisos.Emitir(TipoAviso.AccionRechazada, motivo, Time.GetTicksMsec());
+            NotificarMundoCambio();
+        }
+        else if (accion.OlvidarToken)
+        {
+            _tokenReconexion = "";
+            if (accion.PorReinicio) SesionPerdidaPorReinicio?.Invoke();
+            else NotificarAccesoFallido(motivo);
+        }
+        else
+        {
+            NotificarAccesoFallido(motivo);
+        }
+    }
+
     internal void AplicarExpulsion(string motivo) =>
         Terminar(PoliticaRecepcionProtocolo.Expulsar(motivo));
 
@@ -159,7 +198,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         RejillaMinimapa = null;
         AplicarEntradaPropia(AVista(propia));
         if (mapa.Id == ObjetivoCaravanaJunco.ZonaId || mapa.Id == ObjetivoCuevaTroll.ZonaId)
-            Avisos.Emitir(TipoAviso.ObjetivoFijado, mapa.Id == ObjetivoCuevaTroll.ZonaId
+            Avisos.Emitir(TipoAviso.EntradaZona, mapa.Id == ObjetivoCuevaTroll.ZonaId
                 ? "cueva.troll.entrada"
                 : "caravana.junco.entrada", Time.GetTicksMsec());
     }
@@ -187,17 +226,17 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
             ulong ahora = Time.GetTicksMsec();
             if (ComandoPrivado.Leer(texto) is not (var receptor, var cuerpo))
             {
-                Avisos.Emitir(TipoAviso.ComandoIncorrecto, ClavesComandoChat, ahora);
+                Avisos.Emitir(TipoAviso.AccionRechazada, ClavesComandoChat, ahora);
                 return;
             }
             if (cuerpo.Length == 0)
             {
-                Avisos.Emitir(TipoAviso.ComandoIncorrecto, "chat.error.privado_sin_texto", ahora);
+                Avisos.Emitir(TipoAviso.AccionRechazada, "chat.error.privado_sin_texto", ahora);
                 return;
             }
             if (ComandoPrivado.Resolver(receptor, Social?.Amigos ?? [], Oidos, MiId) is not (var id, var nombre))
             {
-                Avisos.Emitir(TipoAviso.ComandoIncorrecto, "chat.error.privado_desconocido", ahora, receptor);
+                Avisos.Emitir(TipoAviso.AccionRechazada, "chat.error.privado_desconocido", ahora, receptor);
                 return;
             }
             // El comando es pasajero: la conversación elegida al pulsar enviar no cambia.
@@ -209,13 +248,13 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         }
         if (canal == CanalChat.Privado)
         {
-            EscritorBinario privado = new(TipoMensaje.MensajePrivado, 8 + 256);
+            EscritorBinario privado = new(TipoMensaje.HablarPrivado, 8 + 256);
             privado.EscribirInt64(DestinatarioPrivadoId);
             privado.EscribirCadena(ReglasChat.Normalizar(texto));
             Enviar(privado);
             return;
         }
-        EscritorBinario escritor = new(TipoMensaje.MensajeChat, 256);
+        EscritorBinario escritor = new(TipoMensaje.Hablar, 256);
         escritor.EscribirByte((byte)canal);
         escritor.EscribirCadena(ReglasChat.Normalizar(texto));
         Enviar(escritor);
@@ -232,12 +271,12 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     public void PedirAmigos() => Enviar(new EscritorBinario(TipoMensaje.PedirAmigos, 64));
 
     public void SolicitarAmistad(long cuentaId) =>
-        EnviarConEntidad(TipoMensaje.EnviarSolicitudAmistad, cuentaId);
+        EnviarConEntidad(TipoMensaje.SolicitarAmistad, cuentaId);
 
     public void SolicitarAmistadPorNombre(string nombre) => Enviar(MensajesSociales.SolicitudPorNombre(nombre.Trim()));
 
     public void AceptarAmistad(long cuentaId) =>
-        EnviarConEntidad(TipoMensaje.AceptarSolicitudAmistad, cuentaId);
+        EnviarConEntidad(TipoMensaje.AceptarAmistad, cuentaId);
 
     public void RechazarSolicitudAmistad(long cuentaId) =>
         EnviarConEntidad(TipoMensaje.RechazarSolicitudAmistad, cuentaId);
@@ -280,18 +319,18 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     public void AceptarGrupo()
     {
-        Enviar(new EscritorBinario(TipoMensaje.AceptarInvitacionGrupo, 64));
+        Enviar(new EscritorBinario(TipoMensaje.AceptarGrupo, 64));
     }
 
     public void RechazarGrupo()
     {
-        Enviar(new EscritorBinario(TipoMensaje.RechazarInvitacionGrupo, 64));
+        Enviar(new EscritorBinario(TipoMensaje.RechazarGrupo, 64));
         _social.RechazarInvitacion();
     }
 
     public void SalirDelGrupo()
     {
-        Enviar(new EscritorBinario(TipoMensaje.AbandonarGrupo, 64));
+        Enviar(new EscritorBinario(TipoMensaje.SalirDelGrupo, 64));
     }
 
     public void CambiarReglaBotin(ReglaBotin regla)
@@ -338,6 +377,117 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         if (error != Error.Ok)
             ProgramarReconexion();
         return error;
+    }
+
+    /// <summary>
+    /// La bomba de la red, una vez por fotograma: atiende el socket (saluda al abrirse, entrega lo recibido
+    /// dentro del presupuesto, cierra o reprograma al caerse) y lleva los plazos: la espera de reconexión, la
+    /// de la respuesta de acceso, la muestra del reloj cada 10 s y la insistencia.
+    /// </summary>
+    public override void _Process(double delta)
+    {
+        ulong ahora = Time.GetTicksMsec();
+        if (_esReintento)
+        {
+            _tiempoReconectando += delta;
+            AnunciarInsistencia();
+        }
+        if (_ws is not { } ws)
+        {
+            if (_acceso.Fase == FaseConexion.EsperandoReintento && (_esperaReconexion -= delta) <= 0)
+                AbrirSocket(esReintento: true);
+            return;
+        }
+
+        ws.Poll();
+        WebSocketPeer.State estado = ws.GetReadyState();
+        WebSocketPeer.State previo = _estadoPrevio;
+        _estadoPrevio = estado;
+        if (estado == WebSocketPeer.State.Open && previo != WebSocketPeer.State.Open && !EnviarHola())
+        {
+            Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
+            return;
+        }
+        if (estado == WebSocketPeer.State.Closed)
+        {
+            _ws = null;
+            // El cierre pedido por el propio cliente a la espera del acceso no es una caída.
+            if (!_reconexionPermitida)
+                return;
+            int codigo = ws.GetCloseCode();
+            SecuelaCierre? delServidor = PoliticaRecepcionProtocolo.CierreDelServidor(
+                codigo, ws.GetCloseReason(), _intentosTrasReinicio ?? 0);
+            if (codigo == 4009 && delServidor is { } reinicio)
+            {
+                _intentosTrasReinicio = (_intentosTrasReinicio ?? 0) + 1;
+                CambiarAvisoDeLaEspera(reinicio.ClaveEstado);
+                ReinicioEnCurso?.Invoke();
+            }
+            Terminar(delServidor ?? PoliticaRecepcionProtocolo.PerderPorEnvio());
+            return;
+        }
+        if (estado != WebSocketPeer.State.Open)
+            return;
+
+        _presupuestoRecepcion.Comenzar();
+        try
+        {
+            while (_ws == ws && ws.GetAvailablePacketCount() > 0 && _presupuestoRecepcion.PuedeProcesar)
+            {
+                byte[] datos = ws.GetPacket();
+                _presupuestoRecepcion.Registrar(datos.Length);
+                Procesar(datos);
+            }
+        }
+        catch (ProtocoloMalFormadoException motivo)
+        {
+            DescartarPorProtocolo(motivo);
+        }
+        catch (Exception fallo)
+        {
+            ContenerFalloAlAplicar(fallo);
+        }
+        _presupuestoRecepcion.Finalizar(_ws == ws ? ws.GetAvailablePacketCount() : 0);
+        if (_ws != ws)
+            return;
+
+        if (PoliticaRecepcionProtocolo.PlazoAgotado(
+                _acceso.Fase, delta, LimiteEsperaDeAcceso(), ref _esperaConexion, _acceso.Cabeza is not null)
+            && ws.GetAvailablePacketCount() == 0)
+        {
+            GD.PushError("[cliente] el servidor no respondio al acceso a tiempo");
+            Terminar(PoliticaRecepcionProtocolo.PerderPorEnvio());
+            return;
+        }
+        if (_acceso.Fase == FaseConexion.EnSesion && _siguienteMuestraReloj != 0 && ahora >= _siguienteMuestraReloj
+            && _envioRelojPendiente is null)
+        {
+            _siguienteMuestraReloj = ahora + 10_000UL;
+            if (Enviar(MensajesAcceso.SolicitarReloj((long)ahora)))
+                _envioRelojPendiente = (long)ahora;
+        }
+        if (EnMundo)
+            RefrescarPlazosTemporales(ahora);
+    }
+
+    /// <summary>
+    /// Tras una caída: si la reconexión está permitida y queda insistencia, espera (0,5 s que se doblan hasta
+    /// 8 s) y vuelve a abrir el socket; si no, el acceso termina.
+    /// </summary>
+    private void ProgramarReconexion()
+    {
+        if (!_reconexionPermitida || string.IsNullOrEmpty(_url) || PoliticaRecepcionProtocolo.InsistenciaAgotada(
+                _intentosTrasReinicio is not null, _tiempoReconectando, TopeInsistencia))
+        {
+            _esReintento = false;
+            _acceso.IrA(FaseConexion.Desconectada);
+            NotificarAccesoFallido(_motivoEspera ?? "red.error.sin_conexion", true);
+            return;
+        }
+        _acceso.IrA(FaseConexion.EsperandoReintento);
+        _esReintento = true;
+        _esperaReconexion = Math.Min(EsperaMaximaReconexion, EsperaInicialReconexion * Math.Pow(2, _reintentos));
+        _reintentos++;
     }
 
     private void DescartarPorProtocolo(ProtocoloMalFormadoException motivo)
@@ -405,7 +555,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         ProgramarReconexion();
 
         // Sólo si seguimos reconectando; la espera programada nunca se acorta.
-        if (_acceso.Fase == FaseConexion.Reconectando)
+        if (_acceso.Fase == FaseConexion.EsperandoReintento)
         {
             _esperaReconexion = Math.Max(_esperaReconexion, secuela.EsperaReconexion);
             if (secuela.ClaveEstado.Length > 0) MostrarMotivoEspera(secuela.ClaveEstado);
@@ -524,7 +674,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     internal void RecibirResultadoVivienda(ResultadoOperacionViviendaProtocolo resultado)
     {
         _vivienda.RecibirResultado(resultado);
-        if (resultado.Motivo != MotivoOperacionVivienda.Ninguno)
+        if (resultado.Motivo != MotivoOperacionVivienda.Permitida)
         {
             EmitSignal(SignalName.ViviendaCambio);
             return;
@@ -534,7 +684,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         switch (resultado.Operacion)
         {
             case OperacionVivienda.AdquirirPersonal:
-            case OperacionVivienda.AdquirirSede:
+            case OperacionVivienda.AdquirirSedeGremio:
             case OperacionVivienda.AdquirirSingular:
                 PedirViviendasPropias();
                 PedirFichaVivienda(resultado.ViviendaId);
@@ -544,7 +694,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
                 PedirViviendasPropias();
                 break;
 
-            case OperacionVivienda.Pagar:
+            case OperacionVivienda.PagarMantenimiento:
                 PedirEstadoPagoVivienda(resultado.ViviendaId);
                 Enviar(MensajesVivienda.Consultar(new PeticionFichaVivienda(resultado.ViviendaId)));
                 break;

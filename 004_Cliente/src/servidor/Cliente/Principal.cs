@@ -235,7 +235,7 @@ public partial class Principal : Control
         {
             MelviVia.Reglas.Grupos.ReglaBotin.Turnos => "grupo.regla.turnos",
             MelviVia.Reglas.Grupos.ReglaBotin.Asignacion => "grupo.regla.asignacion",
-            MelviVia.Reglas.Grupos.ReglaBotin.LibreTodos => "grupo.regla.libre",
+            MelviVia.Reglas.Grupos.ReglaBotin.Libre => "grupo.regla.libre",
             _ => "grupo.regla.necesidad_codicia"
         };
         _lienzo.DrawString(fuente, new Vector2(x, y),

@@ -14,4 +14,7 @@ public enum AmbitoSesion
 
 	/// <summary>Jugar el mapa con su personaje. Es el único caso que se reanuda donde estaba.</summary>
 	Mapa,
+
+	/// <summary>El intento de acceso en curso: termina al iniciarse la sesión o al cerrarse el socket. No guarda estado propio; avisa a la interfaz.</summary>
+	Login,
 }

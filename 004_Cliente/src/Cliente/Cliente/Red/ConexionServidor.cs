@@ -15,7 +15,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     public void ActivarFixture(Visual.FixtureVisual fixture)
     {
         ArgumentNullException.ThrowIfNull(fixture);
-        if (_ws is not null || _acceso.Fase != FaseConexion.Inactivo || _acceso.Pendientes != 0)
+        if (_ws is not null || _acceso.Fase != FaseConexion.Desconectada || _acceso.Pendientes != 0)
         {
             throw new InvalidOperationException(
                 "Un fixture visual solo puede activarse antes de iniciar la conexion.");
@@ -103,7 +103,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     /// </summary>
     private double PenalizacionPasoEn(ulong ahora)
     {
-        var aturdido = _mundo.Estados.GetValueOrDefault((MiId, TipoEstadoCombate.Aturdido));
+        var aturdido = _mundo.Estados.GetValueOrDefault((MiId, TipoEstadoCombate.Aturdimiento));
         return _movimiento.Penalizacion(
             ReglasPeso.Penalizacion(Peso, Capacidad),
             aturdido is not null && aturdido.ExpiraEnMs > ahora ? aturdido.Intensidad : 0,
@@ -161,7 +161,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     internal void OlvidarMundoAnterior()
     {
-        _ambitos.Cerrar(AmbitoSesion.Mundo);
+        _ambitos.Cerrar(AmbitoSesion.Mapa);
     }
 
     internal void AplicarEntradaPropia(EntidadVista propia)
@@ -230,8 +230,8 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         _envioRelojPendiente = null;
         _saludoEnMs = (long)Time.GetTicksMsec();
         EscritorBinario saludo = MensajesAcceso.Hola(null, _saludoEnMs);
-        return _acceso.Pedir(saludo, PeticionAcceso.Arranque,
-            FaseConexion.EsperandoProtocolo, false, this);
+        return _acceso.Pedir(saludo, PeticionAcceso.Saludo,
+            FaseConexion.EsperandoBienvenida, false, this);
     }
 
     private void AsegurarConexionParaAcceso()
@@ -263,7 +263,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         // todavía desmontándose y se pierda en silencio.
         _correo = correo; _contrasena = contrasena;
         if (!_acceso.Pedir(CredencialesEscritas(TipoMensaje.Registrar, correo, contrasena),
-                PeticionAcceso.Registro, null, true, this)) { AsegurarConexionParaAcceso(); }
+                PeticionAcceso.Alta, null, true, this)) { AsegurarConexionParaAcceso(); }
     }
 
     public void Autenticar(string correo, string contrasena)
@@ -280,18 +280,18 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     public void PedirPersonajes()
     {
-        PedirPersonajes(MensajesPersonajes.Pedir(), PeticionPersonajes.ListadoExplicito);
+        PedirPersonajes(MensajesPersonajes.Pedir(), PeticionPersonajes.Lista);
     }
 
     public void CrearPersonaje(PeticionCrearPersonaje peticion)
     {
-        PedirPersonajes(MensajesPersonajes.Crear(peticion), PeticionPersonajes.CreacionPersonaje);
+        PedirPersonajes(MensajesPersonajes.Crear(peticion), PeticionPersonajes.Creacion);
     }
 
     public void SeleccionarPersonaje(long personajeId)
     {
         PedirPersonajes(MensajesPersonajes.Seleccionar(personajeId),
-            PeticionPersonajes.SeleccionPersonaje, personajeId);
+            PeticionPersonajes.Seleccion, personajeId);
     }
 
     private void PedirPersonajes(EscritorBinario mensaje, PeticionPersonajes proposito,
@@ -310,7 +310,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     public void OlvidarSecretos()
     {
-        _ambitos.Cerrar(AmbitoSesion.Acceso);
+        _ambitos.Cerrar(AmbitoSesion.Cuenta);
         NotificarMundoCambio();
     }
 
@@ -330,7 +330,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     private void ReiniciarIdentidadPersonaje()
     {
-        _ambitos.Cerrar(AmbitoSesion.Identidad);
+        _ambitos.Cerrar(AmbitoSesion.Personaje);
         NotificarMundoCambio();
     }
 
@@ -359,7 +359,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         _contrasena = contrasena;
         return _acceso.Pedir(
             CredencialesEscritas(TipoMensaje.Autenticar, correo, contrasena),
-            PeticionAcceso.Autenticacion, FaseConexion.EsperandoResultadoAcceso, true, this);
+            PeticionAcceso.Acceso, FaseConexion.EsperandoAutenticacion, true, this);
     }
 
     /// <summary>
@@ -377,8 +377,8 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     {
         var mensaje = new EscritorBinario(TipoMensaje.Reconectar);
         mensaje.EscribirCadena(_tokenReconexion);
-        return _acceso.Pedir(mensaje, PeticionAcceso.Autenticacion,
-            FaseConexion.EsperandoResultadoReconexion, false, this);
+        return _acceso.Pedir(mensaje, PeticionAcceso.Acceso,
+            FaseConexion.EsperandoReconexion, false, this);
     }
 
     /// <summary>
@@ -397,79 +397,79 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         ambitos.Declarar("perfil de lanzamiento", new[] { AmbitoSesion.Conexion },
             () => Perfil = PerfilLanzamiento.Completo,
             new[] { nameof(Perfil) });
-        ambitos.Declarar("vivienda", new[] { AmbitoSesion.Conexion, AmbitoSesion.Identidad },
+        ambitos.Declarar("vivienda", new[] { AmbitoSesion.Conexion, AmbitoSesion.Personaje },
             ReiniciarVivienda, new[] { "_vivienda" });
-        ambitos.Declarar("contenedores", new[] { AmbitoSesion.Conexion, AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("contenedores", new[] { AmbitoSesion.Conexion, AmbitoSesion.Personaje }, () =>
         {
             ReiniciarContenedores();
             EmitSignal(SignalName.ContenedoresCambio);
         }, new[] { "_estadoContenedores" });
-        ambitos.Declarar("misiones", new[] { AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("misiones", new[] { AmbitoSesion.Personaje }, () =>
         {
             // La vista de misiones es del personaje activo en el mundo: un cierre que no la vacía
             // deja las misiones abiertas de la sesión pasada visibles en la nueva.
             Misiones = System.Array.Empty<VistaMision>();
             MisionesAceptables = System.Array.Empty<string>();
         }, new[] { nameof(Misiones), nameof(MisionesAceptables) });
-        ambitos.Declarar("tácticas en vuelo", new[] { AmbitoSesion.Conexion, AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("tácticas en vuelo", new[] { AmbitoSesion.Conexion, AmbitoSesion.Personaje }, () =>
         {
             // Una petición de táctica no contestada no sobrevive al personaje ni a la sesión.
             _tacticasEnVuelo.Abandonar();
             EmitSignal(SignalName.TacticaCambio);
         }, new[] { "_tacticasEnVuelo" });
-        ambitos.Declarar("táctica", new[] { AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("táctica", new[] { AmbitoSesion.Personaje }, () =>
         {
             Tactica = ConfiguracionTactica.Predeterminada;
             EmitSignal(SignalName.TacticaCambio);
         }, new[] { nameof(Tactica) });
-        ambitos.Declarar("objetivos en vuelo", new[] { AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("objetivos en vuelo", new[] { AmbitoSesion.Personaje }, () =>
         {
             _objetivosEnVuelo.Abandonar();
         }, new[] { "_objetivosEnVuelo" });
-        ambitos.Declarar("inventario pedido", new[] { AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("inventario pedido", new[] { AmbitoSesion.Personaje }, () =>
         {
             // La petición de una hoja estaba hecha para el personaje de la sesión
             // pasada. Seguir como "pedida" congelaba la hoja.
             _inventarioEnCurso = _inventarioDemandado = false;
             _marcaInventario = 0L;
         }, new[] { "_inventarioEnCurso", "_inventarioDemandado", "_marcaInventario" });
-        ambitos.Declarar("personaje", new[] { AmbitoSesion.Identidad }, () => _personaje.Reiniciar(),
+        ambitos.Declarar("personaje", new[] { AmbitoSesion.Personaje }, () => _personaje.Reiniciar(),
             new[] { nameof(_personaje) });
-        ambitos.Declarar("recargas", new[] { AmbitoSesion.Identidad },
+        ambitos.Declarar("recargas", new[] { AmbitoSesion.Personaje },
             () => _recargasHabilidades.Limpiar(), new[] { nameof(_recargasHabilidades) });
-        ambitos.Declarar("interfaz del personaje", new[] { AmbitoSesion.Identidad },
+        ambitos.Declarar("interfaz del personaje", new[] { AmbitoSesion.Personaje },
             () => { PiezaElegida = 0L; BolsaAbierta = false; }, new[] { "Interfaz" });
-        ambitos.Declarar("avisos", new[] { AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("avisos", new[] { AmbitoSesion.Personaje }, () =>
         {
             Avisos.Olvidar();
             _avisoHabilidadUsada = "";
             _avisoHabilidadUsadaHastaMs = 0;
         }, new[] { nameof(Avisos), "_avisoHabilidadUsada", "_avisoHabilidadUsadaHastaMs" });
-        ambitos.Declarar("combate", new[] { AmbitoSesion.Identidad }, () =>
+        ambitos.Declarar("combate", new[] { AmbitoSesion.Personaje }, () =>
         {
             UltimoCombatePropioMs = 0;
             MiUltimoAtaqueMs = 0;
         }, new[] { nameof(UltimoCombatePropioMs), nameof(MiUltimoAtaqueMs) });
-        ambitos.Declarar("botín", new[] { AmbitoSesion.Identidad }, () => _botinReciente.Clear(),
+        ambitos.Declarar("botín", new[] { AmbitoSesion.Personaje }, () => _botinReciente.Clear(),
             new[] { "_botinReciente", nameof(BotinReciente) });
-        ambitos.Declarar("gremio", new[] { AmbitoSesion.Identidad },
+        ambitos.Declarar("gremio", new[] { AmbitoSesion.Personaje },
             () => { _gremio.Olvidar(); EmitSignal(SignalName.GremioCambio); }, new[] { "_gremio" });
-        ambitos.Declarar("entidades del mapa", new[] { AmbitoSesion.Mundo }, () => _mundo.Olvidar(),
+        ambitos.Declarar("entidades del mapa", new[] { AmbitoSesion.Mapa }, () => _mundo.Olvidar(),
             new[] { nameof(_mundo) });
-        ambitos.Declarar("pisadas propias", new[] { AmbitoSesion.Mundo }, () => _pisadas.Olvidar(),
+        ambitos.Declarar("pisadas propias", new[] { AmbitoSesion.Mapa }, () => _pisadas.Olvidar(),
             new[] { nameof(_pisadas) });
-        ambitos.Declarar("objetivo", new[] { AmbitoSesion.Mundo }, () => ObjetivoId = null,
+        ambitos.Declarar("objetivo", new[] { AmbitoSesion.Mapa }, () => ObjetivoId = null,
             new[] { nameof(ObjetivoId) });
-        ambitos.Declarar("objetos de suelo", new[] { AmbitoSesion.Mundo },
+        ambitos.Declarar("objetos de suelo", new[] { AmbitoSesion.Mapa },
             () => _objetosSuelo.Clear(), new[] { "_objetosSuelo", nameof(ObjetosSuelo) });
-        ambitos.Declarar("mercado", new[] { AmbitoSesion.Mundo }, VaciarVistaMercado,
+        ambitos.Declarar("mercado", new[] { AmbitoSesion.Mapa }, VaciarVistaMercado,
             new[] { nameof(Mercado) });
-        ambitos.Declarar("tienda", new[] { AmbitoSesion.Mundo }, () =>
+        ambitos.Declarar("tienda", new[] { AmbitoSesion.Mapa }, () =>
         {
             Tienda = null;
             EmitSignal(SignalName.TiendaCambio);
         }, new[] { nameof(Tienda) });
-        ambitos.Declarar("fabricación", new[] { AmbitoSesion.Mundo }, () =>
+        ambitos.Declarar("fabricación", new[] { AmbitoSesion.Mapa }, () =>
         {
             Fabricacion = null;
             UltimaFabricacion = null;
@@ -480,11 +480,11 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         ambitos.Declarar("interacciones en vuelo", new[] { AmbitoSesion.Conexion },
             () => { _examenesEnVuelo.Abandonar(); _interaccionesEnVuelo.Abandonar(); },
             new[] { "_examenesEnVuelo", "_interaccionesEnVuelo" });
-        ambitos.Declarar("interacciones", new[] { AmbitoSesion.Conexion, AmbitoSesion.Mundo },
+        ambitos.Declarar("interacciones", new[] { AmbitoSesion.Conexion, AmbitoSesion.Mapa },
             ReiniciarInteracciones, new[] { nameof(IdUltimoExamen), nameof(Interacciones) });
-        ambitos.Declarar("social", new[] { AmbitoSesion.Acceso },
+        ambitos.Declarar("social", new[] { AmbitoSesion.Cuenta },
             VaciarVistaSocial, new[] { "_preferenciasSocialesEnVuelo", "_social" });
-        ambitos.Declarar("acceso", new[] { AmbitoSesion.Acceso }, () =>
+        ambitos.Declarar("acceso", new[] { AmbitoSesion.Cuenta }, () =>
         {
             MiPersonajeId = 0;
             _tokenReconexion = string.Empty;
@@ -523,14 +523,14 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     public void PedirGremioPropio()
     {
-        Enviar(MensajesGremios.Consultar(new(ConsultaGremio.Principal, 0)));
+        Enviar(MensajesGremios.Consultar(new(ConsultaGremio.Ficha, 0)));
     }
 
     public void PedirGremio(long gremioId)
     {
         var limitesAEnviar = _gremio.Abrir(gremioId);
-        Enviar(MensajesGremios.Consultar(new(ConsultaGremio.Principal, gremioId)));
-        Enviar(MensajesGremios.Consultar(new(ConsultaGremio.Miembros, gremioId)));
+        Enviar(MensajesGremios.Consultar(new(ConsultaGremio.Ficha, gremioId)));
+        Enviar(MensajesGremios.Consultar(new(ConsultaGremio.Existencias, gremioId)));
         Enviar(MensajesGremios.Consultar(new(ConsultaGremio.Rangos, gremioId)));
         foreach (var rangoId in limitesAEnviar) { PedirLimitesGremio(rangoId); }
         EmitSignal(SignalName.GremioCambio);
@@ -565,12 +565,12 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     public void AceptarInvitacionGremio(long gremioId, string motivo)
     {
-        Enviar(MensajesGremios.Actuar(new(AccionGremio.Aceptar, gremioId, motivo)));
+        Enviar(MensajesGremios.Actuar(new(AccionGremio.AceptarInvitacion, gremioId, motivo)));
     }
 
     public void RechazarInvitacionGremio(long gremioId, string motivo)
     {
-        Enviar(MensajesGremios.Actuar(new(AccionGremio.Rechazar, gremioId, motivo)));
+        Enviar(MensajesGremios.Actuar(new(AccionGremio.RechazarInvitacion, gremioId, motivo)));
     }
 
     public void SalirGremio(string motivo)

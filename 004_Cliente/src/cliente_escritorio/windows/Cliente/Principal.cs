@@ -501,11 +501,8 @@ public partial class Principal
         {
             return;
         }
-        _zonasMuneco.Add((maqueta.RanurasEquipo[1], RanuraEquipo.Cabeza));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[2], RanuraEquipo.Amuleto));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[5], RanuraEquipo.MochilaArco));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[6], RanuraEquipo.BrazoEscudo));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[3], RanuraEquipo.ManoDerecha));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[4], RanuraEquipo.ManoIzquierda));
+        _zonasMuneco.Add((maqueta.RanurasEquipo[1], RanuraEquipo.Casco));
+        _zonasMuneco.Add((maqueta.RanurasEquipo[3], RanuraEquipo.Arma));
+        _zonasMuneco.Add((maqueta.RanurasEquipo[4], RanuraEquipo.Escudo));
     }
 }
