@@ -426,7 +426,7 @@ public partial class Principal : Godot.Control
     }
 
     internal static bool EsPropDecimalSmoke(PropVisual prop) =>
-        prop.Asset == "claro_hierba_01" && prop.Banco == BancoPiezaVisual.B0 && prop.Capa == CapaVisual.Decal &&
+        prop.Asset == "claro_hierba_01" && prop.Banco == BancoPiezaVisual.Stamp && prop.Capa == CapaVisual.Decal &&
         prop.X == 21.25f && prop.Y == 19.5f && prop.Ancho == 6f && prop.Alto == 6f &&
         prop.AnclaPiesX == 3f && prop.AnclaPiesY == 6f && prop.Variante == 0;
 
