@@ -70,9 +70,9 @@ public partial class MenuJuego : Control
 		}
 		_columna.AddChild(new HSeparator());
 		Boton("ajustes.accion.abrir", () => AjustesSolicitados?.Invoke());
-		Boton("menu.cerrar_sesion", () => CierreSesionSolicitado?.Invoke());
+		Boton("entrada.personajes.cerrar_sesion", () => CierreSesionSolicitado?.Invoke());
 		Boton("menu.salir", () => SalidaSolicitada?.Invoke());
-		Boton("menu.volver", static () => { });
+		Boton("entrada.accion.volver", static () => { });
 
 		TextosLocalizados.ConTraduccion<MenuJuego>(this, _ => _lienzo.QueueRedraw());
 		Resized += Colocar;

@@ -28,7 +28,7 @@ public partial class Principal
             _panelInteracciones.PrepararAccionDirecta();
             _conexion.Interactuar(new PeticionInteraccion(
                 AccionInteraccion.Recoger,
-                new ObjetivoInteraccion(TipoObjetivoInteraccion.ObjetoSuelo, objetoTocado.Id, objetoTocado.Posicion),
+                new ObjetivoInteraccion(TipoObjetivoInteraccion.ObjetoMundo, objetoTocado.Id, objetoTocado.Posicion),
                 ObjetivoInteraccion.Ninguno,
                 1, 0));
             return true;
@@ -108,7 +108,7 @@ public partial class Principal
     {
         if (_conexion.Mapa == null || !EsPuntoDelMundo(punto)) return null;
         if (ObjetoSueloTocado(punto) is { } objeto)
-            return new ObjetivoInteraccion(TipoObjetivoInteraccion.ObjetoSuelo, objeto.Id, objeto.Posicion);
+            return new ObjetivoInteraccion(TipoObjetivoInteraccion.ObjetoMundo, objeto.Id, objeto.Posicion);
         if (EntidadTocada(punto) is { } entidad)
             return ObjetivoInteraccion.ParaEntidad(entidad.Id);
         return CasillaContextualEn(punto);

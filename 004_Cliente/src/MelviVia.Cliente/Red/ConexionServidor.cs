@@ -201,7 +201,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         if (EnviarConMarca(escritura, out long marca))
         {
             _interaccionesEnVuelo.Apuntar(Interacciones.Contexto, marca);
-            if (peticion.Accion == AccionInteraccion.Abrir && peticion.Objetivo.Tipo == TipoObjetivoInteraccion.Contenedor)
+            if (peticion.Accion == AccionInteraccion.Abrir && peticion.Objetivo.Tipo == TipoObjetivoInteraccion.ObjetoInventario)
                 _estadoContenedores.Solicitar(peticion.Objetivo.Id);
         }
     }
