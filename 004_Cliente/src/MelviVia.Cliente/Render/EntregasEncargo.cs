@@ -10,11 +10,12 @@ internal static class EntregasEncargo
 {
     /// <summary>
     /// Los ids de las misiones que están completadas en <paramref name="actuales"/> y no lo estaban en
-    /// <paramref name="previas"/>; sin lista previa (se acaba de entrar al mundo) no hay ninguna nueva.
+    /// <paramref name="previas"/>; sin lista previa, o vacía (se acaba de entrar al mundo y aún no llegó la
+    /// primera), no hay ninguna nueva: lo completado antes no se anuncia como entregado ahora.
     /// </summary>
     public static IEnumerable<string> Nuevas(IReadOnlyList<VistaMision>? previas, IReadOnlyList<VistaMision> actuales)
     {
-        if (previas is null)
+        if (previas is not { Count: > 0 })
             return [];
         var yaCompletadas = previas.Where(m => m.Completada).Select(m => m.Id).ToHashSet(StringComparer.Ordinal);
         return actuales.Where(m => m.Completada && !yaCompletadas.Contains(m.Id)).Select(m => m.Id).ToArray();
