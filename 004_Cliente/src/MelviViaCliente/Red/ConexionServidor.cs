@@ -152,6 +152,8 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
             !string.IsNullOrEmpty(_correo) && !string.IsNullOrEmpty(_contrasena),
             _intentosTrasReinicio is not null,
             motivo == "red.error.servidor_lleno");
+        // Con la respuesta del servidor el intento de reconexión ya ha terminado.
+        _esReintento = false;
         if (accion.EsperarSitioTrasReinicio)
         {
             SecuelaCierre espera = PoliticaRecepcionProtocolo.EsperarSitioTrasReinicio();
