@@ -28,7 +28,7 @@ public sealed class Array : IList<Variant>, IReadOnlyList<Variant>, IDisposable
 }
 
 /// <summary>Copia tipada (GetChildren devuelve una instantánea: los hijos pueden liberarse durante el recorrido).</summary>
-public sealed class Array<T> : IList<T>, IReadOnlyList<T>, IDisposable
+public sealed class Array<T> : IList<T>, IReadOnlyList<T>
 {
     private readonly List<T> _lista;
     public Array() { _lista = new(); }
@@ -47,7 +47,6 @@ public sealed class Array<T> : IList<T>, IReadOnlyList<T>, IDisposable
     public void RemoveAt(int index) => _lista.RemoveAt(index);
     public IEnumerator<T> GetEnumerator() => _lista.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    public void Dispose() { }
 }
 
 public sealed class Dictionary : IDictionary<Variant, Variant>, IReadOnlyDictionary<Variant, Variant>, IDisposable
@@ -66,13 +65,13 @@ public sealed class Dictionary : IDictionary<Variant, Variant>, IReadOnlyDiction
     public int Count => _dic.Count;
     public bool IsReadOnly => false;
     public void Add(Variant key, Variant value) { _dic.Add(key, value); _orden.Add(key); }
-    public void Add(KeyValuePair<Variant, Variant> item) => Add(item.Key, item.Value);
+    void ICollection<KeyValuePair<Variant, Variant>>.Add(KeyValuePair<Variant, Variant> item) => Add(item.Key, item.Value);
     public void Clear() { _dic.Clear(); _orden.Clear(); }
-    public bool Contains(KeyValuePair<Variant, Variant> item) => _dic.TryGetValue(item.Key, out var v) && v.Equals(item.Value);
+    bool ICollection<KeyValuePair<Variant, Variant>>.Contains(KeyValuePair<Variant, Variant> item) => _dic.TryGetValue(item.Key, out var v) && v.Equals(item.Value);
     public bool ContainsKey(Variant key) => _dic.ContainsKey(key);
-    public void CopyTo(KeyValuePair<Variant, Variant>[] array, int arrayIndex) { foreach (var kv in this) array[arrayIndex++] = kv; }
+    void ICollection<KeyValuePair<Variant, Variant>>.CopyTo(KeyValuePair<Variant, Variant>[] array, int arrayIndex) { foreach (var kv in this) array[arrayIndex++] = kv; }
     public bool Remove(Variant key) { _orden.Remove(key); return _dic.Remove(key); }
-    public bool Remove(KeyValuePair<Variant, Variant> item) => Remove(item.Key);
+    bool ICollection<KeyValuePair<Variant, Variant>>.Remove(KeyValuePair<Variant, Variant> item) => Remove(item.Key);
     public bool TryGetValue(Variant key, out Variant value) => _dic.TryGetValue(key, out value);
     public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _orden.Select(k => new KeyValuePair<Variant, Variant>(k, _dic[k])).GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -129,7 +129,7 @@ public partial class Control : CanvasItem
         get => PosicionGlobalLienzo;
         set => Position = value - (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
     }
-    public override Vector2 PosicionGlobalLienzo
+    internal override Vector2 PosicionGlobalLienzo
     {
         get
         {

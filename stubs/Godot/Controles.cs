@@ -287,7 +287,6 @@ public partial class OptionButton : Button
     public void SetItemId(int idx, int id) => _menu.SetItemId(idx, id);
     public int GetItemIndex(int id) => _menu.GetItemIndex(id);
     public int GetSelectedId() => _seleccionado < 0 ? -1 : _menu.GetItemId(_seleccionado);
-    public bool SelectById(int id) { int i = _menu.GetItemIndex(id); if (i < 0) return false; Select(i); return true; }
     public Variant GetItemMetadata(int idx) => _menu.GetItemMetadata(idx);
     public void SetItemMetadata(int idx, Variant metadata) => _menu.SetItemMetadata(idx, metadata);
     public Variant GetSelectedMetadata() => _seleccionado < 0 ? default : _menu.GetItemMetadata(_seleccionado);
@@ -363,7 +362,6 @@ public partial class PopupMenu : Popup
     public void SetItemMetadata(int index, Variant metadata) { if (index >= 0 && index < _elementos.Count) _elementos[index].Meta = metadata; }
     public int GetFocusedItem() => _enfocado;
     public void SetFocusedItem(int index) => _enfocado = index >= -1 && index < _elementos.Count ? index : -1;
-    public void AddThemeConstantOverride2() { }
 
     internal float AltoFila => ThemeDB.FallbackFont.GetHeight(ThemeDB.FallbackFontSize) + 4;
 
@@ -592,15 +590,14 @@ public partial class LineEdit : Control
 
 public partial class TextEdit : Control
 {
-    public delegate void TextChangedEventHandler();
     public event Action? TextChanged;
     private string _texto = "";
     public TextEdit() { FocusMode = FocusModeEnum.All; }
     public string Text { get => _texto; set { _texto = value ?? ""; QueueRedraw(); } }
     public string PlaceholderText { get; set; } = "";
     public bool Editable { get; set; } = true;
-    public TextWrappingMode WrapMode { get; set; }
-    public enum TextWrappingMode { None = 0, Boundary = 1 }
+    public LineWrappingMode WrapMode { get; set; }
+    public enum LineWrappingMode { None = 0, Boundary = 1 }
     public void Clear() { _texto = ""; TextChanged?.Invoke(); }
     public void InsertTextAtCaret(string text, int caretIndex = -1) { if (!Editable) return; _texto += text; TextChanged?.Invoke(); }
     internal override void EntradaPropia(InputEvent ev)

@@ -782,7 +782,7 @@ public partial class CanvasItem : Node
     internal override void AlEntrarArbol() => _redibujar = true;
 
     public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? new Rect2();
-    public virtual Vector2 PosicionGlobalLienzo => Vector2.Zero;
+    internal virtual Vector2 PosicionGlobalLienzo => Vector2.Zero;
     public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
     public Vector2 GetLocalMousePosition() => GetGlobalMousePosition() - PosicionGlobalLienzo;
     public Transform2D GetGlobalTransform() => new(0f, PosicionGlobalLienzo);
@@ -831,7 +831,7 @@ public partial class Node2D : CanvasItem
         get => PosicionGlobalLienzo;
         set => Position = value - (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
     }
-    public override Vector2 PosicionGlobalLienzo => Position + (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
+    internal override Vector2 PosicionGlobalLienzo => Position + (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
     public Vector2 ToLocal(Vector2 globalPoint) => globalPoint - PosicionGlobalLienzo;
     public Vector2 ToGlobal(Vector2 localPoint) => localPoint + PosicionGlobalLienzo;
 }

@@ -291,6 +291,33 @@ public partial class FileAccess : RefCounted
         var t = Encoding.UTF8.GetString(ms.ToArray());
         return skipCr ? t.Replace("\r", "") : t;
     }
+    /// <summary>Una fila CSV (los campos entre comillas pueden llevar separadores, comillas dobladas y saltos de línea).</summary>
+    public string[] GetCsvLine(string delim = ",")
+    {
+        var campos = new List<string>();
+        var campo = new StringBuilder();
+        bool comillas = false;
+        do
+        {
+            var linea = GetLine();
+            for (int i = 0; i < linea.Length; i++)
+            {
+                char c = linea[i];
+                if (comillas)
+                {
+                    if (c == '"' && i + 1 < linea.Length && linea[i + 1] == '"') { campo.Append('"'); i++; }
+                    else if (c == '"') comillas = false;
+                    else campo.Append(c);
+                }
+                else if (c == '"') comillas = true;
+                else if (linea.AsSpan(i).StartsWith(delim)) { campos.Add(campo.ToString()); campo.Clear(); i += delim.Length - 1; }
+                else campo.Append(c);
+            }
+            if (comillas) campo.Append('\n');
+        } while (comillas && !EofReached());
+        campos.Add(campo.ToString());
+        return campos.ToArray();
+    }
     public string GetLine()
     {
         var bytes = new List<byte>();

@@ -1,6 +1,6 @@
 // Sustituto del motor Godot: TranslationServer, Translation y TextServer. Las traducciones se leen de las fuentes
-// (CSV de claves o .po) que cita project.godot en internationalization/locale/translations; si no cita ninguna, de
-// res://localizacion. Al cambiar de idioma el árbol recibe NotificationTranslationChanged.
+// (CSV de claves o .po) que cita project.godot en internationalization/locale/translations, y las que se añadan con
+// AddTranslation. Al cambiar de idioma el árbol recibe NotificationTranslationChanged.
 using System.Text;
 
 namespace Godot;
@@ -74,12 +74,6 @@ public static partial class TranslationServer
                 }
                 if (File.Exists(ruta) && !rutas.Contains(ruta)) rutas.Add(ruta);
             }
-        else
-        {
-            var carpeta = ProjectSettings.GlobalizePath("res://localizacion");
-            if (Directory.Exists(carpeta))
-                rutas.AddRange(Directory.GetFiles(carpeta, "*.*", SearchOption.AllDirectories).Where(f => f.EndsWith(".csv") || f.EndsWith(".po")).OrderBy(f => f, StringComparer.Ordinal));
-        }
         foreach (var ruta in rutas)
         {
             try { if (ruta.EndsWith(".po")) LeerPo(ruta); else LeerCsv(ruta); }
@@ -142,7 +136,6 @@ public static partial class TranslationServer
         }
         Cerrar();
         var idioma = Path.GetFileNameWithoutExtension(ruta);
-        var cab = t.GetMessage("") ;
         t.Locale = idioma.Contains('.') ? idioma[(idioma.LastIndexOf('.') + 1)..] : idioma;
         Traducciones.Add(t);
         static string Cita(string s) => s.Trim().Trim('"').Replace("\\n", "\n").Replace("\\\"", "\"");
