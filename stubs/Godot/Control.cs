@@ -144,6 +144,13 @@ public partial class Control : CanvasItem
             return p;
         }
     }
+    /// <summary>La vista más externa: las ventanas incrustadas comparten con ella el foco y el estado de la entrada.</summary>
+    internal Viewport? VistaRaiz()
+    {
+        Viewport? v = null;
+        for (Node? n = this; n != null; n = n.GetParent()) if (n is Viewport vp) { v = vp; if (vp is SubViewport) break; }
+        return v;
+    }
     public Vector2 GetGlobalPosition() => GlobalPosition;
     public Vector2 GetScreenPosition() => GlobalPosition;
     public Vector2 GetPosition() => _posicion;
@@ -218,7 +225,18 @@ public partial class Control : CanvasItem
     }
     /// <summary>Tamaño mínimo propio de cada clase de control (aproximado a partir de la fuente y los estilos).</summary>
     internal virtual Vector2 MinimoNativo() => Vector2.Zero;
-    public Vector2 GetCombinedMinimumSize() => GetMinimumSize().Max(_minimoPropio);
+    public Vector2 GetCombinedMinimumSize()
+    {
+        if (Colocando && _paseMinimo == Pase) return _minimoGuardado;
+        var m = GetMinimumSize().Max(_minimoPropio);
+        if (Colocando) { _paseMinimo = Pase; _minimoGuardado = m; }
+        return m;
+    }
+    // Durante una pasada de colocación el tamaño mínimo de cada control se calcula una sola vez.
+    private static bool Colocando;
+    private static int Pase;
+    private int _paseMinimo = -1;
+    private Vector2 _minimoGuardado;
     public void UpdateMinimumSize()
     {
         MinimumSizeChanged?.Invoke();
@@ -293,18 +311,21 @@ public partial class Control : CanvasItem
     }
     internal override void AlSalirArbol()
     {
-        var vista = GetViewport();
+        var vista = VistaRaiz();
         if (vista?.Foco == this) vista.CambiarFoco(null);
     }
     internal override void AlCambiarVisibilidad()
     {
-        if (!Visible) { var vista = GetViewport(); if (vista?.Foco != null && (vista.Foco == this || IsAncestorOf(vista.Foco))) vista.CambiarFoco(null); }
+        if (!Visible) { var vista = VistaRaiz(); if (vista?.Foco != null && (vista.Foco == this || IsAncestorOf(vista.Foco))) vista.CambiarFoco(null); }
     }
 
     /// <summary>Recoloca todo el árbol: cada control según sus anclas y los contenedores a sus hijos.</summary>
     internal static void ColocarArbol(Node raiz)
     {
-        foreach (var n in raiz.HijosTodos.ToList()) Colocar(n);
+        Pase++;
+        Colocando = true;
+        try { foreach (var n in raiz.HijosTodos.ToList()) Colocar(n); }
+        finally { Colocando = false; }
     }
     private static void Colocar(Node n)
     {
@@ -379,16 +400,16 @@ public partial class Control : CanvasItem
     internal Vector2 MargenesEstilo(string nombre) => GetThemeStylebox(nombre).GetMinimumSize();
 
     // ---- Foco ----
-    public bool HasFocus() => GetViewport()?.Foco == this;
+    public bool HasFocus() => VistaRaiz()?.Foco == this;
     public void GrabFocus()
     {
         if (FocusMode == FocusModeEnum.None || !IsInsideTree()) return;
-        GetViewport()?.CambiarFoco(this);
+        VistaRaiz()?.CambiarFoco(this);
     }
     public void GrabClickFocus() => GrabFocus();
     public void ReleaseFocus()
     {
-        var vista = GetViewport();
+        var vista = VistaRaiz();
         if (vista?.Foco == this) vista.CambiarFoco(null);
     }
     internal void AvisarFoco(bool entra)
@@ -398,8 +419,8 @@ public partial class Control : CanvasItem
         ReanudarEsperas(entra ? SignalName.FocusEntered : SignalName.FocusExited, []);
         QueueRedraw();
     }
-    public Control FindNextValidFocus() => Enfocables(GetViewport()).SkipWhile(c => c != this).Skip(1).FirstOrDefault() ?? Enfocables(GetViewport()).FirstOrDefault() ?? this;
-    public Control FindPrevValidFocus() => Enfocables(GetViewport()).TakeWhile(c => c != this).LastOrDefault() ?? Enfocables(GetViewport()).LastOrDefault() ?? this;
+    public Control FindNextValidFocus() => Enfocables(VistaRaiz()).SkipWhile(c => c != this).Skip(1).FirstOrDefault() ?? Enfocables(VistaRaiz()).FirstOrDefault() ?? this;
+    public Control FindPrevValidFocus() => Enfocables(VistaRaiz()).TakeWhile(c => c != this).LastOrDefault() ?? Enfocables(VistaRaiz()).LastOrDefault() ?? this;
     private static IEnumerable<Control> Enfocables(Viewport? v) =>
         v == null ? [] : v.Recorrer(false).OfType<Control>().Where(c => c.FocusMode == FocusModeEnum.All && c.IsVisibleInTree());
     internal static void MoverFoco(Viewport v, Control desde, int sentido)
@@ -412,7 +433,7 @@ public partial class Control : CanvasItem
     public virtual void _GuiInput(InputEvent @event) { }
     public virtual bool _HasPoint(Vector2 point) => new Rect2(Vector2.Zero, _tamano).HasPoint(point);
     public virtual string _GetTooltip(Vector2 atPosition) => TooltipText;
-    public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
+    public void AcceptEvent() => VistaRaiz()?.SetInputAsHandled();
     private static readonly Dictionary<Type, bool> PuntoSobrescrito = new();
     private bool TienePunto(Vector2 local)
     {
@@ -425,7 +446,7 @@ public partial class Control : CanvasItem
     /// <summary>Orden del motor: señal gui_input, _GuiInput del script y después el comportamiento propio del control.</summary>
     internal void LlamarGuiInput(InputEvent ev)
     {
-        var vista = GetViewport();
+        var vista = VistaRaiz();
         if (vista == null) return;
         GuiInput?.Invoke(ev);
         if (vista.IsInputHandled() || !IsInsideTree()) return;

@@ -229,8 +229,8 @@ public partial class Node : GodotObject
     internal void SalirArbol()
     {
         for (int i = _hijos.Count - 1; i >= 0; i--) if (i < _hijos.Count) _hijos[i].SalirArbol();
-        TreeExiting?.Invoke();
         _ExitTree();
+        TreeExiting?.Invoke();
         _Notification((int)NotificationExitTree);
         AlSalirArbol();
         var arbol = _arbol;
@@ -326,7 +326,10 @@ public partial class SceneTree : GodotObject
     /// <summary>Cuadros ejecutados.</summary>
     public ulong Cuadros { get; private set; }
 
-    public SceneTree() : this(new Vector2I(1152, 648)) { }
+    /// <summary>Árbol con la ventana del tamaño de project.godot (display/window/size/viewport_*) o 1152×648.</summary>
+    public SceneTree() : this(new Vector2I(
+        int.TryParse(ProjectSettings.Ajuste("display/window/size/viewport_width"), out var ancho) ? ancho : 1152,
+        int.TryParse(ProjectSettings.Ajuste("display/window/size/viewport_height"), out var alto) ? alto : 648)) { }
 
     public SceneTree(Vector2I tamanoVentana)
     {
@@ -476,7 +479,8 @@ public partial class Viewport : Node
 
     public Rect2 GetVisibleRect() => new(Vector2.Zero, TamanoVisible);
     public Vector2 GetMousePosition() => _raton;
-    public Control GuiGetFocusOwner() => Foco!;
+    public Control GuiGetFocusOwner() => (this is Window { EsRaiz: false } ? RaizDeVistas().Foco : Foco)!;
+    private Viewport RaizDeVistas() { Viewport v = this; for (Node? n = GetParent(); n != null; n = n.GetParent()) if (n is Viewport vp) v = vp; return v; }
     public void GuiReleaseFocus() => Foco?.ReleaseFocus();
     public void SetInputAsHandled() => _manejado = true;
     public bool IsInputHandled() => _manejado;
@@ -513,6 +517,13 @@ public partial class Viewport : Node
                 if (nodos[i].IsInsideTree()) nodos[i]._UnhandledKeyInput(@event);
     }
 
+    /// <summary>Un clic fuera de una ventana emergente (Popup) la cierra, como en el motor.</summary>
+    private void CerrarEmergentesFuera(Vector2 punto, Control? destino)
+    {
+        foreach (var p in Recorrer().OfType<Popup>().Where(p => p.Visible).ToList())
+            if (destino == null || !p.IsAncestorOf(destino)) p.Cerrar();
+    }
+
     private void EntradaGui(InputEvent ev)
     {
         switch (ev)
@@ -522,6 +533,7 @@ public partial class Viewport : Node
                 Control? destino = mb.Pressed ? Control.BuscarEnPunto(this, mb.Position) : (_focoRaton ?? Control.BuscarEnPunto(this, mb.Position));
                 if (mb.Pressed)
                 {
+                    CerrarEmergentesFuera(mb.Position, destino);
                     _focoRaton = destino;
                     if (destino != null && destino.FocusMode != Control.FocusModeEnum.None && mb.ButtonIndex == MouseButton.Left) destino.GrabFocus();
                 }
