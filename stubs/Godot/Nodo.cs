@@ -310,10 +310,15 @@ public partial class SceneTree : GodotObject
     public event NodeAddedEventHandler? NodeAdded;
     public event NodeRemovedEventHandler? NodeRemoved;
 
-    internal static SceneTree? Actual;
-    internal static readonly List<Node> ColaLiberar = new();
-    internal static readonly List<Tween> Tweens = new();
-    private static readonly Queue<Action> Diferidas = new();
+    // Estado del bucle por hilo: cada hilo que mueve un árbol (p. ej. pruebas en paralelo) tiene el suyo.
+    [ThreadStatic] private static SceneTree? _actual;
+    [ThreadStatic] private static List<Node>? _colaLiberar;
+    [ThreadStatic] private static List<Tween>? _tweens;
+    [ThreadStatic] private static Queue<Action>? _diferidas;
+    internal static SceneTree? Actual { get => _actual; private set => _actual = value; }
+    internal static List<Node> ColaLiberar => _colaLiberar ??= new();
+    internal static List<Tween> Tweens => _tweens ??= new();
+    private static Queue<Action> Diferidas => _diferidas ??= new();
     private readonly ContextoJuego _contexto = new();
 
     public Window Root { get; }
@@ -378,6 +383,8 @@ public partial class SceneTree : GodotObject
     {
         if (SynchronizationContext.Current != _contexto) SynchronizationContext.SetSynchronizationContext(_contexto);
         Actual = this;
+        Cuadros++;
+        Engine.CuadrosProceso = Cuadros;
         _contexto.Ejecutar();
         VaciarDiferidas();
         Control.ColocarArbol(Root);
@@ -404,8 +411,17 @@ public partial class SceneTree : GodotObject
         Control.ColocarArbol(Root);
         CanvasItem.DibujarArbol(Root);
         RenderingServer.EmitirFramePostDraw();
-        Cuadros++;
-        Engine.CuadrosProceso = Cuadros;
+    }
+
+    /// <summary>Cierre del motor al salir: los nodos salen del árbol (_ExitTree) y se liberan.</summary>
+    public void Finalizar()
+    {
+        Actual = this;
+        VaciarDiferidas();
+        LiberarCola();
+        foreach (var n in Root.GetChildren(true).Reverse()) Root.RemoveChild(n);
+        _contexto.Ejecutar();
+        VaciarDiferidas();
     }
 
     private static void EjecutarNodo(Action a)
