@@ -65,11 +65,33 @@ public partial class GodotObject : IDisposable
     /// del proyecto (<see cref="RaiseGodotClassSignalCallbacks"/>), que invoca su evento.</summary>
     public Error EmitSignal(StringName signal, params Variant[] args)
     {
+        EmitirPropia(signal, args);
         RaiseGodotClassSignalCallbacks(signal, args);
         ReanudarEsperas(signal, args);
         return Error.Ok;
     }
     public Error EmitSignal(StringName signal, ReadOnlySpan<Variant> args) => EmitSignal(signal, args.ToArray());
+
+    private static readonly Dictionary<(Type, string), System.Reflection.FieldInfo?> EventosPropios = new();
+
+    /// <summary>Señales del motor emitidas a mano: invoca el evento C# de la clase de Godot con ese nombre (p. ej. "pressed").</summary>
+    private void EmitirPropia(StringName signal, Variant[] args)
+    {
+        var clave = (GetType(), signal.ToString());
+        if (!EventosPropios.TryGetValue(clave, out var campo))
+        {
+            string pascal = string.Concat(clave.Item2.Split('_').Select(p => p.Length == 0 ? p : char.ToUpperInvariant(p[0]) + p[1..]));
+            for (var t = GetType(); t != null && campo == null; t = t.BaseType)
+                if (t.Namespace == "Godot" && t.GetEvent(pascal, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly) != null)
+                    campo = t.GetField(pascal, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
+            EventosPropios[clave] = campo;
+        }
+        if (campo?.GetValue(this) is Delegate d)
+        {
+            var ps = d.Method.GetParameters();
+            d.DynamicInvoke(ps.Select((p, i) => i < args.Length ? args[i].ConvertirA(p.ParameterType) : null).ToArray());
+        }
+    }
 
     /// <summary>Gancho del código generado de las señales del proyecto: invoca el evento C# de la señal.</summary>
     protected virtual void RaiseGodotClassSignalCallbacks(StringName signal, Variant[] args) { }
