@@ -139,7 +139,7 @@ public partial class Control : CanvasItem
                 if (n is Control c) { p += c._posicion; continue; }
                 if (n is Node2D n2) { p += n2.PosicionGlobalLienzo; break; }
                 if (n is Window w && !w.EsRaiz) { p += w.Position; break; }
-                if (n is Viewport or CanvasLayer) break;
+                if (n is Viewport or CanvasLayer or not CanvasItem) break;
             }
             return p;
         }

@@ -635,7 +635,7 @@ public partial class Window : Viewport
         {
             if (_visible == value) return;
             _visible = value;
-            if (!value && Foco != null) Foco.ReleaseFocus();
+            if (!value && GuiGetFocusOwner() is Control f && IsAncestorOf(f)) f.ReleaseFocus();
             VisibilityChanged?.Invoke();
             ReanudarEsperas(SignalName.VisibilityChanged, []);
             foreach (var n in Recorrer().OfType<CanvasItem>()) n.QueueRedraw();
@@ -653,6 +653,8 @@ public partial class Window : Viewport
     {
         if (rect is Rect2I r) { Position = r.Position; if (r.Size != Vector2I.Zero) Size = r.Size; }
         AboutToPopup?.Invoke();
+        var min = GetContentsMinimumSize();
+        Size = new Vector2I(Math.Max(Size.X, (int)MathF.Ceiling(min.X)), Math.Max(Size.Y, (int)MathF.Ceiling(min.Y)));
         Visible = true;
     }
     public void PopupCentered(Vector2I? minsize = null)
