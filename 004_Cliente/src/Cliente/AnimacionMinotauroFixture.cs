@@ -20,14 +20,14 @@ internal sealed class AnimacionMinotauroFixture : IDisposable {
     private Direccion _direccion;
     private readonly Queue<(ulong T,string Fase,Direccion D,Action Accion)> _eventos=new();
     private bool _terminado;
-    public AnimacionMinotauroFixture(ConexionServidor conexion,Viewport viewport,SceneTree tree,string salida,HojaSprites hoja,FormaCriatura forma=FormaCriatura.Niebla_AlborFamilia){
+    public AnimacionMinotauroFixture(ConexionServidor conexion,Viewport viewport,SceneTree tree,string salida,HojaSprites hoja,FormaCriatura forma=FormaCriatura.Minotauro){
         if(!Path.IsPathFullyQualified(salida))throw new ArgumentException("La captura animada requiere una ruta absoluta.");
         if(Directory.Exists(salida)&&Directory.EnumerateFileSystemEntries(salida).Any())throw new ArgumentException("La carpeta de captura animada debe estar vacía.");
-        var requeridos=forma==FormaCriatura.Junco_ExploradorFamilia?new[]{EstadoAnimacion.Quieto,EstadoAnimacion.Moviendo,EstadoAnimacion.Atacando,EstadoAnimacion.Esquivando,EstadoAnimacion.Muerto}:
+        var requeridos=forma==FormaCriatura.AcechadorJunco?new[]{EstadoAnimacion.Quieto,EstadoAnimacion.Andando,EstadoAnimacion.Atacando,EstadoAnimacion.Esquivando,EstadoAnimacion.Muriendo}:
             SecuenciaAnimacion.TieneEspecialAnimado(forma)?
-            new[]{EstadoAnimacion.Quieto,EstadoAnimacion.Atacando,EstadoAnimacion.Moviendo,EstadoAnimacion.Especial,EstadoAnimacion.Muerto}:
-            new[]{EstadoAnimacion.Quieto,EstadoAnimacion.Atacando,EstadoAnimacion.Muerto};
-        foreach(var estado in requeridos)if(!hoja.Estados.TryGetValue(estado,out var info)||info.Frames<2||info.Fps<=0)throw new ArgumentException($"{forma} necesita una secuencia real de {estado}.");
+            new[]{EstadoAnimacion.Quieto,EstadoAnimacion.Atacando,EstadoAnimacion.Andando,EstadoAnimacion.Especial,EstadoAnimacion.Muriendo}:
+            new[]{EstadoAnimacion.Quieto,EstadoAnimacion.Atacando,EstadoAnimacion.Muriendo};
+        foreach(var estado in requeridos)if(!hoja.Estados.TryGetValue(estado,out var info)||info.Fotogramas<2||info.Ms<=0)throw new ArgumentException($"{forma} necesita una secuencia real de {estado}.");
         _conexion=conexion;_viewport=viewport;_tree=tree;_salida=salida;
         Directory.CreateDirectory(salida);
         _registro=new StreamWriter(Path.Combine(salida,"frames.csv"));
@@ -38,39 +38,39 @@ internal sealed class AnimacionMinotauroFixture : IDisposable {
         ulong t=0;const ulong paso=500;
         var centro=conexion.MiPosicion;
         var ataque=hoja.Estados[EstadoAnimacion.Atacando];
-        var muerte=hoja.Estados[EstadoAnimacion.Muerto];
+        var muerte=hoja.Estados[EstadoAnimacion.Muriendo];
         foreach(var dir in new[]{Direccion.Sur,Direccion.Este,Direccion.Norte,Direccion.Oeste}){
             var delta=new Posicion(0,0).Desplazar(dir);
             var inicio=new Posicion(centro.X-delta.X*4,centro.Y-delta.Y*4,centro.Piso);
-            Agregar(t,"quieto",dir,()=>Aplicar(new TramaEntidadAparece(new(-9_000_001,forma switch{FormaCriatura.Junco_ExploradorFamilia=>"criatura.junco_explorador.nombre",FormaCriatura.Escorpion_AmbarFamilia=>"criatura.escorpion_ambar_joven.nombre",FormaCriatura.Guardian_Escarcha=>"criatura.guardian_escarcha_fragmentado.nombre",FormaCriatura.Miconido_EsporosoFamilia=>"criatura.miconido_esporoso_brote.nombre",FormaCriatura.Arpia_VendavalFamilia=>"criatura.arpia_vendaval_joven.nombre",FormaCriatura.Jabali_PedernalFamilia=>"criatura.jabali_pedernal_joven.nombre",_=>"criatura.minotauro_albor_novato.nombre"},inicio,dir,40,40,true,forma,null))));
+            Agregar(t,"quieto",dir,()=>Aplicar(new TramaEntidadAparece(new(-9_000_001,forma switch{FormaCriatura.AcechadorJunco=>"criatura.junco_explorador.nombre",FormaCriatura.EscorpionAmbar=>"criatura.escorpion_ambar_joven.nombre",FormaCriatura.GuardianEscarcha=>"criatura.guardian_escarcha_fragmentado.nombre",FormaCriatura.MiconidoEsporoso=>"criatura.miconido_esporoso_brote.nombre",FormaCriatura.ArpiaVendaval=>"criatura.arpia_vendaval_joven.nombre",FormaCriatura.JabaliPedernal=>"criatura.jabali_pedernal_joven.nombre",_=>"criatura.minotauro_albor_novato.nombre"},inicio,dir,40,40,true,forma,null))));
             t+=paso;
             for(int i=1;i<=3;i++){var destino=new Posicion(inicio.X+delta.X*i,inicio.Y+delta.Y*i,centro.Piso);Agregar(t,"andando",dir,()=>Aplicar(new TramaEntidadSeMueve(-9_000_001,destino.X,destino.Y,dir)));t+=(ulong)SecuenciaAnimacion.DuracionPasoVisual(forma,false);}
             t+=350;
-            if(forma==FormaCriatura.Junco_ExploradorFamilia){
+            if(forma==FormaCriatura.AcechadorJunco){
                 // Cadena Palo: telegrafía, estocada y retirada se validan en offline sin
                 // introducir daño arbitrario en el fixture de captura.
                 var junto=new Posicion(centro.X-delta.X,centro.Y-delta.Y,centro.Piso);
-                Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,FormaTelegrafia.Vertical,IntencionColor.Vital,junto.X,junto.Y,dir,1,700,default)));
+                Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,FormaTelegrafia.Linea,IntencionColor.Neutro,junto.X,junto.Y,dir,1,700,default)));
                 t+=700;Agregar(t,"atacando",dir,()=>{});
                 t+=350;
                 var retiro=new Posicion(junto.X-delta.X,junto.Y-delta.Y,centro.Piso);
                 Agregar(t,"esquivando",dir,()=>Aplicar(new TramaEntidadSeMueve(-9_000_001,retiro.X,retiro.Y,dir)));
                 t+=650;
             }else{
-                var tipo=forma is FormaCriatura.Guardian_Escarcha or FormaCriatura.Miconido_EsporosoFamilia?TipoDano.Magico:forma==FormaCriatura.Jabali_PedernalFamilia?TipoDano.Contundente:TipoDano.Fisico;
-                Agregar(t,"atacando",dir,()=>Aplicar(new TramaDanoAplicado(-9_000_001,conexion.MiId,0,Afinidad.Vital,tipo)));
-                t+=SecuenciaAnimacion.Duracion(ataque.Frames,ataque.Fps)+350;
+                var tipo=forma is FormaCriatura.GuardianEscarcha or FormaCriatura.MiconidoEsporoso?TipoDano.Espiritu:forma==FormaCriatura.JabaliPedernal?TipoDano.Contundencia:TipoDano.Corte;
+                Agregar(t,"atacando",dir,()=>Aplicar(new TramaDanoAplicado(-9_000_001,conexion.MiId,0,Afinidad.Normal,tipo)));
+                t+=SecuenciaAnimacion.Duracion(ataque.Fotogramas,ataque.Ms)+350;
                 if(SecuenciaAnimacion.TieneEspecialAnimado(forma)){
                     var junto=new Posicion(centro.X-delta.X,centro.Y-delta.Y,centro.Piso);
                     bool avance=SecuenciaAnimacion.TieneAvanceEspecial(forma);
-                    int distancia=forma==FormaCriatura.Jabali_PedernalFamilia?3:2;
+                    int distancia=forma==FormaCriatura.JabaliPedernal?3:2;
                     if(avance){
                         junto=new Posicion(centro.X-delta.X*distancia-delta.Y,centro.Y-delta.Y*distancia+delta.X,centro.Piso);var avanceSalida=junto;
                         Agregar(t,"colocacion",dir,()=>Aplicar(new TramaEntidadSeMueve(-9_000_001,avanceSalida.X,avanceSalida.Y,dir)));
                         t+=(ulong)SecuenciaAnimacion.DuracionPasoVisual(forma,false)+350;
                     }
-                    int preparacionMs=forma is FormaCriatura.Guardian_Escarcha or FormaCriatura.Jabali_PedernalFamilia?1200:forma==FormaCriatura.Miconido_EsporosoFamilia?1100:900;
-                    Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,forma==FormaCriatura.Miconido_EsporosoFamilia?FormaTelegrafia.Area:FormaTelegrafia.Vertical,IntencionColor.Vital,junto.X,junto.Y,dir,forma==FormaCriatura.Guardian_Escarcha?3:forma==FormaCriatura.Miconido_EsporosoFamilia?1:distancia,preparacionMs,default)));
+                    int preparacionMs=forma is FormaCriatura.GuardianEscarcha or FormaCriatura.JabaliPedernal?1200:forma==FormaCriatura.MiconidoEsporoso?1100:900;
+                    Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,forma==FormaCriatura.MiconidoEsporoso?FormaTelegrafia.Circulo:FormaTelegrafia.Linea,IntencionColor.Neutro,junto.X,junto.Y,dir,forma==FormaCriatura.GuardianEscarcha?3:forma==FormaCriatura.MiconidoEsporoso?1:distancia,preparacionMs,default)));
                     t+=(ulong)(preparacionMs+(avance?50:0));
                     Agregar(t,"especial",dir,()=>{
                         if(!avance)return;
@@ -81,11 +81,11 @@ internal sealed class AnimacionMinotauroFixture : IDisposable {
                             throw new InvalidOperationException("El avance autoritativo no conservó la animación especial.");
                     });
                     var especial=hoja.Estados[EstadoAnimacion.Especial];
-                    t+=SecuenciaAnimacion.Duracion(especial.Frames,especial.Fps)+350;
+                    t+=SecuenciaAnimacion.Duracion(especial.Fotogramas,especial.Ms)+350;
                 }
             }
             Agregar(t,"muriendo",dir,()=>Aplicar(new TramaEntidadMuere(-9_000_001)));
-            t+=SecuenciaAnimacion.Duracion(muerte.Frames,muerte.Fps)+500;
+            t+=SecuenciaAnimacion.Duracion(muerte.Fotogramas,muerte.Ms)+500;
         }
         _fin=t;
         RenderingServer.FramePostDraw+=Capturar;

@@ -9,4 +9,5 @@ public enum EfectoTelegrafia
     Esporas,
     Vendaval,
     Polvo,
+    Fuego,
 }

@@ -94,7 +94,7 @@ namespace MelviVia.Cliente.Interfaz
         {
             // Hablar al NPC es un gesto: va el diálogo --el examen con sus casillas--,
             // no la ventanita de acciones.
-            if (objetivo.Tipo == TipoObjetivoInteraccion.Avatar &&
+            if (objetivo.Tipo == TipoObjetivoInteraccion.Entidad &&
                 _conexion.Otras.TryGetValue(objetivo.Id, out var entidad) &&
                 FormasNpc.EsNpc(entidad.Forma))
             {
@@ -238,7 +238,7 @@ namespace MelviVia.Cliente.Interfaz
             panelAcciones.MinimumSizeChanged += AjustarMenuAlViewport;
             panelAcciones.AddChild(Boton("interaccion.accion.examinar", () =>
             {
-                _conversando = _objetivo.Tipo == TipoObjetivoInteraccion.CasillaDirectorio;
+                _conversando = _objetivo.Tipo == TipoObjetivoInteraccion.Casilla;
                 _solicitudExamen = _conexion.Examinar(_objetivo);
                 _menu.Visible = false;
             }));
@@ -287,7 +287,7 @@ namespace MelviVia.Cliente.Interfaz
                 _accionNpcPendiente = true;
                 _accionNpc.Disabled = true;
                 _conexion.Interactuar(new PeticionInteraccion(AccionInteraccion.Usar,
-                    _objetivo, ObjetivoInteraccion.Ninguno, cantidad: 1));
+                    _objetivo, ObjetivoInteraccion.Ninguno, Cantidad: 1));
             });
             _accionNpc.Visible = false;
             _accionesEncargo = new VBoxContainer { Visible = false };
@@ -298,7 +298,7 @@ namespace MelviVia.Cliente.Interfaz
             {
                 if (!_conversando || _accionTienda.Disabled) return;   // aún muy lejos
                 _conexion.Interactuar(new PeticionInteraccion(AccionInteraccion.Usar,
-                    _objetivo, ObjetivoInteraccion.Ninguno, cantidad: 1));
+                    _objetivo, ObjetivoInteraccion.Ninguno, Cantidad: 1));
                 CerrarMenu();
             });
             _accionTienda.Visible = false;
@@ -421,14 +421,14 @@ namespace MelviVia.Cliente.Interfaz
                 _lineasExamen.Text = CuerpoDelExamen(examen);
                 _examen.Visible = true;
                 // Un botón por cada misión que ofrece este NPC.
-                PonerBotonesEncargo(_conversando && examen.Tipo == TipoObjetivoInteraccion.Avatar
+                PonerBotonesEncargo(_conversando && examen.Tipo == TipoObjetivoInteraccion.Entidad
                     ? BotonesDelNpc() : System.Array.Empty<BotonEncargo>());
                 _accionNpc.Visible = _conversando && _botonesEncargo.Count == 0 &&
-                    examen.Tipo is TipoObjetivoInteraccion.Avatar or TipoObjetivoInteraccion.CasillaDirectorio
+                    examen.Tipo is TipoObjetivoInteraccion.Entidad or TipoObjetivoInteraccion.Casilla
                     && examen.Lineas.Any(l => l.FormatoClave is "mision.aceptar" or "mision.entregar");
                 _encargoAceptar = AlcanceInteraccion.PrimeraAccionEsAceptar(
                     examen.Lineas.Select(l => l.FormatoClave)) ?? false;
-                _accionTienda.Visible = _conversando && examen.Tipo == TipoObjetivoInteraccion.Avatar
+                _accionTienda.Visible = _conversando && examen.Tipo == TipoObjetivoInteraccion.Entidad
                     && examen.Lineas.Any(l => l.FormatoClave == "tienda.comerciar");
                 RefrescarBotonEncargo();   // el estado del botón, con el jugador donde está
             }
@@ -516,13 +516,13 @@ namespace MelviVia.Cliente.Interfaz
             foreach (Node viejo in _accionesEncargo.GetChildren())
                 if (viejo is Button viejoBoton) viejoBoton.Disabled = true;
             _conexion.Interactuar(new PeticionInteraccion(AccionInteraccion.Usar,
-                _objetivo, ObjetivoInteraccion.Ninguno, cantidad: 1, destinoId: encargo.MisionId));
+                _objetivo, ObjetivoInteraccion.Ninguno, Cantidad: 1, MisionId: encargo.MisionId));
         }
         // Cierra las ventanitas si el jugador se ha alejado del objetivo.
         public override void _Process(double delta)
         {
-            bool ampliado = _objetivo.Tipo is TipoObjetivoInteraccion.Avatar
-                or TipoObjetivoInteraccion.CasillaDirectorio or TipoObjetivoInteraccion.Entrada;
+            bool ampliado = _objetivo.Tipo is TipoObjetivoInteraccion.Entidad
+                or TipoObjetivoInteraccion.Casilla;
             if (ampliado && (_menu.Visible || _examen.Visible) &&
                 AlcanceInteraccion.SeAlejo(_distanciaAlAbrir, _conexion.MiPosicion, PosicionDelObjetivo()))
             {
@@ -537,7 +537,7 @@ namespace MelviVia.Cliente.Interfaz
         // La posición del objetivo: la suya propia si es una casilla, o la de la entidad vista.
         private Posicion? PosicionDelObjetivo()
         {
-            if (_objetivo.Tipo is TipoObjetivoInteraccion.CasillaDirectorio or TipoObjetivoInteraccion.Entrada)
+            if (_objetivo.Tipo is TipoObjetivoInteraccion.Casilla)
                 return _objetivo.Posicion;
             return _conexion.Otras.TryGetValue(_objetivo.Id, out var entidad) ? entidad.Posicion : null;
         }
@@ -590,10 +590,10 @@ namespace MelviVia.Cliente.Interfaz
 
         private (string? Titulo, IReadOnlyList<LineaExamen> Lineas) Presentar(VistaExamen examen)
         {
-            string? nombre = _objetivo.Tipo == TipoObjetivoInteraccion.Avatar
+            string? nombre = _objetivo.Tipo == TipoObjetivoInteraccion.Entidad
                 && _conexion.Otras.TryGetValue(_objetivo.Id, out var persona)
                 && FormasNpc.EsNpc(persona.Forma) ? persona.Nombre : null;
-            string? zona = _conexion.Mapa is { } mapa && _objetivo.Tipo == TipoObjetivoInteraccion.CasillaDirectorio
+            string? zona = _conexion.Mapa is { } mapa && _objetivo.Tipo == TipoObjetivoInteraccion.Casilla
                 ? RenderEncargosAlbor.NombreDeTablon(new PuntoMarca(
                     mapa.Id, _objetivo.Posicion.X, _objetivo.Posicion.Y, _objetivo.Posicion.Piso))
                 : null;
@@ -604,8 +604,8 @@ namespace MelviVia.Cliente.Interfaz
         {
             var argumentos = linea.Argumentos.Select<ArgumentoExamen, object>(argumento => argumento.Tipo switch
             {
-                TipoArgumentoExamen.Clave => _tr(argumento.Texto!),       // una clave, en el idioma del jugador
-                TipoArgumentoExamen.Texto => argumento.Texto!,            // texto libre: se pinta tal cual
+                TipoArgumentoExamen.ClaveTraduccion => _tr(argumento.Texto!),       // una clave, en el idioma del jugador
+                TipoArgumentoExamen.TextoUsuario => argumento.Texto!,            // texto libre: se pinta tal cual
                 _ => argumento.Numero
                     .ToString(System.Globalization.CultureInfo.CurrentCulture)   // un número, en la cultura del jugador
             }).ToArray();

@@ -27,7 +27,7 @@ internal sealed record SolicitudArranqueFixture(
 
     internal static SolicitudArranqueFixture Ninguna { get; } = new(
         null,
-        FormaCriatura.Humana,
+        FormaCriatura.Minotauro,
         false,
         false,
         false,
@@ -38,13 +38,13 @@ internal sealed record SolicitudArranqueFixture(
 
     private static readonly (string Prefijo, FormaCriatura Forma)[] Animaciones =
     [
-        ("--animacion-minotauro=", FormaCriatura.Humana),
-        ("--animacion-junco=", FormaCriatura.Junco),
-        ("--animacion-ambar=", FormaCriatura.Ambar),
-        ("--animacion-escarcha=", FormaCriatura.Escarcha),
-        ("--animacion-miconido=", FormaCriatura.Miconido),
-        ("--animacion-arpia=", FormaCriatura.Arpia),
-        ("--animacion-jabali=", FormaCriatura.Jabali),
+        ("--animacion-minotauro=", FormaCriatura.Minotauro),
+        ("--animacion-junco=", FormaCriatura.AcechadorJunco),
+        ("--animacion-ambar=", FormaCriatura.EscorpionAmbar),
+        ("--animacion-escarcha=", FormaCriatura.GuardianEscarcha),
+        ("--animacion-miconido=", FormaCriatura.MiconidoEsporoso),
+        ("--animacion-arpia=", FormaCriatura.ArpiaVendaval),
+        ("--animacion-jabali=", FormaCriatura.JabaliPedernal),
     ];
 
     internal bool AbrePanel => PanelAmigos || PanelEstado || PanelAjustes || PanelDiario is not null;
@@ -54,7 +54,7 @@ internal sealed record SolicitudArranqueFixture(
         string? fixtureId)
     {
         string? rutaAnimacion = null;
-        var formaAnimacion = FormaCriatura.Humana;
+        var formaAnimacion = FormaCriatura.Minotauro;
         foreach (var (prefijo, forma) in Animaciones)
         {
             var valor = argumentos.FirstOrDefault(

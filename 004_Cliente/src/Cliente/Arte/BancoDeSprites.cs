@@ -119,14 +119,14 @@ public sealed class BancoDeSprites
         // Filtro de la hoja según la política de muestreo de los sprites animados.
         var filtro = PoliticaMuestreoSprites.Resolver(ClaseTexturaCliente.SpriteAnimado) switch
         {
-            MuestreoSprites.Nítido => CanvasItem.TextureFilterEnum.Nearest,
+            MuestreoTextura.VecinoMasCercano => CanvasItem.TextureFilterEnum.Nearest,
             _ => CanvasItem.TextureFilterEnum.Linear,
         };
         var textura = new CanvasTexture { TextureFilter = filtro };
         var estados = new Dictionary<EstadoAnimacion, (int Fila, int Fotogramas, int Ms)>
         {
-            [EstadoAnimacion.Reposo] = (0, 1, 0),
-            [EstadoAnimacion.Caminar] = (4, 4, 140),
+            [EstadoAnimacion.Quieto] = (0, 1, 0),
+            [EstadoAnimacion.Andando] = (4, 4, 140),
         };
         int ancho = 32, alto = 32, cuerpo = 32;
         float despX = 0f, despY = 0f, sombraX = 0f;
@@ -289,10 +289,10 @@ public sealed class BancoDeSprites
     {
         if (!hoja.Estados.TryGetValue(estado, out var fila))
         {
-            estado = EstadoAnimacion.Reposo;
+            estado = EstadoAnimacion.Quieto;
             fila = hoja.Estados[estado];
         }
-        int columna = SecuenciaAnimacion.Fotograma(ahoraMs, fila.Fotogramas, fila.Ms, estado is EstadoAnimacion.Reposo or EstadoAnimacion.Caminar)
+        int columna = SecuenciaAnimacion.Fotograma(ahoraMs, fila.Fotogramas, fila.Ms, estado is EstadoAnimacion.Quieto or EstadoAnimacion.Andando)
             + hoja.ColumnasIniciales.GetValueOrDefault(estado);
         return new Rect2(columna * hoja.Ancho,
             (fila.Fila + SecuenciaAnimacion.FilaDireccion(mirando, hoja.Direcciones)) * hoja.Alto,

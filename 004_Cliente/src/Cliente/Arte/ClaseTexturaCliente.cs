@@ -9,5 +9,7 @@ internal enum MuestreoTextura
 internal enum ClaseTexturaCliente
 {
     SpriteAnimado,
-    HudOrnamentado
+    HudOrnamentado,
+    Watercolor,
+    TerrainSeamless
 }

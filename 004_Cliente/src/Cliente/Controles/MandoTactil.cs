@@ -535,13 +535,13 @@ public partial class MandoTactil : Godot.Control
 			return sector switch
 			{
 				0 => Direccion.Este,
-				1 => Direccion.Sudeste,
+				1 => Direccion.Sureste,
 				2 => Direccion.Sur,
 				3 => Direccion.Suroeste,
 				4 => Direccion.Oeste,
 				5 => Direccion.Noroeste,
 				6 => Direccion.Norte,
-				_ => Direccion.Nordeste
+				_ => Direccion.Noreste
 			};
 		}
 
@@ -563,8 +563,8 @@ public partial class MandoTactil : Godot.Control
 			Direccion.Sur => Vector2.Down,
 			Direccion.Este => Vector2.Right,
 			Direccion.Oeste => Vector2.Left,
-			Direccion.Nordeste => new Vector2(1, -1).Normalized(),
-			Direccion.Sudeste => new Vector2(1, 1).Normalized(),
+			Direccion.Noreste => new Vector2(1, -1).Normalized(),
+			Direccion.Sureste => new Vector2(1, 1).Normalized(),
 			Direccion.Suroeste => new Vector2(-1, 1).Normalized(),
 			_ => new Vector2(-1, -1).Normalized()
 		};

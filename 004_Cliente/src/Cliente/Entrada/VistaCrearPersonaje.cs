@@ -65,7 +65,7 @@ internal partial class VistaCrearPersonaje : Control
         var retrato = new RetratoPersonaje(
             () => _hoja,
             () => _modelo?.Apariencia,
-            () => Direccion.Abajo,
+            () => Direccion.Sur,
             sprites, true)
         {
             CustomMinimumSize = new Vector2(104, 136),

@@ -330,7 +330,7 @@ public partial class PanelContenedores : Control, IPanelHud
         ClaseObjeto.Moneda => "contenedor.categoria.moneda",
         ClaseObjeto.Consumible => "contenedor.categoria.consumible",
         ClaseObjeto.Arma => "contenedor.categoria.arma",
-        ClaseObjeto.Cabeza or ClaseObjeto.Casco or ClaseObjeto.Capa or ClaseObjeto.Cuerpo or ClaseObjeto.Mano => "contenedor.categoria.armadura",
+        ClaseObjeto.Armadura or ClaseObjeto.Casco or ClaseObjeto.Pantalones or ClaseObjeto.Botas or ClaseObjeto.Escudo => "contenedor.categoria.armadura",
         ClaseObjeto.Llave => "contenedor.categoria.llave",
         _ => "contenedor.categoria.material",
     };

@@ -29,7 +29,7 @@ public partial class PanelPersonalizar : Control, IPanelHud
     /// </summary>
     static readonly Direccion[] Giro =
     {
-        Direccion.Este, Direccion.Sudeste, Direccion.Sur, Direccion.Suroeste,
+        Direccion.Este, Direccion.Sureste, Direccion.Sur, Direccion.Suroeste,
         Direccion.Oeste, Direccion.Noroeste, Direccion.Norte, Direccion.Noreste,
     };
 

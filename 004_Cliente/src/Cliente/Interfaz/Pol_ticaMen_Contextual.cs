@@ -22,19 +22,19 @@ internal static class PoliticaMenuContextual
   // El menú se abre desde cuerpo a cuerpo o desde la tecla; cualquier otro origen lo deja cerrado.
   internal static bool DebeAbrir(OrigenMenuContextual origen)
   {
-    return origen is OrigenMenuContextual.CuerpoACuerpo or OrigenMenuContextual.Tecla;
+    return origen is OrigenMenuContextual.ClicDerecho or OrigenMenuContextual.PulsacionLargaTactil;
   }
 
   internal static OpcionesMenu Opciones(TipoObjetivoInteraccion tipo, ObjetoDelMenu objeto)
   {
     return tipo switch
     {
-      TipoObjetivoInteraccion.Jugador =>
+      TipoObjetivoInteraccion.Entidad =>
         new OpcionesMenu(
-          [AccionInteraccion.Tocar, AccionInteraccion.Abrir, AccionInteraccion.Dar, AccionInteraccion.Soltar],
+          [AccionInteraccion.Usar, AccionInteraccion.Abrir, AccionInteraccion.UsarConObjetivo, AccionInteraccion.Soltar],
           Equipar: false),
-      TipoObjetivoInteraccion.Objeto => OpcionesObjeto(objeto),
-      _ => new OpcionesMenu([AccionInteraccion.Tocar], Equipar: false),
+      TipoObjetivoInteraccion.ObjetoInventario => OpcionesObjeto(objeto),
+      _ => new OpcionesMenu([AccionInteraccion.Usar], Equipar: false),
     };
   }
 
@@ -47,11 +47,11 @@ internal static class PoliticaMenuContextual
     }
     else if (!objeto.SeLleva)
     {
-      acciones.Add(AccionInteraccion.Tocar);
-      acciones.Add(AccionInteraccion.Desprender);
+      acciones.Add(AccionInteraccion.Usar);
+      acciones.Add(AccionInteraccion.Recoger);
     }
     acciones.Add(AccionInteraccion.Soltar);
-    acciones.Add(AccionInteraccion.Tirar);
+    acciones.Add(AccionInteraccion.Mover);
 
     // Equipar solo se ofrece para lo que se lleva y no es contenedor.
     bool equipar = objeto.SeLleva && !objeto.EsContenedor;

@@ -11,7 +11,7 @@ public static class PresentacionExamen
   public static (string? Nombre, IReadOnlyList<LineaExamen> Lineas) Partir(VistaExamen examen, string? nombreNpc, string? nombreTablon)
   {
     if (
-      examen.Tipo == TipoObjetivoInteraccion.Npc
+      examen.Tipo == TipoObjetivoInteraccion.Entidad
       && nombreNpc is not null
       && examen.Lineas.Count > 0
       && examen.Lineas[0].FormatoClave == nombreNpc
@@ -20,7 +20,7 @@ public static class PresentacionExamen
       return (nombreNpc, [.. examen.Lineas.Skip(1)]);
     }
 
-    if (examen.Tipo == TipoObjetivoInteraccion.Tablon && nombreTablon is not null)
+    if (examen.Tipo == TipoObjetivoInteraccion.Casilla && nombreTablon is not null)
     {
       return (nombreTablon, examen.Lineas);
     }

@@ -62,7 +62,7 @@ public sealed class RenderTerreno
         {
             ResultadoDibujoTerreno.Ausente => ResultadoTerrenoResuelto.Ausente,
             ResultadoDibujoTerreno.StampAtlas => ResultadoTerrenoResuelto.StampAtlas,
-            _ => ResultadoTerrenoResuelto.StampSimple
+            _ => ResultadoTerrenoResuelto.DiferidoAlHost
         };
 
     internal static bool DebeDibujarLinde(bool esCaminoVisual, CeldaTerrenoVisual? celda,
@@ -94,7 +94,7 @@ public sealed class RenderTerreno
             'c' => new Color(0.42f, 0.35f, 0.24f),
             _ => new Color(0.16f, 0.27f, 0.15f)
         };
-        if (terreno?.Transicion == TransicionTerrenoVisual.CaminoClaro)
+        if (terreno?.Transicion == TransicionTerrenoVisual.CaminoLegacy)
         {
             color = new Color(0.42f, 0.35f, 0.24f);
         }
@@ -232,7 +232,7 @@ public sealed class RenderTerreno
             DibujarLinde(vecindad, rect, ahoraMs);
         }
         var oclusion = vecindad.MascaraSombraBorde;
-        if ((oclusion & LadoVecindad.Arriba) != 0)
+        if ((oclusion & LadoVecindad.Norte) != 0)
         {
             _lienzo.DrawRect(
                 new Rect2(rect.Position, new Vector2(_casilla, 18f)),
@@ -241,7 +241,7 @@ public sealed class RenderTerreno
                 new Rect2(rect.Position, new Vector2(_casilla, 9f)),
                 new Color(0f, 0f, 0f, 0.15f));
         }
-        if ((oclusion & LadoVecindad.Izquierda) != 0)
+        if ((oclusion & LadoVecindad.Oeste) != 0)
         {
             _lienzo.DrawRect(
                 new Rect2(rect.Position, new Vector2(18f, _casilla)),
@@ -331,7 +331,7 @@ public sealed class RenderTerreno
         {
             return ResultadoDibujoTerreno.Ausente;
         }
-        if (terreno.Banco == BancoPiezaVisual.Real)
+        if (terreno.Banco == BancoPiezaVisual.Stamp)
         {
             DibujarBase(terreno, rect);
             RecursoStamp? stamp = _stamps.De(terreno.Asset, terreno.Variante);
@@ -394,35 +394,35 @@ public sealed class RenderTerreno
         var mascara = vecindad.MascaraLindeDibujable;
         void Pieza(int cual) => _lienzo.DrawTextureRectRegion(linde.Textura, rect,
             Arte.BancoDeSuelo.Recorte(linde, cual, ahoraMs));
-        if ((mascara & LadoVecindad.Arriba) != 0)
+        if ((mascara & LadoVecindad.Norte) != 0)
         {
             Pieza(0);
         }
-        if ((mascara & LadoVecindad.Izquierda) != 0)
+        if ((mascara & LadoVecindad.Oeste) != 0)
         {
             Pieza(1);
         }
-        if ((mascara & LadoVecindad.Abajo) != 0)
+        if ((mascara & LadoVecindad.Sur) != 0)
         {
             Pieza(2);
         }
-        if ((mascara & LadoVecindad.Derecha) != 0)
+        if ((mascara & LadoVecindad.Este) != 0)
         {
             Pieza(3);
         }
-        if ((mascara & LadoVecindad.ArribaIzquierda) != 0)
+        if ((mascara & LadoVecindad.Noroeste) != 0)
         {
             Pieza(4);
         }
-        if ((mascara & LadoVecindad.ArribaDerecha) != 0)
+        if ((mascara & LadoVecindad.Noreste) != 0)
         {
             Pieza(5);
         }
-        if ((mascara & LadoVecindad.AbajoDerecha) != 0)
+        if ((mascara & LadoVecindad.Sureste) != 0)
         {
             Pieza(6);
         }
-        if ((mascara & LadoVecindad.AbajoIzquierda) != 0)
+        if ((mascara & LadoVecindad.Suroeste) != 0)
         {
             Pieza(7);
         }
@@ -442,35 +442,35 @@ public sealed class RenderTerreno
         }
         void Pieza(int cual) => _lienzo.DrawTextureRectRegion(orilla.Textura, rect,
             Arte.BancoDeSuelo.Recorte(orilla, cual, ahoraMs));
-        if ((mascara & LadoVecindad.Arriba) != 0)
+        if ((mascara & LadoVecindad.Norte) != 0)
         {
             Pieza(0);
         }
-        if ((mascara & LadoVecindad.Izquierda) != 0)
+        if ((mascara & LadoVecindad.Oeste) != 0)
         {
             Pieza(1);
         }
-        if ((mascara & LadoVecindad.Abajo) != 0)
+        if ((mascara & LadoVecindad.Sur) != 0)
         {
             Pieza(2);
         }
-        if ((mascara & LadoVecindad.Derecha) != 0)
+        if ((mascara & LadoVecindad.Este) != 0)
         {
             Pieza(3);
         }
-        if ((mascara & LadoVecindad.ArribaIzquierda) != 0)
+        if ((mascara & LadoVecindad.Noroeste) != 0)
         {
             Pieza(4);
         }
-        if ((mascara & LadoVecindad.ArribaDerecha) != 0)
+        if ((mascara & LadoVecindad.Noreste) != 0)
         {
             Pieza(5);
         }
-        if ((mascara & LadoVecindad.AbajoDerecha) != 0)
+        if ((mascara & LadoVecindad.Sureste) != 0)
         {
             Pieza(6);
         }
-        if ((mascara & LadoVecindad.AbajoIzquierda) != 0)
+        if ((mascara & LadoVecindad.Suroeste) != 0)
         {
             Pieza(7);
         }

@@ -72,7 +72,7 @@ public sealed class RenderEstadosCombate
   {
     switch (tipo)
     {
-      case TipoEstadoCombate.Envenenamiento:
+      case TipoEstadoCombate.Veneno:
         Rombo(centro, radio, color);
         _lienzo.DrawCircle(centro + new Vector2(0.0f, radio * 0.35f), radio * 0.28f, color);
         break;
@@ -84,49 +84,49 @@ public sealed class RenderEstadosCombate
         Triangulo(centro, radio, color);
         _lienzo.DrawLine(centro, centro + new Vector2(radio * 0.45f, -radio), color, grosor);
         break;
-      case TipoEstadoCombate.Congelacion:
+      case TipoEstadoCombate.Ralentizacion:
         _lienzo.DrawLine(centro + new Vector2(-radio, -radio), centro + new Vector2(radio, -radio), color, grosor);
         _lienzo.DrawLine(centro + new Vector2(-radio, radio), centro + new Vector2(radio, radio), color, grosor);
         _lienzo.DrawLine(centro + new Vector2(-radio, -radio), centro + new Vector2(radio, radio), color, grosor);
         _lienzo.DrawLine(centro + new Vector2(radio, -radio), centro + new Vector2(-radio, radio), color, grosor);
         break;
-      case TipoEstadoCombate.Entumecimiento:
+      case TipoEstadoCombate.Inmovilizacion:
         _lienzo.DrawRect(new Rect2(centro - Vector2.One * radio, Vector2.One * radio * 2.0f), color, false, grosor);
         Cruz(centro, radio * 0.7f, color, grosor);
         break;
-      case TipoEstadoCombate.Veneno:
+      case TipoEstadoCombate.Empuje:
         Flecha(centro, Vector2.Right, radio, color, grosor);
         Flecha(centro, Vector2.Left, radio, color, grosor);
         break;
-      case TipoEstadoCombate.Desmoralizacion:
+      case TipoEstadoCombate.Atraccion:
         Flecha(centro - new Vector2(radio * 0.45f, 0.0f), Vector2.Right, radio * 0.55f, color, grosor);
         Flecha(centro + new Vector2(radio * 0.45f, 0.0f), Vector2.Left, radio * 0.55f, color, grosor);
         break;
-      case TipoEstadoCombate.Ceguera:
+      case TipoEstadoCombate.Silencio:
         _lienzo.DrawArc(centro, radio, 0.0f, Mathf.Tau, 16, color, grosor);
         _lienzo.DrawLine(centro + new Vector2(-radio, radio), centro + new Vector2(radio, -radio), color, grosor);
         break;
-      case TipoEstadoCombate.Deslumbramiento:
+      case TipoEstadoCombate.Desarme:
         _lienzo.DrawLine(centro + new Vector2(-radio, radio), centro + new Vector2(radio, -radio), color, grosor + 1.0f);
         _lienzo.DrawLine(centro + new Vector2(-radio, -radio), centro + new Vector2(radio, radio), color, grosor);
         break;
-      case TipoEstadoCombate.Confusion:
+      case TipoEstadoCombate.Aturdimiento:
         Estrella(centro, radio, color);
         break;
-      case TipoEstadoCombate.Sordera:
+      case TipoEstadoCombate.DebilidadDefensa:
         Escudo(centro, radio, color);
         _lienzo.DrawLine(centro + new Vector2(-radio * 0.2f, -radio), centro + new Vector2(radio * 0.25f, radio), color, grosor);
         break;
-      case TipoEstadoCombate.Mudez:
+      case TipoEstadoCombate.DebilidadPrecision:
         _lienzo.DrawArc(centro, radio, 0.0f, Mathf.Tau, 16, color, grosor);
         _lienzo.DrawCircle(centro, radio * 0.28f, color);
         _lienzo.DrawLine(centro + new Vector2(-radio, radio), centro + new Vector2(radio, -radio), color, grosor);
         break;
-      case TipoEstadoCombate.Escarnio:
+      case TipoEstadoCombate.DebilidadCuracion:
         Cruz(centro, radio, color, grosor + 1.0f);
         _lienzo.DrawLine(centro + new Vector2(-radio, radio), centro + new Vector2(radio, -radio), color, grosor);
         break;
-      case TipoEstadoCombate.Distraccion:
+      case TipoEstadoCombate.DebilidadResistencia:
         Hexagono(centro, radio, color);
         _lienzo.DrawCircle(centro, radio * 0.24f, color);
         break;
@@ -149,37 +149,37 @@ public sealed class RenderEstadosCombate
 
   private static UbicacionEstado UbicacionDe(TipoEstadoCombate tipo) => tipo switch
   {
-    TipoEstadoCombate.Envenenamiento => new(AnclajeEstado.Arriba, 0, 3),
+    TipoEstadoCombate.Veneno => new(AnclajeEstado.Arriba, 0, 3),
     TipoEstadoCombate.Sangrado => new(AnclajeEstado.Arriba, 1, 3),
     TipoEstadoCombate.Quemadura => new(AnclajeEstado.Arriba, 2, 3),
-    TipoEstadoCombate.Congelacion => new(AnclajeEstado.Izquierda, 0, 4),
-    TipoEstadoCombate.Entumecimiento => new(AnclajeEstado.Izquierda, 1, 4),
-    TipoEstadoCombate.Veneno => new(AnclajeEstado.Izquierda, 2, 4),
-    TipoEstadoCombate.Desmoralizacion => new(AnclajeEstado.Izquierda, 3, 4),
-    TipoEstadoCombate.Ceguera => new(AnclajeEstado.Derecha, 0, 3),
-    TipoEstadoCombate.Deslumbramiento => new(AnclajeEstado.Derecha, 1, 3),
-    TipoEstadoCombate.Confusion => new(AnclajeEstado.Derecha, 2, 3),
-    TipoEstadoCombate.Sordera => new(AnclajeEstado.Abajo, 0, 4),
-    TipoEstadoCombate.Mudez => new(AnclajeEstado.Abajo, 1, 4),
-    TipoEstadoCombate.Escarnio => new(AnclajeEstado.Abajo, 2, 4),
+    TipoEstadoCombate.Ralentizacion => new(AnclajeEstado.Izquierda, 0, 4),
+    TipoEstadoCombate.Inmovilizacion => new(AnclajeEstado.Izquierda, 1, 4),
+    TipoEstadoCombate.Empuje => new(AnclajeEstado.Izquierda, 2, 4),
+    TipoEstadoCombate.Atraccion => new(AnclajeEstado.Izquierda, 3, 4),
+    TipoEstadoCombate.Silencio => new(AnclajeEstado.Derecha, 0, 3),
+    TipoEstadoCombate.Desarme => new(AnclajeEstado.Derecha, 1, 3),
+    TipoEstadoCombate.Aturdimiento => new(AnclajeEstado.Derecha, 2, 3),
+    TipoEstadoCombate.DebilidadDefensa => new(AnclajeEstado.Abajo, 0, 4),
+    TipoEstadoCombate.DebilidadPrecision => new(AnclajeEstado.Abajo, 1, 4),
+    TipoEstadoCombate.DebilidadCuracion => new(AnclajeEstado.Abajo, 2, 4),
     _ => new(AnclajeEstado.Abajo, 3, 4),
   };
 
   private static Color ColorDe(TipoEstadoCombate tipo) => tipo switch
   {
-    TipoEstadoCombate.Envenenamiento => new Color(0.38f, 0.88f, 0.28f),
+    TipoEstadoCombate.Veneno => new Color(0.38f, 0.88f, 0.28f),
     TipoEstadoCombate.Sangrado => new Color(0.92f, 0.18f, 0.24f),
     TipoEstadoCombate.Quemadura => new Color(1.00f, 0.48f, 0.12f),
-    TipoEstadoCombate.Congelacion => new Color(0.28f, 0.72f, 1.00f),
-    TipoEstadoCombate.Entumecimiento => new Color(0.32f, 0.90f, 0.92f),
-    TipoEstadoCombate.Veneno => new Color(1.00f, 0.82f, 0.20f),
-    TipoEstadoCombate.Desmoralizacion => new Color(0.76f, 0.48f, 1.00f),
-    TipoEstadoCombate.Ceguera => new Color(0.64f, 0.42f, 0.90f),
-    TipoEstadoCombate.Deslumbramiento => new Color(0.82f, 0.66f, 0.36f),
-    TipoEstadoCombate.Confusion => new Color(1.00f, 0.94f, 0.28f),
-    TipoEstadoCombate.Sordera => new Color(0.74f, 0.55f, 0.44f),
-    TipoEstadoCombate.Mudez => new Color(0.92f, 0.42f, 0.68f),
-    TipoEstadoCombate.Escarnio => new Color(0.56f, 0.92f, 0.64f),
+    TipoEstadoCombate.Ralentizacion => new Color(0.28f, 0.72f, 1.00f),
+    TipoEstadoCombate.Inmovilizacion => new Color(0.32f, 0.90f, 0.92f),
+    TipoEstadoCombate.Empuje => new Color(1.00f, 0.82f, 0.20f),
+    TipoEstadoCombate.Atraccion => new Color(0.76f, 0.48f, 1.00f),
+    TipoEstadoCombate.Silencio => new Color(0.64f, 0.42f, 0.90f),
+    TipoEstadoCombate.Desarme => new Color(0.82f, 0.66f, 0.36f),
+    TipoEstadoCombate.Aturdimiento => new Color(1.00f, 0.94f, 0.28f),
+    TipoEstadoCombate.DebilidadDefensa => new Color(0.74f, 0.55f, 0.44f),
+    TipoEstadoCombate.DebilidadPrecision => new Color(0.92f, 0.42f, 0.68f),
+    TipoEstadoCombate.DebilidadCuracion => new Color(0.56f, 0.92f, 0.64f),
     _ => new Color(0.72f, 0.78f, 0.92f),
   };
 

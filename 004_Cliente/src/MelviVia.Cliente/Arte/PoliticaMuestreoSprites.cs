@@ -8,10 +8,10 @@ internal static class PoliticaMuestreoSprites
 {
     internal static MuestreoTextura Resolver(ClaseTexturaCliente clase) => clase switch
     {
-        ClaseTexturaCliente.PixelArtSprite => MuestreoTextura.VecinoMasCercano,
+        ClaseTexturaCliente.SpriteAnimado => MuestreoTextura.VecinoMasCercano,
         ClaseTexturaCliente.Watercolor => MuestreoTextura.Lineal,
         ClaseTexturaCliente.TerrainSeamless => MuestreoTextura.Lineal,
-        ClaseTexturaCliente.UiOrnamento => MuestreoTextura.Lineal,
+        ClaseTexturaCliente.HudOrnamentado => MuestreoTextura.Lineal,
         _ => MuestreoTextura.Lineal,
     };
 }

@@ -65,27 +65,27 @@ public sealed class Arrastre {
     /// </remarks>
     public MotivoEquipo PuedeSoltar(RanuraEquipo ranura, int nivelPersonaje) {
         if (Agarrado is null) {
-            return MotivoEquipo.SinLibres;
+            return MotivoEquipo.NoLoTienes;
         }
         if (!VistaBolsa.SeLleva(Agarrado)) {
-            return MotivoEquipo.NoEsEquipo;
+            return MotivoEquipo.NoSeLleva;
         }
         ClaseObjeto clase = Agarrado.Ranura switch {
             RanuraEquipo.Arma => ClaseObjeto.Arma,
-            RanuraEquipo.Cabeza => ClaseObjeto.Cabeza,
-            RanuraEquipo.Pecho => ClaseObjeto.Pecho,
-            RanuraEquipo.Pies => ClaseObjeto.Pies,
+            RanuraEquipo.Casco => ClaseObjeto.Casco,
+            RanuraEquipo.Armadura => ClaseObjeto.Armadura,
+            RanuraEquipo.Botas => ClaseObjeto.Botas,
             RanuraEquipo.Escudo => ClaseObjeto.Escudo,
-            RanuraEquipo.Montura => ClaseObjeto.Montura,
-            _ => ClaseObjeto.Materias,
+            RanuraEquipo.Pantalones => ClaseObjeto.Pantalones,
+            _ => ClaseObjeto.Material,
         };
         RanuraEquipo? propia = ReglasEquipo.RanuraDe(clase);
         if (propia is null) {
-            return MotivoEquipo.NoEsEquipo;
+            return MotivoEquipo.NoSeLleva;
         }
 
         if (Agarrado.Equipados > 0 && propia == ranura) {
-            return MotivoEquipo.RanuraLlena;
+            return MotivoEquipo.YaEquipado;
         }
 
         return ReglasEquipo.PuedeEquipar(

@@ -39,15 +39,15 @@ internal sealed class PintorEntidades
             var tinte = aviso.Color switch
             {
                 IntencionColor.Peligro => new Color(1f, 0.35f, 0.25f),
-                IntencionColor.Defensa => new Color(0.4f, 1f, 0.55f),
+                IntencionColor.Beneficio => new Color(0.4f, 1f, 0.55f),
                 _ => new Color(0.85f, 0.85f, 0.4f)
             };
             tinte = t.Efecto switch
             {
                 EfectoTelegrafia.Fuego => new Color(1f, 0.48f, 0.3f),
-                EfectoTelegrafia.Veneno => new Color(0.48f, 0.85f, 0.3f),
-                EfectoTelegrafia.Hielo => new Color(0.76f, 0.89f, 0.92f),
-                EfectoTelegrafia.Aturdimiento => new Color(0.91f, 0.61f, 0.31f),
+                EfectoTelegrafia.Esporas => new Color(0.48f, 0.85f, 0.3f),
+                EfectoTelegrafia.Vendaval => new Color(0.76f, 0.89f, 0.92f),
+                EfectoTelegrafia.Polvo => new Color(0.91f, 0.61f, 0.31f),
                 _ => tinte
             };
 
@@ -58,11 +58,11 @@ internal sealed class PintorEntidades
                 var rect = new Rect2(origen + new Vector2(pos.X, pos.Y) * Casilla, new Vector2(Casilla - 1, Casilla - 1));
                 if (resuelta)
                 {
-                    if (t.Efecto != EfectoTelegrafia.Ninguno)
+                    if (t.Efecto != EfectoTelegrafia.Normal)
                     {
                         var centroImpacto = rect.GetCenter();
                         _lienzo.DrawRect(rect, tinte with { A = 0.16f * intensidad });
-                        if (t.Efecto == EfectoTelegrafia.Aturdimiento)
+                        if (t.Efecto == EfectoTelegrafia.Polvo)
                         {
                             var avance = VectorDe(aviso.Direccion);
                             var lateral = new Vector2(-avance.Y, avance.X);
@@ -135,7 +135,7 @@ internal sealed class PintorEntidades
             case FormaTelegrafia.Circulo:
                 _lienzo.DrawArc(origenPx, radio, 0f, Mathf.Tau, 24, color, 3f);
                 break;
-            case FormaTelegrafia.Diana:
+            case FormaTelegrafia.Anillo:
                 _lienzo.DrawArc(origenPx, radio, 0f, Mathf.Tau, 24, color, 3f);
                 _lienzo.DrawArc(origenPx, radio * 0.45f, 0f, Mathf.Tau, 16, color, 2f);
                 break;
@@ -170,7 +170,7 @@ internal sealed class PintorEntidades
     }
 
     internal void DibujarEntidad(long id, Vector2 origen, Vector2 pos, Direccion orientacion, Color color,
-        float fraccionVida, bool esObjetivo, ulong ahoraMs, bool esPropio, FormaCriatura forma = FormaCriatura.BolaAmigable,
+        float fraccionVida, bool esObjetivo, ulong ahoraMs, bool esPropio, FormaCriatura forma = FormaCriatura.Personaje,
         bool moviendose = false, ulong ultimoAtaqueMs = 0, string? variante = null, ulong muerteDesdeMs = 0,
         ulong preparacionDesdeMs = 0, ulong impactoPrevistoMs = 0, ulong esquivaDesdeMs = 0,
         ulong avanceDesdeMs = 0, ulong ultimoDanoRecibidoMs = 0, float progresoPaso = -1f, int paso = 0,
@@ -279,16 +279,16 @@ internal sealed class PintorEntidades
         var escalaPx = Casilla / (float)hoja.PorCasilla;
         var desplazamiento = new Vector2(hoja.DesplazamientoX, hoja.DesplazamientoY) * escalaPx;
         hoja.Estados.TryGetValue(EstadoAnimacion.Atacando, out var lanceAtaque);
-        hoja.Estados.TryGetValue(EstadoAnimacion.Caminando, out var lanceCaminando);
+        hoja.Estados.TryGetValue(EstadoAnimacion.Andando, out var lanceCaminando);
         var (estado, desdeMs) = SecuenciaAnimacion.Resolver(
             fraccionVida <= 0f, moviendose, ahoraMs, ultimoAtaqueMs, muerteDesdeMs,
             lanceAtaque.Item2, lanceAtaque.Item3, progresoPaso, paso,
             lanceCaminando.Item2, lanceCaminando.Item3, hoja.PasosPorCasilla);
-        if (forma == FormaCriatura.Junco)
+        if (forma == FormaCriatura.AcechadorJunco)
         {
             // El Junco encadena bote, ataque e impacto con la duración de cada lance de su hoja.
             hoja.Estados.TryGetValue(EstadoAnimacion.Preparando, out var lanceBote);
-            hoja.Estados.TryGetValue(EstadoAnimacion.Impacto, out var lanceImpacto);
+            hoja.Estados.TryGetValue(EstadoAnimacion.Esquivando, out var lanceImpacto);
             (estado, desdeMs) = SecuenciaAnimacion.AplicarAccionJunco((estado, desdeMs), ahoraMs,
                 preparacionDesdeMs, impactoPrevistoMs, esquivaDesdeMs,
                 SecuenciaAnimacion.Duracion(lanceBote.Item2, lanceBote.Item3),
@@ -305,7 +305,7 @@ internal sealed class PintorEntidades
                 SecuenciaAnimacion.Duracion(lanceEspecial.Item2, lanceEspecial.Item3),
                 SecuenciaAnimacion.Duracion(lanceGolpe.Item2, lanceGolpe.Item3));
         }
-        if (estado == EstadoAnimacion.Reposo)
+        if (estado == EstadoAnimacion.Quieto)
         {
             // Cada entidad se desfasa según su id para que no reposen todas al mismo compás.
             desdeMs += (ulong)(Math.Abs(id) % 97 * 37L);
@@ -355,8 +355,8 @@ internal sealed class PintorEntidades
                 var centroChispa = new Vector2(x, origen.Y + (d.Donde.Y + 0.4f) * Casilla);
                 var tintaChispa = d.Afinidad switch
                 {
-                    Afinidad.Sufrida or Afinidad.MuySufrida => new Color(0.7f, 0.8f, 1f, decaimiento),
-                    Afinidad.Predilecta or Afinidad.MuyPredilecta => new Color(1f, 0.85f, 0.4f, decaimiento),
+                    Afinidad.Resistente or Afinidad.MuyResistente => new Color(0.7f, 0.8f, 1f, decaimiento),
+                    Afinidad.Debil or Afinidad.MuyDebil => new Color(1f, 0.85f, 0.4f, decaimiento),
                     _ => new Color(1f, 1f, 0.9f, decaimiento)
                 };
 
@@ -372,10 +372,10 @@ internal sealed class PintorEntidades
 
             var marcaAfinidad = d.Afinidad switch
             {
-                Afinidad.MuyPredilecta => "!!",
-                Afinidad.Predilecta => "!",
-                Afinidad.Sufrida => "·",
-                Afinidad.MuySufrida => "··",
+                Afinidad.MuyDebil => "!!",
+                Afinidad.Debil => "!",
+                Afinidad.Resistente => "·",
+                Afinidad.MuyResistente => "··",
                 _ => ""
             };
             var texto = $"{d.Cantidad}{marcaAfinidad}";
@@ -391,13 +391,13 @@ internal sealed class PintorEntidades
 
     private static Vector2 VectorDe(Direccion d) => d switch
     {
-        Direccion.Arriba => Vector2.Up,
-        Direccion.Abajo => Vector2.Down,
-        Direccion.Derecha => Vector2.Right,
-        Direccion.Izquierda => Vector2.Left,
-        Direccion.ArribaDerecha => new Vector2(1, -1).Normalized(),
-        Direccion.AbajoDerecha => new Vector2(1, 1).Normalized(),
-        Direccion.AbajoIzquierda => new Vector2(-1, 1).Normalized(),
+        Direccion.Norte => Vector2.Up,
+        Direccion.Sur => Vector2.Down,
+        Direccion.Este => Vector2.Right,
+        Direccion.Oeste => Vector2.Left,
+        Direccion.Noreste => new Vector2(1, -1).Normalized(),
+        Direccion.Sureste => new Vector2(1, 1).Normalized(),
+        Direccion.Suroeste => new Vector2(-1, 1).Normalized(),
         _ => new Vector2(-1, -1).Normalized()
     };
 

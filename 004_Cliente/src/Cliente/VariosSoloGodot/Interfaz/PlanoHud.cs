@@ -275,13 +275,13 @@ internal static class CalculadorAccesosPanelHud
         float xDerecha = xIzquierda + celda + separacion;
         HuecoEquipoHud[] huecos =
         [
-            new(TipoHuecoEquipoHud.Casco, Fila(xIzquierda, yRejilla, 0, celda, separacion), RanuraEquipo.Cabeza),
-            new(TipoHuecoEquipoHud.Armadura, Fila(xIzquierda, yRejilla, 1, celda, separacion), RanuraEquipo.Cuerpo),
-            new(TipoHuecoEquipoHud.Piernas, Fila(xIzquierda, yRejilla, 2, celda, separacion), RanuraEquipo.Piernas),
-            new(TipoHuecoEquipoHud.Botas, Fila(xIzquierda, yRejilla, 3, celda, separacion), RanuraEquipo.Pies),
+            new(TipoHuecoEquipoHud.Casco, Fila(xIzquierda, yRejilla, 0, celda, separacion), RanuraEquipo.Casco),
+            new(TipoHuecoEquipoHud.Armadura, Fila(xIzquierda, yRejilla, 1, celda, separacion), RanuraEquipo.Armadura),
+            new(TipoHuecoEquipoHud.Piernas, Fila(xIzquierda, yRejilla, 2, celda, separacion), RanuraEquipo.Pantalones),
+            new(TipoHuecoEquipoHud.Botas, Fila(xIzquierda, yRejilla, 3, celda, separacion), RanuraEquipo.Botas),
             new(TipoHuecoEquipoHud.Collar, Fila(xCentro, yRejilla, 0, celda, separacion), null),
-            new(TipoHuecoEquipoHud.Arma, Fila(xCentro, yRejilla, 1, celda, separacion), RanuraEquipo.ManoPrincipal),
-            new(TipoHuecoEquipoHud.Escudo, Fila(xDerecha, yRejilla, 1, celda, separacion), RanuraEquipo.ManoSecundaria),
+            new(TipoHuecoEquipoHud.Arma, Fila(xCentro, yRejilla, 1, celda, separacion), RanuraEquipo.Arma),
+            new(TipoHuecoEquipoHud.Escudo, Fila(xDerecha, yRejilla, 1, celda, separacion), RanuraEquipo.Escudo),
             new(TipoHuecoEquipoHud.Anillo, Fila(xCentro, yRejilla, 2, celda, separacion), null)
         ];
         RectanguloHud totales = new(marco.X + relleno, yRejilla + alturaRejilla + Px(8f), marco.Ancho - 2f * relleno, Px(AltoTotalesEquipo));

@@ -129,7 +129,7 @@ public sealed record TelegrafiaFotograma(
     /// </summary>
     bool RespetaVision = false,
     /// <summary>Lo que promete el aviso, de dónde sale (<see cref="EfectoTelegrafia"/>).</summary>
-    EfectoTelegrafia Efecto = EfectoTelegrafia.Ninguno
+    EfectoTelegrafia Efecto = EfectoTelegrafia.Normal
 ) {
     /// <summary>
     /// Casillas del aviso que el jugador ve. Con línea de vista, quita las

@@ -365,12 +365,12 @@ public static class HudMaqueta
     {
         var ranura = indice switch
         {
-            1 => (RanuraEquipo?)RanuraEquipo.Yelmo,
-            2 => RanuraEquipo.Collar,
-            5 => RanuraEquipo.Guantes,
-            6 => RanuraEquipo.Cinturon,
-            3 => RanuraEquipo.AntebrazoD,
-            4 => RanuraEquipo.AntebrazoI,
+            1 => (RanuraEquipo?)RanuraEquipo.Casco,
+            2 => null,
+            5 => null,
+            6 => null,
+            3 => RanuraEquipo.Arma,
+            4 => RanuraEquipo.Escudo,
             _ => null,
         };
         return ranura is { } real && estado.Equipado.TryGetValue(real, out var piezaEquipada) ? piezaEquipada : CasillaHud.Nada;

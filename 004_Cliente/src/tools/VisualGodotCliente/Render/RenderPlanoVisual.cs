@@ -61,7 +61,7 @@ public sealed class RenderPlanoVisual
 
     public void DibujarFondo(CanvasItem lienzo, EstadoFotogramaMundo estado, Vector2 viewport)
     {
-        DibujarCapa(lienzo, estado, CapaVisual.Floor, viewport);
+        DibujarCapa(lienzo, estado, CapaVisual.Decal, viewport);
         DibujarSombrasPiezas(estado, viewport);
     }
 
@@ -74,7 +74,7 @@ public sealed class RenderPlanoVisual
         for (var i = 0; i < plano.Props.Count; i++)
         {
             var prop = plano.Props[i];
-            if (prop.Capa != CapaVisual.Objects || prop.Banco == BancoPiezaVisual.SueloLegacy || !PoliticaSombraPieza.TocaElSuelo(prop.AnclaPiesY, prop.Alto)) continue;
+            if (prop.Capa != CapaVisual.Volumen || prop.Banco == BancoPiezaVisual.SueloLegacy || !PoliticaSombraPieza.TocaElSuelo(prop.AnclaPiesY, prop.Alto)) continue;
             var sombra = SombraDe(prop.Asset);
             if (!sombra.Corta && !sombra.Copa) continue;
             var pies = new Vector2(origen.X + prop.X * _casilla, PiesDe(prop, origen, _casilla));
@@ -111,7 +111,7 @@ public sealed class RenderPlanoVisual
         for (var i = 0; i < plano.Stamps.Count; i++)
         {
             var stamp = plano.Stamps[i];
-            if (stamp.Capa != CapaVisual.Objects) continue;
+            if (stamp.Capa != CapaVisual.Volumen) continue;
             var destino = Destino(stamp, origen);
             if (!PrepararResolucion(_camara, destino, viewport, ResolucionSinInstrumentar)) continue;
             if (_stamps.De(stamp.Asset, stamp.Variante) is not { } recurso)
@@ -130,14 +130,14 @@ public sealed class RenderPlanoVisual
         for (var i = 0; i < plano.Props.Count; i++)
         {
             var prop = plano.Props[i];
-            if (estado.PropEsTile(i) || prop.Capa != CapaVisual.Objects) continue;
+            if (estado.PropEsTile(i) || prop.Capa != CapaVisual.Volumen) continue;
             EncolarProp(lienzo, prop, i, origen, viewport, ahora, cola);
         }
     }
 
     public void DibujarFrente(CanvasItem lienzo, EstadoFotogramaMundo estado, Vector2 viewport)
     {
-        DibujarCapa(lienzo, estado, CapaVisual.RoofFront, viewport);
+        DibujarCapa(lienzo, estado, CapaVisual.Frente, viewport);
     }
 
     public void DibujarLuces(CanvasItem lienzo, PlanoVisualZona plano, Vector2 origen, Vector2 viewport, ulong ahoraMs)
@@ -268,7 +268,7 @@ public sealed class RenderPlanoVisual
             var prop = plano.Props[i];
             if (Math.Abs(prop.X - yo.X) > CercaniaOclusion ||
                 prop.Y < yo.Y || prop.Y - yo.Y > CercaniaOclusion ||
-                prop.Capa != CapaVisual.Objects || prop.RotacionCuartos != 0 ||
+                prop.Capa != CapaVisual.Volumen || prop.RotacionCuartos != 0 ||
                 estado.PropEsTile(i) || !SeAclara(prop.Asset)) continue;
             var destino = DestinoDe(prop, origen, _casilla);
             var pies = PiesDe(prop, origen, _casilla);
@@ -288,21 +288,21 @@ public sealed class RenderPlanoVisual
         for (var i = 0; i < plano.Props.Count; i++)
         {
             var prop = plano.Props[i];
-            if (prop.Capa is not (CapaVisual.Objects or CapaVisual.RoofFront) ||
+            if (prop.Capa is not (CapaVisual.Volumen or CapaVisual.Frente) ||
                 Math.Abs(prop.X - casilla.X) > 8f || Math.Abs(prop.Y - casilla.Y) > 8f) continue;
             var destino = DestinoDe(prop, origen, _casilla);
             if (!destino.HasPoint(sombraPunto) && !destino.HasPoint(copaPunto)) continue;
-            if (!SiluetaTapada.VaDelante(prop.Capa == CapaVisual.RoofFront ? null : PiesDe(prop, origen, _casilla), pies.Y) ||
+            if (!SiluetaTapada.VaDelante(prop.Capa == CapaVisual.Frente ? null : PiesDe(prop, origen, _casilla), pies.Y) ||
                 estado.PropEsTile(i) || !SiluetaTapada.Cuenta(esPropio, SeAclara(prop.Asset)) || !ResolverProp(prop, estado.AhoraMs, out var textura, out var region)) continue;
             if (OpacoEn(textura, region, destino, prop.RotacionCuartos, sombraPunto) || OpacoEn(textura, region, destino, prop.RotacionCuartos, copaPunto)) return true;
         }
         foreach (var stamp in plano.Stamps)
         {
-            if (stamp.Capa is not (CapaVisual.Objects or CapaVisual.RoofFront) || casilla.X < stamp.X - 1 || casilla.X > stamp.X + stamp.Ancho ||
+            if (stamp.Capa is not (CapaVisual.Volumen or CapaVisual.Frente) || casilla.X < stamp.X - 1 || casilla.X > stamp.X + stamp.Ancho ||
                 casilla.Y < stamp.Y - 1 || casilla.Y > stamp.Y + stamp.Alto + 1) continue;
             var destino = Destino(stamp, origen);
             if (!destino.HasPoint(sombraPunto) && !destino.HasPoint(copaPunto)) continue;
-            if (!SiluetaTapada.VaDelante(stamp.Capa == CapaVisual.RoofFront ? null : destino.End.Y, pies.Y) || !SiluetaTapada.Cuenta(esPropio, SeAclara(stamp.Asset)) ||
+            if (!SiluetaTapada.VaDelante(stamp.Capa == CapaVisual.Frente ? null : destino.End.Y, pies.Y) || !SiluetaTapada.Cuenta(esPropio, SeAclara(stamp.Asset)) ||
                 _stamps.De(stamp.Asset, stamp.Variante) is not { } recurso) continue;
             if (OpacoEn(recurso.Textura, recurso.Region, destino, 0, sombraPunto) || OpacoEn(recurso.Textura, recurso.Region, destino, 0, copaPunto)) return true;
         }

@@ -120,7 +120,7 @@ internal static class DisposicionTactil
     }
     internal static Direccion? DireccionHacia(int origenX, int origenY, int destinoX, int destinoY) => (Math.Sign(destinoX - origenX), Math.Sign(destinoY - origenY)) switch
     {
-        (0, -1) => Direccion.Norte, (1, -1) => Direccion.NorEste, (1, 0) => Direccion.Este, (1, 1) => Direccion.SurEste, (0, 1) => Direccion.Sur, (-1, 1) => Direccion.SurOeste, (-1, 0) => Direccion.Oeste, (-1, -1) => Direccion.NorOeste, _ => null
+        (0, -1) => Direccion.Norte, (1, -1) => Direccion.Noreste, (1, 0) => Direccion.Este, (1, 1) => Direccion.Sureste, (0, 1) => Direccion.Sur, (-1, 1) => Direccion.Suroeste, (-1, 0) => Direccion.Oeste, (-1, -1) => Direccion.Noroeste, _ => null
     };
     internal static PlanoEquipoTactil MedirEquipo(CajaTactil destino)
     {
@@ -130,8 +130,8 @@ internal static class DisposicionTactil
         HuecoEquipoTactilMapeado[] huecos =
         [
             new(HuecoEquipoTactil.Amuleto, Proyectar(25f, 64f, 56f, 58f), null), new(HuecoEquipoTactil.Casco, Proyectar(93f, 22f, 74f, 80f), RanuraEquipo.Casco), new(HuecoEquipoTactil.Escudo, Proyectar(22f, 141f, 70f, 105f), RanuraEquipo.Escudo),
-            new(HuecoEquipoTactil.Armadura, Proyectar(95f, 119f, 74f, 96f), RanuraEquipo.Pecho), new(HuecoEquipoTactil.Arma, Proyectar(179f, 141f, 76f, 105f), RanuraEquipo.ManoPrincipal), new(HuecoEquipoTactil.Piernas, Proyectar(96f, 230f, 71f, 83f), RanuraEquipo.Piernas),
-            new(HuecoEquipoTactil.Mochila, Proyectar(181f, 263f, 70f, 67f), null), new(HuecoEquipoTactil.Botas, Proyectar(96f, 325f, 71f, 80f), RanuraEquipo.Pies), new(HuecoEquipoTactil.Anillo, Proyectar(182f, 341f, 70f, 64f), null),
+            new(HuecoEquipoTactil.Armadura, Proyectar(95f, 119f, 74f, 96f), RanuraEquipo.Armadura), new(HuecoEquipoTactil.Arma, Proyectar(179f, 141f, 76f, 105f), RanuraEquipo.Arma), new(HuecoEquipoTactil.Piernas, Proyectar(96f, 230f, 71f, 83f), RanuraEquipo.Pantalones),
+            new(HuecoEquipoTactil.Mochila, Proyectar(181f, 263f, 70f, 67f), null), new(HuecoEquipoTactil.Botas, Proyectar(96f, 325f, 71f, 80f), RanuraEquipo.Botas), new(HuecoEquipoTactil.Anillo, Proyectar(182f, 341f, 70f, 64f), null),
         ];
         return new(destino, huecos);
     }
