@@ -125,7 +125,7 @@ public sealed partial class CapasTileMapa : Node2D
     {
         Reglas.Arte.EstratoTile.Base => Base,
         Reglas.Arte.EstratoTile.Terreno => Terreno,
-        Reglas.Arte.EstratoTile.Detalles => Detalles,
+        Reglas.Arte.EstratoTile.Detalle => Detalles,
         Reglas.Arte.EstratoTile.Frente => Frente,
         _ => throw new ArgumentOutOfRangeException(nameof(estrato), estrato, null)
     };

@@ -60,7 +60,7 @@ public static class RutaPorClic
 
             foreach (Direccion d in Direcciones.Todas)
             {
-                if (ReglasMovimiento.Comprobar(mapa, en, d, ocupada) != ReglasMovimiento.Resultado.Ok) continue;
+                if (ReglasMovimiento.Comprobar(mapa, en, d, ocupada) != ReglasMovimiento.Resultado.Permitido) continue;
 
                 var nueva = en.Desplazar(d);
                 long coste = mejor[en] + ReglasMovimiento.CosteDe(d);

@@ -110,7 +110,7 @@ partial class VistaPersonajes : Control
             boton.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             HojaSprites hoja = _sprites.De(FormasPersonaje.De(vocacion));
             AparienciaPersonaje apariencia = personaje?.Apariencia ?? AparienciaPersonaje.DeSerie;
-            var retrato = new RetratoPersonaje(() => hoja, () => apariencia, () => Direccion.Abajo, _sprites, conPeto: true)
+            var retrato = new RetratoPersonaje(() => hoja, () => apariencia, () => Direccion.Sur, _sprites, ajustarAlDibujo: true)
             {
                 MouseFilter = MouseFilterEnum.Ignore,
                 TextureFilter = CanvasItem.TextureFilterEnum.Linear,

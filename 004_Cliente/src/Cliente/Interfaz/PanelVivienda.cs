@@ -450,11 +450,11 @@ public partial class PanelVivienda : Control, IPanelHud
             var alcance = (AlcancePermisoViviendaProtocolo)(byte)_alcance.Selected;
             if (Elegido(_sujeto, _idsSujeto) is not { } sujeto) return;
             var colocacion = Elegido(_colocacionPermiso, _idsColocacion);
-            if (alcance == AlcancePermisoViviendaProtocolo.AccionSobreColocacion && colocacion is null) return;
+            if (alcance == AlcancePermisoViviendaProtocolo.Colocacion && colocacion is null) return;
             solicitud = new(_tipoSujeto.Selected == 0 ? sujeto : null,
                 _tipoSujeto.Selected == 1 ? sujeto : null, alcance,
-                alcance == AlcancePermisoViviendaProtocolo.AccionSoloZona ? VacioANulo(_zonaPermiso.Text) : null,
-                alcance == AlcancePermisoViviendaProtocolo.AccionSobreColocacion ? colocacion : null,
+                alcance == AlcancePermisoViviendaProtocolo.Area ? VacioANulo(_zonaPermiso.Text) : null,
+                alcance == AlcancePermisoViviendaProtocolo.Colocacion ? colocacion : null,
                 (AccionPermisoViviendaProtocolo)(byte)_accionPermiso.Selected);
         }
         _conexion.GestionarPermisoVivienda(gestion, _viviendaSeleccionada, solicitud, MotivoActual());
@@ -507,7 +507,7 @@ public partial class PanelVivienda : Control, IPanelHud
                 _tr(ClavesViviendaCliente.Operacion(resultado.Operacion)),
                 _tr(ClavesViviendaCliente.ClaveMotivo(resultado.Motivo)));
         else _resultado.Text = _conexion.UltimoMotivoVivienda is { } motivo
-            and not MotivoOperacionVivienda.Exitoso
+            and not MotivoOperacionVivienda.Permitida
             ? _tr(ClavesViviendaCliente.ClaveMotivo(motivo)) : string.Empty;
     }
 
@@ -706,7 +706,7 @@ public partial class PanelVivienda : Control, IPanelHud
             [new OcupacionCasillaVivienda(casilla, (int)_ocupacion.Value, _bloquea.ButtonPressed,
                 ZonaElegida() ?? string.Empty)], _luz.ButtonPressed);
         return ReglasVivienda.ValidarColocacion(plantilla, ocupadas, propuesta)
-            is MotivoColocacionVivienda.CasillaOcupada;
+            is MotivoColocacionVivienda.Colision;
     }
 
     private static ColocacionVivienda ComoRegla(VistaColocacionVivienda c) => new(
@@ -716,6 +716,10 @@ public partial class PanelVivienda : Control, IPanelHud
     private CategoriaColocacionVivienda CategoriaElegida() =>
         (CategoriaColocacionVivienda)Math.Max(0, _categoria.Selected);
     private string? ZonaElegida() => VacioANulo(_zona.Text);
+    // Conceder pide un sujeto elegido y, si el alcance es una colocación, la colocación.
+    private bool PermisoCompleto() => Elegido(_sujeto, _idsSujeto) is not null
+        && ((AlcancePermisoViviendaProtocolo)(byte)_alcance.Selected != AlcancePermisoViviendaProtocolo.Colocacion
+            || Elegido(_colocacionPermiso, _idsColocacion) is not null);
     private static string? VacioANulo(string valor) =>
         string.IsNullOrWhiteSpace(valor) ? null : valor.Trim();
 

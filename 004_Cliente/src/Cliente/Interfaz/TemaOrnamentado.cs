@@ -212,7 +212,7 @@ public sealed class TemaOrnamentado
         System.ArgumentNullException.ThrowIfNull(piezaCorporal);
         if (PoliticaIndicadorEquipo.Calcular(
             indice,
-            new RectanguloHud(zona.Position.X, zona.Position.Y, zona.Size.X, zona.Size.Y)) is not { } parche)
+            new RectanguloHud(zona.Position.X, zona.Position.Y, zona.Size.X, zona.Size.Y), ocupada: true) is not { } parche)
             return;
 
         lienzo.DrawTextureRectRegion(

@@ -205,7 +205,7 @@ public static class RenderEncargosAlbor
     private static void DibujarSigno(
         CanvasItem lienzo, Font fuente, SignoEncargo signo, float centroX, float baseY, Vector2 pantalla, float opacidad = 1f)
     {
-        var texto = signo == SignoEncargo.AplicarAlguien ? "!" : "?";
+        var texto = signo == SignoEncargo.Aceptar ? "!" : "?";
         var ancho = fuente.GetStringSize(texto, HorizontalAlignment.Left, -1, TamanoSigno).X;
         var posicion = new Vector2(centroX - (ancho / 2f), baseY);
         if (!EnPantalla(new Rect2(posicion.X, baseY - TamanoSigno, ancho, TamanoSigno), pantalla))

@@ -479,7 +479,7 @@ public partial class PanelAmigos : Control, IPanelHud
             case Pestana.Solicitudes:
                 _filasActuales.AddRange(_conexion!.Social.SolicitudesRecibidas
                     .Select(s => new FilaDirectorio(s.CuentaId, 0, s.Nombre, 0, "", false,
-                        ActividadSocial.Desconectado, s.SolicitadaEnUnixMs, "", "", "", Pestana.Solicitudes,
+                        ActividadSocial.Oculta, s.SolicitadaEnUnixMs, "", "", "", Pestana.Solicitudes,
                         s.SolicitadaEnUnixMs)));
                 PrepararColeccionSimple();
                 break;
@@ -489,7 +489,7 @@ public partial class PanelAmigos : Control, IPanelHud
                     var amigo = _conexion.Social.Amigos.FirstOrDefault(a => a.CuentaId == cuentaId);
                     var nombre = amigo?.Nombre ?? NombreReciente(cuentaId) ?? $"#{cuentaId}";
                     _filasActuales.Add((amigo is null ? new FilaDirectorio(cuentaId, 0, nombre, 0, "", false,
-                        ActividadSocial.Desconectado, 0, "", "", "", Pestana.Bloqueados) : FilaDeAmigo(amigo) with { Origen = Pestana.Bloqueados }));
+                        ActividadSocial.Oculta, 0, "", "", "", Pestana.Bloqueados) : FilaDeAmigo(amigo) with { Origen = Pestana.Bloqueados }));
                 }
                 PrepararColeccionSimple();
                 break;
@@ -502,7 +502,7 @@ public partial class PanelAmigos : Control, IPanelHud
                     _filasActuales.Add(amigo is not null
                         ? FilaDeAmigo(amigo) with { Origen = Pestana.Recientes }
                         : new FilaDirectorio(mensaje.Quien, 0, mensaje.Nombre, 0, "",
-                            _conexion.Otras.ContainsKey(mensaje.Quien), ActividadSocial.Conectado,
+                            _conexion.Otras.ContainsKey(mensaje.Quien), ActividadSocial.Disponible,
                             mensaje.Momento.ToUnixTimeMilliseconds(), "", "", "", Pestana.Recientes));
                 }
                 PrepararColeccionSimple();
@@ -511,7 +511,7 @@ public partial class PanelAmigos : Control, IPanelHud
                 if (_conexion!.FichaGremio is { } ficha)
                     _filasActuales.AddRange(ficha.Miembros.Select(m => new FilaDirectorio(
                         0, m.PersonajeId, m.NombrePersonaje, 0, m.NombreRango, false,
-                        ActividadSocial.Desconectado, 0, ficha.Nombre, "", "", Pestana.Gremio)));
+                        ActividadSocial.Oculta, 0, ficha.Nombre, "", "", Pestana.Gremio)));
                 PrepararColeccionSimple();
                 break;
         }
@@ -547,8 +547,8 @@ public partial class PanelAmigos : Control, IPanelHud
         ActualizarContadores(todos,
             resultados.Count(f => f.EnLinea),
             resultados.Count(f => !f.EnLinea),
-            resultados.Count(f => f.Actividad == ActividadSocial.Ocupado),
-            resultados.Count(f => f.Actividad == ActividadSocial.Ausente));
+            resultados.Count(f => f.Actividad == ActividadSocial.EnCombate),
+            resultados.Count(f => f.Actividad == ActividadSocial.Oculta));
         ActualizarPie(_filasActuales.Count, todos, paginas);
     }
 
@@ -853,19 +853,19 @@ public partial class PanelAmigos : Control, IPanelHud
         if (!fila.EnLinea) return _tr("social.directorio.desconectados");
         return fila.Actividad switch
         {
-            ActividadSocial.Ausente => _tr("social.directorio.ausentes"),
-            ActividadSocial.Ocupado => _tr("social.directorio.ocupados"),
+            ActividadSocial.Oculta => _tr("social.directorio.ausentes"),
+            ActividadSocial.EnCombate => _tr("social.directorio.ocupados"),
             _ => _tr("social.directorio.conectados")
         };
     }
 
     private static Color ColorEstado(FilaDirectorio fila) =>
         fila.Origen == Pestana.Bloqueados || !fila.EnLinea ? Gris
-        : fila.Actividad is ActividadSocial.Ocupado or ActividadSocial.Ausente ? Naranja : Verde;
+        : fila.Actividad is ActividadSocial.EnCombate or ActividadSocial.Oculta ? Naranja : Verde;
 
     private static string RutaPuntoEstado(FilaDirectorio fila) =>
         fila.Origen == Pestana.Bloqueados || !fila.EnLinea ? "res://Arte/interfaz/social_estado_gris.png"
-        : fila.Actividad is ActividadSocial.Ocupado or ActividadSocial.Ausente
+        : fila.Actividad is ActividadSocial.EnCombate or ActividadSocial.Oculta
             ? "res://Arte/interfaz/social_estado_naranja.png" : "res://Arte/interfaz/social_estado_verde.png";
 
     private static string RutaInsignia(FilaDirectorio fila)

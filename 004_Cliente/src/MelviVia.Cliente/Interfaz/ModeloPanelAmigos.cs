@@ -45,8 +45,8 @@ public static class ModeloPanelAmigos
             fuente.Count,
             fuente.Count(a => a.EnLinea),
             fuente.Count(a => !a.EnLinea),
-            fuente.Count(a => a.EnLinea && a.Actividad == ActividadSocial.Ocupado),
-            fuente.Count(a => a.EnLinea && a.Actividad == ActividadSocial.Ausente));
+            fuente.Count(a => a.EnLinea && a.Actividad == ActividadSocial.EnCombate),
+            fuente.Count(a => a.EnLinea && a.Actividad == ActividadSocial.Oculta));
 
         IEnumerable<VistaAmigo> consulta = fuente.Where(amigo => CumpleFiltro(amigo, filtro));
         busqueda = busqueda.Trim();
@@ -81,8 +81,8 @@ public static class ModeloPanelAmigos
 
         return amigo.Actividad switch
         {
-            ActividadSocial.Ausente => 2,
-            ActividadSocial.Ocupado => 1,
+            ActividadSocial.Oculta => 2,
+            ActividadSocial.EnCombate => 1,
             _ => 0
         };
     }
@@ -91,8 +91,8 @@ public static class ModeloPanelAmigos
     {
         FiltroPresenciaAmigos.EnLinea => amigo.EnLinea,
         FiltroPresenciaAmigos.Desconectados => !amigo.EnLinea,
-        FiltroPresenciaAmigos.Ocupados => amigo.EnLinea && amigo.Actividad == ActividadSocial.Ocupado,
-        FiltroPresenciaAmigos.Ausentes => amigo.EnLinea && amigo.Actividad == ActividadSocial.Ausente,
+        FiltroPresenciaAmigos.Ocupados => amigo.EnLinea && amigo.Actividad == ActividadSocial.EnCombate,
+        FiltroPresenciaAmigos.Ausentes => amigo.EnLinea && amigo.Actividad == ActividadSocial.Oculta,
         _ => true
     };
 }

@@ -24,15 +24,15 @@ public static class ComposicionMarcasEncargo
     /// le puso ninguna.
     /// </summary>
     public static ComposicionEncargos Componer(
-        IReadOnlyList<Interfaz.MarcaEncargo> marcas,
-        IReadOnlyList<Interfaz.PuntoMarca> tablones,
-        IReadOnlyDictionary<Interfaz.PuntoMarca, PiezaDePunto>? piezas = null)
+        IReadOnlyList<MarcaEncargo> marcas,
+        IReadOnlyList<PuntoMarca> tablones,
+        IReadOnlyDictionary<PuntoMarca, PiezaDePunto>? piezas = null)
     {
         ArgumentNullException.ThrowIfNull(marcas);
         ArgumentNullException.ThrowIfNull(tablones);
 
-        var casillas = new List<Interfaz.PuntoMarca>();
-        var signosPorCasilla = new Dictionary<Interfaz.PuntoMarca, SignoEncargo?>();
+        var casillas = new List<PuntoMarca>();
+        var signosPorCasilla = new Dictionary<PuntoMarca, SignoEncargo?>();
         foreach (var tablon in tablones)
         {
             if (signosPorCasilla.TryAdd(tablon, null)) casillas.Add(tablon);
@@ -83,17 +83,17 @@ public static class ComposicionMarcasEncargo
     /// Las casillas en las que el guion pide el siguiente paso. El rastro solo conecta esas metas, no
     /// todos los avisos visibles en pantalla.
     /// </summary>
-    public static IReadOnlyList<Interfaz.PuntoMarca> SiguientesPasos(
-        ComposicionEncargos composicion, Func<string, Interfaz.PuntoMarca> casaDe)
+    public static IReadOnlyList<PuntoMarca> SiguientesPasos(
+        ComposicionEncargos composicion, Func<string, PuntoMarca> casaDe)
     {
-        var pasos = new List<Interfaz.PuntoMarca>();
+        var pasos = new List<PuntoMarca>();
         pasos.AddRange(composicion.Casillas
             .Where(m => m.Signo == SignoEncargo.SiguientePaso)
             .Select(m => m.Punto));
         pasos.AddRange(composicion.Otorgantes
             .Where(o => o.Signo == SignoEncargo.SiguientePaso)
             .Select(o => casaDe(o.OtorganteId))
-            .OfType<Interfaz.PuntoMarca>());
+            .OfType<PuntoMarca>());
         return pasos.AsReadOnly();
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using MelviVia.Cliente.Principal;
+using static MelviVia.Cliente.Principal;
 using MelviVia.Cliente.Render;
 using MelviVia.Cliente.Red;
 using MelviVia.Reglas.Protocolo;

@@ -263,7 +263,7 @@ public partial class PanelTacticas : Control
 
     private void AjustarFranja()
     {
-        var tacticas = DisposicionMaqueta.Medir(Size, 7).Tacticas;
+        var tacticas = DisposicionMaqueta.Medir(Size, 7, null).Tacticas;
         _panel.Position = tacticas.Marco.Position;
         _panel.Size = tacticas.Marco.Size;
         for (var indice = 0; indice < _iconos.Length && indice < tacticas.Ranuras.Count; indice++)

@@ -25,7 +25,7 @@ public static class FuncionesPanelHud
     public static MelviVia.Reglas.Protocolo.FuncionJuego? De(TipoPanelHud tipo) => tipo switch
     {
         TipoPanelHud.Gremio => MelviVia.Reglas.Protocolo.FuncionJuego.Gremios,
-        TipoPanelHud.Vivienda => MelviVia.Reglas.Protocolo.FuncionJuego.Viviendas,
+        TipoPanelHud.Vivienda => MelviVia.Reglas.Protocolo.FuncionJuego.Vivienda,
         TipoPanelHud.Mercado => MelviVia.Reglas.Protocolo.FuncionJuego.Mercado,
         _ => null,
     };

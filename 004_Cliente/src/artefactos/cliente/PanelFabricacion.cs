@@ -199,7 +199,7 @@ public partial class PanelFabricacion : Control, IPanelHud
     private void Fabricar()
     {
         var receta = Receta; if (receta is null || _fabricar.Disabled) return; _fabricar.Disabled = true;
-        _conexion.EjecutarFabricacion(new PeticionFabricacion(receta.PorLotes ? OperacionFabricacion.Encolar : OperacionFabricacion.Fabricar, receta.Id, receta.PorLotes ? (int)_cantidad.Value : 1, MaterialesElegidos()));
+        _conexion.EjecutarFabricacion(new PeticionFabricacion(receta.PorLotes ? OperacionFabricacion.Lote : OperacionFabricacion.Pieza, receta.Id, receta.PorLotes ? (int)_cantidad.Value : 1, MaterialesElegidos()));
     }
     private static StyleBoxFlat EstiloPanel() => new()
     {

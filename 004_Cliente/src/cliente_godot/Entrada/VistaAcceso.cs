@@ -42,7 +42,7 @@ internal partial class VistaAcceso : Control
     internal VistaAcceso(
         Func<string, string> traducir,
         string correoRecordado,
-        CredencialesRecordadas credencialesRecordadas,
+        CredencialesRecordadas? credencialesRecordadas,
         bool recuerdoDisponible)
     {
         _tr = traducir;

@@ -1185,7 +1185,7 @@ public static class HudMaqueta
     /// <summary>Superficie interior de una placa.</summary>
     private static void Interior(CanvasItem lienzo, TemaOrnamentado tema, Rect2 placa, Color? tono = null)
     {
-        TemaCristal.Superficie(lienzo, placa, fuerza: 0.72f);
+        TemaCristal.Superficie(lienzo, placa, luz: 0.72f);
     }
 
     private static void Glifo(CanvasItem lienzo, Rect2 caja, string id, bool apagado = false, float margen = 0.2f)

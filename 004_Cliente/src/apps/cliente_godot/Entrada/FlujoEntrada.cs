@@ -95,29 +95,29 @@ internal partial class FlujoEntrada : Control
                     new ResumenPersonajeCuenta(
                         10,
                         "Nauta",
-                        Reglas.Combate.Vocacion.Guerrero,
-                        OrigenCultural.AldeaCentral,
+                        Reglas.Combate.Vocacion.Combatiente,
+                        OrigenCultural.Puerto,
                         8,
                         1_788_000_000),
                     new ResumenPersonajeCuenta(
                         20,
                         "Bruma",
-                        Reglas.Combate.Vocacion.Maga,
-                        OrigenCultural.Interior,
-                        4),
+                        Reglas.Combate.Vocacion.Arcanista,
+                        OrigenCultural.Volcanico,
+                        4, 0),
                 }));
                 MostrarSolo(_personajes);
                 _personajes.Adaptar(Size.X);
                 Callable.From(() => _personajes.FocoFixture?.GrabFocus()).CallDeferred();
                 break;
             case "crear":
-                _crear!.Abrir(Reglas.Combate.Vocacion.Clerigo);
+                _crear!.Abrir(Reglas.Combate.Vocacion.Custodio);
                 _crear.PrepararRechazoParaFixture();
                 MostrarSolo(_crear);
                 Callable.From(() => _crear.FocoFixture.GrabFocus()).CallDeferred();
                 break;
             case "opciones":
-                _opciones!.Mostrar(_preferencias);
+                _opciones!.Mostrar(_preferencias, string.Empty);
                 MostrarSolo(_opciones);
                 Callable.From(() => _opciones.FocoFixture.GrabFocus()).CallDeferred();
                 break;

@@ -632,7 +632,7 @@ public partial class PanelMercado : Control, IPanelHud
         }
         VistaOrdenMercado orden = _ordenes[(int)indice];
         _ordenSeleccionada = orden.Id;
-        _cancelar.Disabled = orden.Estado != EstadoOrdenMercado.Abierta;
+        _cancelar.Disabled = orden.Estado != EstadoOrdenMercado.Vigente;
     }
 
     private void CancelarSeleccionada()
@@ -669,7 +669,7 @@ public partial class PanelMercado : Control, IPanelHud
 
     private static string ClaveEstado(EstadoOrdenMercado estado) => estado switch
     {
-        EstadoOrdenMercado.Abierta => "mercado.estado.vigente",
+        EstadoOrdenMercado.Vigente => "mercado.estado.vigente",
         EstadoOrdenMercado.Ejecutada => "mercado.estado.ejecutada",
         EstadoOrdenMercado.Cancelada => "mercado.estado.cancelada",
         _ => "mercado.estado.caducada"
