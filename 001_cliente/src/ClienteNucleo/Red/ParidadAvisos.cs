@@ -44,5 +44,6 @@ public static class ParidadAvisos
         [TipoAviso.MercadoConfirmado] = new(SeveridadAviso.Informacion, 4000),
         [TipoAviso.EntradaZona] = new(SeveridadAviso.Informacion, 14000),
         [TipoAviso.PrivadoRecibido] = new(SeveridadAviso.Informacion, 6000),
+        [TipoAviso.AccionTienda] = new(SeveridadAviso.Informacion, 4000),
     }.ToFrozenDictionary();
 }

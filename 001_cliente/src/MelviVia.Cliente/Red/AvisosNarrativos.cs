@@ -30,4 +30,5 @@ public enum TipoAviso
     MercadoConfirmado,
     EntradaZona,
     PrivadoRecibido,
+    AccionTienda,
 }

@@ -48,6 +48,7 @@ namespace MelviVia.Cliente.Interfaz
         internal long _solicitudExamen;
         public bool MenuVisible => _menu.Visible || _examen.Visible || _confirmacion.Visible || _apuntar.Visible;
         public bool EsperandoCasilla => _conexion.Interacciones.EsperandoCasilla;
+        public bool EsperandoObjetivo => _conexion.Interacciones.ObjetoApuntado is not null;
         // Las ventanitas de acciones, examen, confirmación y apuntado, en coordenadas
         // globales del árbol, para que el cursor no pase al juego de detrás.
         public bool RecibePuntero(Vector2 punto)

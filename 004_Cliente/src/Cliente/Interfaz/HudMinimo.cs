@@ -1,6 +1,4 @@
 using Godot;
-using MelviVia.Comun;
-using MelviVia.Contenido;
 using MelviVia.Reglas;
 
 namespace MelviVia.Cliente.Interfaz;

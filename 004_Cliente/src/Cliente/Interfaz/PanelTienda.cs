@@ -306,6 +306,15 @@ public partial class PanelTienda : Control, IPanelHud
         return fila;
     }
 
+    /// <summary>El botón de la acción de una fila; apagado si no alcanza o si un
+    /// trato aún espera respuesta.</summary>
+    private Button Boton(string clave, bool apagado) => new()
+    {
+        Text = _tr(clave),
+        Disabled = apagado || _pendiente is not null,
+        CustomMinimumSize = new Vector2(120, 40),
+    };
+
     private string Nombre(string objetoId) => _tr("objeto." + objetoId + ".nombre");
 
     private string Formato(string clave, long valor) =>

@@ -87,7 +87,7 @@ public static class ContratoAtlasTileCliente
         {
             throw new FalloAtlasTileCliente(
                 nombreImagenCargada,
-                MotivoFallbackAtlas.ManifiestoDistinto,
+                MotivoFallbackAtlas.ImagenNoDeclarada,
                 $"El manifiesto declara la imagen «{manifiesto.Imagen}» y se cargó " +
                 $"«{nombreImagenCargada}».");
         }
@@ -105,7 +105,7 @@ public static class ContratoAtlasTileCliente
         if (!StringComparer.Ordinal.Equals(huella, manifiesto.ImagenSha256))
         {
             throw new FalloAtlasTileCliente(
-                nombreImagenCargada, MotivoFallbackAtlas.ImagenModificada,
+                nombreImagenCargada, MotivoFallbackAtlas.HuellaDistinta,
                 $"La huella de «{nombreImagenCargada}» es {huella} y el manifiesto " +
                 $"declara {manifiesto.ImagenSha256}.");
         }
@@ -152,7 +152,7 @@ public static class ContratoAtlasTileCliente
             catalogo.HuellaSha256, manifiesto.CatalogoSha256))
         {
             throw new FalloAtlasTileCliente(
-                NombreCatalogo, MotivoFallbackAtlas.CatalogoDistinto,
+                NombreCatalogo, MotivoFallbackAtlas.CatalogoNoConcuerda,
                 $"El catálogo empaquetado vale {catalogo.HuellaSha256} y el atlas " +
                 $"firmó {manifiesto.CatalogoSha256}.");
         }

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text.Json;
 using Godot;
 using MelviVia.Cliente.Interfaz;
-using MelviVia.Cliente.Util;
 using MelviVia.Reglas.Arte;
 using MelviVia.Reglas.Protocolo;
 

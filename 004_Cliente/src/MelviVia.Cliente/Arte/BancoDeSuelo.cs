@@ -145,7 +145,7 @@ public sealed class BancoDeSuelo
         var alto = Lado;
         var porCasilla = Lado;
         var json = $"res://Arte/suelo/{nombre}.json";
-        if (FileAccess.FileExists(json) && Json.ParseString(FileAccess.GetFileAsString(json)).AsGodotDictionary() is { Count: > 0 } datos)
+        if (Godot.FileAccess.FileExists(json) && Json.ParseString(Godot.FileAccess.GetFileAsString(json)).AsGodotDictionary() is { Count: > 0 } datos)
         {
             if (datos.TryGetValue("ms", out var m)) ms = m.AsInt32();
             if (datos.TryGetValue("ancho", out var a)) ancho = a.AsInt32();

@@ -100,7 +100,7 @@ internal static class ArteCristal {
             uvs[i] = (origen.Position + local * origen.Size) / _marco!.GetSize();
             puntos[i] = destino.Position + local * destino.Size;
         }
-        lienzo.DrawPolygon(puntos, [TinteMarco], uvs, _marco);
+        lienzo.DrawPolygon(puntos, new[] { TinteMarco }, uvs, _marco);
     }
 
     internal static bool Equipo(CanvasItem lienzo, int indice, Rect2 zona) {
@@ -132,7 +132,7 @@ internal static class ArteCristal {
             uvs[i] = (new Vector2(623, 602) + dir * new Vector2(579, 567))
                 / _brujula.GetSize();
         }
-        lienzo.DrawPolygon(puntos, [Colors.White], uvs, _brujula);
+        lienzo.DrawPolygon(puntos, new[] { Colors.White }, uvs, _brujula);
         return true;
     }
 

@@ -1,4 +1,3 @@
-using MelviVia.Reglas.Compartido;
 using MelviVia.Reglas.Mundo;
 
 namespace MelviVia.Cliente.Interfaz;

@@ -121,7 +121,7 @@ public partial class ServicioAudio : Node
         _musica = nueva;
 		_siguienteVueltaMs = 0;
         FundirMusica(_musicaActiva, SilencioDb, detenerAlAcabar: true);
-        if (nueva == MusicaJuego.Nada) return;
+        if (nueva == MusicaJuego.Ninguna) return;
         AudioStream? recurso = CargarMusica(PoliticaSonidos.Recurso(nueva));
         if (recurso is null) return;
 
@@ -137,7 +137,7 @@ public partial class ServicioAudio : Node
 	/// Una vuelta acabó: se programa la siguiente tras una pausa al azar que vigila `_Process`.
 	private void AlAcabarTema(int indice)
     {
-        if (indice != _musicaActiva || _musica == MusicaJuego.Nada) return;
+        if (indice != _musicaActiva || _musica == MusicaJuego.Ninguna) return;
 		var (desdeMs, hastaMs) = PoliticaSonidos.PausaEntreVueltasMs(_musica);
 		_siguienteVueltaMs = Godot.Time.GetTicksMsec() + (ulong)_azar.RandiRange(desdeMs, hastaMs) + 1;
 	}
@@ -185,7 +185,7 @@ public partial class ServicioAudio : Node
         _ambiente = nuevo;
         int saliente = _ambienteActivo;
         Fundir(saliente, SilencioDb, detenerAlAcabar: true);
-        if (nuevo == AmbienteJuego.Nada) return;
+        if (nuevo == AmbienteJuego.Ninguno) return;
 
         AudioStream? recurso = Cargar(PoliticaSonidos.Recurso(nuevo));
         if (recurso is null) return;
@@ -246,7 +246,7 @@ public partial class ServicioAudio : Node
 		botón.Pressed += AlPulsarBoton;
 	}
 
-	private void AlPulsarBoton() => Reproducir(SonidoJuego.BotonUi);
+	private void AlPulsarBoton() => Reproducir(SonidoJuego.Clic);
 
 	public void Reproducir(SonidoJuego sonido)
 	{

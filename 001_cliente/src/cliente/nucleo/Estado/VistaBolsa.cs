@@ -10,6 +10,9 @@ public static class VistaBolsa
 
 	public static bool EsPieza(this LineaInventario l) => l.PiezaId != 0;
 
+	/// <summary>Si la pieza se lleva puesta: tiene ranura de equipo.</summary>
+	public static bool SeLleva(this LineaInventario l) => l.Ranura is not null;
+
 	/// <summary>Pieza con la durabilidad agotada.</summary>
 	public static bool Rota(this LineaInventario l) => l.DurabilidadMaxima > 0 && l.Durabilidad <= 0;
 

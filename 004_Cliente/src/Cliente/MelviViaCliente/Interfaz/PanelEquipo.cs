@@ -1,10 +1,6 @@
 using System.Linq;
 using Godot;
 using MelviVia.Reglas.Objetos;
-using MelviVia.Cliente.Sonido;
-using MelviVia.Cliente.Juego;
-using MelviVia.Cliente.Personaje;
-using MelviVia.Cliente.Dialogos;
 namespace MelviVia.Cliente.Interfaz;
 
 /// <summary>Calcula el marco, los totales y las cajas de cada hueco del panel de equipo.</summary>
@@ -42,6 +38,10 @@ public static class PanelEquipo
         _ => throw new System.ArgumentOutOfRangeException(nameof(hueco), hueco, null),
     };
 
-    public readonly record struct Hueco(SiluetaRanura.HuecoEquipo Que, Rect2 Caja, RanuraEquipo? Ranura);
+    public readonly record struct Hueco(SiluetaRanura.HuecoEquipo Que, Rect2 Caja, RanuraEquipo? Ranura)
+    {
+        /// <summary>El hueco tiene ranura en las reglas: alguna pieza puede ir en él.</summary>
+        public bool Existe => Ranura is not null;
+    }
     public readonly record struct Trazado(Rect2 Marco, Rect2 Totales, Hueco[] Huecos);
 }

@@ -424,7 +424,9 @@ internal static class CalculadorAccesosPanelHud
     }
 
     internal static readonly TipoPanelHud[] TiposCristal =
-        [.. Enum.GetValues<TipoPanelHud>()
-            .Where(tipo => tipo is not
-                (TipoPanelHud.Lobby or TipoPanelHud.RetratoCliente or TipoPanelHud.CodigoDeReactivacio))];
+        Enum.GetValues<TipoPanelHud>();
+
+    /// <summary>Si hay control para cada acceso de panel.</summary>
+    internal static bool LoteCompleto(IEnumerable<TipoPanelHud> construidos)
+        => TiposCristal.All(construidos.Contains);
 }

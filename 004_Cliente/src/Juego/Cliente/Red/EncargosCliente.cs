@@ -1,5 +1,4 @@
 using Godot;
-using MelviVia.Datos;
 
 namespace MelviVia.Cliente.Render;
 

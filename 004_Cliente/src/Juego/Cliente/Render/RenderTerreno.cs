@@ -1,5 +1,4 @@
 using Godot;
-using MelviVia.Mundo;
 
 namespace MelviVia.Cliente.Render;
 

@@ -1,5 +1,4 @@
 using Godot;
-using MelviVia.Cliente.Juego;
 
 namespace MelviVia.Cliente.Render;
 

@@ -843,7 +843,7 @@ public static class HudMaqueta
         var caja = new Rect2(plano.Mundo.GetCenter().X - ancho / 2f, plano.Mundo.Position.Y + plano.Mundo.Size.Y * 0.3f - alto / 2f, ancho, alto);
 
         lienzo.DrawRect(caja, new Color(0.05f, 0.04f, 0.03f, 0.92f * fraccion));
-        lienzo.DrawRect(caja, FiloAviso(SeveridadAviso.Urgente) with { A = fraccion }, false, 2f);
+        lienzo.DrawRect(caja, FiloAviso(SeveridadAviso.Logro) with { A = fraccion }, false, 2f);
         Rotulo(lienzo, fuente, new Rect2(caja.Position + new Vector2(16, 10), new Vector2(caja.Size.X - 32, 38)), anuncio.Titulo, 30, new Color(1f, 0.83f, 0.23f, fraccion), HorizontalAlignment.Center);
         for (var i = 0; i < anuncio.Lineas.Count; i++)
         {
@@ -900,9 +900,9 @@ public static class HudMaqueta
     /// <summary>El color del aviso por su severidad.</summary>
     internal static Color FiloAviso(SeveridadAviso severidad) => severidad switch
     {
-        SeveridadAviso.Urgente => new Color(0.86f, 0.7f, 0.34f, 1f),
-        SeveridadAviso.Avisar => new Color(0.8f, 0.26f, 0.2f, 1f),
-        SeveridadAviso.Discreto => Bronce,
+        SeveridadAviso.Logro => new Color(0.86f, 0.7f, 0.34f, 1f),
+        SeveridadAviso.Rechazo => new Color(0.8f, 0.26f, 0.2f, 1f),
+        SeveridadAviso.Advertencia => Bronce,
         _ => BronceApagado,
     };
 

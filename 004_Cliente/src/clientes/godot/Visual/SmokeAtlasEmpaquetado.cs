@@ -24,9 +24,9 @@ public partial class SmokeAtlasEmpaquetado : Node
 			var x = Parsear(args[2], "x"); var y = Parsear(args[3], "y");
 			var ancho = Parsear(args[4], "ancho"); var alto = Parsear(args[5], "alto");
 			if (ancho <= 0 || alto <= 0) throw new ArgumentOutOfRangeException("argumentos", "ancho y alto deben ser positivos");
-			if (!FileAccess.FileExists(DescriptorRaiz))
+			if (!Godot.FileAccess.FileExists(DescriptorRaiz))
 				throw new InvalidOperationException("descriptor top-level ausente del PCK: " + DescriptorRaiz);
-			var expected = FileAccess.GetFileAsString(DescriptorRaiz);
+			var expected = Godot.FileAccess.GetFileAsString(DescriptorRaiz);
 			if (string.IsNullOrWhiteSpace(expected))
 				throw new InvalidOperationException("descriptor top-level vacio dentro del PCK: " + DescriptorRaiz);
 			GD.Print("atlas_package_top_level_descriptor=ok path=" + DescriptorRaiz);
@@ -52,8 +52,8 @@ public partial class SmokeAtlasEmpaquetado : Node
 	{
 		const string descriptor = "res://Arte/mapa/tilemap/atlas_tiles.json";
 		const string imagen = "res://Arte/mapa/tilemap/atlas_tiles.png";
-		var json = FileAccess.GetFileAsString(descriptor);
-		var png = FileAccess.GetFileAsBytes(imagen);
+		var json = Godot.FileAccess.GetFileAsString(descriptor);
+		var png = Godot.FileAccess.GetFileAsBytes(imagen);
 		if (png.Length == 0)
 			throw new InvalidOperationException("los bytes originales del atlas de casillas no viajaron en el PCK: " + imagen);
 		var cargador = new CargadorAtlasTileCliente();

@@ -1,6 +1,4 @@
 using Godot;
-using MelviVia.Cliente.Recursos;
-using MelviVia.Dominio;
 
 namespace MelviVia.Cliente.Interfaz;
 

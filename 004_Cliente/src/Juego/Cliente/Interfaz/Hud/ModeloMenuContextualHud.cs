@@ -1,7 +1,4 @@
 using Godot;
-using MelviVia.Componentes;
-using MelviVia.Dominio;
-using MelviVia.Mundo;
 
 namespace MelviVia.Cliente.Interfaz;
 
