@@ -103,7 +103,7 @@ public partial class PanelContenedores : Control, IPanelHud
     {
         _solicitadas.Add(contenedorId);
         if (contenedorId == 0) _conexion.PedirContenedor(contenedorId);
-        else _conexion.Interactuar(new PeticionInteraccion(AccionInteraccion.AbrirContenedor,
+        else _conexion.Interactuar(new PeticionInteraccion(AccionInteraccion.Abrir,
             ObjetivoInteraccion.ParaObjetoInventario(contenedorId), ObjetivoInteraccion.Ninguno, 1, 0, null));
         if (_conexion.Contenedores.ContainsKey(contenedorId)) Actualizar();
     }
