@@ -59,6 +59,9 @@ public sealed class CatalogoPiezasVisuales
     /// <summary>SHA-256 (hex en minúsculas) de la forma canónica del catálogo.</summary>
     public string HuellaSha256 { get; }
 
+    /// <summary>Las piezas del catálogo.</summary>
+    public IReadOnlyCollection<PiezaVisualCatalogo> Piezas => _porUid.Values;
+
     /// <summary>Lee un JSON por pieza de <paramref name="carpetaPiezas"/> (y sus subcarpetas) y la identidad de su JSONL.</summary>
     public static CatalogoPiezasVisuales DesdeDirectorio(string carpetaPiezas, string rutaJsonlIdentidad)
     {
