@@ -38,6 +38,32 @@ public static class MensajesAcceso
         return m;
     }
 
+    /// <summary>Cliente → servidor: correo y contraseña, para <see cref="TipoMensaje.Registrar"/> o <see cref="TipoMensaje.Autenticar"/>.</summary>
+    public static EscritorBinario Credenciales(TipoMensaje tipo, string correo, string contrasena)
+    {
+        var m = new EscritorBinario(tipo);
+        m.EscribirCadena(correo);
+        m.EscribirCadena(contrasena);
+        return m;
+    }
+
+    /// <summary>Servidor → cliente: la cuenta y el token con que reconectar.</summary>
+    public static EscritorBinario SesionIniciada(long cuentaId, string token)
+    {
+        var m = new EscritorBinario(TipoMensaje.SesionIniciada);
+        m.EscribirInt64(cuentaId);
+        m.EscribirCadena(token);
+        return m;
+    }
+
+    /// <summary>Servidor → cliente: el acceso o la petición de personajes no se atiende; la clave dice por qué.</summary>
+    public static EscritorBinario Rechazo(string clave)
+    {
+        var m = new EscritorBinario(TipoMensaje.Rechazo);
+        m.EscribirCadena(clave);
+        return m;
+    }
+
     public static EscritorBinario CambiarContrasena(string actual, string nueva)
     {
         var m = new EscritorBinario(TipoMensaje.CambiarContrasena);
