@@ -178,6 +178,13 @@ public sealed class Almacen
         return pieza;
     }
 
+    /// <summary>Quita unidades de una pieza concreta; sin unidades, sale de la bolsa.</summary>
+    public static void Quitar(Personaje personaje, Pieza pieza, long cantidad)
+    {
+        pieza.Cantidad -= cantidad;
+        if (pieza.Cantidad == 0) personaje.Bolsa.Remove(pieza);
+    }
+
     /// <summary>Quita unidades de un objeto de la bolsa; false si no llegan.</summary>
     public static bool Quitar(Personaje personaje, string objetoId, long cantidad)
     {

@@ -196,8 +196,8 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 };
                 cuenta.Personajes.Add(nuevo);
                 almacen.Dar(nuevo, "moneda", 50);
-                almacen.Dar(nuevo, "espada_corta", 1);
-                almacen.Dar(nuevo, "jubon_cuero", 1);
+                almacen.Dar(nuevo, "espada_corta", 1).Puesta = RanuraEquipo.Arma;
+                almacen.Dar(nuevo, "jubon_cuero", 1).Puesta = RanuraEquipo.Armadura;
                 almacen.Dar(nuevo, "pocion_menor", 3);
                 almacen.Dar(nuevo, "bolsa_cuero", 1);
                 Enviar(ListaPersonajes(nuevo.Id));
@@ -804,8 +804,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         if (compra) almacen.Dar(yo, peticion.ObjetoId, peticion.Cantidad);
         else
         {
-            pieza!.Cantidad -= peticion.Cantidad;
-            if (pieza.Cantidad == 0) yo.Bolsa.Remove(pieza);
+            Almacen.Quitar(yo, pieza!, peticion.Cantidad);
             almacen.Dar(yo, "moneda", oferta!.PrecioUnitario * peticion.Cantidad);
         }
         Enviar(MensajesTienda.Vista(Tienda(yo)));
@@ -896,7 +895,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 }
                 break;
             case AccionInteraccion.Usar when pieza?.Articulo.Clase == ClaseObjeto.Consumible:
-                Almacen.Quitar(yo, pieza.Articulo.Id, 1);
+                Almacen.Quitar(yo, pieza, 1);
                 yo.Vida = Math.Min(yo.VidaMaxima, yo.Vida + 30);
                 EnviarEstado();
                 EnviarInventario();
@@ -918,7 +917,8 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 EnviarInventario();
                 break;
             case AccionInteraccion.Soltar when pieza is not null:
-                if (pieza.Puesta is not null || peticion.Cantidad < 1 || peticion.Cantidad > pieza.Cantidad)
+                if (pieza.Puesta is not null || peticion.Cantidad < 1 || peticion.Cantidad > pieza.Cantidad
+                    || yo.Bolsa.Any(p => p.ContenedorId == pieza.Id))
                 {
                     (aceptada, clave) = (false, Claves.Interaccion.EstadoInvalido);
                     break;
@@ -931,7 +931,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                     return;
                 }
                 var soltado = new ObjetoSueloVista(almacen.NuevoId(), Almacen.Zona, yo.Posicion, pieza.Linea with { Cantidad = peticion.Cantidad, Equipados = 0 });
-                Almacen.Quitar(yo, pieza.Articulo.Id, peticion.Cantidad);
+                Almacen.Quitar(yo, pieza, peticion.Cantidad);
                 almacen.Suelo.Add(soltado);
                 Difundir(MensajesObjetosSuelo.Cambio(TipoCambioSuelo.Alta, soltado));
                 EnviarInventario();

@@ -82,6 +82,8 @@ public sealed class ServidorJuego : IDisposable
             lock (_almacen) { conexion.Salir(); _conexiones.Remove(conexion); }
             conexion.Salida.Writer.TryComplete();
             await escritura;
+            if (socket.State == WebSocketState.CloseReceived)
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ContinueWith(_ => { });
             socket.Dispose();
         }
     }
