@@ -35,8 +35,8 @@ public partial class Principal : Control
             if (_botonesPanelHud is { Visible: true })
             {
                 var medidas = DisposicionHud.Medir(RectLienzo.Size);
-                var pBotones = medidas.AccesosPanel.Size.X > 0 ? medidas.AccesosPanel : Rect2.Zero;
-                if (pBotones != Rect2.Zero && pBotones.Position.Y < techo)
+                var pBotones = medidas.AccesosPanel.Size.X > 0 ? medidas.AccesosPanel : new Rect2();
+                if (pBotones != new Rect2() && pBotones.Position.Y < techo)
                     derecha = Math.Min(derecha, pBotones.Position.X - 10f);
             }
         }
@@ -229,6 +229,29 @@ public partial class Principal : Control
         _generacionPostDrawCaptura = _generacionDibujoCaptura;
         RenderingServer.FramePostDraw += AlFramePostDrawCaptura;
         _framePostDrawCapturaConectado = true;
+    }
+
+    /// <summary>Tras el primer fotograma de una generación de dibujo nueva con los actores de la fixture
+    /// pintados, imprime la metadata de la captura y deja la vista a la espera del siguiente avance.</summary>
+    private void AlFramePostDrawCaptura()
+    {
+        if (_generacionDibujoCaptura == _generacionPostDrawCaptura || !ActoresDeCapturaPintados())
+            return;
+        _generacionPostDrawCaptura = _generacionDibujoCaptura;
+        DesconectarFramePostDrawCaptura();
+        try
+        {
+            var cliente = new Vector2I((int)TamanoLienzo.X, (int)TamanoLienzo.Y);
+            GD.Print($"captura_fixture_metadata vista={_vistaCaptura} " + MetadataCapturaFixture(
+                _fixtureVisualId ?? "", _roisCapturaFixture, cliente,
+                _solicitudFixture.ResolucionAuditoriaHud is not null, PerfilCapturaDeLaFixture()));
+            _esperandoAvanceCaptura = true;
+        }
+        catch (Exception excepcion)
+        {
+            GD.PushError($"Captura de la fixture '{_fixtureVisualId}' invalida: {excepcion.Message}");
+            GetTree().Quit(1);
+        }
     }
 
     private void AlCerrarCapturaFixture()

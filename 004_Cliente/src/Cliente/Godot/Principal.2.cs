@@ -353,8 +353,8 @@ public partial class Principal
                 // El paso de una fila se mide en dos maquetas con 1 y 2 filas: su
                 // diferencia es el alto que añade cada fila, sin repetir aquí la
                 // fórmula del alto (cabeza, pie, fila y huecos del colocado).
-                var unaFila = DisposicionMaqueta.Medir(RectLienzo.Size, 1);
-                var dosFilas = DisposicionMaqueta.Medir(RectLienzo.Size, 2);
+                var unaFila = DisposicionMaqueta.Medir(RectLienzo.Size, 1, null);
+                var dosFilas = DisposicionMaqueta.Medir(RectLienzo.Size, 2, null);
                 _altoMochilaUnaFila = unaFila.Mochila.Marco.Size.Y;
                 _pasoAltoMochila = dosFilas.Mochila.Marco.Size.Y - _altoMochilaUnaFila;
                 return true;
@@ -390,7 +390,7 @@ public partial class Principal
         case InputEventMouseMotion movimiento:
             // Un movimiento sin el botón izquierdo pulsado significa que el soltar
             // se perdió: el gesto termina aquí.
-            if ((movimiento.ButtonMask & MouseButtonMask.Left) == MouseButtonMask.None)
+            if ((movimiento.ButtonMask & MouseButtonMask.Left) == 0)
             {
                 _moviendoMochila = false;
                 _redimensionandoMochila = false;
@@ -424,7 +424,7 @@ public partial class Principal
             }
 
             _filasMochila = filas;
-            var maquetaRedimensionada = DisposicionMaqueta.Medir(lienzo, _filasMochila);
+            var maquetaRedimensionada = DisposicionMaqueta.Medir(lienzo, _filasMochila, null);
             var tamanoMochila = maquetaRedimensionada.Mochila.Marco.Size;
             _posicionNormalizadaMochila = DisposicionMaqueta.NormalizarPosicionMochila(
                 _posicionMochilaAlRedimensionar,
@@ -446,7 +446,7 @@ public partial class Principal
         var idArrastrado = _arrastreInstanciaId;
         var posicionArrastrada = _arrastrePosicion;
         RanuraEquipo? sobreMuneco = null;
-        MotivoEquipo motivo = MotivoEquipo.Ninguno;
+        MotivoEquipo motivo = MotivoEquipo.Permitido;
         if (eraArrastre)
         {
             foreach (var (zona, ranura) in _zonasMuneco)
@@ -537,7 +537,7 @@ public partial class Principal
                 return;
             }
 
-            if (motivo == MotivoEquipo.Ninguno)
+            if (motivo == MotivoEquipo.Permitido)
             {
                 _conexion.Equipar(destino, lo.ObjetoId, lo.PiezaId);
             }
@@ -545,9 +545,9 @@ public partial class Principal
             {
                 var aviso = motivo switch
                 {
-                    MotivoEquipo.ObjetoNoSeLleva => Tr("equipo.error.no_se_lleva"),
+                    MotivoEquipo.NoSeLleva => Tr("equipo.error.no_se_lleva"),
                     MotivoEquipo.RanuraEquivocada => Tr("equipo.error.ranura_equivocada"),
-                    MotivoEquipo.SinNivel => Tr("equipo.error.nivel_insuficiente"),
+                    MotivoEquipo.NivelInsuficiente => Tr("equipo.error.nivel_insuficiente"),
                     MotivoEquipo.YaEquipado => Tr("equipo.error.ya_equipado"),
                     _ => Tr("equipo.error.no_lo_tienes"),
                 };
@@ -586,7 +586,7 @@ public partial class Principal
         {
             _panelInteracciones.PrepararAccionDirecta();
             _conexion.Interactuar(new PeticionInteraccion(
-                AccionInteraccion.SoltarEnSuelo,
+                AccionInteraccion.Soltar,
                 ObjetivoInteraccion.ParaObjetoInventario(idArrastrado),
                 ObjetivoInteraccion.ParaCasilla(casillaMundo),
                 VistaBolsa.Libres(lo)));

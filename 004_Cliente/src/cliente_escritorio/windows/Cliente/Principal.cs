@@ -263,7 +263,7 @@ public partial class Principal
         }
         // Con un anuncio a la vista, el aviso informativo se calla para no pisarlo.
         (AnuncioCentral Anuncio, float ProgresoCierre)? anuncio = _anuncios.Vigente(ahoraMs);
-        if (anuncio != null && aviso?.Severidad == SeveridadAviso.Info)
+        if (anuncio != null && aviso?.Severidad == SeveridadAviso.Informacion)
         {
             aviso = null;
         }
@@ -274,7 +274,7 @@ public partial class Principal
             Vigor = BarraHud.De(_conexion.Vigor, _conexion.VigorMaximo),
             Experiencia = BarraExperiencia(),
             Nivel = _conexion.Nivel,
-            Orientacion = EstadoDelFotograma()?.Propio?.Orientacion ?? Direccion.Ninguna,
+            Orientacion = EstadoDelFotograma()?.Propio?.Orientacion ?? Direccion.Norte,
             EnCombate = _conexion.EnCombate,
             BolsaAbierta = _conexion.BolsaAbierta,
             MochilaAbierta = _mochilaAbierta,
@@ -306,7 +306,7 @@ public partial class Principal
             ObjetivosMinimapa = ObjetivosEnMinimapa(),
             CaminoMinimapa = _minimapaFotograma.Camino ?? Array.Empty<Vector2>(),
             AvisoAccion = aviso?.Mensaje ?? "",
-            SeveridadAvisoAccion = aviso?.Severidad ?? SeveridadAviso.None,
+            SeveridadAvisoAccion = aviso?.Severidad ?? SeveridadAviso.Informacion,
             TooltipHabilidad = tooltipHabilidad,
             MochilaHover = _mochilaHover,
             TooltipObjeto = tooltipObjeto,
@@ -501,11 +501,8 @@ public partial class Principal
         {
             return;
         }
-        _zonasMuneco.Add((maqueta.RanurasEquipo[1], RanuraEquipo.Cabeza));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[2], RanuraEquipo.Amuleto));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[5], RanuraEquipo.MochilaArco));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[6], RanuraEquipo.BrazoEscudo));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[3], RanuraEquipo.ManoDerecha));
-        _zonasMuneco.Add((maqueta.RanurasEquipo[4], RanuraEquipo.ManoIzquierda));
+        _zonasMuneco.Add((maqueta.RanurasEquipo[1], RanuraEquipo.Casco));
+        _zonasMuneco.Add((maqueta.RanurasEquipo[3], RanuraEquipo.Arma));
+        _zonasMuneco.Add((maqueta.RanurasEquipo[4], RanuraEquipo.Escudo));
     }
 }
