@@ -77,6 +77,11 @@ public sealed class ServidorJuego : IDisposable
             conexion.Cerrar(1002, Reglas.ClavesTraduccion.Red.Protocolo);
         }
         catch (WebSocketException) { }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine($"servidor suplente: {ex}");
+            conexion.Cerrar((int)WebSocketCloseStatus.InternalServerError, Reglas.ClavesTraduccion.Red.OrdenNoCompletada);
+        }
         finally
         {
             lock (_almacen) { conexion.Salir(); _conexiones.Remove(conexion); }
