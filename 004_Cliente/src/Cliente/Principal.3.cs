@@ -100,7 +100,7 @@ public partial class Principal : Control
                         ResolucionAtajoNumerico resolución = AtajosNumericos.Resolver(
                             período, _conexion.EnMundo, _conexion.BolsaAbierta);
 
-                        if (resolución.Accion == AccionAtajoNumerico.UsarHabilidad)
+                        if (resolución.Accion == AccionAtajoNumerico.Habilidad)
                             _conexion.UsarHabilidad(resolución.Indice);
                         else if (resolución.Accion == AccionAtajoNumerico.Equipar) EquiparPorNumero(resolución.Indice);
                         else return DecisionEntrada.Soltar;
