@@ -103,7 +103,7 @@ public partial class PanelContenedores : Control, IPanelHud
     {
         _solicitadas.Add(contenedorId);
         if (contenedorId == 0) _conexion.PedirContenedor(contenedorId);
-        else _conexion.Interactuar(new PeticionInteraccion(AccionInteraccion.AbrirContenedor,
+        else _conexion.Interactuar(new PeticionInteraccion(AccionInteraccion.Abrir,
             ObjetivoInteraccion.ParaObjetoInventario(contenedorId), ObjetivoInteraccion.Ninguno, 1, 0, null));
         if (_conexion.Contenedores.ContainsKey(contenedorId)) Actualizar();
     }
@@ -330,7 +330,7 @@ public partial class PanelContenedores : Control, IPanelHud
         ClaseObjeto.Moneda => "contenedor.categoria.moneda",
         ClaseObjeto.Consumible => "contenedor.categoria.consumible",
         ClaseObjeto.Arma => "contenedor.categoria.arma",
-        ClaseObjeto.Cabeza or ClaseObjeto.Casco or ClaseObjeto.Capa or ClaseObjeto.Cuerpo or ClaseObjeto.Mano => "contenedor.categoria.armadura",
+        ClaseObjeto.Armadura or ClaseObjeto.Casco or ClaseObjeto.Pantalones or ClaseObjeto.Botas or ClaseObjeto.Escudo => "contenedor.categoria.armadura",
         ClaseObjeto.Llave => "contenedor.categoria.llave",
         _ => "contenedor.categoria.material",
     };
