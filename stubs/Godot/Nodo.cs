@@ -60,7 +60,11 @@ public partial class Node : GodotObject
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
     public virtual string[] _GetConfigurationWarnings() => [];
 
-    public SceneTree GetTree() => _arbol ?? throw new InvalidOperationException("El nodo no está en el árbol.");
+    public SceneTree GetTree()
+    {
+        if (_arbol == null) GD.PushError($"GetTree: el nodo '{Name}' no está en el árbol.");
+        return _arbol!;
+    }
     public bool IsInsideTree() => _arbol != null;
     public bool IsNodeReady() => _listo;
     public Node GetParent() => _padre!;
