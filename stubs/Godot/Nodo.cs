@@ -454,8 +454,9 @@ public partial class SceneTree : GodotObject
         VaciarDiferidas();
     }
 
-    /// <summary>Volcado de la pantalla como texto: controles visibles y textos dibujados con DrawString.</summary>
-    public string Volcar() => Volcado.Generar(Root);
+    /// <summary>Volcado de la pantalla como texto: controles visibles y textos dibujados con DrawString
+    /// (con <paramref name="conRectangulos"/>, también el rectángulo global de cada control, útil para los clics).</summary>
+    public string Volcar(bool conRectangulos = false) { Control.ColocarArbol(Root); return Volcado.Generar(Root, conRectangulos); }
 }
 
 public partial class SceneTreeTimer : RefCounted

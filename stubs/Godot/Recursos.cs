@@ -595,7 +595,13 @@ public partial class Theme : Resource
         "font_outline_color" => Colors.Black,
         _ => Colors.White,
     };
-    internal static StyleBox EstiloPorDefecto(string nombre) => nombre switch
+    private static readonly Dictionary<string, StyleBox> EstilosPorDefecto = new();
+    internal static StyleBox EstiloPorDefecto(string nombre)
+    {
+        lock (EstilosPorDefecto)
+            return EstilosPorDefecto.TryGetValue(nombre, out var e) ? e : EstilosPorDefecto[nombre] = CrearEstiloPorDefecto(nombre);
+    }
+    private static StyleBox CrearEstiloPorDefecto(string nombre) => nombre switch
     {
         "normal" or "pressed" or "hover" or "disabled" or "focus" or "read_only" => new StyleBoxEmpty { ContentMarginLeft = 4, ContentMarginRight = 4, ContentMarginTop = 4, ContentMarginBottom = 4 },
         _ => new StyleBoxEmpty(),

@@ -7,7 +7,7 @@ namespace Godot;
 internal static class Volcado
 {
     /// <summary>Cada control visible en orden de árbol (tipo, nombre y texto) y los textos que dibujó con DrawString.</summary>
-    public static string Generar(Window raiz)
+    public static string Generar(Window raiz, bool conRectangulos)
     {
         var sb = new StringBuilder();
         void Visitar(Node n, int nivel)
@@ -19,6 +19,7 @@ internal static class Volcado
             if (escribe || (n is CanvasItem c2 && c2.TextosDibujados.Count > 0))
             {
                 sb.Append(new string(' ', nivel * 2)).Append(Tipo(n)).Append(' ').Append(n.Name);
+                if (conRectangulos && n is Control cr) { var r = cr.GetGlobalRect(); sb.Append(FormattableString.Invariant($" @({r.Position.X:0},{r.Position.Y:0} {r.Size.X:0}x{r.Size.Y:0})")); }
                 var texto = n switch
                 {
                     OptionButton ob => ob.Selected >= 0 ? Mostrar(ob.GetItemText(ob.Selected)) : "",
