@@ -215,12 +215,10 @@ public partial class Control : CanvasItem
 
     // ---- Tamaño mínimo ----
     public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
-    private static readonly Dictionary<Type, bool> MinimoSobrescrito = new();
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, bool> MinimoSobrescrito = new();
     public Vector2 GetMinimumSize()
     {
-        var t = GetType();
-        if (!MinimoSobrescrito.TryGetValue(t, out var propio))
-            MinimoSobrescrito[t] = propio = t.GetMethod(nameof(_GetMinimumSize))!.DeclaringType != typeof(Control);
+        bool propio = MinimoSobrescrito.GetOrAdd(GetType(), t => t.GetMethod(nameof(_GetMinimumSize))!.DeclaringType != typeof(Control));
         return propio ? _GetMinimumSize() : MinimoNativo();
     }
     /// <summary>Tamaño mínimo propio de cada clase de control (aproximado a partir de la fuente y los estilos).</summary>
@@ -233,8 +231,8 @@ public partial class Control : CanvasItem
         return m;
     }
     // Durante una pasada de colocación el tamaño mínimo de cada control se calcula una sola vez.
-    private static bool Colocando;
-    private static int Pase;
+    [ThreadStatic] private static bool Colocando;
+    [ThreadStatic] private static int Pase;
     private int _paseMinimo = -1;
     private Vector2 _minimoGuardado;
     public void UpdateMinimumSize()
@@ -316,6 +314,11 @@ public partial class Control : CanvasItem
     }
     internal override void AlCambiarVisibilidad()
     {
+        if (Visible && IsInsideTree())
+        {
+            if (Colocando) Colocar(this);
+            else { Pase++; Colocando = true; try { Colocar(this); } finally { Colocando = false; } }
+        }
         if (!Visible) { var vista = VistaRaiz(); if (vista?.Foco != null && (vista.Foco == this || IsAncestorOf(vista.Foco))) vista.CambiarFoco(null); }
     }
 
@@ -327,8 +330,11 @@ public partial class Control : CanvasItem
         try { foreach (var n in raiz.HijosTodos.ToList()) Colocar(n); }
         finally { Colocando = false; }
     }
+    /// <summary>Los subárboles ocultos no se colocan (como los contenedores ocultos del motor, que no ordenan);
+    /// se colocan al volverse visibles.</summary>
     private static void Colocar(Node n)
     {
+        if (n is CanvasItem { Visible: false } || n is Window { Visible: false }) return;
         if (n is Control c)
         {
             if (n.GetParent() is not Container) c.Recalcular();
@@ -352,9 +358,25 @@ public partial class Control : CanvasItem
     public bool HasThemeConstantOverride(StringName name) => _sobreescrituras.ContainsKey("k:" + name);
     public bool HasThemeStyleboxOverride(StringName name) => _sobreescrituras.ContainsKey("b:" + name);
 
+    // Durante una pasada de colocación cada búsqueda de tema de un control se resuelve una sola vez.
+    private int _paseTema = -1;
+    private Dictionary<string, object?>? _temaGuardado;
+
     private T? BuscarTema<T>(string clave, StringName? themeType, Func<Theme, string, string, T?> deTema) where T : class
     {
         if (_sobreescrituras.TryGetValue(clave, out var v)) return (T)v;
+        if (!Colocando) return BuscarTemaHeredado(clave, themeType, deTema);
+        if (_paseTema != Pase) { _paseTema = Pase; _temaGuardado?.Clear(); }
+        _temaGuardado ??= new();
+        var k = themeType is null || themeType.IsEmpty ? clave : clave + "|" + themeType;
+        if (_temaGuardado.TryGetValue(k, out var g)) return (T?)g;
+        var r = BuscarTemaHeredado(clave, themeType, deTema);
+        _temaGuardado[k] = r;
+        return r;
+    }
+
+    private T? BuscarTemaHeredado<T>(string clave, StringName? themeType, Func<Theme, string, string, T?> deTema) where T : class
+    {
         var nombre = clave[2..];
         var tipos = TiposTema(themeType);
         for (Node? n = this; n != null; n = n.GetParent())
@@ -365,14 +387,23 @@ public partial class Control : CanvasItem
         foreach (var t in tipos) { var r = deTema(ThemeDB.GetProjectTheme(), nombre, t); if (r != null) return r; }
         return null;
     }
+    private static readonly Dictionary<Type, string[]> TiposPorClase = new();
     private List<string> TiposTema(StringName? themeType)
     {
         var tipos = new List<string>();
         if (themeType != null && !themeType.IsEmpty) tipos.Add(themeType);
         if (!ThemeTypeVariation.IsEmpty) tipos.Add(ThemeTypeVariation);
-        for (var t = GetType(); t != null && t != typeof(CanvasItem); t = t.BaseType)
-            if (t.Namespace == "Godot") tipos.Add(t.Name);
-        tipos.Add("");
+        string[]? clases;
+        lock (TiposPorClase)
+            if (!TiposPorClase.TryGetValue(GetType(), out clases))
+            {
+                var l = new List<string>();
+                for (var t = GetType(); t != null && t != typeof(CanvasItem); t = t.BaseType)
+                    if (t.Namespace == "Godot") l.Add(t.Name);
+                l.Add("");
+                TiposPorClase[GetType()] = clases = l.ToArray();
+            }
+        tipos.AddRange(clases);
         return tipos;
     }
 
@@ -434,12 +465,10 @@ public partial class Control : CanvasItem
     public virtual bool _HasPoint(Vector2 point) => new Rect2(Vector2.Zero, _tamano).HasPoint(point);
     public virtual string _GetTooltip(Vector2 atPosition) => TooltipText;
     public void AcceptEvent() => VistaRaiz()?.SetInputAsHandled();
-    private static readonly Dictionary<Type, bool> PuntoSobrescrito = new();
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, bool> PuntoSobrescrito = new();
     private bool TienePunto(Vector2 local)
     {
-        var t = GetType();
-        if (!PuntoSobrescrito.TryGetValue(t, out var propio))
-            PuntoSobrescrito[t] = propio = t.GetMethod(nameof(_HasPoint))!.DeclaringType != typeof(Control);
+        bool propio = PuntoSobrescrito.GetOrAdd(GetType(), t => t.GetMethod(nameof(_HasPoint))!.DeclaringType != typeof(Control));
         return propio ? _HasPoint(local) : new Rect2(Vector2.Zero, _tamano).HasPoint(local);
     }
 
@@ -448,11 +477,11 @@ public partial class Control : CanvasItem
     {
         var vista = VistaRaiz();
         if (vista == null) return;
-        GuiInput?.Invoke(ev);
+        Motor.Proteger(() => GuiInput?.Invoke(ev));
         if (vista.IsInputHandled() || !IsInsideTree()) return;
-        _GuiInput(ev);
+        Motor.Proteger(() => _GuiInput(ev));
         if (vista.IsInputHandled() || !IsInsideTree()) return;
-        EntradaPropia(ev);
+        Motor.Proteger(() => EntradaPropia(ev));
     }
     /// <summary>Comportamiento propio de cada control ante la entrada (botones, campos de texto, listas…).</summary>
     internal virtual void EntradaPropia(InputEvent ev) { }

@@ -210,8 +210,8 @@ public partial class Node : GodotObject
         _arbol = arbol;
         _Notification((int)NotificationEnterTree);
         AlEntrarArbol();
-        _EnterTree();
-        TreeEntered?.Invoke();
+        Motor.Proteger(_EnterTree);
+        Motor.Proteger(() => TreeEntered?.Invoke());
         arbol.AvisarNodoAnadido(this);
         foreach (var h in _hijos.ToList()) if (h._padre == this) h.EntrarArbol(arbol);
     }
@@ -224,17 +224,17 @@ public partial class Node : GodotObject
         if (!_listo)
         {
             _listo = true;
-            _Ready();
+            Motor.Proteger(_Ready);
         }
-        Ready?.Invoke();
+        Motor.Proteger(() => Ready?.Invoke());
         ReanudarEsperas(SignalName.Ready, []);
     }
 
     internal void SalirArbol()
     {
         for (int i = _hijos.Count - 1; i >= 0; i--) if (i < _hijos.Count) _hijos[i].SalirArbol();
-        _ExitTree();
-        TreeExiting?.Invoke();
+        Motor.Proteger(_ExitTree);
+        Motor.Proteger(() => TreeExiting?.Invoke());
         _Notification((int)NotificationExitTree);
         AlSalirArbol();
         var arbol = _arbol;
@@ -270,12 +270,19 @@ public partial class Node : GodotObject
     }
 
     /// <summary>Todos los nodos del subárbol en orden de árbol (preorden).</summary>
-    internal IEnumerable<Node> Recorrer(bool incluirInternos = true)
+    internal List<Node> Recorrer(bool incluirInternos = true)
     {
-        yield return this;
-        foreach (var h in _hijos.ToList())
-            if (incluirInternos || !_internos.Contains(h))
-                foreach (var n in h.Recorrer(incluirInternos)) yield return n;
+        var lista = new List<Node>();
+        var pila = new Stack<Node>();
+        pila.Push(this);
+        while (pila.Count > 0)
+        {
+            var n = pila.Pop();
+            lista.Add(n);
+            for (int i = n._hijos.Count - 1; i >= 0; i--)
+                if (incluirInternos || !n._internos.Contains(n._hijos[i])) pila.Push(n._hijos[i]);
+        }
+        return lista;
     }
 
     internal void PropagarNotificacion(int what)
@@ -375,11 +382,7 @@ public partial class SceneTree : GodotObject
         while (Diferidas.Count > 0 && guarda-- > 0) Ejecutar(Diferidas.Dequeue());
     }
 
-    private static void Ejecutar(Action a)
-    {
-        try { a(); }
-        catch (Exception e) { GD.PushError(e.ToString()); }
-    }
+    private static void Ejecutar(Action a) => Motor.Proteger(a);
 
     /// <summary>Un cuadro del motor: continuaciones pendientes, física, señal process_frame, _Process, tweens,
     /// llamadas diferidas, liberaciones de QueueFree, colocación de controles, dibujo y frame_post_draw.</summary>
@@ -428,13 +431,13 @@ public partial class SceneTree : GodotObject
         VaciarDiferidas();
     }
 
-    private static void EjecutarNodo(Action a)
-    {
-        try { a(); }
-        catch (Exception e) { GD.PushError(e.ToString()); }
-    }
+    private static void EjecutarNodo(Action a) => Motor.Proteger(a);
 
-    private List<Node> Ordenados() => Root.Recorrer().OrderBy(n => n.ProcessPriority).ToList();
+    private List<Node> Ordenados()
+    {
+        var lista = Root.Recorrer();
+        return lista.Any(n => n.ProcessPriority != 0) ? lista.OrderBy(n => n.ProcessPriority).ToList() : lista;
+    }
 
     private static void LiberarCola()
     {
@@ -524,18 +527,18 @@ public partial class Viewport : Node
         if (@event is InputEventMouse m) _raton = m.Position;
         if (@event is InputEventKey k) Input.AnotarTecla(k);
         if (@event is InputEventMouseButton mbt) Input.AnotarBoton(mbt);
-        var nodos = Recorrer(false).ToList();
+        var nodos = Recorrer(false);
         for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
-            if (nodos[i].IsInsideTree()) nodos[i]._Input(@event);
+            if (nodos[i].IsInsideTree()) { var n = nodos[i]; Motor.Proteger(() => n._Input(@event)); }
         if (!_manejado) EntradaGui(@event);
         if (!_manejado && @event is InputEventKey)
             for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
-                if (nodos[i].IsInsideTree()) nodos[i]._ShortcutInput(@event);
+                if (nodos[i].IsInsideTree()) { var n = nodos[i]; Motor.Proteger(() => n._ShortcutInput(@event)); }
         for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
-            if (nodos[i].IsInsideTree()) nodos[i]._UnhandledInput(@event);
+            if (nodos[i].IsInsideTree()) { var n = nodos[i]; Motor.Proteger(() => n._UnhandledInput(@event)); }
         if (!_manejado && @event is InputEventKey)
             for (int i = nodos.Count - 1; i >= 0 && !_manejado; i--)
-                if (nodos[i].IsInsideTree()) nodos[i]._UnhandledKeyInput(@event);
+                if (nodos[i].IsInsideTree()) { var n = nodos[i]; Motor.Proteger(() => n._UnhandledKeyInput(@event)); }
     }
 
     /// <summary>Un clic fuera de una ventana emergente (Popup) la cierra, como en el motor.</summary>
@@ -954,4 +957,14 @@ public partial class Tween : RefCounted
     }
 
     private static string Pascal(string snake) => string.Concat(snake.Split('_').Select(s => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..]));
+}
+
+/// <summary>Como la capa de C# del motor: una excepción en una llamada del motor al script se anota y el motor sigue.</summary>
+internal static class Motor
+{
+    internal static void Proteger(Action accion)
+    {
+        try { accion(); }
+        catch (Exception e) { GD.PushError(e.ToString()); }
+    }
 }

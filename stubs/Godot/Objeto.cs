@@ -72,25 +72,28 @@ public partial class GodotObject : IDisposable
     }
     public Error EmitSignal(StringName signal, ReadOnlySpan<Variant> args) => EmitSignal(signal, args.ToArray());
 
-    private static readonly Dictionary<(Type, string), System.Reflection.FieldInfo?> EventosPropios = new();
+    private static readonly ConcurrentDictionary<(Type, string), System.Reflection.FieldInfo?> EventosPropios = new();
 
     /// <summary>Señales del motor emitidas a mano: invoca el evento C# de la clase de Godot con ese nombre (p. ej. "pressed").</summary>
     private void EmitirPropia(StringName signal, Variant[] args)
     {
         var clave = (GetType(), signal.ToString());
-        if (!EventosPropios.TryGetValue(clave, out var campo))
-        {
-            string pascal = string.Concat(clave.Item2.Split('_').Select(p => p.Length == 0 ? p : char.ToUpperInvariant(p[0]) + p[1..]));
-            for (var t = GetType(); t != null && campo == null; t = t.BaseType)
-                if (t.Namespace == "Godot" && t.GetEvent(pascal, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly) != null)
-                    campo = t.GetField(pascal, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
-            EventosPropios[clave] = campo;
-        }
+        var campo = EventosPropios.GetOrAdd(clave, BuscarEventoPropio);
         if (campo?.GetValue(this) is Delegate d)
         {
             var ps = d.Method.GetParameters();
             d.DynamicInvoke(ps.Select((p, i) => i < args.Length ? args[i].ConvertirA(p.ParameterType) : null).ToArray());
         }
+    }
+
+    private static System.Reflection.FieldInfo? BuscarEventoPropio((Type, string) clave)
+    {
+        System.Reflection.FieldInfo? campo = null;
+        string pascal = string.Concat(clave.Item2.Split('_').Select(p => p.Length == 0 ? p : char.ToUpperInvariant(p[0]) + p[1..]));
+        for (var t = clave.Item1; t != null && campo == null; t = t.BaseType)
+            if (t.Namespace == "Godot" && t.GetEvent(pascal, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly) != null)
+                campo = t.GetField(pascal, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
+        return campo;
     }
 
     /// <summary>Gancho del código generado de las señales del proyecto: invoca el evento C# de la señal.</summary>
@@ -263,6 +266,6 @@ internal sealed class ContextoJuego : SynchronizationContext
     public void Ejecutar()
     {
         int n = _cola.Count;
-        while (n-- > 0 && _cola.TryDequeue(out var item)) item.Item1(item.Item2);
+        while (n-- > 0 && _cola.TryDequeue(out var item)) { var (d, estado) = item; Motor.Proteger(() => d(estado)); }
     }
 }

@@ -67,7 +67,7 @@ public partial class SceneTree
             (Volcado.Coincide((b as Button)?.Text, texto) || Volcado.Coincide((b as LinkButton)?.Text, texto) || Volcado.Coincide(b.TooltipText, texto) || b.Name == texto));
         if (boton == null) return false;
         if (boton.FocusMode != Control.FocusModeEnum.None) boton.GrabFocus();
-        boton.Accionar();
+        Motor.Proteger(boton.Accionar);
         VaciarDiferidas();
         return true;
     }
@@ -80,7 +80,7 @@ public partial class SceneTree
         linea.GrabFocus();
         linea.Text = "";
         linea.CaretColumn = 0;
-        linea.InsertTextAtCaret(texto);
+        Motor.Proteger(() => linea.InsertTextAtCaret(texto));
         VaciarDiferidas();
         return true;
     }
