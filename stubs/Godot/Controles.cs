@@ -823,9 +823,8 @@ public partial class Range : Control
 public partial class ProgressBar : Range
 {
     public bool ShowPercentage { get; set; } = true;
-    public FillModeEnum FillMode { get; set; }
+    public int FillMode { get; set; }
     public bool Indeterminate { get; set; }
-    public enum FillModeEnum { BeginToEnd = 0, EndToBegin = 1, TopToBottom = 2, BottomToTop = 3 }
     public ProgressBar() { MouseFilter = MouseFilterEnum.Stop; }
     internal override Vector2 MinimoNativo() =>
         MargenesEstilo("background").Max(new Vector2(0, ShowPercentage ? GetThemeFont("font").GetHeight(TamanoFuente) : 0));

@@ -13,7 +13,6 @@ public partial class InputEvent : Resource
     public bool IsActionReleased(StringName action, bool exactMatch = false) => false;
     public bool IsActionType() => false;
     public virtual string AsText() => GetType().Name;
-    public InputEvent Duplicate() => (InputEvent)MemberwiseClone();
 }
 
 public partial class InputEventFromWindow : InputEvent

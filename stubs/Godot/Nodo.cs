@@ -767,7 +767,7 @@ public partial class CanvasItem : Node
     public bool ShowBehindParent { get; set; }
     public bool TopLevel { get; set; }
     public bool YSortEnabled { get; set; }
-    public uint LightMask { get; set; } = 1;
+    public int LightMask { get; set; } = 1;
     public Material? Material { get; set; }
     public bool UseParentMaterial { get; set; }
     public TextureFilterEnum TextureFilter { get; set; }

@@ -9,9 +9,6 @@ namespace Godot;
 [AttributeUsage(AttributeTargets.Delegate)]
 public sealed class SignalAttribute : Attribute { }
 
-[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
-public sealed class ExportAttribute : Attribute { }
-
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class GlobalClassAttribute : Attribute { }
 
@@ -238,6 +235,7 @@ public interface IAwaitable<out TResult>
 /// <summary>Espera de una señal: se completa cuando el objeto la emite; la continuación corre en el hilo del juego.</summary>
 public class SignalAwaiter : IAwaiter<Variant[]>, IAwaitable<Variant[]>
 {
+    internal SignalAwaiter() { }
     private Action? _continuacion;
     private Variant[] _resultado = [];
     public bool IsCompleted { get; private set; }

@@ -671,7 +671,7 @@ public partial class TileMapLayer : Node2D
     public bool CollisionEnabled { get; set; } = true;
     public bool NavigationEnabled { get; set; } = true;
     public bool Enabled { get; set; } = true;
-    public bool YSortOrigin { get; set; }
+    public int YSortOrigin { get; set; }
     public void SetCell(Vector2I coords, int sourceId = -1, Vector2I? atlasCoords = null, int alternativeTile = 0)
     {
         var atlas = atlasCoords ?? new Vector2I(-1, -1);

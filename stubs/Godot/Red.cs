@@ -37,7 +37,7 @@ public partial class WebSocketPeer : RefCounted
     public int MaxQueuedPackets { get; set; } = 4096;
     public string[] SupportedProtocols { get; set; } = [];
     public string[] HandshakeHeaders { get; set; } = [];
-    public float HeartbeatInterval { get; set; }
+    public double HeartbeatInterval { get; set; }
 
     public Error ConnectToUrl(string url, TlsOptions? tlsClientOptions = null)
     {

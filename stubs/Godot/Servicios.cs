@@ -149,7 +149,6 @@ public static partial class DisplayServer
     public static void WindowSetSize(Vector2I size, int windowId = 0) { if (SceneTree.Actual != null) SceneTree.Actual.Root.Size = size; }
     public static void WindowSetTitle(string title, int windowId = 0) { if (SceneTree.Actual != null) SceneTree.Actual.Root.Title = title; }
     public static bool IsTouchscreenAvailable() => false;
-    public static void VirtualKeyboardShow(string existingText, Rect2? position = null) { }
     public static void VirtualKeyboardHide() { }
     public static int VirtualKeyboardGetHeight() => 0;
     public static void ClipboardSet(string clipboard) => _portapapeles = clipboard;

@@ -173,8 +173,8 @@ public partial struct Variant : IDisposable, IEquatable<Variant>
     public static explicit operator Collections.Dictionary(Variant from) => from.AsGodotDictionary();
     public static explicit operator Collections.Array(Variant from) => from.AsGodotArray();
 
-    public bool Equals(Variant other) => _tipo == other._tipo && Equals(_obj, other._obj);
-    public override bool Equals(object? obj) => obj is Variant v && Equals(v);
+    bool IEquatable<Variant>.Equals(Variant other) => _tipo == other._tipo && Equals(_obj, other._obj);
+    public override bool Equals(object? obj) => obj is Variant v && ((IEquatable<Variant>)this).Equals(v);
     public override int GetHashCode() => _obj?.GetHashCode() ?? 0;
     public override string ToString() => AsString();
 }
