@@ -427,7 +427,9 @@ public partial class Control : CanvasItem
     public bool HasThemeConstant(StringName name, StringName? themeType = null) => BuscarTema<object>("k:" + name, themeType, (t, n, ty) => t.TieneConstante(n, ty) ? t.GetConstant(n, ty) : null) != null;
 
     internal int TamanoFuente => GetThemeFontSize("font_size");
-    internal Vector2 Texto(string? texto) => GetThemeFont("font").GetMultilineStringSize(texto ?? "", fontSize: TamanoFuente);
+    /// <summary>Medida del texto tal como se muestra (los controles traducen su texto automáticamente).</summary>
+    internal Vector2 Texto(string? texto) =>
+        GetThemeFont("font").GetMultilineStringSize(string.IsNullOrEmpty(texto) ? "" : TranslationServer.Translate(texto), fontSize: TamanoFuente);
     internal Vector2 MargenesEstilo(string nombre) => GetThemeStylebox(nombre).GetMinimumSize();
 
     // ---- Foco ----
