@@ -625,7 +625,13 @@ public partial class Window : Viewport
     public Vector2I MinSize { get; set; }
     public Vector2I MaxSize { get; set; }
     public Vector2I ContentScaleSize { get; set; }
-    public float ContentScaleFactor { get; set; } = 1f;
+    /// <summary>Escala del contenido: el área visible de la ventana es su tamaño dividido por ella.</summary>
+    public float ContentScaleFactor
+    {
+        get => _escala;
+        set { if (_escala == value) return; _escala = value; AvisarTamano(); }
+    }
+    private float _escala = 1f;
     public ModeEnum Mode { get; set; }
     public bool Exclusive { get; set; }
     public bool Transient { get; set; }
@@ -655,7 +661,7 @@ public partial class Window : Viewport
     public void GrabFocus() { }
     public bool IsEmbedded() => !EsRaiz;
 
-    internal override Vector2 TamanoVisible => _tamano;
+    internal override Vector2 TamanoVisible => _escala > 0 ? (Vector2)_tamano / _escala : _tamano;
 
     public void Popup(Rect2I? rect = null)
     {
