@@ -350,13 +350,25 @@ public partial class SceneTree : GodotObject
     public SceneTree(Vector2I tamanoVentana)
     {
         Actual = this;
-        SynchronizationContext.SetSynchronizationContext(_contexto);
         Root = new Window { Name = "root" };
         Root.EsRaiz = true;
         Root.Size = tamanoVentana;
-        Root.EntrarArbol(this);
-        Root.PrepararListo();
+        EnMotor(() => { Root.EntrarArbol(this); Root.PrepararListo(); });
     }
+
+    /// <summary>Corre código del motor en el hilo del juego: con el contexto de sincronización del juego puesto
+    /// (los `await` del cliente vuelven a él y se reanudan al comienzo de un cuadro) y restaura el anterior al acabar.</summary>
+    internal void EnMotor(Action accion)
+    {
+        var previo = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(_contexto);
+        Actual = this;
+        try { accion(); }
+        finally { SynchronizationContext.SetSynchronizationContext(previo); }
+    }
+
+    /// <summary>Añade el nodo de inicio a <see cref="Root"/>, como hace el motor con la escena principal.</summary>
+    public void Iniciar(Node inicio) => EnMotor(() => Root.AddChild(inicio));
 
     public void Quit(int exitCode = 0) { CodigoSalida ??= exitCode; }
 
@@ -386,10 +398,10 @@ public partial class SceneTree : GodotObject
 
     /// <summary>Un cuadro del motor: continuaciones pendientes, física, señal process_frame, _Process, tweens,
     /// llamadas diferidas, liberaciones de QueueFree, colocación de controles, dibujo y frame_post_draw.</summary>
-    public void Fotograma(double delta = 1.0 / 60.0)
+    public void Fotograma(double delta = 1.0 / 60.0) => EnMotor(() => UnCuadro(delta));
+
+    private void UnCuadro(double delta)
     {
-        if (SynchronizationContext.Current != _contexto) SynchronizationContext.SetSynchronizationContext(_contexto);
-        Actual = this;
         Cuadros++;
         Engine.CuadrosProceso = Cuadros;
         _contexto.Ejecutar();
@@ -421,15 +433,14 @@ public partial class SceneTree : GodotObject
     }
 
     /// <summary>Cierre del motor al salir: los nodos salen del árbol (_ExitTree) y se liberan.</summary>
-    public void Finalizar()
+    public void Finalizar() => EnMotor(() =>
     {
-        Actual = this;
         VaciarDiferidas();
         LiberarCola();
         foreach (var n in Root.GetChildren(true).Reverse()) Root.RemoveChild(n);
         _contexto.Ejecutar();
         VaciarDiferidas();
-    }
+    });
 
     private static void EjecutarNodo(Action a) => Motor.Proteger(a);
 
@@ -450,16 +461,21 @@ public partial class SceneTree : GodotObject
     }
 
     /// <summary>Pasa un evento de entrada por la ventana raíz (_Input, _GuiInput del control, _UnhandledInput).</summary>
-    public void InyectarEntrada(InputEvent evento)
+    public void InyectarEntrada(InputEvent evento) => EnMotor(() =>
     {
         Control.ColocarArbol(Root);
         Root.PushInput(evento);
         VaciarDiferidas();
-    }
+    });
 
     /// <summary>Volcado de la pantalla como texto: controles visibles y textos dibujados con DrawString
     /// (con <paramref name="conRectangulos"/>, también el rectángulo global de cada control, útil para los clics).</summary>
-    public string Volcar(bool conRectangulos = false) { Control.ColocarArbol(Root); return Volcado.Generar(Root, conRectangulos); }
+    public string Volcar(bool conRectangulos = false)
+    {
+        string texto = "";
+        EnMotor(() => { Control.ColocarArbol(Root); texto = Volcado.Generar(Root, conRectangulos); });
+        return texto;
+    }
 }
 
 public partial class SceneTreeTimer : RefCounted

@@ -62,6 +62,13 @@ public partial class SceneTree
     /// <summary>Pulsa (como un clic) el botón visible y activo cuyo texto, ayuda o nombre es <paramref name="texto"/>.</summary>
     public bool Pulsar(string texto)
     {
+        bool hecho = false;
+        EnMotor(() => hecho = PulsarEnMotor(texto));
+        return hecho;
+    }
+
+    private bool PulsarEnMotor(string texto)
+    {
         Control.ColocarArbol(Root);
         var boton = Visibles<BaseButton>().LastOrDefault(b => !b.Disabled &&
             (Volcado.Coincide((b as Button)?.Text, texto) || Volcado.Coincide((b as LinkButton)?.Text, texto) || Volcado.Coincide(b.TooltipText, texto) || b.Name == texto));
@@ -74,6 +81,13 @@ public partial class SceneTree
 
     /// <summary>Escribe en el LineEdit visible cuyo texto de ayuda o nombre es <paramref name="campo"/>, como al teclear.</summary>
     public bool Escribir(string campo, string texto)
+    {
+        bool hecho = false;
+        EnMotor(() => hecho = EscribirEnMotor(campo, texto));
+        return hecho;
+    }
+
+    private bool EscribirEnMotor(string campo, string texto)
     {
         var linea = Visibles<LineEdit>().FirstOrDefault(l => Volcado.Coincide(l.PlaceholderText, campo) || l.Name == campo);
         if (linea == null || !linea.Editable) return false;
