@@ -17,8 +17,8 @@ public sealed class ToolAttribute : Attribute { }
 
 public partial class GodotObject : IDisposable
 {
-    private static ulong _siguienteId = 1;
-    private readonly ulong _id = _siguienteId++;
+    private static long _siguienteId;
+    private readonly ulong _id = (ulong)Interlocked.Increment(ref _siguienteId);
     private Dictionary<StringName, Variant>? _meta;
     private Dictionary<StringName, List<SignalAwaiter>>? _esperas;
     internal bool Liberado;

@@ -105,7 +105,7 @@ public static partial class Time
 
 public static partial class Engine
 {
-    internal static ulong CuadrosProceso;
+    [ThreadStatic] internal static ulong CuadrosProceso;
     public static ulong GetProcessFrames() => CuadrosProceso;
     public static ulong GetPhysicsFrames() => CuadrosProceso;
     public static ulong GetFramesDrawn() => CuadrosProceso;
@@ -119,8 +119,11 @@ public static partial class Engine
 
 public static partial class Input
 {
-    private static readonly HashSet<Key> Teclas = new();
-    private static readonly HashSet<MouseButton> Botones = new();
+    // Estado de teclas y botones por hilo de juego (cada árbol lleva el suyo).
+    [ThreadStatic] private static HashSet<Key>? _teclas;
+    [ThreadStatic] private static HashSet<MouseButton>? _botones;
+    private static HashSet<Key> Teclas => _teclas ??= new();
+    private static HashSet<MouseButton> Botones => _botones ??= new();
     internal static void AnotarTecla(InputEventKey k) { if (k.Pressed) Teclas.Add(k.Keycode); else Teclas.Remove(k.Keycode); }
     internal static void AnotarBoton(InputEventMouseButton b) { if (b.Pressed) Botones.Add(b.ButtonIndex); else Botones.Remove(b.ButtonIndex); }
     public static bool IsKeyPressed(Key keycode) => Teclas.Contains(keycode);
@@ -537,7 +540,7 @@ internal static class TextoVariant
 
 public static partial class ResourceLoader
 {
-    private static readonly Dictionary<string, Resource> Cache = new();
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Resource> Cache = new();
 
     public static bool Exists(string path, string typeHint = "") => File.Exists(ProjectSettings.GlobalizePath(path)) || Cache.ContainsKey(path);
     public static bool HasCached(string path) => Cache.ContainsKey(path);

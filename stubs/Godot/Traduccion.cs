@@ -34,10 +34,10 @@ public static partial class TranslationServer
     }
     private static void CultureInfoDesdeLocale(string locale) { }
 
-    public static void AddTranslation(Translation translation) { Cargar(); Traducciones.Add(translation); }
-    public static void RemoveTranslation(Translation translation) => Traducciones.Remove(translation);
-    public static void Clear() => Traducciones.Clear();
-    public static string[] GetLoadedLocales() { Cargar(); return Traducciones.Select(t => t.Locale).Distinct().ToArray(); }
+    public static void AddTranslation(Translation translation) { Cargar(); lock (Traducciones) Traducciones.Add(translation); }
+    public static void RemoveTranslation(Translation translation) { lock (Traducciones) Traducciones.Remove(translation); }
+    public static void Clear() { lock (Traducciones) Traducciones.Clear(); }
+    public static string[] GetLoadedLocales() { Cargar(); lock (Traducciones) return Traducciones.Select(t => t.Locale).Distinct().ToArray(); }
     public static string GetToolLocale() => GetLocale();
     public static string StandardizeLocale(string locale, bool addDefaults = false) => locale.Replace('-', '_');
 
@@ -45,20 +45,25 @@ public static partial class TranslationServer
     {
         Cargar();
         if (message is null) return "";
+        Translation[] lista;
+        lock (Traducciones) lista = Traducciones.ToArray();
         string clave = message;
         string locale = GetLocale();
         string idioma = locale.Split('_')[0];
-        foreach (var t in Traducciones) if (t.Locale == locale && t.Tiene(clave, out var m)) return m;
-        foreach (var t in Traducciones) if (t.Locale.Split('_')[0] == idioma && t.Tiene(clave, out var m)) return m;
+        foreach (var t in lista) if (t.Locale == locale && t.Tiene(clave, out var m)) return m;
+        foreach (var t in lista) if (t.Locale.Split('_')[0] == idioma && t.Tiene(clave, out var m)) return m;
         string reserva = ProjectSettings.Ajuste("internationalization/locale/fallback") ?? "en";
-        foreach (var t in Traducciones) if (t.Locale.Split('_')[0] == reserva.Split('_')[0] && t.Tiene(clave, out var m)) return m;
+        foreach (var t in lista) if (t.Locale.Split('_')[0] == reserva.Split('_')[0] && t.Tiene(clave, out var m)) return m;
         return clave;
     }
 
     private static void Cargar()
     {
-        if (_cargadas) return;
-        _cargadas = true;
+        lock (Traducciones)
+        {
+            if (_cargadas) return;
+            _cargadas = true;
+        }
         var lista = ProjectSettings.Ajuste("internationalization/locale/translations");
         var rutas = new List<string>();
         if (lista != null)
@@ -94,7 +99,7 @@ public static partial class TranslationServer
             if (fila.Count == 0 || fila[0].Length == 0) continue;
             foreach (var (c, t) in porIdioma) if (c < fila.Count && fila[c].Length > 0) t.AddMessage(fila[0], fila[c]);
         }
-        Traducciones.AddRange(porIdioma.Values);
+        lock (Traducciones) Traducciones.AddRange(porIdioma.Values);
     }
 
     private static List<List<string>> Csv(string texto)
@@ -137,7 +142,7 @@ public static partial class TranslationServer
         Cerrar();
         var idioma = Path.GetFileNameWithoutExtension(ruta);
         t.Locale = idioma.Contains('.') ? idioma[(idioma.LastIndexOf('.') + 1)..] : idioma;
-        Traducciones.Add(t);
+        lock (Traducciones) Traducciones.Add(t);
         static string Cita(string s) => s.Trim().Trim('"').Replace("\\n", "\n").Replace("\\\"", "\"");
     }
 }
