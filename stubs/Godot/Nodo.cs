@@ -208,7 +208,7 @@ public partial class Node : GodotObject
     internal void EntrarArbol(SceneTree arbol)
     {
         _arbol = arbol;
-        _Notification((int)NotificationEnterTree);
+        Motor.Proteger(() => _Notification((int)NotificationEnterTree));
         AlEntrarArbol();
         Motor.Proteger(_EnterTree);
         Motor.Proteger(() => TreeEntered?.Invoke());
@@ -219,13 +219,11 @@ public partial class Node : GodotObject
     internal void PrepararListo()
     {
         foreach (var h in _hijos.ToList()) if (h._padre == this && h._arbol != null) h.PrepararListo();
-        if (_arbol == null) return;
-        _Notification((int)NotificationReady);
-        if (!_listo)
-        {
-            _listo = true;
-            Motor.Proteger(_Ready);
-        }
+        if (_arbol == null || _listo) return;
+        // Como en el motor: la notificación, _Ready y la señal ready solo la primera vez que entra al árbol.
+        _listo = true;
+        Motor.Proteger(() => _Notification((int)NotificationReady));
+        Motor.Proteger(_Ready);
         Motor.Proteger(() => Ready?.Invoke());
         ReanudarEsperas(SignalName.Ready, []);
     }
@@ -235,7 +233,7 @@ public partial class Node : GodotObject
         for (int i = _hijos.Count - 1; i >= 0; i--) if (i < _hijos.Count) _hijos[i].SalirArbol();
         Motor.Proteger(_ExitTree);
         Motor.Proteger(() => TreeExiting?.Invoke());
-        _Notification((int)NotificationExitTree);
+        Motor.Proteger(() => _Notification((int)NotificationExitTree));
         AlSalirArbol();
         var arbol = _arbol;
         _arbol = null;
