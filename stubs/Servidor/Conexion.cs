@@ -349,6 +349,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 {
                     pieza.Posicion = peticion.PosicionDestino;
                     Enviar(MensajesContenedores.Confirmacion(new(peticion.ContenedorId, peticion.ContenedorId)));
+                    EnviarContenedor(yo, peticion.ContenedorId);
                 }
                 break;
             }
@@ -583,6 +584,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesInventario.Inventario(yo.Bolsa.Select(p => p.Linea).ToList()));
         Enviar(MensajesInventario.Equipo(yo.Bolsa.Where(p => p.Puesta is not null).Select(p => new PiezaEquipada(p.Puesta!.Value,
             p.Articulo.Id, p.Id, p.Efectivos, p.Durabilidad, p.Articulo.Durabilidad, p.Mejora, "")).ToList()));
+        EnviarContenedor(yo, 0);
     }
 
     private static string ClaveEquipo(MotivoEquipo motivo) => motivo switch
@@ -680,6 +682,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         }
         else (pieza.ContenedorId, pieza.Posicion) = (destino, -1);
         Enviar(MensajesContenedores.Confirmacion(new(origen, destino)));
+        foreach (var id in new[] { origen, destino }.Distinct()) EnviarContenedor(yo, id);
         return true;
     }
 
