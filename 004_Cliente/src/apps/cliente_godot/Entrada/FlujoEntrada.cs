@@ -62,6 +62,8 @@ internal partial class FlujoEntrada : Control
         _conexion = conexion;
         _tr = traducir;
         _preferencias = PreferenciasEntrada.Predeterminadas;
+        _recuerdo = new RecuerdoCredencialesEntrada(
+            new AlmacenCredencialesMemoria(), advertencia => GD.PushWarning(advertencia));
         CredencialesRecordadas? recordadas = vista == "acceso"
             ? new CredencialesRecordadas(
                 "recordada@ejemplo.test",
