@@ -71,10 +71,12 @@ public class AccesoTests
     }
 
     [Fact]
-    public void La_lista_de_personajes_responde_solo_a_una_peticion_de_lista_o_seleccion()
+    public void La_lista_de_personajes_responde_a_una_lista_o_una_creacion_y_el_mundo_a_la_seleccion()
     {
         var personajes = new NucleoPersonajesCliente();
         Assert.Throws<InvalidOperationException>(() => personajes.RecibirLista());
+        personajes.Pedir(Mensaje(TipoMensaje.CrearPersonaje), PeticionPersonajes.Creacion, new EmisorFalso());
+        Assert.Equal(PeticionPersonajes.Creacion, personajes.RecibirLista());
 
         personajes.Pedir(Mensaje(TipoMensaje.SeleccionarPersonaje), PeticionPersonajes.Seleccion, new EmisorFalso(), 8);
         Assert.Equal(8, personajes.SeleccionPendiente);

@@ -69,4 +69,22 @@ public class ServidorSuplentePruebas
         var confirmado = Assert.IsType<TramaCorreccionPosicion>(await Pedir(paso));
         Assert.Equal((1L, entrada.Propia.Posicion.X + 1, entrada.Propia.Posicion.Y), (confirmado.Secuencia, confirmado.X, confirmado.Y));
     }
+
+    [Fact(Timeout = 30_000)]
+    public async Task El_cierre_del_cliente_tras_la_bienvenida_completa_el_saludo_de_cierre()
+    {
+        var libre = new TcpListener(IPAddress.Loopback, 0);
+        libre.Start();
+        var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+        libre.Stop();
+        using var servidor = ServidorJuego.Iniciar(puerto);
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{puerto}/juego"), CancellationToken.None);
+        await socket.SendAsync(MensajesAcceso.Hola(null, 1).AArray(), WebSocketMessageType.Binary, true, CancellationToken.None);
+        await ReceptorMensajeWebSocket.RecibirAsync(socket);
+
+        using var plazo = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "esperando acceso", plazo.Token);
+        Assert.Equal(WebSocketState.Closed, socket.State);
+    }
 }

@@ -39,7 +39,7 @@ internal sealed class NucleoPersonajesCliente
     /// </summary>
     internal PeticionPersonajes RecibirLista()
     {
-        if (Pendiente is not (PeticionPersonajes.Lista or PeticionPersonajes.Seleccion))
+        if (Pendiente is not (PeticionPersonajes.Lista or PeticionPersonajes.Creacion))
             throw new InvalidOperationException(
                 $"una lista no responde a la peticion pendiente {Pendiente?.ToString() ?? "ninguna"}.");
 
