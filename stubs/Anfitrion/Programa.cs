@@ -94,8 +94,11 @@ public static class Programa
     }
 
     /// <summary>Nombre de tecla de Godot (Enter, Escape, Tab, A, Key1…; una cifra vale por Key1…Key9).</summary>
-    private static Key? Tecla(string nombre) =>
-        Enum.TryParse<Key>(nombre.Length == 1 && char.IsDigit(nombre[0]) ? "Key" + nombre : nombre, true, out var k) && !char.IsDigit(nombre[0]) || nombre.Length == 1 ? k : null;
+    private static Key? Tecla(string nombre)
+    {
+        if (nombre.Length == 1 && char.IsDigit(nombre[0])) nombre = "Key" + nombre;
+        return !char.IsDigit(nombre[0]) && Enum.TryParse<Key>(nombre, true, out var k) && Enum.IsDefined(k) ? k : null;
+    }
 
     /// <summary>Palabras de una línea del guion: "#" fuera de comillas empieza un comentario; las comillas agrupan.
     /// La última palabra de escribir y pulsar es el resto de la línea.</summary>
