@@ -6,7 +6,7 @@ using MelviVia.Reglas.Social;
 
 namespace MelviVia.Pruebas.Nucleo;
 
-public class EstadoTests
+public class EstadoPruebas
 {
     static byte[] Aparece(long id, string nombre, int x, int y)
     {

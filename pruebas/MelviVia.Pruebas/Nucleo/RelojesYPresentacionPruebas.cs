@@ -7,7 +7,7 @@ using MelviVia.Reglas.Protocolo;
 
 namespace MelviVia.Pruebas.Nucleo;
 
-public class RelojesYPresentacionTests
+public class RelojesYPresentacionPruebas
 {
     [Fact]
     public void El_reloj_traduce_un_vencimiento_del_servidor_a_hora_local_y_descarta_la_muestra_repetida()

@@ -3,7 +3,7 @@ using MelviVia.Reglas.Protocolo;
 
 namespace MelviVia.Pruebas.Nucleo;
 
-public class RecepcionTests
+public class RecepcionPruebas
 {
     internal static byte[] Muere(long id)
     {

@@ -3,7 +3,7 @@ using MelviVia.Reglas.Protocolo;
 
 namespace MelviVia.Pruebas.Nucleo;
 
-public class AccesoTests
+public class AccesoPruebas
 {
     static EscritorBinario Mensaje(TipoMensaje tipo) => new(tipo);
 
