@@ -37,7 +37,7 @@ public class EstadoPruebas
         Assert.Equal(("criatura.lobo", new Posicion(4, 5, 0), 30, 40, FormaCriatura.Lobo),
             (lobo.Nombre, lobo.Posicion, lobo.Vida, lobo.VidaMaxima, lobo.Forma));
 
-        TuberiaRecepcion.Procesar(RecepcionTests.Muere(9), FaseConexion.EnSesion, null, default, aplicador);
+        TuberiaRecepcion.Procesar(RecepcionPruebas.Muere(9), FaseConexion.EnSesion, null, default, aplicador);
         Assert.Null(puerto.ObjetivoId);
         Assert.False(mundo.Otras.ContainsKey(9));
         Assert.Equal((FormaCriatura.Lobo, 1000ul), (mundo.MuertesVisibles[9].Forma, mundo.MuertesVisibles[9].DesdeMs));
