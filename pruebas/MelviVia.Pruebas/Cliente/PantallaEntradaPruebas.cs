@@ -13,7 +13,7 @@ public class PantallaEntradaPruebas
         var inicio = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Anfitrion.dll"), "--guion=" + guion, "--",
-                "--modo-cliente=fixture", "--fixture-visual=entrada_registro_movil_estrecho", "--salir-tras-fotogramas=30" },
+                "--modo-cliente=fixture", "--fixture-visual=entrada_acceso_escritorio", "--salir-tras-fotogramas=30" },
             Environment = { ["MELVIVIA_CARPETA_USUARIO"] = carpeta.FullName },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -26,7 +26,7 @@ public class PantallaEntradaPruebas
         Assert.Equal("", await errores);
         Assert.Equal(0, anfitrion.ExitCode);
         var pantalla = await salida;
-        Assert.All(["Control(VistaAcceso)", ": MelviVia", "(Email)", "(Password)", "Sign up"], texto => Assert.Contains(texto, pantalla));
+        Assert.All(["Control(VistaAcceso)", ": MelviVia", "recordada@ejemplo.test", "(Password)", "Remember me", "Log in"], texto => Assert.Contains(texto, pantalla));
         carpeta.Delete(true);
     }
 }
