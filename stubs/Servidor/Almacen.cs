@@ -155,7 +155,7 @@ public sealed class Almacen
     public Almacen()
     {
         Criaturas.Add(new Criatura { Id = 1_000_001, Nombre = "criatura.lobo_gris.nombre", Forma = FormaCriatura.Lobo, Posicion = new(9, 6) });
-        Criaturas.Add(new Criatura { Id = 1_000_002, Nombre = "Albor", Forma = FormaCriatura.NpcTenderoAlbor, Posicion = new(6, 2) });
+        Criaturas.Add(new Criatura { Id = 1_000_002, Nombre = "npc.capitana_puerto.nombre", Forma = FormaCriatura.NpcCapitanaPuerto, Posicion = new(6, 2) });
     }
 
     public Criatura Lobo => Criaturas[0];

@@ -25,7 +25,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
 
     private static readonly DetalleHabilidadProtocolo GolpeVigoroso = new("golpe_vigoroso",
         Claves.Habilidad.GolpeVigoroso, "habilidad.golpe_vigoroso.descripcion", 0, 1500, 1, 0, true);
-    private const string Encargo = "encargo.lobos";
+    private const string Encargo = "espadin";
     private static readonly string[] SeVendenEnTienda = ["pocion_menor", "lingote_hierro", "bolsa_cuero"];
     private static readonly string[] SeCompranEnTienda = ["piel_lobo", "espada_corta", "jubon_cuero", "daga_hierro"];
 
@@ -525,11 +525,11 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesPropios.Botin("piel_lobo", 1, criatura.Nombre));
         EnviarEstado();
         EnviarInventario();
-        var indice = yo.Misiones.FindIndex(m => m.Id == Encargo && !m.Completada);
+        var indice = yo.Misiones.FindIndex(m => m.Id == Encargo && m.Paso < m.Total);
         if (indice >= 0)
         {
             var mision = yo.Misiones[indice];
-            yo.Misiones[indice] = mision with { Paso = mision.Paso + 1, Completada = mision.Paso + 1 >= mision.Total };
+            yo.Misiones[indice] = mision with { Paso = mision.Paso + 1 };
             EnviarMisiones();
         }
         _ = Task.Delay(10_000).ContinueWith(_ =>
@@ -877,6 +877,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 Linea(Claves.Interaccion.FormatoTerreno, ArgumentoExamen.Clave(Almacen.Mapa.EsTransitable(objetivo.Posicion)
                     ? Claves.Interaccion.TerrenoTransitable : Claves.Interaccion.TerrenoBloqueado)),
             ];
+        if (entidad is not null && entidad.Id == almacen.Tendero.Id) lineas!.Add(Linea(Claves.Tienda.Comerciar));
         if (lineas is null) Rechazar(Claves.Interaccion.NoExiste);
         else Enviar(MensajesInteracciones.Examen(new VistaExamen(objetivo.Tipo, lineas)));
     }
@@ -962,10 +963,10 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         if (!cerca) (aceptada, clave) = (false, Claves.Interaccion.FueraDeAlcance);
         else if (peticion.MisionId != Encargo) (aceptada, clave) = (false, Claves.Interaccion.SinRegla);
         else if (activa is null && !yo.MisionesHechas.Contains(Encargo))
-            yo.Misiones.Add(new VistaMision(Encargo, "tendero_albor", "mision.lobos.titulo", "mision.lobos.objetivo", 0, 1, false));
-        else if (activa is { Completada: true })
+            yo.Misiones.Add(new VistaMision(Encargo, "capitana_puerto", "mision.espadin.nombre", "mision.espadin.objetivo2", 0, 1, false));
+        else if (activa is { Completada: false } && activa.Paso >= activa.Total)
         {
-            yo.Misiones.Remove(activa);
+            yo.Misiones[yo.Misiones.IndexOf(activa)] = activa with { Completada = true };
             yo.MisionesHechas.Add(Encargo);
             yo.Experiencia += 50;
             almacen.Dar(yo, "moneda", 20);
