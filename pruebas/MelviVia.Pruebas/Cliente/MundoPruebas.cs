@@ -1,0 +1,120 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using MelviVia.Servidor;
+
+namespace MelviVia.Pruebas.Cliente;
+
+/// <summary>
+/// Los trabajos del mundo de punta a punta: el cliente en modo real por el anfitrión de stubs/Anfitrion, contra el
+/// servidor suplente en proceso. Cada guion entra (registro, personaje, mundo) y sigue; se comprueba el volcado.
+/// Ventana de 1152×648: el jugador empieza en (3,4) y la capitana está en (6,2), a (336,324) y (624,132) en pantalla.
+/// </summary>
+public static class Mundo
+{
+    private const string Entrada = """
+        esperar 60
+        escribir Correo ines@example.com
+        escribir Contraseña secreta123
+        pulsar Crear cuenta
+        escribir Contraseña secreta123
+        escribir "Confirmar contraseña" secreta123
+        pulsar Registrarse
+        esperar 120
+        clic 500 330
+        esperar 30
+        escribir Nombre Ines
+        pulsar Crear
+        esperar 500
+        pulsar Entendido
+
+        """;
+
+    /// <summary>Corre el guion tras la entrada; devuelve lo volcado y la carpeta user:// (que se borra al salir).</summary>
+    public static async Task<(string Pantalla, Func<string, string> Fichero)> Jugar(string guion)
+    {
+        var libre = new TcpListener(IPAddress.Loopback, 0);
+        libre.Start();
+        var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+        libre.Stop();
+        using var servidor = ServidorJuego.Iniciar(puerto);
+        var carpeta = Directory.CreateTempSubdirectory("melvivia-mundo-");
+        var ruta = Path.Combine(carpeta.FullName, "guion.txt");
+        await File.WriteAllTextAsync(ruta, Entrada + guion.Replace(" / ", "\n"));
+        var inicio = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Anfitrion.dll"), "--guion=" + ruta },
+            Environment = { ["MELVIVIA_CARPETA_USUARIO"] = carpeta.FullName, ["MELVIVIA_SERVIDOR"] = $"ws://127.0.0.1:{puerto}/juego" },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var anfitrion = Process.Start(inicio)!;
+        var salida = anfitrion.StandardOutput.ReadToEndAsync();
+        var errores = anfitrion.StandardError.ReadToEndAsync();
+        await anfitrion.WaitForExitAsync();
+        Assert.True(anfitrion.ExitCode == 0, await errores);
+        var ficheros = Directory.GetFiles(carpeta.FullName).ToDictionary(Path.GetFileName, File.ReadAllText);
+        carpeta.Delete(true);
+        return (await salida, nombre => ficheros.GetValueOrDefault(nombre, ""));
+    }
+}
+
+public class MundoBolsaPruebas
+{
+    [Theory(Timeout = 120_000)]
+    // Bolsa: clic en el muñeco desequipa, clic en la lista equipa y elige la pieza, R pide reparar (no hace falta);
+    // pulsar el título de la mochila guarda su disposición en user://hud.cfg.
+    [InlineData("tecla I / esperar 30 / clic 1051 262 / esperar 30 / clic 52 248 / esperar 30 / tecla R / esperar 30 / clic 850 184 / esperar 10 / volcar",
+        "hud.cfg", "mochila_x=", "« Espada corta ×1Puesto ⚯ »", "« No se puede ahora. »")]
+    // Equipo: Q y E quitan arma y armadura; con la bolsa abierta, 6 equipa la segunda pieza (el jubón).
+    [InlineData("tecla I / esperar 30 / tecla Q / esperar 20 / tecla E / esperar 20 / tecla 6 / esperar 30 / tecla I / esperar 10 / pulsar Estado / esperar 30 / volcar",
+        "", "", "Vida del equipo", "): +10", "): 0")]
+    // Estado: nombre, nivel, vida y lo que suma el equipo de salida.
+    [InlineData("pulsar Estado / esperar 30 / volcar", "", "", "): Ines", "): Nivel 1", "): 100 / 110", "): +6")]
+    // Suelo: la bolsa de cuero se suelta en la casilla propia (3 piezas) y un clic en ella la recoge (4).
+    [InlineData("tecla I / esperar 20 / clic 238 248 / esperar 10 / pulsar Soltar / esperar 10 / tecla I / esperar 10 / clic 336 324 / esperar 60 / volcar / clic 336 350 / esperar 60 / volcar",
+        "", "", "« Mochila/3 8 »", "« Mochila/4 8 »")]
+    // Interacciones: menú contextual de la espada en la mochila → Soltar → casilla → confirmación; clic en la capitana.
+    [InlineData("tecla I / esperar 20 / tecla Q / esperar 20 / clic 816 213 derecho / esperar 10 / pulsar Soltar / esperar 10 / tecla I / esperar 10 / clic 432 324 / esperar 30 / volcar / pulsar Lo comprendo / pulsar Confirmar / esperar 30 / clic 624 132 / esperar 120 / volcar",
+        "", "", "Vas a soltar un objeto valioso.", "« Mochila/3 8 »", "): Capitana del puerto\\nSalud: Intacta\\nComerciar")]
+    // Contenedores: se abre la bolsa de cuero y una poción pasa a ella.
+    [InlineData("pulsar Abrir / esperar 30 / clic 300 330 / esperar 10 / pulsar Abrir contenido / esperar 30 / clic 300 305 / esperar 10 / pulsar Mover / esperar 30 / volcar",
+        "", "", "): 1/8 Sin restricción", "objeto.pocion_menor.nombre ×2", "objeto.pocion_menor.nombre ×1")]
+    public async Task Trabajo_de_la_bolsa(string guion, string fichero, string enFichero, params string[] enPantalla)
+    {
+        var (pantalla, leer) = await Mundo.Jugar(guion);
+        Assert.All(enPantalla, texto => Assert.Contains(texto, pantalla));
+        Assert.Contains(enFichero, leer(fichero));
+    }
+}
+
+public class MundoServiciosPruebas
+{
+    [Theory(Timeout = 120_000)]
+    // Tienda: la capitana vende un lingote (50 → 44) y compra la espada desequipada (44 → 64).
+    [InlineData("tecla I / esperar 20 / tecla Q / esperar 20 / tecla I / esperar 10 / clic 624 132 / esperar 120 / pulsar Comerciar / esperar 30 / clic 400 299 / esperar 30 / volcar / pulsar Vender / esperar 30 / volcar",
+        "", "", "« Comprado. »", "): 44 monedas", "« Vendido. »", "): 64 monedas")]
+    // Fabricación: dos lingotes comprados, se aprende herrería y se fabrica una daga.
+    [InlineData("clic 624 132 / esperar 120 / pulsar Comerciar / esperar 30 / clic 400 299 / esperar 30 / clic 400 299 / esperar 30 / pulsar Cerrar / esperar 10 / pulsar Fabricación / esperar 30 / pulsar Aprender / esperar 30 / pulsar Fabricar / esperar 30 / volcar",
+        "", "", "): Nivel: 1 · Maestría: No", "\\nobjeto.daga_hierro.nombre × 1")]
+    // Encargo: se acepta a la capitana, el lobo cae (botín), se entrega, y el diario (J) y el mapa (M) lo muestran.
+    [InlineData("clic 624 132 / esperar 120 / pulsar Tengo un encargo para ti. / esperar 30 / pulsar Cerrar / esperar 10 / clic 816 516 / esperar 240 / clic 672 420 / esperar 20 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 30 / volcar / clic 384 132 / esperar 240 / clic 384 36 / esperar 60 / pulsar Entrega tu encargo. / esperar 30 / volcar / pulsar Cerrar / esperar 10 / tecla J / esperar 30 / volcar / tecla M / esperar 30 / volcar",
+        "", "", "« Botín recibido »", "« objeto.piel_lobo.nombre ×1 »", "« Entrégalo a Capitana del »", "« Encargo entregado »", "): Terminados", "): El espadín perdido", ": *Mapa | Diario")]
+    // Ajustes: pantalla completa se guarda en user://entrada.cfg; un permiso social llega al servidor.
+    [InlineData("pulsar Ajustes / esperar 20 / clic 560 299 / esperar 20 / pulsar Social / esperar 20 / clic 600 465 / esperar 30 / volcar",
+        "entrada.cfg", "pantalla_completa=true", "« Preferencias guardadas. »")]
+    public async Task Trabajo_de_servicio(string guion, string fichero, string enFichero, params string[] enPantalla)
+    {
+        var (pantalla, leer) = await Mundo.Jugar(guion);
+        Assert.All(enPantalla, texto => Assert.Contains(texto, pantalla));
+        Assert.Contains(enFichero, leer(fichero));
+    }
+
+    [Fact(Timeout = 120_000)]
+    public async Task Gremio_vivienda_y_mercado_se_rechazan_con_el_perfil_mas_estrecho()
+    {
+        var (pantalla, _) = await Mundo.Jugar("pulsar Gremio / esperar 20 / pulsar Vivienda / esperar 20 / pulsar Mercado / esperar 20 / volcar");
+        Assert.Contains("« Esa función no está disponible. »", pantalla);
+        Assert.All(["PanelGremios", "PanelVivienda", "PanelMercado"], panel => Assert.DoesNotContain($"Control({panel})", pantalla));
+    }
+}
