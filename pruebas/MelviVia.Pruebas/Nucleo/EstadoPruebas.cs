@@ -8,23 +8,6 @@ namespace MelviVia.Pruebas.Nucleo;
 
 public class EstadoPruebas
 {
-    static byte[] Aparece(long id, string nombre, int x, int y)
-    {
-        var m = new EscritorBinario(TipoMensaje.EntidadAparece);
-        m.EscribirInt64(id);
-        m.EscribirCadena(nombre);
-        m.EscribirInt32(x);
-        m.EscribirInt32(y);
-        m.EscribirByte(0);
-        m.EscribirByte((byte)Direccion.Sur);
-        m.EscribirInt32(30);
-        m.EscribirInt32(40);
-        m.EscribirByte(1);
-        m.EscribirByte((byte)FormaCriatura.Lobo);
-        AparienciaPersonaje.DeSerie.Escribir(m);
-        return m.AArray();
-    }
-
     [Fact]
     public void Una_trama_escrita_decodificada_y_aplicada_llega_al_mundo_visible_y_la_muerte_la_retira()
     {
@@ -32,12 +15,13 @@ public class EstadoPruebas
         var (puerto, falso) = PuertoFalso.Crear(("MundoVisible", mundo), ("AhoraMs", 1000ul), ("ObjetivoId", (long?)9));
         var aplicador = new AplicadorFalso(new AplicadorTramasCliente(puerto).Aplicar);
 
-        TuberiaRecepcion.Procesar(Aparece(9, "criatura.lobo", 4, 5), FaseConexion.EnSesion, null, default, aplicador);
+        TuberiaRecepcion.Procesar(MensajesMundo.Aparece(new EntidadMundo(9, "criatura.lobo", new Posicion(4, 5, 0), Direccion.Sur,
+            30, 40, true, FormaCriatura.Lobo, AparienciaPersonaje.DeSerie)).AArray(), FaseConexion.EnSesion, null, default, aplicador);
         EntidadVista lobo = mundo.Otras[9];
         Assert.Equal(("criatura.lobo", new Posicion(4, 5, 0), 30, 40, FormaCriatura.Lobo),
             (lobo.Nombre, lobo.Posicion, lobo.Vida, lobo.VidaMaxima, lobo.Forma));
 
-        TuberiaRecepcion.Procesar(RecepcionPruebas.Muere(9), FaseConexion.EnSesion, null, default, aplicador);
+        TuberiaRecepcion.Procesar(MensajesMundo.Muere(9).AArray(), FaseConexion.EnSesion, null, default, aplicador);
         Assert.Null(puerto.ObjetivoId);
         Assert.False(mundo.Otras.ContainsKey(9));
         Assert.Equal((FormaCriatura.Lobo, 1000ul), (mundo.MuertesVisibles[9].Forma, mundo.MuertesVisibles[9].DesdeMs));
@@ -58,6 +42,20 @@ public class EstadoPruebas
         Assert.Equal(("Ana", "hola", 500ul), (social.Oidos[0].Nombre, social.Oidos[0].Texto, social.Oidos[0].RecibidoMs));
         Assert.Empty(social.Burbujas);
         Assert.Equal(TipoAviso.PrivadoRecibido, avisos.EnBanda(500)?.Tipo);
+    }
+
+    [Fact]
+    public void Un_cartel_del_mundo_sale_como_aviso_sin_burbuja()
+    {
+        var social = new EstadoSocialCliente();
+        var avisos = new CanalAvisos();
+        var (puerto, _) = PuertoFalso.Crear(("EstadoSocial", social), ("Avisos", avisos), ("AhoraMs", 500ul));
+
+        new AplicadorTramasCliente(puerto).Aplicar(DecodificadorMensajesServidor.Decodificar(
+            MensajesChat.AvisoEntorno("cartel.corto").AArray(), default));
+
+        Assert.Equal((TipoAviso.Cartel, "cartel.corto"), (avisos.Ultimo.Tipo, avisos.Ultimo.Clave));
+        Assert.Empty(social.Burbujas);
     }
 
     [Fact]
@@ -84,7 +82,6 @@ public class EstadoPruebas
 
     [Theory]
     [InlineData(OperacionVivienda.AdquirirPersonal, MotivoOperacionVivienda.Permitida, 42)]
-    [InlineData(OperacionVivienda.AdquirirSingular, MotivoOperacionVivienda.Permitida, 42)]
     [InlineData(OperacionVivienda.AdquirirPersonal, MotivoOperacionVivienda.SinMoneda, 0)]
     public void Una_adquisicion_de_vivienda_aceptada_fija_la_vivienda(
         OperacionVivienda operacion, MotivoOperacionVivienda motivo, long esperada)

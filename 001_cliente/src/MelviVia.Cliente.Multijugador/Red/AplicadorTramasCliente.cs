@@ -268,7 +268,7 @@ internal sealed class AplicadorTramasCliente
                     ? string.Format(_p.Tr("caida.vencedor"), _p.Tr(caida.Vencedor)) + " " + perdida
                     : perdida;
                 _p.EstadoSocial.Oir(
-                    new MensajeChatVista(CanalChat.Proximidad, 0, _p.Tr("caida.chat"), texto,
+                    new MensajeChatVista(CanalChat.Sistema, 0, _p.Tr("caida.chat"), texto,
                         DateTimeOffset.Now, 0, "", 0), conBurbuja: false, _p.AhoraMs);
                 _p.AvisarCaida(caida);
                 _p.NotificarMundoCambio();
@@ -423,7 +423,7 @@ internal sealed class AplicadorTramasCliente
                 return;
             case TramaChatRecibido { Mensaje: var oido }:
             {
-                bool cartel = oido.CuentaId == 0 && oido.Nombre == "mundo.cartel" && oido.Canal == CanalChat.Proximidad;
+                bool cartel = oido.CuentaId == 0 && oido.Nombre == "mundo.cartel" && oido.Canal == CanalChat.Sistema;
                 if (cartel)
                 {
                     _p.Avisos.Emitir(TipoAviso.Cartel, oido.Texto, _p.AhoraMs);
