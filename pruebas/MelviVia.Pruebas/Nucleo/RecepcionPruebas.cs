@@ -5,35 +5,26 @@ namespace MelviVia.Pruebas.Nucleo;
 
 public class RecepcionPruebas
 {
-    internal static byte[] Muere(long id)
-    {
-        var m = new EscritorBinario(TipoMensaje.EntidadMuere);
-        m.EscribirInt64(id);
-        return m.AArray();
-    }
-
     [Fact]
     public void El_decodificador_lee_la_trama_entera_y_rechaza_lo_que_sobra()
     {
-        Assert.Equal(new TramaEntidadMuere(7), DecodificadorMensajesServidor.Decodificar(Muere(7), default));
+        Assert.Equal(new TramaEntidadMuere(7), DecodificadorMensajesServidor.Decodificar(MensajesMundo.Muere(7).AArray(), default));
         Assert.Throws<ProtocoloMalFormadoException>(() =>
-            DecodificadorMensajesServidor.Decodificar([.. Muere(7), 0], default));
+            DecodificadorMensajesServidor.Decodificar([.. MensajesMundo.Muere(7).AArray(), 0], default));
     }
 
     [Fact]
     public void El_decodificador_lee_las_tramas_de_acceso_escritas_por_Reglas()
     {
-        var escrita = MensajesAcceso.Bienvenida(new VersionProtocolo(2, 1), new MuestraReloj(10, 20, 30), "contenido");
+        var escrita = MensajesAcceso.Bienvenida(reloj: new MuestraReloj(10, 20, 30));
         var bienvenida = Assert.IsType<TramaBienvenida>(
             DecodificadorMensajesServidor.Decodificar(escrita.AArray(), default));
-        Assert.Equal((2, 1, "contenido", new MuestraReloj(10, 20, 30)),
-            (bienvenida.Mayor, bienvenida.Menor, bienvenida.Identidad, bienvenida.Reloj));
+        Assert.True(Protocolo.Comprobar(new VersionProtocolo(bienvenida.Mayor, bienvenida.Menor)).Aceptado);
+        Assert.Equal((IdentidadContenido.Cliente, new MuestraReloj(10, 20, 30), PerfilLanzamiento.Completo),
+            (bienvenida.Identidad, bienvenida.Reloj, bienvenida.Perfil));
 
-        var sesion = new EscritorBinario(TipoMensaje.SesionIniciada);
-        sesion.EscribirInt64(42);
-        sesion.EscribirCadena("token");
         Assert.Equal(new TramaSesionIniciada(42, "token"),
-            DecodificadorMensajesServidor.Decodificar(sesion.AArray(), default));
+            DecodificadorMensajesServidor.Decodificar(MensajesAcceso.SesionIniciada(42, "token").AArray(), default));
     }
 
     [Fact]
@@ -95,9 +86,9 @@ public class RecepcionPruebas
         var recibidas = new List<TramaDelServidor>();
         var aplicador = new AplicadorFalso(recibidas.Add);
 
-        TuberiaRecepcion.Procesar(Muere(3), FaseConexion.EnSesion, null, default, aplicador);
+        TuberiaRecepcion.Procesar(MensajesMundo.Muere(3).AArray(), FaseConexion.EnSesion, null, default, aplicador);
         var error = Assert.Throws<ProtocoloMalFormadoException>(() =>
-            TuberiaRecepcion.Procesar(Muere(3), FaseConexion.Conectada, null, default, aplicador));
+            TuberiaRecepcion.Procesar(MensajesMundo.Muere(3).AArray(), FaseConexion.Conectada, null, default, aplicador));
 
         Assert.Equal([new TramaEntidadMuere(3)], recibidas);
         Assert.Contains("FaseIncorrecta", error.Message);

@@ -25,23 +25,12 @@ public class ProtocoloPruebas
     }
 
     [Fact]
-    public void La_bienvenida_por_defecto_pasa_la_comprobacion_de_version_e_identidad_del_cliente()
+    public void El_hola_pasa_la_comprobacion_de_version_e_identidad_del_cliente()
     {
         var hola = Cuerpo(MensajesAcceso.Hola(envioLocalMs: 42).AArray(), TipoMensaje.Hola);
         Assert.True(Protocolo.Comprobar(new VersionProtocolo(hola.LeerInt32(), hola.LeerInt32())).Aceptado);
         Assert.Equal(IdentidadContenido.Cliente, hola.LeerCadena(64));
 
-        var l = Cuerpo(MensajesAcceso.Bienvenida(reloj: new MuestraReloj(42, 5, 6)).AArray(), TipoMensaje.Bienvenida);
-        var version = new VersionProtocolo(l.LeerInt32(), l.LeerInt32());
-        var identidad = l.LeerCadena(64);
-        var reloj = MensajesAcceso.LeerMuestra(ref l);
-        var perfil = PerfilLanzamiento.Leer(ref l);
-        Assert.True(Protocolo.Comprobar(version).Aceptado);
-        Assert.Equal(IdentidadContenido.Cliente, identidad);
-        Assert.NotEqual("", identidad);
-        Assert.Equal(42, reloj.EnvioClienteMs);
-        Assert.Equal(PerfilLanzamiento.Completo, perfil);
-        Assert.Equal(0, l.Restantes);
         Assert.False(Protocolo.Comprobar(new VersionProtocolo(Protocolo.Actual.Mayor + 1, 0)).Aceptado);
     }
 
