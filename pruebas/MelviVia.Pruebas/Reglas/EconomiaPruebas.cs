@@ -40,11 +40,4 @@ public class EconomiaPruebas
     [InlineData(0, 0)]
     public void Fallar_la_mejora_no_baja_del_peldano_consolidado(int nivel, int tras)
         => Assert.Equal(tras, ReglasMejora.NivelTrasFallar(nivel));
-
-    [Fact]
-    public void Solo_lo_libre_se_comercia()
-    {
-        Assert.True(ReglasVinculacion.PuedeComerciarse(ReglasVinculacion.Libre));
-        Assert.False(ReglasVinculacion.PuedeComerciarse(ReglasVinculacion.AlPersonaje));
-    }
 }

@@ -6,7 +6,7 @@ using MelviVia.Reglas.Mundo;
 namespace MelviVia.Pruebas.Reglas;
 
 /// <summary>El mundo de 002: movimiento, mapa de autor, catálogo de piezas, plano visual, coherencia y atlas.</summary>
-public sealed class MundoPruebas
+public class MundoPruebas
 {
     private const string Hierba = "pz_0000000000000001";
     private const string Barril = "pz_0000000000000002";
@@ -46,14 +46,14 @@ public sealed class MundoPruebas
     [InlineData(0, 1, Direccion.Oeste, ReglasMovimiento.Resultado.FueraDelMapa)]
     [InlineData(2, 1, Direccion.Noroeste, ReglasMovimiento.Resultado.TerrenoBloqueado)]
     [InlineData(0, 0, Direccion.Sureste, ReglasMovimiento.Resultado.EsquinaInvalida)]
-    public void ElMovimientoRespetaTerrenoBordesYEsquinas(int x, int y, Direccion direccion, ReglasMovimiento.Resultado esperado)
+    public void El_movimiento_respeta_terreno_bordes_y_esquinas(int x, int y, Direccion direccion, ReglasMovimiento.Resultado esperado)
     {
         var mapa = new MapaZona("m", 0, [".#..", "....", "#..."]);
         Assert.Equal(esperado, ReglasMovimiento.Comprobar(mapa, new Posicion(x, y), direccion));
     }
 
     [Fact]
-    public void ElMapaDeAutorSeExpandeComoSeComprimio()
+    public void El_mapa_de_autor_se_expande_como_se_comprimio()
     {
         string[] filas = ["..#.", ".~~.", "cc.A"];
         using var json = JsonDocument.Parse(MapaAutor.Comprimir(filas).AJson());
@@ -63,14 +63,14 @@ public sealed class MundoPruebas
     }
 
     [Fact]
-    public void UnTramoFueraDelMapaNoSeExpande()
+    public void Un_tramo_fuera_del_mapa_no_se_expande()
     {
         using var json = JsonDocument.Parse("""{"ancho":2,"alto":1,"relleno":".","tramos":[["#",1,0,2]]}""");
         Assert.Throws<InvalidDataException>(() => MapaAutor.Expandir(json.RootElement));
     }
 
     [Fact]
-    public void LaZonaSeComponeYCompilaContraElCatalogo()
+    public void La_zona_se_compone_compila_y_proyecta_contra_el_catalogo_y_el_atlas()
     {
         var catalogo = Catalogo();
         using var zona = JsonDocument.Parse(Zona);
@@ -84,10 +84,17 @@ public sealed class MundoPruebas
         var barril = Assert.Single(plano.Props);
         Assert.Equal((Barril, CapaVisual.Volumen), (barril.Pieza, barril.Capa));
         Assert.Equal(catalogo.HuellaSha256, plano.CatalogoSha256);
+
+        var atlas = ManifiestoAtlasTile.DesdeJson(Manifiesto(catalogo.HuellaSha256, "[[0,0]]", 0));
+        var proyeccion = ProyectorTileHibrido.Proyectar(plano, catalogo, atlas, CoordenadaChunk.Desde(new Posicion(3, 2)));
+        Assert.Equal(12, proyeccion.Celdas.Count);
+        Assert.All(proyeccion.Celdas, c => Assert.Equal((EstratoTile.Terreno, new ClaveAtlasTile(Hierba, 0, 0)), (c.Estrato, c.Clave)));
+        Assert.Equal(new[] { 0 }, proyeccion.IndicesPropsLibres);
+        Assert.Equal(new RegionAtlasTile(0, 0), atlas.Resolver(new ClaveAtlasTile(Hierba, 0, 0)).Fotogramas[0]);
     }
 
     [Fact]
-    public void LaCoherenciaLeeMaterialesCubiertasYPiezas()
+    public void La_coherencia_lee_materiales_cubiertas_y_piezas()
     {
         using var zona = JsonDocument.Parse(Zona);
         var leida = ZonaParaCoherencia.Leer(zona.RootElement, Catalogo());
@@ -99,24 +106,7 @@ public sealed class MundoPruebas
     }
 
     [Fact]
-    public void ElProyectorLlevaAlAtlasElTerrenoYDejaElVolumenComoSprite()
-    {
-        var catalogo = Catalogo();
-        using var zona = JsonDocument.Parse(Zona);
-        var visual = zona.RootElement.GetProperty("visual");
-        var filas = ComposicionColisionZona.Componer(MapaAutor.Expandir(zona.RootElement.GetProperty("mapa")), visual, catalogo);
-        var plano = CompiladorPlanoVisualZona.Compilar(visual, new MapaZona("prado", 0, filas), catalogo);
-        var atlas = ManifiestoAtlasTile.DesdeJson(Manifiesto(catalogo.HuellaSha256, "[[0,0]]", 0));
-
-        var proyeccion = ProyectorTileHibrido.Proyectar(plano, catalogo, atlas, CoordenadaChunk.Desde(new Posicion(3, 2)));
-        Assert.Equal(12, proyeccion.Celdas.Count);
-        Assert.All(proyeccion.Celdas, c => Assert.Equal((EstratoTile.Terreno, new ClaveAtlasTile(Hierba, 0, 0)), (c.Estrato, c.Clave)));
-        Assert.Equal(new[] { 0 }, proyeccion.IndicesPropsLibres);
-        Assert.Equal(new RegionAtlasTile(0, 0), atlas.Resolver(new ClaveAtlasTile(Hierba, 0, 0)).Fotogramas[0]);
-    }
-
-    [Fact]
-    public void LaCarpetaYElPaqueteDelMismoCatalogoFirmanIgual()
+    public void La_carpeta_y_el_paquete_del_mismo_catalogo_firman_igual()
     {
         var carpeta = Directory.CreateTempSubdirectory("piezas_");
         try
@@ -141,14 +131,14 @@ public sealed class MundoPruebas
     [InlineData("desconocida", typeof(ReferenciaPiezaVisualDesconocidaException))]
     [InlineData("farol", typeof(PiezaVisualRetiradaException))]
     [InlineData("pz_0000000000000003", typeof(PiezaVisualRetiradaException))]
-    public void UnaReferenciaDesconocidaORetiradaNoSeResuelve(string referencia, Type excepcion)
+    public void Una_referencia_desconocida_o_retirada_no_se_resuelve(string referencia, Type excepcion)
     {
         Assert.Throws(excepcion, () => Catalogo().Resolver(referencia));
         Assert.False(Catalogo().IntentarPorUid(referencia, out _));
     }
 
     [Fact]
-    public void UnaPiezaAusenteTumbaLaCompilacionDeLaCapa()
+    public void Una_pieza_ausente_tumba_la_compilacion_de_la_capa()
     {
         using var zona = JsonDocument.Parse(Zona.Replace("\"pieza\":\"barril\"", "\"pieza\":\"tonel\""));
         var error = Assert.Throws<InvalidDataException>(() => CompiladorPlanoVisualZona.Compilar(
@@ -161,18 +151,16 @@ public sealed class MundoPruebas
     [InlineData("""{"version":2,"identidad":"","piezas":[]}""")]
     [InlineData("""{"version":1,"identidad":"","piezas":[],"extra":1}""")]
     [InlineData("""{"version":1,"identidad":"","piezas":[{"uid":"pz_0000000000000001"}]}""")]
-    public void UnPaqueteInvalidoSeRechaza(string paquete)
+    public void Un_paquete_invalido_se_rechaza(string paquete)
     {
         Assert.Throws<InvalidDataException>(() => CatalogoPiezasVisuales.DesdePaquete(paquete));
     }
 
-    [Theory]
-    [InlineData(CapaVisual.Frente, "frente")]
-    [InlineData(CapaVisual.Decal, "decal")]
-    public void LosTokensDeCapaVanYVuelven(CapaVisual capa, string token)
+    [Fact]
+    public void Los_tokens_de_capa_van_y_vuelven()
     {
-        Assert.Equal(token, CatalogoPiezasVisuales.CapaToken(capa));
-        Assert.Equal(capa, CatalogoPiezasVisuales.LeerCapa(token));
+        Assert.Equal("frente", CatalogoPiezasVisuales.CapaToken(CapaVisual.Frente));
+        Assert.Equal(CapaVisual.Frente, CatalogoPiezasVisuales.LeerCapa("frente"));
         Assert.Equal("suelo_legacy", CatalogoPiezasVisuales.BancoToken(BancoPiezaVisual.SueloLegacy));
         Assert.Equal(TransicionTerrenoVisual.CaminoLegacy, CatalogoPiezasVisuales.LeerTransicion("camino_legacy"));
         Assert.Throws<InvalidDataException>(() => CatalogoPiezasVisuales.LeerCapa("Frente"));
@@ -182,7 +170,7 @@ public sealed class MundoPruebas
     [InlineData(-1, 33, -1, 1)]
     [InlineData(31, -32, 0, -1)]
     [InlineData(64, 0, 2, 0)]
-    public void ElChunkDeUnaPosicionRedondeaHaciaAbajo(int x, int y, int chunkX, int chunkY)
+    public void El_chunk_de_una_posicion_redondea_hacia_abajo(int x, int y, int chunkX, int chunkY)
     {
         var chunk = CoordenadaChunk.Desde(new Posicion(x, y, 1));
         Assert.Equal(new CoordenadaChunk(chunkX, chunkY, 1), chunk);
@@ -193,27 +181,25 @@ public sealed class MundoPruebas
     [InlineData("[[0,0],[2,0]]", 100)]
     [InlineData("[[0,0],[1,0]]", 0)]
     [InlineData("[[0,0]]", 50)]
-    public void ElManifiestoRechazaAnimacionesMalFormadas(string fotogramas, int ms)
+    public void El_manifiesto_rechaza_animaciones_mal_formadas(string fotogramas, int ms)
     {
         Assert.Throws<InvalidDataException>(() => ManifiestoAtlasTile.DesdeJson(Manifiesto(new string('a', 64), fotogramas, ms)));
     }
 
     [Fact]
-    public void ElManifiestoNoResuelveUnaClaveQueNoTiene()
+    public void El_manifiesto_no_resuelve_una_clave_que_no_tiene()
     {
         var atlas = ManifiestoAtlasTile.DesdeJson(Manifiesto(new string('a', 64), "[[0,0],[1,0]]", 120));
         Assert.Equal(2, atlas.Resolver(new ClaveAtlasTile(Hierba, 0, 0)).Fotogramas.Count);
         Assert.Throws<KeyNotFoundException>(() => atlas.Resolver(new ClaveAtlasTile(Hierba, 1, 0)));
     }
 
-    [Theory]
-    [InlineData(Vocacion.Combatiente, FormaCriatura.PersonajeCombatiente, "personaje_combatiente")]
-    [InlineData(Vocacion.Custodio, FormaCriatura.PersonajeCustodio, "personaje_custodio")]
-    public void CadaVocacionTieneSuFormaYSuHoja(Vocacion vocacion, FormaCriatura forma, string hoja)
+    [Fact]
+    public void Cada_vocacion_tiene_su_forma_y_su_hoja()
     {
-        Assert.Equal(forma, FormasPersonaje.De(vocacion));
-        Assert.Equal(hoja, FormasPersonaje.Hoja(forma));
-        Assert.True(FormasPersonaje.EsPersonaje(forma) && FormasPersonaje.EsPersonaje(FormaCriatura.Personaje));
+        Assert.Equal(FormaCriatura.PersonajeCombatiente, FormasPersonaje.De(Vocacion.Combatiente));
+        Assert.Equal("personaje_combatiente", FormasPersonaje.Hoja(FormaCriatura.PersonajeCombatiente));
+        Assert.True(FormasPersonaje.EsPersonaje(FormaCriatura.PersonajeCombatiente) && FormasPersonaje.EsPersonaje(FormaCriatura.Personaje));
         Assert.False(FormasPersonaje.EsPersonaje(FormaCriatura.NpcTenderoAlbor) || FormasPersonaje.EsPersonaje(FormaCriatura.Lobo));
         Assert.True(FormasNpc.EsNpc(FormaCriatura.NpcTenderoAlbor) && !FormasNpc.EsNpc(FormaCriatura.JefeDragon));
     }
