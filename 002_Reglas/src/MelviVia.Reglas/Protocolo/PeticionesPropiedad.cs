@@ -1,4 +1,3 @@
-
 namespace MelviVia.Reglas.Protocolo;
 
 public abstract record PeticionVivienda;

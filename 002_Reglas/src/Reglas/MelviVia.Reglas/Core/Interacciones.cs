@@ -38,13 +38,9 @@ public enum TipoArgumentoExamen : byte
 /// </summary>
 public enum TipoObjetivoInteraccion : byte
 {
-    /// <summary>No hay ningún destino seleccionado.</summary>
     Ninguno = 0,
-    /// <summary>Identifica una entidad por su identificador.</summary>
     Entidad = 1,
-    /// <summary>Identifica una casilla concreta.</summary>
     Casilla = 2,
-    /// <summary>Identifica un objeto concreto del inventario por su instancia.</summary>
     ObjetoInventario = 3,
     ObjetoMundo = 4,
 }
