@@ -10,7 +10,7 @@ public static class VistaBolsa
 
 	public static bool EsPieza(this LineaInventario l) => l.PiezaId != 0;
 
-	/// <summary>Si la pieza se lleva puesta: tiene ranura de equipo.</summary>
+	/// <summary>Si la pieza se puede llevar puesta, es decir, si tiene ranura de equipo.</summary>
 	public static bool SeLleva(this LineaInventario l) => l.Ranura is not null;
 
 	/// <summary>Pieza con la durabilidad agotada.</summary>
