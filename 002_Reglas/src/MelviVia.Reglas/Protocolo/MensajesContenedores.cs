@@ -9,10 +9,10 @@ namespace MelviVia.Reglas.Protocolo;
 public static class MensajesContenedores
 {
     /// <summary>Cuántos objetos puede traer una instantánea.</summary>
-    public const int MaximoElementos = 1024;
+    private const int MaximoElementos = 1024;
 
     /// <summary>Cuántas clases admitidas puede declarar un contenedor: una por cada <see cref="ClaseObjeto"/>.</summary>
-    public static readonly int MaximoClases = System.Enum.GetValues<ClaseObjeto>().Length;
+    private static readonly int MaximoClases = System.Enum.GetValues<ClaseObjeto>().Length;
 
     /// <summary>El elemento más pequeño: instancia, línea mínima, capacidad, clases vacías y posición.</summary>
     private const int BytesMinimosElemento = 8 + MensajesInventario.BytesMinimosLinea + 4 + 1 + 4;

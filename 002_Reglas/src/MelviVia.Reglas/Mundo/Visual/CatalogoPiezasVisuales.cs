@@ -23,7 +23,7 @@ namespace MelviVia.Reglas.Mundo;
 /// </remarks>
 public sealed class CatalogoPiezasVisuales
 {
-    public const int VersionPaquete = 1;
+    private const int VersionPaquete = 1;
 
     private static readonly Regex PatronUid = new(@"\Apz_[0-9a-f]{16}\z", RegexOptions.CultureInvariant);
 
@@ -65,8 +65,6 @@ public sealed class CatalogoPiezasVisuales
     /// <summary>Lee un JSON por pieza de <paramref name="carpetaPiezas"/> (y sus subcarpetas) y la identidad de su JSONL.</summary>
     public static CatalogoPiezasVisuales DesdeDirectorio(string carpetaPiezas, string rutaJsonlIdentidad)
     {
-        ArgumentException.ThrowIfNullOrEmpty(carpetaPiezas);
-        ArgumentException.ThrowIfNullOrEmpty(rutaJsonlIdentidad);
         var registro = RegistroIdentidadPiezasVisuales.DesdeJsonl(rutaJsonlIdentidad);
         var piezas = new List<PiezaJson>();
         foreach (var ruta in Directory.EnumerateFiles(carpetaPiezas, "*.json", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
@@ -77,7 +75,6 @@ public sealed class CatalogoPiezasVisuales
     /// <summary>Reconstruye el catálogo de su paquete JSON (identidad y piezas juntas).</summary>
     public static CatalogoPiezasVisuales DesdePaquete(string json)
     {
-        ArgumentNullException.ThrowIfNull(json);
         PaqueteJson paquete;
         try { paquete = JsonSerializer.Deserialize<PaqueteJson>(json, Opciones)!; }
         catch (JsonException ex) { throw new InvalidDataException("El paquete del catálogo no es válido: " + ex.Message, ex); }
