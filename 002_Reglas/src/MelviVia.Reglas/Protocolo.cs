@@ -38,15 +38,6 @@ public static class MensajesAcceso
         return m;
     }
 
-    /// <summary>Cliente → servidor: correo y contraseña, para <see cref="TipoMensaje.Registrar"/> o <see cref="TipoMensaje.Autenticar"/>.</summary>
-    public static EscritorBinario Credenciales(TipoMensaje tipo, string correo, string contrasena)
-    {
-        var m = new EscritorBinario(tipo);
-        m.EscribirCadena(correo);
-        m.EscribirCadena(contrasena);
-        return m;
-    }
-
     /// <summary>Servidor → cliente: la cuenta y el token con que reconectar.</summary>
     public static EscritorBinario SesionIniciada(long cuentaId, string token)
     {

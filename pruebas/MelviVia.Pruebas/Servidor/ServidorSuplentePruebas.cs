@@ -37,6 +37,13 @@ public class ServidorSuplentePruebas
             await Enviar(mensaje);
             return await Recibir();
         }
+        EscritorBinario Credenciales(TipoMensaje tipo)
+        {
+            var m = new EscritorBinario(tipo);
+            m.EscribirCadena("ana@puerto.es");
+            m.EscribirCadena("marea1234");
+            return m;
+        }
 
         var bienvenida = Assert.IsType<TramaBienvenida>(await Pedir(MensajesAcceso.Hola(null, 77)));
         Assert.Equal((Protocolo.Actual.Mayor, Protocolo.Actual.Menor, IdentidadContenido.Cliente, 77L),
@@ -44,9 +51,9 @@ public class ServidorSuplentePruebas
         Assert.False(bienvenida.Perfil!.Activa(FuncionJuego.Mercado));
         Assert.Equal([Vocacion.Combatiente], bienvenida.Perfil.Vocaciones);
 
-        Assert.IsType<TramaBienvenida>(await Pedir(MensajesAcceso.Credenciales(TipoMensaje.Registrar, "ana@puerto.es", "marea1234")));
+        Assert.IsType<TramaBienvenida>(await Pedir(Credenciales(TipoMensaje.Registrar)));
         var sesion = Assert.IsType<TramaSesionIniciada>(
-            await Pedir(MensajesAcceso.Credenciales(TipoMensaje.Autenticar, "ana@puerto.es", "marea1234")));
+            await Pedir(Credenciales(TipoMensaje.Autenticar)));
         var lista = Assert.IsType<TramaListaPersonajes>(
             await Pedir(MensajesPersonajes.Crear(new("Ana", Vocacion.Combatiente, OrigenCultural.Puerto)))).Instantanea;
         Assert.Equal("Ana", Assert.Single(lista.Personajes, p => p.Id == lista.RecienCreadoId).Nombre);
