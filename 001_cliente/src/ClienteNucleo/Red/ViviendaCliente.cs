@@ -158,8 +158,6 @@ public sealed class EstadoViviendaCliente
         switch (resultado.Operacion)
         {
             case OperacionVivienda.AdquirirPersonal:
-            case OperacionVivienda.AdquirirSedeGremio:
-            case OperacionVivienda.AdquirirSingular:
                 ViviendaId = resultado.ViviendaId;
                 break;
             case OperacionVivienda.Renunciar when ViviendaId == resultado.ViviendaId:
