@@ -26,6 +26,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     private static readonly DetalleHabilidadProtocolo GolpeVigoroso = new("golpe_vigoroso",
         Claves.Habilidad.GolpeVigoroso, "habilidad.golpe_vigoroso.descripcion", 0, 1500, 1, 0, true);
     private const string Encargo = "encargo.lobos";
+    private const int CapacidadBolsa = 40;
     private static readonly string[] SeVendenEnTienda = ["pocion_menor", "lingote_hierro", "bolsa_cuero"];
     private static readonly string[] SeCompranEnTienda = ["piel_lobo", "espada_corta", "jubon_cuero", "daga_hierro"];
 
@@ -655,7 +656,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         var contenedor = yo.Bolsa.FirstOrDefault(p => p.Id == contenedorId && p.Articulo.Capacidad > 0);
         if (contenedorId != 0 && contenedor is null) { Rechazar(Claves.Contenedores.NoExiste); return; }
         Enviar(MensajesContenedores.Instantanea(new VistaContenedor(contenedorId, contenedor?.Articulo.Id ?? "bolsa",
-            contenedor?.Articulo.Capacidad ?? 40, [],
+            contenedor?.Articulo.Capacidad ?? CapacidadBolsa, [],
             yo.Bolsa.Where(p => p.ContenedorId == contenedorId).Select(p =>
                 new ElementoContenedor(p.Id, p.Linea, p.Articulo.Capacidad, []) { Posicion = p.Posicion }).ToList())));
     }
@@ -663,7 +664,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     private bool MoverAContenedor(Personaje yo, long piezaId, long destino, long cantidad)
     {
         var pieza = yo.Bolsa.FirstOrDefault(p => p.Id == piezaId);
-        var capacidad = destino == 0 ? 40 : yo.Bolsa.FirstOrDefault(p => p.Id == destino)?.Articulo.Capacidad ?? 0;
+        var capacidad = destino == 0 ? CapacidadBolsa : yo.Bolsa.FirstOrDefault(p => p.Id == destino)?.Articulo.Capacidad ?? 0;
         var motivo = pieza is null ? Claves.Contenedores.NoExiste
             : capacidad == 0 ? Claves.Contenedores.NoEsContenedor
             : cantidad < 1 || cantidad > pieza.Cantidad || pieza.Puesta is not null ? Claves.Contenedores.CantidadInvalida
