@@ -158,7 +158,6 @@ public sealed class Almacen
         Criaturas.Add(new Criatura { Id = 1_000_002, Nombre = "Albor", Forma = FormaCriatura.NpcTenderoAlbor, Posicion = new(6, 2) });
     }
 
-    public Criatura Lobo => Criaturas[0];
     public Criatura Tendero => Criaturas[1];
 
     public long NuevoId() => ++_siguienteId;
