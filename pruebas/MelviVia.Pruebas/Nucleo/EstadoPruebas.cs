@@ -101,4 +101,43 @@ public class EstadoPruebas
         gremio.RecibirResultado(new ResultadoOperacionGremioProtocolo(operacion, motivo, 5));
         Assert.Equal(esperado, gremio.GremioId);
     }
+
+    [Fact]
+    public void El_estado_y_los_atributos_propios_escritos_por_Reglas_llegan_al_personaje()
+    {
+        var personaje = new EstadoPersonajeCliente();
+        foreach (var escrita in new[] { MensajesPropios.Estado(30, 40, 5, 50, 0), MensajesPropios.Atributos(default, 120, 3000, 7) })
+            Assert.True(personaje.Aplicar(DecodificadorMensajesServidor.Decodificar(escrita.AArray(), default)));
+        Assert.Equal((30, 40, 5, 50, 120, 3000, 7), (personaje.Vida, personaje.VidaMaxima, personaje.Vigor,
+            personaje.VigorMaximo, personaje.Peso, personaje.Capacidad, personaje.Nivel));
+        Assert.True(personaje.EstadoPropioRecibido && personaje.AtributosPropiosRecibidos);
+    }
+
+    [Fact]
+    public void Un_contenedor_cerrado_no_reabre_su_ventana_hasta_pedirlo_otra_vez()
+    {
+        var contenedores = new EstadoContenedoresCliente();
+        var escrita = MensajesContenedores.Instantanea(new VistaContenedor(9, "cofre", 20, [], []));
+        contenedores.Aplicar(Assert.IsType<TramaContenedor>(DecodificadorMensajesServidor.Decodificar(escrita.AArray(), default)).Vista);
+        Assert.Equal("cofre", contenedores.Vistas[9].ObjetoId);
+
+        contenedores.Cerrar(9);
+        Assert.False(contenedores.Vistas.ContainsKey(9) || contenedores.VentanaPermitida(9));
+        contenedores.Solicitar(9);
+        Assert.True(contenedores.VentanaPermitida(9));
+    }
+
+    [Fact]
+    public void El_paso_propio_espera_su_recarga_y_el_siguiente_se_enlaza_con_el_anterior()
+    {
+        var movimiento = new MovimientoPropioCliente();
+        movimiento.Entrar(new Posicion(4, 5), Direccion.Sur, nuevaSesion: true);
+        movimiento.DarPaso(Direccion.Este, 1000, 1.0);
+        ulong fin = 1000 + (ulong)movimiento.CosteUltimoPasoMs;
+        Assert.Equal(new Posicion(5, 5), movimiento.Posicion);
+        Assert.False(movimiento.RecargaCumplida(fin - 1));
+
+        movimiento.DarPaso(Direccion.Este, fin + 10, 1.0);
+        Assert.Equal((new Posicion(6, 5), fin), (movimiento.Posicion, movimiento.UltimoPasoMs));
+    }
 }

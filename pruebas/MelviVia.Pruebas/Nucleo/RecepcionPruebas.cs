@@ -94,4 +94,28 @@ public class RecepcionPruebas
         Assert.Contains("FaseIncorrecta", error.Message);
         Assert.Contains("EntidadMuere", error.Message);
     }
+
+    [Fact]
+    public void El_presupuesto_corta_el_lote_al_llegar_al_maximo_y_cuenta_los_fotogramas_con_pendientes()
+    {
+        var presupuesto = new PresupuestoRecepcionCliente(maximoMensajes: 2, reloj: () => TimeSpan.Zero);
+        presupuesto.Comenzar();
+        presupuesto.Registrar(10);
+        Assert.True(presupuesto.PuedeProcesar);
+        presupuesto.Registrar(10);
+        Assert.False(presupuesto.PuedeProcesar);
+        presupuesto.Finalizar(pendientes: 3);
+        Assert.Equal(new MetricaRecepcionCliente(2, 20, TimeSpan.Zero, 3, 1), presupuesto.UltimoLote);
+    }
+
+    [Fact]
+    public void Los_cambios_de_mundo_de_un_lote_se_repintan_una_sola_vez_al_cerrarlo()
+    {
+        var coalescedor = new CoalescedorCambioMundo();
+        Assert.True(coalescedor.Marcar());
+        coalescedor.ComenzarLote();
+        Assert.Equal((false, false, true), (coalescedor.Marcar(), coalescedor.Marcar(), coalescedor.FinalizarLote()));
+        coalescedor.ComenzarLote();
+        Assert.False(coalescedor.FinalizarLote());
+    }
 }

@@ -1,4 +1,5 @@
 using MelviVia.Cliente.Arte;
+using MelviVia.Cliente.Audio;
 using MelviVia.Cliente.Red;
 using MelviVia.Cliente.Render;
 using MelviVia.Reglas.Arte;
@@ -62,4 +63,13 @@ public class RelojesYPresentacionPruebas
         Assert.Equal((1333, 1333, 750), (SecuenciaAnimacion.DuracionPasoVisual(FormaCriatura.NpcTenderoAlbor, false),
             SecuenciaAnimacion.DuracionPasoVisual(FormaCriatura.NpcTenderoAlbor, true),
             SecuenciaAnimacion.DuracionPasoVisual(FormaCriatura.JabaliPedernal, true)));
+
+    [Fact]
+    public void Suena_el_tema_del_jefe_luego_el_de_la_zona_y_si_no_el_del_piso()
+    {
+        var temas = new Dictionary<string, MusicaJuego> { ["puerto"] = MusicaJuego.Ciudad };
+        Assert.Equal((MusicaJuego.Ninguna, MusicaJuego.Jefe, MusicaJuego.Ciudad, MusicaJuego.Mazmorra),
+            (PoliticaSonidos.MusicaDe(false, "puerto", 0, true, temas), PoliticaSonidos.MusicaDe(true, "puerto", 0, true, temas),
+             PoliticaSonidos.MusicaDe(true, "puerto", 0, false, temas), PoliticaSonidos.MusicaDe(true, "cueva", -1, false, temas)));
+    }
 }
