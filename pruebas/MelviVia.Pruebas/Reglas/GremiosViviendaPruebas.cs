@@ -66,4 +66,16 @@ public class GremiosViviendaPruebas
     [InlineData(ReglaBotin.Libre, ReglaBotin.Turnos)]
     public void La_regla_de_botin_salta_a_la_siguiente_operativa(ReglaBotin actual, ReglaBotin siguiente)
         => Assert.Equal(siguiente, ReglasGrupo.SiguienteReglaBotinOperativa(actual));
+
+    [Theory]
+    [InlineData(MotivoOperacionVivienda.Permitida, true)]
+    [InlineData(MotivoOperacionVivienda.SinMoneda, false)]
+    public void Los_datos_de_vivienda_llevan_cuerpo_solo_si_se_permiten(MotivoOperacionVivienda motivo, bool conCuerpo)
+    {
+        var escrita = MensajesVivienda.Datos(new DatosViviendasPropias(motivo, [])).AArray();
+        var l = new LectorBinario(escrita);
+        l.LeerTipo();
+        var leidos = Assert.IsType<DatosViviendasPropias>(MensajesVivienda.LeerDatos(ref l));
+        Assert.Equal((motivo, 0, 0, conCuerpo), (leidos.Motivo, leidos.Viviendas.Count, l.Restantes, escrita.Length > 3));
+    }
 }

@@ -106,6 +106,14 @@ public class MundoPruebas
     }
 
     [Fact]
+    public void Los_pasos_desde_la_llegada_rodean_lo_bloqueado_como_anda_el_jugador()
+    {
+        using var zona = JsonDocument.Parse(Zona);
+        var pasos = CoherenciaZona.PasosDesde(ZonaParaCoherencia.Leer(zona.RootElement, Catalogo()), [(0, 0)]);
+        Assert.Equal((1, int.MaxValue, 4), (pasos[1 * 4 + 1], pasos[1 * 4 + 2], pasos[1 * 4 + 3]));
+    }
+
+    [Fact]
     public void La_carpeta_y_el_paquete_del_mismo_catalogo_firman_igual()
     {
         var carpeta = Directory.CreateTempSubdirectory("piezas_");
