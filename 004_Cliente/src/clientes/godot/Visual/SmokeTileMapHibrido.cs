@@ -92,10 +92,10 @@ public sealed partial class SmokeTileMapHibrido : Node
 			// otra desplazada dentro del mismo chunk.
 			var celdas = new List<CeldaTileProyectada>
 			{
-				new(EstratoTile.Base, x * 32, 0, clave)
+				new(EstratoTile.Terreno, x * 32, 0, clave)
 			};
 			if (columnaExtra >= 0)
-				celdas.Add(new(EstratoTile.Base, x * 32 + columnaExtra, 0, clave));
+				celdas.Add(new(EstratoTile.Terreno, x * 32 + columnaExtra, 0, clave));
 			return Proyeccion(new CoordenadaChunk(x, 0), celdas);
 		}
 
