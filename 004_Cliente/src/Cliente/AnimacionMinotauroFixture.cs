@@ -50,7 +50,7 @@ internal sealed class AnimacionMinotauroFixture : IDisposable {
                 // Cadena Palo: telegrafía, estocada y retirada se validan en offline sin
                 // introducir daño arbitrario en el fixture de captura.
                 var junto=new Posicion(centro.X-delta.X,centro.Y-delta.Y,centro.Piso);
-                Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,FormaTelegrafia.Linea,IntencionColor.Neutro,junto.X,junto.Y,dir,1,700,default)));
+                Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,FormaTelegrafia.Linea,IntencionColor.Neutro,junto.X,junto.Y,dir,1,700,Plazo(700))));
                 t+=700;Agregar(t,"atacando",dir,()=>{});
                 t+=350;
                 var retiro=new Posicion(junto.X-delta.X,junto.Y-delta.Y,centro.Piso);
@@ -70,7 +70,7 @@ internal sealed class AnimacionMinotauroFixture : IDisposable {
                         t+=(ulong)SecuenciaAnimacion.DuracionPasoVisual(forma,false)+350;
                     }
                     int preparacionMs=forma is FormaCriatura.GuardianEscarcha or FormaCriatura.JabaliPedernal?1200:forma==FormaCriatura.MiconidoEsporoso?1100:900;
-                    Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,forma==FormaCriatura.MiconidoEsporoso?FormaTelegrafia.Circulo:FormaTelegrafia.Linea,IntencionColor.Neutro,junto.X,junto.Y,dir,forma==FormaCriatura.GuardianEscarcha?3:forma==FormaCriatura.MiconidoEsporoso?1:distancia,preparacionMs,default)));
+                    Agregar(t,"preparando",dir,()=>Aplicar(new TramaTelegrafiaAnunciada(-9_000_001,forma==FormaCriatura.MiconidoEsporoso?FormaTelegrafia.Circulo:FormaTelegrafia.Linea,IntencionColor.Neutro,junto.X,junto.Y,dir,forma==FormaCriatura.GuardianEscarcha?3:forma==FormaCriatura.MiconidoEsporoso?1:distancia,preparacionMs,Plazo(preparacionMs))));
                     t+=(ulong)(preparacionMs+(avance?50:0));
                     Agregar(t,"especial",dir,()=>{
                         if(!avance)return;
@@ -92,6 +92,8 @@ internal sealed class AnimacionMinotauroFixture : IDisposable {
     }
     private void Agregar(ulong tiempo,string fase,Direccion direccion,Action accion)=>_eventos.Enqueue((tiempo,fase,direccion,accion));
     private void Aplicar(TramaDelServidor trama)=>((IAplicadorMensajes)_conexion).Aplicar(trama);
+    // El aviso vence en el reloj local: sin red, el reloj del servidor estimado es el mismo.
+    private static PlazoServidor Plazo(int ms){var ahora=(long)Time.GetTicksMsec();return new(ahora,ahora+ms);}
     public void Actualizar(){
         var ahora=Time.GetTicksMsec();
         if(_terminado||ahora<_inicio)return;
