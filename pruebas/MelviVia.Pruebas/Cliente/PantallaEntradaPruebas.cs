@@ -1,32 +1,46 @@
-using System.Diagnostics;
-
 namespace MelviVia.Pruebas.Cliente;
 
 public class PantallaEntradaPruebas
 {
-    [Fact(Timeout = 60_000)]
-    public async Task Principal_abre_la_pantalla_de_acceso_de_un_fixture_de_entrada()
+    [Theory(Timeout = 60_000)]
+    [InlineData("entrada_acceso_escritorio", "acceso", "Control(VistaAcceso)", ": MelviVia", "recordada@ejemplo.test", "(Password)", "Remember me", "Log in")]
+    [InlineData("entrada_registro_movil_estrecho", "registro")]
+    [InlineData("entrada_personajes_movil", "personajes")]
+    [InlineData("entrada_crear_movil_estrecho", "crear")]
+    [InlineData("entrada_opciones_movil_estrecho", "opciones")]
+    public async Task Principal_abre_la_pantalla_de_un_fixture_de_entrada(string fixture, string vista, params string[] enPantalla)
     {
-        var carpeta = Directory.CreateTempSubdirectory("melvivia-pruebas-");
-        var guion = Path.Combine(carpeta.FullName, "guion.txt");
-        await File.WriteAllTextAsync(guion, "esperar 10\nvolcar\n");
-        var inicio = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Anfitrion.dll"), "--guion=" + guion, "--",
-                "--modo-cliente=fixture", "--fixture-visual=entrada_acceso_escritorio", "--salir-tras-fotogramas=30" },
-            Environment = { ["MELVIVIA_CARPETA_USUARIO"] = carpeta.FullName },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        using var anfitrion = Process.Start(inicio)!;
-        var salida = anfitrion.StandardOutput.ReadToEndAsync();
-        var errores = anfitrion.StandardError.ReadToEndAsync();
-        await anfitrion.WaitForExitAsync();
+        using var sesion = new SesionAnfitrion();
+        var (codigo, salida, errores) = await sesion.Correr("esperar 10\nvolcar\n",
+            "--modo-cliente=fixture", "--fixture-visual=" + fixture, "--salir-tras-fotogramas=30");
 
-        Assert.Equal("", await errores);
-        Assert.Equal(0, anfitrion.ExitCode);
-        var pantalla = await salida;
-        Assert.All(["Control(VistaAcceso)", ": MelviVia", "recordada@ejemplo.test", "(Password)", "Remember me", "Log in"], texto => Assert.Contains(texto, pantalla));
-        carpeta.Delete(true);
+        Assert.Equal("", errores);
+        Assert.Equal(0, codigo);
+        Assert.Contains($"entrada_fixture=ok id={fixture} vista={vista} ", salida);
+        Assert.All(enPantalla, texto => Assert.Contains(texto, salida));
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task Las_opciones_de_entrada_se_guardan_y_el_siguiente_arranque_usa_el_idioma()
+    {
+        using var sesion = new SesionAnfitrion();
+        // Idioma: abrir la lista y elegir su segunda fila; volumen y escala: clic en el carril de cada deslizador.
+        await sesion.CorrerSinErrores("""
+            esperar 90
+            pulsar Opciones
+            pulsar Español
+            clic 500 248
+            clic 478 287
+            clic 632 394
+            pulsar "Pantalla completa"
+            pulsar Guardar
+            esperar 10
+
+            """);
+        var guardado = await File.ReadAllTextAsync(Path.Combine(sesion.Carpeta.FullName, "entrada.cfg"));
+        Assert.All(["locale=\"en\"", "volumen=0.25", "escala=1.25", "pantalla_completa=true"], valor => Assert.Contains(valor, guardado));
+
+        var pantalla = await sesion.CorrerSinErrores("esperar 30\nvolcar\n");
+        Assert.All(["(Email)", ": Log in", ": Options"], texto => Assert.Contains(texto, pantalla));
     }
 }
