@@ -21,7 +21,7 @@ public class AccesoPruebas
         """;
 
     private const string EntrarAlMundo = Registro + """
-        clic 500 330
+        clic 500 330 # la ranura libre
         esperar 5
         escribir Nombre Nauta
         pulsar Crear
