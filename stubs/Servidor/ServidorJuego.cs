@@ -16,8 +16,11 @@ public sealed class ServidorJuego : IDisposable
     private readonly Almacen _almacen = new();
     private readonly List<Conexion> _conexiones = [];
 
+    public int Puerto { get; }
+
     private ServidorJuego(int puerto)
     {
+        Puerto = puerto;
         _escucha.Prefixes.Add($"http://127.0.0.1:{puerto}/juego/");
         _escucha.Start();
         _ = AceptarAsync();
