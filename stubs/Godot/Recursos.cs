@@ -1,7 +1,9 @@
 // Sustituto del motor Godot: recursos (Image con sus operaciones de píxeles y PNG, texturas, fuentes con medidas
 // aproximadas, estilos, Theme/ThemeDB, gradientes, TileSet y TileMapLayer, luces). Sin GPU: las texturas guardan la imagen.
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Text;
 using StbImageSharp;
-using StbImageWriteSharp;
 
 namespace Godot;
 
@@ -271,9 +273,44 @@ public partial class Image : Resource
         var copia = (Image)MemberwiseClone();
         copia._datos = (byte[])_datos.Clone();
         copia.Convert(Format.Rgba8);
-        using var ms = new MemoryStream();
-        new ImageWriter().WritePng(copia._datos, _ancho, _alto, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
-        return ms.ToArray();
+        // PNG RGBA de 8 bits sin filtro, con zlib rápido: el motor guarda las capturas a ritmo de fotograma.
+        using var png = new MemoryStream();
+        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        var cabecera = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(cabecera, _ancho);
+        BinaryPrimitives.WriteInt32BigEndian(cabecera.AsSpan(4), _alto);
+        cabecera[8] = 8; cabecera[9] = 6;
+        TrozoPng(png, "IHDR", cabecera);
+        using (var datos = new MemoryStream())
+        {
+            using (var z = new ZLibStream(datos, CompressionLevel.Fastest, true))
+                for (int y = 0; y < _alto; y++) { z.WriteByte(0); z.Write(copia._datos, y * _ancho * 4, _ancho * 4); }
+            TrozoPng(png, "IDAT", datos.ToArray());
+        }
+        TrozoPng(png, "IEND", []);
+        return png.ToArray();
+    }
+
+    private static readonly uint[] TablaCrc = Enumerable.Range(0, 256).Select(n =>
+    {
+        uint c = (uint)n;
+        for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+        return c;
+    }).ToArray();
+
+    private static void TrozoPng(Stream png, string tipo, byte[] datos)
+    {
+        var cuerpo = new byte[4 + datos.Length];
+        Encoding.ASCII.GetBytes(tipo, cuerpo);
+        datos.CopyTo(cuerpo, 4);
+        Span<byte> numero = stackalloc byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(numero, datos.Length);
+        png.Write(numero);
+        png.Write(cuerpo);
+        uint crc = 0xFFFFFFFF;
+        foreach (var b in cuerpo) crc = TablaCrc[(crc ^ b) & 0xFF] ^ (crc >> 8);
+        BinaryPrimitives.WriteUInt32BigEndian(numero, ~crc);
+        png.Write(numero);
     }
     public Error SavePng(string path)
     {
