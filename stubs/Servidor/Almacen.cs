@@ -158,7 +158,6 @@ public sealed class Almacen
         Criaturas.Add(new Criatura { Id = 1_000_002, Nombre = "npc.capitana_puerto.nombre", Forma = FormaCriatura.NpcCapitanaPuerto, Posicion = new(6, 2) });
     }
 
-    public Criatura Lobo => Criaturas[0];
     public Criatura Tendero => Criaturas[1];
 
     public long NuevoId() => ++_siguienteId;
