@@ -35,6 +35,8 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     private Cuenta? _cuenta;
     private bool _saludado, _cerrada;
     private (string Token, PeticionInteraccion Peticion)? _confirmacion;
+    /// <summary>El cliente ya pidió la bolsa (contenedor 0): desde entonces se le manda al cambiar.</summary>
+    private bool _bolsaPedida;
 
     private long Yo => _cuenta!.Id;
 
@@ -253,7 +255,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Difundir(MensajesMundo.Desaparece(Yo), tambienAMi: false);
         if (GrupoDe(Yo) is not null) SalirDelGrupo(Yo);
         almacen.Invitaciones.Remove(Yo);
-        (Personaje, _cuenta!.EnMundo, _confirmacion) = (null, null, null);
+        (Personaje, _cuenta!.EnMundo, _confirmacion, _bolsaPedida) = (null, null, null, false);
         foreach (var amigo in _cuenta.Amigos) ConexionDe(amigo)?.EnviarSocial();
     }
 
@@ -585,7 +587,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesInventario.Inventario(yo.Bolsa.Select(p => p.Linea).ToList()));
         Enviar(MensajesInventario.Equipo(yo.Bolsa.Where(p => p.Puesta is not null).Select(p => new PiezaEquipada(p.Puesta!.Value,
             p.Articulo.Id, p.Id, p.Efectivos, p.Durabilidad, p.Articulo.Durabilidad, p.Mejora, "")).ToList()));
-        EnviarContenedor(yo, 0);
+        if (_bolsaPedida) EnviarContenedor(yo, 0);
     }
 
     private static string ClaveEquipo(MotivoEquipo motivo) => motivo switch
@@ -657,6 +659,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     {
         var contenedor = yo.Bolsa.FirstOrDefault(p => p.Id == contenedorId && p.Articulo.Capacidad > 0);
         if (contenedorId != 0 && contenedor is null) { Rechazar(Claves.Contenedores.NoExiste); return; }
+        _bolsaPedida |= contenedorId == 0;
         Enviar(MensajesContenedores.Instantanea(new VistaContenedor(contenedorId, contenedor?.Articulo.Id ?? "bolsa",
             contenedor?.Articulo.Capacidad ?? CapacidadBolsa, [],
             yo.Bolsa.Where(p => p.ContenedorId == contenedorId).Select(p =>
@@ -964,7 +967,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         if (!cerca) (aceptada, clave) = (false, Claves.Interaccion.FueraDeAlcance);
         else if (peticion.MisionId != Encargo) (aceptada, clave) = (false, Claves.Interaccion.SinRegla);
         else if (activa is null && !yo.MisionesHechas.Contains(Encargo))
-            yo.Misiones.Add(new VistaMision(Encargo, "capitana_puerto", "mision.espadin.nombre", "mision.espadin.objetivo2", 0, 1, false));
+            yo.Misiones.Add(new VistaMision(Encargo, "capitana_puerto", "mision.espadin.nombre", "mision.lobos.objetivo", 0, 1, false));
         else if (activa is { Completada: false } && activa.Paso >= activa.Total)
         {
             yo.Misiones[yo.Misiones.IndexOf(activa)] = activa with { Completada = true };

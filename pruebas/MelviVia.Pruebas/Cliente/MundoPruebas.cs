@@ -79,7 +79,7 @@ public class MundoBolsaPruebas
         "", "", "Vas a soltar un objeto valioso.", "« Mochila/3 8 »", "): Capitana del puerto\\nSalud: Intacta\\nComerciar")]
     // Contenedores: se abre la bolsa de cuero y una poción pasa a ella.
     [InlineData("pulsar Abrir / esperar 30 / clic 300 330 / esperar 10 / pulsar Abrir contenido / esperar 30 / clic 300 305 / esperar 10 / pulsar Mover / esperar 30 / volcar",
-        "", "", "): 1/8 Sin restricción", "objeto.pocion_menor.nombre ×2", "objeto.pocion_menor.nombre ×1")]
+        "", "", "): 1/8 Sin restricción", "Poción menor ×2", "Poción menor ×1")]
     public async Task Trabajo_de_la_bolsa(string guion, string fichero, string enFichero, params string[] enPantalla)
     {
         var (pantalla, leer) = await Mundo.Jugar(guion);
@@ -96,10 +96,10 @@ public class MundoServiciosPruebas
         "", "", "« Comprado. »", "): 44 monedas", "« Vendido. »", "): 64 monedas")]
     // Fabricación: dos lingotes comprados, se aprende herrería y se fabrica una daga.
     [InlineData("clic 624 132 / esperar 120 / pulsar Comerciar / esperar 30 / clic 400 299 / esperar 30 / clic 400 299 / esperar 30 / pulsar Cerrar / esperar 10 / pulsar Fabricación / esperar 30 / pulsar Aprender / esperar 30 / pulsar Fabricar / esperar 30 / volcar",
-        "", "", "): Nivel: 1 · Maestría: No", "\\nobjeto.daga_hierro.nombre × 1")]
+        "", "", "): Nivel: 1 · Maestría: No", "\\nDaga de hierro × 1")]
     // Encargo: se acepta a la capitana, el lobo cae (botín), se entrega, y el diario (J) y el mapa (M) lo muestran.
     [InlineData("clic 624 132 / esperar 120 / pulsar Tengo un encargo para ti. / esperar 30 / pulsar Cerrar / esperar 10 / clic 816 516 / esperar 240 / clic 672 420 / esperar 20 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 30 / volcar / clic 384 132 / esperar 240 / clic 384 36 / esperar 60 / pulsar Entrega tu encargo. / esperar 30 / volcar / pulsar Cerrar / esperar 10 / tecla J / esperar 30 / volcar / tecla M / esperar 30 / volcar",
-        "", "", "« Botín recibido »", "« objeto.piel_lobo.nombre ×1 »", "« Entrégalo a Capitana del »", "« Encargo entregado »", "): Terminados", "): El espadín perdido", ": *Mapa | Diario")]
+        "", "", "« Botín recibido »", "« Piel de lobo ×1 »", "« Entrégalo a Capitana del »", "« Encargo entregado »", "): Terminados", "): El espadín perdido", ": *Mapa | Diario")]
     // Ajustes: pantalla completa se guarda en user://entrada.cfg; un permiso social llega al servidor.
     [InlineData("pulsar Ajustes / esperar 20 / clic 560 299 / esperar 20 / pulsar Social / esperar 20 / clic 600 465 / esperar 30 / volcar",
         "entrada.cfg", "pantalla_completa=true", "« Preferencias guardadas. »")]
