@@ -44,7 +44,7 @@ public class AccesoPruebas
         using var sesion = new SesionAnfitrion();
         var mundo = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(EntrarAlMundo + "volcar\n"));
         Assert.DoesNotContain("FlujoEntrada", mundo);
-        Assert.All(["« 100 / 110 »", "« Mochila/0 8 »", "AbrirEstado"], texto => Assert.Contains(texto, mundo));
+        Assert.All(["« 100 / 110 »", "« Mochila/4 8 »", "AbrirEstado"], texto => Assert.Contains(texto, mundo));
     }
 
     [Fact(Timeout = 60_000)]

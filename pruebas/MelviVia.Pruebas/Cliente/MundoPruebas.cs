@@ -1,8 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using MelviVia.Servidor;
-
 namespace MelviVia.Pruebas.Cliente;
 
 /// <summary>
@@ -10,7 +5,7 @@ namespace MelviVia.Pruebas.Cliente;
 /// servidor suplente en proceso. Cada guion entra (registro, personaje, mundo) y sigue; se comprueba el volcado.
 /// Ventana de 1152×648: el jugador empieza en (3,4) y la capitana está en (6,2), a (336,324) y (624,132) en pantalla.
 /// </summary>
-public static class Mundo
+internal static class Mundo
 {
     private const string Entrada = """
         esperar 60
@@ -30,32 +25,13 @@ public static class Mundo
 
         """;
 
-    /// <summary>Corre el guion tras la entrada; devuelve lo volcado y la carpeta user:// (que se borra al salir).</summary>
+    /// <summary>Corre el guion tras la entrada; devuelve lo volcado y los ficheros de user://.</summary>
     public static async Task<(string Pantalla, Func<string, string> Fichero)> Jugar(string guion)
     {
-        var libre = new TcpListener(IPAddress.Loopback, 0);
-        libre.Start();
-        var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-        libre.Stop();
-        using var servidor = ServidorJuego.Iniciar(puerto);
-        var carpeta = Directory.CreateTempSubdirectory("melvivia-mundo-");
-        var ruta = Path.Combine(carpeta.FullName, "guion.txt");
-        await File.WriteAllTextAsync(ruta, Entrada + guion.Replace(" / ", "\n"));
-        var inicio = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Anfitrion.dll"), "--guion=" + ruta },
-            Environment = { ["MELVIVIA_CARPETA_USUARIO"] = carpeta.FullName, ["MELVIVIA_SERVIDOR"] = $"ws://127.0.0.1:{puerto}/juego" },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        using var anfitrion = Process.Start(inicio)!;
-        var salida = anfitrion.StandardOutput.ReadToEndAsync();
-        var errores = anfitrion.StandardError.ReadToEndAsync();
-        await anfitrion.WaitForExitAsync();
-        Assert.True(anfitrion.ExitCode == 0, await errores);
-        var ficheros = Directory.GetFiles(carpeta.FullName).ToDictionary(Path.GetFileName, File.ReadAllText);
-        carpeta.Delete(true);
-        return (await salida, nombre => ficheros.GetValueOrDefault(nombre, ""));
+        using var sesion = new SesionAnfitrion();
+        var pantalla = await sesion.CorrerSinErrores(Entrada + guion.Replace(" / ", "\n") + "\n");
+        var ficheros = sesion.Carpeta.GetFiles().ToDictionary(f => f.Name, f => File.ReadAllText(f.FullName));
+        return (pantalla, nombre => ficheros.GetValueOrDefault(nombre, ""));
     }
 }
 

@@ -388,6 +388,7 @@ public partial class Principal : Control
         {
             Estado(Tr("red.estado.conectado"));
             _conexion.PedirInventario();
+            _conexion.PedirContenedor(0);
             Redibujar();
         };
         _conexion.MundoCambio += AtenderCambioMundo;

@@ -347,6 +347,7 @@ public partial class Principal
                 if (_mochilaAbierta)
                 {
                     _conexion.PedirInventario();
+                    _conexion.PedirContenedor(0);
                 }
                 GuardarPreferenciasHud();
                 break;
