@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using MelviVia.Pruebas.Servidor;
 using MelviVia.Servidor;
 
 namespace MelviVia.Pruebas.Cliente;
@@ -93,14 +94,7 @@ internal sealed class SesionAnfitrion : IDisposable
     private readonly ServidorJuego _servidor;
     public DirectoryInfo Carpeta { get; } = Directory.CreateTempSubdirectory("melvivia-pruebas-");
 
-    public SesionAnfitrion()
-    {
-        var libre = new TcpListener(IPAddress.Loopback, 0);
-        libre.Start();
-        var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-        libre.Stop();
-        _servidor = ServidorJuego.Iniciar(puerto);
-    }
+    public SesionAnfitrion() => _servidor = ServidorSuplentePruebas.EnPuertoLibre();
 
     /// <summary>Corre el cliente con el guion y los argumentos dados; devuelve el código de salida, stdout y stderr.</summary>
     public async Task<(int Codigo, string Salida, string Errores)> Correr(string guion, params string[] argumentos)

@@ -12,14 +12,28 @@ namespace MelviVia.Pruebas.Servidor;
 
 public class ServidorSuplentePruebas
 {
+    /// <summary>
+    /// El servidor suplente en un puerto libre. Otra conexión de las pruebas en paralelo puede tomar el puerto antes que
+    /// el servidor: entonces se prueba otro.
+    /// </summary>
+    internal static ServidorJuego EnPuertoLibre()
+    {
+        for (int intento = 1; ; intento++)
+        {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            try { return ServidorJuego.Iniciar(puerto); }
+            catch (HttpListenerException) when (intento < 5) { }
+        }
+    }
+
     [Fact(Timeout = 30_000)]
     public async Task Del_saludo_al_primer_paso_por_un_WebSocket_local()
     {
-        var libre = new TcpListener(IPAddress.Loopback, 0);
-        libre.Start();
-        var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-        libre.Stop();
-        using var servidor = ServidorJuego.Iniciar(puerto);
+        using var servidor = EnPuertoLibre();
+        var puerto = servidor.Puerto;
         using var socket = new ClientWebSocket();
         await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{puerto}/juego"), CancellationToken.None);
 
@@ -80,11 +94,8 @@ public class ServidorSuplentePruebas
     [Fact(Timeout = 30_000)]
     public async Task El_cierre_del_cliente_tras_la_bienvenida_completa_el_saludo_de_cierre()
     {
-        var libre = new TcpListener(IPAddress.Loopback, 0);
-        libre.Start();
-        var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-        libre.Stop();
-        using var servidor = ServidorJuego.Iniciar(puerto);
+        using var servidor = EnPuertoLibre();
+        var puerto = servidor.Puerto;
         using var socket = new ClientWebSocket();
         await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{puerto}/juego"), CancellationToken.None);
         await socket.SendAsync(MensajesAcceso.Hola(null, 1).AArray(), WebSocketMessageType.Binary, true, CancellationToken.None);
