@@ -27,7 +27,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Claves.Habilidad.GolpeVigoroso, "habilidad.golpe_vigoroso.descripcion", 0, 1500, 1, 0, true);
     private const string Encargo = "espadin";
     private const int CapacidadBolsa = 40;
-    private static readonly string[] SeVendenEnTienda = ["pocion_menor", "lingote_hierro", "bolsa_cuero"];
+    private static readonly string[] SeVendenEnTienda = ["pocion_menor", "lingote_hierro", "bolsa_cuero", "daga_hierro"];
     private static readonly string[] SeCompranEnTienda = ["piel_lobo", "espada_corta", "jubon_cuero", "daga_hierro"];
 
     public Channel<Marco> Salida { get; } = Channel.CreateUnbounded<Marco>(new() { SingleReader = true });
