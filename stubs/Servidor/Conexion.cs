@@ -512,6 +512,28 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesHabilidades.Escribir(new EstadoRecargasHabilidad(ranura,
             [new(ranura, GolpeVigoroso.RecargaMs, GolpeVigoroso.RecargaMs)], ahora)));
         if (objetivo.Vida == 0) Vencer(yo, objetivo);
+        else Morder(yo, objetivo);
+    }
+
+    /// <summary>La criatura devuelve el golpe. Quien cae pierde la experiencia que marca el riesgo de la zona
+    /// y vuelve a la salida con la vida entera.</summary>
+    private void Morder(Personaje yo, Criatura criatura)
+    {
+        var mordisco = Math.Min(yo.Vida, 30);
+        yo.Vida -= mordisco;
+        Difundir(MensajesMundo.Dano(criatura.Id, Yo, mordisco, TipoDano.Perforacion, Afinidad.Normal));
+        EnviarEstado();
+        if (yo.Vida > 0) return;
+        var conservada = ReglasRiesgo.ExperienciaTrasMorir(yo.Experiencia, 0, NivelRiesgo.Normal);
+        Enviar(MensajesCaida.Escribir(ReglasRiesgo.ClaveAvisoMuerte(NivelRiesgo.Normal), yo.Experiencia - conservada, criatura.Nombre));
+        (yo.Experiencia, yo.Vida, yo.Objetivo, yo.Posicion) = (conservada, yo.VidaMaxima, null, Almacen.Salida);
+        EnviarEstado();
+        var correccion = new EscritorBinario(TipoMensaje.CorreccionPosicion, 16);
+        correccion.EscribirInt32(yo.Posicion.X);
+        correccion.EscribirInt32(yo.Posicion.Y);
+        correccion.EscribirByte((byte)yo.Orientacion);
+        Enviar(correccion);
+        Difundir(MensajesMundo.SeMueve(Yo, yo.Posicion, yo.Orientacion), tambienAMi: false);
     }
 
     /// <summary>La criatura cae: experiencia, botín, el encargo avanza y vuelve a aparecer al rato.</summary>
