@@ -1,4 +1,4 @@
-// Suplente del servidor de juego: el almacén en memoria de las cuentas, los personajes y la zona única.
+// Suplente del servidor de juego: el almacén en memoria de las cuentas, los personajes y las dos zonas.
 // No es el servidor de MelviVia (que no forma parte de este código); solo deja correr los trabajos del cliente.
 using MelviVia.Reglas.Arte;
 using MelviVia.Reglas.Combate;
@@ -60,6 +60,7 @@ public sealed class Personaje
     public int Nivel { get; set; } = 1;
     public long Experiencia { get; set; }
     public long UltimaConexionUnixSegundos { get; set; }
+    public string Zona { get; set; } = Almacen.Zona;
     public Posicion Posicion { get; set; } = Almacen.Salida;
     public Direccion Orientacion { get; set; } = Direccion.Sur;
     public int Vida { get; set; } = Almacen.VidaBase;
@@ -130,6 +131,22 @@ public sealed class Almacen
     ];
 
     public static readonly MapaZona Mapa = new(Zona, 0, Filas);
+
+    /// <summary>La cueva del troll bajo el puerto, aquí sin criaturas.</summary>
+    public const string ZonaCueva = "cueva_troll";
+    public static readonly string[] FilasCueva = ["######", "#....#", "#....#", "######"];
+    public static readonly Dictionary<string, (string[] Filas, MapaZona Mapa)> Zonas = new()
+    {
+        [Zona] = (Filas, Mapa),
+        [ZonaCueva] = (FilasCueva, new(ZonaCueva, 0, FilasCueva)),
+    };
+
+    /// <summary>Casillas de paso: quien las pisa entra en la otra zona, en su casilla de llegada.</summary>
+    public static readonly Dictionary<(string Zona, Posicion Casilla), (string Zona, Posicion Llegada)> Pasos = new()
+    {
+        [(Zona, new(14, 8))] = (ZonaCueva, new(2, 1)),
+        [(ZonaCueva, new(1, 1))] = (Zona, new(13, 8)),
+    };
 
     public static readonly IReadOnlyDictionary<string, Articulo> Catalogo = new Articulo[]
     {

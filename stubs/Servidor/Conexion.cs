@@ -224,7 +224,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         _cuenta!.EnMundo = personaje;
         personaje.UltimaConexionUnixSegundos = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         personaje.Vida = Math.Max(personaje.Vida, 1);
-        Enviar(MensajesMundo.Entrada(Almacen.Zona, 0, Almacen.Filas, Almacen.PlanoVisual, personaje.Entidad));
+        Enviar(MensajesMundo.Entrada(personaje.Zona, 0, Almacen.Zonas[personaje.Zona].Filas, Almacen.PlanoVisual, personaje.Entidad));
         EnviarEstado();
         EnviarAtributos();
         Enviar(MensajesPropios.Habilidades([GolpeVigoroso.Id]));
@@ -235,14 +235,20 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         EnviarSocial();
         Enviar(MensajesChat.Bloqueados(_cuenta.Bloqueados));
         Enviar(MensajesGrupo.Estado(null));
-        foreach (var criatura in almacen.Criaturas.Where(c => c.Vida > 0))
+        VerZona(personaje);
+        foreach (var amigo in _cuenta.Amigos) ConexionDe(amigo)?.EnviarSocial();
+    }
+
+    /// <summary>Lo que ya hay en la zona del personaje, y él para quien está en ella.</summary>
+    private void VerZona(Personaje personaje)
+    {
+        foreach (var criatura in almacen.Criaturas.Where(c => c.Vida > 0 && personaje.Zona == Almacen.Zona))
             Enviar(MensajesMundo.Aparece(criatura.Entidad));
-        foreach (var otra in EnMundo.Where(c => c != this))
+        foreach (var otra in EnMundo.Where(c => c != this && c.Personaje!.Zona == personaje.Zona))
         {
             Enviar(MensajesMundo.Aparece(otra.Personaje!.Entidad));
             otra.Enviar(MensajesMundo.Aparece(personaje.Entidad));
         }
-        foreach (var amigo in _cuenta.Amigos) ConexionDe(amigo)?.EnviarSocial();
     }
 
     /// <summary>Deja el mundo: los demás lo ven desaparecer y sale de su grupo.</summary>
@@ -477,7 +483,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     private void Mover(Personaje yo, Direccion direccion, long secuencia)
     {
         var ahora = ServidorJuego.AhoraMs;
-        var resultado = ReglasMovimiento.Comprobar(Almacen.Mapa, yo.Posicion, direccion, Ocupada);
+        var resultado = ReglasMovimiento.Comprobar(Almacen.Zonas[yo.Zona].Mapa, yo.Posicion, direccion, Ocupada);
         if (resultado == ReglasMovimiento.Resultado.Permitido
             && !ReglasMovimiento.RecargaCumplidaEnServidor(yo.UltimoPasoMs, ahora, yo.CosteUltimoPasoMs))
             resultado = ReglasMovimiento.Resultado.EnRecarga;
@@ -489,6 +495,11 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
             Difundir(MensajesMundo.SeMueve(Yo, yo.Posicion, direccion), tambienAMi: false);
         }
         Enviar(MensajesMundo.PasoConfirmado(Math.Max(1, secuencia), yo.Posicion, yo.Orientacion, 0, 0, ahora));
+        if (!Almacen.Pasos.TryGetValue((yo.Zona, yo.Posicion), out var paso)) return;
+        Difundir(MensajesMundo.Desaparece(Yo), tambienAMi: false);
+        (yo.Zona, yo.Posicion, yo.Objetivo) = (paso.Zona, paso.Llegada, null);
+        Enviar(MensajesMundo.Entrada(yo.Zona, 0, Almacen.Zonas[yo.Zona].Filas, Almacen.PlanoVisual, yo.Entidad));
+        VerZona(yo);
     }
 
     private void UsarHabilidad(Personaje yo, byte ranura)
