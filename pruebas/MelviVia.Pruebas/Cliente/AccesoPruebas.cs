@@ -105,7 +105,7 @@ internal sealed class SesionAnfitrion : IDisposable
     /// <summary>Corre el cliente con el guion y los argumentos dados; devuelve el código de salida, stdout y stderr.</summary>
     public async Task<(int Codigo, string Salida, string Errores)> Correr(string guion, params string[] argumentos)
     {
-        var fichero = Path.Combine(Carpeta.FullName, "guion.txt");
+        var fichero = Path.Combine(Carpeta.FullName, $"guion-{Guid.NewGuid():N}.txt");
         await File.WriteAllTextAsync(fichero, guion);
         var inicio = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {

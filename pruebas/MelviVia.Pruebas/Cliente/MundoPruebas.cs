@@ -1,0 +1,197 @@
+namespace MelviVia.Pruebas.Cliente;
+
+/// <summary>Los trabajos del cliente en el mundo, por el anfitrión de stubs/Anfitrion contra el servidor suplente.
+/// Al entrar el personaje está en la casilla (3,4) del puerto y la cámara pone la casilla (x,y) en el punto
+/// (816 + 96·(x−8), 516 + 96·(y−6)) de la pantalla mientras no se aleje del borde izquierdo.</summary>
+public class MundoPruebas
+{
+    private static string Entrar(string nombre) => $"""
+        esperar 90
+        pulsar "Crear cuenta"
+        escribir Correo {nombre.ToLowerInvariant()}@ejemplo.test
+        escribir Contraseña marea1234
+        escribir "Confirmar contraseña" marea1234
+        pulsar Registrarse
+        esperar 60
+        clic 500 330 # la ranura libre
+        esperar 5
+        escribir Nombre {nombre}
+        pulsar Crear
+        esperar 90
+
+        """;
+
+    private const string JuntoAlLobo = """
+        tecla Tab
+        clic 816 516 # la casilla (8,6), junto al lobo
+        esperar 360
+
+        """;
+
+    /// <summary>Teclea un texto de letras y espacios en el control con foco.</summary>
+    private static string Teclear(string texto) =>
+        string.Concat(texto.Select(c => c == ' ' ? "tecla Space\n" : $"tecla {char.ToUpperInvariant(c)}\n"));
+
+    private static string Anterior(string salida) => SesionAnfitrion.UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]);
+
+    [Fact(Timeout = 60_000)]
+    public async Task Un_clic_lleva_andando_y_la_casilla_de_paso_cambia_de_zona()
+    {
+        using var sesion = new SesionAnfitrion();
+        var pantalla = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(Entrar("Nauta") + """
+            clic 912 612 # la casilla (9,7)
+            esperar 420
+            clic 1056 504 # la casilla de paso (14,8), vista desde (9,7)
+            esperar 360
+            volcar
+
+            """));
+        Assert.Contains("« Entrada a la cueva del trol »", pantalla);
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task Tab_fija_el_lobo_y_espacio_lo_hiere()
+    {
+        using var sesion = new SesionAnfitrion();
+        var pantalla = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + "tecla Space\nesperar 30\nvolcar\n"));
+        Assert.All(["« Lobo gris »", "« 29 / 40 »", "« 11 »"], texto => Assert.Contains(texto, pantalla));
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task El_lobo_devuelve_los_golpes_y_el_personaje_cae()
+    {
+        using var sesion = new SesionAnfitrion();
+        // Cuatro golpes tumban al lobo (y sus tres mordiscos dejan 10 de vida); vuelve a los 10 s y el siguiente mordisco tumba.
+        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + string.Concat(Enumerable.Repeat("tecla Space\nesperar 100\n", 4))
+            + "esperar 560\ntecla Tab\ntecla Space\nesperar 30\nvolcar\npulsar Seguir\nvolcar\n");
+        Assert.All(["« Has caído »", ": Vencido por Lobo gris", ": Experiencia perdida: 1", "« 110 / 110 »"],
+            texto => Assert.Contains(texto, Anterior(salida)));
+        Assert.DoesNotContain("« Has caído »", SesionAnfitrion.UltimoVolcado(salida));
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task Intro_abre_el_chat_lo_dicho_se_oye_y_mayusculas_tab_cambia_de_canal()
+    {
+        using var sesion = new SesionAnfitrion();
+        var pantalla = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(Entrar("Nauta")
+            + "tecla Enter\n" + Teclear("hola") + "tecla Enter\nesperar 30\ntecla Tab shift\ntecla Enter\nesperar 5\nvolcar\n"));
+        Assert.Contains("Cerca · Nauta: hola »", pantalla);
+        Assert.Contains("« General »", pantalla);
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task El_menu_social_pide_amistad_habla_en_privado_y_bloquea()
+    {
+        using var sesion = new SesionAnfitrion();
+        // Beto habla; Ana abre el chat, toca su línea y pide amistad desde el menú; Beto acepta en el panel de amigos.
+        var beto = sesion.CorrerSinErrores(Entrar("Beto") + "tecla Enter\n" + Teclear("hola") + """
+            tecla Enter
+            esperar 240
+            pulsar AbrirAmigos
+            pulsar Solicitudes
+            esperar 10
+            clic 450 264 # la solicitud de Ana
+            pulsar Aceptar
+            esperar 30
+            tecla Escape
+            esperar 420
+            tecla Enter
+            esperar 5
+            volcar
+
+            """);
+        // Las zonas del chat y del menú se miden al dibujar: cada clic espera a un fotograma dibujado.
+        var ana = sesion.CorrerSinErrores(Entrar("Ana") + """
+            esperar 90
+            tecla Enter
+            esperar 5
+            clic 100 470 # la línea de Beto
+            esperar 5
+            clic 123 299 # Solicitar amistad
+            esperar 420
+            clic 100 470
+            esperar 5
+            clic 123 275 # Privado
+
+            """ + Teclear("hola") + """
+            tecla Enter
+            esperar 30
+            tecla Enter
+            esperar 5
+            clic 100 452 # la línea de Beto, ya bajo la propia
+            esperar 5
+            clic 123 323 # Bloquear
+            esperar 30
+            clic 100 452
+            esperar 5
+            volcar
+
+            """);
+        var pantallaAna = SesionAnfitrion.UltimoVolcado(await ana);
+        Assert.Contains("« A Beto: hola »", pantallaAna);
+        Assert.Contains("« Desbloquear »", pantallaAna);
+        Assert.Contains("« De Ana: hola »", SesionAnfitrion.UltimoVolcado(await beto));
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task Un_clic_en_otro_jugador_lo_invita_al_grupo_y_la_regla_de_botin_cambia()
+    {
+        using var sesion = new SesionAnfitrion();
+        var beto = sesion.CorrerSinErrores(Entrar("Beto") + "esperar 240\ntecla Y\nesperar 240\ntecla L\nesperar 30\n");
+        var salida = await sesion.CorrerSinErrores(Entrar("Ana") + """
+            clic 432 324 # un paso a (4,4)
+            esperar 120
+            clic 336 324 # Beto, en (3,4)
+            esperar 240
+            tecla G
+            esperar 5
+            clic 996 162 # la regla de botín
+            esperar 30
+            volcar
+            esperar 240
+            volcar
+
+            """);
+        await beto;
+        Assert.All(["« Grupo 2/6 »", "« Por turnos »", "« ★ Ana »", "«   Beto »"], texto => Assert.Contains(texto, Anterior(salida)));
+        Assert.Contains("« Grupo: Sin grupo »", SesionAnfitrion.UltimoVolcado(salida));
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task P_muestra_la_privacidad_y_la_pista_vista_se_guarda()
+    {
+        using var sesion = new SesionAnfitrion();
+        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + "volcar\npulsar Entendido\ntecla P\nesperar 5\nvolcar\n");
+        Assert.Contains("« Pista »", Anterior(salida));
+        Assert.All(["« Privacidad »", "« Política de privacidad »"], texto => Assert.Contains(texto, SesionAnfitrion.UltimoVolcado(salida)));
+        Assert.Contains("moverse", await File.ReadAllTextAsync(Path.Combine(sesion.Carpeta.FullName, "pistas.cfg")));
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task F6_abre_el_menu_sin_las_funciones_sin_licencia_y_salir_cierra_el_juego()
+    {
+        using var sesion = new SesionAnfitrion();
+        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + """
+            pulsar AbrirGremio
+            tecla F6
+            esperar 5
+            volcar
+            pulsar Ajustes
+            esperar 5
+            volcar
+            tecla Escape
+            tecla F6
+            pulsar "Salir del juego"
+            volcar
+
+            """);
+        var pantalla = Anterior(salida);
+        var menu = pantalla[pantalla.IndexOf("Control(MenuJuego)")..];
+        Assert.Contains("« Esa función no está disponible. »", pantalla);
+        Assert.DoesNotContain("PanelGremios", pantalla);
+        Assert.Contains(": Salir del juego", menu);
+        Assert.All([": Gremio", ": Vivienda", ": Mercado"], texto => Assert.DoesNotContain(texto, menu));
+        // Salir no deja llegar al último volcado: el de los ajustes es el último.
+        Assert.Contains(": Pantalla completa", SesionAnfitrion.UltimoVolcado(salida));
+    }
+}
