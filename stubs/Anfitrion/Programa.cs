@@ -70,6 +70,12 @@ public static class Programa
                 "pulsar" when partes.Count == 2 => arbol.Pulsar(partes[1]) ? null : $"no hay botón visible y activo '{partes[1]}'",
                 "tecla" when partes.Count is 2 or 3 && (partes.Count == 2 || partes[2] == "shift") && Tecla(partes[1]) is { } k =>
                     Hecho(() => arbol.Tecla(k, partes.Count == 3)),
+                "mantener" when partes.Count == 3 && Tecla(partes[1]) is { } km && long.TryParse(partes[2], out var f) => Hecho(() =>
+                {
+                    arbol.InyectarEntrada(new InputEventKey { Keycode = km, PhysicalKeycode = km, KeyLabel = km, Pressed = true });
+                    Correr(f);
+                    arbol.InyectarEntrada(new InputEventKey { Keycode = km, PhysicalKeycode = km, KeyLabel = km });
+                }),
                 "clic" when partes.Count is 3 or 4 && (partes.Count == 3 || partes[3] == "derecho")
                     && float.TryParse(partes[1], CultureInfo.InvariantCulture, out var x) && float.TryParse(partes[2], CultureInfo.InvariantCulture, out var y) =>
                     Hecho(() => arbol.Clic(new Vector2(x, y), partes.Count == 4)),

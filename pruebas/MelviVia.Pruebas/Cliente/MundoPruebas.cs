@@ -35,6 +35,16 @@ public class MundoPruebas
     private static string Anterior(string salida) => SesionAnfitrion.UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]);
 
     [Fact(Timeout = 60_000)]
+    public async Task WASD_y_las_flechas_andan_y_cumplen_la_pista_de_moverse()
+    {
+        using var sesion = new SesionAnfitrion();
+        // La pista de moverse se da por cumplida a los tres pasos.
+        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + "volcar\nmantener D 120\nmantener Down 60\nesperar 30\nvolcar\n");
+        Assert.Contains(": Usa WASD o las flechas para moverte.", Anterior(salida));
+        Assert.DoesNotContain("moverte", SesionAnfitrion.UltimoVolcado(salida));
+    }
+
+    [Fact(Timeout = 60_000)]
     public async Task Un_clic_lleva_andando_y_la_casilla_de_paso_cambia_de_zona()
     {
         using var sesion = new SesionAnfitrion();
