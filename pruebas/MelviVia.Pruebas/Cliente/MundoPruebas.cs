@@ -72,8 +72,8 @@ public class MundoPruebas
     {
         using var sesion = new SesionAnfitrion();
         // Cuatro golpes tumban al lobo (y sus tres mordiscos dejan 10 de vida); vuelve a los 10 s y el siguiente mordisco tumba.
-        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + string.Concat(Enumerable.Repeat("tecla Space\nesperar 100\n", 4))
-            + "esperar 560\ntecla Tab\ntecla Space\nesperar 30\nvolcar\npulsar Seguir\nvolcar\n");
+        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + string.Concat(Enumerable.Repeat("tecla Space\nesperar 120\n", 4))
+            + "esperar 600\ntecla Tab\ntecla Space\nesperar 30\nvolcar\npulsar Seguir\nvolcar\n");
         Assert.All(["« Has caído »", ": Vencido por Lobo gris", ": Experiencia perdida: 1", "« 110 / 110 »"],
             texto => Assert.Contains(texto, Anterior(salida)));
         Assert.DoesNotContain("« Has caído »", SesionAnfitrion.UltimoVolcado(salida));
@@ -96,7 +96,7 @@ public class MundoPruebas
         // Beto habla; Ana abre el chat, toca su línea y pide amistad desde el menú; Beto acepta en el panel de amigos.
         var beto = sesion.CorrerSinErrores(Entrar("Beto") + "tecla Enter\n" + Teclear("hola") + """
             tecla Enter
-            esperar 240
+            esperar 360
             pulsar AbrirAmigos
             pulsar Solicitudes
             esperar 10
@@ -104,7 +104,7 @@ public class MundoPruebas
             pulsar Aceptar
             esperar 30
             tecla Escape
-            esperar 420
+            esperar 600
             tecla Enter
             esperar 5
             volcar
@@ -118,7 +118,7 @@ public class MundoPruebas
             clic 100 470 # la línea de Beto
             esperar 5
             clic 123 299 # Solicitar amistad
-            esperar 420
+            esperar 600
             clic 100 470
             esperar 5
             clic 123 275 # Privado
@@ -147,18 +147,18 @@ public class MundoPruebas
     public async Task Un_clic_en_otro_jugador_lo_invita_al_grupo_y_la_regla_de_botin_cambia()
     {
         using var sesion = new SesionAnfitrion();
-        var beto = sesion.CorrerSinErrores(Entrar("Beto") + "esperar 240\ntecla Y\nesperar 240\ntecla L\nesperar 30\n");
+        var beto = sesion.CorrerSinErrores(Entrar("Beto") + "esperar 300\ntecla Y\nesperar 360\ntecla L\nesperar 30\n");
         var salida = await sesion.CorrerSinErrores(Entrar("Ana") + """
             clic 432 324 # un paso a (4,4)
             esperar 120
             clic 336 324 # Beto, en (3,4)
-            esperar 240
+            esperar 420
             tecla G
             esperar 5
             clic 996 162 # la regla de botín
             esperar 30
             volcar
-            esperar 240
+            esperar 300
             volcar
 
             """);
