@@ -530,7 +530,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     /// y vuelve a la salida con la vida entera.</summary>
     private void Morder(Personaje yo, Criatura criatura)
     {
-        var mordisco = Math.Min(yo.Vida, 30);
+        var mordisco = Math.Min(yo.Vida, 20);
         yo.Vida -= mordisco;
         Difundir(MensajesMundo.Dano(criatura.Id, Yo, mordisco, TipoDano.Perforacion, Afinidad.Normal));
         EnviarEstado();

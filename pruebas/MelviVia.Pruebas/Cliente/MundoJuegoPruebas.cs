@@ -3,7 +3,7 @@ namespace MelviVia.Pruebas.Cliente;
 /// <summary>Los trabajos del cliente en el mundo, por el anfitrión de stubs/Anfitrion contra el servidor suplente.
 /// Al entrar el personaje está en la casilla (3,4) del puerto y la cámara pone la casilla (x,y) en el punto
 /// (816 + 96·(x−8), 516 + 96·(y−6)) de la pantalla mientras no se aleje del borde izquierdo.</summary>
-public class MundoPruebas
+public class MundoJuegoPruebas
 {
     private static string Entrar(string nombre) => $"""
         esperar 90
@@ -71,9 +71,10 @@ public class MundoPruebas
     public async Task El_lobo_devuelve_los_golpes_y_el_personaje_cae()
     {
         using var sesion = new SesionAnfitrion();
-        // Cuatro golpes tumban al lobo (y sus tres mordiscos dejan 10 de vida); vuelve a los 10 s y el siguiente mordisco tumba.
-        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + string.Concat(Enumerable.Repeat("tecla Space\nesperar 120\n", 4))
-            + "esperar 600\ntecla Tab\ntecla Space\nesperar 30\nvolcar\npulsar Seguir\nvolcar\n");
+        // Cuatro golpes tumban al lobo (y sus tres mordiscos dejan 40 de vida); vuelve a los 10 s y dos mordiscos más tumban.
+        const string Golpe = "tecla Space\nesperar 120\n";
+        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + string.Concat(Enumerable.Repeat(Golpe, 4))
+            + "esperar 600\ntecla Tab\n" + Golpe + Golpe + "volcar\npulsar Seguir\nvolcar\n");
         Assert.All(["« Has caído »", ": Vencido por Lobo gris", ": Experiencia perdida: 1", "« 110 / 110 »"],
             texto => Assert.Contains(texto, Anterior(salida)));
         Assert.DoesNotContain("« Has caído »", SesionAnfitrion.UltimoVolcado(salida));
