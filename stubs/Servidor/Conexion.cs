@@ -25,7 +25,8 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
 
     private static readonly DetalleHabilidadProtocolo GolpeVigoroso = new("golpe_vigoroso",
         Claves.Habilidad.GolpeVigoroso, "habilidad.golpe_vigoroso.descripcion", 0, 1500, 1, 0, true);
-    private const string Encargo = "encargo.lobos";
+    private const string Encargo = "espadin";
+    private const int CapacidadBolsa = 40;
     private static readonly string[] SeVendenEnTienda = ["pocion_menor", "lingote_hierro", "bolsa_cuero"];
     private static readonly string[] SeCompranEnTienda = ["piel_lobo", "espada_corta", "jubon_cuero", "daga_hierro"];
 
@@ -34,6 +35,8 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     private Cuenta? _cuenta;
     private bool _saludado, _cerrada;
     private (string Token, PeticionInteraccion Peticion)? _confirmacion;
+    /// <summary>El cliente ya pidió la bolsa (contenedor 0): desde entonces se le manda al cambiar.</summary>
+    private bool _bolsaPedida;
 
     private long Yo => _cuenta!.Id;
 
@@ -258,7 +261,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Difundir(MensajesMundo.Desaparece(Yo), tambienAMi: false);
         if (GrupoDe(Yo) is not null) SalirDelGrupo(Yo);
         almacen.Invitaciones.Remove(Yo);
-        (Personaje, _cuenta!.EnMundo, _confirmacion) = (null, null, null);
+        (Personaje, _cuenta!.EnMundo, _confirmacion, _bolsaPedida) = (null, null, null, false);
         foreach (var amigo in _cuenta.Amigos) ConexionDe(amigo)?.EnviarSocial();
     }
 
@@ -355,6 +358,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 {
                     pieza.Posicion = peticion.PosicionDestino;
                     Enviar(MensajesContenedores.Confirmacion(new(peticion.ContenedorId, peticion.ContenedorId)));
+                    EnviarContenedor(yo, peticion.ContenedorId);
                 }
                 break;
             }
@@ -557,11 +561,11 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesPropios.Botin("piel_lobo", 1, criatura.Nombre));
         EnviarEstado();
         EnviarInventario();
-        var indice = yo.Misiones.FindIndex(m => m.Id == Encargo && !m.Completada);
+        var indice = yo.Misiones.FindIndex(m => m.Id == Encargo && m.Paso < m.Total);
         if (indice >= 0)
         {
             var mision = yo.Misiones[indice];
-            yo.Misiones[indice] = mision with { Paso = mision.Paso + 1, Completada = mision.Paso + 1 >= mision.Total };
+            yo.Misiones[indice] = mision with { Paso = mision.Paso + 1 };
             EnviarMisiones();
         }
         _ = Task.Delay(10_000).ContinueWith(_ =>
@@ -616,6 +620,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesInventario.Inventario(yo.Bolsa.Select(p => p.Linea).ToList()));
         Enviar(MensajesInventario.Equipo(yo.Bolsa.Where(p => p.Puesta is not null).Select(p => new PiezaEquipada(p.Puesta!.Value,
             p.Articulo.Id, p.Id, p.Efectivos, p.Durabilidad, p.Articulo.Durabilidad, p.Mejora, "")).ToList()));
+        if (_bolsaPedida) EnviarContenedor(yo, 0);
     }
 
     private static string ClaveEquipo(MotivoEquipo motivo) => motivo switch
@@ -687,8 +692,9 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     {
         var contenedor = yo.Bolsa.FirstOrDefault(p => p.Id == contenedorId && p.Articulo.Capacidad > 0);
         if (contenedorId != 0 && contenedor is null) { Rechazar(Claves.Contenedores.NoExiste); return; }
+        _bolsaPedida |= contenedorId == 0;
         Enviar(MensajesContenedores.Instantanea(new VistaContenedor(contenedorId, contenedor?.Articulo.Id ?? "bolsa",
-            contenedor?.Articulo.Capacidad ?? 40, [],
+            contenedor?.Articulo.Capacidad ?? CapacidadBolsa, [],
             yo.Bolsa.Where(p => p.ContenedorId == contenedorId).Select(p =>
                 new ElementoContenedor(p.Id, p.Linea, p.Articulo.Capacidad, []) { Posicion = p.Posicion }).ToList())));
     }
@@ -696,7 +702,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     private bool MoverAContenedor(Personaje yo, long piezaId, long destino, long cantidad)
     {
         var pieza = yo.Bolsa.FirstOrDefault(p => p.Id == piezaId);
-        var capacidad = destino == 0 ? 40 : yo.Bolsa.FirstOrDefault(p => p.Id == destino)?.Articulo.Capacidad ?? 0;
+        var capacidad = destino == 0 ? CapacidadBolsa : yo.Bolsa.FirstOrDefault(p => p.Id == destino)?.Articulo.Capacidad ?? 0;
         var motivo = pieza is null ? Claves.Contenedores.NoExiste
             : capacidad == 0 ? Claves.Contenedores.NoEsContenedor
             : cantidad < 1 || cantidad > pieza.Cantidad || pieza.Puesta is not null ? Claves.Contenedores.CantidadInvalida
@@ -713,6 +719,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         }
         else (pieza.ContenedorId, pieza.Posicion) = (destino, -1);
         Enviar(MensajesContenedores.Confirmacion(new(origen, destino)));
+        foreach (var id in new[] { origen, destino }.Distinct()) EnviarContenedor(yo, id);
         return true;
     }
 
@@ -907,6 +914,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 Linea(Claves.Interaccion.FormatoTerreno, ArgumentoExamen.Clave(Almacen.Mapa.EsTransitable(objetivo.Posicion)
                     ? Claves.Interaccion.TerrenoTransitable : Claves.Interaccion.TerrenoBloqueado)),
             ];
+        if (entidad is not null && entidad.Id == almacen.Tendero.Id) lineas!.Add(Linea(Claves.Tienda.Comerciar));
         if (lineas is null) Rechazar(Claves.Interaccion.NoExiste);
         else Enviar(MensajesInteracciones.Examen(new VistaExamen(objetivo.Tipo, lineas)));
     }
@@ -992,10 +1000,10 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         if (!cerca) (aceptada, clave) = (false, Claves.Interaccion.FueraDeAlcance);
         else if (peticion.MisionId != Encargo) (aceptada, clave) = (false, Claves.Interaccion.SinRegla);
         else if (activa is null && !yo.MisionesHechas.Contains(Encargo))
-            yo.Misiones.Add(new VistaMision(Encargo, "tendero_albor", "mision.lobos.titulo", "mision.lobos.objetivo", 0, 1, false));
-        else if (activa is { Completada: true })
+            yo.Misiones.Add(new VistaMision(Encargo, "capitana_puerto", "mision.espadin.nombre", "mision.lobos.objetivo", 0, 1, false));
+        else if (activa is { Completada: false } && activa.Paso >= activa.Total)
         {
-            yo.Misiones.Remove(activa);
+            yo.Misiones[yo.Misiones.IndexOf(activa)] = activa with { Completada = true };
             yo.MisionesHechas.Add(Encargo);
             yo.Experiencia += 50;
             almacen.Dar(yo, "moneda", 20);
