@@ -227,7 +227,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         _cuenta!.EnMundo = personaje;
         personaje.UltimaConexionUnixSegundos = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         personaje.Vida = Math.Max(personaje.Vida, 1);
-        Enviar(MensajesMundo.Entrada(Almacen.Zona, 0, Almacen.Filas, Almacen.PlanoVisual, personaje.Entidad));
+        Enviar(MensajesMundo.Entrada(personaje.Zona, 0, Almacen.Zonas[personaje.Zona].Filas, Almacen.PlanoVisual, personaje.Entidad));
         EnviarEstado();
         EnviarAtributos();
         Enviar(MensajesPropios.Habilidades([GolpeVigoroso.Id]));
@@ -238,14 +238,20 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         EnviarSocial();
         Enviar(MensajesChat.Bloqueados(_cuenta.Bloqueados));
         Enviar(MensajesGrupo.Estado(null));
-        foreach (var criatura in almacen.Criaturas.Where(c => c.Vida > 0))
+        VerZona(personaje);
+        foreach (var amigo in _cuenta.Amigos) ConexionDe(amigo)?.EnviarSocial();
+    }
+
+    /// <summary>Lo que ya hay en la zona del personaje, y él para quien está en ella.</summary>
+    private void VerZona(Personaje personaje)
+    {
+        foreach (var criatura in almacen.Criaturas.Where(c => c.Vida > 0 && personaje.Zona == Almacen.Zona))
             Enviar(MensajesMundo.Aparece(criatura.Entidad));
-        foreach (var otra in EnMundo.Where(c => c != this))
+        foreach (var otra in EnMundo.Where(c => c != this && c.Personaje!.Zona == personaje.Zona))
         {
             Enviar(MensajesMundo.Aparece(otra.Personaje!.Entidad));
             otra.Enviar(MensajesMundo.Aparece(personaje.Entidad));
         }
-        foreach (var amigo in _cuenta.Amigos) ConexionDe(amigo)?.EnviarSocial();
     }
 
     /// <summary>Deja el mundo: los demás lo ven desaparecer y sale de su grupo.</summary>
@@ -481,7 +487,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     private void Mover(Personaje yo, Direccion direccion, long secuencia)
     {
         var ahora = ServidorJuego.AhoraMs;
-        var resultado = ReglasMovimiento.Comprobar(Almacen.Mapa, yo.Posicion, direccion, Ocupada);
+        var resultado = ReglasMovimiento.Comprobar(Almacen.Zonas[yo.Zona].Mapa, yo.Posicion, direccion, Ocupada);
         if (resultado == ReglasMovimiento.Resultado.Permitido
             && !ReglasMovimiento.RecargaCumplidaEnServidor(yo.UltimoPasoMs, ahora, yo.CosteUltimoPasoMs))
             resultado = ReglasMovimiento.Resultado.EnRecarga;
@@ -493,6 +499,11 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
             Difundir(MensajesMundo.SeMueve(Yo, yo.Posicion, direccion), tambienAMi: false);
         }
         Enviar(MensajesMundo.PasoConfirmado(Math.Max(1, secuencia), yo.Posicion, yo.Orientacion, 0, 0, ahora));
+        if (!Almacen.Pasos.TryGetValue((yo.Zona, yo.Posicion), out var paso)) return;
+        Difundir(MensajesMundo.Desaparece(Yo), tambienAMi: false);
+        (yo.Zona, yo.Posicion, yo.Objetivo) = (paso.Zona, paso.Llegada, null);
+        Enviar(MensajesMundo.Entrada(yo.Zona, 0, Almacen.Zonas[yo.Zona].Filas, Almacen.PlanoVisual, yo.Entidad));
+        VerZona(yo);
     }
 
     private void UsarHabilidad(Personaje yo, byte ranura)
@@ -516,6 +527,28 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesHabilidades.Escribir(new EstadoRecargasHabilidad(ranura,
             [new(ranura, GolpeVigoroso.RecargaMs, GolpeVigoroso.RecargaMs)], ahora)));
         if (objetivo.Vida == 0) Vencer(yo, objetivo);
+        else Morder(yo, objetivo);
+    }
+
+    /// <summary>La criatura devuelve el golpe. Quien cae pierde la experiencia que marca el riesgo de la zona
+    /// y vuelve a la salida con la vida entera.</summary>
+    private void Morder(Personaje yo, Criatura criatura)
+    {
+        var mordisco = Math.Min(yo.Vida, 20);
+        yo.Vida -= mordisco;
+        Difundir(MensajesMundo.Dano(criatura.Id, Yo, mordisco, TipoDano.Perforacion, Afinidad.Normal));
+        EnviarEstado();
+        if (yo.Vida > 0) return;
+        var conservada = ReglasRiesgo.ExperienciaTrasMorir(yo.Experiencia, 0, NivelRiesgo.Normal);
+        Enviar(MensajesCaida.Escribir(ReglasRiesgo.ClaveAvisoMuerte(NivelRiesgo.Normal), yo.Experiencia - conservada, criatura.Nombre));
+        (yo.Experiencia, yo.Vida, yo.Objetivo, yo.Posicion) = (conservada, yo.VidaMaxima, null, Almacen.Salida);
+        EnviarEstado();
+        var correccion = new EscritorBinario(TipoMensaje.CorreccionPosicion, 16);
+        correccion.EscribirInt32(yo.Posicion.X);
+        correccion.EscribirInt32(yo.Posicion.Y);
+        correccion.EscribirByte((byte)yo.Orientacion);
+        Enviar(correccion);
+        Difundir(MensajesMundo.SeMueve(Yo, yo.Posicion, yo.Orientacion), tambienAMi: false);
     }
 
     /// <summary>La criatura cae: experiencia, botín, el encargo avanza y vuelve a aparecer al rato.</summary>
