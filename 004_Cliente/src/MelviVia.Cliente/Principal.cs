@@ -231,11 +231,11 @@ public partial class Principal : Control
         _framePostDrawCapturaConectado = true;
     }
 
-    /// <summary>Tras el primer fotograma de una generación de dibujo nueva con los actores de la fixture
+    /// <summary>Al segundo fotograma dibujado de una generación de dibujo nueva (el primero ya está en pantalla) con los actores de la fixture
     /// pintados, imprime la metadata de la captura y deja la vista a la espera del siguiente avance.</summary>
     private void AlFramePostDrawCaptura()
     {
-        if (_generacionDibujoCaptura == _generacionPostDrawCaptura || !ActoresDeCapturaPintados())
+        if (_generacionDibujoCaptura == _generacionPostDrawCaptura || !ActoresDeCapturaPintados() || ++_postDrawCaptura < 2)
             return;
         _generacionPostDrawCaptura = _generacionDibujoCaptura;
         DesconectarFramePostDrawCaptura();

@@ -19,7 +19,6 @@ internal sealed class AlmacenCredencialesWindows : IAlmacenCredencialesEntrada
 
     internal AlmacenCredencialesWindows(string destino)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(destino);
         _destino = destino;
     }
 
@@ -49,7 +48,6 @@ internal sealed class AlmacenCredencialesWindows : IAlmacenCredencialesEntrada
 
     public void Guardar(CredencialesRecordadas credenciales)
     {
-        ArgumentNullException.ThrowIfNull(credenciales);
         if (!Disponible) throw new PlatformNotSupportedException("el almacén de credenciales sólo existe en Windows.");
         byte[] secreto = Encoding.Unicode.GetBytes(credenciales.Contrasena);
         IntPtr bloque = Marshal.AllocHGlobal(secreto.Length);
@@ -86,7 +84,6 @@ internal sealed class AlmacenCredencialesWindows : IAlmacenCredencialesEntrada
 
     public bool BorrarSiCoincide(CredencialesRecordadas esperadas)
     {
-        ArgumentNullException.ThrowIfNull(esperadas);
         if (Cargar() != esperadas) return false;
         Borrar();
         return true;

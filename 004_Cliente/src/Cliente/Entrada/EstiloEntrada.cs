@@ -14,9 +14,9 @@ internal static class EstiloEntrada
     /// <summary>Hueco entre la tarjeta y los bordes de la pantalla.</summary>
     private const int MargenPagina = 16;
 
-    internal static readonly Color Fondo = new("0b1012");
-    internal static readonly Color FondoTarjeta = new("101b21f2");
-    internal static readonly Color Borde = new("3b5960");
+    private static readonly Color Fondo = new("0b1012");
+    private static readonly Color FondoTarjeta = new("101b21f2");
+    private static readonly Color Borde = new("3b5960");
     internal static readonly Color Texto = new("e5edef");
     internal static readonly Color Acento = new("7cc7d9");
     internal static readonly Color Apagado = new("8d9ea3");

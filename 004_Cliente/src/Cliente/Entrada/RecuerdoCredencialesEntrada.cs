@@ -19,8 +19,6 @@ internal sealed class RecuerdoCredencialesEntrada
 
     internal RecuerdoCredencialesEntrada(IAlmacenCredencialesEntrada almacen, Action<string> advertir)
     {
-        ArgumentNullException.ThrowIfNull(almacen);
-        ArgumentNullException.ThrowIfNull(advertir);
         _almacen = almacen;
         _advertir = advertir;
     }

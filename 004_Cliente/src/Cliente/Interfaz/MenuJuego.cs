@@ -22,8 +22,8 @@ public partial class MenuJuego : Control
 	private VBoxContainer _columna = null!;
 	private readonly List<(AccesoPanelHud Acceso, Button Boton)> _accesos = [];
 
-	/// <summary>Si un panel está disponible (lo decide el perfil de lanzamiento); sin ella, todos lo están.</summary>
-	public Func<TipoPanelHud, bool> Disponible { get; set; } = static _ => true;
+	/// <summary>Si un panel está disponible (lo decide el perfil de lanzamiento); sin ella, ninguno lo está.</summary>
+	public Func<TipoPanelHud, bool> Disponible { get; set; } = static _ => false;
 
 	/// <summary>Se pidieron los ajustes.</summary>
 	public event Action? AjustesSolicitados;

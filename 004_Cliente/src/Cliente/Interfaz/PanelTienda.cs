@@ -306,12 +306,11 @@ public partial class PanelTienda : Control, IPanelHud
         return fila;
     }
 
-    /// <summary>El botón de la acción de una fila; apagado si no alcanza o si un
-    /// trato aún espera respuesta.</summary>
+    /// <summary>El botón de la acción de una fila; apagado si no alcanza.</summary>
     private Button Boton(string clave, bool apagado) => new()
     {
         Text = _tr(clave),
-        Disabled = apagado || _pendiente is not null,
+        Disabled = apagado,
         CustomMinimumSize = new Vector2(120, 40),
     };
 

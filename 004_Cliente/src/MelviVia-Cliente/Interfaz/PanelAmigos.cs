@@ -548,7 +548,7 @@ public partial class PanelAmigos : Control, IPanelHud
             resultados.Count(f => f.EnLinea),
             resultados.Count(f => !f.EnLinea),
             resultados.Count(f => f.Actividad == ActividadSocial.EnCombate),
-            resultados.Count(f => f.Actividad == ActividadSocial.Oculta));
+            resultados.Count(f => f.EnLinea && f.Actividad == ActividadSocial.Oculta));
         ActualizarPie(_filasActuales.Count, todos, paginas);
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
+using MelviVia.Reglas;
 using MelviVia.Reglas.Grupos;
 using MelviVia.Reglas.Interacciones;
 using MelviVia.Reglas.Mundo;
@@ -148,10 +149,10 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
             return;
         }
         AccionTrasRechazo accion = _acceso.RecibirRechazo(
-            motivo == "sesion.error.token_invalido",
+            motivo == ClavesTraduccion.Sesion.TokenInvalido,
             !string.IsNullOrEmpty(_correo) && !string.IsNullOrEmpty(_contrasena),
             _intentosTrasReinicio is not null,
-            motivo == "red.error.servidor_lleno");
+            motivo == ClavesTraduccion.Red.ServidorLleno);
         // Con la respuesta del servidor el intento de reconexión ya ha terminado.
         _esReintento = false;
         if (accion.EsperarSitioTrasReinicio)
@@ -413,13 +414,14 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         if (estado == WebSocketPeer.State.Closed)
         {
             _ws = null;
-            // El cierre pedido por el propio cliente a la espera del acceso no es una caída.
-            if (!_reconexionPermitida)
+            // El cierre pedido por el propio cliente a la espera del acceso no es una caída; tampoco el del peer
+            // que ni llegó a conectar: AbrirSocket ya programó (o dio por perdida) la reconexión.
+            if (!_reconexionPermitida || _acceso.Fase is FaseConexion.EsperandoReintento or FaseConexion.Desconectada)
                 return;
             int codigo = ws.GetCloseCode();
             SecuelaCierre? delServidor = PoliticaRecepcionProtocolo.CierreDelServidor(
                 codigo, ws.GetCloseReason(), _intentosTrasReinicio ?? 0);
-            if (codigo == 4009 && delServidor is { } reinicio)
+            if (codigo == CierreSesionProtocolo.ServidorReiniciando && delServidor is { } reinicio)
             {
                 _intentosTrasReinicio = (_intentosTrasReinicio ?? 0) + 1;
                 CambiarAvisoDeLaEspera(reinicio.ClaveEstado);
@@ -483,7 +485,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
         {
             _esReintento = false;
             _acceso.IrA(FaseConexion.Desconectada);
-            NotificarAccesoFallido(_motivoEspera ?? "red.error.sin_conexion", true);
+            NotificarAccesoFallido(_motivoEspera ?? ClavesTraduccion.Red.SinConexion, true);
             return;
         }
         _acceso.IrA(FaseConexion.EsperandoReintento);
