@@ -1,5 +1,6 @@
 // Suplente del servidor de juego: el almacén en memoria de las cuentas, los personajes y las dos zonas.
 // No es el servidor de MelviVia (que no forma parte de este código); solo deja correr los trabajos del cliente.
+using System.Text.Json;
 using MelviVia.Reglas.Arte;
 using MelviVia.Reglas.Combate;
 using MelviVia.Reglas.Cuentas;
@@ -147,6 +148,18 @@ public sealed class Almacen
         [(Zona, new(14, 8))] = (ZonaCueva, new(2, 1)),
         [(ZonaCueva, new(1, 1))] = (Zona, new(13, 8)),
     };
+
+    /// <summary>La ficha del encargo, la misma que empaqueta el cliente (004_Cliente/Datos/misiones/espadin.json).</summary>
+    public static readonly JsonElement FichaEncargo = JsonDocument.Parse(typeof(Almacen).Assembly.GetManifestResourceStream("espadin.json")!).RootElement;
+
+    /// <summary>Los pasos del encargo, uno por objetivo de su ficha: su zona, su casilla y si se cumple venciendo
+    /// al encuentro de esa casilla (si no, usándola).</summary>
+    public static readonly (string Zona, Posicion Punto, bool Encuentro)[] ObjetivosEncargo =
+    [
+        .. FichaEncargo.GetProperty("objetivos").EnumerateArray().Select(o => o.GetProperty("punto") is var p
+            ? (p.GetProperty("zonaId").GetString()!, new Posicion(p.GetProperty("x").GetInt32(), p.GetProperty("y").GetInt32(),
+                (sbyte)p.GetProperty("piso").GetInt32()), o.TryGetProperty("encuentroId", out _)) : default),
+    ];
 
     public static readonly IReadOnlyDictionary<string, Articulo> Catalogo = new Articulo[]
     {

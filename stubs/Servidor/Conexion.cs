@@ -561,13 +561,9 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesPropios.Botin("piel_lobo", 1, criatura.Nombre));
         EnviarEstado();
         EnviarInventario();
-        var indice = yo.Misiones.FindIndex(m => m.Id == Encargo && m.Paso < m.Total);
-        if (indice >= 0)
-        {
-            var mision = yo.Misiones[indice];
-            yo.Misiones[indice] = mision with { Paso = mision.Paso + 1 };
-            EnviarMisiones();
-        }
+        if (PasoDeEncargo(yo) is { } paso && Almacen.ObjetivosEncargo[paso] is { Encuentro: true } meta
+            && meta.Zona == yo.Zona && meta.Punto == criatura.Posicion)
+            AvanzarEncargo(yo);
         _ = Task.Delay(10_000).ContinueWith(_ =>
         {
             lock (almacen)
@@ -935,6 +931,11 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                     clave = Claves.Tienda.Abierta;
                 }
                 break;
+            case AccionInteraccion.Usar when objetivo.Tipo == TipoObjetivoInteraccion.Casilla && PasoDeEncargo(yo) is { } paso
+                && Almacen.ObjetivosEncargo[paso] is { Encuentro: false } meta && meta.Zona == yo.Zona && meta.Punto == objetivo.Posicion:
+                if (!AlcanceInteraccion.AlcanzaAccion(yo.Posicion, objetivo.Posicion)) (aceptada, clave) = (false, Claves.Interaccion.FueraDeAlcance);
+                else AvanzarEncargo(yo);
+                break;
             case AccionInteraccion.Usar when pieza?.Articulo.Clase == ClaseObjeto.Consumible:
                 Almacen.Quitar(yo, pieza, 1);
                 yo.Vida = Math.Min(yo.VidaMaxima, yo.Vida + 30);
@@ -984,6 +985,18 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesInteracciones.Resultado(new(peticion.Accion, aceptada, aceptada && peticion.Accion != AccionInteraccion.Cerrar, clave)));
     }
 
+    /// <summary>El paso en curso del encargo aceptado y aún sin cumplir; null si no lo hay.</summary>
+    private static int? PasoDeEncargo(Personaje yo) => yo.Misiones.FirstOrDefault(m => m.Id == Encargo && m.Paso < m.Total)?.Paso;
+
+    /// <summary>Cumple el paso en curso del encargo: pasa al siguiente objetivo de su ficha.</summary>
+    private void AvanzarEncargo(Personaje yo)
+    {
+        var indice = yo.Misiones.FindIndex(m => m.Id == Encargo && m.Paso < m.Total);
+        var mision = yo.Misiones[indice];
+        yo.Misiones[indice] = mision with { Paso = mision.Paso + 1, ObjetivoClave = $"mision.{Encargo}.objetivo{Math.Min(mision.Paso + 2, mision.Total)}" };
+        EnviarMisiones();
+    }
+
     private void EnviarMisiones()
     {
         var yo = Personaje!;
@@ -991,7 +1004,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         Enviar(MensajesMisiones.Estado(new EstadoMisiones(yo.Misiones.ToList(), aceptables)));
     }
 
-    /// <summary>El encargo del tendero: se acepta, avanza al vencer al lobo y se entrega a cambio de experiencia y monedas.</summary>
+    /// <summary>El encargo del tendero: se acepta, avanza por los objetivos de su ficha y se entrega a cambio de lo que ésta promete.</summary>
     private void UsarEncargo(Personaje yo, PeticionInteraccion peticion)
     {
         var activa = yo.Misiones.FirstOrDefault(m => m.Id == peticion.MisionId);
@@ -1000,13 +1013,15 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         if (!cerca) (aceptada, clave) = (false, Claves.Interaccion.FueraDeAlcance);
         else if (peticion.MisionId != Encargo) (aceptada, clave) = (false, Claves.Interaccion.SinRegla);
         else if (activa is null && !yo.MisionesHechas.Contains(Encargo))
-            yo.Misiones.Add(new VistaMision(Encargo, "capitana_puerto", "mision.espadin.nombre", "mision.lobos.objetivo", 0, 1, false));
+            yo.Misiones.Add(new VistaMision(Encargo, "capitana_puerto", "mision.espadin.nombre", "mision.espadin.objetivo1", 0,
+                Almacen.ObjetivosEncargo.Length, false));
         else if (activa is { Completada: false } && activa.Paso >= activa.Total)
         {
             yo.Misiones[yo.Misiones.IndexOf(activa)] = activa with { Completada = true };
             yo.MisionesHechas.Add(Encargo);
-            yo.Experiencia += 50;
-            almacen.Dar(yo, "moneda", 20);
+            yo.Experiencia += Almacen.FichaEncargo.GetProperty("experiencia").GetInt64();
+            foreach (var recompensa in Almacen.FichaEncargo.GetProperty("recompensas").EnumerateArray())
+                almacen.Dar(yo, recompensa.GetProperty("objetoId").GetString()!, recompensa.GetProperty("cantidad").GetInt64());
             EnviarEstado();
             EnviarInventario();
             clave = Claves.EncargoNpc.EntregarUno;
