@@ -73,9 +73,10 @@ public class MundoServiciosPruebas
     // Fabricación: dos lingotes comprados, se aprende herrería y se fabrica una daga.
     [InlineData("clic 624 132 / esperar 120 / pulsar Comerciar / esperar 30 / clic 400 299 / esperar 30 / clic 400 299 / esperar 30 / pulsar Cerrar / esperar 10 / pulsar Fabricación / esperar 30 / pulsar Aprender / esperar 30 / pulsar Fabricar / esperar 30 / volcar",
         "", "", "): Nivel: 1 · Maestría: No", "\\nDaga de hierro × 1")]
-    // Encargo: se acepta a la capitana, el lobo cae (botín), se entrega, y el diario (J) y el mapa (M) lo muestran.
-    [InlineData("clic 624 132 / esperar 120 / pulsar Tengo un encargo para ti. / esperar 30 / pulsar Cerrar / esperar 10 / clic 816 516 / esperar 240 / clic 672 420 / esperar 20 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 30 / volcar / clic 384 132 / esperar 240 / clic 384 36 / esperar 60 / pulsar Entrega tu encargo. / esperar 30 / volcar / pulsar Cerrar / esperar 10 / tecla J / esperar 30 / volcar / tecla M / esperar 30 / volcar",
-        "", "", "« Botín recibido »", "« Piel de lobo ×1 »", "« Entrégalo a Capitana del »", "« Encargo entregado »", "): Terminados", "): El espadín perdido", ": *Mapa | Diario")]
+    // Encargo: se acepta a la capitana, se anda a la mesa de piedra (5,4) y se usa, el lobo cae (botín), se entrega, y el
+    // diario (J) y el mapa (M) lo muestran.
+    [InlineData("clic 624 132 / esperar 120 / pulsar Tengo un encargo para ti. / esperar 30 / pulsar Cerrar / esperar 10 / clic 240 324 / esperar 120 / clic 528 324 / esperar 200 / volcar / clic 816 516 / esperar 240 / clic 672 420 / esperar 20 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 30 / volcar / clic 384 132 / esperar 240 / clic 384 36 / esperar 60 / pulsar Entrega tu encargo. / esperar 30 / volcar / pulsar Cerrar / esperar 10 / tecla J / esperar 30 / volcar / tecla M / esperar 30 / volcar",
+        "", "", "« Ahuyenta al lobo gris de la »", "« 1/2 »", "« Botín recibido »", "« Piel de lobo ×1 »", "« Entrégalo a Capitana del »", "« Encargo entregado »", "): Terminados", "): El espadín perdido", ": *Mapa | Diario")]
     // Ajustes: pantalla completa se guarda en user://entrada.cfg; un permiso social llega al servidor.
     [InlineData("pulsar Ajustes / esperar 20 / clic 560 299 / esperar 20 / pulsar Social / esperar 20 / clic 600 465 / esperar 30 / volcar",
         "entrada.cfg", "pantalla_completa=true", "« Preferencias guardadas. »")]
