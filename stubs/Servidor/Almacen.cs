@@ -156,9 +156,10 @@ public sealed class Almacen
     /// al encuentro de esa casilla (si no, usándola).</summary>
     public static readonly (string Zona, Posicion Punto, bool Encuentro)[] ObjetivosEncargo =
     [
-        .. FichaEncargo.GetProperty("objetivos").EnumerateArray().Select(o => o.GetProperty("punto") is var p
-            ? (p.GetProperty("zonaId").GetString()!, new Posicion(p.GetProperty("x").GetInt32(), p.GetProperty("y").GetInt32(),
-                (sbyte)p.GetProperty("piso").GetInt32()), o.TryGetProperty("encuentroId", out _)) : default),
+        .. from o in FichaEncargo.GetProperty("objetivos").EnumerateArray()
+           let p = o.GetProperty("punto")
+           select (p.GetProperty("zonaId").GetString()!, new Posicion(p.GetProperty("x").GetInt32(), p.GetProperty("y").GetInt32(),
+               (sbyte)p.GetProperty("piso").GetInt32()), o.TryGetProperty("encuentroId", out _)),
     ];
 
     public static readonly IReadOnlyDictionary<string, Articulo> Catalogo = new Articulo[]
