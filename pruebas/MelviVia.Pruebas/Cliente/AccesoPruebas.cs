@@ -7,6 +7,7 @@ using MelviVia.Servidor;
 namespace MelviVia.Pruebas.Cliente;
 
 /// <summary>Los trabajos de acceso del cliente, por el anfitrión de stubs/Anfitrion contra el servidor suplente.</summary>
+[Collection(SesionAnfitrion.Coleccion)]
 public class AccesoPruebas
 {
     // Las esperas van en fotogramas (1/60 s de reloj): varias veces lo que tarda cada respuesta en una máquina cargada.
@@ -30,7 +31,7 @@ public class AccesoPruebas
 
         """;
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Registrarse_entra_y_muestra_la_lista_de_personajes()
     {
         using var sesion = new SesionAnfitrion();
@@ -39,7 +40,7 @@ public class AccesoPruebas
             texto => Assert.Contains(texto, SesionAnfitrion.UltimoVolcado(pantalla)));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Crear_un_personaje_lo_selecciona_y_entra_al_mundo()
     {
         using var sesion = new SesionAnfitrion();
@@ -48,7 +49,7 @@ public class AccesoPruebas
         Assert.All(["« 100 / 110 »", "« Mochila/4 8 »", "AbrirEstado"], texto => Assert.Contains(texto, mundo));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Cambiar_la_contrasena_cierra_la_sesion_y_la_nueva_abre()
     {
         using var sesion = new SesionAnfitrion();
@@ -71,7 +72,7 @@ public class AccesoPruebas
         Assert.Contains("Control(VistaPersonajes)", SesionAnfitrion.UltimoVolcado(salida));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Cerrar_sesion_desde_el_menu_del_juego_vuelve_al_acceso()
     {
         using var sesion = new SesionAnfitrion();
@@ -91,6 +92,12 @@ public class AccesoPruebas
 /// <summary>Un servidor suplente en un puerto libre y una carpeta de usuario propia, para correr el cliente en el anfitrión.</summary>
 internal sealed class SesionAnfitrion : IDisposable
 {
+    /// <summary>
+    /// Las pruebas que arrancan el anfitrión van de una en una: cada cliente corre a ritmo real y sus plazos (recargas,
+    /// reapariciones) no aguantan que otros clientes y servidores le quiten la máquina.
+    /// </summary>
+    public const string Coleccion = "Anfitrión";
+
     private readonly ServidorJuego _servidor;
     public DirectoryInfo Carpeta { get; } = Directory.CreateTempSubdirectory("melvivia-pruebas-");
 
@@ -116,7 +123,7 @@ internal sealed class SesionAnfitrion : IDisposable
         using var anfitrion = Process.Start(inicio)!;
         var salida = anfitrion.StandardOutput.ReadToEndAsync();
         var errores = anfitrion.StandardError.ReadToEndAsync();
-        try { await anfitrion.WaitForExitAsync(new CancellationTokenSource(50_000).Token); }
+        try { await anfitrion.WaitForExitAsync(new CancellationTokenSource(150_000).Token); }
         catch (OperationCanceledException) { anfitrion.Kill(true); throw; }
         return (anfitrion.ExitCode, await salida, await errores);
     }

@@ -2,9 +2,10 @@ using System.Diagnostics;
 
 namespace MelviVia.Pruebas.Cliente;
 
+[Collection(SesionAnfitrion.Coleccion)]
 public class FixtureMundoPruebas
 {
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Principal_abre_el_panel_de_estado_sobre_el_fixture_del_puerto()
     {
         var carpeta = Directory.CreateTempSubdirectory("melvivia-pruebas-");

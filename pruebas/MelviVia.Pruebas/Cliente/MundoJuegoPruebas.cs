@@ -3,6 +3,7 @@ namespace MelviVia.Pruebas.Cliente;
 /// <summary>Los trabajos del cliente en el mundo, por el anfitrión de stubs/Anfitrion contra el servidor suplente.
 /// Al entrar el personaje está en la casilla (3,4) del puerto y la cámara pone la casilla (x,y) en el punto
 /// (816 + 96·(x−8), 516 + 96·(y−6)) de la pantalla mientras no se aleje del borde izquierdo.</summary>
+[Collection(SesionAnfitrion.Coleccion)]
 public class MundoJuegoPruebas
 {
     private static string Entrar(string nombre) => $"""
@@ -34,7 +35,7 @@ public class MundoJuegoPruebas
 
     private static string Anterior(string salida) => SesionAnfitrion.UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]);
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task WASD_y_las_flechas_andan_y_cumplen_la_pista_de_moverse()
     {
         using var sesion = new SesionAnfitrion();
@@ -44,7 +45,7 @@ public class MundoJuegoPruebas
         Assert.DoesNotContain("moverte", SesionAnfitrion.UltimoVolcado(salida));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Un_clic_lleva_andando_y_la_casilla_de_paso_cambia_de_zona()
     {
         using var sesion = new SesionAnfitrion();
@@ -59,7 +60,7 @@ public class MundoJuegoPruebas
         Assert.Contains("« Entrada a la cueva del trol »", pantalla);
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Tab_fija_el_lobo_y_espacio_lo_hiere()
     {
         using var sesion = new SesionAnfitrion();
@@ -67,7 +68,7 @@ public class MundoJuegoPruebas
         Assert.All(["« Lobo gris »", "« 29 / 40 »", "« 11 »"], texto => Assert.Contains(texto, pantalla));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task El_lobo_devuelve_los_golpes_y_el_personaje_cae()
     {
         using var sesion = new SesionAnfitrion();
@@ -80,7 +81,7 @@ public class MundoJuegoPruebas
         Assert.DoesNotContain("« Has caído »", SesionAnfitrion.UltimoVolcado(salida));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Intro_abre_el_chat_lo_dicho_se_oye_y_mayusculas_tab_cambia_de_canal()
     {
         using var sesion = new SesionAnfitrion();
@@ -90,7 +91,7 @@ public class MundoJuegoPruebas
         Assert.Contains("« General »", pantalla);
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task El_menu_social_pide_amistad_habla_en_privado_y_bloquea()
     {
         using var sesion = new SesionAnfitrion();
@@ -144,7 +145,7 @@ public class MundoJuegoPruebas
         Assert.Contains("« De Ana: hola »", SesionAnfitrion.UltimoVolcado(await beto));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Un_clic_en_otro_jugador_lo_invita_al_grupo_y_la_regla_de_botin_cambia()
     {
         using var sesion = new SesionAnfitrion();
@@ -168,7 +169,7 @@ public class MundoJuegoPruebas
         Assert.Contains("« Grupo: Sin grupo »", SesionAnfitrion.UltimoVolcado(salida));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task P_muestra_la_privacidad_y_la_pista_vista_se_guarda()
     {
         using var sesion = new SesionAnfitrion();
@@ -178,7 +179,7 @@ public class MundoJuegoPruebas
         Assert.Contains("moverse", await File.ReadAllTextAsync(Path.Combine(sesion.Carpeta.FullName, "pistas.cfg")));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task F6_abre_el_menu_sin_las_funciones_sin_licencia_y_salir_cierra_el_juego()
     {
         using var sesion = new SesionAnfitrion();

@@ -35,9 +35,10 @@ internal static class Mundo
     }
 }
 
+[Collection(SesionAnfitrion.Coleccion)]
 public class MundoBolsaPruebas
 {
-    [Theory(Timeout = 120_000)]
+    [Theory(Timeout = 180_000)]
     // Bolsa: clic en el muñeco desequipa, clic en la lista equipa y elige la pieza, R pide reparar (no hace falta);
     // pulsar el título de la mochila guarda su disposición en user://hud.cfg.
     [InlineData("tecla I / esperar 30 / clic 1051 262 / esperar 30 / clic 52 248 / esperar 30 / tecla R / esperar 30 / clic 850 184 / esperar 10 / volcar",
@@ -64,9 +65,10 @@ public class MundoBolsaPruebas
     }
 }
 
+[Collection(SesionAnfitrion.Coleccion)]
 public class MundoServiciosPruebas
 {
-    [Theory(Timeout = 120_000)]
+    [Theory(Timeout = 180_000)]
     // Tienda: la capitana vende un lingote (50 → 44) y compra la espada desequipada (44 → 64).
     [InlineData("tecla I / esperar 20 / tecla Q / esperar 20 / tecla I / esperar 10 / clic 624 132 / esperar 120 / pulsar Comerciar / esperar 30 / clic 400 299 / esperar 30 / volcar / pulsar Vender / esperar 30 / volcar",
         "", "", "« Comprado. »", "): 44 monedas", "« Vendido. »", "): 64 monedas")]
@@ -75,7 +77,7 @@ public class MundoServiciosPruebas
         "", "", "): Nivel: 1 · Maestría: No", "\\nDaga de hierro × 1")]
     // Encargo: se acepta a la capitana, se anda a la mesa de piedra (5,4) y se usa, el lobo cae (botín), se entrega, y el
     // diario (J) y el mapa (M) lo muestran.
-    [InlineData("clic 624 132 / esperar 120 / pulsar Tengo un encargo para ti. / esperar 30 / pulsar Cerrar / esperar 10 / clic 240 324 / esperar 120 / clic 528 324 / esperar 200 / volcar / clic 816 516 / esperar 240 / clic 672 420 / esperar 20 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 100 / tecla Space / esperar 30 / volcar / clic 384 132 / esperar 240 / clic 384 36 / esperar 60 / pulsar Entrega tu encargo. / esperar 30 / volcar / pulsar Cerrar / esperar 10 / tecla J / esperar 30 / volcar / tecla M / esperar 30 / volcar",
+    [InlineData("clic 624 132 / esperar 120 / pulsar Tengo un encargo para ti. / esperar 30 / pulsar Cerrar / esperar 10 / clic 240 324 / esperar 120 / clic 528 324 / esperar 200 / volcar / clic 816 516 / esperar 240 / clic 672 420 / esperar 20 / tecla Space / esperar 120 / tecla Space / esperar 120 / tecla Space / esperar 120 / tecla Space / esperar 30 / volcar / clic 384 132 / esperar 240 / clic 384 36 / esperar 60 / pulsar Entrega tu encargo. / esperar 30 / volcar / pulsar Cerrar / esperar 10 / tecla J / esperar 30 / volcar / tecla M / esperar 30 / volcar",
         "", "", "« Ahuyenta al lobo gris de la »", "« 1/2 »", "« Botín recibido »", "« Piel de lobo ×1 »", "« Entrégalo a Capitana del »", "« Encargo entregado »", "): Terminados", "): El espadín perdido", ": *Mapa | Diario")]
     // Ajustes: pantalla completa se guarda en user://entrada.cfg; un permiso social llega al servidor.
     [InlineData("pulsar Ajustes / esperar 20 / clic 560 299 / esperar 20 / pulsar Social / esperar 20 / clic 600 465 / esperar 30 / volcar",
@@ -87,7 +89,7 @@ public class MundoServiciosPruebas
         Assert.Contains(enFichero, leer(fichero));
     }
 
-    [Fact(Timeout = 120_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Gremio_vivienda_y_mercado_se_rechazan_con_el_perfil_mas_estrecho()
     {
         var (pantalla, _) = await Mundo.Jugar("pulsar Gremio / esperar 20 / pulsar Vivienda / esperar 20 / pulsar Mercado / esperar 20 / volcar");

@@ -1,8 +1,9 @@
 namespace MelviVia.Pruebas.Cliente;
 
+[Collection(SesionAnfitrion.Coleccion)]
 public class PantallaEntradaPruebas
 {
-    [Theory(Timeout = 60_000)]
+    [Theory(Timeout = 180_000)]
     [InlineData("entrada_acceso_escritorio", "acceso", "Control(VistaAcceso)", ": MelviVia", "recordada@ejemplo.test", "(Password)", "Remember me", "Log in")]
     [InlineData("entrada_registro_movil_estrecho", "registro")]
     [InlineData("entrada_personajes_movil", "personajes")]
@@ -20,7 +21,7 @@ public class PantallaEntradaPruebas
         Assert.All(enPantalla, texto => Assert.Contains(texto, salida));
     }
 
-    [Fact(Timeout = 60_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Las_opciones_de_entrada_se_guardan_y_el_siguiente_arranque_usa_el_idioma()
     {
         using var sesion = new SesionAnfitrion();

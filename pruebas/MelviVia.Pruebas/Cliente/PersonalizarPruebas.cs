@@ -1,9 +1,10 @@
 namespace MelviVia.Pruebas.Cliente;
 
 /// <summary>La personalización de punta a punta, por los accesos del Hud, contra el servidor suplente.</summary>
+[Collection(SesionAnfitrion.Coleccion)]
 public class PersonalizarPruebas
 {
-    [Fact(Timeout = 120_000)]
+    [Fact(Timeout = 180_000)]
     public async Task Guardar_un_color_nuevo_lo_confirma_la_sala()
     {
         // La tercera muestra del pelo y Guardar: PersonalizarApariencia, y la sala contesta AparienciaCambiada.
