@@ -49,8 +49,6 @@ public partial class AudioStreamMP3 : AudioStream
 {
     public byte[] Data { get; set; } = [];
     public bool Loop { get; set; }
-    public double LoopOffset { get; set; }
-    public double Bpm { get; set; }
     /// <summary>Duración estimada por el tamaño a 128 kbit/s (no se decodifica).</summary>
     public override double GetLength() => Data.Length / 16000.0;
 }
@@ -69,20 +67,14 @@ public partial class AudioStreamPlayer : Node
 
     public AudioStream? Stream { get; set; }
     public float VolumeDb { get; set; }
-    public float VolumeLinear { get => Mathf.DbToLinear(VolumeDb); set => VolumeDb = Mathf.LinearToDb(value); }
     public float PitchScale { get; set; } = 1f;
     public bool Autoplay { get; set; }
     public bool StreamPaused { get; set; }
     public StringName Bus { get; set; } = "Master";
-    public MixTargetEnum MixTarget { get; set; }
-    public int MaxPolyphony { get; set; } = 1;
     public bool Playing { get => _sonando; set { if (value) Play(); else Stop(); } }
 
     public void Play(float fromPosition = 0f) { if (Stream == null) return; _posicion = fromPosition; _sonando = true; }
     public void Stop() { _sonando = false; _posicion = 0; }
-    public void Seek(float toPosition) => _posicion = toPosition;
-    public float GetPlaybackPosition() => (float)_posicion;
-    public bool HasStreamPlayback() => _sonando;
 
     internal override void AlEntrarArbol() { if (Autoplay) Play(); SceneTree.Actual?.AnotarAudio(this); }
     internal override void AlSalirArbol() => SceneTree.Actual?.QuitarAudio(this);

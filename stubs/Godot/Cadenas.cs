@@ -25,8 +25,4 @@ public static class StringExtensions
         return sb.ToString();
     }
 
-    /// <summary>Escapa los caracteres especiales con secuencias de C, como String.c_escape del motor.</summary>
-    public static string CEscape(this string instance) =>
-        instance.Replace("\\", "\\\\").Replace("\a", "\\a").Replace("\b", "\\b").Replace("\f", "\\f").Replace("\n", "\\n")
-            .Replace("\r", "\\r").Replace("\t", "\\t").Replace("\v", "\\v").Replace("'", "\\'").Replace("\"", "\\\"");
 }

@@ -16,7 +16,6 @@ public partial class Container : Control
 
     public Container() { MouseFilter = MouseFilterEnum.Pass; }
 
-    public void QueueSort() { }
 
     internal IEnumerable<Control> Hijos() => GetChildren().OfType<Control>().Where(c => c.Visible && !c.TopLevel);
 
@@ -190,19 +189,6 @@ public partial class PanelContainer : Container
     }
 }
 
-public partial class CenterContainer : Container
-{
-    public bool UseTopLeft { get; set; }
-    internal override void Colocar()
-    {
-        foreach (var c in Hijos())
-        {
-            var m = c.GetCombinedMinimumSize();
-            var pos = UseTopLeft ? -m / 2 : ((Size - m) / 2).Floor();
-            c.FijarRect(pos, m);
-        }
-    }
-}
 
 public partial class FlowContainer : Container
 {
@@ -245,14 +231,12 @@ public partial class FlowContainer : Container
 }
 
 public partial class HFlowContainer : FlowContainer { }
-public partial class VFlowContainer : FlowContainer { }
 
 public partial class ScrollContainer : Container
 {
     public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
     public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
     public bool FollowFocus { get; set; }
-    public int ScrollDeadzone { get; set; }
     private int _h, _v;
     private readonly VScrollBar _barraV = new();
     private readonly HScrollBar _barraH = new();
@@ -262,7 +246,6 @@ public partial class ScrollContainer : Container
     public int ScrollHorizontal { get => _h; set { _h = Math.Max(0, value); _barraH.Value = _h; } }
     public int ScrollVertical { get => _v; set { _v = Math.Max(0, value); _barraV.Value = _v; } }
     public VScrollBar GetVScrollBar() => _barraV;
-    public HScrollBar GetHScrollBar() => _barraH;
 
     internal override Vector2 MinimoNativo()
     {
@@ -346,8 +329,6 @@ public partial class TabContainer : Container
     public Control GetTabControl(int tabIdx) => Pestanas().ElementAtOrDefault(tabIdx)!;
     public void SetTabTitle(int tabIdx, string title) { var c = GetTabControl(tabIdx); if (c != null) _titulos[c] = title; }
     public string GetTabTitle(int tabIdx) { var c = GetTabControl(tabIdx); return c == null ? "" : _titulos.TryGetValue(c, out var t) ? t : c.Name; }
-    public void SetTabDisabled(int tabIdx, bool disabled) { }
-    public void SetTabHidden(int tabIdx, bool hidden) { }
 
     internal override void HijoAnadido(Node node) => AplicarVisibilidad();
     internal override void HijoQuitado(Node node) { if (_actual >= Pestanas().Count) _actual = Math.Max(0, Pestanas().Count - 1); AplicarVisibilidad(); }

@@ -8,32 +8,21 @@ public partial class Control : CanvasItem
     {
         public static readonly StringName Resized = "resized";
         public static readonly StringName GuiInput = "gui_input";
-        public static readonly StringName MouseEntered = "mouse_entered";
-        public static readonly StringName MouseExited = "mouse_exited";
         public static readonly StringName FocusEntered = "focus_entered";
         public static readonly StringName FocusExited = "focus_exited";
-        public static readonly StringName SizeFlagsChanged = "size_flags_changed";
         public static readonly StringName MinimumSizeChanged = "minimum_size_changed";
-        public static readonly StringName ThemeChanged = "theme_changed";
     }
 
     public const long NotificationResized = 40;
-    public const long NotificationMouseEnter = 41;
-    public const long NotificationMouseExit = 42;
     public const long NotificationFocusEnter = 43;
     public const long NotificationFocusExit = 44;
-    public const long NotificationThemeChanged = 45;
 
     public delegate void GuiInputEventHandler(InputEvent @event);
     public event Action? Resized;
     public event GuiInputEventHandler? GuiInput;
-    public event Action? MouseEntered;
-    public event Action? MouseExited;
     public event Action? FocusEntered;
     public event Action? FocusExited;
-    public event Action? SizeFlagsChanged;
     public event Action? MinimumSizeChanged;
-    public event Action? ThemeChanged;
 
     // Bordes en el orden de Side: izquierda, arriba, derecha, abajo.
     private readonly float[] _anclas = new float[4];
@@ -57,16 +46,10 @@ public partial class Control : CanvasItem
     public bool ClipContents { get; set; }
     public Vector2 PivotOffset { get; set; }
     public Vector2 Scale { get; set; } = Vector2.One;
-    public float Rotation { get; set; }
     public NodePath FocusNext { get; set; } = new();
     public NodePath FocusPrevious { get; set; } = new();
-    public NodePath FocusNeighborLeft { get; set; } = new();
-    public NodePath FocusNeighborTop { get; set; } = new();
-    public NodePath FocusNeighborRight { get; set; } = new();
-    public NodePath FocusNeighborBottom { get; set; } = new();
     public Theme? Theme { get; set; }
     public StringName ThemeTypeVariation { get; set; } = "";
-    public LayoutDirectionEnum LayoutDirection { get; set; }
 
     public Vector2 CustomMinimumSize
     {
@@ -83,8 +66,6 @@ public partial class Control : CanvasItem
     public float OffsetRight { get => _margenes[2]; set => SetOffset(Side.Right, value); }
     public float OffsetBottom { get => _margenes[3]; set => SetOffset(Side.Bottom, value); }
 
-    public float GetAnchor(Side side) => _anclas[(int)side];
-    public float GetOffset(Side offset) => _margenes[(int)offset];
     public void SetOffset(Side side, float offset) { _margenes[(int)side] = offset; Recalcular(); }
     public void SetAnchor(Side side, float anchor, bool keepOffset = false, bool pushOppositeAnchor = true)
     {
@@ -151,15 +132,9 @@ public partial class Control : CanvasItem
         for (Node? n = this; n != null; n = n.GetParent()) if (n is Viewport vp) { v = vp; if (vp is SubViewport) break; }
         return v;
     }
-    public Vector2 GetGlobalPosition() => GlobalPosition;
-    public Vector2 GetScreenPosition() => GlobalPosition;
-    public Vector2 GetPosition() => _posicion;
     public Vector2 GetSize() => _tamano;
-    public Vector2 GetBegin() => new(_margenes[0], _margenes[1]);
-    public Vector2 GetEnd() => new(_margenes[2], _margenes[3]);
     public Rect2 GetRect() => new(_posicion, _tamano);
     public Rect2 GetGlobalRect() => new(GlobalPosition, _tamano);
-    public Vector2 GetParentAreaSize() => AreaPadre();
 
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
     {
@@ -347,16 +322,7 @@ public partial class Control : CanvasItem
     public void AddThemeColorOverride(StringName name, Color color) { _sobreescrituras["c:" + name] = color; QueueRedraw(); }
     public void AddThemeConstantOverride(StringName name, int constant) { _sobreescrituras["k:" + name] = constant; UpdateMinimumSize(); }
     public void AddThemeFontSizeOverride(StringName name, int fontSize) { _sobreescrituras["s:" + name] = fontSize; UpdateMinimumSize(); }
-    public void AddThemeFontOverride(StringName name, Font font) { _sobreescrituras["f:" + name] = font; UpdateMinimumSize(); }
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) { _sobreescrituras["b:" + name] = stylebox; UpdateMinimumSize(); }
-    public void AddThemeIconOverride(StringName name, Texture2D texture) { _sobreescrituras["i:" + name] = texture; }
-    public void RemoveThemeColorOverride(StringName name) => _sobreescrituras.Remove("c:" + name);
-    public void RemoveThemeConstantOverride(StringName name) => _sobreescrituras.Remove("k:" + name);
-    public void RemoveThemeFontSizeOverride(StringName name) => _sobreescrituras.Remove("s:" + name);
-    public void RemoveThemeStyleboxOverride(StringName name) => _sobreescrituras.Remove("b:" + name);
-    public bool HasThemeColorOverride(StringName name) => _sobreescrituras.ContainsKey("c:" + name);
-    public bool HasThemeConstantOverride(StringName name) => _sobreescrituras.ContainsKey("k:" + name);
-    public bool HasThemeStyleboxOverride(StringName name) => _sobreescrituras.ContainsKey("b:" + name);
 
     // Durante una pasada de colocación cada búsqueda de tema de un control se resuelve una sola vez.
     private int _paseTema = -1;
@@ -410,9 +376,6 @@ public partial class Control : CanvasItem
     public int GetThemeConstant(StringName name, StringName? themeType = null) =>
         (BuscarTema<object>("k:" + name, themeType, (t, n, ty) => t.TieneConstante(n, ty) ? t.GetConstant(n, ty) : null) as int?)
         ?? Theme.ConstantePorDefecto(name);
-    public Color GetThemeColor(StringName name, StringName? themeType = null) =>
-        (BuscarTema<object>("c:" + name, themeType, (t, n, ty) => t.TieneColor(n, ty) ? t.GetColor(n, ty) : null) as Color?)
-        ?? Theme.ColorPorDefecto(name);
     public int GetThemeFontSize(StringName name, StringName? themeType = null) =>
         (BuscarTema<object>("s:" + name, themeType, (t, n, ty) => t.TieneTamanoFuente(n, ty) ? t.GetFontSize(n, ty) : null) as int?)
         ?? ThemeDB.FallbackFontSize;
@@ -420,11 +383,6 @@ public partial class Control : CanvasItem
         BuscarTema("f:" + name, themeType, (t, n, ty) => t.TieneFuente(n, ty) ? t.GetFont(n, ty) : t.DefaultFont) ?? ThemeDB.FallbackFont;
     public StyleBox GetThemeStylebox(StringName name, StringName? themeType = null) =>
         BuscarTema("b:" + name, themeType, (t, n, ty) => t.TieneStylebox(n, ty) ? t.GetStylebox(n, ty) : null) ?? Theme.EstiloPorDefecto(name);
-    public Texture2D GetThemeIcon(StringName name, StringName? themeType = null) =>
-        BuscarTema<Texture2D>("i:" + name, themeType, (_, _, _) => null) ?? new ImageTexture();
-    public Font GetThemeDefaultFont() => GetThemeFont("font");
-    public int GetThemeDefaultFontSize() => GetThemeFontSize("font_size");
-    public bool HasThemeConstant(StringName name, StringName? themeType = null) => BuscarTema<object>("k:" + name, themeType, (t, n, ty) => t.TieneConstante(n, ty) ? t.GetConstant(n, ty) : null) != null;
 
     internal int TamanoFuente => GetThemeFontSize("font_size");
     /// <summary>Medida del texto tal como se muestra (los controles traducen su texto automáticamente).</summary>
@@ -439,7 +397,6 @@ public partial class Control : CanvasItem
         if (FocusMode == FocusModeEnum.None || !IsInsideTree()) return;
         VistaRaiz()?.CambiarFoco(this);
     }
-    public void GrabClickFocus() => GrabFocus();
     public void ReleaseFocus()
     {
         var vista = VistaRaiz();
@@ -465,7 +422,6 @@ public partial class Control : CanvasItem
     // ---- Entrada ----
     public virtual void _GuiInput(InputEvent @event) { }
     public virtual bool _HasPoint(Vector2 point) => new Rect2(Vector2.Zero, _tamano).HasPoint(point);
-    public virtual string _GetTooltip(Vector2 atPosition) => TooltipText;
     public void AcceptEvent() => VistaRaiz()?.SetInputAsHandled();
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, bool> PuntoSobrescrito = new();
     private bool TienePunto(Vector2 local)

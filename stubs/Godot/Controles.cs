@@ -12,15 +12,7 @@ public partial class Label : Control
     public TextServer.AutowrapMode AutowrapMode { get; set; }
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
     public bool ClipText { get; set; }
-    public bool Uppercase { get; set; }
-    public int VisibleCharacters { get; set; } = -1;
-    public float VisibleRatio { get; set; } = 1f;
-    public int MaxLinesVisible { get; set; } = -1;
     public LabelSettings? LabelSettings { get; set; }
-    public string GetText() => _texto;
-    public void SetText(string text) => Text = text;
-    public int GetLineCount() => Math.Max(1, Texto(_texto).Y > 0 ? (int)(Texto(_texto).Y / Math.Max(1, GetLineHeight())) : 1);
-    public int GetLineHeight(int line = -1) => (int)GetThemeFont("font").GetHeight(TamanoFuente);
 
     internal override Vector2 MinimoNativo()
     {
@@ -41,11 +33,7 @@ public partial class Label : Control
 
 public partial class LabelSettings : Resource
 {
-    public int FontSize { get; set; } = 16;
-    public Color FontColor { get; set; } = Colors.White;
     public Font? Font { get; set; }
-    public int OutlineSize { get; set; }
-    public Color OutlineColor { get; set; } = Colors.White;
 }
 
 public partial class ButtonGroup : Resource
@@ -54,8 +42,6 @@ public partial class ButtonGroup : Resource
     public event PressedEventHandler? Pressed;
     internal readonly List<BaseButton> Botones = new();
     public bool AllowUnpress { get; set; }
-    public BaseButton GetPressedButton() => Botones.FirstOrDefault(b => b.ButtonPressed)!;
-    public Collections.Array<BaseButton> GetButtons() => new(Botones);
     internal void AvisarPulsado(BaseButton b) => Pressed?.Invoke(b);
 }
 
@@ -84,7 +70,6 @@ public partial class BaseButton : Control
     public bool ToggleMode { get; set; }
     public ActionModeEnum ActionMode { get; set; } = ActionModeEnum.Release;
     public MouseButtonMask ButtonMask { get; set; } = MouseButtonMask.Left;
-    public bool KeepPressedOutside { get; set; }
     public Shortcut? Shortcut { get; set; }
     public ButtonGroup? ButtonGroup
     {
@@ -111,9 +96,6 @@ public partial class BaseButton : Control
         _pulsado = pressed;
         QueueRedraw();
     }
-    public bool IsHovered() => false;
-    public DrawMode GetDrawMode() => Disabled ? DrawMode.Disabled : _apretando || _pulsado ? DrawMode.Pressed : DrawMode.Normal;
-    public enum DrawMode { Normal = 0, Pressed = 1, Hover = 2, Disabled = 3, HoverPressed = 4 }
 
     public virtual void _Pressed() { }
     public virtual void _Toggled(bool toggledOn) { }
@@ -183,8 +165,6 @@ public partial class Button : BaseButton
     public bool Flat { get; set; }
     public bool ClipText { get; set; }
     public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
-    public HorizontalAlignment IconAlignment { get; set; }
-    public bool ExpandIcon { get; set; }
     public TextServer.AutowrapMode AutowrapMode { get; set; }
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
     public Button() { }
@@ -225,14 +205,8 @@ public partial class LinkButton : BaseButton
 public partial class TextureButton : BaseButton
 {
     public Texture2D? TextureNormal { get; set; }
-    public Texture2D? TexturePressed { get; set; }
-    public Texture2D? TextureHover { get; set; }
-    public Texture2D? TextureDisabled { get; set; }
-    public Texture2D? TextureFocused { get; set; }
     public bool IgnoreTextureSize { get; set; }
     public StretchModeEnum StretchMode { get; set; } = StretchModeEnum.KeepCentered;
-    public bool FlipH { get; set; }
-    public bool FlipV { get; set; }
     internal override Vector2 MinimoNativo() => IgnoreTextureSize || TextureNormal == null ? Vector2.Zero : TextureNormal.GetSize();
 }
 
@@ -249,12 +223,10 @@ public partial class OptionButton : Button
     public new class SignalName : Button.SignalName
     {
         public static readonly StringName ItemSelected = "item_selected";
-        public static readonly StringName ItemFocused = "item_focused";
     }
     public delegate void ItemSelectedEventHandler(long index);
     public delegate void ItemFocusedEventHandler(long index);
     public event ItemSelectedEventHandler? ItemSelected;
-    public event ItemFocusedEventHandler? ItemFocused;
 
     private readonly PopupMenu _menu = new();
     private int _seleccionado = -1;
@@ -286,13 +258,10 @@ public partial class OptionButton : Button
     public int GetItemId(int idx) => _menu.GetItemId(idx);
     public void SetItemId(int idx, int id) => _menu.SetItemId(idx, id);
     public int GetItemIndex(int id) => _menu.GetItemIndex(id);
-    public int GetSelectedId() => _seleccionado < 0 ? -1 : _menu.GetItemId(_seleccionado);
     public Variant GetItemMetadata(int idx) => _menu.GetItemMetadata(idx);
     public void SetItemMetadata(int idx, Variant metadata) => _menu.SetItemMetadata(idx, metadata);
-    public Variant GetSelectedMetadata() => _seleccionado < 0 ? default : _menu.GetItemMetadata(_seleccionado);
     public void SetItemDisabled(int idx, bool disabled) => _menu.SetItemDisabled(idx, disabled);
     public bool IsItemDisabled(int idx) => _menu.IsItemDisabled(idx);
-    public void SetItemTooltip(int idx, string tooltip) { }
 
     internal override void AlAccionar() { _menu.SetFocusedItem(_seleccionado); _menu.AbrirBajo(this); }
 
@@ -328,9 +297,8 @@ public partial class PopupMenu : Popup
     public delegate void IdFocusedEventHandler(long id);
     public event IdPressedEventHandler? IdPressed;
     public event IndexPressedEventHandler? IndexPressed;
-    public event IdFocusedEventHandler? IdFocused;
 
-    private sealed class Elemento { public string Texto = ""; public int Id; public bool Desactivado; public bool Separador; public bool Marcable; public bool Marcado; public Variant Meta; }
+    private sealed class Elemento { public string Texto = ""; public int Id; public bool Desactivado; public bool Separador; public Variant Meta; }
     private readonly List<Elemento> _elementos = new();
     private int _enfocado = -1;
     internal Action<int>? AlElegir;
@@ -339,14 +307,12 @@ public partial class PopupMenu : Popup
     public PopupMenu() { _area = new MenuPopupArea(this); AddChild(_area, false, InternalMode.Front); }
 
     public bool HideOnItemSelection { get; set; } = true;
-    public bool HideOnCheckableItemSelection { get; set; } = true;
     public int ItemCount
     {
         get => _elementos.Count;
         set { while (_elementos.Count > value) _elementos.RemoveAt(_elementos.Count - 1); while (_elementos.Count < value) _elementos.Add(new Elemento { Id = _elementos.Count }); }
     }
     public void AddItem(string label, int id = -1, Key accel = Key.None) => _elementos.Add(new Elemento { Texto = label, Id = id < 0 ? _elementos.Count : id });
-    public void AddCheckItem(string label, int id = -1, Key accel = Key.None) => _elementos.Add(new Elemento { Texto = label, Id = id < 0 ? _elementos.Count : id, Marcable = true });
     public void AddSeparator(string label = "", int id = -1) => _elementos.Add(new Elemento { Texto = label, Id = id, Separador = true });
     public void Clear(bool freeSubmenus = false) { _elementos.Clear(); _enfocado = -1; }
     public string GetItemText(int index) => index >= 0 && index < _elementos.Count ? _elementos[index].Texto : "";
@@ -356,8 +322,6 @@ public partial class PopupMenu : Popup
     public int GetItemIndex(int id) => _elementos.FindIndex(e => e.Id == id);
     public void SetItemDisabled(int index, bool disabled) { if (index >= 0 && index < _elementos.Count) _elementos[index].Desactivado = disabled; }
     public bool IsItemDisabled(int index) => index >= 0 && index < _elementos.Count && _elementos[index].Desactivado;
-    public void SetItemChecked(int index, bool @checked) { if (index >= 0 && index < _elementos.Count) _elementos[index].Marcado = @checked; }
-    public bool IsItemChecked(int index) => index >= 0 && index < _elementos.Count && _elementos[index].Marcado;
     public Variant GetItemMetadata(int index) => index >= 0 && index < _elementos.Count ? _elementos[index].Meta : default;
     public void SetItemMetadata(int index, Variant metadata) { if (index >= 0 && index < _elementos.Count) _elementos[index].Meta = metadata; }
     public int GetFocusedItem() => _enfocado;
@@ -375,7 +339,6 @@ public partial class PopupMenu : Popup
     internal void Elegir(int i)
     {
         if (i < 0 || i >= _elementos.Count || _elementos[i].Desactivado || _elementos[i].Separador) return;
-        if (_elementos[i].Marcable) _elementos[i].Marcado = !_elementos[i].Marcado;
         if (HideOnItemSelection) Cerrar();
         AlElegir?.Invoke(i);
         IdPressed?.Invoke(_elementos[i].Id);
@@ -441,13 +404,7 @@ public partial class AcceptDialog : Window
 
     public string DialogText { get => _etiqueta.Text; set => _etiqueta.Text = value; }
     public bool DialogHideOnOk { get; set; } = true;
-    public bool DialogCloseOnEscape { get; set; } = true;
-    public bool DialogAutowrap { get => _etiqueta.AutowrapMode != TextServer.AutowrapMode.Off; set => _etiqueta.AutowrapMode = value ? TextServer.AutowrapMode.WordSmart : TextServer.AutowrapMode.Off; }
     public string OkButtonText { get => _ok.Text; set => _ok.Text = value; }
-    public string GetText() => DialogText;
-    public void SetText(string text) => DialogText = text;
-    public Button GetOkButton() => _ok;
-    public Label GetLabel() => _etiqueta;
     public Button AddButton(string text, bool right = false, string action = "")
     {
         var b = new Button { Text = text };
@@ -462,7 +419,6 @@ public partial class AcceptDialog : Window
         b.Pressed += () => { Hide(); Canceled?.Invoke(); };
         return b;
     }
-    public void RegisterTextEnter(LineEdit lineEdit) => lineEdit.TextSubmitted += _ => _ok.EmitirPulsado();
 
     public override Vector2 _GetContentsMinimumSize() => _caja.GetCombinedMinimumSize() + new Vector2(16, 16);
 }
@@ -472,7 +428,6 @@ public partial class ConfirmationDialog : AcceptDialog
     private readonly Button _cancelar;
     public ConfirmationDialog() { _cancelar = AddCancelButton("Cancel"); _cancelar.Name = "Cancelar"; }
     public string CancelButtonText { get => _cancelar.Text; set => _cancelar.Text = value; }
-    public Button GetCancelButton() => _cancelar;
 }
 
 public partial class Button
@@ -509,20 +464,10 @@ public partial class LineEdit : Control
     public int MaxLength { get; set; }
     public bool Editable { get; set; } = true;
     public bool Secret { get; set; }
-    public string SecretCharacter { get; set; } = "•";
     public bool ClearButtonEnabled { get; set; }
-    public bool ContextMenuEnabled { get; set; } = true;
-    public bool SelectAllOnFocus { get; set; }
-    public bool ExpandToTextLength { get; set; }
     public HorizontalAlignment Alignment { get; set; }
-    public bool VirtualKeyboardEnabled { get; set; } = true;
-    public bool CaretBlink { get; set; }
     public int CaretColumn { get => _cursor; set => _cursor = Math.Clamp(value, 0, _texto.Length); }
     public void Clear() { _texto = ""; _cursor = 0; TextChanged?.Invoke(_texto); }
-    public void SelectAll() { }
-    public void Deselect() { }
-    public void Edit() => GrabFocus();
-    public void Unedit() { }
 
     private string Recortar(string s) => MaxLength > 0 && s.Length > MaxLength ? s[..MaxLength] : s;
 
@@ -547,13 +492,6 @@ public partial class LineEdit : Control
     {
         if (!Editable || _cursor >= _texto.Length) return;
         _texto = _texto.Remove(_cursor, 1);
-        TextChanged?.Invoke(_texto);
-    }
-    public void DeleteText(int fromColumn, int toColumn)
-    {
-        if (!Editable) return;
-        _texto = _texto.Remove(fromColumn, toColumn - fromColumn);
-        _cursor = Math.Min(_cursor, _texto.Length);
         TextChanged?.Invoke(_texto);
     }
 
@@ -596,8 +534,6 @@ public partial class TextEdit : Control
     public string Text { get => _texto; set { _texto = value ?? ""; QueueRedraw(); } }
     public string PlaceholderText { get; set; } = "";
     public bool Editable { get; set; } = true;
-    public LineWrappingMode WrapMode { get; set; }
-    public enum LineWrappingMode { None = 0, Boundary = 1 }
     public void Clear() { _texto = ""; TextChanged?.Invoke(); }
     public void InsertTextAtCaret(string text, int caretIndex = -1) { if (!Editable) return; _texto += text; TextChanged?.Invoke(); }
     internal override void EntradaPropia(InputEvent ev)
@@ -617,7 +553,6 @@ public partial class ItemList : Control
         public static readonly StringName ItemSelected = "item_selected";
         public static readonly StringName ItemActivated = "item_activated";
         public static readonly StringName ItemClicked = "item_clicked";
-        public static readonly StringName MultiSelected = "multi_selected";
     }
     public delegate void ItemSelectedEventHandler(long index);
     public delegate void ItemActivatedEventHandler(long index);
@@ -627,7 +562,6 @@ public partial class ItemList : Control
     public event ItemSelectedEventHandler? ItemSelected;
     public event ItemActivatedEventHandler? ItemActivated;
     public event ItemClickedEventHandler? ItemClicked;
-    public event MultiSelectedEventHandler? MultiSelected;
     public event EmptyClickedEventHandler? EmptyClicked;
 
     private sealed class Elemento { public string Texto = ""; public bool Seleccionable = true; public bool Seleccionado; public bool Desactivado; public Variant Meta; public string Ayuda = ""; public Texture2D? Icono; }
@@ -643,21 +577,12 @@ public partial class ItemList : Control
     public bool AllowReselect { get; set; }
     public bool AllowRmbSelect { get; set; }
     public bool AutoHeight { get; set; }
-    public bool AutoWidth { get; set; }
-    public int MaxColumns { get; set; } = 1;
-    public int MaxTextLines { get; set; } = 1;
-    public bool SameColumnWidth { get; set; }
-    public int FixedColumnWidth { get; set; }
-    public Vector2I FixedIconSize { get; set; }
-    public IconModeEnum IconMode { get; set; } = IconModeEnum.Left;
-    public enum IconModeEnum { Top = 0, Left = 1 }
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; } = TextServer.OverrunBehavior.TrimEllipsis;
     public int ItemCount
     {
         get => _elementos.Count;
         set { while (_elementos.Count > value) _elementos.RemoveAt(_elementos.Count - 1); while (_elementos.Count < value) _elementos.Add(new Elemento()); }
     }
-    public int GetItemCount() => _elementos.Count;
 
     public int AddItem(string text, Texture2D? icon = null, bool selectable = true)
     {
@@ -665,9 +590,7 @@ public partial class ItemList : Control
         UpdateMinimumSize(); QueueRedraw();
         return _elementos.Count - 1;
     }
-    public int AddIconItem(Texture2D icon, bool selectable = true) => AddItem("", icon, selectable);
     public void Clear() { _elementos.Clear(); _actual = -1; QueueRedraw(); }
-    public void RemoveItem(int idx) { if (Valido(idx)) _elementos.RemoveAt(idx); if (_actual >= _elementos.Count) _actual = _elementos.Count - 1; }
     private bool Valido(int idx) => idx >= 0 && idx < _elementos.Count;
     public string GetItemText(int idx) => Valido(idx) ? _elementos[idx].Texto : "";
     public void SetItemText(int idx, string text) { if (Valido(idx)) _elementos[idx].Texto = text; }
@@ -675,15 +598,6 @@ public partial class ItemList : Control
     public void SetItemMetadata(int idx, Variant metadata) { if (Valido(idx)) _elementos[idx].Meta = metadata; }
     public void SetItemDisabled(int idx, bool disabled) { if (Valido(idx)) _elementos[idx].Desactivado = disabled; }
     public bool IsItemDisabled(int idx) => Valido(idx) && _elementos[idx].Desactivado;
-    public void SetItemSelectable(int idx, bool selectable) { if (Valido(idx)) _elementos[idx].Seleccionable = selectable; }
-    public bool IsItemSelectable(int idx) => Valido(idx) && _elementos[idx].Seleccionable;
-    public void SetItemTooltip(int idx, string tooltip) { if (Valido(idx)) _elementos[idx].Ayuda = tooltip; }
-    public string GetItemTooltip(int idx) => Valido(idx) ? _elementos[idx].Ayuda : "";
-    public void SetItemIcon(int idx, Texture2D icon) { if (Valido(idx)) _elementos[idx].Icono = icon; }
-    public Texture2D GetItemIcon(int idx) => (Valido(idx) ? _elementos[idx].Icono : null)!;
-    public void SetItemCustomFgColor(int idx, Color customFgColor) { }
-    public void SetItemCustomBgColor(int idx, Color customBgColor) { }
-    public void SetItemTooltipEnabled(int idx, bool enable) { }
     public void Select(int idx, bool single = true)
     {
         if (!Valido(idx)) return;
@@ -692,10 +606,7 @@ public partial class ItemList : Control
         _actual = idx;
         QueueRedraw();
     }
-    public void Deselect(int idx) { if (Valido(idx)) _elementos[idx].Seleccionado = false; }
     public void DeselectAll() { foreach (var e in _elementos) e.Seleccionado = false; QueueRedraw(); }
-    public bool IsSelected(int idx) => Valido(idx) && _elementos[idx].Seleccionado;
-    public bool IsAnythingSelected() => _elementos.Any(e => e.Seleccionado);
     public int[] GetSelectedItems() => _elementos.Select((e, i) => (e, i)).Where(x => x.e.Seleccionado).Select(x => x.i).ToArray();
     public void EnsureCurrentIsVisible()
     {
@@ -704,7 +615,6 @@ public partial class ItemList : Control
         if (y < _desplazamiento) _desplazamiento = y;
         else if (y + AltoFila > _desplazamiento + Size.Y) _desplazamiento = y + AltoFila - Size.Y;
     }
-    public void SortItemsByText() => _elementos.Sort((a, b) => string.CompareOrdinal(a.Texto, b.Texto));
     public VScrollBar GetVScrollBar() => new();
 
     private float AltoFila => GetThemeFont("font").GetHeight(TamanoFuente) + GetThemeConstant("v_separation");
@@ -713,7 +623,6 @@ public partial class ItemList : Control
         int i = (int)MathF.Floor((position.Y - GetThemeStylebox("panel").GetMargin(Side.Top) + _desplazamiento) / AltoFila);
         return Valido(i) ? i : exact ? -1 : Math.Clamp(i, -1, _elementos.Count - 1);
     }
-    public Rect2 GetItemRect(int idx, bool expand = true) => new(0, idx * AltoFila - _desplazamiento, Size.X, AltoFila);
 
     internal override Vector2 MinimoNativo()
     {
@@ -784,7 +693,6 @@ public partial class Range : Control
     public bool AllowGreater { get; set; }
     public bool AllowLesser { get; set; }
     public bool Rounded { get; set; }
-    public bool ExpEdit { get; set; }
     public double Ratio
     {
         get => _max == _min ? 1 : (_valor - _min) / (_max - _min);
@@ -823,8 +731,6 @@ public partial class Range : Control
 public partial class ProgressBar : Range
 {
     public bool ShowPercentage { get; set; } = true;
-    public int FillMode { get; set; }
-    public bool Indeterminate { get; set; }
     public ProgressBar() { MouseFilter = MouseFilterEnum.Stop; }
     internal override Vector2 MinimoNativo() =>
         MargenesEstilo("background").Max(new Vector2(0, ShowPercentage ? GetThemeFont("font").GetHeight(TamanoFuente) : 0));
@@ -837,8 +743,6 @@ public partial class Slider : Range
     public event DragEndedEventHandler? DragEnded;
     public bool Editable { get; set; } = true;
     public bool Scrollable { get; set; } = true;
-    public int TickCount { get; set; }
-    public bool TicksOnBorders { get; set; }
     private bool _arrastrando;
     private double _alEmpezar;
     internal virtual bool EsVertical => false;
@@ -871,12 +775,10 @@ public partial class Slider : Range
 }
 
 public partial class HSlider : Slider { }
-public partial class VSlider : Slider { internal override bool EsVertical => true; }
 
 public partial class ScrollBar : Range
 {
     public ScrollBar() { Step = 0; }
-    public float CustomStep { get; set; } = -1;
 }
 public partial class VScrollBar : ScrollBar { }
 public partial class HScrollBar : ScrollBar { }
@@ -889,9 +791,6 @@ public partial class SpinBox : Range
     public string Prefix { get; set; } = "";
     public string Suffix { get; set; } = "";
     public HorizontalAlignment Alignment { get; set; }
-    public bool UpdateOnTextChanged { get; set; }
-    public LineEdit GetLineEdit() => _campo;
-    public void Apply() => _campo.EmitirEnviado();
     private string Formato(double v) => (Prefix.Length > 0 ? Prefix + " " : "") + v.ToString(System.Globalization.CultureInfo.InvariantCulture) + (Suffix.Length > 0 ? " " + Suffix : "");
     internal override Vector2 MinimoNativo() => _campo.GetCombinedMinimumSize() + new Vector2(16, 0);
     internal override void EntradaPropia(InputEvent ev)
@@ -914,7 +813,6 @@ public partial class Separator : Control
     public Separator() { MouseFilter = MouseFilterEnum.Ignore; }
 }
 public partial class HSeparator : Separator { internal override Vector2 MinimoNativo() => new(0, GetThemeConstant("separation")); }
-public partial class VSeparator : Separator { internal override Vector2 MinimoNativo() => new(GetThemeConstant("separation"), 0); }
 
 public partial class Panel : Control
 {
@@ -926,12 +824,6 @@ public partial class ColorRect : Control
     public Color Color { get; set; } = Colors.White;
 }
 
-public partial class ReferenceRect : Control
-{
-    public Color BorderColor { get; set; } = new(1, 0, 0);
-    public float BorderWidth { get; set; } = 1;
-    public bool EditorOnly { get; set; } = true;
-}
 
 public partial class TextureRect : Control
 {
@@ -940,24 +832,7 @@ public partial class TextureRect : Control
     public Texture2D? Texture { get => _textura; set { _textura = value; UpdateMinimumSize(); QueueRedraw(); } }
     public ExpandModeEnum ExpandMode { get; set; }
     public StretchModeEnum StretchMode { get; set; }
-    public bool FlipH { get; set; }
-    public bool FlipV { get; set; }
     internal override Vector2 MinimoNativo() => _textura == null || ExpandMode != ExpandModeEnum.KeepSize ? Vector2.Zero : _textura.GetSize();
 }
 
-public partial class NinePatchRect : Control
-{
-    public Texture2D? Texture { get; set; }
-    public int PatchMarginLeft { get; set; }
-    public int PatchMarginTop { get; set; }
-    public int PatchMarginRight { get; set; }
-    public int PatchMarginBottom { get; set; }
-    public Rect2 RegionRect { get; set; }
-    public bool DrawCenter { get; set; } = true;
-}
 
-public partial class SubViewportContainer : Container
-{
-    public bool Stretch { get; set; }
-    public SubViewportContainer() { MouseFilter = MouseFilterEnum.Stop; }
-}

@@ -6,14 +6,11 @@ public enum Error : long { Ok = 0, Failed = 1, Unavailable = 2, Unconfigured = 3
 public enum HorizontalAlignment : long { Left = 0, Center = 1, Right = 2, Fill = 3 }
 public enum VerticalAlignment : long { Top = 0, Center = 1, Bottom = 2, Fill = 3 }
 public enum Key : long { None = 0, Special = 4194304, Escape = 4194305, Tab = 4194306, Backtab = 4194307, Backspace = 4194308, Enter = 4194309, KpEnter = 4194310, Insert = 4194311, Delete = 4194312, Pause = 4194313, Print = 4194314, Sysreq = 4194315, Clear = 4194316, Home = 4194317, End = 4194318, Left = 4194319, Up = 4194320, Right = 4194321, Down = 4194322, Pageup = 4194323, Pagedown = 4194324, Shift = 4194325, Ctrl = 4194326, Meta = 4194327, Alt = 4194328, Capslock = 4194329, Numlock = 4194330, Scrolllock = 4194331, F1 = 4194332, F2 = 4194333, F3 = 4194334, F4 = 4194335, F5 = 4194336, F6 = 4194337, F7 = 4194338, F8 = 4194339, F9 = 4194340, F10 = 4194341, F11 = 4194342, F12 = 4194343, F13 = 4194344, F14 = 4194345, F15 = 4194346, F16 = 4194347, F17 = 4194348, F18 = 4194349, F19 = 4194350, F20 = 4194351, F21 = 4194352, F22 = 4194353, F23 = 4194354, F24 = 4194355, F25 = 4194356, F26 = 4194357, F27 = 4194358, F28 = 4194359, F29 = 4194360, F30 = 4194361, F31 = 4194362, F32 = 4194363, F33 = 4194364, F34 = 4194365, F35 = 4194366, KpMultiply = 4194433, KpDivide = 4194434, KpSubtract = 4194435, KpPeriod = 4194436, KpAdd = 4194437, Kp0 = 4194438, Kp1 = 4194439, Kp2 = 4194440, Kp3 = 4194441, Kp4 = 4194442, Kp5 = 4194443, Kp6 = 4194444, Kp7 = 4194445, Kp8 = 4194446, Kp9 = 4194447, Menu = 4194370, Hyper = 4194371, Help = 4194373, Back = 4194376, Forward = 4194377, Stop = 4194378, Refresh = 4194379, Volumedown = 4194380, Volumemute = 4194381, Volumeup = 4194382, Mediaplay = 4194388, Mediastop = 4194389, Mediaprevious = 4194390, Medianext = 4194391, Mediarecord = 4194392, Homepage = 4194393, Favorites = 4194394, Search = 4194395, Standby = 4194396, Openurl = 4194397, Launchmail = 4194398, Launchmedia = 4194399, Launch0 = 4194400, Launch1 = 4194401, Launch2 = 4194402, Launch3 = 4194403, Launch4 = 4194404, Launch5 = 4194405, Launch6 = 4194406, Launch7 = 4194407, Launch8 = 4194408, Launch9 = 4194409, Launcha = 4194410, Launchb = 4194411, Launchc = 4194412, Launchd = 4194413, Launche = 4194414, Launchf = 4194415, Globe = 4194416, Keyboard = 4194417, JisEisu = 4194418, JisKana = 4194419, Unknown = 8388607, Space = 32, Exclam = 33, Quotedbl = 34, Numbersign = 35, Dollar = 36, Percent = 37, Ampersand = 38, Apostrophe = 39, Parenleft = 40, Parenright = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47, Key0 = 48, Key1 = 49, Key2 = 50, Key3 = 51, Key4 = 52, Key5 = 53, Key6 = 54, Key7 = 55, Key8 = 56, Key9 = 57, Colon = 58, Semicolon = 59, Less = 60, Equal = 61, Greater = 62, Question = 63, At = 64, A = 65, B = 66, C = 67, D = 68, E = 69, F = 70, G = 71, H = 72, I = 73, J = 74, K = 75, L = 76, M = 77, N = 78, O = 79, P = 80, Q = 81, R = 82, S = 83, T = 84, U = 85, V = 86, W = 87, X = 88, Y = 89, Z = 90, Bracketleft = 91, Backslash = 92, Bracketright = 93, Asciicircum = 94, Underscore = 95, Quoteleft = 96, Braceleft = 123, Bar = 124, Braceright = 125, Asciitilde = 126, Yen = 165, Section = 167 }
-[Flags] public enum KeyModifierMask : long { CodeMask = 8388607, ModifierMask = 2130706432, MaskCmdOrCtrl = 16777216, MaskShift = 33554432, MaskAlt = 67108864, MaskMeta = 134217728, MaskCtrl = 268435456, MaskKpad = 536870912, MaskGroupSwitch = 1073741824 }
-public enum KeyLocation : long { Unspecified = 0, Left = 1, Right = 2 }
 public enum MouseButton : long { None = 0, Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDown = 5, WheelLeft = 6, WheelRight = 7, Xbutton1 = 8, Xbutton2 = 9 }
 [Flags] public enum MouseButtonMask : long { Left = 1, Right = 2, Middle = 4, MbXbutton1 = 128, MbXbutton2 = 256 }
 public enum Side : long { Left = 0, Top = 1, Right = 2, Bottom = 3 }
 public partial class AudioStreamPlayer
 {
-    public enum MixTargetEnum : long { Stereo = 0, Surround = 1, Center = 2 }
 }
 public partial class AudioStreamWav
 {
@@ -27,8 +24,6 @@ public partial class BaseButton
 public partial class CanvasItem
 {
     public enum TextureFilterEnum : long { ParentNode = 0, Nearest = 1, Linear = 2, NearestWithMipmaps = 3, LinearWithMipmaps = 4, NearestWithMipmapsAnisotropic = 5, LinearWithMipmapsAnisotropic = 6, Max = 7 }
-    public enum TextureRepeatEnum : long { ParentNode = 0, Disabled = 1, Enabled = 2, Mirror = 3, Max = 4 }
-    public enum ClipChildrenMode : long { Disabled = 0, Only = 1, AndDraw = 2, Max = 3 }
 }
 public partial class Control
 {
@@ -39,13 +34,9 @@ public partial class Control
     public enum MouseFilterEnum : long { Stop = 0, Pass = 1, Ignore = 2 }
     [Flags] public enum SizeFlags : long { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
     public enum GrowDirection : long { Begin = 0, End = 1, Both = 2 }
-    public enum LayoutDirectionEnum : long { Inherited = 0, ApplicationLocale = 1, Ltr = 2, Rtl = 3, SystemLocale = 4, Max = 5, Locale = 1 }
-    public enum TextDirection : long { Inherited = 3, Auto = 0, Ltr = 1, Rtl = 2 }
 }
 public static partial class DisplayServer
 {
-    public enum WindowMode : long { Windowed = 0, Minimized = 1, Maximized = 2, Fullscreen = 3, ExclusiveFullscreen = 4 }
-    public enum ScreenOrientation : long { Landscape = 0, Portrait = 1, ReverseLandscape = 2, ReversePortrait = 3, SensorLandscape = 4, SensorPortrait = 5, Sensor = 6 }
 }
 public partial class FileAccess
 {
@@ -72,13 +63,10 @@ public partial class Light2D
 public partial class Node
 {
     public enum InternalMode : long { Disabled = 0, Front = 1, Back = 2 }
-    public enum ProcessModeEnum : long { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
-    public enum AutoTranslateModeEnum : long { Inherit = 0, Always = 1, Disabled = 2 }
 }
 public static partial class ResourceLoader
 {
     public enum CacheMode : long { Ignore = 0, Reuse = 1, Replace = 2, IgnoreDeep = 3, ReplaceDeep = 4 }
-    public enum ThreadLoadStatus : long { InvalidResource = 0, InProgress = 1, Failed = 2, Loaded = 3 }
 }
 public partial class ScrollContainer
 {
@@ -97,9 +85,7 @@ public partial class TextServer
     public enum Direction : long { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
     public enum Orientation : long { Horizontal = 0, Vertical = 1 }
     [Flags] public enum LineBreakFlag : long { None = 0, Mandatory = 1, WordBound = 2, GraphemeBound = 4, Adaptive = 8, TrimEdgeSpaces = 16, TrimIndent = 32 }
-    public enum FontAntialiasing : long { None = 0, Gray = 1, Lcd = 2 }
     public enum Hinting : long { None = 0, Light = 1, Normal = 2 }
-    [Flags] public enum FontStyle : long { Bold = 1, Italic = 2, FixedWidth = 4 }
 }
 public partial class TextureButton
 {

@@ -12,8 +12,6 @@ public partial class Node : GodotObject
         public static readonly StringName TreeEntered = "tree_entered";
         public static readonly StringName TreeExiting = "tree_exiting";
         public static readonly StringName TreeExited = "tree_exited";
-        public static readonly StringName ChildEnteredTree = "child_entered_tree";
-        public static readonly StringName ChildExitingTree = "child_exiting_tree";
         public static readonly StringName Renamed = "renamed";
     }
 
@@ -46,8 +44,6 @@ public partial class Node : GodotObject
         set { _nombre = value; Renamed?.Invoke(); }
     }
     public int ProcessPriority { get; set; }
-    public ProcessModeEnum ProcessMode { get; set; }
-    public string SceneFilePath { get; set; } = "";
 
     public virtual void _EnterTree() { }
     public virtual void _ExitTree() { }
@@ -58,7 +54,6 @@ public partial class Node : GodotObject
     public virtual void _ShortcutInput(InputEvent @event) { }
     public virtual void _UnhandledInput(InputEvent @event) { }
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
-    public virtual string[] _GetConfigurationWarnings() => [];
 
     public SceneTree GetTree()
     {
@@ -66,7 +61,6 @@ public partial class Node : GodotObject
         return _arbol!;
     }
     public bool IsInsideTree() => _arbol != null;
-    public bool IsNodeReady() => _listo;
     public Node GetParent() => _padre!;
     public T GetParent<T>() where T : class => (_padre as T)!;
     public Viewport GetViewport()
@@ -98,11 +92,8 @@ public partial class Node : GodotObject
         for (var n = node?._padre; n != null; n = n._padre) if (n == this) return true;
         return false;
     }
-    public Node GetNodeOrNull(NodePath path) => BuscarRuta(path)!;
-    public T GetNodeOrNull<T>(NodePath path) where T : class => (BuscarRuta(path) as T)!;
     public Node GetNode(NodePath path) => BuscarRuta(path) ?? throw new InvalidOperationException($"Nodo no encontrado: {path}");
     public T GetNode<T>(NodePath path) where T : class => (GetNode(path) as T)!;
-    public bool HasNode(NodePath path) => BuscarRuta(path) != null;
     private Node? BuscarRuta(string ruta)
     {
         Node? n = this;
@@ -113,12 +104,6 @@ public partial class Node : GodotObject
             n = parte == ".." ? n._padre : parte == "." ? n : n._hijos.FirstOrDefault(h => h.Name == parte);
         }
         return n;
-    }
-    public NodePath GetPath()
-    {
-        var partes = new List<string>();
-        for (Node? n = this; n != null; n = n._padre) partes.Insert(0, n.Name);
-        return "/" + string.Join("/", partes);
     }
     public NodePath GetPathTo(Node node, bool useUniquePath = false)
     {
@@ -183,17 +168,7 @@ public partial class Node : GodotObject
         HijoQuitado(node);
     }
 
-    public void AddSibling(Node sibling, bool forceReadableName = false)
-    {
-        _padre?.AddChild(sibling, forceReadableName);
-        _padre?.MoveChild(sibling, GetIndex() + 1);
-    }
 
-    public void Reparent(Node newParent, bool keepGlobalTransform = true)
-    {
-        _padre?.RemoveChild(this);
-        newParent.AddChild(this);
-    }
 
     public void MoveChild(Node childNode, int toIndex)
     {
@@ -250,7 +225,6 @@ public partial class Node : GodotObject
         EnColaLiberar = true;
         SceneTree.ColaLiberar.Add(this);
     }
-    public bool IsQueuedForDeletion() => EnColaLiberar;
 
     internal override void LiberarAhora()
     {
@@ -289,11 +263,6 @@ public partial class Node : GodotObject
         foreach (var h in _hijos.ToList()) h.PropagarNotificacion(what);
     }
 
-    public void PropagateNotification(int what) => PropagarNotificacion(what);
-    public void SetProcess(bool enable) { }
-    public void SetPhysicsProcess(bool enable) { }
-    public void SetProcessInput(bool enable) { }
-    public void SetProcessUnhandledInput(bool enable) { }
 
     public override string ToString() => string.IsNullOrEmpty(Name) ? base.ToString() : Name;
 }
@@ -332,8 +301,6 @@ public partial class SceneTree : GodotObject
 
     public Window Root { get; }
     public bool AutoAcceptQuit { get; set; } = true;
-    public bool QuitOnGoBack { get; set; } = true;
-    public bool Paused { get; set; }
 
     /// <summary>Código pedido con <see cref="Quit"/>; null mientras nadie pidió salir.</summary>
     public int? CodigoSalida { get; private set; }
@@ -370,14 +337,7 @@ public partial class SceneTree : GodotObject
 
     public void Quit(int exitCode = 0) { CodigoSalida ??= exitCode; }
 
-    public Node CurrentScene { get; set; } = null!;
 
-    public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
-    {
-        var t = new SceneTreeTimer { TimeLeft = timeSec };
-        _temporizadores.Add(t);
-        return t;
-    }
     private readonly List<SceneTreeTimer> _temporizadores = new();
 
     internal void AvisarNodoAnadido(Node n) { NodeAdded?.Invoke(n); TreeChanged?.Invoke(); }
@@ -510,7 +470,6 @@ public partial class Viewport : Node
     public DefaultCanvasItemTextureFilter CanvasItemDefaultTextureFilter { get; set; } = DefaultCanvasItemTextureFilter.Linear;
     public Msaa Msaa2D { get; set; }
     public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
-    public bool GuiEmbedSubwindows { get; set; } = true;
 
     internal virtual Vector2 TamanoVisible => Vector2.Zero;
     internal void AvisarTamano() { SizeChanged?.Invoke(); ReanudarEsperas(SignalName.SizeChanged, []); }
@@ -519,7 +478,6 @@ public partial class Viewport : Node
     public Vector2 GetMousePosition() => _raton;
     public Control GuiGetFocusOwner() => (this is Window { EsRaiz: false } ? RaizDeVistas().Foco : Foco)!;
     private Viewport RaizDeVistas() { Viewport v = this; for (Node? n = GetParent(); n != null; n = n.GetParent()) if (n is Viewport vp) v = vp; return v; }
-    public void GuiReleaseFocus() => Foco?.ReleaseFocus();
     public void SetInputAsHandled() => _manejado = true;
     public bool IsInputHandled() => _manejado;
     public ViewportTexture GetTexture() => new(this);
@@ -636,8 +594,6 @@ public partial class Window : Viewport
         get => _tamano;
         set { if (_tamano == value) return; _tamano = value; AvisarTamano(); }
     }
-    public Vector2I MinSize { get; set; }
-    public Vector2I MaxSize { get; set; }
     public Vector2I ContentScaleSize { get; set; }
     /// <summary>Escala del contenido: el área visible de la ventana es su tamaño dividido por ella.</summary>
     public float ContentScaleFactor
@@ -649,11 +605,6 @@ public partial class Window : Viewport
     public ModeEnum Mode { get; set; }
     public bool Exclusive { get; set; }
     public bool Transient { get; set; }
-    public bool Unresizable { get; set; }
-    public bool Borderless { get; set; }
-    public bool AlwaysOnTop { get; set; }
-    public bool PopupWindow { get; set; }
-    public bool WrapControls { get; set; }
     public Theme? Theme { get; set; }
 
     public bool Visible
@@ -669,11 +620,9 @@ public partial class Window : Viewport
             foreach (var n in Recorrer().OfType<CanvasItem>()) n.QueueRedraw();
         }
     }
-    public void Show() => Visible = true;
     public void Hide() => Visible = false;
     public bool HasFocus() => _visible;
     public void GrabFocus() { }
-    public bool IsEmbedded() => !EsRaiz;
 
     internal override Vector2 TamanoVisible => _escala > 0 ? (Vector2)_tamano / _escala : _tamano;
 
@@ -692,12 +641,6 @@ public partial class Window : Viewport
         var padre = GetParent()?.GetViewport()?.TamanoVisible ?? Vector2.Zero;
         Popup(new Rect2I((Vector2I)((padre - tam) / 2), tam));
     }
-    public void PopupCenteredRatio(float ratio = 0.8f)
-    {
-        var padre = GetParent()?.GetViewport()?.TamanoVisible ?? Vector2.Zero;
-        var tam = (Vector2I)(padre * ratio);
-        Popup(new Rect2I((Vector2I)((padre - tam) / 2), tam));
-    }
 
     internal void PedirCierre() { CloseRequested?.Invoke(); ReanudarEsperas(SignalName.CloseRequested, []); }
 
@@ -705,7 +648,6 @@ public partial class Window : Viewport
     public void AddThemeConstantOverride(StringName name, int constant) => _temas["k:" + name] = constant;
     public void AddThemeFontSizeOverride(StringName name, int fontSize) => _temas["s:" + name] = fontSize;
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _temas["b:" + name] = stylebox;
-    public void AddThemeFontOverride(StringName name, Font font) => _temas["f:" + name] = font;
 
     public virtual Vector2 _GetContentsMinimumSize() => Vector2.Zero;
     public Vector2 GetContentsMinimumSize()
@@ -715,8 +657,6 @@ public partial class Window : Viewport
             min = min.Max(c.GetCombinedMinimumSize() + c.Position.Max(Vector2.Zero));
         return min;
     }
-    public void ResetSize() => Size = (Vector2I)GetContentsMinimumSize();
-    public void MoveToCenter() { }
 }
 
 public partial class ViewportTexture : Texture2D
@@ -733,9 +673,6 @@ public partial class CanvasLayer : Node
 {
     public int Layer { get; set; } = 1;
     public bool Visible { get; set; } = true;
-    public Vector2 Offset { get; set; }
-    public bool FollowViewportEnabled { get; set; }
-    public void Show() => Visible = true;
     public void Hide() => Visible = false;
 }
 
@@ -746,18 +683,13 @@ public partial class CanvasItem : Node
         public static readonly StringName Draw = "draw";
         public static readonly StringName VisibilityChanged = "visibility_changed";
         public static readonly StringName Hidden = "hidden";
-        public static readonly StringName ItemRectChanged = "item_rect_changed";
     }
     public const long NotificationDraw = 30;
     public const long NotificationVisibilityChanged = 31;
-    public const long NotificationEnterCanvas = 32;
-    public const long NotificationExitCanvas = 33;
-    public const long NotificationTransformChanged = 2000;
 
     public event Action? Draw;
     public event Action? VisibilityChanged;
     public event Action? Hidden;
-    public event Action? ItemRectChanged;
 
     private bool _visible = true;
     private bool _redibujar = true;
@@ -781,22 +713,13 @@ public partial class CanvasItem : Node
         }
     }
     public Color Modulate { get; set; } = Colors.White;
-    public Color SelfModulate { get; set; } = Colors.White;
     public int ZIndex { get; set; }
-    public bool ZAsRelative { get; set; } = true;
-    public bool ShowBehindParent { get; set; }
     public bool TopLevel { get; set; }
-    public bool YSortEnabled { get; set; }
-    public int LightMask { get; set; } = 1;
     public Material? Material { get; set; }
-    public bool UseParentMaterial { get; set; }
     public TextureFilterEnum TextureFilter { get; set; }
-    public TextureRepeatEnum TextureRepeat { get; set; }
-    public ClipChildrenMode ClipChildren { get; set; }
 
     public virtual void _Draw() { }
 
-    public void Show() => Visible = true;
     public void Hide() => Visible = false;
     public bool IsVisibleInTree()
     {
@@ -843,8 +766,6 @@ public partial class CanvasItem : Node
     internal virtual Vector2 PosicionGlobalLienzo => Vector2.Zero;
     public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
     public Vector2 GetLocalMousePosition() => GetGlobalMousePosition() - PosicionGlobalLienzo;
-    public Transform2D GetGlobalTransform() => new(0f, PosicionGlobalLienzo);
-    public Transform2D GetCanvasTransform() => new(0f, Vector2.Zero);
 
     // Dibujo: se acepta y se descarta (no hay renderizador), salvo los textos de DrawString.
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) { }
@@ -852,20 +773,15 @@ public partial class CanvasItem : Node
     public void DrawCircle(Vector2 position, float radius, Color color) { }
     public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[]? uvs = null, Texture2D? texture = null) { }
     public void DrawColoredPolygon(ReadOnlySpan<Vector2> points, Color color, ReadOnlySpan<Vector2> uvs, Texture2D texture) { }
-    public void DrawDashedLine(Vector2 from, Vector2 to, Color color, float width = -1f, float dash = 2f, bool aligned = true, bool antialiased = false) { }
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1f, bool antialiased = false) { }
-    public void DrawMultiline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
     public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[]? uvs = null, Texture2D? texture = null) { }
     public void DrawPolygon(ReadOnlySpan<Vector2> points, ReadOnlySpan<Color> colors, ReadOnlySpan<Vector2> uvs, Texture2D texture) { }
     public void DrawPolyline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
     public void DrawPolyline(ReadOnlySpan<Vector2> points, Color color, float width, bool antialiased) { }
-    public void DrawPolylineColors(Vector2[] points, Color[] colors, float width = -1f, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled, float width) { }
     public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = null) { }
-    public void DrawSetTransformMatrix(Transform2D xform) { }
     public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
-    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
     public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
@@ -873,25 +789,18 @@ public partial class CanvasItem : Node
         if (_dibujando && !string.IsNullOrEmpty(text)) _textosEnCurso.Add(text);
     }
     public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int size = 1, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
-    public void DrawMultilineString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int maxLines = -1, Color? modulate = null, TextServer.LineBreakFlag brkFlags = TextServer.LineBreakFlag.Mandatory | TextServer.LineBreakFlag.WordBound, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
-    {
-        if (_dibujando && !string.IsNullOrEmpty(text)) _textosEnCurso.Add(text);
-    }
 }
 
 public partial class Node2D : CanvasItem
 {
     public Vector2 Position { get; set; }
     public Vector2 Scale { get; set; } = Vector2.One;
-    public float Rotation { get; set; }
     public Vector2 GlobalPosition
     {
         get => PosicionGlobalLienzo;
         set => Position = value - (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
     }
     internal override Vector2 PosicionGlobalLienzo => Position + (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
-    public Vector2 ToLocal(Vector2 globalPoint) => globalPoint - PosicionGlobalLienzo;
-    public Vector2 ToGlobal(Vector2 localPoint) => localPoint + PosicionGlobalLienzo;
 }
 
 public readonly struct Transform2D
@@ -900,7 +809,6 @@ public readonly struct Transform2D
     public readonly Vector2 Y;
     public readonly Vector2 Origin;
     public Transform2D(float rotation, Vector2 origin) { X = new Vector2(MathF.Cos(rotation), MathF.Sin(rotation)); Y = new Vector2(-MathF.Sin(rotation), MathF.Cos(rotation)); Origin = origin; }
-    public static Transform2D Identity => new(0f, Vector2.Zero);
 }
 
 public partial class Material : Resource { }
@@ -931,7 +839,6 @@ public partial class Tween : RefCounted
 
     internal Tween(Node dueno) { _dueno = dueno; }
     public bool IsValid() => _valido;
-    public bool IsRunning() => _valido && _actual < _pasos.Count;
     public void Kill() => _valido = false;
     public void Stop() => _valido = false;
 

@@ -9,11 +9,7 @@ namespace Godot;
 [AttributeUsage(AttributeTargets.Delegate)]
 public sealed class SignalAttribute : Attribute { }
 
-[AttributeUsage(AttributeTargets.Class)]
-public sealed class GlobalClassAttribute : Attribute { }
 
-[AttributeUsage(AttributeTargets.Class)]
-public sealed class ToolAttribute : Attribute { }
 
 public partial class GodotObject : IDisposable
 {
@@ -25,20 +21,15 @@ public partial class GodotObject : IDisposable
 
     public class SignalName
     {
-        public static readonly StringName ScriptChanged = "script_changed";
-        public static readonly StringName PropertyListChanged = "property_list_changed";
     }
 
-    public const long NotificationPostinitialize = 0;
     public const long NotificationPredelete = 1;
 
     public ulong GetInstanceId() => _id;
     public static bool IsInstanceValid(GodotObject? instance) => instance is not null && !instance.Liberado;
 
     public virtual void _Notification(int what) { }
-    public void Notification(int what, bool reversed = false) => _Notification(what);
 
-    public void Free() { LiberarAhora(); }
     internal virtual void LiberarAhora()
     {
         if (Liberado) return;
@@ -51,12 +42,8 @@ public partial class GodotObject : IDisposable
 
     public bool HasMeta(StringName name) => _meta?.ContainsKey(name) == true;
     public void SetMeta(StringName name, Variant value) => (_meta ??= new())[name] = value;
-    public Variant GetMeta(StringName name, Variant @default = default) => _meta != null && _meta.TryGetValue(name, out var v) ? v : @default;
-    public void RemoveMeta(StringName name) => _meta?.Remove(name);
 
     public string Tr(StringName message, StringName? context = null) => TranslationServer.Translate(message, context);
-    public string TrN(StringName message, StringName pluralMessage, int n, StringName? context = null) =>
-        n == 1 ? TranslationServer.Translate(message, context) : TranslationServer.Translate(pluralMessage, context);
 
     /// <summary>Emite una señal: reanuda los `await ToSignal` que la esperan y pasa la emisión al código generado
     /// del proyecto (<see cref="RaiseGodotClassSignalCallbacks"/>), que invoca su evento.</summary>
@@ -140,9 +127,6 @@ public partial class Resource : RefCounted
     public new class SignalName : RefCounted.SignalName { public static readonly StringName Changed = "changed"; }
     public event Action? Changed;
     public string ResourcePath { get; set; } = "";
-    public string ResourceName { get; set; } = "";
-    public string GetPath() => ResourcePath;
-    public void EmitChanged() { Changed?.Invoke(); ReanudarEsperas(SignalName.Changed, []); }
 
     /// <summary>Copia superficial de las propiedades (basta para los recursos del sustituto).</summary>
     public Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
@@ -170,8 +154,6 @@ public sealed class NodePath : IEquatable<NodePath>
     public NodePath() { _ruta = ""; }
     public NodePath(string path) { _ruta = path ?? ""; }
     public bool IsEmpty => _ruta.Length == 0;
-    public bool IsAbsolute() => _ruta.StartsWith('/');
-    public int GetNameCount() => _ruta.Split(':')[0].Split('/', StringSplitOptions.RemoveEmptyEntries).Length;
     public string GetName(int idx) => _ruta.Split(':')[0].Split('/', StringSplitOptions.RemoveEmptyEntries)[idx];
     public static implicit operator NodePath(string from) => new(from);
     public static implicit operator string(NodePath from) => from?._ruta!;
@@ -258,9 +240,7 @@ public class SignalAwaiter : IAwaiter<Variant[]>, IAwaitable<Variant[]>
 internal sealed class ContextoJuego : SynchronizationContext
 {
     private readonly ConcurrentQueue<(SendOrPostCallback, object?)> _cola = new();
-    public override void Post(SendOrPostCallback d, object? state) => _cola.Enqueue((d, state));
     public override void Send(SendOrPostCallback d, object? state) => d(state);
-    public override SynchronizationContext CreateCopy() => this;
     public void Ejecutar()
     {
         int n = _cola.Count;

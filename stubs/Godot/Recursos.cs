@@ -9,8 +9,6 @@ namespace Godot;
 
 public partial class Image : Resource
 {
-    public const long MaxWidth = 16777216;
-    public const long MaxHeight = 16777216;
 
     private int _ancho, _alto;
     private Format _formato = Format.Rgba8;
@@ -37,9 +35,7 @@ public partial class Image : Resource
     public Error Decompress() => Error.Ok;
     public bool HasMipmaps() => _mipmaps;
     public Error GenerateMipmaps(bool renormalize = false) { _mipmaps = true; return Error.Ok; }
-    public void ClearMipmaps() => _mipmaps = false;
     public byte[] GetData() => (byte[])_datos.Clone();
-    public long GetDataSize() => _datos.Length;
 
     public static Image Create(int width, int height, bool useMipmaps, Format format) => CreateEmpty(width, height, useMipmaps, format);
     public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format)
@@ -76,7 +72,6 @@ public partial class Image : Resource
             _ => new Color(_datos[o] / 255f, _datos[o + 1] / 255f, _datos[o + 2] / 255f, _datos[o + 3] / 255f),
         };
     }
-    public Color GetPixelv(Vector2I point) => GetPixel(point.X, point.Y);
     private static byte B(float v) => (byte)Math.Clamp((int)MathF.Round(v * 255f), 0, 255);
     public void SetPixel(int x, int y, Color color)
     {
@@ -91,14 +86,8 @@ public partial class Image : Resource
             default: _datos[o] = B(color.R); _datos[o + 1] = B(color.G); _datos[o + 2] = B(color.B); _datos[o + 3] = B(color.A); break;
         }
     }
-    public void SetPixelv(Vector2I point, Color color) => SetPixel(point.X, point.Y, color);
 
     public void Fill(Color color) { for (int y = 0; y < _alto; y++) for (int x = 0; x < _ancho; x++) SetPixel(x, y, color); }
-    public void FillRect(Rect2I rect, Color color)
-    {
-        for (int y = Math.Max(0, rect.Position.Y); y < Math.Min(_alto, rect.End.Y); y++)
-            for (int x = Math.Max(0, rect.Position.X); x < Math.Min(_ancho, rect.End.X); x++) SetPixel(x, y, color);
-    }
 
     public void Convert(Format format)
     {
@@ -166,18 +155,6 @@ public partial class Image : Resource
         }
     }
 
-    public void BlendRect(Image src, Rect2I srcRect, Vector2I dst)
-    {
-        for (int y = 0; y < srcRect.Size.Y; y++)
-            for (int x = 0; x < srcRect.Size.X; x++)
-            {
-                int sx = srcRect.Position.X + x, sy = srcRect.Position.Y + y, dx = dst.X + x, dy = dst.Y + y;
-                if (sx < 0 || sy < 0 || sx >= src._ancho || sy >= src._alto || dx < 0 || dy < 0 || dx >= _ancho || dy >= _alto) continue;
-                var s = src.GetPixel(sx, sy); var d = GetPixel(dx, dy);
-                float a = s.A + d.A * (1 - s.A);
-                SetPixel(dx, dy, a <= 0 ? new Color(0, 0, 0, 0) : new Color((s.R * s.A + d.R * d.A * (1 - s.A)) / a, (s.G * s.A + d.G * d.A * (1 - s.A)) / a, (s.B * s.A + d.B * d.A * (1 - s.A)) / a, a));
-            }
-    }
 
     /// <summary>Cambia de tamaño: vecino más cercano, bilineal o Lanczos (a = 3) por separado en cada eje.</summary>
     public void Resize(int width, int height, Interpolation interpolation = Interpolation.Bilinear)
@@ -253,19 +230,12 @@ public partial class Image : Resource
         catch (Exception e) { GD.PushError($"No se pudo leer la imagen: {e.Message}"); return Error.FileCorrupt; }
     }
     public Error LoadPngFromBuffer(ReadOnlySpan<byte> buffer) => LoadPngFromBuffer(buffer.ToArray());
-    public Error LoadJpgFromBuffer(byte[] buffer) => LoadPngFromBuffer(buffer);
-    public Error LoadWebpFromBuffer(byte[] buffer) => Error.FileUnrecognized;
 
     public Error Load(string path)
     {
         var real = ProjectSettings.GlobalizePath(path);
         if (!File.Exists(real)) return Error.FileNotFound;
         return LoadPngFromBuffer(File.ReadAllBytes(real));
-    }
-    public static Image LoadFromFile(string path)
-    {
-        var i = new Image();
-        return i.Load(path) == Error.Ok ? i : null!;
     }
 
     public byte[] SavePngToBuffer()
@@ -335,7 +305,6 @@ public partial class Texture2D : Texture
     public virtual int GetHeight() => _GetHeight();
     public Vector2 GetSize() => new(GetWidth(), GetHeight());
     public virtual Image GetImage() => null!;
-    public bool HasAlpha() => true;
 }
 
 public partial class ImageTexture : Texture2D
@@ -351,7 +320,6 @@ public partial class ImageTexture : Texture2D
     }
     public void SetImage(Image image) { _imagen = Copia(image); _tamano = null; }
     public void Update(Image image) => _imagen = Copia(image);
-    public void SetSizeOverride(Vector2I size) => _tamano = size;
     public Image.Format GetFormat() => _imagen?.GetFormat() ?? Image.Format.Rgba8;
     private static Image Copia(Image i) => Image.CreateFromData(i.GetWidth(), i.GetHeight(), i.HasMipmaps(), i.GetFormat(), i.GetData());
     public override int GetWidth() => _tamano?.X ?? _imagen?.GetWidth() ?? 0;
@@ -359,13 +327,6 @@ public partial class ImageTexture : Texture2D
     public override Image GetImage() => _imagen == null ? null! : Copia(_imagen);
 }
 
-public partial class CompressedTexture2D : ImageTexture { }
-public partial class PlaceholderTexture2D : Texture2D
-{
-    public Vector2 Size { get; set; } = new(1, 1);
-    public override int GetWidth() => (int)Size.X;
-    public override int GetHeight() => (int)Size.Y;
-}
 
 public partial class AtlasTexture : Texture2D
 {
@@ -381,10 +342,7 @@ public partial class AtlasTexture : Texture2D
 public partial class CanvasTexture : Texture2D
 {
     public Texture2D? DiffuseTexture { get; set; }
-    public Texture2D? NormalTexture { get; set; }
-    public Texture2D? SpecularTexture { get; set; }
     public CanvasItem.TextureFilterEnum TextureFilter { get; set; }
-    public CanvasItem.TextureRepeatEnum TextureRepeat { get; set; }
     public override int GetWidth() => DiffuseTexture?.GetWidth() ?? 1;
     public override int GetHeight() => DiffuseTexture?.GetHeight() ?? 1;
     public override Image GetImage() => DiffuseTexture?.GetImage()!;
@@ -393,15 +351,10 @@ public partial class CanvasTexture : Texture2D
 public partial class Gradient : Resource
 {
     private readonly List<(float offset, Color color)> _puntos = new() { (0f, Godot.Colors.Black), (1f, Godot.Colors.White) };
-    public float[] Offsets { get => _puntos.Select(p => p.offset).ToArray(); set { for (int i = 0; i < value.Length; i++) { if (i < _puntos.Count) _puntos[i] = (value[i], _puntos[i].color); else _puntos.Add((value[i], Godot.Colors.Black)); } } }
     public Color[] Colors { get => _puntos.Select(p => p.color).ToArray(); set { for (int i = 0; i < value.Length; i++) { if (i < _puntos.Count) _puntos[i] = (_puntos[i].offset, value[i]); else _puntos.Add((1f, value[i])); } } }
-    public int GetPointCount() => _puntos.Count;
     public void AddPoint(float offset, Color color) { _puntos.Add((offset, color)); Ordenar(); }
-    public void RemovePoint(int point) => _puntos.RemoveAt(point);
     public void SetColor(int point, Color color) => _puntos[point] = (_puntos[point].offset, color);
-    public Color GetColor(int point) => _puntos[point].color;
     public void SetOffset(int point, float offset) { _puntos[point] = (offset, _puntos[point].color); Ordenar(); }
-    public float GetOffset(int point) => _puntos[point].offset;
     private void Ordenar() { var o = _puntos.OrderBy(p => p.offset).ToList(); _puntos.Clear(); _puntos.AddRange(o); }
     public Color Sample(float offset)
     {
@@ -426,7 +379,6 @@ public partial class GradientTexture2D : Texture2D
     public Vector2 FillFrom { get; set; }
     public Vector2 FillTo { get; set; } = new(1, 0);
     public RepeatEnum Repeat { get; set; }
-    public bool UseHdr { get; set; }
     public override int GetWidth() => Width;
     public override int GetHeight() => Height;
     public override Image GetImage()
@@ -454,9 +406,6 @@ public partial class GradientTexture2D : Texture2D
 public partial class Font : Resource
 {
     public float GetHeight(int fontSize = 16) => MathF.Ceiling(fontSize * 1.4375f);
-    public float GetAscent(int fontSize = 16) => MathF.Ceiling(fontSize * 1.0625f);
-    public float GetDescent(int fontSize = 16) => GetHeight(fontSize) - GetAscent(fontSize);
-    public Vector2 GetCharSize(long @char, int fontSize) => new(MathF.Ceiling(fontSize * 0.55f), GetHeight(fontSize));
     public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
     {
         float w = MathF.Ceiling((text ?? "").Length * fontSize * 0.55f);
@@ -476,14 +425,9 @@ public partial class FontFile : Font
 {
     public byte[] Data { get; set; } = [];
     public int MsdfSize { get; set; } = 48;
-    public int MsdfPixelRange { get; set; } = 16;
     public bool MultichannelSignedDistanceField { get; set; }
     public bool GenerateMipmaps { get; set; }
-    public TextServer.FontAntialiasing Antialiasing { get; set; } = TextServer.FontAntialiasing.Gray;
     public TextServer.Hinting Hinting { get; set; } = TextServer.Hinting.Light;
-    public bool AllowSystemFallback { get; set; } = true;
-    public int FixedSize { get; set; }
-    public string FontName { get; set; } = "";
     public Error LoadDynamicFont(string path)
     {
         var real = ProjectSettings.GlobalizePath(path);
@@ -497,7 +441,6 @@ public partial class FontFile : Font
 
 public partial class SystemFont : Font
 {
-    public string[] FontNames { get; set; } = [];
 }
 
 public partial class StyleBox : Resource
@@ -509,17 +452,11 @@ public partial class StyleBox : Resource
     public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
 
     public float GetContentMargin(Side margin) => margin switch { Side.Left => ContentMarginLeft, Side.Top => ContentMarginTop, Side.Right => ContentMarginRight, _ => ContentMarginBottom };
-    public void SetContentMargin(Side margin, float offset)
-    {
-        switch (margin) { case Side.Left: ContentMarginLeft = offset; break; case Side.Top: ContentMarginTop = offset; break; case Side.Right: ContentMarginRight = offset; break; default: ContentMarginBottom = offset; break; }
-    }
-    public void SetContentMarginAll(float offset) { ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset; }
     /// <summary>El margen de contenido si se fijó; si no, el propio del estilo (bordes, márgenes de textura).</summary>
     public float GetMargin(Side margin) { float m = GetContentMargin(margin); return m >= 0 ? m : MargenEstilo(margin); }
     internal virtual float MargenEstilo(Side lado) => 0;
     public Vector2 GetMinimumSize() =>
         new Vector2(GetMargin(Side.Left) + GetMargin(Side.Right), GetMargin(Side.Top) + GetMargin(Side.Bottom)).Max(_GetMinimumSize());
-    public Vector2 GetOffset() => new(GetMargin(Side.Left), GetMargin(Side.Top));
     public void Draw(Rid canvasItem, Rect2 rect) { }
 }
 
@@ -533,11 +470,8 @@ public partial class StyleBoxFlat : StyleBox
     public Color BorderColor { get; set; } = new(0.8f, 0.8f, 0.8f);
     public Color ShadowColor { get; set; } = new(0, 0, 0, 0.6f);
     public int ShadowSize { get; set; }
-    public Vector2 ShadowOffset { get; set; }
     public bool DrawCenter { get; set; } = true;
     public bool AntiAliasing { get; set; } = true;
-    public float AntiAliasingSize { get; set; } = 1;
-    public bool BorderBlend { get; set; }
     public int BorderWidthLeft { get; set; }
     public int BorderWidthTop { get; set; }
     public int BorderWidthRight { get; set; }
@@ -546,16 +480,8 @@ public partial class StyleBoxFlat : StyleBox
     public int CornerRadiusTopRight { get; set; }
     public int CornerRadiusBottomRight { get; set; }
     public int CornerRadiusBottomLeft { get; set; }
-    public int CornerDetail { get; set; } = 8;
-    public float ExpandMarginLeft { get; set; }
-    public float ExpandMarginTop { get; set; }
-    public float ExpandMarginRight { get; set; }
-    public float ExpandMarginBottom { get; set; }
-    public Vector2 Skew { get; set; }
     public void SetBorderWidthAll(int width) { BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width; }
-    public int GetBorderWidthMin() => Math.Min(Math.Min(BorderWidthLeft, BorderWidthTop), Math.Min(BorderWidthRight, BorderWidthBottom));
     public void SetCornerRadiusAll(int radius) { CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomRight = CornerRadiusBottomLeft = radius; }
-    public void SetExpandMarginAll(float size) { ExpandMarginLeft = ExpandMarginTop = ExpandMarginRight = ExpandMarginBottom = size; }
     internal override float MargenEstilo(Side lado) => lado switch { Side.Left => BorderWidthLeft, Side.Top => BorderWidthTop, Side.Right => BorderWidthRight, _ => BorderWidthBottom };
 }
 
@@ -564,8 +490,6 @@ public partial class StyleBoxLine : StyleBox
     public Color Color { get; set; } = new(0, 0, 0);
     public int Thickness { get; set; } = 1;
     public bool Vertical { get; set; }
-    public float GrowBegin { get; set; } = 1;
-    public float GrowEnd { get; set; } = 1;
     public override Vector2 _GetMinimumSize() => Vertical ? new Vector2(Thickness, 0) : new Vector2(0, Thickness);
 }
 
@@ -574,19 +498,10 @@ public partial class StyleBoxTexture : StyleBox
     public Texture2D? Texture { get; set; }
     public Color ModulateColor { get; set; } = Colors.White;
     public bool DrawCenter { get; set; } = true;
-    public Rect2 RegionRect { get; set; }
     public float TextureMarginLeft { get; set; }
     public float TextureMarginTop { get; set; }
     public float TextureMarginRight { get; set; }
     public float TextureMarginBottom { get; set; }
-    public float ExpandMarginLeft { get; set; }
-    public float ExpandMarginTop { get; set; }
-    public float ExpandMarginRight { get; set; }
-    public float ExpandMarginBottom { get; set; }
-    public AxisStretchMode AxisStretchHorizontal { get; set; }
-    public AxisStretchMode AxisStretchVertical { get; set; }
-    public enum AxisStretchMode { Stretch = 0, Tile = 1, TileFit = 2 }
-    public void SetTextureMarginAll(float size) { TextureMarginLeft = TextureMarginTop = TextureMarginRight = TextureMarginBottom = size; }
     internal override float MargenEstilo(Side lado) => lado switch { Side.Left => TextureMarginLeft, Side.Top => TextureMarginTop, Side.Right => TextureMarginRight, _ => TextureMarginBottom };
 }
 
@@ -595,15 +510,10 @@ public partial class Theme : Resource
     private readonly Dictionary<(char, string, string), object> _valores = new();
     public Font? DefaultFont { get; set; }
     public int DefaultFontSize { get; set; } = -1;
-    public float DefaultBaseScale { get; set; }
 
     public void SetColor(StringName name, StringName themeType, Color color) => _valores[('c', name, themeType)] = color;
     public void SetConstant(StringName name, StringName themeType, int constant) => _valores[('k', name, themeType)] = constant;
-    public void SetFontSize(StringName name, StringName themeType, int fontSize) => _valores[('s', name, themeType)] = fontSize;
-    public void SetFont(StringName name, StringName themeType, Font font) => _valores[('f', name, themeType)] = font;
     public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => _valores[('b', name, themeType)] = texture;
-    public void SetIcon(StringName name, StringName themeType, Texture2D texture) => _valores[('i', name, themeType)] = texture;
-    public Color GetColor(StringName name, StringName themeType) => _valores.TryGetValue(('c', name, themeType), out var v) ? (Color)v : ColorPorDefecto(name);
     public int GetConstant(StringName name, StringName themeType) => _valores.TryGetValue(('k', name, themeType), out var v) ? (int)v : ConstantePorDefecto(name);
     public int GetFontSize(StringName name, StringName themeType) => _valores.TryGetValue(('s', name, themeType), out var v) ? (int)v : DefaultFontSize > 0 ? DefaultFontSize : ThemeDB.FallbackFontSize;
     public Font GetFont(StringName name, StringName themeType) => _valores.TryGetValue(('f', name, themeType), out var v) ? (Font)v : DefaultFont ?? ThemeDB.FallbackFont;
@@ -651,7 +561,6 @@ public static partial class ThemeDB
     private static readonly Theme Proyecto = new();
     public static Font FallbackFont { get; set; } = new SystemFont();
     public static int FallbackFontSize { get; set; } = 16;
-    public static float FallbackBaseScale { get; set; } = 1f;
     public static Theme GetDefaultTheme() => Defecto;
     public static Theme GetProjectTheme() => Proyecto;
 }
@@ -663,23 +572,10 @@ public partial class TileSetAtlasSource : TileSetSource
     private readonly Dictionary<Vector2I, (Vector2I tam, int columnas, int cuadros, Dictionary<int, float> duraciones)> _tiles = new();
     public Texture2D? Texture { get; set; }
     public Vector2I TextureRegionSize { get; set; } = new(16, 16);
-    public Vector2I Margins { get; set; }
-    public Vector2I Separation { get; set; }
-    public bool UseTexturePadding { get; set; } = true;
     public void CreateTile(Vector2I atlasCoords, Vector2I? size = null) => _tiles[atlasCoords] = (size ?? Vector2I.One, 0, 1, new());
-    public void RemoveTile(Vector2I atlasCoords) => _tiles.Remove(atlasCoords);
-    public bool HasTile(Vector2I atlasCoords) => _tiles.ContainsKey(atlasCoords);
-    public int GetTilesCount() => _tiles.Count;
-    public Vector2I GetTileId(int index) => _tiles.Keys.ElementAt(index);
-    public Vector2I GetTileSizeInAtlas(Vector2I atlasCoords) => _tiles.TryGetValue(atlasCoords, out var t) ? t.tam : new Vector2I(-1, -1);
-    public Rect2I GetTileTextureRegion(Vector2I atlasCoords, int frame = 0) =>
-        new(Margins + atlasCoords * (TextureRegionSize + Separation), GetTileSizeInAtlas(atlasCoords) * TextureRegionSize);
     public void SetTileAnimationColumns(Vector2I atlasCoords, int frameColumns) { if (_tiles.TryGetValue(atlasCoords, out var t)) _tiles[atlasCoords] = t with { columnas = frameColumns }; }
-    public int GetTileAnimationColumns(Vector2I atlasCoords) => _tiles.TryGetValue(atlasCoords, out var t) ? t.columnas : 0;
     public void SetTileAnimationFramesCount(Vector2I atlasCoords, int framesCount) { if (_tiles.TryGetValue(atlasCoords, out var t)) _tiles[atlasCoords] = t with { cuadros = framesCount }; }
-    public int GetTileAnimationFramesCount(Vector2I atlasCoords) => _tiles.TryGetValue(atlasCoords, out var t) ? t.cuadros : 0;
     public void SetTileAnimationFrameDuration(Vector2I atlasCoords, int frameIndex, float duration) { if (_tiles.TryGetValue(atlasCoords, out var t)) t.duraciones[frameIndex] = duration; }
-    public float GetTileAnimationFrameDuration(Vector2I atlasCoords, int frameIndex) => _tiles.TryGetValue(atlasCoords, out var t) && t.duraciones.TryGetValue(frameIndex, out var d) ? d : 1f;
 }
 
 public partial class TileSet : Resource
@@ -692,12 +588,6 @@ public partial class TileSet : Resource
         _fuentes[id] = source;
         return id;
     }
-    public void RemoveSource(int sourceId) => _fuentes.Remove(sourceId);
-    public bool HasSource(int sourceId) => _fuentes.ContainsKey(sourceId);
-    public TileSetSource GetSource(int sourceId) => _fuentes.TryGetValue(sourceId, out var s) ? s : null!;
-    public int GetSourceCount() => _fuentes.Count;
-    public int GetSourceId(int index) => _fuentes.Keys.ElementAt(index);
-    public int GetNextSourceId() => _fuentes.Count == 0 ? 0 : _fuentes.Keys.Max() + 1;
 }
 
 /// <summary>Capa de tiles: guarda sus celdas (fuente, coordenadas del atlas, alternativa).</summary>
@@ -707,8 +597,6 @@ public partial class TileMapLayer : Node2D
     public TileSet? TileSet { get; set; }
     public bool CollisionEnabled { get; set; } = true;
     public bool NavigationEnabled { get; set; } = true;
-    public bool Enabled { get; set; } = true;
-    public int YSortOrigin { get; set; }
     public void SetCell(Vector2I coords, int sourceId = -1, Vector2I? atlasCoords = null, int alternativeTile = 0)
     {
         var atlas = atlasCoords ?? new Vector2I(-1, -1);
@@ -719,36 +607,27 @@ public partial class TileMapLayer : Node2D
     public void EraseCell(Vector2I coords) { _celdas.Remove(coords); QueueRedraw(); }
     public void Clear() { _celdas.Clear(); QueueRedraw(); }
     public int GetCellSourceId(Vector2I coords) => _celdas.TryGetValue(coords, out var c) ? c.fuente : -1;
-    public Vector2I GetCellAtlasCoords(Vector2I coords) => _celdas.TryGetValue(coords, out var c) ? c.atlas : new Vector2I(-1, -1);
-    public int GetCellAlternativeTile(Vector2I coords) => _celdas.TryGetValue(coords, out var c) ? c.alt : -1;
-    public Collections.Array<Vector2I> GetUsedCells() => new(_celdas.Keys);
     public Rect2I GetUsedRect()
     {
         if (_celdas.Count == 0) return new Rect2I(0, 0, 0, 0);
         int x0 = _celdas.Keys.Min(c => c.X), y0 = _celdas.Keys.Min(c => c.Y), x1 = _celdas.Keys.Max(c => c.X), y1 = _celdas.Keys.Max(c => c.Y);
         return new Rect2I(x0, y0, x1 - x0 + 1, y1 - y0 + 1);
     }
-    public Vector2 MapToLocal(Vector2I mapPosition) => (Vector2)(mapPosition * (TileSet?.TileSize ?? new Vector2I(16, 16))) + (Vector2)(TileSet?.TileSize ?? new Vector2I(16, 16)) / 2;
-    public Vector2I LocalToMap(Vector2 localPosition) { var t = (Vector2)(TileSet?.TileSize ?? new Vector2I(16, 16)); return new Vector2I(Mathf.FloorToInt(localPosition.X / t.X), Mathf.FloorToInt(localPosition.Y / t.Y)); }
 }
 
 public partial class Light2D : Node2D
 {
-    public bool Enabled { get; set; } = true;
     public Color Color { get; set; } = Colors.White;
     public float Energy { get; set; } = 1;
     public BlendModeEnum BlendMode { get; set; }
     public bool ShadowEnabled { get; set; }
     public Color ShadowColor { get; set; } = new(0, 0, 0, 0);
-    public int RangeZMin { get; set; } = -1024;
-    public int RangeZMax { get; set; } = 1024;
 }
 
 public partial class PointLight2D : Light2D
 {
     public Texture2D? Texture { get; set; }
     public float TextureScale { get; set; } = 1;
-    public Vector2 Offset { get; set; }
     public float Height { get; set; }
 }
 
@@ -757,13 +636,3 @@ public partial class CanvasModulate : Node2D
     public Color Color { get; set; } = Colors.White;
 }
 
-public partial class Sprite2D : Node2D
-{
-    public Texture2D? Texture { get; set; }
-    public bool Centered { get; set; } = true;
-    public Vector2 Offset { get; set; }
-    public bool RegionEnabled { get; set; }
-    public Rect2 RegionRect { get; set; }
-    public bool FlipH { get; set; }
-    public bool FlipV { get; set; }
-}

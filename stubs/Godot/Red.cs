@@ -7,11 +7,8 @@ namespace Godot;
 
 public partial class TlsOptions : RefCounted
 {
-    public static TlsOptions Client(X509Certificate? trustedChain = null, string commonNameOverride = "") => new();
-    public static TlsOptions ClientUnsafe(X509Certificate? trustedChain = null) => new();
 }
 
-public partial class X509Certificate : Resource { }
 
 public partial class WebSocketPeer : RefCounted
 {
@@ -33,11 +30,9 @@ public partial class WebSocketPeer : RefCounted
     public WebSocketPeer() { }
 
     public int InboundBufferSize { get; set; } = 65535;
-    public int OutboundBufferSize { get; set; } = 65535;
     public int MaxQueuedPackets { get; set; } = 4096;
     public string[] SupportedProtocols { get; set; } = [];
     public string[] HandshakeHeaders { get; set; } = [];
-    public double HeartbeatInterval { get; set; }
 
     public Error ConnectToUrl(string url, TlsOptions? tlsClientOptions = null)
     {
@@ -110,19 +105,11 @@ public partial class WebSocketPeer : RefCounted
         _ultimoTexto = texto;
         return datos;
     }
-    public Error GetPacketError() => Error.Ok;
-    public bool WasStringPacket() => _ultimoTexto;
     public int GetCloseCode() => _codigoCierre;
     public string GetCloseReason() => _motivoCierre;
-    public string GetRequestedUrl() => _url;
-    public string GetSelectedProtocol() => _ws?.SubProtocol ?? "";
-    public int GetCurrentOutboundBufferedAmount() => 0;
-    public void SetNoDelay(bool enabled) { }
 
     public Error Send(byte[] message, WriteMode writeMode = WriteMode.Binary) =>
         Enviar(message, writeMode == WriteMode.Text ? WebSocketMessageType.Text : WebSocketMessageType.Binary);
-    public Error SendText(string message) => Enviar(System.Text.Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text);
-    public Error PutPacket(byte[] buffer) => Send(buffer);
 
     private Error Enviar(byte[] datos, WebSocketMessageType tipo)
     {

@@ -11,10 +11,6 @@ public static partial class GD
     private static string Unir(object[] what) => string.Concat(what.Select(o => o switch { null => "<null>", Variant v => v.AsString(), bool b => b ? "true" : "false", IFormattable f => f.ToString(null, CultureInfo.InvariantCulture), _ => o.ToString() }));
     public static void Print(string what) => Console.Out.WriteLine(what);
     public static void Print(params object[] what) => Console.Out.WriteLine(Unir(what));
-    public static void PrintRich(string what) => Console.Out.WriteLine(what);
-    public static void PrintRich(params object[] what) => Console.Out.WriteLine(Unir(what));
-    public static void PrintS(params object[] what) => Console.Out.WriteLine(string.Join(" ", what.Select(o => Unir([o]))));
-    public static void PrintT(params object[] what) => Console.Out.WriteLine(string.Join("\t", what.Select(o => Unir([o]))));
     public static void PrintErr(string what) => Console.Error.WriteLine(what);
     public static void PrintErr(params object[] what) => Console.Error.WriteLine(Unir(what));
     public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
@@ -30,10 +26,7 @@ public static partial class GD
     public static void Seed(ulong seed) => Azar.Seed = seed;
     public static float Randf() => Azar.Randf();
     public static uint Randi() => Azar.Randi();
-    public static double RandRange(double from, double to) => Azar.RandfRange((float)from, (float)to);
-    public static int RandRange(int from, int to) => Azar.RandiRange(from, to);
     public static double Randfn(double mean, double deviation) => Azar.Randfn((float)mean, (float)deviation);
-    public static string VarToStr(Variant var) => var.AsString();
 }
 
 public partial class RandomNumberGenerator : RefCounted
@@ -61,11 +54,8 @@ public static partial class OS
     /// <summary>Fija la línea de órdenes del juego: lo que va tras el primer "--" son los argumentos de usuario.</summary>
     public static void FijarArgumentos(string[] argumentos) => _argumentos = argumentos;
 
-    public static string[] GetCmdlineArgs() => _argumentos.TakeWhile(a => a != "--").ToArray();
     public static string[] GetCmdlineUserArgs() => _argumentos.SkipWhile(a => a != "--").Skip(1).ToArray();
     public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? "";
-    public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
-    public static bool HasEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) != null;
     public static bool HasFeature(string tagName) => tagName switch
     {
         "pc" or "debug" or "64" or "template" => true,
@@ -78,42 +68,19 @@ public static partial class OS
     };
     public static string GetName() => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
     public static string GetLocale() => CultureInfo.CurrentCulture.Name.Replace('-', '_') is { Length: > 0 } l ? l : "en";
-    public static string GetLocaleLanguage() => GetLocale().Split('_')[0];
-    public static string GetUserDataDir() => ProjectSettings.CarpetaUsuario;
-    public static string GetExecutablePath() => System.Environment.ProcessPath ?? "";
-    public static bool IsDebugBuild() => true;
-    public static int GetProcessorCount() => System.Environment.ProcessorCount;
-    public static int GetProcessId() => System.Environment.ProcessId;
-    public static bool IsStdOutVerbose() => false;
-    public static ulong GetStaticMemoryUsage() => (ulong)GC.GetTotalMemory(false);
     public static Error ShellOpen(string uri) { GD.Print("OS.ShellOpen: " + uri); return Error.Ok; }
-    public static void DelayMsec(int msec) => Thread.Sleep(msec);
-    public static bool LowProcessorUsageMode { get; set; }
 }
 
 public static partial class Time
 {
     private static readonly System.Diagnostics.Stopwatch Reloj = System.Diagnostics.Stopwatch.StartNew();
     public static ulong GetTicksMsec() => (ulong)Reloj.ElapsedMilliseconds;
-    public static ulong GetTicksUsec() => (ulong)(Reloj.ElapsedTicks * 1_000_000 / System.Diagnostics.Stopwatch.Frequency);
-    public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
-    public static string GetDatetimeStringFromSystem(bool utc = false, bool useSpace = false) =>
-        (utc ? DateTime.UtcNow : DateTime.Now).ToString(useSpace ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-    public static string GetDateStringFromSystem(bool utc = false) => (utc ? DateTime.UtcNow : DateTime.Now).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-    public static string GetTimeStringFromSystem(bool utc = false) => (utc ? DateTime.UtcNow : DateTime.Now).ToString("HH:mm:ss", CultureInfo.InvariantCulture);
 }
 
 public static partial class Engine
 {
     [ThreadStatic] internal static ulong CuadrosProceso;
     public static ulong GetProcessFrames() => CuadrosProceso;
-    public static ulong GetPhysicsFrames() => CuadrosProceso;
-    public static ulong GetFramesDrawn() => CuadrosProceso;
-    public static double GetFramesPerSecond() => 60;
-    public static int MaxFps { get; set; }
-    public static double TimeScale { get; set; } = 1;
-    public static int PhysicsTicksPerSecond { get; set; } = 60;
-    public static bool IsEditorHint() => false;
     public static Godot.Collections.Dictionary GetVersionInfo() => new() { ["major"] = 4, ["minor"] = 4, ["patch"] = 1, ["status"] = "stable", ["string"] = "4.4.1.stable" };
 }
 
@@ -127,36 +94,14 @@ public static partial class Input
     internal static void AnotarTecla(InputEventKey k) { if (k.Pressed) Teclas.Add(k.Keycode); else Teclas.Remove(k.Keycode); }
     internal static void AnotarBoton(InputEventMouseButton b) { if (b.Pressed) Botones.Add(b.ButtonIndex); else Botones.Remove(b.ButtonIndex); }
     public static bool IsKeyPressed(Key keycode) => Teclas.Contains(keycode);
-    public static bool IsPhysicalKeyPressed(Key keycode) => Teclas.Contains(keycode);
-    public static bool IsMouseButtonPressed(MouseButton button) => Botones.Contains(button);
     public static void VibrateHandheld(int durationMs = 500, float amplitude = -1f) { }
-    public static MouseModeEnum MouseMode { get; set; }
-    public enum MouseModeEnum { Visible = 0, Hidden = 1, Captured = 2, Confined = 3, ConfinedHidden = 4 }
-    public static bool IsActionPressed(StringName action, bool exactMatch = false) => false;
-    public static bool IsActionJustPressed(StringName action, bool exactMatch = false) => false;
-    public static void ParseInputEvent(InputEvent @event) => SceneTree.Actual?.InyectarEntrada(@event);
 }
 
 public static partial class DisplayServer
 {
     public static int ScreenGetDpi(int screen = -1) => 96;
-    public static float ScreenGetScale(int screen = -1) => 1f;
-    public static Vector2I ScreenGetSize(int screen = -1) => new(1920, 1080);
-    public static float ScreenGetRefreshRate(int screen = -1) => 60f;
     public static void ScreenSetKeepOn(bool enable) { }
-    public static bool ScreenIsKeptOn() => false;
     public static string GetName() => "headless";
-    public static void WindowSetMode(WindowMode mode, int windowId = 0) { if (SceneTree.Actual != null) SceneTree.Actual.Root.Mode = (Window.ModeEnum)mode; }
-    public static WindowMode WindowGetMode(int windowId = 0) => (WindowMode)(SceneTree.Actual?.Root.Mode ?? 0);
-    public static Vector2I WindowGetSize(int windowId = 0) => SceneTree.Actual?.Root.Size ?? Vector2I.Zero;
-    public static void WindowSetSize(Vector2I size, int windowId = 0) { if (SceneTree.Actual != null) SceneTree.Actual.Root.Size = size; }
-    public static void WindowSetTitle(string title, int windowId = 0) { if (SceneTree.Actual != null) SceneTree.Actual.Root.Title = title; }
-    public static bool IsTouchscreenAvailable() => false;
-    public static void VirtualKeyboardHide() { }
-    public static int VirtualKeyboardGetHeight() => 0;
-    public static void ClipboardSet(string clipboard) => _portapapeles = clipboard;
-    public static string ClipboardGet() => _portapapeles;
-    private static string _portapapeles = "";
 }
 
 public static partial class ProjectSettings
@@ -201,11 +146,6 @@ public static partial class ProjectSettings
         }
         return path;
     }
-    public static string LocalizePath(string path)
-    {
-        var full = Path.GetFullPath(path);
-        return full.StartsWith(RaizRecursos) ? "res://" + Path.GetRelativePath(RaizRecursos, full).Replace('\\', '/') : path;
-    }
 
     /// <summary>Valor textual de un ajuste de project.godot ("seccion/clave"), sin comillas.</summary>
     internal static string? Ajuste(string nombre)
@@ -230,16 +170,6 @@ public static partial class ProjectSettings
         return _ajustes.TryGetValue(nombre, out var v) ? v : null;
     }
 
-    public static bool HasSetting(string name) => Ajuste(name) != null;
-    public static Variant GetSetting(string name, Variant defaultValue = default)
-    {
-        var v = Ajuste(name);
-        if (v == null) return defaultValue;
-        if (long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l)) return l;
-        if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
-        if (v is "true" or "false") return v == "true";
-        return v;
-    }
 }
 
 public partial class FileAccess : RefCounted
@@ -281,18 +211,8 @@ public partial class FileAccess : RefCounted
         catch (Exception) { _ultimoError = Error.FileCantOpen; return null!; }
     }
 
-    public bool IsOpen() => _flujo.CanRead || _flujo.CanWrite;
     public ulong GetLength() => (ulong)_flujo.Length;
-    public ulong GetPosition() => (ulong)_flujo.Position;
-    public void Seek(ulong position) => _flujo.Position = (long)position;
     public bool EofReached() => _flujo.Position >= _flujo.Length;
-    public string GetAsText(bool skipCr = false)
-    {
-        _flujo.Position = 0;
-        using var ms = new MemoryStream(); _flujo.CopyTo(ms);
-        var t = Encoding.UTF8.GetString(ms.ToArray());
-        return skipCr ? t.Replace("\r", "") : t;
-    }
     /// <summary>Una fila CSV (los campos entre comillas pueden llevar separadores, comillas dobladas y saltos de línea).</summary>
     public string[] GetCsvLine(string delim = ",")
     {
@@ -327,24 +247,11 @@ public partial class FileAccess : RefCounted
         while ((b = _flujo.ReadByte()) >= 0 && b != '\n') bytes.Add((byte)b);
         return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
     }
-    public byte[] GetBuffer(long length) { var buf = new byte[length]; int n = _flujo.Read(buf, 0, (int)length); return buf[..n]; }
-    public bool StoreString(string @string) { var b = Encoding.UTF8.GetBytes(@string); _flujo.Write(b); return true; }
-    public bool StoreLine(string line) => StoreString(line + "\n");
-    public bool StoreBuffer(byte[] buffer) { _flujo.Write(buffer); return true; }
     public void Flush() => _flujo.Flush();
     public void Close() => _flujo.Dispose();
     protected override void Dispose(bool disposing) { _flujo.Dispose(); base.Dispose(disposing); }
 }
 
-public partial class DirAccess : RefCounted
-{
-    public static Error MakeDirRecursiveAbsolute(string path) { Directory.CreateDirectory(ProjectSettings.GlobalizePath(path)); return Error.Ok; }
-    public static bool DirExistsAbsolute(string path) => Directory.Exists(ProjectSettings.GlobalizePath(path));
-    public static Error RemoveAbsolute(string path) { var r = ProjectSettings.GlobalizePath(path); if (File.Exists(r)) File.Delete(r); else if (Directory.Exists(r)) Directory.Delete(r); else return Error.FileNotFound; return Error.Ok; }
-    public static Error RenameAbsolute(string from, string to) { File.Move(ProjectSettings.GlobalizePath(from), ProjectSettings.GlobalizePath(to), true); return Error.Ok; }
-    public static string[] GetFilesAt(string path) { var r = ProjectSettings.GlobalizePath(path); return Directory.Exists(r) ? Directory.GetFiles(r).Select(f => Path.GetFileName(f)).OrderBy(n => n, StringComparer.Ordinal).ToArray() : []; }
-    public static string[] GetDirectoriesAt(string path) { var r = ProjectSettings.GlobalizePath(path); return Directory.Exists(r) ? Directory.GetDirectories(r).Select(f => Path.GetFileName(f)).OrderBy(n => n, StringComparer.Ordinal).ToArray() : []; }
-}
 
 /// <summary>Fichero de configuración al estilo de Godot: [seccion] y clave=valor con valores en sintaxis de Variant.</summary>
 public partial class ConfigFile : RefCounted
@@ -370,12 +277,7 @@ public partial class ConfigFile : RefCounted
         if (@default.VariantType == Variant.Type.Nil) GD.PushError($"No existe la clave '{key}' en la sección '{section}' y no se dio valor por defecto.");
         return @default;
     }
-    public bool HasSection(string section) => _secciones.ContainsKey(section);
     public bool HasSectionKey(string section, string key) => _secciones.TryGetValue(section, out var s) && s.ContainsKey(key);
-    public string[] GetSections() => _orden.ToArray();
-    public string[] GetSectionKeys(string section) => _secciones.TryGetValue(section, out var s) ? s.Keys.ToArray() : [];
-    public void EraseSection(string section) { _secciones.Remove(section); _orden.Remove(section); }
-    public void EraseSectionKey(string section, string key) { if (_secciones.TryGetValue(section, out var s)) s.Remove(key); }
     public void Clear() { _secciones.Clear(); _orden.Clear(); }
 
     public Error Load(string path)
@@ -543,7 +445,6 @@ public static partial class ResourceLoader
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Resource> Cache = new();
 
     public static bool Exists(string path, string typeHint = "") => File.Exists(ProjectSettings.GlobalizePath(path)) || Cache.ContainsKey(path);
-    public static bool HasCached(string path) => Cache.ContainsKey(path);
 
     public static T Load<T>(string path, string? typeHint = null, CacheMode cacheMode = CacheMode.Reuse) where T : class => (Load(path, typeHint, cacheMode) as T)!;
 
@@ -581,17 +482,14 @@ public static partial class RenderingServer
     public class SignalName
     {
         public static readonly StringName FramePostDraw = "frame_post_draw";
-        public static readonly StringName FramePreDraw = "frame_pre_draw";
     }
     public static event Action? FramePostDraw;
-    public static event Action? FramePreDraw;
     public static RenderingServerInstance Singleton { get; } = new();
     internal static void EmitirFramePostDraw()
     {
         FramePostDraw?.Invoke();
         Singleton.ReanudarEsperas(SignalName.FramePostDraw, []);
     }
-    public static void SetDefaultClearColor(Color color) { }
 }
 
 public partial class RenderingServerInstance : GodotObject { }
@@ -600,14 +498,7 @@ public static partial class AudioServer
 {
     private sealed class Bus { public string Nombre = ""; public float Db; public bool Mudo; }
     private static readonly List<Bus> Buses = new() { new Bus { Nombre = "Master" } };
-    public static int GetBusCount() => Buses.Count;
-    public static void SetBusCount(int amount) { while (Buses.Count < amount) Buses.Add(new Bus { Nombre = "Bus " + Buses.Count }); while (Buses.Count > amount) Buses.RemoveAt(Buses.Count - 1); }
     public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Nombre == busName);
-    public static string GetBusName(int busIdx) => busIdx >= 0 && busIdx < Buses.Count ? Buses[busIdx].Nombre : "";
-    public static void SetBusName(int busIdx, string name) { if (busIdx >= 0 && busIdx < Buses.Count) Buses[busIdx].Nombre = name; }
-    public static void AddBus(int atPosition = -1) { var b = new Bus { Nombre = "New Bus" }; if (atPosition < 0) Buses.Add(b); else Buses.Insert(atPosition, b); }
     public static void SetBusVolumeDb(int busIdx, float volumeDb) { if (busIdx >= 0 && busIdx < Buses.Count) Buses[busIdx].Db = volumeDb; }
-    public static float GetBusVolumeDb(int busIdx) => busIdx >= 0 && busIdx < Buses.Count ? Buses[busIdx].Db : 0;
     public static void SetBusMute(int busIdx, bool enable) { if (busIdx >= 0 && busIdx < Buses.Count) Buses[busIdx].Mudo = enable; }
-    public static bool IsBusMute(int busIdx) => busIdx >= 0 && busIdx < Buses.Count && Buses[busIdx].Mudo;
 }

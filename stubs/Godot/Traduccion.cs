@@ -10,10 +10,6 @@ public partial class Translation : Resource
     private readonly Dictionary<string, string> _mensajes = new();
     public string Locale { get; set; } = "en";
     public void AddMessage(StringName srcMessage, StringName xlatedMessage, StringName? context = null) => _mensajes[srcMessage] = xlatedMessage;
-    public StringName GetMessage(StringName srcMessage, StringName? context = null) => _mensajes.TryGetValue(srcMessage, out var m) ? m : new StringName("");
-    public void EraseMessage(StringName srcMessage, StringName? context = null) => _mensajes.Remove(srcMessage);
-    public string[] GetMessageList() => _mensajes.Keys.ToArray();
-    public int GetMessageCount() => _mensajes.Count;
     internal bool Tiene(string clave, out string texto) => _mensajes.TryGetValue(clave, out texto!);
 }
 
@@ -35,11 +31,7 @@ public static partial class TranslationServer
     private static void CultureInfoDesdeLocale(string locale) { }
 
     public static void AddTranslation(Translation translation) { Cargar(); lock (Traducciones) Traducciones.Add(translation); }
-    public static void RemoveTranslation(Translation translation) { lock (Traducciones) Traducciones.Remove(translation); }
     public static void Clear() { lock (Traducciones) Traducciones.Clear(); }
-    public static string[] GetLoadedLocales() { Cargar(); lock (Traducciones) return Traducciones.Select(t => t.Locale).Distinct().ToArray(); }
-    public static string GetToolLocale() => GetLocale();
-    public static string StandardizeLocale(string locale, bool addDefaults = false) => locale.Replace('-', '_');
 
     public static StringName Translate(StringName message, StringName? context = null)
     {

@@ -10,8 +10,6 @@ public static class Mathf
     public const float Pi = MathF.PI;
     public const float Epsilon = 1e-06f;
     public const float E = MathF.E;
-    public const float Sqrt2 = 1.4142135f;
-    public const float Inf = float.PositiveInfinity;
     public const float NaN = float.NaN;
 
     public static int Abs(int s) => Math.Abs(s);
@@ -32,10 +30,6 @@ public static class Mathf
     public static double Floor(double s) => Math.Floor(s);
     public static int FloorToInt(float s) => (int)MathF.Floor(s);
     public static int FloorToInt(double s) => (int)Math.Floor(s);
-    public static float Ceil(float s) => MathF.Ceiling(s);
-    public static double Ceil(double s) => Math.Ceiling(s);
-    public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
-    public static int CeilToInt(double s) => (int)Math.Ceiling(s);
     public static bool IsEqualApprox(float a, float b)
     {
         if (a == b) return true;
@@ -56,8 +50,6 @@ public static class Mathf
     public static bool IsZeroApprox(double s) => Abs(s) < Epsilon;
     public static float LinearToDb(float linear) => MathF.Log(linear) * 8.685889638065037f;
     public static double LinearToDb(double linear) => Math.Log(linear) * 8.685889638065037;
-    public static float DbToLinear(float db) => MathF.Exp(db * 0.11512925464970228f);
-    public static double DbToLinear(double db) => Math.Exp(db * 0.11512925464970228);
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static double Max(double a, double b) => a > b ? a : b;
@@ -68,8 +60,6 @@ public static class Mathf
     public static double Pow(double x, double y) => Math.Pow(x, y);
     public static float RadToDeg(float rad) => rad * (180f / Pi);
     public static double RadToDeg(double rad) => rad * (180.0 / Math.PI);
-    public static float DegToRad(float deg) => deg * (Pi / 180f);
-    public static double DegToRad(double deg) => deg * (Math.PI / 180.0);
     public static float Round(float s) => MathF.Round(s);
     public static double Round(double s) => Math.Round(s);
     public static int RoundToInt(float s) => (int)MathF.Round(s);
@@ -81,14 +71,10 @@ public static class Mathf
     public static double Sqrt(double s) => Math.Sqrt(s);
     public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
     public static double Lerp(double from, double to, double weight) => from + (to - from) * weight;
-    public static float PosMod(float a, float b) { float c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
-    public static double PosMod(double a, double b) { double c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
-    public static int PosMod(int a, int b) { int c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
 }
 
 public struct Vector2 : IEquatable<Vector2>
 {
-    public enum Axis { X = 0, Y = 1 }
     public float X;
     public float Y;
 
@@ -96,7 +82,6 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 Zero => new(0, 0);
     public static Vector2 One => new(1, 1);
-    public static Vector2 Inf => new(float.PositiveInfinity, float.PositiveInfinity);
     public static Vector2 Up => new(0, -1);
     public static Vector2 Down => new(0, 1);
     public static Vector2 Left => new(-1, 0);
@@ -108,17 +93,10 @@ public struct Vector2 : IEquatable<Vector2>
         set { if (index == 0) X = value; else if (index == 1) Y = value; else throw new ArgumentOutOfRangeException(nameof(index)); }
     }
 
-    public readonly void Deconstruct(out float x, out float y) { x = X; y = Y; }
     public readonly Vector2 Abs() => new(Math.Abs(X), Math.Abs(Y));
-    public readonly float Angle() => MathF.Atan2(Y, X);
-    public readonly float AngleTo(Vector2 to) => MathF.Atan2(Cross(to), Dot(to));
-    public readonly float AngleToPoint(Vector2 to) => MathF.Atan2(to.Y - Y, to.X - X);
-    public readonly float Aspect() => X / Y;
-    public readonly Vector2 Ceil() => new(MathF.Ceiling(X), MathF.Ceiling(Y));
     public readonly Vector2 Clamp(Vector2 min, Vector2 max) => new(Mathf.Clamp(X, min.X, max.X), Mathf.Clamp(Y, min.Y, max.Y));
     public readonly Vector2 Clamp(float min, float max) => new(Mathf.Clamp(X, min, max), Mathf.Clamp(Y, min, max));
     public readonly float Cross(Vector2 with) => X * with.Y - Y * with.X;
-    public readonly Vector2 DirectionTo(Vector2 to) => (to - this).Normalized();
     public readonly float DistanceSquaredTo(Vector2 to) => (X - to.X) * (X - to.X) + (Y - to.Y) * (Y - to.Y);
     public readonly float DistanceTo(Vector2 to) => MathF.Sqrt(DistanceSquaredTo(to));
     public readonly float Dot(Vector2 with) => X * with.X + Y * with.Y;
@@ -127,16 +105,13 @@ public struct Vector2 : IEquatable<Vector2>
     public readonly bool IsEqualApprox(Vector2 other) => Mathf.IsEqualApprox(X, other.X) && Mathf.IsEqualApprox(Y, other.Y);
     public readonly bool IsZeroApprox() => Mathf.IsZeroApprox(X) && Mathf.IsZeroApprox(Y);
     public readonly bool IsFinite() => float.IsFinite(X) && float.IsFinite(Y);
-    public readonly bool IsNormalized() => Math.Abs(LengthSquared() - 1f) < Mathf.Epsilon;
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
     public readonly float LengthSquared() => X * X + Y * Y;
     public readonly Vector2 Lerp(Vector2 to, float weight) => new(Mathf.Lerp(X, to.X, weight), Mathf.Lerp(Y, to.Y, weight));
-    public readonly Vector2 LimitLength(float length = 1f) { float l = Length(); return l > 0f && length < l ? this / l * length : this; }
     public readonly Vector2 Max(Vector2 with) => new(Math.Max(X, with.X), Math.Max(Y, with.Y));
     public readonly Vector2 Max(float with) => new(Math.Max(X, with), Math.Max(Y, with));
     public readonly Vector2 Min(Vector2 with) => new(Math.Min(X, with.X), Math.Min(Y, with.Y));
     public readonly Vector2 Min(float with) => new(Math.Min(X, with), Math.Min(Y, with));
-    public readonly Vector2 MoveToward(Vector2 to, float delta) { var v = to - this; float l = v.Length(); return l <= delta || l < Mathf.Epsilon ? to : this + v / l * delta; }
     public readonly Vector2 Normalized() { float l = LengthSquared(); if (l == 0) return Zero; l = MathF.Sqrt(l); return new(X / l, Y / l); }
     public readonly Vector2 Orthogonal() => new(Y, -X);
     public readonly Vector2 Rotated(float angle) { float s = MathF.Sin(angle), c = MathF.Cos(angle); return new(X * c - Y * s, X * s + Y * c); }
@@ -171,7 +146,6 @@ public struct Vector2 : IEquatable<Vector2>
 
 public struct Vector2I : IEquatable<Vector2I>
 {
-    public enum Axis { X = 0, Y = 1 }
     public int X;
     public int Y;
 
@@ -230,7 +204,6 @@ public struct Rect2 : IEquatable<Rect2>
     public readonly Rect2 Abs() => new(new Vector2(Math.Min(_position.X, End.X), Math.Min(_position.Y, End.Y)), _size.Abs());
     public readonly Vector2 GetCenter() => _position + _size * 0.5f;
     public readonly Rect2 Grow(float by) => new(_position.X - by, _position.Y - by, _size.X + by * 2, _size.Y + by * 2);
-    public readonly Rect2 GrowIndividual(float left, float top, float right, float bottom) => new(_position.X - left, _position.Y - top, _size.X + left + right, _size.Y + top + bottom);
     public readonly bool HasArea() => _size.X > 0f && _size.Y > 0f;
     public readonly bool HasPoint(Vector2 point) =>
         point.X >= _position.X && point.Y >= _position.Y && point.X < _position.X + _size.X && point.Y < _position.Y + _size.Y;
@@ -247,18 +220,12 @@ public struct Rect2 : IEquatable<Rect2>
         var begin = _position.Min(to); var end = End.Max(to);
         return new Rect2(begin, end - begin);
     }
-    public readonly Rect2 Merge(Rect2 b)
-    {
-        var begin = _position.Min(b._position); var end = End.Max(b.End);
-        return new Rect2(begin, end - begin);
-    }
     public readonly Rect2 Intersection(Rect2 b)
     {
         if (!Intersects(b)) return new Rect2();
         var begin = _position.Max(b._position); var end = End.Min(b.End);
         return new Rect2(begin, end - begin);
     }
-    public readonly bool Encloses(Rect2 b) => b._position.X >= _position.X && b._position.Y >= _position.Y && b.End.X <= End.X && b.End.Y <= End.Y;
     public readonly bool IsEqualApprox(Rect2 other) => _position.IsEqualApprox(other._position) && _size.IsEqualApprox(other._size);
 
     public static bool operator ==(Rect2 left, Rect2 right) => left.Equals(right);
@@ -330,29 +297,19 @@ public struct Color : IEquatable<Color>
     public Color(string code, float alpha) { this = FromString(code); A = alpha; }
 
     public int R8 { readonly get => (int)MathF.Round(R * 255f); set => R = value / 255f; }
-    public int G8 { readonly get => (int)MathF.Round(G * 255f); set => G = value / 255f; }
-    public int B8 { readonly get => (int)MathF.Round(B * 255f); set => B = value / 255f; }
     public int A8 { readonly get => (int)MathF.Round(A * 255f); set => A = value / 255f; }
     public readonly float Luminance => 0.2126f * R + 0.7152f * G + 0.0722f * B;
 
     public readonly Color Darkened(float amount) => new(R * (1f - amount), G * (1f - amount), B * (1f - amount), A);
     public readonly Color Lightened(float amount) => new(R + (1f - R) * amount, G + (1f - G) * amount, B + (1f - B) * amount, A);
     public readonly Color Lerp(Color to, float weight) => new(Mathf.Lerp(R, to.R, weight), Mathf.Lerp(G, to.G, weight), Mathf.Lerp(B, to.B, weight), Mathf.Lerp(A, to.A, weight));
-    public readonly Color Inverted() => new(1f - R, 1f - G, 1f - B, A);
     public readonly bool IsEqualApprox(Color other) => Mathf.IsEqualApprox(R, other.R) && Mathf.IsEqualApprox(G, other.G) && Mathf.IsEqualApprox(B, other.B) && Mathf.IsEqualApprox(A, other.A);
-    public readonly uint ToRgba32() => (uint)Math.Clamp(R8, 0, 255) << 24 | (uint)Math.Clamp(G8, 0, 255) << 16 | (uint)Math.Clamp(B8, 0, 255) << 8 | (uint)Math.Clamp(A8, 0, 255);
-    public readonly string ToHtml(bool includeAlpha = true)
-    {
-        string h = $"{Math.Clamp(R8, 0, 255):x2}{Math.Clamp(G8, 0, 255):x2}{Math.Clamp(B8, 0, 255):x2}";
-        return includeAlpha ? h + $"{Math.Clamp(A8, 0, 255):x2}" : h;
-    }
 
     public static Color FromHtml(ReadOnlySpan<char> rgba)
     {
         if (!TryFromHtml(rgba, out var c)) throw new ArgumentOutOfRangeException(nameof(rgba), $"Color HTML no válido: {rgba.ToString()}");
         return c;
     }
-    public static bool HtmlIsValid(ReadOnlySpan<char> color) => TryFromHtml(color, out _);
 
     private static bool TryFromHtml(ReadOnlySpan<char> rgba, out Color c)
     {

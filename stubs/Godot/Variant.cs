@@ -86,9 +86,6 @@ public partial struct Variant : IDisposable, IEquatable<Variant>
         _ => 0,
     };
     public int AsInt32() => (int)AsInt64();
-    public short AsInt16() => (short)AsInt64();
-    public byte AsByte() => (byte)AsInt64();
-    public uint AsUInt32() => (uint)AsInt64();
     public ulong AsUInt64() => _obj is double d ? (ulong)d : (ulong)AsInt64();
     public double AsDouble() => _obj switch
     {
@@ -109,23 +106,11 @@ public partial struct Variant : IDisposable, IEquatable<Variant>
     public StringName AsStringName() => _obj as StringName ?? new StringName(AsString());
     public NodePath AsNodePath() => _obj as NodePath ?? new NodePath(AsString());
     public Vector2 AsVector2() => _obj is Vector2I vi ? vi : _obj is Vector2 v ? v : default;
-    public Vector2I AsVector2I() => _obj is Vector2 v ? (Vector2I)v : _obj is Vector2I vi ? vi : default;
-    public Rect2 AsRect2() => _obj is Rect2 r ? r : default;
-    public Rect2I AsRect2I() => _obj is Rect2I r ? r : default;
     public Color AsColor() => _obj is Color c ? c : default;
-    public Callable AsCallable() => _obj is Callable c ? c : default;
-    public GodotObject? AsGodotObject() => _obj as GodotObject;
     public Collections.Dictionary AsGodotDictionary() => _obj as Collections.Dictionary ?? new Collections.Dictionary();
     public Collections.Array AsGodotArray() => _obj as Collections.Array ?? new Collections.Array();
     public Collections.Array<T> AsGodotArray<T>() => new(AsGodotArray().Select(v => v.As<T>()));
-    public byte[] AsByteArray() => _obj as byte[] ?? [];
-    public int[] AsInt32Array() => _obj as int[] ?? (_obj is Collections.Array a ? a.Select(v => v.AsInt32()).ToArray() : []);
-    public long[] AsInt64Array() => _obj as long[] ?? (_obj is Collections.Array a ? a.Select(v => v.AsInt64()).ToArray() : []);
-    public float[] AsFloat32Array() => _obj as float[] ?? (_obj is Collections.Array a ? a.Select(v => v.AsSingle()).ToArray() : []);
-    public double[] AsFloat64Array() => _obj as double[] ?? (_obj is Collections.Array a ? a.Select(v => v.AsDouble()).ToArray() : []);
     public string[] AsStringArray() => _obj as string[] ?? (_obj is Collections.Array a ? a.Select(v => v.AsString()).ToArray() : []);
-    public Vector2[] AsVector2Array() => _obj as Vector2[] ?? [];
-    public Color[] AsColorArray() => _obj as Color[] ?? [];
 
     public static implicit operator Variant(bool from) => new(from, Type.Bool);
     public static implicit operator Variant(char from) => new((long)from, Type.Int);
@@ -190,7 +175,6 @@ public partial class Json : Resource
         try { Data = ParseString2(jsonText); _error = ""; return Error.Ok; }
         catch (JsonException e) { _error = e.Message; return Error.ParseError; }
     }
-    public string GetErrorMessage() => _error;
 
     public static Variant ParseString(string jsonString)
     {
@@ -224,12 +208,6 @@ public partial class Json : Resource
         }
     }
 
-    public static string Stringify(Variant data, string indent = "", bool sortKeys = true, bool fullPrecision = false)
-    {
-        var sb = new StringBuilder();
-        Escribir(sb, data, sortKeys);
-        return sb.ToString();
-    }
 
     private static void Escribir(StringBuilder sb, Variant v, bool ordenar)
     {
