@@ -225,7 +225,6 @@ public partial class OptionButton : Button
         public static readonly StringName ItemSelected = "item_selected";
     }
     public delegate void ItemSelectedEventHandler(long index);
-    public delegate void ItemFocusedEventHandler(long index);
     public event ItemSelectedEventHandler? ItemSelected;
 
     private readonly PopupMenu _menu = new();
@@ -294,7 +293,6 @@ public partial class PopupMenu : Popup
 {
     public delegate void IdPressedEventHandler(long id);
     public delegate void IndexPressedEventHandler(long index);
-    public delegate void IdFocusedEventHandler(long id);
     public event IdPressedEventHandler? IdPressed;
     public event IndexPressedEventHandler? IndexPressed;
 
@@ -557,7 +555,6 @@ public partial class ItemList : Control
     public delegate void ItemSelectedEventHandler(long index);
     public delegate void ItemActivatedEventHandler(long index);
     public delegate void ItemClickedEventHandler(long index, Vector2 atPosition, long mouseButtonIndex);
-    public delegate void MultiSelectedEventHandler(long index, bool selected);
     public delegate void EmptyClickedEventHandler(Vector2 atPosition, long mouseButtonIndex);
     public event ItemSelectedEventHandler? ItemSelected;
     public event ItemActivatedEventHandler? ItemActivated;

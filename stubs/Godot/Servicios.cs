@@ -81,7 +81,6 @@ public static partial class Engine
 {
     [ThreadStatic] internal static ulong CuadrosProceso;
     public static ulong GetProcessFrames() => CuadrosProceso;
-    public static Godot.Collections.Dictionary GetVersionInfo() => new() { ["major"] = 4, ["minor"] = 4, ["patch"] = 1, ["status"] = "stable", ["string"] = "4.4.1.stable" };
 }
 
 public static partial class Input
