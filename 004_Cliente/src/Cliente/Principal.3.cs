@@ -33,9 +33,9 @@ public partial class Principal : Control
                     AbrirEntrada();
                     return DecisionEntrada.Consumir;
                 case Key.Tab:
-                    // Con Mayúsculas cambia el canal del chat; sin ellas pasa al siguiente objetivo.
+                    // Con Mayúsculas cambia el canal del chat (Sistema, el último, no es de jugadores); sin ellas pasa al siguiente objetivo.
                     if (tecla.ShiftPressed)
-                        _conexion.CanalActivo = (CanalChat)(((int)_conexion.CanalActivo + 1) % Enum.GetValues<CanalChat>().Length);
+                        _conexion.CanalActivo = (CanalChat)(((int)_conexion.CanalActivo + 1) % (int)CanalChat.Sistema);
                     else _conexion.SiguienteObjetivo();
                     return DecisionEntrada.Consumir;
                 case Key.Space:

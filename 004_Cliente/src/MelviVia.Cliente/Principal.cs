@@ -302,6 +302,7 @@ public partial class Principal : Control
         CanalChat.Comercio => "chat.canal.comercio",
         CanalChat.Grupo => "chat.canal.grupo",
         CanalChat.Privado => "chat.canal.privado",
+        CanalChat.Sistema => "chat.canal.sistema",
         _ => "chat.canal.proximidad"
     };
 

@@ -50,6 +50,29 @@ public class AccesoPruebas
     }
 
     [Fact(Timeout = 180_000)]
+    public async Task Una_contrasena_equivocada_deja_su_aviso_y_la_buena_entra_despues()
+    {
+        using var sesion = new SesionAnfitrion();
+        // El rechazo deja el socket en reposo: ni se agota la espera del acceso ni se reconecta.
+        var salida = await sesion.CorrerSinErrores(Registro + """
+            pulsar "Cerrar sesión"
+            esperar 60
+            pulsar Volver
+            escribir Contraseña oleaje567
+            pulsar Entrar
+            esperar 600
+            volcar
+            escribir Contraseña marea1234
+            pulsar Entrar
+            esperar 60
+            volcar
+
+            """);
+        Assert.Contains(": Correo o contraseña incorrectos.", SesionAnfitrion.UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]));
+        Assert.Contains("Control(VistaPersonajes)", SesionAnfitrion.UltimoVolcado(salida));
+    }
+
+    [Fact(Timeout = 180_000)]
     public async Task Cambiar_la_contrasena_cierra_la_sesion_y_la_nueva_abre()
     {
         using var sesion = new SesionAnfitrion();
@@ -100,6 +123,8 @@ internal sealed class SesionAnfitrion : IDisposable
 
     private readonly ServidorJuego _servidor;
     public DirectoryInfo Carpeta { get; } = Directory.CreateTempSubdirectory("melvivia-pruebas-");
+    /// <summary>Variables de entorno añadidas al cliente (MELVIVIA_INTERFAZ_TACTIL…).</summary>
+    public Dictionary<string, string> Entorno { get; } = [];
 
     public SesionAnfitrion() => _servidor = ServidorSuplentePruebas.EnPuertoLibre();
 
@@ -120,6 +145,7 @@ internal sealed class SesionAnfitrion : IDisposable
             RedirectStandardError = true,
         };
         foreach (var argumento in argumentos) inicio.ArgumentList.Add(argumento);
+        foreach (var (nombre, valor) in Entorno) inicio.Environment[nombre] = valor;
         using var anfitrion = Process.Start(inicio)!;
         var salida = anfitrion.StandardOutput.ReadToEndAsync();
         var errores = anfitrion.StandardError.ReadToEndAsync();

@@ -82,13 +82,27 @@ public class MundoJuegoPruebas
     }
 
     [Fact(Timeout = 180_000)]
-    public async Task Intro_abre_el_chat_lo_dicho_se_oye_y_mayusculas_tab_cambia_de_canal()
+    public async Task Intro_abre_el_chat_lo_dicho_se_oye_y_mayusculas_tab_recorre_los_canales_de_jugadores()
     {
         using var sesion = new SesionAnfitrion();
-        var pantalla = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(Entrar("Nauta")
-            + "tecla Enter\n" + Teclear("hola") + "tecla Enter\nesperar 30\ntecla Tab shift\ntecla Enter\nesperar 5\nvolcar\n"));
-        Assert.Contains("Cerca · Nauta: hola »", pantalla);
-        Assert.Contains("« General »", pantalla);
+        // Mayúsculas+Tab con el chat cerrado pasa al canal siguiente; Intro abre el chat para verlo y Escape lo cierra.
+        const string Canal = "tecla Tab shift\ntecla Enter\nesperar 2\nvolcar\ntecla Escape\nesperar 2\n";
+        var volcados = (await sesion.CorrerSinErrores(Entrar("Nauta") + "tecla Enter\n" + Teclear("hola") + "tecla Enter\nesperar 30\n"
+            + string.Concat(Enumerable.Repeat(Canal, 5)) + "tecla Enter\n" + Teclear("adios") + "tecla Enter\nesperar 30\ntecla Enter\nesperar 5\nvolcar\n"))
+            .Split("Control(Principal)")[1..];
+        Assert.Equal(6, volcados.Length);
+        Assert.All(volcados.Zip(["General", "Comercio", "Grupo", "Privado", "Cerca"]), par => Assert.Contains($"« {par.Second} »", par.First));
+        // De vuelta en Cerca (no en Sistema, que rechaza lo dicho) se habla.
+        Assert.All(["Cerca · Nauta: hola »", "Cerca · Nauta: adios »"], texto => Assert.Contains(texto, volcados[^1]));
+    }
+
+    [Fact(Timeout = 180_000)]
+    public async Task En_modo_tactil_el_mundo_muestra_los_botones_tactiles_y_no_los_accesos_del_hud()
+    {
+        using var sesion = new SesionAnfitrion { Entorno = { ["MELVIVIA_INTERFAZ_TACTIL"] = "1" } };
+        var pantalla = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(Entrar("Nauta") + "volcar\n"));
+        Assert.All(["Control(MandoTactil)", "« ◎ »", "« ☰ »"], texto => Assert.Contains(texto, pantalla));
+        Assert.All(["AbrirAmigos", "AbrirEstado", "AyudaTecladoHud"], texto => Assert.DoesNotContain(texto, pantalla));
     }
 
     [Fact(Timeout = 180_000)]

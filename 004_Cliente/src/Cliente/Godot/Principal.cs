@@ -277,7 +277,7 @@ public partial class Principal : Control
             new(TipoPanelHud.Ajustes, "ajustes.accion.abrir", () => _panelesHud.Abrir(TipoPanelHud.Ajustes)),
             new(TipoPanelHud.Tienda, "tienda.titulo", () => _panelesHud.Abrir(TipoPanelHud.Tienda)),
         };
-        _botonesPanelHud.Configurar(() => DebenMostrarseAccesosHud(HudDeMaqueta, _conexion.EnMundo, _panelesHud.HayPanelAbierto), clave => Tr(clave), accesosHud);
+        _botonesPanelHud.Configurar(() => DebenMostrarseAccesosHud(HudDeMaqueta && !EsTactil, _conexion.EnMundo, _panelesHud.HayPanelAbierto), clave => Tr(clave), accesosHud);
         _panelesHud.Disponible = tipo =>
             FuncionesPanelHud.Disponible(tipo, _conexion.Perfil);
         _panelesHud.NoDisponible += _ =>

@@ -166,14 +166,16 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
             Avisos.Emitir(TipoAviso.AccionRechazada, motivo, Time.GetTicksMsec());
             NotificarMundoCambio();
         }
-        else if (accion.OlvidarToken)
+        else if (accion.OlvidarToken && accion.PorReinicio)
         {
             _tokenReconexion = "";
-            if (accion.PorReinicio) SesionPerdidaPorReinicio?.Invoke();
-            else NotificarAccesoFallido(motivo);
+            SesionPerdidaPorReinicio?.Invoke();
         }
         else
         {
+            if (accion.OlvidarToken) _tokenReconexion = "";
+            // El acceso fallido deja el socket en reposo, como tras la primera bienvenida: el siguiente lo reabre.
+            PausarHastaAccesoExplicito();
             NotificarAccesoFallido(motivo);
         }
     }

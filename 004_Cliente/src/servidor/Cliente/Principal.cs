@@ -124,8 +124,8 @@ public partial class Principal : Control
     {
         if (_zonaCanal is { } canal && canal.HasPoint(punto))
         {
-            var canales = Enum.GetValues<CanalChat>();
-            _conexion.CanalActivo = (CanalChat)((((int)_conexion.CanalActivo) + 1) % canales.Length);
+            var canales = (int)CanalChat.Sistema; // los de jugadores: Sistema, el último, no entra en el ciclo
+            _conexion.CanalActivo = (CanalChat)((((int)_conexion.CanalActivo) + 1) % canales);
             return true;
         }
         if (_zonaEscribir is { } escribir && escribir.HasPoint(punto))
