@@ -76,9 +76,27 @@ public static class Programa
                     Correr(f);
                     arbol.InyectarEntrada(new InputEventKey { Keycode = km, PhysicalKeycode = km, KeyLabel = km });
                 }),
-                "clic" when partes.Count is 3 or 4 && (partes.Count == 3 || partes[3] == "derecho")
-                    && float.TryParse(partes[1], CultureInfo.InvariantCulture, out var x) && float.TryParse(partes[2], CultureInfo.InvariantCulture, out var y) =>
-                    Hecho(() => arbol.Clic(new Vector2(x, y), partes.Count == 4)),
+                "clic" when partes.Count is 3 or 4 && (partes.Count == 3 || partes[3] == "derecho") && Punto(partes[1], partes[2]) is { } clic =>
+                    Hecho(() => arbol.Clic(clic, partes.Count == 4)),
+                "arrastrar" when partes.Count is 5 or 6 && (partes.Count == 5 || partes[5] == "tactil")
+                    && Punto(partes[1], partes[2]) is { } desde && Punto(partes[3], partes[4]) is { } hasta => Hecho(() =>
+                {
+                    bool tactil = partes.Count == 6;
+                    arbol.Apoyar(desde, true, tactil);
+                    for (int paso = 1; paso <= PasosArrastre; paso++)
+                    {
+                        arbol.Deslizar(desde.Lerp(hasta, (paso - 1f) / PasosArrastre), desde.Lerp(hasta, (float)paso / PasosArrastre), tactil);
+                        Correr(1);
+                    }
+                    arbol.Apoyar(hasta, false, tactil);
+                }),
+                "tocar" when partes.Count is 3 or 4 && Punto(partes[1], partes[2]) is { } toque
+                    && (partes.Count == 3 || long.TryParse(partes[3], out var sostener) && sostener >= 0) => Hecho(() =>
+                {
+                    arbol.Apoyar(toque, true, true);
+                    Correr(partes.Count == 4 ? long.Parse(partes[3]) : 0);
+                    arbol.Apoyar(toque, false, true);
+                }),
                 "volcar" when partes.Count == 1 => Hecho(() => Console.Out.Write(arbol.Volcar(true))),
                 _ => "orden no válida",
             };
@@ -91,7 +109,13 @@ public static class Programa
         return fallo ?? arbol.CodigoSalida ?? 0;
     }
 
+    /// <summary>Fotogramas en que un arrastre va de su punto de partida al de llegada.</summary>
+    private const int PasosArrastre = 10;
+
     private static string? Hecho(Action accion) { accion(); return null; }
+
+    private static Vector2? Punto(string x, string y) =>
+        float.TryParse(x, CultureInfo.InvariantCulture, out var px) && float.TryParse(y, CultureInfo.InvariantCulture, out var py) ? new Vector2(px, py) : null;
 
     private static int Fallo(string mensaje)
     {

@@ -1,5 +1,6 @@
-// Sustituto del motor Godot: Control (anclas y márgenes, tamaño mínimo, tema, foco, filtro de ratón, reparto de
-// _GuiInput y búsqueda del control bajo el puntero). La colocación es aproximada: basta para el hit-testing.
+// Sustituto del motor Godot: Control (anclas y márgenes, tamaño mínimo, tema, foco, filtro de ratón, escala alrededor
+// del pivote, reparto de _GuiInput y búsqueda del control bajo el puntero). La colocación es aproximada: basta para el
+// hit-testing.
 namespace Godot;
 
 public partial class Control : CanvasItem
@@ -108,23 +109,26 @@ public partial class Control : CanvasItem
     public Vector2 GlobalPosition
     {
         get => PosicionGlobalLienzo;
-        set => Position = value - (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
+        set => Position = GetParent() is Control c ? c.DelLienzo(value) : value - (GetParent() is CanvasItem ci ? ci.PosicionGlobalLienzo : Vector2.Zero);
     }
-    internal override Vector2 PosicionGlobalLienzo
+    internal override Vector2 PosicionGlobalLienzo => AlLienzo(Vector2.Zero);
+    /// <summary>Un punto del control en el lienzo: como en el motor, cada control escala lo suyo (y a sus hijos)
+    /// alrededor de su pivote.</summary>
+    internal Vector2 AlLienzo(Vector2 local)
     {
-        get
+        var p = _posicion + PivotOffset + (local - PivotOffset) * Scale;
+        for (var n = GetParent(); n != null; n = n.GetParent())
         {
-            var p = _posicion;
-            for (var n = GetParent(); n != null; n = n.GetParent())
-            {
-                if (n is Control c) { p += c._posicion; continue; }
-                if (n is Node2D n2) { p += n2.PosicionGlobalLienzo; break; }
-                if (n is Window w && !w.EsRaiz) { p += w.Position; break; }
-                if (n is Viewport or CanvasLayer or not CanvasItem) break;
-            }
-            return p;
+            if (n is Control c) return c.AlLienzo(p);
+            if (n is Node2D n2) return p + n2.PosicionGlobalLienzo;
+            if (n is Window w && !w.EsRaiz) return p + w.Position;
+            if (n is Viewport or CanvasLayer or not CanvasItem) break;
         }
+        return p;
     }
+    /// <summary>Un punto del lienzo en coordenadas del control.</summary>
+    internal Vector2 DelLienzo(Vector2 punto) => (punto - GlobalPosition) / EscalaGlobal;
+    private Vector2 EscalaGlobal => GetParent() is Control c ? c.EscalaGlobal * Scale : Scale;
     /// <summary>La vista más externa: las ventanas incrustadas comparten con ella el foco y el estado de la entrada.</summary>
     internal Viewport? VistaRaiz()
     {
@@ -134,7 +138,7 @@ public partial class Control : CanvasItem
     }
     public Vector2 GetSize() => _tamano;
     public Rect2 GetRect() => new(_posicion, _tamano);
-    public Rect2 GetGlobalRect() => new(GlobalPosition, _tamano);
+    public Rect2 GetGlobalRect() => new(GlobalPosition, _tamano * EscalaGlobal);
 
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
     {
@@ -444,16 +448,20 @@ public partial class Control : CanvasItem
     /// <summary>Comportamiento propio de cada control ante la entrada (botones, campos de texto, listas…).</summary>
     internal virtual void EntradaPropia(InputEvent ev) { }
 
-    internal static void EntregarRaton(Control destino, InputEventMouse ev, Viewport vista)
+    /// <summary>Un evento de ratón o de dedo, del control bajo el punto hacia sus padres, en coordenadas de cada uno.</summary>
+    internal static void EntregarRaton(Control destino, InputEvent ev, Viewport vista)
     {
-        var global = ev.Position;
         for (var c = destino; c != null && !vista.IsInputHandled(); c = c.GetParent() as Control)
         {
             if (c.MouseFilter == MouseFilterEnum.Ignore) continue;
-            var local = (InputEventMouse)ev.Duplicate();
-            local.Position = global - c.GlobalPosition;
-            local.GlobalPosition = global;
-            c.LlamarGuiInput(local);
+            var local = ev.Duplicate();
+            switch (local)
+            {
+                case InputEventMouse m: m.GlobalPosition = m.Position; m.Position = c.DelLienzo(m.Position); break;
+                case InputEventScreenTouch t: t.Position = c.DelLienzo(t.Position); break;
+                case InputEventScreenDrag d: d.Position = c.DelLienzo(d.Position); break;
+            }
+            c.LlamarGuiInput((InputEvent)local);
             if (c.MouseFilter == MouseFilterEnum.Stop) { vista.SetInputAsHandled(); break; }
         }
     }
@@ -474,7 +482,7 @@ public partial class Control : CanvasItem
             {
                 var r = c.GetGlobalRect();
                 bool dentro = recorte?.HasPoint(punto) ?? true;
-                if (dentro && c.MouseFilter != MouseFilterEnum.Ignore && c.TienePunto(punto - r.Position))
+                if (dentro && c.MouseFilter != MouseFilterEnum.Ignore && c.TienePunto(c.DelLienzo(punto)))
                 {
                     var clave = (capa, orden);
                     if (clave.CompareTo(mejorClave) >= 0) { mejor = c; mejorClave = clave; }

@@ -302,7 +302,19 @@ public partial class PopupMenu : Popup
     internal Action<int>? AlElegir;
     private readonly MenuPopupArea _area;
 
-    public PopupMenu() { _area = new MenuPopupArea(this); AddChild(_area, false, InternalMode.Front); }
+    private Control? _focoPrevio;
+
+    public PopupMenu()
+    {
+        _area = new MenuPopupArea(this);
+        AddChild(_area, false, InternalMode.Front);
+        // Como la ventana emergente del motor, el menú abierto toma el teclado y al cerrarse lo devuelve.
+        VisibilityChanged += () =>
+        {
+            if (Visible) { _focoPrevio = GuiGetFocusOwner(); _area.GrabFocus(); }
+            else if (_focoPrevio is { } previo && previo.IsVisibleInTree()) previo.GrabFocus();
+        };
+    }
 
     public bool HideOnItemSelection { get; set; } = true;
     public int ItemCount

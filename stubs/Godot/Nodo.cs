@@ -422,6 +422,7 @@ public partial class SceneTree : GodotObject
     public void InyectarEntrada(InputEvent evento) => EnMotor(() =>
     {
         Control.ColocarArbol(Root);
+        if (Input.RatonDesdeToque(evento) is { } raton) Root.PushInput(raton);
         Root.PushInput(evento);
         VaciarDiferidas();
     });
@@ -462,6 +463,8 @@ public partial class Viewport : Node
     private bool _manejado;
     internal Control? Foco;
     private Control? _focoRaton;
+    /// <summary>El control que recibe cada dedo desde que se apoyó (touch_focus del motor).</summary>
+    private readonly Dictionary<int, Control> _focoToque = new();
     private Vector2 _raton;
 
     public bool Disable3D { get; set; }
@@ -541,6 +544,22 @@ public partial class Viewport : Node
             {
                 var destino = _focoRaton ?? Control.BuscarEnPunto(this, mm.Position);
                 if (destino != null) Control.EntregarRaton(destino, mm, this);
+                break;
+            }
+            case InputEventScreenTouch st:
+            {
+                var destino = st.Pressed ? Control.BuscarEnPunto(this, st.Position) : _focoToque.GetValueOrDefault(st.Index);
+                if (st.Pressed && destino != null) _focoToque[st.Index] = destino;
+                else if (!st.Pressed) _focoToque.Remove(st.Index);
+                if (destino != null) Control.EntregarRaton(destino, st, this);
+                break;
+            }
+            case InputEventScreenDrag sd:
+            {
+                var destino = _focoToque.GetValueOrDefault(sd.Index) ?? Control.BuscarEnPunto(this, sd.Position);
+                if (destino == null) break;
+                _focoToque[sd.Index] = destino;
+                Control.EntregarRaton(destino, sd, this);
                 break;
             }
             case InputEventKey:
@@ -765,7 +784,7 @@ public partial class CanvasItem : Node
     public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? new Rect2();
     internal virtual Vector2 PosicionGlobalLienzo => Vector2.Zero;
     public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
-    public Vector2 GetLocalMousePosition() => GetGlobalMousePosition() - PosicionGlobalLienzo;
+    public Vector2 GetLocalMousePosition() => this is Control c ? c.DelLienzo(GetGlobalMousePosition()) : GetGlobalMousePosition() - PosicionGlobalLienzo;
 
     // Dibujo: se acepta y se descarta (no hay renderizador), salvo los textos de DrawString.
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) { }

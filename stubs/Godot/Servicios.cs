@@ -93,6 +93,24 @@ public static partial class Input
     internal static void AnotarTecla(InputEventKey k) { if (k.Pressed) Teclas.Add(k.Keycode); else Teclas.Remove(k.Keycode); }
     internal static void AnotarBoton(InputEventMouseButton b) { if (b.Pressed) Botones.Add(b.ButtonIndex); else Botones.Remove(b.ButtonIndex); }
     public static bool IsKeyPressed(Key keycode) => Teclas.Contains(keycode);
+    [ThreadStatic] private static int? _dedoRaton;
+    /// <summary>El ratón que emula el motor desde el primer dedo apoyado (input_devices/pointing/emulate_mouse_from_touch,
+    /// activo por defecto); va antes que el toque.</summary>
+    internal static InputEventMouse? RatonDesdeToque(InputEvent ev)
+    {
+        switch (ev)
+        {
+            case InputEventScreenTouch { Pressed: true } t when _dedoRaton == null:
+                _dedoRaton = t.Index;
+                return new InputEventMouseButton { Position = t.Position, GlobalPosition = t.Position, ButtonIndex = MouseButton.Left, ButtonMask = MouseButtonMask.Left, Pressed = true };
+            case InputEventScreenTouch { Pressed: false } t when t.Index == _dedoRaton:
+                _dedoRaton = null;
+                return new InputEventMouseButton { Position = t.Position, GlobalPosition = t.Position, ButtonIndex = MouseButton.Left, Canceled = t.Canceled };
+            case InputEventScreenDrag d when d.Index == _dedoRaton:
+                return new InputEventMouseMotion { Position = d.Position, GlobalPosition = d.Position, Relative = d.Relative, ButtonMask = MouseButtonMask.Left };
+        }
+        return null;
+    }
     public static void VibrateHandheld(int durationMs = 500, float amplitude = -1f) { }
 }
 

@@ -1,5 +1,5 @@
 // Sustituto del motor Godot: ayudas del anfitrión sin equivalente en el motor — el volcado de pantalla en texto y
-// las órdenes "pulsar" y "escribir" de su guion (actúan como lo haría un clic o el teclado).
+// las órdenes de su guion (actúan como lo haría un clic, un dedo o el teclado).
 using System.Text;
 
 namespace Godot;
@@ -121,4 +121,18 @@ public partial class SceneTree
         InyectarEntrada(new InputEventMouseButton { Position = punto, GlobalPosition = punto, ButtonIndex = boton, ButtonMask = mascara, Pressed = true });
         InyectarEntrada(new InputEventMouseButton { Position = punto, GlobalPosition = punto, ButtonIndex = boton, Pressed = false });
     }
+
+    /// <summary>Apoya (o levanta) en un punto el botón izquierdo o, <paramref name="tactil"/>, un dedo.</summary>
+    public void Apoyar(Vector2 punto, bool pulsado, bool tactil)
+    {
+        if (tactil) { InyectarEntrada(new InputEventScreenTouch { Position = punto, Pressed = pulsado }); return; }
+        if (pulsado) InyectarEntrada(new InputEventMouseMotion { Position = punto, GlobalPosition = punto });
+        InyectarEntrada(new InputEventMouseButton { Position = punto, GlobalPosition = punto, ButtonIndex = MouseButton.Left,
+            ButtonMask = pulsado ? MouseButtonMask.Left : 0, Pressed = pulsado });
+    }
+
+    /// <summary>Lleva el botón izquierdo pulsado (o el dedo) de un punto a otro.</summary>
+    public void Deslizar(Vector2 desde, Vector2 hasta, bool tactil) => InyectarEntrada(tactil
+        ? new InputEventScreenDrag { Position = hasta, Relative = hasta - desde }
+        : new InputEventMouseMotion { Position = hasta, GlobalPosition = hasta, Relative = hasta - desde, ButtonMask = MouseButtonMask.Left });
 }

@@ -47,7 +47,7 @@ public sealed class Pieza
     public AtributosEquipo Efectivos => ReglasMejora.Efectivas(Articulo.Atributos, Mejora, Articulo.Durabilidad == 0 ? 1 : Durabilidad);
 
     public LineaInventario Linea => new(Articulo.Id, Id, Cantidad, Puesta is null ? 0 : 1, Articulo.Peso, Efectivos,
-        Durabilidad, Articulo.Durabilidad, Mejora, "", ReglasEquipo.RanuraDe(Articulo.Clase));
+        Durabilidad, Articulo.Durabilidad, Mejora, ReglasVinculacion.Libre, ReglasEquipo.RanuraDe(Articulo.Clase));
 }
 
 public sealed class Personaje
@@ -203,10 +203,15 @@ public sealed class Almacen
         var apilada = articulo.Durabilidad == 0 && articulo.Capacidad == 0
             ? personaje.Bolsa.FirstOrDefault(p => p.Articulo == articulo && p.ContenedorId == 0) : null;
         if (apilada is not null) { apilada.Cantidad += cantidad; return apilada; }
-        var pieza = new Pieza { Id = NuevoId(), Articulo = articulo, Cantidad = cantidad, Durabilidad = articulo.Durabilidad };
+        var pieza = new Pieza { Id = NuevoId(), Articulo = articulo, Cantidad = cantidad, Durabilidad = articulo.Durabilidad,
+            Posicion = SiguientePosicion(personaje, 0) };
         personaje.Bolsa.Add(pieza);
         return pieza;
     }
+
+    /// <summary>La casilla que toma lo que entra en un contenedor (0, la bolsa): la siguiente a la última ocupada.</summary>
+    public static int SiguientePosicion(Personaje personaje, long contenedorId) =>
+        personaje.Bolsa.Where(p => p.ContenedorId == contenedorId).Select(p => p.Posicion).DefaultIfEmpty(-1).Max() + 1;
 
     /// <summary>Quita unidades de una pieza concreta; sin unidades, sale de la bolsa.</summary>
     public static void Quitar(Personaje personaje, Pieza pieza, long cantidad)

@@ -229,7 +229,6 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         personaje.Vida = Math.Max(personaje.Vida, 1);
         Enviar(MensajesMundo.Entrada(personaje.Zona, 0, Almacen.Zonas[personaje.Zona].Filas, Almacen.PlanoVisual, personaje.Entidad));
         EnviarEstado();
-        EnviarAtributos();
         Enviar(MensajesPropios.Habilidades([GolpeVigoroso.Id]));
         Enviar(MensajesHabilidades.EscribirDetalles([GolpeVigoroso]));
         EnviarInventario();
@@ -330,7 +329,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 if (yo.Bolsa.FirstOrDefault(p => p.Puesta == ranura) is not { } puesta) { Rechazar(Claves.Equipo.NoLoTienes); break; }
                 puesta.Puesta = null;
                 EnviarInventario();
-                EnviarAtributos();
+                EnviarEstado(); // la vida máxima sale del equipo
                 break;
             }
             case TipoMensaje.Reparar or TipoMensaje.Restaurar:
@@ -356,6 +355,9 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                 else if (peticion.PosicionDestino < 0) Rechazar(Claves.Contenedores.CantidadInvalida);
                 else
                 {
+                    // Lo que ocupaba la casilla de destino pasa a la que deja la pieza.
+                    foreach (var ocupante in yo.Bolsa.Where(p => p != pieza && p.ContenedorId == pieza.ContenedorId && p.Posicion == peticion.PosicionDestino))
+                        ocupante.Posicion = pieza.Posicion;
                     pieza.Posicion = peticion.PosicionDestino;
                     Enviar(MensajesContenedores.Confirmacion(new(peticion.ContenedorId, peticion.ContenedorId)));
                     EnviarContenedor(yo, peticion.ContenedorId);
@@ -615,7 +617,8 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         var yo = Personaje!;
         Enviar(MensajesInventario.Inventario(yo.Bolsa.Select(p => p.Linea).ToList()));
         Enviar(MensajesInventario.Equipo(yo.Bolsa.Where(p => p.Puesta is not null).Select(p => new PiezaEquipada(p.Puesta!.Value,
-            p.Articulo.Id, p.Id, p.Efectivos, p.Durabilidad, p.Articulo.Durabilidad, p.Mejora, "")).ToList()));
+            p.Articulo.Id, p.Id, p.Efectivos, p.Durabilidad, p.Articulo.Durabilidad, p.Mejora, ReglasVinculacion.Libre)).ToList()));
+        EnviarAtributos(); // el peso y lo que suma el equipo salen de la bolsa
         if (_bolsaPedida) EnviarContenedor(yo, 0);
     }
 
@@ -638,7 +641,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         foreach (var puesta in yo.Bolsa.Where(p => p.Puesta == ranura)) puesta.Puesta = null;
         pieza!.Puesta = ranura;
         EnviarInventario();
-        EnviarAtributos();
+        EnviarEstado();
     }
 
     /// <summary>Devuelve la durabilidad entera a cambio de monedas, con el descuento del artesano si lo es.</summary>
@@ -654,7 +657,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         {
             pieza.Durabilidad = pieza.Articulo.Durabilidad;
             EnviarInventario();
-            EnviarAtributos();
+            EnviarEstado();
         }
     }
 
@@ -679,7 +682,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
             yo.FallosMejora = subio ? 0 : yo.FallosMejora + 1;
             Enviar(MensajesPropios.Mejora(subio ? ResultadoMejora.Subio : ResultadoMejora.Fallo, antes, pieza.Mejora, probabilidad));
             EnviarInventario();
-            EnviarAtributos();
+            EnviarEstado();
         }
     }
 
@@ -711,9 +714,10 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
         if (cantidad < pieza.Cantidad)
         {
             pieza.Cantidad -= cantidad;
-            yo.Bolsa.Add(new Pieza { Id = almacen.NuevoId(), Articulo = pieza.Articulo, Cantidad = cantidad, ContenedorId = destino });
+            yo.Bolsa.Add(new Pieza { Id = almacen.NuevoId(), Articulo = pieza.Articulo, Cantidad = cantidad, ContenedorId = destino,
+                Posicion = Almacen.SiguientePosicion(yo, destino) });
         }
-        else (pieza.ContenedorId, pieza.Posicion) = (destino, -1);
+        else (pieza.ContenedorId, pieza.Posicion) = (destino, Almacen.SiguientePosicion(yo, destino));
         Enviar(MensajesContenedores.Confirmacion(new(origen, destino)));
         foreach (var id in new[] { origen, destino }.Distinct()) EnviarContenedor(yo, id);
         return true;
@@ -900,7 +904,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
             [
                 Linea(Claves.Interaccion.FormatoNombre, ArgumentoExamen.Clave($"objeto.{pieza.Id}.nombre")),
                 Linea(Claves.Interaccion.FormatoClase, ArgumentoExamen.Clave($"contenedor.categoria.{pieza.Clase.ToString().ToLowerInvariant()}")),
-                Linea(Claves.Interaccion.FormatoPeso, ArgumentoExamen.DeNumero(pieza.Peso)),
+                Linea(Claves.Interaccion.FormatoPeso, ArgumentoExamen.DeNumero(pieza.Peso / 10)), // en las unidades de la bolsa
                 Linea(Claves.Interaccion.FormatoValor, ArgumentoExamen.DeNumero(pieza.Valor)),
             ];
         else if (objetivo.Tipo == TipoObjetivoInteraccion.Casilla && Almacen.Mapa.Contiene(objetivo.Posicion))
@@ -965,6 +969,13 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                     (aceptada, clave) = (false, Claves.Interaccion.EstadoInvalido);
                     break;
                 }
+                // En la casilla que diga la petición (si no, la propia), al alcance de la mano.
+                var casilla = peticion.ObjetivoSecundario.Tipo == TipoObjetivoInteraccion.Casilla ? peticion.ObjetivoSecundario.Posicion : yo.Posicion;
+                if (!AlcanceInteraccion.AlcanzaAccion(yo.Posicion, casilla))
+                {
+                    (aceptada, clave) = (false, Claves.Interaccion.FueraDeAlcance);
+                    break;
+                }
                 if (!confirmada && pieza.Articulo.Valor * peticion.Cantidad >= 20)
                 {
                     _confirmacion = (Guid.NewGuid().ToString("N"), peticion);
@@ -972,7 +983,7 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
                         Claves.Interaccion.ConfirmarSoltarValioso)));
                     return;
                 }
-                var soltado = new ObjetoSueloVista(almacen.NuevoId(), Almacen.Zona, yo.Posicion, pieza.Linea with { Cantidad = peticion.Cantidad, Equipados = 0 });
+                var soltado = new ObjetoSueloVista(almacen.NuevoId(), yo.Zona, casilla, pieza.Linea with { Cantidad = peticion.Cantidad, Equipados = 0 });
                 Almacen.Quitar(yo, pieza, peticion.Cantidad);
                 almacen.Suelo.Add(soltado);
                 Difundir(MensajesObjetosSuelo.Cambio(TipoCambioSuelo.Alta, soltado));

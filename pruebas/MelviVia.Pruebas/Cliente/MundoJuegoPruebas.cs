@@ -97,12 +97,19 @@ public class MundoJuegoPruebas
     }
 
     [Fact(Timeout = 180_000)]
-    public async Task En_modo_tactil_el_mundo_muestra_los_botones_tactiles_y_no_los_accesos_del_hud()
+    public async Task En_modo_tactil_se_anda_tocando_casillas_y_mantener_el_dedo_abre_el_menu_contextual()
     {
         using var sesion = new SesionAnfitrion { Entorno = { ["MELVIVIA_INTERFAZ_TACTIL"] = "1" } };
-        var pantalla = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(Entrar("Nauta") + "volcar\n"));
-        Assert.All(["Control(MandoTactil)", "« ◎ »", "« ☰ »"], texto => Assert.Contains(texto, pantalla));
-        Assert.All(["AbrirAmigos", "AbrirEstado", "AyudaTecladoHud"], texto => Assert.DoesNotContain(texto, pantalla));
+        // Cada toque en la casilla (9,4) da un paso hacia ella (uno por paso, pasada su recarga): a los tres se cumple la
+        // pista de moverse. Mantener el dedo en el lobo (la cámara ya ha seguido al personaje una casilla) abre su menú.
+        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + "volcar\n"
+            + string.Concat(Enumerable.Repeat("tocar 912 324\nesperar 70\n", 3)) + "volcar\ntocar 816 516 60\nesperar 10\npulsar Examinar\nesperar 30\nvolcar\n");
+        var volcados = salida.Split("Control(Principal)")[1..];
+        Assert.All(["Control(MandoTactil)", "« ◎ »", "« ☰ »", ": Usa el joystick o toca una casilla para moverte."],
+            texto => Assert.Contains(texto, volcados[0]));
+        Assert.All(["AbrirAmigos", "AbrirEstado", "AyudaTecladoHud"], texto => Assert.DoesNotContain(texto, volcados[0]));
+        Assert.DoesNotContain("moverte", volcados[1]);
+        Assert.Contains("): Lobo gris\\nSalud: Intacta", volcados[2]);
     }
 
     [Fact(Timeout = 180_000)]

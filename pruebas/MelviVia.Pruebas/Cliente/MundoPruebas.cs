@@ -42,7 +42,7 @@ public class MundoBolsaPruebas
     // Bolsa: clic en el muñeco desequipa, clic en la lista equipa y elige la pieza, R pide reparar (no hace falta);
     // pulsar el título de la mochila guarda su disposición en user://hud.cfg.
     [InlineData("tecla I / esperar 30 / clic 1051 262 / esperar 30 / clic 52 248 / esperar 30 / tecla R / esperar 30 / clic 850 184 / esperar 10 / volcar",
-        "hud.cfg", "mochila_x=", "« Espada corta ×1Puesto ⚯ »", "« No se puede ahora. »")]
+        "hud.cfg", "mochila_x=", "« Espada corta ×1Puesto »", "« No se puede ahora. »")]
     // Equipo: Q y E quitan arma y armadura; con la bolsa abierta, 6 equipa la segunda pieza (el jubón).
     [InlineData("tecla I / esperar 30 / tecla Q / esperar 20 / tecla E / esperar 20 / tecla 6 / esperar 30 / tecla I / esperar 10 / pulsar Estado / esperar 30 / volcar",
         "", "", "Vida del equipo", "): +10", "): 0")]
@@ -54,6 +54,16 @@ public class MundoBolsaPruebas
     // Interacciones: menú contextual de la espada en la mochila → Soltar → casilla → confirmación; clic en la capitana.
     [InlineData("tecla I / esperar 20 / tecla Q / esperar 20 / clic 816 213 derecho / esperar 10 / pulsar Soltar / esperar 10 / tecla I / esperar 10 / clic 432 324 / esperar 30 / volcar / pulsar Lo comprendo / pulsar Confirmar / esperar 30 / clic 624 132 / esperar 120 / volcar",
         "", "", "Vas a soltar un objeto valioso.", "« Mochila/3 8 »", "): Capitana del puerto\\nSalud: Intacta\\nComerciar")]
+    // Arrastres con la bolsa abierta (mochila: casillas de 41 px desde (816,213); el arma del muñeco en (1051,262)).
+    // La espada quitada con Q vuelve a equiparse arrastrándola al muñeco: el estado suma su daño.
+    [InlineData("tecla I / esperar 30 / tecla Q / esperar 30 / arrastrar 816 213 1051 262 / esperar 30 / tecla I / esperar 10 / pulsar Estado / esperar 30 / volcar",
+        "", "", "): +6")]
+    // La poción (tercera casilla) soltada en la primera toma su sitio: el menú de la primera casilla examina la poción.
+    [InlineData("tecla I / esperar 30 / arrastrar 899 213 816 213 / esperar 30 / clic 816 213 derecho / esperar 10 / pulsar Examinar / esperar 30 / volcar",
+        "", "", "): Poción menor\\nClase: Consumibles\\nPeso: 1\\nValor: 5")]
+    // La bolsa de cuero (cuarta casilla) arrastrada a la casilla (4,4) queda allí: un clic en esa casilla la recoge.
+    [InlineData("tecla I / esperar 30 / arrastrar 940 213 432 324 / esperar 30 / volcar / clic 432 324 / esperar 60 / volcar",
+        "", "", "« Mochila/3 8 »", "« Mochila/4 8 »")]
     // Contenedores: se abre la bolsa de cuero y una poción pasa a ella.
     [InlineData("pulsar Abrir / esperar 30 / clic 300 330 / esperar 10 / pulsar Abrir contenido / esperar 30 / clic 300 305 / esperar 10 / pulsar Mover / esperar 30 / volcar",
         "", "", "): 1/8 Sin restricción", "Poción menor ×2", "Poción menor ×1")]
