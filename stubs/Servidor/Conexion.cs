@@ -20,8 +20,8 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
     /// <summary>Un marco de salida: datos binarios o, sin datos, el cierre con su código y su razón.</summary>
     internal readonly record struct Marco(byte[]? Datos, int Codigo = 0, string Razon = "");
 
-    /// <summary>Sin licencia: vivienda, gremios y mercado apagados y una sola vocación. Nada lo ensancha.</summary>
-    internal static readonly PerfilLanzamiento Perfil = PerfilLanzamiento.Parsear("vivienda,gremios,mercado", "combatiente");
+    /// <summary>El perfil del servidor: el más estrecho salvo que una prueba lo arranque con otro.</summary>
+    private PerfilLanzamiento Perfil => servidor.Perfil;
 
     private static readonly DetalleHabilidadProtocolo GolpeVigoroso = new("golpe_vigoroso",
         Claves.Habilidad.GolpeVigoroso, "habilidad.golpe_vigoroso.descripcion", 0, 1500, 1, 0, true);

@@ -1,7 +1,8 @@
 // Suplente del servidor de juego de MelviVia, que no forma parte de este código y no se puede tener aquí.
 // Escucha WebSocket en ws://127.0.0.1:PUERTO/juego (marcos binarios, un mensaje por marco), guarda todo en memoria
 // y escribe y lee cada mensaje con los codecs de MelviVia.Reglas. Sin licencia: manda el perfil de lanzamiento más
-// estrecho que admite el protocolo. Arranque: dotnet run --project stubs/Servidor -- [--puerto=8080]
+// estrecho que admite el protocolo; solo la llamada propia de una prueba a Iniciar le da otro.
+// Arranque: dotnet run --project stubs/Servidor -- [--puerto=8080]
 using System.Diagnostics;
 using System.Net;
 using System.Net.WebSockets;
@@ -16,11 +17,16 @@ public sealed class ServidorJuego : IDisposable
     private readonly Almacen _almacen = new();
     private readonly List<Conexion> _conexiones = [];
 
-    public int Puerto { get; }
+    /// <summary>Sin licencia: vivienda, gremios y mercado apagados y una sola vocación.</summary>
+    public static readonly PerfilLanzamiento PerfilMasEstrecho = PerfilLanzamiento.Parsear("vivienda,gremios,mercado", "combatiente");
 
-    private ServidorJuego(int puerto)
+    public int Puerto { get; }
+    /// <summary>El perfil que manda la bienvenida y con el que se rechazan las funciones que no trae.</summary>
+    public PerfilLanzamiento Perfil { get; }
+
+    private ServidorJuego(int puerto, PerfilLanzamiento perfil)
     {
-        Puerto = puerto;
+        (Puerto, Perfil) = (puerto, perfil);
         _escucha.Prefixes.Add($"http://127.0.0.1:{puerto}/juego/");
         _escucha.Start();
         _ = AceptarAsync();
@@ -35,7 +41,8 @@ public sealed class ServidorJuego : IDisposable
         await Task.Delay(Timeout.Infinite);
     }
 
-    public static ServidorJuego Iniciar(int puerto) => new(puerto);
+    /// <summary>Arranca en el puerto con el perfil dado; sin perfil, el más estrecho.</summary>
+    public static ServidorJuego Iniciar(int puerto, PerfilLanzamiento? perfil = null) => new(puerto, perfil ?? PerfilMasEstrecho);
 
     public void Dispose() => _escucha.Close();
 

@@ -126,7 +126,8 @@ internal sealed class SesionAnfitrion : IDisposable
     /// <summary>Variables de entorno añadidas al cliente (MELVIVIA_INTERFAZ_TACTIL…).</summary>
     public Dictionary<string, string> Entorno { get; } = [];
 
-    public SesionAnfitrion() => _servidor = ServidorSuplentePruebas.EnPuertoLibre();
+    /// <summary>Sin perfil, el servidor manda el más estrecho, como su arranque.</summary>
+    public SesionAnfitrion(MelviVia.Reglas.Protocolo.PerfilLanzamiento? perfil = null) => _servidor = ServidorSuplentePruebas.EnPuertoLibre(perfil);
 
     /// <summary>Corre el cliente con el guion y los argumentos dados; devuelve el código de salida, stdout y stderr.</summary>
     public async Task<(int Codigo, string Salida, string Errores)> Correr(string guion, params string[] argumentos)

@@ -16,7 +16,7 @@ public class ServidorSuplentePruebas
     /// El servidor suplente en un puerto libre. Otra conexión de las pruebas en paralelo puede tomar el puerto antes que
     /// el servidor: entonces se prueba otro.
     /// </summary>
-    internal static ServidorJuego EnPuertoLibre()
+    internal static ServidorJuego EnPuertoLibre(PerfilLanzamiento? perfil = null)
     {
         for (int intento = 1; ; intento++)
         {
@@ -24,7 +24,7 @@ public class ServidorSuplentePruebas
             libre.Start();
             var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
             libre.Stop();
-            try { return ServidorJuego.Iniciar(puerto); }
+            try { return ServidorJuego.Iniciar(puerto, perfil); }
             catch (HttpListenerException) when (intento < 5) { }
         }
     }
