@@ -108,7 +108,7 @@ public sealed class Grupo
 }
 
 /// <summary>Todo lo que el suplente recuerda mientras corre; nada sobrevive a su proceso.</summary>
-public sealed class Almacen
+public sealed partial class Almacen
 {
     public const int VidaBase = 100;
     public const int VigorBase = 50;

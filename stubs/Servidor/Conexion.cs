@@ -15,7 +15,7 @@ using Claves = MelviVia.Reglas.ClavesTraduccion;
 
 namespace MelviVia.Servidor;
 
-internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
+internal sealed partial class Conexion(ServidorJuego servidor, Almacen almacen)
 {
     /// <summary>Un marco de salida: datos binarios o, sin datos, el cierre con su código y su razón.</summary>
     internal readonly record struct Marco(byte[]? Datos, int Codigo = 0, string Razon = "");
@@ -472,6 +472,15 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
             }
             case TipoMensaje.UsarEncargo:
                 UsarEncargo(yo, MensajesInteracciones.LeerUsarEncargo(ref l));
+                break;
+            case var _ when PerfilLanzamiento.FuncionDe(tipo) == FuncionJuego.Gremios:
+                AtenderGremio(yo, MensajesGremios.LeerPeticion(tipo, ref l));
+                break;
+            case var _ when PerfilLanzamiento.FuncionDe(tipo) == FuncionJuego.Vivienda:
+                AtenderVivienda(yo, MensajesVivienda.LeerPeticion(tipo, ref l));
+                break;
+            case var _ when PerfilLanzamiento.FuncionDe(tipo) == FuncionJuego.Mercado:
+                AtenderMercado(yo, tipo, ref l);
                 break;
             default:
                 throw new ProtocoloMalFormadoException($"{tipo} no es un mensaje del cliente.");
