@@ -15,13 +15,13 @@ using Claves = MelviVia.Reglas.ClavesTraduccion;
 
 namespace MelviVia.Servidor;
 
-internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
+internal sealed partial class Conexion(ServidorJuego servidor, Almacen almacen)
 {
     /// <summary>Un marco de salida: datos binarios o, sin datos, el cierre con su código y su razón.</summary>
     internal readonly record struct Marco(byte[]? Datos, int Codigo = 0, string Razon = "");
 
-    /// <summary>Sin licencia: vivienda, gremios y mercado apagados y una sola vocación. Nada lo ensancha.</summary>
-    internal static readonly PerfilLanzamiento Perfil = PerfilLanzamiento.Parsear("vivienda,gremios,mercado", "combatiente");
+    /// <summary>El perfil del servidor: el más estrecho salvo que una prueba lo arranque con otro.</summary>
+    private PerfilLanzamiento Perfil => servidor.Perfil;
 
     private static readonly DetalleHabilidadProtocolo GolpeVigoroso = new("golpe_vigoroso",
         Claves.Habilidad.GolpeVigoroso, "habilidad.golpe_vigoroso.descripcion", 0, 1500, 1, 0, true);
@@ -474,6 +474,15 @@ internal sealed class Conexion(ServidorJuego servidor, Almacen almacen)
             }
             case TipoMensaje.UsarEncargo:
                 UsarEncargo(yo, MensajesInteracciones.LeerUsarEncargo(ref l));
+                break;
+            case var _ when PerfilLanzamiento.FuncionDe(tipo) == FuncionJuego.Gremios:
+                AtenderGremio(yo, MensajesGremios.LeerPeticion(tipo, ref l));
+                break;
+            case var _ when PerfilLanzamiento.FuncionDe(tipo) == FuncionJuego.Vivienda:
+                AtenderVivienda(yo, MensajesVivienda.LeerPeticion(tipo, ref l));
+                break;
+            case var _ when PerfilLanzamiento.FuncionDe(tipo) == FuncionJuego.Mercado:
+                AtenderMercado(yo, tipo, ref l);
                 break;
             default:
                 throw new ProtocoloMalFormadoException($"{tipo} no es un mensaje del cliente.");
