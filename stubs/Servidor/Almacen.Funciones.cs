@@ -128,7 +128,11 @@ public sealed partial class Almacen
             apartada.Pieza.Cantidad = queda;
             Dar(personaje, articulo.Id, cantidad);
         }
-        else personaje.Bolsa.Add(apartada.Pieza);
+        else
+        {
+            apartada.Pieza.Posicion = SiguientePosicion(personaje, 0);
+            personaje.Bolsa.Add(apartada.Pieza);
+        }
         return queda == 0;
     }
 }
