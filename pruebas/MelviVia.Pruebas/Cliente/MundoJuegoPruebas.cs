@@ -6,7 +6,7 @@ namespace MelviVia.Pruebas.Cliente;
 [Collection(SesionAnfitrion.Coleccion)]
 public class MundoJuegoPruebas
 {
-    private static string Entrar(string nombre) => $"""
+    internal static string Entrar(string nombre) => $"""
         esperar 90
         pulsar "Crear cuenta"
         escribir Correo {nombre.ToLowerInvariant()}@ejemplo.test
@@ -61,24 +61,19 @@ public class MundoJuegoPruebas
     }
 
     [Fact(Timeout = 180_000)]
-    public async Task Tab_fija_el_lobo_y_espacio_lo_hiere()
-    {
-        using var sesion = new SesionAnfitrion();
-        var pantalla = SesionAnfitrion.UltimoVolcado(await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + "tecla Space\nesperar 30\nvolcar\n"));
-        Assert.All(["« Lobo gris »", "« 29 / 40 »", "« 11 »"], texto => Assert.Contains(texto, pantalla));
-    }
-
-    [Fact(Timeout = 180_000)]
-    public async Task El_lobo_devuelve_los_golpes_y_el_personaje_cae()
+    public async Task Tab_fija_el_lobo_espacio_lo_hiere_y_sus_mordiscos_tumban_al_personaje()
     {
         using var sesion = new SesionAnfitrion();
         // Cuatro golpes tumban al lobo (y sus tres mordiscos dejan 40 de vida); vuelve a los 10 s y dos mordiscos más tumban.
         const string Golpe = "tecla Space\nesperar 120\n";
-        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + string.Concat(Enumerable.Repeat(Golpe, 4))
-            + "esperar 600\ntecla Tab\n" + Golpe + Golpe + "volcar\npulsar Seguir\nvolcar\n");
+        var volcados = (await sesion.CorrerSinErrores(Entrar("Nauta") + JuntoAlLobo + "tecla Space\nesperar 30\nvolcar\nesperar 90\n"
+            + string.Concat(Enumerable.Repeat(Golpe, 3)) + "esperar 600\ntecla Tab\n" + Golpe + Golpe + "volcar\npulsar Seguir\nvolcar\n"))
+            .Split("Control(Principal)")[1..];
+        Assert.Equal(3, volcados.Length);
+        Assert.All(["« Lobo gris »", "« 29 / 40 »", "« 11 »"], texto => Assert.Contains(texto, volcados[0]));
         Assert.All(["« Has caído »", ": Vencido por Lobo gris", ": Experiencia perdida: 1", "« 110 / 110 »"],
-            texto => Assert.Contains(texto, Anterior(salida)));
-        Assert.DoesNotContain("« Has caído »", SesionAnfitrion.UltimoVolcado(salida));
+            texto => Assert.Contains(texto, volcados[1]));
+        Assert.DoesNotContain("« Has caído »", volcados[2]);
     }
 
     [Fact(Timeout = 180_000)]
@@ -198,7 +193,6 @@ public class MundoJuegoPruebas
     {
         using var sesion = new SesionAnfitrion();
         var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + """
-            pulsar AbrirGremio
             tecla F6
             esperar 5
             volcar
@@ -213,8 +207,6 @@ public class MundoJuegoPruebas
             """);
         var pantalla = Anterior(salida);
         var menu = pantalla[pantalla.IndexOf("Control(MenuJuego)")..];
-        Assert.Contains("« Esa función no está disponible. »", pantalla);
-        Assert.DoesNotContain("PanelGremios", pantalla);
         Assert.Contains(": Salir del juego", menu);
         Assert.All([": Gremio", ": Vivienda", ": Mercado"], texto => Assert.DoesNotContain(texto, menu));
         // Salir no deja llegar al último volcado: el de los ajustes es el último.

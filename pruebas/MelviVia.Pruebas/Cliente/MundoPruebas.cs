@@ -36,7 +36,7 @@ internal static class Mundo
 }
 
 [Collection(SesionAnfitrion.Coleccion)]
-public class MundoBolsaPruebas
+public class MundoTrabajosPruebas
 {
     [Theory(Timeout = 180_000)]
     // Bolsa: clic en el muñeco desequipa, clic en la lista equipa y elige la pieza, R pide reparar (no hace falta);
@@ -57,18 +57,6 @@ public class MundoBolsaPruebas
     // Contenedores: se abre la bolsa de cuero y una poción pasa a ella.
     [InlineData("pulsar Abrir / esperar 30 / clic 300 330 / esperar 10 / pulsar Abrir contenido / esperar 30 / clic 300 305 / esperar 10 / pulsar Mover / esperar 30 / volcar",
         "", "", "): 1/8 Sin restricción", "Poción menor ×2", "Poción menor ×1")]
-    public async Task Trabajo_de_la_bolsa(string guion, string fichero, string enFichero, params string[] enPantalla)
-    {
-        var (pantalla, leer) = await Mundo.Jugar(guion);
-        Assert.All(enPantalla, texto => Assert.Contains(texto, pantalla));
-        Assert.Contains(enFichero, leer(fichero));
-    }
-}
-
-[Collection(SesionAnfitrion.Coleccion)]
-public class MundoServiciosPruebas
-{
-    [Theory(Timeout = 180_000)]
     // Tienda: la capitana vende un lingote (50 → 44) y compra la espada desequipada (44 → 64).
     [InlineData("tecla I / esperar 20 / tecla Q / esperar 20 / tecla I / esperar 10 / clic 624 132 / esperar 120 / pulsar Comerciar / esperar 30 / clic 400 299 / esperar 30 / volcar / pulsar Vender / esperar 30 / volcar",
         "", "", "« Comprado. »", "): 44 monedas", "« Vendido. »", "): 64 monedas")]
@@ -82,7 +70,12 @@ public class MundoServiciosPruebas
     // Ajustes: pantalla completa se guarda en user://entrada.cfg; un permiso social llega al servidor.
     [InlineData("pulsar Ajustes / esperar 20 / clic 560 299 / esperar 20 / pulsar Social / esperar 20 / clic 600 465 / esperar 30 / volcar",
         "entrada.cfg", "pantalla_completa=true", "« Preferencias guardadas. »")]
-    public async Task Trabajo_de_servicio(string guion, string fichero, string enFichero, params string[] enPantalla)
+    // Personalizar: la tercera muestra del pelo y Guardar piden PersonalizarApariencia, y la sala contesta AparienciaCambiada.
+    [InlineData("pulsar Personalizar / esperar 30 / clic 600 240 / esperar 10 / pulsar Guardar / esperar 60 / volcar",
+        "", "", ": Pelo\n", ": Guardado.\n", ": Restablecer\n", ": Guardar [desactivado]")]
+    // Minimapa: con el diario abierto en su pestaña (J) y cerrado otra vez, un clic en el minimapa lo abre en la del mapa.
+    [InlineData("tecla J / esperar 10 / tecla J / esperar 10 / clic 1040 100 / esperar 10 / volcar", "", "", ": *Mapa | Diario")]
+    public async Task Trabajo_en_el_mundo(string guion, string fichero, string enFichero, params string[] enPantalla)
     {
         var (pantalla, leer) = await Mundo.Jugar(guion);
         Assert.All(enPantalla, texto => Assert.Contains(texto, pantalla));

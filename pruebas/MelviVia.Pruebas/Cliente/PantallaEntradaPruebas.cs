@@ -22,26 +22,30 @@ public class PantallaEntradaPruebas
     }
 
     [Fact(Timeout = 180_000)]
-    public async Task Las_opciones_de_entrada_se_guardan_y_el_siguiente_arranque_usa_el_idioma()
+    public async Task Las_opciones_de_entrada_se_guardan_y_el_siguiente_arranque_usa_el_idioma_y_el_correo()
     {
         using var sesion = new SesionAnfitrion();
-        // Idioma: abrir la lista y elegir su segunda fila; volumen y escala: clic en el carril de cada deslizador.
+        // Idioma: abrir la lista y elegir su segunda fila; volumen y escala: clic en el carril de cada deslizador;
+        // "Recordar el correo" guarda el escrito en el acceso.
         await sesion.CorrerSinErrores("""
             esperar 90
+            escribir Correo nora@ejemplo.test
             pulsar Opciones
             pulsar Español
             clic 500 248
             clic 478 287
             clic 632 394
             pulsar "Pantalla completa"
+            pulsar "Recordar el correo"
             pulsar Guardar
             esperar 10
 
             """);
         var guardado = await File.ReadAllTextAsync(Path.Combine(sesion.Carpeta.FullName, "entrada.cfg"));
-        Assert.All(["locale=\"en\"", "volumen=0.25", "escala=1.25", "pantalla_completa=true"], valor => Assert.Contains(valor, guardado));
+        Assert.All(["correo=\"nora@ejemplo.test\"", "locale=\"en\"", "volumen=0.25", "escala=1.25", "pantalla_completa=true"],
+            valor => Assert.Contains(valor, guardado));
 
         var pantalla = await sesion.CorrerSinErrores("esperar 30\nvolcar\n");
-        Assert.All(["(Email)", ": Log in", ": Options"], texto => Assert.Contains(texto, pantalla));
+        Assert.All([": nora@ejemplo.test", "(Password)", ": Log in", ": Options"], texto => Assert.Contains(texto, pantalla));
     }
 }
