@@ -39,6 +39,13 @@ public sealed class ServidorJuego : IDisposable
 
     public void Dispose() => _escucha.Close();
 
+    /// <summary>Cierra el lado del servidor de cada conexión, como una caída de la red: las cuentas y sus sesiones siguen.</summary>
+    public void CerrarConexiones()
+    {
+        lock (_almacen)
+            foreach (var conexion in _conexiones) conexion.Cerrar((int)WebSocketCloseStatus.EndpointUnavailable, "");
+    }
+
     /// <summary>Reloj monótono en milisegundos, el mismo para toda muestra y todo plazo.</summary>
     public static long AhoraMs => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
 
