@@ -135,9 +135,9 @@ public class FuncionesConLicenciaPruebas
             pulsar Publicar
             esperar 30
             volcar
-            clic 280 420 # Mis órdenes
+            clic 280 460 # Mis órdenes (bajo la fila de la pieza)
             esperar 5
-            clic 300 452 # la orden
+            clic 300 490 # la orden
             esperar 5
             pulsar "Cancelar orden"
             esperar 30

@@ -118,7 +118,7 @@ public class MundoJuegoPruebas
             pulsar AbrirAmigos
             pulsar Solicitudes
             esperar 10
-            clic 450 264 # la solicitud de Ana
+            clic 401 240 # la solicitud de Ana
             pulsar Aceptar
             esperar 30
             tecla Escape

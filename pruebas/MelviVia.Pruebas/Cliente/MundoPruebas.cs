@@ -81,7 +81,7 @@ public class MundoTrabajosPruebas
     [InlineData("pulsar Ajustes / esperar 20 / clic 560 299 / esperar 20 / pulsar Social / esperar 20 / clic 600 465 / esperar 30 / volcar",
         "entrada.cfg", "pantalla_completa=true", "« Preferencias guardadas. »")]
     // Personalizar: la tercera muestra del pelo y Guardar piden PersonalizarApariencia, y la sala contesta AparienciaCambiada.
-    [InlineData("pulsar Personalizar / esperar 30 / clic 600 240 / esperar 10 / pulsar Guardar / esperar 60 / volcar",
+    [InlineData("pulsar Personalizar / esperar 30 / clic 523 222 / esperar 10 / pulsar Guardar / esperar 60 / volcar",
         "", "", ": Pelo\n", ": Guardado.\n", ": Restablecer\n", ": Guardar [desactivado]")]
     // Minimapa: con el diario abierto en su pestaña (J) y cerrado otra vez, un clic en el minimapa lo abre en la del mapa.
     [InlineData("tecla J / esperar 10 / tecla J / esperar 10 / clic 1040 100 / esperar 10 / volcar", "", "", ": *Mapa | Diario")]

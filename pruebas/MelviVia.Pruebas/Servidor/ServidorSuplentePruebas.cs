@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using MelviVia.Reglas.Protocolo;
 using MelviVia.Servidor;
 
 namespace MelviVia.Pruebas.Servidor;
