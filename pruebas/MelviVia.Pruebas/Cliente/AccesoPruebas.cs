@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using MelviVia.Pruebas.Servidor;
@@ -130,30 +129,9 @@ internal sealed class SesionAnfitrion : IDisposable
     public SesionAnfitrion(MelviVia.Reglas.Protocolo.PerfilLanzamiento? perfil = null) => _servidor = ServidorSuplentePruebas.EnPuertoLibre(perfil);
 
     /// <summary>Corre el cliente con el guion y los argumentos dados; devuelve el código de salida, stdout y stderr.</summary>
-    public async Task<(int Codigo, string Salida, string Errores)> Correr(string guion, params string[] argumentos)
-    {
-        var fichero = Path.Combine(Carpeta.FullName, $"guion-{Guid.NewGuid():N}.txt");
-        await File.WriteAllTextAsync(fichero, guion);
-        var inicio = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Anfitrion.dll"), "--guion=" + fichero, "--" },
-            Environment =
-            {
-                ["MELVIVIA_CARPETA_USUARIO"] = Carpeta.FullName,
-                ["MELVIVIA_SERVIDOR"] = $"ws://127.0.0.1:{_servidor.Puerto}/juego",
-            },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        foreach (var argumento in argumentos) inicio.ArgumentList.Add(argumento);
-        foreach (var (nombre, valor) in Entorno) inicio.Environment[nombre] = valor;
-        using var anfitrion = Process.Start(inicio)!;
-        var salida = anfitrion.StandardOutput.ReadToEndAsync();
-        var errores = anfitrion.StandardError.ReadToEndAsync();
-        try { await anfitrion.WaitForExitAsync(new CancellationTokenSource(150_000).Token); }
-        catch (OperationCanceledException) { anfitrion.Kill(true); throw; }
-        return (anfitrion.ExitCode, await salida, await errores);
-    }
+    public Task<(int Codigo, string Salida, string Errores)> Correr(string guion, params string[] argumentos) =>
+        ProcesoAnfitrion.Correr([], argumentos, entorno: new(Entorno) { ["MELVIVIA_SERVIDOR"] = $"ws://127.0.0.1:{_servidor.Puerto}/juego" },
+            guion: guion, usuario: Carpeta);
 
     /// <summary>Corre el cliente en modo real y comprueba que sale con 0 y sin errores en stderr (los avisos de arte que no
     /// está en el repositorio, como el catálogo de piezas del atlas, sí); devuelve stdout.</summary>

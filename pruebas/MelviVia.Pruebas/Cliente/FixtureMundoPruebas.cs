@@ -70,19 +70,21 @@ public class FixtureMundoPruebas
     }
 }
 
-/// <summary>El anfitrión en un proceso propio, con sus opciones y los argumentos del cliente, y una carpeta de usuario vacía.</summary>
+/// <summary>El anfitrión en un proceso propio, con sus opciones y los argumentos del cliente, y su carpeta de usuario (si no
+/// se da, una vacía que se borra al acabar).</summary>
 internal static class ProcesoAnfitrion
 {
     /// <summary>Corre el anfitrión (con el guion, si lo hay) hasta que sale; cada línea de stdout pasa por
     /// <paramref name="alLeer"/> según llega. Devuelve el código de salida, stdout y stderr.</summary>
     public static async Task<(int Codigo, string Salida, string Errores)> Correr(string[] opciones, string[] cliente,
-        Action<string>? alLeer = null, Dictionary<string, string>? entorno = null, string? guion = null)
+        Action<string>? alLeer = null, Dictionary<string, string>? entorno = null, string? guion = null, DirectoryInfo? usuario = null)
     {
-        var carpeta = Directory.CreateTempSubdirectory("melvivia-pruebas-");
+        var carpeta = usuario ?? Directory.CreateTempSubdirectory("melvivia-pruebas-");
         if (guion != null)
         {
-            File.WriteAllText(Path.Combine(carpeta.FullName, "guion.txt"), guion);
-            opciones = [.. opciones, "--guion=" + Path.Combine(carpeta.FullName, "guion.txt")];
+            var fichero = Path.Combine(carpeta.FullName, $"guion-{Guid.NewGuid():N}.txt");
+            File.WriteAllText(fichero, guion);
+            opciones = [.. opciones, "--guion=" + fichero];
         }
         var inicio = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
@@ -107,7 +109,7 @@ internal static class ProcesoAnfitrion
             await anfitrion.WaitForExitAsync(plazo.Token);
         }
         catch (OperationCanceledException) { anfitrion.Kill(true); throw; }
-        carpeta.Delete(true);
+        if (usuario == null) carpeta.Delete(true);
         return (anfitrion.ExitCode, salida.ToString(), await errores);
     }
 }
