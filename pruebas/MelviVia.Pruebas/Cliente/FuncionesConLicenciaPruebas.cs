@@ -11,22 +11,6 @@ public class FuncionesConLicenciaPruebas
     /// <summary>El perfil más estrecho (solo Combatiente) con vivienda, gremios y mercado.</summary>
     private static readonly PerfilLanzamiento ConFunciones = PerfilLanzamiento.Parsear(null, "combatiente");
 
-    private static string Entrar(string nombre) => $"""
-        esperar 90
-        pulsar "Crear cuenta"
-        escribir Correo {nombre.ToLowerInvariant()}@ejemplo.test
-        escribir Contraseña marea1234
-        escribir "Confirmar contraseña" marea1234
-        pulsar Registrarse
-        esperar 60
-        clic 500 330 # la ranura libre
-        esperar 5
-        escribir Nombre {nombre}
-        pulsar Crear
-        esperar 90
-
-        """;
-
     private const string CrearGremio = """
         pulsar AbrirGremio
         esperar 30
@@ -43,7 +27,7 @@ public class FuncionesConLicenciaPruebas
     {
         using var sesion = new SesionAnfitrion(ConFunciones);
         // Beto abre el panel cuando Ana ya lo ha invitado, elige la invitación y la acepta.
-        var beto = sesion.CorrerSinErrores(Entrar("Beto") + """
+        var beto = sesion.CorrerSinErrores(MundoJuegoPruebas.Entrar("Beto") + """
             esperar 480
             pulsar AbrirGremio
             esperar 30
@@ -57,7 +41,7 @@ public class FuncionesConLicenciaPruebas
 
             """);
         // Ana crea el gremio y un rango que ofrecer, e invita a Beto, a la vista; luego vuelve a abrir el panel.
-        var ana = await sesion.CorrerSinErrores(Entrar("Ana") + "esperar 120\n" + CrearGremio + """
+        var ana = await sesion.CorrerSinErrores(MundoJuegoPruebas.Entrar("Ana") + "esperar 120\n" + CrearGremio + """
             clic 290 150 # Rangos
             escribir Nombre Miembro
             pulsar "Crear rango"
@@ -83,7 +67,7 @@ public class FuncionesConLicenciaPruebas
     {
         using var sesion = new SesionAnfitrion(ConFunciones);
         // Lo colocado va de cama a la casilla (0,0), los valores que el panel trae de serie.
-        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + """
+        var salida = await sesion.CorrerSinErrores(MundoJuegoPruebas.Entrar("Nauta") + """
             pulsar AbrirVivienda
             esperar 30
             escribir Plantilla casa_puerto
@@ -131,7 +115,7 @@ public class FuncionesConLicenciaPruebas
     public async Task Una_orden_de_venta_publicada_sale_en_el_libro_y_se_cancela()
     {
         using var sesion = new SesionAnfitrion(ConFunciones);
-        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + VenderPociones + """
+        var salida = await sesion.CorrerSinErrores(MundoJuegoPruebas.Entrar("Nauta") + VenderPociones + """
             pulsar Publicar
             esperar 30
             volcar
@@ -155,7 +139,7 @@ public class FuncionesConLicenciaPruebas
         using var sesion = new SesionAnfitrion(ConFunciones);
         // Dos pociones al almacén y un límite de una por hora al rango del líder: la primera retirada pasa, la segunda no
         // (el panel solo mira la cantidad pedida; lo ya retirado en el periodo lo lleva el servidor).
-        var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + CrearGremio + """
+        var salida = await sesion.CorrerSinErrores(MundoJuegoPruebas.Entrar("Nauta") + CrearGremio + """
             clic 380 150 # Almacén
             esperar 5
             clic 300 304 # las pociones de la bolsa
