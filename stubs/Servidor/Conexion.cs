@@ -978,8 +978,15 @@ internal sealed partial class Conexion(ServidorJuego servidor, Almacen almacen)
                     (aceptada, clave) = (false, Claves.Interaccion.EstadoInvalido);
                     break;
                 }
-                // En la casilla que diga la petición (si no, la propia), al alcance de la mano.
-                var casilla = peticion.ObjetivoSecundario.Tipo == TipoObjetivoInteraccion.Casilla ? peticion.ObjetivoSecundario.Posicion : yo.Posicion;
+                // En la casilla de lo que diga la petición (casilla, objeto del suelo o entidad; si no, la propia), al alcance de la mano.
+                var secundario = peticion.ObjetivoSecundario;
+                var casilla = secundario.Tipo switch
+                {
+                    TipoObjetivoInteraccion.Casilla or TipoObjetivoInteraccion.ObjetoMundo => secundario.Posicion,
+                    TipoObjetivoInteraccion.Entidad => almacen.Criaturas.FirstOrDefault(c => c.Id == secundario.Id)?.Posicion
+                        ?? almacen.PersonajeDe(secundario.Id)?.Posicion ?? yo.Posicion,
+                    _ => yo.Posicion,
+                };
                 if (!AlcanceInteraccion.AlcanzaAccion(yo.Posicion, casilla))
                 {
                     (aceptada, clave) = (false, Claves.Interaccion.FueraDeAlcance);

@@ -48,8 +48,9 @@ public class MundoTrabajosPruebas
         "", "", "Vida del equipo", "): +10", "): 0")]
     // Estado: nombre, nivel, vida y lo que suma el equipo de salida.
     [InlineData("pulsar Estado / esperar 30 / volcar", "", "", "): Ines", "): Nivel 1", "): 100 / 110", "): +6")]
-    // Suelo: la bolsa de cuero se suelta en la casilla propia (3 piezas) y un clic en ella la recoge (4).
-    [InlineData("tecla I / esperar 20 / clic 238 248 / esperar 10 / pulsar Soltar / esperar 10 / tecla I / esperar 10 / clic 336 324 / esperar 60 / volcar / clic 336 350 / esperar 60 / volcar",
+    // Suelo: una poción y luego la bolsa de cuero se sueltan en la casilla (4,4), la segunda vez sobre la poción (3 piezas);
+    // dos clics en ella las recogen (4).
+    [InlineData("tecla I / esperar 20 / clic 899 213 derecho / esperar 10 / pulsar Soltar / esperar 10 / tecla I / esperar 10 / clic 432 324 / esperar 60 / tecla I / esperar 20 / clic 238 248 / esperar 10 / pulsar Soltar / esperar 10 / tecla I / esperar 10 / clic 432 324 / esperar 60 / volcar / clic 432 324 / esperar 60 / clic 432 324 / esperar 60 / volcar",
         "", "", "« Mochila/3 8 »", "« Mochila/4 8 »")]
     // Interacciones: menú contextual de la espada en la mochila → Soltar → casilla → confirmación; clic en la capitana.
     [InlineData("tecla I / esperar 20 / tecla Q / esperar 20 / clic 816 213 derecho / esperar 10 / pulsar Soltar / esperar 10 / tecla I / esperar 10 / clic 432 324 / esperar 30 / volcar / pulsar Lo comprendo / pulsar Confirmar / esperar 30 / clic 624 132 / esperar 120 / volcar",

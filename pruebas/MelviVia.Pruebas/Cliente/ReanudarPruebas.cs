@@ -29,7 +29,8 @@ public class ReanudarPruebas
             var pantallas = salida.Split("Control(Principal)")[1..];
             Assert.Equal(4, pantallas.Length);
             Assert.All(pantallas[..2], pantalla => Assert.Contains("« 100 / 110 »", pantalla));
-            Assert.Contains("[cliente] Reanudando…", pantallas[0]);
+            // El mundo vuelve a estar listo (Conectado) solo cuando el servidor acepta el testigo y manda el mundo de nuevo.
+            Assert.Contains("[cliente] Reanudando…\n[cliente] Conectado\n", pantallas[0]);
             Assert.DoesNotContain("FlujoEntrada", pantallas[1]);
             Assert.All(pantallas[2..], pantalla => Assert.Contains(": La sesión ha caducado.", pantalla));
         }
