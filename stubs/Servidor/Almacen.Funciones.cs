@@ -123,7 +123,7 @@ public sealed partial class Almacen
     {
         var articulo = apartada.Pieza.Articulo;
         var queda = apartada.Pieza.Cantidad - cantidad;
-        if (articulo.Durabilidad == 0 && articulo.Capacidad == 0)
+        if (articulo.SeApila)
         {
             apartada.Pieza.Cantidad = queda;
             Dar(personaje, articulo.Id, cantidad);

@@ -14,7 +14,11 @@ namespace MelviVia.Servidor;
 
 /// <summary>Un objeto del catálogo del suplente: clase, peso, valor, atributos, durabilidad y, si guarda cosas, su capacidad.</summary>
 public sealed record Articulo(string Id, ClaseObjeto Clase, int Peso, long Valor, AtributosEquipo Atributos = default,
-    int Durabilidad = 0, int Capacidad = 0);
+    int Durabilidad = 0, int Capacidad = 0)
+{
+    /// <summary>Sin durabilidad ni capacidad, sus unidades se apilan; si no, cada pieza es única.</summary>
+    public bool SeApila => Durabilidad == 0 && Capacidad == 0;
+}
 
 public sealed class Cuenta
 {
@@ -197,10 +201,13 @@ public sealed partial class Almacen
 
     public Personaje? PersonajeDe(long cuentaId) => CuentaDe(cuentaId)?.EnMundo;
 
+    /// <summary>La criatura o el personaje en el mundo con ese id, como entidad.</summary>
+    public EntidadMundo? EntidadDe(long id) => Criaturas.FirstOrDefault(c => c.Id == id)?.Entidad ?? PersonajeDe(id)?.Entidad;
+
     public Pieza Dar(Personaje personaje, string objetoId, long cantidad)
     {
         var articulo = Catalogo[objetoId];
-        var apilada = articulo.Durabilidad == 0 && articulo.Capacidad == 0
+        var apilada = articulo.SeApila
             ? personaje.Bolsa.FirstOrDefault(p => p.Articulo == articulo && p.ContenedorId == 0) : null;
         if (apilada is not null) { apilada.Cantidad += cantidad; return apilada; }
         var pieza = new Pieza { Id = NuevoId(), Articulo = articulo, Cantidad = cantidad, Durabilidad = articulo.Durabilidad,

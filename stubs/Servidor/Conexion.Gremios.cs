@@ -23,7 +23,7 @@ internal sealed partial class Conexion
     private static VistaExistenciaAlmacenGremio Existencia(Gremio g, Apartada e)
     {
         var pieza = e.Pieza;
-        var unica = pieza.Articulo.Durabilidad > 0 || pieza.Articulo.Capacidad > 0;
+        var unica = !pieza.Articulo.SeApila;
         return new(pieza.Id, g.Id, pieza.Articulo.Id, pieza.Cantidad, unica ? pieza.Id : null, "", null,
             pieza.Articulo.Durabilidad > 0 ? pieza.Durabilidad : null, pieza.Articulo.Durabilidad > 0 ? pieza.Articulo.Durabilidad : null,
             (short)pieza.Mejora, 0, e.Desde, e.Desde);
@@ -296,7 +296,7 @@ internal sealed partial class Conexion
             if (motivo != Motivo.Permitida) return;
             var apartada = almacen.Apartar(yo, pieza!, p.Cantidad);
             // Lo que se apila se suma a su existencia; una pieza única es una existencia propia.
-            if (apartada.Pieza.Articulo is { Durabilidad: 0, Capacidad: 0 } articulo
+            if (apartada.Pieza.Articulo is { SeApila: true } articulo
                 && gremio!.Existencias.FirstOrDefault(e => e.Pieza.Articulo == articulo) is { } misma)
                 misma.Pieza.Cantidad += apartada.Pieza.Cantidad;
             else gremio!.Existencias.Add(new Apartada { Pieza = apartada.Pieza });

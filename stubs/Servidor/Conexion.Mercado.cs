@@ -64,7 +64,7 @@ internal sealed partial class Conexion
         Enviar(MensajesMercado.Instantanea(new VistaMercado(filtro, Comerciables,
             vigentes.GroupBy(o => o.Peticion with
                 {
-                    Cantidad = 0, PiezaId = Almacen.Catalogo[o.Peticion.ObjetoId] is { Durabilidad: 0, Capacidad: 0 } ? 0 : o.Peticion.PiezaId,
+                    Cantidad = 0, PiezaId = Almacen.Catalogo[o.Peticion.ObjetoId].SeApila ? 0 : o.Peticion.PiezaId,
                 })
                 .Select(g => new VistaLineaMercado(g.Key.ObjetoId, g.Key.Tipo, g.Key.PiezaId, g.Key.PrecioUnitario, g.Sum(o => o.Restante), g.Count()))
                 .OrderBy(x => x.ObjetoId).ThenBy(x => x.Tipo).ThenBy(x => x.PrecioUnitario).ToList(),
@@ -81,7 +81,7 @@ internal sealed partial class Conexion
         var venta = p.Tipo == TipoOrden.Venta;
         var pieza = yo.Bolsa.FirstOrDefault(b => b.Id == p.PiezaId && b.Articulo.Id == p.ObjetoId && b.Puesta is null
             && yo.Bolsa.All(dentro => dentro.ContenedorId != b.Id));
-        var apilable = Almacen.Catalogo.GetValueOrDefault(p.ObjetoId) is { Durabilidad: 0, Capacidad: 0 };
+        var apilable = Almacen.Catalogo.GetValueOrDefault(p.ObjetoId) is { SeApila: true };
         var libres = pieza?.Cantidad ?? yo.Bolsa.Where(b => b.Articulo.Id == p.ObjetoId && b.Puesta is null).Sum(b => b.Cantidad);
         var motivo = yo.Zona != Almacen.Zona ? MotivoOrden.SoloCiudadPrincipal
             : !Comerciables.Contains(p.ObjetoId) ? MotivoOrden.ObjetoNoComerciable

@@ -239,7 +239,7 @@ internal sealed partial class Conexion
             : Motivo.Permitida;
         if (motivo != Motivo.Permitida) return new(operacion, motivo, viviendaId, coloca ? 0 : referencia);
         var articulo = coloca ? pieza!.Articulo : movida!.Apartada.Pieza.Articulo;
-        var unica = articulo.Durabilidad > 0 || articulo.Capacidad > 0;
+        var unica = !articulo.SeApila;
         var vista = movida?.Vista ?? new VistaColocacionVivienda(almacen.NuevoId(), Guid.NewGuid(), v!.Id, articulo.Id, cantidad,
             unica ? pieza!.Id : null, null, articulo.Durabilidad > 0 ? pieza!.Durabilidad : null, articulo.Durabilidad > 0 ? articulo.Durabilidad : null,
             (short)pieza!.Mejora, 0, ahora, "", 0, 0, categoria, 0, false, false, yo.Id, ahora);

@@ -893,9 +893,7 @@ internal sealed partial class Conexion(ServidorJuego servidor, Almacen almacen)
 
     private void Examinar(Personaje yo, ObjetivoInteraccion objetivo)
     {
-        var entidad = objetivo.Tipo == TipoObjetivoInteraccion.Entidad
-            ? almacen.Criaturas.FirstOrDefault(c => c.Id == objetivo.Id)?.Entidad ?? almacen.PersonajeDe(objetivo.Id)?.Entidad
-            : null;
+        var entidad = objetivo.Tipo == TipoObjetivoInteraccion.Entidad ? almacen.EntidadDe(objetivo.Id) : null;
         var pieza = objetivo.Tipo == TipoObjetivoInteraccion.ObjetoInventario ? yo.Bolsa.FirstOrDefault(p => p.Id == objetivo.Id)?.Articulo
             : objetivo.Tipo == TipoObjetivoInteraccion.ObjetoMundo
                 ? almacen.Suelo.Where(o => o.Id == objetivo.Id).Select(o => Almacen.Catalogo[o.Linea.ObjetoId]).FirstOrDefault()
@@ -983,8 +981,7 @@ internal sealed partial class Conexion(ServidorJuego servidor, Almacen almacen)
                 var casilla = secundario.Tipo switch
                 {
                     TipoObjetivoInteraccion.Casilla or TipoObjetivoInteraccion.ObjetoMundo => secundario.Posicion,
-                    TipoObjetivoInteraccion.Entidad => almacen.Criaturas.FirstOrDefault(c => c.Id == secundario.Id)?.Posicion
-                        ?? almacen.PersonajeDe(secundario.Id)?.Posicion ?? yo.Posicion,
+                    TipoObjetivoInteraccion.Entidad => almacen.EntidadDe(secundario.Id)?.Posicion ?? yo.Posicion,
                     _ => yo.Posicion,
                 };
                 if (!AlcanceInteraccion.AlcanzaAccion(yo.Posicion, casilla))
