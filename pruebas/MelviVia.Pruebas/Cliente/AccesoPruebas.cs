@@ -67,7 +67,7 @@ public class AccesoPruebas
             volcar
 
             """);
-        Assert.Contains(": Correo o contraseña incorrectos.", SesionAnfitrion.UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]));
+        Assert.Contains(": Correo o contraseña incorrectos.", SesionAnfitrion.VolcadoAnterior(salida));
         Assert.Contains("Control(VistaPersonajes)", SesionAnfitrion.UltimoVolcado(salida));
     }
 
@@ -89,8 +89,7 @@ public class AccesoPruebas
             volcar
 
             """);
-        var acceso = salida[..salida.LastIndexOf("Control(Principal)")];
-        Assert.Contains(": Contraseña cambiada.", SesionAnfitrion.UltimoVolcado(acceso));
+        Assert.Contains(": Contraseña cambiada.", SesionAnfitrion.VolcadoAnterior(salida));
         Assert.Contains("Control(VistaPersonajes)", SesionAnfitrion.UltimoVolcado(salida));
     }
 
@@ -145,6 +144,9 @@ internal sealed class SesionAnfitrion : IDisposable
 
     /// <summary>El último volcado de pantalla de la salida.</summary>
     public static string UltimoVolcado(string salida) => salida[Math.Max(0, salida.LastIndexOf("Control(Principal)"))..];
+
+    /// <summary>El volcado de pantalla anterior al último.</summary>
+    public static string VolcadoAnterior(string salida) => UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]);
 
     public void Dispose()
     {

@@ -20,8 +20,6 @@ public class FuncionesConLicenciaPruebas
 
         """;
 
-    private static string Anterior(string salida) => SesionAnfitrion.UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]);
-
     [Fact(Timeout = 180_000)]
     public async Task Un_gremio_creado_invita_a_otro_jugador_que_acepta_y_los_dos_ven_a_ambos_miembros()
     {
@@ -91,7 +89,7 @@ public class FuncionesConLicenciaPruebas
 
             """);
         Assert.All(["Colocar: Permitida.", "Poción menor · 1 (0,0) · alcoba · ", "Poción menor ×2 "],
-            texto => Assert.Contains(texto, Anterior(salida)));
+            texto => Assert.Contains(texto, SesionAnfitrion.VolcadoAnterior(salida)));
         Assert.All(["Recoger: Permitida.", "No hay piezas colocadas.", "Poción menor ×3 "],
             texto => Assert.Contains(texto, SesionAnfitrion.UltimoVolcado(salida)));
     }
@@ -128,7 +126,7 @@ public class FuncionesConLicenciaPruebas
             volcar
 
             """);
-        Assert.Contains("Poción menor · Venta · 1 · 1 · ", Anterior(salida));
+        Assert.Contains("Poción menor · Venta · 1 · 1 · ", SesionAnfitrion.VolcadoAnterior(salida));
         Assert.All(["Poción menor · Venta · 0 · 1 · 1 · Cancelada · ", "« Orden cancelada. »"],
             texto => Assert.Contains(texto, SesionAnfitrion.UltimoVolcado(salida)));
     }
@@ -169,7 +167,7 @@ public class FuncionesConLicenciaPruebas
             volcar
 
             """);
-        Assert.Contains("Retirar: Permitida.", Anterior(salida));
+        Assert.Contains("Retirar: Permitida.", SesionAnfitrion.VolcadoAnterior(salida));
         Assert.All(["Retirar: Límite agotado.", "Poción menor ×1 ("], texto => Assert.Contains(texto, SesionAnfitrion.UltimoVolcado(salida)));
     }
 }

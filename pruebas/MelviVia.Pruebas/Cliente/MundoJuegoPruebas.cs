@@ -33,15 +33,13 @@ public class MundoJuegoPruebas
     private static string Teclear(string texto) =>
         string.Concat(texto.Select(c => c == ' ' ? "tecla Space\n" : $"tecla {char.ToUpperInvariant(c)}\n"));
 
-    private static string Anterior(string salida) => SesionAnfitrion.UltimoVolcado(salida[..salida.LastIndexOf("Control(Principal)")]);
-
     [Fact(Timeout = 180_000)]
     public async Task WASD_y_las_flechas_andan_y_cumplen_la_pista_de_moverse()
     {
         using var sesion = new SesionAnfitrion();
         // La pista de moverse se da por cumplida a los tres pasos.
         var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + "volcar\nmantener D 120\nmantener Down 60\nesperar 30\nvolcar\n");
-        Assert.Contains(": Usa WASD o las flechas para moverte.", Anterior(salida));
+        Assert.Contains(": Usa WASD o las flechas para moverte.", SesionAnfitrion.VolcadoAnterior(salida));
         Assert.DoesNotContain("moverte", SesionAnfitrion.UltimoVolcado(salida));
     }
 
@@ -181,7 +179,7 @@ public class MundoJuegoPruebas
 
             """);
         await beto;
-        Assert.All(["« Grupo 2/6 »", "« Por turnos »", "« ★ Ana »", "«   Beto »"], texto => Assert.Contains(texto, Anterior(salida)));
+        Assert.All(["« Grupo 2/6 »", "« Por turnos »", "« ★ Ana »", "«   Beto »"], texto => Assert.Contains(texto, SesionAnfitrion.VolcadoAnterior(salida)));
         Assert.Contains("« Grupo: Sin grupo »", SesionAnfitrion.UltimoVolcado(salida));
     }
 
@@ -190,7 +188,7 @@ public class MundoJuegoPruebas
     {
         using var sesion = new SesionAnfitrion();
         var salida = await sesion.CorrerSinErrores(Entrar("Nauta") + "volcar\npulsar Entendido\ntecla P\nesperar 5\nvolcar\n");
-        Assert.Contains("« Pista »", Anterior(salida));
+        Assert.Contains("« Pista »", SesionAnfitrion.VolcadoAnterior(salida));
         Assert.All(["« Privacidad »", "« Política de privacidad »"], texto => Assert.Contains(texto, SesionAnfitrion.UltimoVolcado(salida)));
         Assert.Contains("moverse", await File.ReadAllTextAsync(Path.Combine(sesion.Carpeta.FullName, "pistas.cfg")));
     }
@@ -212,7 +210,7 @@ public class MundoJuegoPruebas
             volcar
 
             """);
-        var pantalla = Anterior(salida);
+        var pantalla = SesionAnfitrion.VolcadoAnterior(salida);
         var menu = pantalla[pantalla.IndexOf("Control(MenuJuego)")..];
         Assert.Contains(": Salir del juego", menu);
         Assert.All([": Gremio", ": Vivienda", ": Mercado"], texto => Assert.DoesNotContain(texto, menu));
