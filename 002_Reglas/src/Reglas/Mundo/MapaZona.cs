@@ -323,6 +323,7 @@ public sealed class MapaZona
 
         var planosCargados = _planosPorChunk!;
         EscribirFilas(coordenada, filas);
+        _chunks[coordenada] = ConstruirChunkDesdeCasillas(coordenada);
         // La lista de coordenadas cargadas solo se invalida si el trozo es nuevo.
         if (!planosCargados.ContainsKey(coordenada)) _coordenadasCargadas = null;
         planosCargados[coordenada] = plano;
@@ -340,6 +341,7 @@ public sealed class MapaZona
 
         if (!planosCargados.Remove(coordenada)) return;
 
+        _chunks.Remove(coordenada);
         _coordenadasCargadas = null;
 
         var origenX = coordenada.OrigenX;
@@ -352,6 +354,19 @@ public sealed class MapaZona
         if (_antorchasPorChunk.Remove(coordenada)) _antorchas = null;
 
         _visual = null;
+    }
+
+    // El chunk con las casillas que tiene ahora el mapa, recortado al borde.
+    private ChunkMapa ConstruirChunkDesdeCasillas(CoordenadaChunk coordenada)
+    {
+        var anchoChunk = Math.Min(32, Ancho - coordenada.OrigenX);
+        var altoChunk = Math.Min(32, Alto - coordenada.OrigenY);
+
+        var filasChunk = Enumerable.Range(coordenada.OrigenY, altoChunk)
+            .Select(y => new string(_casillas, (y * Ancho) + coordenada.OrigenX, anchoChunk))
+            .ToArray();
+
+        return new ChunkMapa(Id, coordenada, filasChunk, 1, 1, null);
     }
 
     // Las antorchas del chunk en orden por filas, con su posicion dentro del mapa.
