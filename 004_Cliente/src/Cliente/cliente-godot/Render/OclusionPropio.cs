@@ -31,8 +31,9 @@ internal static class OclusionPropio
     {
         var m = Trozo.Match(asset);
         if (!m.Success) return (asset, x, y);
-        var fila = int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-        return (asset[..m.Index], x - 0.5f - fila, y);
+        var columna = int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        var fila = int.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+        return (asset[..m.Index], x - 0.5f - columna, y - 0.5f - fila);
     }
 
     /// <summary>
