@@ -204,7 +204,7 @@ internal partial class VistaAcceso : Control
         bool esError = estado.ErrorClave != null && estado.ErrorClave != "sesion.cerrada_por_jugador";
         _estado.AddThemeColorOverride("font_color", esError ? EstiloEntrada.Error : EstiloEntrada.Apagado);
 
-        ValidarFormulario(false, conservarEstado: estado.ErrorClave != null || _ocupada);
+        ValidarFormulario(false, conservarEstado: estado.ErrorClave != null || estado.AvisoClave != null || _ocupada);
     }
 
     internal void EnfocarParaFixture() => _correo.GrabFocus();
