@@ -1,450 +1,516 @@
-using Godot;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
+using Godot;
 using MelviVia.Cliente.Arranque;
+using MelviVia.Cliente.Audio;
+using MelviVia.Cliente.Entrada;
 using MelviVia.Cliente.Interfaz;
 using MelviVia.Cliente.Red;
-using MelviVia.Cliente.Render;
 using MelviVia.Cliente.Visual;
-using MelviVia.Reglas.Mundo;
+using MelviVia.Reglas;
 using MelviVia.Reglas.Social;
+using MelviVia.VisualGodot;
 
 namespace MelviVia.Cliente;
 
 public partial class Principal : Control
 {
-    /// <summary>El botín recibido hace poco: un título y una línea por objeto, que se desvanece
-    /// al acercarse el momento en que desaparece.</summary>
-    private void DibujarBotin(ulong ahoraMs)
+    public override void _Ready()
     {
-        if (_conexion.BotinReciente.Count == 0)
-            return;
-        var font = ThemeDB.FallbackFont;
-        ulong ahora = ahoraMs;
-        // En el móvil el aviso queda abajo a la derecha del lienzo. Escritorio: sobre la hotbar,
-        // al borde derecho del mundo y a la izquierda de los accesos del panel.
-        float techo = RectLienzo.Size.Y;
-        float derecha = RectLienzo.Size.X;
-        if (!EsTactil)
-        {
-            var diseno = Activa();
-            derecha = diseno.Mundo.End.X;
-            techo = diseno.Hotbar.Position.Y;
-            if (_botonesPanelHud is { Visible: true })
-            {
-                var medidas = DisposicionHud.Medir(RectLienzo.Size);
-                var pBotones = medidas.AccesosPanel.Size.X > 0 ? medidas.AccesosPanel : new Rect2();
-                if (pBotones != new Rect2() && pBotones.Position.Y < techo)
-                    derecha = Math.Min(derecha, pBotones.Position.X - 10f);
-            }
-        }
-        var respaldo = new Color(0.03f, 0.03f, 0.04f, 0.85f);
-        var tituloPos = new Vector2(derecha - 260f, techo - 20f - _conexion.BotinReciente.Count * 20);
-        _lienzo.DrawStringOutline(font, tituloPos,
-            Tr("encuentro.botin.recibido"), HorizontalAlignment.Left, -1, 14, 3, respaldo);
-        _lienzo.DrawString(font, tituloPos,
-            Tr("encuentro.botin.recibido"), HorizontalAlignment.Left, -1, 14, new Color(0.75f, 0.8f, 0.85f));
-        for (int i = 0; i < _conexion.BotinReciente.Count; i++)
-        {
-            var b = _conexion.BotinReciente[i];
-            float a = b.DesapareceEnMs <= ahora
-                ? 0f
-                : MathF.Min(1f, (float)(b.DesapareceEnMs - ahora) / 6000f * 2f);
-            var pos = new Vector2(derecha - 250f, techo - 20f - (_conexion.BotinReciente.Count - 1 - i) * 20);
-            _lienzo.DrawStringOutline(font, pos,
-                b.Texto, HorizontalAlignment.Left, -1, 15, 3, new Color(respaldo.R, respaldo.G, respaldo.B, respaldo.A * a));
-            _lienzo.DrawString(font, pos,
-                b.Texto, HorizontalAlignment.Left, -1, 15, new Color(0.95f, 0.9f, 0.6f, a));
-        }
-    }
+        TipografiaDePrueba.Aplicar();
+        Theme = TemaCristal.CrearTema();
+        MouseFilter = MouseFilterEnum.Ignore;
+        DisplayServer.ScreenSetKeepOn(true);
 
-    /// <summary>El empuje de una víctima golpeada: su magnitud la da la política del destello
-    /// según el tiempo desde el daño, y su dirección va del golpeador hacia la víctima.</summary>
-    private static Vector2 Retroceso(Posicion victima, Posicion desde, ulong danoMs, ulong ahoraMs)
-    {
-        float desanimado = PoliticaDestelloGolpe.Retroceso(ahoraMs, danoMs);
-        if (desanimado <= 0f)
-            return Vector2.Zero;
-        var dir = new Vector2(Math.Sign(victima.X - desde.X), Math.Sign(victima.Y - desde.Y));
-        return dir == Vector2.Zero ? Vector2.Zero : dir.Normalized() * desanimado;
-    }
-
-    /// <summary>La posición visual de un actor dentro de su tramo de movimiento en el instante
-    /// dado.</summary>
-    private static Vector2 Deslizada(TramoMovimientoVisual movimiento, ulong ahoraMs)
-    {
-        var p = movimiento.En(ahoraMs);
-        return new Vector2(p.X, p.Y);
-    }
-
-    internal static RoiCapturaActor? RoiActorCaptura(long id, Rect2 destino, Vector2I cliente)
-    {
-        if (cliente.X <= 0 || cliente.Y <= 0 ||
-            !float.IsFinite(destino.Position.X) || !float.IsFinite(destino.Position.Y) ||
-            !float.IsFinite(destino.Size.X) || !float.IsFinite(destino.Size.Y) ||
-            destino.Size.X <= 0 || destino.Size.Y <= 0)
-        {
-            return null;
-        }
-        var final = destino.End;
-        // Recorta al píxel del cuadro: una ROI que sale de la ventana queda en sus bordes.
-        int x0 = Math.Clamp((int)MathF.Floor(destino.Position.X), 0, cliente.X);
-        int y0 = Math.Clamp((int)MathF.Floor(destino.Position.Y), 0, cliente.Y);
-        int x1 = Math.Clamp((int)MathF.Ceiling(final.X), 0, cliente.X);
-        int y1 = Math.Clamp((int)MathF.Ceiling(final.Y), 0, cliente.Y);
-        return x0 >= x1 || y0 >= y1 ? null : new RoiCapturaActor(id, x0, y0, x1, y1);
-    }
-
-    internal static (int MaloEnX, int BuenoEnX, int MaloEnY) MascaraHudCaptura(
-        IReadOnlyList<Rect2> hudOpaco, Vector2I cliente)
-    {
-        // Una pieza que cruza el eje central debe estar en la mitad de abajo y fija el suelo;
-        // las demás recortan el mundo por la izquierda o por la derecha.
-        float eje = cliente.X / 2f;
-        int maloEnX = 0;
-        int buenoEnX = cliente.X;
-        int maloEnY = cliente.Y;
-        foreach (var pieza in hudOpaco)
-        {
-            if (!pieza.HasArea())
-                continue;
-            if (pieza.Position.X < eje && pieza.End.X > eje)
-            {
-                if (pieza.Position.Y < cliente.Y / 2f)
-                    throw new InvalidOperationException(
-                        $"Una pieza del HUD cruza el eje del mundo por arriba: {pieza}.");
-                maloEnY = Math.Min(maloEnY, (int)MathF.Floor(pieza.Position.Y));
-            }
-            else if (pieza.End.X <= eje)
-            {
-                maloEnX = Math.Max(maloEnX, (int)MathF.Ceiling(pieza.End.X));
-            }
-            else
-            {
-                buenoEnX = Math.Min(buenoEnX, (int)MathF.Floor(pieza.Position.X));
-            }
-        }
-        return maloEnX >= buenoEnX || maloEnY <= 0
-            ? throw new InvalidOperationException($"El HUD no deja banda de mundo que comparar.")
-            : (maloEnX, buenoEnX, maloEnY);
-    }
-
-    internal static string MetadataCapturaFixture(
-        string fixtureId,
-        IReadOnlyDictionary<long, RoiCapturaActor> rois,
-        Vector2I cliente,
-        bool auditoriaHud = false,
-        PerfilCapturaFixture perfil = null)
-    {
-        RoiCapturaActor Exigir(IReadOnlyDictionary<long, RoiCapturaActor> fuente, long id,
-            Vector2I limite)
-        {
-            if (!fuente.TryGetValue(id, out var roi) || roi.Id != id) throw new InvalidOperationException(
-                $"ROI de actor {id} invalido.");
-            if (roi.X0 < 0 || roi.X0 >= roi.X1 || roi.X1 > limite.X || roi.Y0 < 0 ||
-                roi.Y0 >= roi.Y1 || roi.Y1 > limite.Y) throw new InvalidOperationException(
-                    $"ROI de actor {id} invalido.");
-            return roi;
-        }
-        static string Json(RoiCapturaActor roi) => string.Create(CultureInfo.InvariantCulture,
-            $"{{\"id\":{roi.Id},\"x0\":{roi.X0},\"y0\":{roi.Y0},\"x1\":{roi.X1},\"y1\":{roi.Y1}}}");
-
-        if (!auditoriaHud && cliente != new Vector2I(1672, 941))
-        {
-            throw new InvalidOperationException("La metadata requiere el cliente 1672x941 exacto.");
-        }
-        if (auditoriaHud &&
-            (cliente.X < 1024 ||
-             cliente.X > 3840 ||
-             cliente.Y < 576 ||
-             cliente.Y > 2160))
-        {
-            throw new InvalidOperationException(
-                "La metadata de auditoria recibio un cliente fuera de rango.");
-        }
-        if (perfil == null) throw new InvalidOperationException("El fixture '" + fixtureId + "' no tiene perfil de metadata de captura.");
-        var actores = new List<string> { Json(Exigir(rois, perfil.JugadorId, cliente)) };
-        foreach (long id in rois.Keys.Where(id => id != perfil.JugadorId).Order())
-        {
-            if (!perfil.Entidades.Contains(id))
-            {
-                throw new InvalidOperationException(
-                    $"El actor {id} no pertenece al fixture '{fixtureId}'.");
-            }
-            actores.Add(Json(Exigir(rois, id, cliente)));
-        }
-        var (malo, bueno, suelo) = MascaraHudCaptura(perfil.HudOpaco, cliente);
-        return $"{{\"version\":1,\"width\":{cliente.X},\"height\":{cliente.Y}," +
-            $"\"hud_mask\":{{\"x_lt\":{malo},\"x_gte\":{bueno},\"y_gte\":{suelo}}}," +
-            $"\"actor_rois\":[{string.Join(',', actores)}]}}";
-    }
-
-    private PerfilCapturaFixture PerfilCapturaDeLaFixture()
-    {
-        FixtureVisual fixture = _fixtureVisual;
-        if (fixture == null) return null;
-        var hud = Activa().Maqueta ?? throw new InvalidOperationException(
-            "La captura de una fixture exige el HUD de escritorio de la maqueta.");
-        List<Rect2> piezas = [.. hud.TapanElMundo];
-        if (_mochilaAbierta) piezas.Add(hud.Mochila.Marco);
-        return new PerfilCapturaFixture(
-            fixture.Jugador.Id,
-            fixture.Entidades.Select(entidad => entidad.Id).ToHashSet(),
-            piezas);
-    }
-
-    private bool ActoresDeCapturaPintados()
-    {
-        FixtureVisual fixture = _fixtureVisual;
-        return fixture != null && _roisCapturaFixture.ContainsKey(fixture.Jugador.Id);
-    }
-
-    private void ArmarCapturaFixture()
-    {
-        if (!_solicitudFixture.Captura || _framePostDrawCapturaConectado)
-            return;
-        GetTree().AutoAcceptQuit = false;
-        GetWindow().CloseRequested += AlCerrarCapturaFixture;
-        _cierreCapturaConectado = true;
-        RenderingServer.FramePostDraw += AlFramePostDrawCaptura;
-        _framePostDrawCapturaConectado = true;
-    }
-
-    private void AvanzarVistaCaptura()
-    {
-        if (!_esperandoAvanceCaptura || _solicitudFixture.Vistas is not { } vistas ||
-            _solicitudFixture.AvanceCaptura is not { } avance)
-        {
-            return;
-        }
-        int siguiente = _vistaCaptura + 1;
-        if (!System.IO.File.Exists($"{avance}.{siguiente}"))
-            return;
-        _esperandoAvanceCaptura = false;
-        _vistaCaptura = siguiente;
-        _conexion.ReubicarFixture(vistas[siguiente].X, vistas[siguiente].Y);
-        _postDrawCaptura = 0;
-        _generacionPostDrawCaptura = _generacionDibujoCaptura;
-        RenderingServer.FramePostDraw += AlFramePostDrawCaptura;
-        _framePostDrawCapturaConectado = true;
-    }
-
-    /// <summary>Al segundo fotograma dibujado de una generación de dibujo nueva (el primero ya está en pantalla) con los actores de la fixture
-    /// pintados, imprime la metadata de la captura y deja la vista a la espera del siguiente avance.</summary>
-    private void AlFramePostDrawCaptura()
-    {
-        if (_generacionDibujoCaptura == _generacionPostDrawCaptura || !ActoresDeCapturaPintados() || ++_postDrawCaptura < 2)
-            return;
-        _generacionPostDrawCaptura = _generacionDibujoCaptura;
-        DesconectarFramePostDrawCaptura();
         try
         {
-            var cliente = new Vector2I((int)TamanoLienzo.X, (int)TamanoLienzo.Y);
-            GD.Print($"captura_fixture_metadata vista={_vistaCaptura} " + MetadataCapturaFixture(
-                _fixtureVisualId ?? "", _roisCapturaFixture, cliente,
-                _solicitudFixture.ResolucionAuditoriaHud is not null, PerfilCapturaDeLaFixture()));
-            _esperandoAvanceCaptura = true;
+            _esTactil = PoliticaArranqueCliente.UsarInterfazTactil(
+                OS.HasFeature("mobile"),
+                OS.GetEnvironment("MELVIVIA_INTERFAZ_TACTIL"));
         }
         catch (Exception excepcion)
         {
-            GD.PushError($"Captura de la fixture '{_fixtureVisualId}' invalida: {excepcion.Message}");
+            GD.PushError($"Configuracion tactil invalida: {excepcion.Message}");
             GetTree().Quit(1);
-        }
-    }
-
-    private void AlCerrarCapturaFixture()
-    {
-        if (!_solicitudFixture.Captura)
             return;
-        DesconectarEventosCaptura();
-        _solicitudFixture = _solicitudFixture with { Captura = false };
-        GetTree().Quit();
-    }
+        }
 
-    public override void _ExitTree()
-    {
-        _animacionMinotauroFixture?.Dispose();
-        DesconectarEventosCaptura();
-    }
+        ConfigurarViewportLogicoMovil();
 
-    private void DesconectarEventosCaptura()
-    {
-        DesconectarFramePostDrawCaptura();
-        if (!_cierreCapturaConectado)
+        try
+        {
+            LocalizacionCliente.Instalar();
+        }
+        catch (Exception excepcion)
+        {
+            GD.PushError($"Catalogo de localizacion invalido: {excepcion.Message}");
+            GetTree().Quit(1);
             return;
-        var ventana = GetWindow();
-        ventana.CloseRequested -= AlCerrarCapturaFixture;
-        _cierreCapturaConectado = false;
-    }
+        }
 
-    private void DesconectarFramePostDrawCaptura()
-    {
-        if (!_framePostDrawCapturaConectado)
+        string idFixturePedido;
+        SolicitudArranqueFixture solicitudFixture;
+        ContextoArranqueCliente contextoArranque;
+        try
+        {
+            string[] args = OS.GetCmdlineUserArgs();
+            idFixturePedido = FixtureVisual.IdPedido();
+            solicitudFixture = SolicitudArranqueFixture.Desde(args, idFixturePedido);
+            contextoArranque = PoliticaArranqueCliente.Resolver(args, idFixturePedido);
+        }
+        catch (Exception excepcion)
+        {
+            GD.PushError($"Solicitud de fixture visual invalida: {excepcion.Message}");
+            GetTree().Quit(1);
             return;
-        RenderingServer.FramePostDraw -= AlFramePostDrawCaptura;
-        _framePostDrawCapturaConectado = false;
-    }
-
-    private static Color ColorDe(CanalChat canal) => canal switch
-    {
-        CanalChat.General => ColorGeneral,
-        CanalChat.Comercio => ColorComercio,
-        CanalChat.Grupo => ColorGrupo,
-        CanalChat.Privado => ColorPrivado,
-        _ => ColorProximidad
-    };
-
-    private static string ClaveDe(CanalChat canal) => canal switch
-    {
-        CanalChat.General => "chat.canal.general",
-        CanalChat.Comercio => "chat.canal.comercio",
-        CanalChat.Grupo => "chat.canal.grupo",
-        CanalChat.Privado => "chat.canal.privado",
-        CanalChat.Sistema => "chat.canal.sistema",
-        _ => "chat.canal.proximidad"
-    };
-
-    // ----- Burbujas, chat -----
-
-    private void DibujarBurbujas(EstadoFotogramaMundo estado, Vector2 origen)
-    {
-        var fuente = ThemeDB.FallbackFont;
-        ulong ahora = estado.AhoraMs;
-        foreach (var burbuja in estado.Burbujas)
-        {
-            var actor = estado.ActorDe(burbuja.Id);
-            if (actor == null) continue;
-            // La burbuja se coloca sobre la casilla del actor (96 px) y se pasa a pantalla.
-            var lineas = PartirTextoPorAncho.Partir(burbuja.Texto, 300,
-                s => fuente.GetStringSize(s, HorizontalAlignment.Left, -1, 13).X,
-                3);
-            if (lineas.Count == 0)
-                continue;
-            float ancho = lineas.Max(l => fuente.GetStringSize(l, HorizontalAlignment.Left, -1, 13).X) + 14;
-            var baseMundo = ALaPantalla(origen + new Vector2(actor.X * 96 + 48, actor.Y * 96));
-            float alto = 22 + 16 * (lineas.Count - 1);
-            var caja = new Rect2(baseMundo.X - ancho / 2, baseMundo.Y - 8 - alto, ancho, alto);
-            // Lo que le queda de vida a la burbuja: se desvanece en sus últimos 900 ms.
-            ulong vida = burbuja.HastaMs > ahora ? burbuja.HastaMs - ahora : 0;
-            float alfa = MathF.Min(1f, vida / (float)900);
-            _lienzo.DrawRect(caja, new Color(0.05f, 0.06f, 0.08f, 0.85f * alfa), true);
-            _lienzo.DrawRect(caja, new Color(0.35f, 0.38f, 0.42f, alfa), false, 1f);
-            for (int i = 0; i < lineas.Count; i++)
-                _lienzo.DrawString(fuente, caja.Position + new Vector2(7, 16 + 16 * i),
-                    lineas[i], HorizontalAlignment.Left, -1, 13,
-                    new Color(0.92f, 0.94f, 0.96f, alfa));
         }
-    }
 
-    private CapaEntrada? DibujarChat(long idPropio)
-    {
-        _zonaCanal = null;
-        _zonaEscribir = null;
-        _zonasJugador.Clear();
-        if (!_conexion.EnMundo || (EsTactil && _conexion.BolsaAbierta))
-            return null;
-        if (!EsTactil && !_conexion.ChatAbierto)
+        try
         {
-            DibujarChatReciente(idPropio);
-            return null;
+            _direccionServidor = contextoArranque.Modo == ModoArranqueCliente.Real
+                ? DireccionDelServidor()
+                : null;
+            AplicarIdentidadArranque(contextoArranque, _direccionServidor);
         }
-        var fuente = ThemeDB.FallbackFont;
-        // En móvil el chat va al pie de la pantalla; en escritorio, sobre la hotbar. En ambos,
-        // a la izquierda tras el margen del HUD.
-        float x = MargenIzq + 16;
-        float abajo = Size.Y - (_conexion.ChatAbierto ? 64 : 20)
-            - (EsTactil ? 0 : Size.Y - Activa().Hotbar.Position.Y - 6);
-        // Canal activo presentado: en los privados lleva el nombre del destinatario.
-        string canal = _conexion.CanalActivo == CanalChat.Privado && _conexion.DestinatarioPrivadoNombre.Length > 0
-            ? string.Format(Tr("chat.formato.canal_privado"), _conexion.DestinatarioPrivadoNombre)
-            : Tr(ClaveDe(_conexion.CanalActivo));
-        float anchoCanal = fuente.GetStringSize(canal, HorizontalAlignment.Left, -1, 14).X + 16;
-        _zonaCanal = new Rect2(x, abajo - 22, anchoCanal, 22);
-        _lienzo.DrawRect(_zonaCanal.Value, new Color(0.10f, 0.12f, 0.15f, 0.90f), true);
-        _lienzo.DrawRect(_zonaCanal.Value, ColorDe(_conexion.CanalActivo) with { A = 0.7f }, false, 1f);
-        _lienzo.DrawString(fuente, _zonaCanal.Value.Position + new Vector2(8, 16),
-            canal, HorizontalAlignment.Left, -1, 14, ColorDe(_conexion.CanalActivo));
-        if (!_conexion.ChatAbierto)
+        catch (Exception excepcion)
         {
-            _zonaEscribir = new Rect2(x + 4 + anchoCanal, abajo - 22, 104, 22);
-            _lienzo.DrawRect(_zonaEscribir.Value, new Color(0.10f, 0.12f, 0.15f, 0.90f), true);
-            _lienzo.DrawString(fuente, _zonaEscribir.Value.Position + new Vector2(10, 16),
-                Tr("cliente.chat.escribir"), HorizontalAlignment.Left, -1, 14, new Color(0.75f, 0.78f, 0.82f));
-        }
-        // Los últimos seis mensajes, del más nuevo hacia arriba.
-        float y = abajo - 30;
-        foreach (var oido in Enumerable.Reverse(_conexion.Oidos).Take(6))
-        {
-            string linea = LineaDeChat(oido, idPropio);
-            // Cada línea se corta al ancho libre: el de la pantalla en móvil, hasta el final de
-            // la hotbar en escritorio.
-            float libre = EsTactil
-                ? Size.X - x - 16
-                : Math.Max(240, Activa().Hotbar.End.X - x);
-            var partida = PartirTextoPorAncho.Partir(linea, libre,
-                s => fuente.GetStringSize(s, HorizontalAlignment.Left, -1, 14).X, 1);
-            if (partida.Count > 0)
-                linea = partida[0];
-            _lienzo.DrawString(fuente, new Vector2(x, y), linea,
-                HorizontalAlignment.Left, -1, 14, ColorDe(oido.Canal));
-            // La zona que ocupa la línea dibujada, atada a su remitente.
-            float anchoLinea = fuente.GetStringSize(linea, HorizontalAlignment.Left, -1, 14).X;
-            _zonasJugador.Add((new Rect2(x - 2, y - 14, anchoLinea + 6, 18), oido.Quien));
-            y -= 18;
-        }
-        return new CapaEntrada(null, TocarChat, () => true, ControlDelChat);
-    }
-
-    /// <summary>Una línea del chat con su notación: la hora del dispositivo y el remitente, y un
-    /// privado lleva también a quién se lo dices o te lo dice.</summary>
-    private string LineaDeChat(MensajeChatVista oido, long idPropio)
-    {
-        string hora = oido.Momento.ToLocalTime().ToString("t");
-        if (oido.Canal != CanalChat.Privado)
-            return string.Format(Tr("chat.formato.mensaje"), hora,
-                Tr(ClaveDe(oido.Canal)), oido.Nombre, oido.Texto);
-        return string.Format(
-            Tr(oido.Quien == idPropio ? "chat.formato.privado_enviado" : "chat.formato.privado_recibido"),
-            hora, oido.Quien == idPropio ? oido.DestinatarioNombre : oido.Nombre, oido.Texto);
-    }
-
-    /// <summary>Con el chat cerrado, los mensajes recientes se ven sobre la hotbar con su
-    /// notación y se desvanecen al final de su vida.</summary>
-    private void DibujarChatReciente(long idPropio)
-    {
-        ulong ahora = Time.GetTicksMsec();
-        var recientes = _conexion.Oidos
-            .Where(o => o.RecibidoMs > 0 && ahora - o.RecibidoMs < VidaChatRecienteMs)
-            .TakeLast(4).Reverse().ToList();
-        if (recientes.Count == 0)
+            GD.PushError($"No se pudo identificar el cliente: {excepcion.Message}");
+            GetTree().Quit(1);
             return;
-        var fuente = ThemeDB.FallbackFont;
-        float x = MargenIzq + 16;
-        float y = Activa().Hotbar.Position.Y - 16;
-        // En el HUD de la maqueta, si hay un aviso en la banda, los mensajes quedan por encima
-        // de su caja.
-        if (HudDeMaqueta &&
-            _conexion.AvisoEnBanda(ahora) is { } aviso &&
-            HudMaqueta.CajaAvisoAccion(fuente, DisposicionMarea(), aviso.Item1, null, -1) is { } cajaAviso)
-        {
-            y = Math.Min(y, cajaAviso.Item1.Position.Y - 8);
         }
-        float libre = Math.Max(240, Activa().Hotbar.End.X - x);
-        foreach (var oido in recientes)
+
+        if (contextoArranque.Modo == ModoArranqueCliente.Fixture)
         {
-            float alfa = Math.Clamp((VidaChatRecienteMs - (ahora - oido.RecibidoMs)) / 2000f, 0f, 1f);
-            var partida = PartirTextoPorAncho.Partir(LineaDeChat(oido, idPropio), libre,
-                s => fuente.GetStringSize(s, HorizontalAlignment.Left, -1, 14).X, 1);
-            if (partida.Count == 0)
-                continue;
-            var pos = new Vector2(x, y);
-            _lienzo.DrawStringOutline(fuente, pos, partida[0], HorizontalAlignment.Left, -1, 14, 3,
-                new Color(0.03f, 0.03f, 0.04f, 0.8f * alfa));
-            _lienzo.DrawString(fuente, pos, partida[0], HorizontalAlignment.Left, -1, 14,
-                ColorDe(oido.Canal) with { A = alfa });
-            y -= 18;
+            try
+            {
+                string idFixtureResuelto = contextoArranque.FixtureId
+                    ?? throw new InvalidOperationException(
+                        "El modo fixture no conservo su identificador.");
+
+                if (FixtureEntrada.EsId(idFixtureResuelto))
+                {
+                    _fixtureEntrada = FixtureEntrada.Cargar(idFixtureResuelto);
+                    _fixtureVisualId = idFixtureResuelto;
+                }
+                else
+                {
+                    _fixtureVisual = FixtureVisual.Cargar(idFixtureResuelto);
+                    _fixtureVisualId = _fixtureVisual.Id;
+                    _fixtureVisual.ValidarRecursosVisuales(_stamps, _suelo);
+                }
+
+                _modoFixture = true;
+                _solicitudFixture = solicitudFixture;
+
+                if (solicitudFixture.MochilaCerrada)
+                {
+                    _mochilaAbierta = false;
+                }
+
+                Vector2I resolucion = solicitudFixture.ResolucionAuditoriaHud
+                    ?? (_fixtureEntrada is null
+                        ? new Vector2I(1672, 941)
+                        : new Vector2I(_fixtureEntrada.Ancho, _fixtureEntrada.Alto));
+                GetWindow().Size = resolucion;
+                GetWindow().ContentScaleSize = resolucion;
+            }
+            catch (Exception excepcion)
+            {
+                GD.PushError($"Fixture visual '{idFixturePedido}' invalido: {excepcion.Message}");
+                GetTree().Quit(1);
+                return;
+            }
+        }
+
+        if (!_modoFixture)
+        {
+            // El fixture no arranca la conexión real y no persiste las
+            // preferencias de quien juega.
+            CargarPreferenciasHud();
+        }
+        if (_fixtureEntrada is null && !EsTactil)
+        {
+            try
+            {
+                TemaOrnamentado.Precargar(!HudDeMaqueta);
+            }
+            catch (Exception excepcion)
+            {
+                GD.PushError(
+                    $"No se pudo preparar el HUD obligatorio: {excepcion.Message}");
+                GetTree().Quit(1);
+                return;
+            }
+        }
+
+        if (_fixtureEntrada is FixtureEntrada fixtureEntrada)
+        {
+            _conexion = new ConexionServidor();
+            AddChild(_conexion);
+            _flujoEntrada = new FlujoEntrada();
+            AddChild(_flujoEntrada);
+            _flujoEntrada.ConfigurarFixture(
+                _conexion,
+                clave => Tr(clave),
+                fixtureEntrada.Id,
+                fixtureEntrada.Vista);
+            _fotogramasObjetivoFixture =
+                _solicitudFixture.Captura ? 0 : FotogramasParaSalir();
+            _fotogramasRestantesFixture = _fotogramasObjetivoFixture;
+            GD.Print(
+                "fixture_entrada_recursos=ok " +
+                $"id={fixtureEntrada.Id} " +
+                $"resolucion={fixtureEntrada.Ancho}x{fixtureEntrada.Alto}");
+            return;
+        }
+
+        PreferenciasEntrada preferenciasEntrada = _modoFixture
+            ? PreferenciasEntrada.Predeterminadas
+            : AlmacenPreferenciasEntrada.CargarSeguras();
+        if (!_modoFixture)
+        {
+            TranslationServer.SetLocale(preferenciasEntrada.Locale);
+            CulturaJuego.Fijar(preferenciasEntrada.Locale);
+        }
+        ConstruirInterfaz();
+
+        _conexion = new ConexionServidor();
+        AddChild(_conexion);
+
+        _panelTacticas = new PanelTacticas { Visible = !_modoFixture };
+        _superficieHud.AddChild(_panelTacticas);
+        _panelTacticas.Configurar(_conexion, clave => Tr(clave), EsTactil);
+
+        _botonesPanelHud = new BotonesPanelHud { Visible = false };
+        _superficieHud.AddChild(_botonesPanelHud);
+
+        _panelesHud = new PanelesHud { Visible = false };
+        _superficieHud.AddChild(_panelesHud);
+
+        _panelMercado = new PanelMercado();
+        _panelMercado.Configurar(_conexion, clave => Tr(clave));
+        var panelFabricacion = new PanelFabricacion();
+        panelFabricacion.Configurar(_conexion, clave => Tr(clave));
+        _panelMercado.FabricacionSolicitada += () => _panelesHud.Abrir(TipoPanelHud.Fabricacion);
+
+        _panelEstado = new PanelEstado();
+        _panelEstado.Configurar(_conexion, clave => Tr(clave));
+
+        _panelAmigos = new PanelAmigos();
+        _panelAmigos.Configurar(_conexion, clave => Tr(clave));
+        _panelAmigos.MensajePrivadoSolicitado += AbrirEntrada;
+
+        _panelAjustes = new PanelAjustes();
+        _panelAjustes.Configurar(_conexion, clave => Tr(clave));
+        _panelGremios = new PanelGremios();
+        _panelGremios.Configurar(_conexion, clave => Tr(clave));
+        _panelVivienda = new PanelVivienda();
+        _panelVivienda.Configurar(_conexion, clave => Tr(clave));
+        _panelContenedores = new PanelContenedores();
+        _panelContenedores.Configurar(_conexion, clave => Tr(clave));
+
+        var panelTienda = new PanelTienda();
+        panelTienda.Configurar(_conexion, clave => Tr(clave));
+        _conexion.TiendaCambio += () =>
+        {
+            if (_conexion.Tienda is not null && !panelTienda.IsVisibleInTree())
+            {
+                _panelesHud.Abrir(TipoPanelHud.Tienda);
+            }
+        };
+
+        _panelDiario = new PanelDiario();
+        _panelDiario.Configurar(
+            _conexion,
+            clave => Tr(clave),
+            () =>
+            {
+                MinimapaFotograma fotografia = _minimapaFotograma;
+                return new PanelDiario.FotoMapa(
+                    fotografia.Textura,
+                    new Vector2I(fotografia.Ancho, fotografia.Alto),
+                    fotografia.Posicion,
+                    ObjetivosEnMinimapa(),
+                    fotografia.Zona,
+                    fotografia.Piso,
+                    fotografia.Camino);
+            });
+        var panelPersonalizar = new PanelPersonalizar();
+        panelPersonalizar.Configurar(
+            _conexion,
+            clave => Tr(clave),
+            _sprites,
+            apariencia => VistaPreviaApariencia = apariencia);
+
+        _panelesHud.Configurar(
+            () => (!_modoFixture || _solicitudFixture.AbrePanel) &&
+                _conexion.EnMundo,
+            new Dictionary<TipoPanelHud, IPanelHud>
+            {
+                [TipoPanelHud.Estado] = _panelEstado,
+                [TipoPanelHud.Amigos] = _panelAmigos,
+                [TipoPanelHud.Gremio] = _panelGremios,
+                [TipoPanelHud.Vivienda] = _panelVivienda,
+                [TipoPanelHud.Mercado] = _panelMercado,
+                [TipoPanelHud.Fabricacion] = panelFabricacion,
+                [TipoPanelHud.Contenedor] = _panelContenedores,
+                [TipoPanelHud.Ajustes] = _panelAjustes,
+                [TipoPanelHud.Personalizar] = panelPersonalizar,
+                [TipoPanelHud.Tienda] = panelTienda,
+                [TipoPanelHud.Diario] = _panelDiario,
+            },
+            EsTactil,
+            HudDeMaqueta);
+
+        var accesosHud = new AccesoPanelHud[]
+        {
+            new(TipoPanelHud.Estado, "panel_estado.abrir", () => _panelesHud.Abrir(TipoPanelHud.Estado)),
+            new(TipoPanelHud.Amigos, "social.accion.abrir", () => _panelesHud.Abrir(TipoPanelHud.Amigos)),
+            new(TipoPanelHud.Gremio, "gremio.accion.abrir", () => _panelesHud.Abrir(TipoPanelHud.Gremio)),
+            new(TipoPanelHud.Vivienda, "vivienda.accion.abrir", () => _panelesHud.Abrir(TipoPanelHud.Vivienda)),
+            new(TipoPanelHud.Mercado, "mercado.accion.abrir", () => _panelesHud.Abrir(TipoPanelHud.Mercado)),
+            new(TipoPanelHud.Fabricacion, "fabricacion.titulo", () => _panelesHud.Abrir(TipoPanelHud.Fabricacion)),
+            new(TipoPanelHud.Contenedor, "contenedor.accion.abrir", () => _panelesHud.Abrir(TipoPanelHud.Contenedor)),
+            new(TipoPanelHud.Personalizar, "personalizar.abrir", () => _panelesHud.Abrir(TipoPanelHud.Personalizar)),
+            new(TipoPanelHud.Diario, "diario.accion.abrir", () => AbrirDiario(0)),
+            new(TipoPanelHud.Ajustes, "ajustes.accion.abrir", () => _panelesHud.Abrir(TipoPanelHud.Ajustes)),
+            new(TipoPanelHud.Tienda, "tienda.titulo", () => _panelesHud.Abrir(TipoPanelHud.Tienda)),
+        };
+        _botonesPanelHud.Configurar(() => DebenMostrarseAccesosHud(HudDeMaqueta && !EsTactil, _conexion.EnMundo, _panelesHud.HayPanelAbierto), clave => Tr(clave), accesosHud);
+        _panelesHud.Disponible = tipo =>
+            FuncionesPanelHud.Disponible(tipo, _conexion.Perfil);
+        _panelesHud.NoDisponible += _ =>
+            _conexion.Avisos.Emitir(
+                TipoAviso.AccionRechazada,
+                "funcion.error.no_disponible",
+                Time.GetTicksMsec());
+
+        _panelInteracciones = new PanelInteracciones { Visible = !_modoFixture };
+        _superficieHud.AddChild(_panelInteracciones);
+        _panelInteracciones.Configurar(_conexion, clave => Tr(clave));
+        _menuJuego = new MenuJuego();
+        _superficieHud.AddChild(_menuJuego);
+        _menuJuego.SetAnchorsAndOffsetsPreset(
+            LayoutPreset.FullRect,
+            LayoutPresetMode.Minsize,
+            0);
+        _menuJuego.Configurar(
+            clave => Tr(clave),
+            accesosHud);
+        _menuJuego.Disponible = tipo =>
+            FuncionesPanelHud.Disponible(tipo, _conexion.Perfil);
+        _menuJuego.AjustesSolicitados += () => _panelesHud.Abrir(TipoPanelHud.Ajustes);
+        _menuJuego.CierreSesionSolicitado += () => _conexion.CerrarSesion();
+        _menuJuego.SalidaSolicitada += () => GetTree().Quit();
+        _panelCaida = new PanelCaida();
+        _superficieHud.AddChild(_panelCaida);
+        _panelCaida.SetAnchorsAndOffsetsPreset(
+            LayoutPreset.FullRect,
+            LayoutPresetMode.Minsize,
+            0);
+        _panelCaida.Configurar(clave => Tr(clave));
+        _conexion.CaidaRecibida += caida =>
+        {
+            _menuJuego.Cerrar();
+            _panelCaida.Abrir(caida);
+        };
+
+        _superficieAvisoSobrePanel = new SuperficieDibujo(DibujarAvisoSobrePanel)
+        {
+            Name = "SuperficieAvisoSobrePanel",
+        };
+        _superficieHud.AddChild(_superficieAvisoSobrePanel);
+        _superficieAvisoSobrePanel.SetAnchorsAndOffsetsPreset(
+            LayoutPreset.FullRect,
+            LayoutPresetMode.Minsize,
+            0);
+        _panelContenedores.InteraccionSolicitada +=
+            instanciaId => _panelInteracciones.MostrarObjeto(instanciaId);
+
+        if (!_modoFixture)
+        {
+            _flujoEntrada = new FlujoEntrada();
+            AddChild(_flujoEntrada);
+            _flujoEntrada.Configurar(
+                _conexion,
+                clave => Tr(clave),
+                preferenciasEntrada);
+
+            _conexion.MundoConfirmado += ActivarMundo;
+            DesactivarMundo();
+
+            var audio = new ServicioAudio();
+            AddChild(audio);
+            audio.Configurar(_conexion);
+        }
+
+        var panelPista = new PanelPista();
+        _panelPista = panelPista;
+        _superficieHud.AddChild(panelPista);
+        panelPista.SetAnchorsAndOffsetsPreset(
+            LayoutPreset.FullRect, LayoutPresetMode.Minsize, 0);
+        panelPista.Configurar(
+            clave => Tr(clave),
+            EsTactil);
+        if (!_modoFixture)
+        {
+            var servicioPistas = new ServicioPistas();
+            AddChild(servicioPistas);
+            servicioPistas.Configurar(
+                _conexion,
+                panelPista,
+                EsTactil,
+                () => new ServicioPistas.VistaPistas(
+                    _panelInteracciones.MenuVisible ||
+                        (_panelesHud?.HayPanelAbierto ?? false),
+                    _mochilaAbierta,
+                    TamanoLienzo.X / 96f / 2f,
+                    TamanoLienzo.Y / 96f / 2f,
+                    _diariosAbiertos));
+        }
+        else
+        {
+            // Fixture de captura: una pista pedida se pinta como saldría en el juego, sin
+            // cablear ningún evento. Se gobierna con una variable de entorno y es de efecto
+            // nulo en el juego y en los autotests (que no la definen).
+            string? pista = OS.GetEnvironment("MELVIVIA_PISTA_FIXTURE");
+            if (pista is { Length: > 0 })
+            {
+                panelPista.Mostrar(pista);
+            }
+        }
+
+        _conexion.EstadoRed += clave => Estado(Tr(clave));
+        _conexion.Reconectando += segundos =>
+            Estado(string.Format(Tr("red.estado.reconectando_en"), segundos));
+        _conexion.MundoListo += () =>
+        {
+            Estado(Tr("red.estado.conectado"));
+            _conexion.PedirInventario();
+            _conexion.PedirContenedor(0);
+            Redibujar();
+        };
+        _conexion.MundoCambio += AtenderCambioMundo;
+        _conexion.AmbitoCerrado += AtenderAmbitoCerrado;
+        _conexion.Rechazado += clave => Estado(Tr(clave));
+
+        if (_modoFixture)
+        {
+            try
+            {
+                _fotogramasObjetivoFixture =
+                    _solicitudFixture.Captura ? 0 : FotogramasParaSalir();
+                _fotogramasRestantesFixture = _fotogramasObjetivoFixture;
+                _conexion.ActivarFixture(
+                    _fixtureVisual
+                        ?? throw new InvalidOperationException(
+                            "El fixture no fue cargado antes de construir el cliente."));
+
+                if (_solicitudFixture.Vistas is { Count: >= 1 } vistas)
+                {
+                    Vector2I vista = vistas[0];
+                    _conexion.ReubicarFixture(vista.X, vista.Y);
+                }
+                if (_solicitudFixture.RutaAnimacion is not null)
+                {
+                    _fotogramasObjetivoFixture = _fotogramasRestantesFixture = 0;
+                    _animacionMinotauroFixture = new AnimacionMinotauroFixture(
+                        _conexion,
+                        GetViewport(),
+                        GetTree(),
+                        _solicitudFixture.RutaAnimacion,
+                        _sprites.De(_solicitudFixture.FormaAnimacion)
+                            ?? throw new InvalidOperationException(
+                                "Falta la hoja de la criatura de captura."),
+                        _solicitudFixture.FormaAnimacion);
+                }
+                if (_solicitudFixture.PanelAmigos)
+                {
+                    _panelesHud.Abrir(TipoPanelHud.Amigos);
+                    int recientes = _conexion.Oidos
+                        .Where(m => m.Quien > 0 && m.Quien != _conexion.MiId)
+                        .Select(m => m.Quien)
+                        .Distinct()
+                        .Count();
+                    int gremio =
+                        _conexion.GremioId != 0 || _conexion.FichaGremio is not null
+                            ? 1
+                            : 0;
+                    GD.Print(
+                        "panel_amigos_fixture_v1={" +
+                        $"\"amigos\":{_conexion.Social.Amigos.Count}," +
+                        $"\"solicitudes\":{_conexion.Social.SolicitudesRecibidas.Count}," +
+                        $"\"bloqueados\":{_conexion.Bloqueados.Count}," +
+                        $"\"recientes\":{recientes}," +
+                        $"\"gremio\":{gremio}" +
+                        "}");
+                }
+                if (_solicitudFixture.MenuAbierto)
+                {
+                    _menuJuego.Abrir();
+                }
+                if (_solicitudFixture.PanelDiario is { } panelDiarioPedido)
+                {
+                    EncargosDeEjemploFixture();
+                    AbrirDiario(panelDiarioPedido == "diario" ? 1 : 0);
+                }
+                if (_solicitudFixture.PanelEstado)
+                {
+                    _panelesHud.Abrir(TipoPanelHud.Estado);
+                    GD.Print(
+                        "panel_estado_fixture_v1={" +
+                        $"\"nombre\":\"{_conexion.MiNombre}\"," +
+                        $"\"nivel\":{_conexion.Nivel}," +
+                        $"\"vida\":{_conexion.Vida}," +
+                        $"\"vida_maxima\":{_conexion.VidaMaxima}," +
+                        $"\"vigor\":{_conexion.Vigor}," +
+                        $"\"vigor_maximo\":{_conexion.VigorMaximo}," +
+                        $"\"experiencia\":{_conexion.Experiencia}," +
+                        $"\"peso\":{_conexion.Peso}," +
+                        $"\"capacidad\":{_conexion.Capacidad}" +
+                        "}");
+                }
+                if (_solicitudFixture.PanelAjustes)
+                {
+                    _panelesHud.Abrir(TipoPanelHud.Ajustes);
+                    PreferenciasSociales preferencias = _conexion.Social.Preferencias;
+                    GD.Print(
+                        "panel_ajustes_fixture_v1={" +
+                        $"\"filtro\":{(int)preferencias.FiltroLenguaje}," +
+                        $"\"presencia\":{(int)preferencias.Presencia}," +
+                        $"\"ubicacion\":{(int)preferencias.Ubicacion}," +
+                        $"\"actividad\":{(int)preferencias.Actividad}" +
+                        "}");
+                    if (_solicitudFixture.DesplegarAudienciaAjustes)
+                    {
+                        _panelAjustes.DesplegarAudienciaFixture(
+                            () => ArmarCapturaFixture());
+                    }
+                }
+                if (_solicitudFixture.Captura &&
+                    !_solicitudFixture.DesplegarAudienciaAjustes)
+                {
+                    ArmarCapturaFixture();
+                }
+            }
+            catch (Exception excepcion)
+            {
+                GD.PushError(
+                    $"Fixture visual '{idFixturePedido}' invalido: {excepcion.Message}");
+                GetTree().Quit(1);
+            }
+            return;
+        }
+
+        string direccion = _direccionServidor
+            ?? throw new InvalidOperationException(
+                "El cliente real no resolvio una direccion de servidor.");
+        Estado($"conectando a {direccion}…", "conectando al servidor…");
+        if (_conexion.Conectar(direccion) != Error.Ok)
+        {
+            Estado(Tr("red.error.sin_conexion"));
         }
     }
+
 }

@@ -1,16 +1,28 @@
+using System;
+
 namespace MelviVia.Reglas.Tienda;
 
-/// <summary>Motivo de una consulta sobre oferta de tienda.</summary>
-public enum MotivoTienda
+public static class ReglasTienda
 {
-    Permitida,
-    FueraDeAlcance,
-    NoLoVende,
-    NoLoCompra,
-    CantidadInvalida,
-    SinMoneda,
-    SinExistencias,
-    PiezaInvalida,
-    ErrorPersistencia,
-    MochilaLlena,
+    public const int PorcentajeCompra = 25;
+    public const int CantidadMaxima = 100;
+    public const int DistanciaMaxima = 4;
+
+    public static long PrecioCompra(long valorReferencia)
+        => valorReferencia > 0 ? Math.Max(1, valorReferencia * PorcentajeCompra / 100) : 0;
+
+    public static bool CantidadValida(long cantidad)
+        => cantidad >= 1 && cantidad <= CantidadMaxima;
+
+    public static long? Importe(long precioUnitario, long cantidad)
+    {
+        try
+        {
+            return checked(precioUnitario * cantidad);
+        }
+        catch (OverflowException)
+        {
+            return null;
+        }
+    }
 }
