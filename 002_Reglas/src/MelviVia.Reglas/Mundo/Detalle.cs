@@ -2,15 +2,15 @@ using System.Text.Json;
 
 namespace MelviVia.Reglas.Mundo;
 
-    /// <summary>Capa de elementos del mapa autoado (forma compacta): "piezas" [Id, X, Y] con diccionario de
+    /// <summary>Capa de elementos del mapa de autor (forma compacta): "piezas" [Id, X, Y] con diccionario de
     /// ids y "detalle" (por pared/objeto) con propiedades indexadas en un array posicional. Lo consume la
-    /// capa de contenido (ContenidoCargador) vía FormatoArtefacto, y el editor la genera.</summary>
+    /// capa de contenido (CompiladorPlanoVisualZona), y el editor la genera.</summary>
     public sealed record CapaDetalleAutor
     {
         public string Id { get; }
         public CapaVisual Capa { get; }
         public IReadOnlyList<ColocacionPiezaAutor> Elementos { get; }
-        /// <summary>Geometría del tejado en pixeles SRG1 para generar `tejado` en .jsw (la lee ContenidoCargador).</summary>
+        /// <summary>Geometría del tejado en casillas para generar `tejado` en JSON (la lee CompiladorPlanoVisualZona).</summary>
         public TejadoVisual? Tejado { get; }
 
         public CapaDetalleAutor(string id, CapaVisual capa, IReadOnlyList<ColocacionPiezaAutor> elementos, TejadoVisual? tejado = null)

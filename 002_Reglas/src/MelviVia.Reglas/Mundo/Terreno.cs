@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace MelviVia.Reglas.Mundo;
 
     /// <summary>
-    /// Capa de suelo del mapa autoado: "terreno" [[Pieza, Variante, Rotacion], ...] + "tramos"
+    /// Capa de suelo del mapa de autor: "terreno" [[Pieza, Variante, Rotacion], ...] + "tramos"
     /// [[Tipo, X, Y]|[Tipo, X, Y, Largo]] — Largo>1 = el mismo tile de terreno repetido a lo largo de esa
     /// dirección (Tipo=0 horizontal, 1 vertical, 2 diagonal) en esa celda de paleta; Largo=1 con 3 elementos.
     /// Ojo: el campo del fichero se llama "terreno", pero es el SUELO. NO es relieve para choque.
