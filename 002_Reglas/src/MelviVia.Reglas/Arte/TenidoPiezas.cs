@@ -32,7 +32,7 @@ public static class TenidoPiezas
         Span<float> er = stackalloc float[n];
         Span<float> eg = stackalloc float[n];
         Span<float> eb = stackalloc float[n];
-        Span<float> lu = stackalloc float[n];
+        Span<float> luzSerie = stackalloc float[n];
         Span<bool> tinta = stackalloc bool[n];
         for (int i = 0; i < n; i++)
         {
@@ -40,7 +40,7 @@ public static class TenidoPiezas
             er[i] = ((colorElegido[i] >> 16) & 0xFF) / 255f;
             eg[i] = ((colorElegido[i] >> 8) & 0xFF) / 255f;
             eb[i] = (colorElegido[i] & 0xFF) / 255f;
-            lu[i] = Math.Max(
+            luzSerie[i] = Math.Max(
                 1f / 255f,
                 Luz(((colorSerie[i] >> 16) & 0xFF) / 255f, ((colorSerie[i] >> 8) & 0xFF) / 255f, (colorSerie[i] & 0xFF) / 255f));
         }
@@ -55,16 +55,16 @@ public static class TenidoPiezas
 
             int i = pixel * 4;
             float luzPixel = Luz(rgba[i] / 255f, rgba[i + 1] / 255f, rgba[i + 2] / 255f);
-            float rapida = luzPixel / lu[idx];
-            if (rapida <= 1f)
+            float luzRelativa = luzPixel / luzSerie[idx];
+            if (luzRelativa <= 1f)
             {
-                rgba[i] = Byte(er[idx] * rapida);
-                rgba[i + 1] = Byte(eg[idx] * rapida);
-                rgba[i + 2] = Byte(eb[idx] * rapida);
+                rgba[i] = Byte(er[idx] * luzRelativa);
+                rgba[i + 1] = Byte(eg[idx] * luzRelativa);
+                rgba[i + 2] = Byte(eb[idx] * luzRelativa);
             }
             else
             {
-                float aclarado = Math.Clamp((rapida - 1f) / Math.Max((1f / lu[idx]) - 1f, 0.001f), 0f, 1f);
+                float aclarado = Math.Clamp((luzRelativa - 1f) / Math.Max((1f / luzSerie[idx]) - 1f, 0.001f), 0f, 1f);
                 rgba[i] = Byte(er[idx] + ((1f - er[idx]) * aclarado));
                 rgba[i + 1] = Byte(eg[idx] + ((1f - eg[idx]) * aclarado));
                 rgba[i + 2] = Byte(eb[idx] + ((1f - eb[idx]) * aclarado));

@@ -103,15 +103,15 @@ public readonly record struct Telegrafia(
         }
 
         Posicion paso1 = Origen.Desplazar(Direccion);
-        int paso = paso1.X - Origen.X;
-        int igualar = paso1.Y - Origen.Y;
-        if (paso == 0 && igualar == 0)
+        int pasoX = paso1.X - Origen.X;
+        int pasoY = paso1.Y - Origen.Y;
+        if (pasoX == 0 && pasoY == 0)
         {
             return false;
         }
 
-        int aporte = paso != 0 ? dx * paso : dy * igualar;
-        return aporte >= 1 && aporte <= Tamano && dx == paso * aporte && dy == igualar * aporte;
+        int distancia = pasoX != 0 ? dx * pasoX : dy * pasoY;
+        return distancia >= 1 && distancia <= Tamano && dx == pasoX * distancia && dy == pasoY * distancia;
     }
 
     private bool EnCono(int dx, int dy)
@@ -122,21 +122,21 @@ public readonly record struct Telegrafia(
         }
 
         Posicion paso1 = Origen.Desplazar(Direccion);
-        int paso = paso1.X - Origen.X;
-        int igualar = paso1.Y - Origen.Y;
-        if (paso == 0 && igualar == 0)
+        int pasoX = paso1.X - Origen.X;
+        int pasoY = paso1.Y - Origen.Y;
+        if (pasoX == 0 && pasoY == 0)
         {
             return false;
         }
 
         bool vertical = Direccion is Direccion.Norte or Direccion.Sur;
-        int distancia = vertical ? dy * igualar : dx * paso;
+        int distancia = vertical ? dy * pasoY : dx * pasoX;
         if (distancia < 1 || distancia > Tamano)
         {
             return false;
         }
 
-        int lateral = vertical ? Math.Abs(dx - paso * distancia) : Math.Abs(dy - igualar * distancia);
+        int lateral = vertical ? Math.Abs(dx - pasoX * distancia) : Math.Abs(dy - pasoY * distancia);
         return lateral <= distancia - 1;
     }
 }

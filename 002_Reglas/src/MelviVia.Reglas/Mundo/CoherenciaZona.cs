@@ -342,8 +342,8 @@ public static class CoherenciaZona
                     $"el enlace {clave} salta del piso {zona.Piso} al {destino.Piso}: los pisos se cruzan de uno en uno."));
                 continue;
             }
-            if (zona.Ubicacion is not { } arriba || destino.Ubicacion is not { } alli ||
-                !StringComparer.Ordinal.Equals(arriba.Grupo, alli.Grupo))
+            if (zona.Ubicacion is not { } aqui || destino.Ubicacion is not { } alli ||
+                !StringComparer.Ordinal.Equals(aqui.Grupo, alli.Grupo))
             {
                 hallazgos.Add(new HallazgoCoherencia(PisoSinUbicacion, zona.Id, clave,
                     $"el enlace {clave} cambia de piso entre zonas que no comparten grupo de ubicación: no se puede saber si la escalera está encima de la otra."));
@@ -351,7 +351,7 @@ public static class CoherenciaZona
             }
 
             // La escalera y la llegada en coordenadas comunes del grupo.
-            var escalera = ((long)enlace.DesdeX + arriba.OrigenX, (long)enlace.DesdeY + arriba.OrigenY);
+            var escalera = ((long)enlace.DesdeX + aqui.OrigenX, (long)enlace.DesdeY + aqui.OrigenY);
             var llegada = ((long)enlace.HastaX + alli.OrigenX, (long)enlace.HastaY + alli.OrigenY);
             var hayVuelta = destino.Enlaces.Any(e => e.ZonaDestino == zona.Id && !e.Barco
                 && (long)e.DesdeX + alli.OrigenX == escalera.Item1 && (long)e.DesdeY + alli.OrigenY == escalera.Item2);

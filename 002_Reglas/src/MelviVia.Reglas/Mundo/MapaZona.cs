@@ -178,14 +178,14 @@ public sealed class MapaZona
         // del mapa: así nada puede mirar lo que el mapa no tiene.
         var chunks = new Dictionary<CoordenadaChunk, ChunkMapa>();
 
-        for (var oy = 0; oy < Alto; oy += 32)
+        for (var origenY = 0; origenY < Alto; origenY += 32)
             for (var origenX = 0; origenX < Ancho; origenX += 32)
             {
-                var coordenada = new CoordenadaChunk(origenX / 32, oy / 32, piso);
+                var coordenada = new CoordenadaChunk(origenX / 32, origenY / 32, piso);
                 var anchoChunk = Math.Min(32, Ancho - origenX);
-                var altoChunk = Math.Min(32, Alto - oy);
+                var altoChunk = Math.Min(32, Alto - origenY);
 
-                var filasChunk = Enumerable.Range(oy, altoChunk)
+                var filasChunk = Enumerable.Range(origenY, altoChunk)
                     .Select(y => filas[y].Substring(origenX, anchoChunk))
                     .ToArray();
 

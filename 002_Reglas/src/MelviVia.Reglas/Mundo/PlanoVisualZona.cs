@@ -1035,23 +1035,23 @@ public sealed class PlanoVisualZona
             if (celda.X > maximoX) maximoX = celda.X;
             if (celda.Y > maximoY) maximoY = celda.Y;
         }
-        int buckets = Grueso(maximoX) + 1;
+        int columnas = Grueso(maximoX) + 1;
         int filas = Grueso(maximoY) + 1;
-        var conteos = new int[buckets * filas];
+        var conteos = new int[columnas * filas];
         foreach (var celda in terreno)
-            conteos[Grueso(celda.Y) * buckets + Grueso(celda.X)]++;
+            conteos[Grueso(celda.Y) * columnas + Grueso(celda.X)]++;
         var grupos = new List<int>[conteos.Length];
         for (int i = 0; i < terreno.Count; i++)
         {
             var celda = terreno[i];
-            int posicion = Grueso(celda.Y) * buckets + Grueso(celda.X);
+            int posicion = Grueso(celda.Y) * columnas + Grueso(celda.X);
             (grupos[posicion] ??= new List<int>(conteos[posicion])).Add(i);
         }
         var indice = new Dictionary<(int X, int Y), List<int>>();
         for (int i = 0; i < grupos.Length; i++)
         {
             if (grupos[i] is { } grupo)
-                indice[(i % buckets, i / buckets)] = grupo;
+                indice[(i % columnas, i / columnas)] = grupo;
         }
         return indice;
     }

@@ -396,14 +396,14 @@ public sealed class RegistroIdentidadPiezasVisuales
         IReadOnlyCollection<string> esperadas,
         int numero)
     {
-        var faltantes = esperadas.ToHashSet(StringComparer.Ordinal);
+        var requeridas = esperadas.ToHashSet(StringComparer.Ordinal);
         var actuales = evento.Keys.ToHashSet(StringComparer.Ordinal);
-        if (actuales.SetEquals(faltantes))
+        if (actuales.SetEquals(requeridas))
         {
             return;
         }
-        IEnumerable<string> falta = faltantes.Except(evento.Keys, StringComparer.Ordinal);
-        IEnumerable<string> sobra = evento.Keys.Except(faltantes, StringComparer.Ordinal);
+        IEnumerable<string> falta = requeridas.Except(evento.Keys, StringComparer.Ordinal);
+        IEnumerable<string> sobra = evento.Keys.Except(requeridas, StringComparer.Ordinal);
         throw Error(numero, $"claves invalidas; faltan=[{string.Join(',', falta)}], sobran=[{string.Join(',', sobra)}]");
     }
 

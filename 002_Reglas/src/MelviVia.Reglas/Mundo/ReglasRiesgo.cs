@@ -24,8 +24,8 @@ public static class ReglasRiesgo
 
     public static int SegundosPermanenciaEfectiva(NivelRiesgo riesgo, bool enCombate)
     {
-        var segura = SegundosPermanencia(riesgo);
-        return enCombate ? Math.Max(segura, SegundosPermanenciaEnCombate) : segura;
+        var segundos = SegundosPermanencia(riesgo);
+        return enCombate ? Math.Max(segundos, SegundosPermanenciaEnCombate) : segundos;
     }
 
     public static int SegundosPermanenciaMaxima

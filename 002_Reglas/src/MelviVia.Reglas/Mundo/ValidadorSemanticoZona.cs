@@ -12,13 +12,13 @@ public static class ValidadorSemanticoZona
     {
         int piso = raiz.GetProperty("piso").GetInt32();
         if (piso is < -15 or > 15) throw new InvalidDataException("El piso debe estar entre -15 y 15.");
-        string[] rows = MapaAutor.Expandir(raiz.GetProperty("mapa"));
+        string[] filas = MapaAutor.Expandir(raiz.GetProperty("mapa"));
         if (raiz.TryGetProperty("visual", out var visual))
-            rows = ComposicionColisionZona.Componer(rows, visual, catalogo);
+            filas = ComposicionColisionZona.Componer(filas, visual, catalogo);
         return Validar(raiz, new MapaZona(
             raiz.GetProperty("id").GetString()!,
             (sbyte)piso,
-            rows,
+            filas,
             null));
     }
 
@@ -30,11 +30,11 @@ public static class ValidadorSemanticoZona
 
     public static IReadOnlyList<string> ComprobarDestinos(IEnumerable<ZonaSemantica> zonas)
     {
-        var resultado = zonas.ToArray();
-        var grupos = resultado.GroupBy(z => z.Mapa.Id, StringComparer.Ordinal).ToArray();
+        var todas = zonas.ToArray();
+        var grupos = todas.GroupBy(z => z.Mapa.Id, StringComparer.Ordinal).ToArray();
         var errores = grupos.Where(g => g.Count() != 1).Select(g => $"Zona duplicada '{g.Key}'.").ToList();
         var unicos = grupos.Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single().Mapa);
-        foreach (var zona in resultado)
+        foreach (var zona in todas)
             foreach (var enlace in zona.Destinos)
                 if (!unicos.TryGetValue(enlace.ZonaId, out var mapaDestino))
                     errores.Add($"Zona '{zona.Mapa.Id}': el destino '{enlace.ZonaId}' no existe o es ambiguo.");

@@ -499,7 +499,7 @@ public static class MensajesVivienda
         EscribirFecha(m, x.UltimaActividadEn);
         if (x.MantenimientoPagadoHasta is { } pg) EscribirFecha(m, pg);
         m.EscribirByte((byte)x.EstadoCumplimiento);
-        if (x.IncumplimientoDesde is { } id0) EscribirFecha(m, id0);
+        if (x.IncumplimientoDesde is { } desde) EscribirFecha(m, desde);
         if (x.UltimoAvisoEn is { } av) EscribirFecha(m, av);
         m.EscribirInt32(x.AvisosEmitidos);
     }
@@ -706,7 +706,7 @@ public static class MensajesVivienda
         m.EscribirByte(mascara);
         if (x.MantenimientoPagadoHasta is { } pg) EscribirFecha(m, pg);
         m.EscribirByte((byte)x.EstadoCumplimiento);
-        if (x.IncumplimientoDesde is { } id0) EscribirFecha(m, id0);
+        if (x.IncumplimientoDesde is { } desde) EscribirFecha(m, desde);
         if (x.UltimoAvisoEn is { } av) EscribirFecha(m, av);
         m.EscribirInt32(x.AvisosEmitidos);
         if (x.ConsecuenciaNoAntesDe is { } cn) EscribirFecha(m, cn);
@@ -722,9 +722,9 @@ public static class MensajesVivienda
         DateTimeOffset? desde = (mascara & 0x02) != 0 ? LeerFecha(ref l) : null;
         DateTimeOffset? aviso = (mascara & 0x04) != 0 ? LeerFecha(ref l) : null;
         int avisos = l.LeerInt32();
-        DateTimeOffset? no = (mascara & 0x08) != 0 ? LeerFecha(ref l) : null;
+        DateTimeOffset? consecuencia = (mascara & 0x08) != 0 ? LeerFecha(ref l) : null;
         return new VistaEstadoPagoVivienda(viviendaId, tipo, pagado, cumplimiento, desde, aviso,
-                                           avisos, no);
+                                           avisos, consecuencia);
     }
 
     private static DatosVivienda DatosVacios(TipoDatosVivienda t, MotivoOperacionVivienda m)

@@ -36,19 +36,19 @@ public static class MensajesMisiones
     {
         ushort n = l.LeerUInt16();
         if (n > MaxMisiones) throw new InvalidDataException("Demasiadas misiones.");
-        var ms = new List<VistaMision>(n);
+        var misiones = new List<VistaMision>(n);
         for (int i = 0; i < n; i++)
         {
             string id = l.LeerCadena(128), otorgante = l.LeerCadena(128), titulo = l.LeerCadena(256), objetivo = l.LeerCadena(256);
             int paso = l.LeerInt32(), total = l.LeerInt32();
             bool hecha = l.LeerBooleano("mision completada");
             if (paso < 0 || total < 1 || paso > total) throw new InvalidDataException("Progreso inválido.");
-            ms.Add(new VistaMision(id, otorgante, titulo, objetivo, paso, total, hecha));
+            misiones.Add(new VistaMision(id, otorgante, titulo, objetivo, paso, total, hecha));
         }
         ushort k = l.LeerUInt16();
         if (k > MaxMisiones) throw new InvalidDataException("Demasiadas misiones.");
-        var acep = new List<string>(k);
-        for (int i = 0; i < k; i++) acep.Add(l.LeerCadena(128));
-        return new EstadoMisiones(ms.AsReadOnly(), acep.AsReadOnly());
+        var aceptables = new List<string>(k);
+        for (int i = 0; i < k; i++) aceptables.Add(l.LeerCadena(128));
+        return new EstadoMisiones(misiones.AsReadOnly(), aceptables.AsReadOnly());
     }
 }
