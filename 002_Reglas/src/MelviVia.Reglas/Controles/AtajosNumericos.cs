@@ -41,7 +41,7 @@ public static class AtajosNumericos
     public static ResolucionAtajoNumerico Resolver(int numero, bool enMundo, bool bolsaAbierta)
     {
         if (enMundo && numero is >= 1 and <= 4) return new(AccionAtajoNumerico.Habilidad, numero - 1);
-        if (enMundo && bolsaAbierta && numero is >= 5 and <= 9) return new(AccionAtajoNumerico.Equipar, numero - PrimeraTeclaEquipar);
+        if (enMundo && bolsaAbierta && numero is >= PrimeraTeclaEquipar and <= 9) return new(AccionAtajoNumerico.Equipar, numero - PrimeraTeclaEquipar);
         if (bolsaAbierta && numero is >= 1 and <= 9) return new(AccionAtajoNumerico.Equipar, numero - 1);
         if (enMundo && numero is 5 or 6) return new(AccionAtajoNumerico.Habilidad, numero - 1);
         return new(AccionAtajoNumerico.Ninguna, -1);

@@ -131,7 +131,7 @@ public static class CoherenciaZona
             for (var x = 0; x < zona.Ancho; x++)
             {
                 var pos = new Posicion(x, y, zona.Piso);
-                if (zona.Colision.CasillaEn(pos) != '#' || zona.Colision.AdornoEn(pos) != '#' || zona.Cubierta(x, y))
+                if (zona.Colision.CasillaEn(pos) != MapaZona.Bloqueado || zona.Colision.AdornoEn(pos) != MapaZona.Bloqueado || zona.Cubierta(x, y))
                     continue;
                 if (zona.MaterialEn(x, y) is not { } material || !pisables.Contains(material))
                     continue;

@@ -69,7 +69,7 @@ public sealed class MapaAutor
 
     private static void ValidarDimensiones(int ancho, int alto)
     {
-        if (ancho is < 1 or > 2048 || alto is < 1 or > 2048) throw new InvalidDataException("El mapa debe medir entre 1 y 2048 por lado.");
+        if (ancho is < 1 or > MapaZona.LadoMaximo || alto is < 1 or > MapaZona.LadoMaximo) throw new InvalidDataException("El mapa debe medir entre 1 y 2048 por lado.");
     }
 
     private static void ValidarFilas(string[] filas)

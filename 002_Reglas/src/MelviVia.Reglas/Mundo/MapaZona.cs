@@ -55,7 +55,7 @@ public sealed class MapaZona
     /// </summary>
     public static char Terreno(char c) => c switch
     {
-        Arbol or 'b' or Antorcha => Bloqueado,
+        Arbol or Barril or Antorcha => Bloqueado,
         Camino or Flores or Matorral or RocaSuelta => Suelo,
         _ => c
     };
@@ -178,12 +178,12 @@ public sealed class MapaZona
         // del mapa: así nada puede mirar lo que el mapa no tiene.
         var chunks = new Dictionary<CoordenadaChunk, ChunkMapa>();
 
-        for (var origenY = 0; origenY < Alto; origenY += 32)
-            for (var origenX = 0; origenX < Ancho; origenX += 32)
+        for (var origenY = 0; origenY < Alto; origenY += ChunkMapa.Lado)
+            for (var origenX = 0; origenX < Ancho; origenX += ChunkMapa.Lado)
             {
-                var coordenada = new CoordenadaChunk(origenX / 32, origenY / 32, piso);
-                var anchoChunk = Math.Min(32, Ancho - origenX);
-                var altoChunk = Math.Min(32, Alto - origenY);
+                var coordenada = new CoordenadaChunk(origenX / ChunkMapa.Lado, origenY / ChunkMapa.Lado, piso);
+                var anchoChunk = Math.Min(ChunkMapa.Lado, Ancho - origenX);
+                var altoChunk = Math.Min(ChunkMapa.Lado, Alto - origenY);
 
                 var filasChunk = Enumerable.Range(origenY, altoChunk)
                     .Select(y => filas[y].Substring(origenX, anchoChunk))
@@ -191,7 +191,7 @@ public sealed class MapaZona
 
                 IReadOnlyList<string>? extraChunk = null;
                 contenidoAdicionalPorChunk?.TryGetValue(coordenada, out extraChunk);
-                chunks.Add(coordenada, new ChunkMapa(id, coordenada, filasChunk, 1, 1, extraChunk));
+                chunks.Add(coordenada, new ChunkMapa(id, coordenada, filasChunk, ChunkMapa.VersionInicial, ChunkMapa.VersionEsquemaActual, extraChunk));
             }
 
         _chunks = chunks;
@@ -347,8 +347,8 @@ public sealed class MapaZona
         var origenX = coordenada.OrigenX;
         var origenY = coordenada.OrigenY;
 
-        for (var y = origenY; y < Math.Min(origenY + 32, Alto); y++)
-            for (var x = origenX; x < Math.Min(origenX + 32, Ancho); x++)
+        for (var y = origenY; y < Math.Min(origenY + ChunkMapa.Lado, Alto); y++)
+            for (var x = origenX; x < Math.Min(origenX + ChunkMapa.Lado, Ancho); x++)
                 _casillas[(y * Ancho) + x] = Bloqueado;
 
         if (_antorchasPorChunk.Remove(coordenada)) _antorchas = null;
@@ -359,14 +359,14 @@ public sealed class MapaZona
     // El chunk con las casillas que tiene ahora el mapa, recortado al borde.
     private ChunkMapa ConstruirChunkDesdeCasillas(CoordenadaChunk coordenada)
     {
-        var anchoChunk = Math.Min(32, Ancho - coordenada.OrigenX);
-        var altoChunk = Math.Min(32, Alto - coordenada.OrigenY);
+        var anchoChunk = Math.Min(ChunkMapa.Lado, Ancho - coordenada.OrigenX);
+        var altoChunk = Math.Min(ChunkMapa.Lado, Alto - coordenada.OrigenY);
 
         var filasChunk = Enumerable.Range(coordenada.OrigenY, altoChunk)
             .Select(y => new string(_casillas, (y * Ancho) + coordenada.OrigenX, anchoChunk))
             .ToArray();
 
-        return new ChunkMapa(Id, coordenada, filasChunk, 1, 1, null);
+        return new ChunkMapa(Id, coordenada, filasChunk, ChunkMapa.VersionInicial, ChunkMapa.VersionEsquemaActual, null);
     }
 
     // Las antorchas del chunk en orden por filas, con su posicion dentro del mapa.
@@ -374,8 +374,8 @@ public sealed class MapaZona
     {
         var donde = new List<(int, int)>();
 
-        for (var py = coordenada.OrigenY; py < Math.Min(coordenada.OrigenY + 32, Alto); py++)
-            for (var px = coordenada.OrigenX; px < Math.Min(coordenada.OrigenX + 32, Ancho); px++)
+        for (var py = coordenada.OrigenY; py < Math.Min(coordenada.OrigenY + ChunkMapa.Lado, Alto); py++)
+            for (var px = coordenada.OrigenX; px < Math.Min(coordenada.OrigenX + ChunkMapa.Lado, Ancho); px++)
                 if (_casillas[(py * Ancho) + px] == Antorcha) donde.Add((px, py));
 
         // Si las antorchas del chunk no cambiaron, la lista guardada sigue valiendo.

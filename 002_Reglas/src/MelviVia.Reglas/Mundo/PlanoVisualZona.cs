@@ -153,7 +153,7 @@ public sealed class PlanoVisualZona
     }
 
     public static (int X, int Y) ChunkDe(double x, double y)
-        => ((int)Math.Floor(x / 32d), (int)Math.Floor(y / 32d));
+        => ((int)Math.Floor(x / ChunkMapa.Lado), (int)Math.Floor(y / ChunkMapa.Lado));
 
     /// <summary>
     /// Deserializa un plano y lo valida contra el mapa y el tamaño de mensaje.
@@ -467,9 +467,9 @@ public sealed class PlanoVisualZona
             ExigirCabeEnMensaje(memoria);
             return;
         }
-        for (int minimoY = 0; minimoY < mapa.Alto; minimoY += 32)
+        for (int minimoY = 0; minimoY < mapa.Alto; minimoY += ChunkMapa.Lado)
         {
-            for (int minimoX = 0; minimoX < mapa.Ancho; minimoX += 32)
+            for (int minimoX = 0; minimoX < mapa.Ancho; minimoX += ChunkMapa.Lado)
                 ValidarChunk(mapa, minimoX, minimoY, memoria);
         }
     }
@@ -505,8 +505,8 @@ public sealed class PlanoVisualZona
                      .OrderBy(c => c.Y)
                      .ThenBy(c => c.X))
         {
-            int minimoX = candidato.X * 32;
-            int minimoY = candidato.Y * 32;
+            int minimoX = candidato.X * ChunkMapa.Lado;
+            int minimoY = candidato.Y * ChunkMapa.Lado;
             if (minimoX < 0 || minimoY < 0 || minimoX >= mapa.Ancho || minimoY >= mapa.Alto)
                 continue;
             ValidarChunk(mapa, minimoX, minimoY, memoria);
@@ -574,8 +574,8 @@ public sealed class PlanoVisualZona
             RecortarA(
                     x,
                     y,
-                    Math.Min(32, mapa.Ancho - x),
-                    Math.Min(32, mapa.Alto - y))
+                    Math.Min(ChunkMapa.Lado, mapa.Ancho - x),
+                    Math.Min(ChunkMapa.Lado, mapa.Alto - y))
                 .ExigirCabeEnMensaje(memoria);
         }
         catch (InvalidOperationException error)
@@ -953,17 +953,17 @@ public sealed class PlanoVisualZona
         bool Within(double x, double y) => x >= minimoX && x < maximoX && y >= minimoY && y < maximoY;
         var stamps = Stamps.Where(s => Within(s.X, s.Y)).ToArray();
         var luces = Luces.Where(l => Within(l.X, l.Y)).ToArray();
-        var dentro = minimoX % 32 == 0 &&
-                     minimoY % 32 == 0 &&
-                     ancho <= 32 &&
-                     alto <= 32;
+        var dentro = minimoX % ChunkMapa.Lado == 0 &&
+                     minimoY % ChunkMapa.Lado == 0 &&
+                     ancho <= ChunkMapa.Lado &&
+                     alto <= ChunkMapa.Lado;
         var candidatosProps = dentro
-            ? IndicesPropsDelChunk(minimoX / 32, minimoY / 32)
+            ? IndicesPropsDelChunk(minimoX / ChunkMapa.Lado, minimoY / ChunkMapa.Lado)
                 .Select(i => Props[i])
             : Props;
         var props = candidatosProps.Where(p => Within(p.X, p.Y)).ToArray();
         var candidatosTerreno = dentro
-            ? IndicesTerrenoDelChunk(minimoX / 32, minimoY / 32)
+            ? IndicesTerrenoDelChunk(minimoX / ChunkMapa.Lado, minimoY / ChunkMapa.Lado)
                 .Select(i => Terreno[i])
             : Terreno;
         var terreno = candidatosTerreno.Where(c => Within(c.X, c.Y)).ToArray();
@@ -980,8 +980,8 @@ public sealed class PlanoVisualZona
     {
         int minimoX = chunk.OrigenX;
         int minimoY = chunk.OrigenY;
-        long maximoX = Math.Min(minimoX + 32L, anchoMapa);
-        long maximoY = Math.Min(minimoY + 32L, altoMapa);
+        long maximoX = Math.Min(minimoX + (long)ChunkMapa.Lado, anchoMapa);
+        long maximoY = Math.Min(minimoY + (long)ChunkMapa.Lado, altoMapa);
         bool Within(double x, double y) =>
             x >= minimoX && x < maximoX && y >= minimoY && y < maximoY;
         void ExigirAncla(double x, double y)
@@ -1026,7 +1026,7 @@ public sealed class PlanoVisualZona
     private static Dictionary<(int X, int Y), List<int>> IndexarTerreno(
         IReadOnlyList<CeldaTerrenoVisual> terreno)
     {
-        static int Grueso(int valor) => checked(valor / 32);
+        static int Grueso(int valor) => checked(valor / ChunkMapa.Lado);
         // Dos pasadas: se cuentan las celdas de cada chunk y cada lista se reserva
         // con su tamaño exacto.
         int maximoX = 0, maximoY = 0;
@@ -1120,7 +1120,7 @@ public sealed class PlanoVisualZona
                 {
                     var posicion = new Posicion(x, y, mapa.Piso);
                     var casilla = mapa.CasillaEn(posicion);
-                    if (casilla != '#')
+                    if (casilla != MapaZona.Bloqueado)
                         throw new ArgumentException(
                             $"El stamp '{s.Asset}' en ({x},{y}) es solido sobre suelo transitable.",
                             nameof(mapa));

@@ -43,5 +43,5 @@ public static class PoliticaChunksTile {
         return !mapa.EsProgresivo || mapa.ChunkCargado(CoordenadaChunk.Desde(propia));
     }
 
-    private static int DividirHaciaAbajo(int valor) => (int)Math.Floor(valor / 32d);
+    private static int DividirHaciaAbajo(int valor) => (int)Math.Floor(valor / (double)ChunkMapa.Lado);
 }

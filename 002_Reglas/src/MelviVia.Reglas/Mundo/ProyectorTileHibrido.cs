@@ -256,5 +256,5 @@ public static class ProyectorTileHibrido
     private static bool Pertenece(double x, double y, CoordenadaChunk chunk) =>
         DividirHaciaAbajo(x) == chunk.X && DividirHaciaAbajo(y) == chunk.Y;
 
-    private static int DividirHaciaAbajo(double valor) => (int)Math.Floor(valor / 32d);
+    private static int DividirHaciaAbajo(double valor) => (int)Math.Floor(valor / ChunkMapa.Lado);
 }

@@ -8,7 +8,7 @@ namespace MelviVia.Reglas.Mundo;
 public readonly record struct RegionCasillas(int X, int Y, int Ancho, int Alto)
 {
     public static RegionCasillas DeChunk(CoordenadaChunk chunk) =>
-        new(chunk.OrigenX, chunk.OrigenY, 32, 32);
+        new(chunk.OrigenX, chunk.OrigenY, ChunkMapa.Lado, ChunkMapa.Lado);
 
     public static RegionCasillas DeMapa(MapaZona mapa)
     {

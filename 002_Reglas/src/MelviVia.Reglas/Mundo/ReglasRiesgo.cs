@@ -46,7 +46,7 @@ public static class ReglasRiesgo
     {
         NivelRiesgo.Segura => 0,
         NivelRiesgo.Normal => 5,
-        NivelRiesgo.Disputada => SegundosParaSalirDeCombate,
+        NivelRiesgo.Disputada => 10,
         NivelRiesgo.AltoRiesgo => 15,
         _ => 5,
     };

@@ -29,7 +29,7 @@ public sealed class RejillaMinimapa
     /// <summary>Casilla (0,0) es la esquina noroeste. Fuera de los límites devuelve la
     /// intransitable.</summary>
     public char En(int x, int y) =>
-        x < 0 || y < 0 || x >= Ancho || y >= Alto ? '#' : _casillas[y * Ancho + x];
+        x < 0 || y < 0 || x >= Ancho || y >= Alto ? MapaZona.Bloqueado : _casillas[y * Ancho + x];
 
     /// <summary>
     /// Recorre el mapa fila a fila y agrupa los adornos iguales consecutivos en tiradas: el
@@ -75,11 +75,11 @@ public sealed class RejillaMinimapa
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(zonaId);
         ArgumentNullException.ThrowIfNull(tiradas);
-        if (ancho < 1 || ancho > 2048)
+        if (ancho < 1 || ancho > MapaZona.LadoMaximo)
         {
             throw new ArgumentOutOfRangeException(nameof(ancho), ancho, "El ancho debe estar entre 1 y 2048.");
         }
-        if (alto < 1 || alto > 2048)
+        if (alto < 1 || alto > MapaZona.LadoMaximo)
         {
             throw new ArgumentOutOfRangeException(nameof(alto), alto, "El alto debe estar entre 1 y 2048.");
         }

@@ -33,8 +33,8 @@ public static class ValidadorChunksMapa
                 problemas.Add($"El chunk '{chunk.Id}' no posee un SHA-256 valido.");
         }
 
-        int cantidadX = (ancho + 32 - 1) / 32;
-        int cantidadY = (alto  + 32 - 1) / 32;
+        int cantidadX = (ancho + ChunkMapa.Lado - 1) / ChunkMapa.Lado;
+        int cantidadY = (alto  + ChunkMapa.Lado - 1) / ChunkMapa.Lado;
         for (int y = 0; y < cantidadY; y++)
         for (int x = 0; x < cantidadX; x++)
         {
@@ -45,8 +45,8 @@ public static class ValidadorChunksMapa
                 continue;
             }
 
-            int ancho_esperado = Math.Min(32, ancho - x * 32);
-            int alto_esperado  = Math.Min(32,  alto  - y * 32);
+            int ancho_esperado = Math.Min(ChunkMapa.Lado, ancho - x * ChunkMapa.Lado);
+            int alto_esperado  = Math.Min(ChunkMapa.Lado,  alto  - y * ChunkMapa.Lado);
             if (actual.Ancho != ancho_esperado || actual.Alto != alto_esperado)
                 problemas.Add($"El chunk '{actual.Id}' mide {actual.Ancho}x{actual.Alto} y se esperaba {ancho_esperado}x{alto_esperado}.");
 

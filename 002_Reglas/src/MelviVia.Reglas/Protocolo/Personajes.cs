@@ -125,7 +125,7 @@ public static class MensajesPersonajes
     private static void ValidarCreacion(PeticionCrearPersonaje peticion, bool protocoloHostil)
     {
         if (peticion.Nombre is null
-            || peticion.Nombre.Length > 20)
+            || peticion.Nombre.Length > ReglasNombre.LongitudMaxima)
             Fallar("nombre de personaje fuera de los limites del protocolo.", protocoloHostil);
         if (!Enum.IsDefined(peticion.Vocacion))
             Fallar($"vocacion de personaje desconocida: {(byte)peticion.Vocacion}.", protocoloHostil);
@@ -224,7 +224,7 @@ public static class MensajesSociales
                 lector.LeerInt64(), lector.LeerInt32(), lector.LeerCadena(1024), lector.LeerInt64(),
                 lector.LeerCadena(1024), lector.LeerCadena(640)));
 
-        var solicitudes = lector.LeerCantidadUInt16(65535, 18, "solicitudes de amistad");
+        var solicitudes = lector.LeerCantidadUInt16(ushort.MaxValue, 18, "solicitudes de amistad");
         var listaSolicitudes = new List<VistaSolicitudAmistad>(solicitudes);
         for (var i = 0; i < solicitudes; i++)
             listaSolicitudes.Add(new VistaSolicitudAmistad(
