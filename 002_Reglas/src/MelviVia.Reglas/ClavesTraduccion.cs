@@ -72,7 +72,7 @@ public static class ClavesTraduccion
         public const string ServidorReiniciando = "red.aviso.servidor_reiniciando";
         public const string ConexionLenta = "red.error.conexion_lenta";
         public const string Inactividad = "red.error.inactividad";
-        /// <summary>Servidor lleno (CSN-168). No es aviso: es la razón de la espera y la
+        /// <summary>Servidor lleno. No es aviso: es la razón de la espera y la
         /// del corte de la conexión cuando ni siquiera se espera.</summary>
         public const string ServidorLleno = "red.error.servidor_lleno";
         /// <summary>Aviso mientras se espera puesto en una cola llena: es el estado principal, no
@@ -141,9 +141,9 @@ public static class ClavesTraduccion
         public const string Escala = "entrada.opciones.escala";
         /// <summary>Alternar a pantalla completa. Estado guardado junto al idioma y el volumen.</summary>
         public const string PantallaCompleta = "entrada.opciones.pantalla_completa";
-        /// <summary>Recordar el correo en este equipo. No guarda la contraseña (CSN-158).</summary>
+        /// <summary>Recordar el correo en este equipo. No guarda la contraseña.</summary>
         public const string RecordarCorreo = "entrada.opciones.recordar_correo";
-        /// <summary>Etiqueta corta en la propia pantalla de acceso (CSN-163).</summary>
+        /// <summary>Etiqueta corta en la propia pantalla de acceso.</summary>
         public const string RecordarCredenciales = "entrada.acceso.recordar_credenciales";
         public const string Guardar = "entrada.opciones.guardar";
         public const string CambiarContrasenaTitulo = "entrada.contrasena.titulo";
@@ -171,13 +171,13 @@ public static class ClavesTraduccion
         public const string OrigenNota = "entrada.crear.origen_nota";
         /// <summary>Una única vista previa: el cuerpo preview personalizado de la vocación y el origen
         /// elegidos. Antes había un selector de vista previa que repetía la misma imagen y ocupaba el
-        /// formulario; al quedarse sólo el cuerpo, el selector sobra (CSN-166 #8).</summary>
+        /// formulario; al quedarse sólo el cuerpo, el selector sobra.</summary>
         public const string Aspecto = "entrada.crear.aspecto";
         public const string IdiomaEspanol = "entrada.idioma.es";
         public const string IdiomaIngles = "entrada.idioma.en";
     }
 
-    /// <summary>Textos del mapa y del diario de encargos (CSN-162). Los propios del carril de
+    /// <summary>Textos del mapa y del diario de encargos. Los propios del carril de
     /// encargos viven en <see cref="EncargoNpc"/>.</summary>
     public static class Diario
     {
@@ -260,7 +260,7 @@ public static class ClavesTraduccion
         public const string Rota = "equipo.aviso.rota";
         public const string RanuraArma = "equipo.ranura.arma";
         public const string RanuraArmadura = "equipo.ranura.armadura";
-        // Cliente RTS multiventana (CSN-150).
+        // Cliente RTS multiventana.
         public const string TituloBolsa = "equipo.titulo.bolsa";
         public const string Vacia = "equipo.titulo.vacia";
         public const string FormatoPeso = "equipo.formato.peso";
@@ -371,7 +371,7 @@ public static class ClavesTraduccion
         public const string NoSePudoDecir = "chat.error.no_se_pudo_decir";
         public const string DenunciaNoAceptada = "chat.error.denuncia_no_aceptada";
         /// <summary>Aviso al denunciante: no garantizamos la resolución, solo el registro y que se
-        /// mira. Genérico a propósito para quien denunció sin motivo (CSN-166).</summary>
+        /// mira. Genérico a propósito para quien denunció sin motivo.</summary>
         public const string DenunciaRecibida = "chat.aviso.denuncia_recibida";
         public const string CanalProximidad = "chat.canal.proximidad";
         public const string CanalGeneral = "chat.canal.general";
@@ -460,7 +460,7 @@ public static class ClavesTraduccion
         public const string PermitirSolicitudes = "social.preferencia.permitir_solicitudes";
         public const string PermitirInvitaciones = "social.preferencia.permitir_invitaciones";
         public const string PermitirPrivados = "social.preferencia.permitir_privados";
-        // Acceso a Ajustes y el filtro de lenguaje (CSN-166).
+        // Acceso a Ajustes y el filtro de lenguaje.
         public const string AjustesAbrir = "ajustes.accion.abrir";
         public const string AjustesTitulo = "ajustes.titulo";
         public const string AjustesPestanaJuego = "ajustes.pestana.juego";
@@ -484,7 +484,7 @@ public static class ClavesTraduccion
 
     public static class Interaccion
     {
-        // Menú de comandos del objetivo activo y saludo simple (CSN-134, CSN-135).
+        // Menú de comandos del objetivo activo y saludo simple.
         public const string Titulo = "interaccion.titulo";
         public const string Examinar = "interaccion.accion.examinar";
         public const string Usar = "interaccion.accion.usar";
@@ -509,20 +509,20 @@ public static class ClavesTraduccion
         public const string SinRegla = "interaccion.error.sin_regla";
         public const string ConfirmacionInvalida = "interaccion.error.confirmacion_invalida";
         public const string Persistencia = "interaccion.error.persistencia";
-        // Carril posicional: recurso útil, suelo dinámico y examen ampliado (CSN-145).
+        // Carril posicional: recurso útil, suelo dinámico y examen ampliado.
         public const string SinCargas = "interaccion.error.sin_cargas";
         public const string SueloLlenoCasilla = "interaccion.error.suelo_lleno_casilla";
         public const string SueloLlenoZona = "interaccion.error.suelo_lleno_zona";
-        // Orden de usar sobre un objetivo (CSN-145, parte 3): selección en el mundo/cartel.
+        // Orden de usar sobre un objetivo: selección en el mundo/cartel.
         public const string SeleccionarObjetivo = "interaccion.apuntar.seleccionar";
-        // Acción de objeto concreta y confirmación fuerte del soltar (CSN-146).
+        // Acción de objeto concreta y confirmación fuerte del soltar.
         public const string AccionCompletada = "interaccion.aviso.accion_completada";
         public const string ConfirmarSoltarVinculado = "interaccion.confirmacion.soltar_vinculado";
         public const string ConfirmarSoltarValioso = "interaccion.confirmacion.soltar_valioso";
         public const string Comprendo = "interaccion.confirmacion.comprendo";
         public const string Confirmar = "interaccion.confirmacion.confirmar";
         public const string Cancelar = "interaccion.confirmacion.cancelar";
-        // Lectura del examen: campos del panel de interacción (CSN-132).
+        // Lectura del examen: campos del panel de interacción.
         public const string FormatoNombre = "interaccion.examen.nombre";
         public const string FormatoNivel = "interaccion.examen.nivel";
         public const string FormatoSalud = "interaccion.examen.salud";
@@ -533,12 +533,12 @@ public static class ClavesTraduccion
         public const string FormatoBotin = "interaccion.examen.botin";
         public const string FormatoCasilla = "interaccion.examen.casilla";
         public const string FormatoTerreno = "interaccion.examen.terreno";
-        /// <summary>Aviso de paso que se cierra con pisar, usar u observar (CSN-147).</summary>
+        /// <summary>Aviso de paso que se cierra con pisar, usar u observar.</summary>
         public const string PasoPisar = "interaccion.examen.paso_pisar";
         public const string PasoUsar = "interaccion.examen.paso_usar";
         public const string PasoCaer = "interaccion.examen.paso_caer";
         /// <summary>Lectura breve de una pieza: clase, peso, valor, vinculación, estadística
-        /// y capacidad si es contenedor (plan 13-09 Fase 13.E).</summary>
+        /// y capacidad si es contenedor.</summary>
         public const string FormatoClase = "interaccion.examen.clase";
         public const string FormatoPeso = "interaccion.examen.peso";
         public const string FormatoValor = "interaccion.examen.valor";
@@ -602,7 +602,7 @@ public static class ClavesTraduccion
         public const string CategoriaLlave = "contenedor.categoria.llave";
     }
 
-    /// <summary>Comercio NPC–jugador: tienda de referencia y su interfaz cliente (CSN-141).</summary>
+    /// <summary>Comercio NPC–jugador: tienda de referencia y su interfaz cliente.</summary>
     public static class Tienda
     {
         public const string Abierta = "tienda.abierta";
@@ -634,13 +634,13 @@ public static class ClavesTraduccion
 
         /// <summary>
         /// Clave del precio según sea uno o varios. La decisión de plural se toma aquí
-        /// y se pasa ya resuelta (CSN-144).
+        /// y se pasa ya resuelta.
         /// </summary>
         public static string ClavePrecio(long precio) =>
             precio == 1 ? FormatoPrecioUna : FormatoPrecio;
     }
 
-    /// <summary>Casa de subastas: mercado uniforme entre iguales (CSN-142).</summary>
+    /// <summary>Casa de subastas: mercado uniforme entre iguales.</summary>
     public static class Mercado
     {
         public const string CantidadInvalida = "mercado.error.cantidad_invalida";

@@ -7,8 +7,7 @@ using MelviVia.Reglas.Arte;
 namespace MelviVia.Reglas.Mundo;
 
 /// <summary>
-/// Uno de los dos acuerdos del carril híbrido de tile fijados en
-/// partes/PLAN_PARIDAD_TILE_HIBRIDA.md SECCIÓN 3: la LÍNEA CANÓNICA.
+/// Uno de los dos acuerdos del carril híbrido de tile: la LÍNEA CANÓNICA.
 ///
 /// En C# la forma canónica ES un <see cref="CeldaTileProyectada"/> — un registro con igualdad
 /// estructural — así que este fichero no se limita a rotular el orden: lo PRODUCE desde la
@@ -17,8 +16,8 @@ namespace MelviVia.Reglas.Mundo;
 ///
 /// Orden fijado (estrato ascendente, luego fila <c>y</c> y columna <c>x</c>) — incluida la clave
 /// de baldosa autorada y, figurando, lo que ya resolvió la UV. Debajo del manifiesto viaja el
-/// <see cref="ArbolEscena"/> del capítulo 6.1; el Godot nativo hace su proyección con la MISMA
-/// clave autorada (capítulo 10.2), y la acusación hunde la compilación enlazada si difieren.
+/// <see cref="ArbolEscena"/>; el Godot nativo hace su proyección con la MISMA
+/// clave autorada, y la acusación hunde la compilación enlazada si difieren.
 /// </summary>
 public static class ParidadTileHibrido
 {
@@ -41,7 +40,7 @@ public static class ParidadTileHibrido
 
     /// <summary>
     /// La firma del acuerdo A, en la MISMA relación con el carril híbrido que el
-    /// <c>firma_sha256</c> de la escena Godot con su manifiesto (partes/version5: la COMPUERTA
+    /// <c>firma_sha256</c> de la escena Godot con su manifiesto (la COMPUERTA
     /// FINA falla si no coinciden). Carril verde declarado: sin Godot gemela.
     /// </summary>
     public static string FirmaDe(ProyeccionTileChunk proyeccion)

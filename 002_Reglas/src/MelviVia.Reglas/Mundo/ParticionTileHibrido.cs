@@ -3,8 +3,7 @@ using MelviVia.Reglas.Arte;
 namespace MelviVia.Reglas.Mundo;
 
 /// <summary>
-/// El censo de partición del carril híbrido de tile (partes/PLAN_PARIDAD_TILE_HIBRIDA.md
-/// SECCIÓN 4 — cierra el punto 5.1 como tabla de cabecera y tests).
+/// El censo de partición del carril híbrido de tile.
 ///
 /// Recorre las celdas de plano VIVO de un plano y dice, identificándola por su motivo
 /// (<see cref="MotivoNoTile"/>, único vocabulario del proyector), a qué familia pertenece.
@@ -21,7 +20,7 @@ namespace MelviVia.Reglas.Mundo;
 /// desecho, y que cada consumidor proyecta a su censo. Cada celda cae en exactamente una
 /// de las tres; la cobertura es la unión y el total no pierde ni duplica nada.
 /// </summary>
-/// <remarks>La referencia es proyección del mismo C#, no autonomía Godot (212525b); la
+/// <remarks>La referencia es proyección del mismo C#, no autonomía Godot; la
 /// paridad lista-a-lista contra Godot es CUESTIÓN ABIERTA digna. Cada caso lleva su
 /// fixture del intérprete VIVO (prueba_particion_tile.gd), no una tabla copiada a mano.
 /// </remarks>
@@ -91,12 +90,12 @@ public static class ParticionTileHibrido
 
     /// <summary>
     /// Clasifica UNA celda de terreno y devuelve su motivo (<see cref="MotivoNoTile"/>) — el
-    /// vocabulario canónico único del proyector (punto 4.2 cerrado). Política tri-valor
+    /// vocabulario canónico único del proyector. Política tri-valor
     /// (<see cref="RepartoNoTile"/> decide el baluarte). El orden es el de
-    /// <c>ProyectorTileHibrido.Proyectar</c>, donde es la cuestión abierta 10.1.
+    /// <c>ProyectorTileHibrido.Proyectar</c>.
     ///
     /// Se queda PÚBLICA como envoltura: las pruebas y los campos de reparto que la consultan
-    /// (<c>infor_auditoria.sin_mapeo</c>) no migran en este paso; la Verdad vive en
+    /// (<c>infor_auditoria.sin_mapeo</c>) no migran; la Verdad vive en
     /// <see cref="ProyectorTileHibrido.ClasificarTerreno"/> para que censo y proyecta no
     /// puedan discrepar.
     /// </summary>
