@@ -37,8 +37,7 @@ public static class MensajesGremios
     /// <summary>Crea la petición <see cref="TipoMensaje.ConsultarInvitacionesGremio"/>.</summary>
     public static EscritorBinario ConsultarInvitaciones()
     {
-        var mensaje = new EscritorBinario(TipoMensaje.ConsultarInvitacionesGremio, 64);
-        return mensaje;
+        return new EscritorBinario(TipoMensaje.ConsultarInvitacionesGremio, 64);
     }
 
     /// <summary>Crea la petición <see cref="TipoMensaje.CrearGremio"/>.</summary>
@@ -166,7 +165,7 @@ public static class MensajesGremios
     /// <summary>Lee una petición de gremio y la devuelve como contrato tipado.</summary>
     public static PeticionGremio LeerPeticion(TipoMensaje tipo, ref LectorBinario lector)
     {
-        PeticionGremio peticion = tipo switch
+        return tipo switch
         {
             TipoMensaje.ConsultarGremio => new PeticionConsultaGremio(
                 lector.LeerEnum<ConsultaGremio>("consulta de gremio"),
@@ -234,8 +233,6 @@ public static class MensajesGremios
                 lector.LeerCadena(MaximoMotivo)),
             _ => throw new ProtocoloMalFormadoException($"el mensaje {tipo} no es una petición de gremio"),
         };
-
-        return peticion;
     }
 
     /// <summary>Serializa el resultado técnico de una operación de gremio.</summary>
