@@ -58,11 +58,11 @@ public static class CapturaCapasTileMapa
             throw new InvalidDataException("La captura del TileMap no recibió ninguna celda que dibujar.");
         }
 
-        // El origen se calcula del bloque REAL: la esquina indómita (menor Y, luego menor X).
-        var indomito = celdas.OrderBy(celda => celda.Y).ThenBy(celda => celda.X).First();
+        // El origen se calcula del bloque REAL: la esquina superior izquierda (menor Y, luego menor X).
+        var esquina = celdas.OrderBy(celda => celda.Y).ThenBy(celda => celda.X).First();
         var capas = new CapasTileMapa(manifiesto, tileSet);
-        var tamano = new Vector2(indomito.X, indomito.Y) * manifiesto.TilePx * CapturaCapasTileMapa.Escala;
-        capas.EstablecerVista(CapturaCapasTileMapa.Origen - tamano, CapturaCapasTileMapa.Escala);
+        var desplazamiento = new Vector2(esquina.X, esquina.Y) * manifiesto.TilePx * CapturaCapasTileMapa.Escala;
+        capas.EstablecerVista(CapturaCapasTileMapa.Origen - desplazamiento, CapturaCapasTileMapa.Escala);
 
         vista.AddChild(capas);
         anfitrion.AddChild(vista);

@@ -48,10 +48,10 @@ public static class FabricaTileSet
                 fuente.SetTileAnimationColumns(celda, 0);
                 fuente.SetTileAnimationFramesCount(celda, entrada.Fotogramas.Count);
                 // El manifiesto lleva MILISEGUNDOS enteros y Godot los quiere en SEGUNDOS (coma flotante).
-                var etapa = entrada.Ms / 1000F;
+                var segundosPorFotograma = entrada.Ms / 1000F;
                 for (var indice = 0; indice < entrada.Fotogramas.Count; indice++)
                 {
-                    fuente.SetTileAnimationFrameDuration(celda, indice, etapa);
+                    fuente.SetTileAnimationFrameDuration(celda, indice, segundosPorFotograma);
                 }
             }
         }

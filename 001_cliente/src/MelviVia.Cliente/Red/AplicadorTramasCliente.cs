@@ -196,15 +196,15 @@ internal sealed class AplicadorTramasCliente
 
             case TramaDanoAplicado dano:
             {
-                var plano = _p.MundoVisible.Golpear(dano, _p.MiId, _p.MiPosicion, _p.AhoraMs);
+                var blanco = _p.MundoVisible.Golpear(dano, _p.MiId, _p.MiPosicion, _p.AhoraMs);
                 if (dano.AtacanteId == _p.MiId || dano.ObjetivoId == _p.MiId)
                     _p.UltimoCombatePropioMs = _p.AhoraMs;
                 if (dano.AtacanteId == _p.MiId)
                 {
                     // Un golpe propio orienta al personaje hacia el blanco.
                     _p.MiUltimoAtaqueMs = _p.AhoraMs;
-                    int dx = plano.X - _p.MiPosicion.X;
-                    int dy = plano.Y - _p.MiPosicion.Y;
+                    int dx = blanco.X - _p.MiPosicion.X;
+                    int dy = blanco.Y - _p.MiPosicion.Y;
                     if (dx != 0 || dy != 0)
                         _p.MiOrientacion = MovimientoPropioCliente.HaciaDe(dx, dy);
                 }

@@ -31,9 +31,9 @@ public sealed partial record AvisoCliente(
     /// </summary>
     public string Texto(Func<string, string> traducir)
     {
-        var envuelto = traducir(Clave);
+        var plantilla = traducir(Clave);
         // Solo se formatea cuando hay argumentos.
-        return Argumentos.Count == 0 ? envuelto : string.Format(envuelto, Argumentos.ToArray());
+        return Argumentos.Count == 0 ? plantilla : string.Format(plantilla, Argumentos.ToArray());
     }
 }
 

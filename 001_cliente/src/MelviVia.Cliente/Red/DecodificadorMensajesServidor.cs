@@ -231,7 +231,7 @@ internal static class DecodificadorMensajesServidor
                 return new TramaAccionRechazada(l.LeerCadena(1024));
             case TipoMensaje.Caida:
             {
-                string causa = l.LeerCadena(MaximoToken);
+                string avisoClave = l.LeerCadena(MaximoToken);
                 long experienciaPerdida = l.LeerInt64();
 
                 if (experienciaPerdida < 0)
@@ -240,7 +240,7 @@ internal static class DecodificadorMensajesServidor
                         $"Una caída anuncia experiencia perdida negativa ({experienciaPerdida}).");
                 }
 
-                return new TramaCaida(causa, experienciaPerdida, l.LeerCadena(MaximoToken));
+                return new TramaCaida(avisoClave, experienciaPerdida, l.LeerCadena(MaximoToken));
             }
             case TipoMensaje.JefeCambiaFase:
                 return new TramaJefeCambiaFase(
@@ -248,7 +248,7 @@ internal static class DecodificadorMensajesServidor
             case TipoMensaje.JefeCanaliza:
             {
                 long idJefe = l.LeerInt64();
-                string habilidad = l.LeerCadena(1024);
+                string avisoClave = l.LeerCadena(1024);
                 int duracionMs = l.LeerInt32();
 
                 if (duracionMs < 0)
@@ -257,7 +257,7 @@ internal static class DecodificadorMensajesServidor
                         $"Una canalizacion anuncia una duracion negativa ({duracionMs} ms).");
                 }
 
-                return new TramaJefeCanaliza(idJefe, habilidad, duracionMs, PlazoServidor.Leer(ref l, duracionMs));
+                return new TramaJefeCanaliza(idJefe, avisoClave, duracionMs, PlazoServidor.Leer(ref l, duracionMs));
             }
             case TipoMensaje.JefeCanalizacionRota:
                 return new TramaJefeCanalizacionRota(l.LeerInt64());

@@ -307,9 +307,9 @@ public sealed class EstadoMundoVisibleCliente
 
     internal void CambiarFase(long id, string nombre)
     {
-        if (_otras.TryGetValue(id, out EntidadVista? personaje))
+        if (_otras.TryGetValue(id, out EntidadVista? jefe))
         {
-            personaje.Nombre = nombre;
+            jefe.Nombre = nombre;
         }
         _canalizaciones.Remove(id);
     }
@@ -407,7 +407,7 @@ public sealed class EstadoMundoVisibleCliente
             };
         }
 
-        foreach ((long personaje, CanalizacionVista canalizacion) in _canalizaciones.ToArray())
+        foreach ((long jefe, CanalizacionVista canalizacion) in _canalizaciones.ToArray())
         {
             if (canalizacion.VenceServidorMs is not { } vence)
                 continue;
@@ -415,11 +415,11 @@ public sealed class EstadoMundoVisibleCliente
             ulong termina = reloj.VencimientoLocal(vence, ahora);
             if (termina <= ahora)
             {
-                _canalizaciones.Remove(personaje);
+                _canalizaciones.Remove(jefe);
                 continue;
             }
 
-            _canalizaciones[personaje] = new CanalizacionVista
+            _canalizaciones[jefe] = new CanalizacionVista
             {
                 Aviso = canalizacion.Aviso,
                 TerminaEnMs = termina,

@@ -10,7 +10,7 @@ internal enum FaseConexion
 	/// <summary>Se está estableciendo la conexión.</summary>
 	Conectando,
 
-	/// <summary>Con el socket abierto, a la espera del TMSG_WELCOME del servidor.
+	/// <summary>Con el socket abierto, a la espera de la Bienvenida del servidor.
 	/// Es la única fase en que se acepta una trama sin identidad: todo lo que el cliente tiene que decir antes de que el servidor se dé por enterado —anuncio de conexión y contraseña del servidor—.
 	/// Mientras dura, las peticiones se dejan en la cola sin enviar.</summary>
 	EsperandoBienvenida,

@@ -198,7 +198,7 @@ internal sealed partial class NucleoAcceso
         PeticionAcceso? proposito = ConsumirRechazo();
 
         // Sin nada en vuelo y en sesion, el rechazo no responde a ninguna peticion de acceso.
-        bool proveniaDelSondeo = proposito is null && Fase == FaseConexion.EnSesion;
+        bool esRechazoDeJuego = proposito is null && Fase == FaseConexion.EnSesion;
 
         if (proposito is null && Fase != FaseConexion.EnSesion)
             throw new InvalidOperationException(
@@ -221,7 +221,7 @@ internal sealed partial class NucleoAcceso
         // Un rechazo en sesion no saca al cliente de ella.
         if (Fase != FaseConexion.EnSesion) Fase = FaseConexion.Conectada;
 
-        return new AccionTrasRechazo(rearmar, proveniaDelSondeo, recuperarConCredenciales, reintentarLleno);
+        return new AccionTrasRechazo(rearmar, esRechazoDeJuego, recuperarConCredenciales, reintentarLleno);
     }
 
     internal IdentidadSesion RecibirSesionIniciada(long cuentaId, string tokenReconexion)
@@ -247,8 +247,8 @@ internal sealed partial class NucleoAcceso
     {
         int total = 0;
 
-        foreach (PeticionAcceso en in _enVuelo)
-            if (en == proposito) total++;
+        foreach (PeticionAcceso peticion in _enVuelo)
+            if (peticion == proposito) total++;
 
         return total;
     }

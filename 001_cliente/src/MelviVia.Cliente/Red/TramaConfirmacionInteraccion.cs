@@ -5,7 +5,7 @@ namespace MelviVia.Cliente.Red;
 
 /// <summary>
 /// La solicitud del servidor al cliente para confirmar una interacción
-/// (<c>InteraccionConfirmacionDelServidor</c>) — el diálogo con el NPC
+/// (<see cref="TipoMensaje.ConfirmacionInteraccionRequerida"/>) — el diálogo con el NPC
 /// (cabecera, cuerpo, selector Aceptar/Rechazar; --componer-preguntas §7)
 /// cuando la interacción del punto o de la hermandad lleva uno compuesto
 /// por el mapa; <c>TextoDialogo</c> ausente mantiene la confirmación

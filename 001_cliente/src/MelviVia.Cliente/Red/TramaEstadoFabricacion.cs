@@ -4,7 +4,7 @@ namespace MelviVia.Cliente.Red;
 
 /// <summary>
 /// El estado de fabricación del comercio vigente por el elaborador
-/// (<c>10.115</c>) — la respuesta a <see cref="TipoMensaje.SolicitarEstadoFabricacion"/>
+/// (<c>10.115</c>) — la respuesta a <see cref="TipoMensaje.ConsultarFabricacion"/>
 /// y la difusión fire-and-forget tras cada toque ejecutado con éxito;
 /// ocupado, también en el rechazo por ocupado de un toque — el resultado
 /// en firme para <see cref="TipoMensaje.SolicitarEstadoOcupado"/>, sin el

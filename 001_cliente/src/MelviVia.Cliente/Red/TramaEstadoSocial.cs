@@ -7,7 +7,7 @@ namespace MelviVia.Cliente.Red;
 /// El estado social — rango, facción, casta, la escala específica de la
 /// facción y la lista de acciones disponibles (<c>10.97</c>) — todo bajo
 /// el único tipo de mensaje del servidor sin retorno de la rebanada: la
-/// respuesta a <see cref="TipoMensaje.SolicitarEstadoSocial"/> y el
+/// respuesta a <see cref="TipoMensaje.PedirAmigos"/> y el
 /// difusión fire-and-forget posterior a <see cref="TipoMensaje.RealizarAccionSocial"/>
 /// tienen la misma forma (alcance acordado en el
 /// <c>DIRECTIVO_PROGRESION_SOCIAL.md</c>). 

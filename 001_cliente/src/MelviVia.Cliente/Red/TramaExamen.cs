@@ -5,7 +5,7 @@ namespace MelviVia.Cliente.Red;
 
 /// <summary>
 /// El estado del examen de grado en curso — el mensaje
-/// <see cref="TipoMensaje.InteraccionExamen"/> (<c>10.91.7</c>) — la
+/// <see cref="TipoMensaje.Examen"/> (<c>10.91.7</c>) — la
 /// respuesta a <c>INICIAR_INTERACCION</c> cuando el punto es la academia de
 /// la facción del usuario y el usuario no ha cerrado ya su progresión
 /// (--componer-preguntas/SESION_11.md). La respuesta vacía (el usuario no
