@@ -29,7 +29,7 @@ public static class SecuenciaAnimacion
             FormaCriatura.MiconidoEsporoso => 1167,
             FormaCriatura.ArpiaVendaval => 833,
             FormaCriatura.Lobo => 1000,
-            _ => diagonal ? 1178 : 833,
+            _ => diagonal ? ReglasMovimiento.MilisegundosPasoDiagonal : ReglasMovimiento.MilisegundosPasoBase,
         };
     }
 

@@ -95,7 +95,7 @@ public static class PoliticaSonidos
     }
 
     /// <summary>Indica si el código de forma observado pertenece a un jefe.</summary>
-    public static bool EsFormaDeJefe(byte forma) => forma >= 200;
+    public static bool EsFormaDeJefe(byte forma) => forma >= (byte)FormaCriatura.Jefe;
 
     /// <summary>
     /// Silencio entre dos vueltas de un tema, en milisegundos. El tema del jefe suena

@@ -59,7 +59,7 @@ internal static class DecodificadorMensajesServidor
                 }
 
                 List<string> filas = LeerFilas(ref l, ancho, alto);
-                string planoJson = l.LeerCadenaLarga(524288);
+                string planoJson = l.LeerCadenaLarga(PlanoVisualZona.MaximoBytesPorMensaje);
                 EntidadRecibida propio = LeerEntidad(ref l);
                 MapaZona provisional = new(nombreZona, piso, filas, null);
 
@@ -83,14 +83,14 @@ internal static class DecodificadorMensajesServidor
                 int ancho = l.LeerInt32();
                 int alto = l.LeerInt32();
 
-                if (ancho < 1 || ancho > 32 || alto < 1 || alto > 32)
+                if (ancho < 1 || ancho > ChunkMapa.Lado || alto < 1 || alto > ChunkMapa.Lado)
                 {
                     throw new ProtocoloMalFormadoException(
                         $"Un trozo de mapa dice medir {ancho}x{alto} " + "y el lado maximo es 32.");
                 }
 
                 List<string> filas = LeerFilas(ref l, ancho, alto);
-                string planoJson = l.LeerCadenaLarga(524288);
+                string planoJson = l.LeerCadenaLarga(PlanoVisualZona.MaximoBytesPorMensaje);
                 MapaZona? mapa = contexto.Mapa;
 
                 if (mapa is null || !mapa.EsProgresivo)
@@ -112,7 +112,7 @@ internal static class DecodificadorMensajesServidor
                 int alto = l.LeerInt32();
                 int tiradas = l.LeerInt32();
 
-                if (ancho < 1 || ancho > 2048 || alto < 1 || alto > 2048)
+                if (ancho < 1 || ancho > MapaZona.LadoMaximo || alto < 1 || alto > MapaZona.LadoMaximo)
                 {
                     throw new ProtocoloMalFormadoException(
                         $"La rejilla del minimapa dice medir {ancho}x{alto} " + "y el lado maximo es 2048.");
@@ -231,7 +231,7 @@ internal static class DecodificadorMensajesServidor
                 return new TramaAccionRechazada(l.LeerCadena(1024));
             case TipoMensaje.Caida:
             {
-                string avisoClave = l.LeerCadena(MaximoToken);
+                string avisoClave = l.LeerCadena(MensajesCaida.MaximoTexto);
                 long experienciaPerdida = l.LeerInt64();
 
                 if (experienciaPerdida < 0)
@@ -240,7 +240,7 @@ internal static class DecodificadorMensajesServidor
                         $"Una caída anuncia experiencia perdida negativa ({experienciaPerdida}).");
                 }
 
-                return new TramaCaida(avisoClave, experienciaPerdida, l.LeerCadena(MaximoToken));
+                return new TramaCaida(avisoClave, experienciaPerdida, l.LeerCadena(MensajesCaida.MaximoTexto));
             }
             case TipoMensaje.JefeCambiaFase:
                 return new TramaJefeCambiaFase(

@@ -24,5 +24,5 @@ public sealed class EstadoCombateVista
 
     /// <summary>Milisegundos restantes saturados en el rango de un entero.</summary>
     public int RestanteMs(ulong ahoraMs) =>
-        (int)System.Math.Clamp((double)ExpiraEnMs - ahoraMs, 0d, 2147483647d);
+        (int)System.Math.Clamp((double)ExpiraEnMs - ahoraMs, 0d, int.MaxValue);
 }

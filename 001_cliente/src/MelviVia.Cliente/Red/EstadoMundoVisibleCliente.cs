@@ -95,7 +95,7 @@ public sealed class EstadoMundoVisibleCliente
         if (especialPrevisto)
         {
             v.MovimientoVisual.Fijar(visorPrevio.X, visorPrevio.Y);
-            v.MovimientoVisual.Iniciar(destino.X, destino.Y, ahoraMs, 230);
+            v.MovimientoVisual.Iniciar(destino.X, destino.Y, ahoraMs, PresentacionEspecial.MsAvance);
             _telegrafias[id] = new TelegrafiaVista
             {
                 Aviso = v.Especial.Aviso!.Value,

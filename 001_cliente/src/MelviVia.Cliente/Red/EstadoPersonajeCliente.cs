@@ -20,7 +20,7 @@ public sealed class EstadoPersonajeCliente
     public int Peso { get; private set; }
 
     /// <summary>La capacidad para llevar del personaje.</summary>
-    public int Capacidad { get; private set; } = 4000;
+    public int Capacidad { get; private set; } = ReglasPeso.CapacidadBase;
 
     /// <summary>Lo que lleva en la bolsa.</summary>
     public IReadOnlyList<LineaInventario> Bolsa { get; private set; } = Array.Empty<LineaInventario>();
@@ -126,7 +126,7 @@ public sealed class EstadoPersonajeCliente
         Nivel = 1;
         AtributosDelEquipo = default;
         Peso = 0;
-        Capacidad = 4000;
+        Capacidad = ReglasPeso.CapacidadBase;
         EsperarInstantaneas();
     }
 }

@@ -85,10 +85,10 @@ internal static class PoliticaRecepcionProtocolo
 
     internal static SecuelaCierre? CierreDelServidor(int codigo, string razon, int intentoTrasReinicio = 0) => codigo switch
     {
-        4001 => Expulsar(CierreSesionProtocolo.ClaveTerminal(razon)),
-        4008 => DemasiadasOrdenes(),
-        4009 => ServidorReiniciando(intentoTrasReinicio),
-        4010 => ConexionLenta(),
+        CierreSesionProtocolo.Terminal => Expulsar(CierreSesionProtocolo.ClaveTerminal(razon)),
+        CierreSesionProtocolo.DemasiadasOrdenes => DemasiadasOrdenes(),
+        CierreSesionProtocolo.ServidorReiniciando => ServidorReiniciando(intentoTrasReinicio),
+        CierreSesionProtocolo.ConexionLenta => ConexionLenta(),
         1000 when razon == "red.error.inactividad" => CerradoPorInactividad(),
         1000 when razon == "sesion.aviso.contrasena_cambiada" => ContrasenaCambiada(),
         1000 when razon == "red.error.version_incompatible" => VersionIncompatible(),
@@ -140,7 +140,7 @@ internal static class PoliticaRecepcionProtocolo
         FaseConexion.Desconectada, ReconexionPermitida: true,
         ConservaCredenciales: true, CierraPeer: true,
         ClaveEstado: "red.error.demasiadas_ordenes", Diagnostico: "",
-        CodigoCierre: 4008,
+        CodigoCierre: CierreSesionProtocolo.DemasiadasOrdenes,
         RazonCierre: "red.error.demasiadas_ordenes",
         EsFinal: false,
         EsperaReconexion: EsperaTrasDemasiadasOrdenes);
@@ -149,7 +149,7 @@ internal static class PoliticaRecepcionProtocolo
         FaseConexion.Desconectada, ReconexionPermitida: true,
         ConservaCredenciales: true, CierraPeer: true,
         ClaveEstado: "red.error.conexion_lenta", Diagnostico: "",
-        CodigoCierre: 4010,
+        CodigoCierre: CierreSesionProtocolo.ConexionLenta,
         RazonCierre: "red.error.conexion_lenta",
         EsFinal: false,
         EsperaReconexion: EsperaTrasConexionLenta);
@@ -161,7 +161,7 @@ internal static class PoliticaRecepcionProtocolo
         FaseConexion.Desconectada, ReconexionPermitida: true,
         ConservaCredenciales: true, CierraPeer: true,
         ClaveEstado: "red.aviso.servidor_reiniciando",
-        Diagnostico: "", CodigoCierre: 4009,
+        Diagnostico: "", CodigoCierre: CierreSesionProtocolo.ServidorReiniciando,
         RazonCierre: "red.aviso.servidor_reiniciando", EsFinal: false,
         EsperaReconexion: EsperaTrasReinicio(intento));
 
