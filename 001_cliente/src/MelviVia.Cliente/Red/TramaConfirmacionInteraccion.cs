@@ -6,7 +6,7 @@ namespace MelviVia.Cliente.Red;
 /// <summary>
 /// La solicitud del servidor al cliente para confirmar una interacción
 /// (<see cref="TipoMensaje.ConfirmacionInteraccionRequerida"/>) — el diálogo con el NPC
-/// (cabecera, cuerpo, selector Aceptar/Rechazar; --componer-preguntas §7)
+/// (cabecera, cuerpo, selector Aceptar/Rechazar)
 /// cuando la interacción del punto o de la hermandad lleva uno compuesto
 /// por el mapa; <c>TextoDialogo</c> ausente mantiene la confirmación
 /// genérica y, en el encargo de hermandad, el texto concatenado del evento.
@@ -21,14 +21,13 @@ internal sealed record TramaConfirmacionInteraccion(SolicitudConfirmacionInterac
 /// <summary>
 /// El resultado de una interacción completada del lado del servidor —
 /// qué se ganó, el objeto con la sorpresa revelada y el estado social
-/// actualizado, si el avance cruzó de chapa (<c>10.91.6</c>).
+/// actualizado, si el avance cruzó de chapa.
 /// </summary>
 /// <param name="Resultado">
 /// El bien y la sorpresa revelada, el estado social que sigue — el visible
 /// o la versión con el rango secreto, según <c>AvisarPromocionEnRangoSecreto</c>
 /// del resultado — y el efecto narrativo o de progresión resuelto — texto
-/// y/u objetos otorgados (<c>DIRECTIVO_COMPOSICION_INTERACCIONES.md</c>
-/// §"El adjunto del efecto narrativo").
+/// y/u objetos otorgados.
 /// </param>
 internal sealed record TramaInteraccionCompletada(ResultadoInteraccion Resultado)
     : TramaDelServidor(TipoMensaje.InteraccionCompletada);

@@ -4,7 +4,7 @@ namespace MelviVia.Cliente.Red;
 
 /// <summary>
 /// El estado de fabricación del comercio vigente por el elaborador
-/// (<c>10.115</c>) — la respuesta a <see cref="TipoMensaje.ConsultarFabricacion"/>
+/// — la respuesta a <see cref="TipoMensaje.ConsultarFabricacion"/>
 /// y la difusión fire-and-forget tras cada toque ejecutado con éxito;
 /// ocupado, también en el rechazo por ocupado de un toque — el resultado
 /// en firme para <see cref="TipoMensaje.SolicitarEstadoOcupado"/>, sin el
@@ -14,7 +14,7 @@ namespace MelviVia.Cliente.Red;
 /// Lo vigente de cada elaboración — estado, progreso hacia el afinamiento
 /// y demás; además, con más precisión la modificación aplicada en el
 /// reparto de una elaboración llegando a su fase final, para la
-/// notificación <c>13.4</c>, como nota al pie y no como componente del
+/// notificación, como nota al pie y no como componente del
 /// reporte en el orden de la tupla.
 /// </param>
 internal sealed record TramaEstadoFabricacion(VistaFabricacion Vista)

@@ -5,10 +5,10 @@ namespace MelviVia.Cliente.Red;
 
 /// <summary>
 /// El estado del examen de grado en curso — el mensaje
-/// <see cref="TipoMensaje.Examen"/> (<c>10.91.7</c>) — la
+/// <see cref="TipoMensaje.Examen"/> — la
 /// respuesta a <c>INICIAR_INTERACCION</c> cuando el punto es la academia de
-/// la facción del usuario y el usuario no ha cerrado ya su progresión
-/// (--componer-preguntas/SESION_11.md). La respuesta vacía (el usuario no
+/// la facción del usuario y el usuario no ha cerrado ya su progresión.
+/// La respuesta vacía (el usuario no
 /// tiene casta de la progresión vigente) llega con todas las preguntas en
 /// null y la diana intacta.
 /// </summary>

@@ -5,7 +5,7 @@ namespace MelviVia.Cliente.Red;
 /// <summary>
 /// El estado de misiones del usuario — las activas aparte de las
 /// disponibles en el punto local cuando se solicita en uno
-/// (<see cref="TipoMensaje.EstadoMisiones"/>) (<c>10.104</c>).
+/// (<see cref="TipoMensaje.EstadoMisiones"/>).
 /// </summary>
 /// <param name="Misiones">
 /// Las misiones activas u completadas del usuario — cadena de progreso
