@@ -287,10 +287,9 @@ internal sealed class AplicadorTramasCliente
             case TramaJefeCanaliza canaliza:
             {
                 ulong inicio = _p.AhoraMs;
-                bool anunciado = _p.MundoVisible.Canalizar(
-                    canaliza.Id, _p.Tr(canaliza.AvisoClave), canaliza.Milisegundos,
-                    canaliza.Plazo, inicio, _p.RelojServidor);
-                if (!anunciado)
+                if (!_p.MundoVisible.Canalizar(
+                        canaliza.Id, _p.Tr(canaliza.AvisoClave), canaliza.Milisegundos,
+                        canaliza.Plazo, inicio, _p.RelojServidor))
                     return;
                 _p.Avisos.Emitir(TipoAviso.CanalizacionJefe, canaliza.AvisoClave, inicio);
                 _p.NotificarMundoCambio();

@@ -38,7 +38,6 @@ internal static class TuberiaRecepcion
 	internal static void Procesar(System.ReadOnlySpan<byte> datos, FaseConexion fase, PeticionAcceso? cabeza, ContextoDecodificacion contexto, IAplicadorMensajes aplicador)
 	{
 		System.ArgumentNullException.ThrowIfNull(aplicador);
-		TramaDelServidor trama = Decodificar(datos, fase, cabeza, contexto);
-		aplicador.Aplicar(trama);
+		aplicador.Aplicar(Decodificar(datos, fase, cabeza, contexto));
 	}
 }
