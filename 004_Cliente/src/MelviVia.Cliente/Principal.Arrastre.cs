@@ -193,8 +193,8 @@ public partial class Principal
 
     internal Rect2 RectInventarioBolsaTactil()
     {
-        var mapa = DisposicionTactil.MedirBolsa(new TamanoTactil(RectLienzo.Size.X, RectLienzo.Size.Y));
-        var inventario = mapa.Inventario;
+        var plano = DisposicionTactil.MedirBolsa(new TamanoTactil(RectLienzo.Size.X, RectLienzo.Size.Y));
+        var inventario = plano.Inventario;
         return new Rect2(inventario.X, inventario.Y, inventario.Ancho, inventario.Alto);
     }
 
@@ -283,17 +283,17 @@ public partial class Principal
             CancelarDesplazamientoBolsaTactil();
             return true;
 
-        case InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } rueda:
-            if (!inventario.HasPoint(rueda.Position) ||
-                PuntoEnFilaBolsaTactil(rueda.Position) ||
-                PuntoEnAccionBolsaTactil(rueda.Position))
+        case InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } clic:
+            if (!inventario.HasPoint(clic.Position) ||
+                PuntoEnFilaBolsaTactil(clic.Position) ||
+                PuntoEnAccionBolsaTactil(clic.Position))
             {
                 return false;
             }
 
             _dedoDesplazamientoBolsaTactil = -1;
-            _inicioDesplazamientoBolsaTactil = rueda.Position;
-            _ultimoDesplazamientoBolsaTactil = rueda.Position;
+            _inicioDesplazamientoBolsaTactil = clic.Position;
+            _ultimoDesplazamientoBolsaTactil = clic.Position;
             _desplazandoBolsaTactil = false;
             return true;
 
@@ -465,14 +465,14 @@ public partial class Principal
         int? sobreMochila = null;
         if (eraArrastre && sobreMuneco == null)
         {
-            foreach (var (zona, cantidad) in _zonasCasillasMochila)
+            foreach (var (zona, casilla) in _zonasCasillasMochila)
             {
                 if (!zona.HasPoint(punto))
                 {
                     continue;
                 }
 
-                sobreMochila = cantidad;
+                sobreMochila = casilla;
                 break;
             }
         }
@@ -482,8 +482,8 @@ public partial class Principal
         _dedoArrastre = null;
         _arrastreInstanciaId = 0L;
         _arrastrePosicion = -1;
-        var lo = _arrastre.Soltar();
-        if (lo == null)
+        var soltada = _arrastre.Soltar();
+        if (soltada == null)
         {
             return;
         }
@@ -500,27 +500,27 @@ public partial class Principal
             {
                 // Sin arrastre, el clic sobre la lista elige la pieza (y la equipa si
                 // aún no lo está); volver a pulsarla la deselecciona.
-                if (_conexion.PiezaElegida == lo.PiezaId)
+                if (_conexion.PiezaElegida == soltada.PiezaId)
                 {
                     _conexion.PiezaElegida = 0L;
                     return;
                 }
 
-                if (lo.Equipados == 0L && lo.Ranura is { } llevarla)
+                if (soltada.Equipados == 0L && soltada.Ranura is { } llevarla)
                 {
-                    _conexion.Equipar(llevarla, lo.ObjetoId, lo.PiezaId);
+                    _conexion.Equipar(llevarla, soltada.ObjetoId, soltada.PiezaId);
                 }
 
-                _conexion.PiezaElegida = lo.PiezaId;
+                _conexion.PiezaElegida = soltada.PiezaId;
                 return;
             }
 
             // Clic sobre un objeto que se lleva puesto y del que quedan unidades
             // libres: se equipa de inmediato.
-            if (lo.Ranura is { } llevando &&
-                VistaBolsa.Libres(lo) > 0L)
+            if (soltada.Ranura is { } llevando &&
+                VistaBolsa.Libres(soltada) > 0L)
             {
-                _conexion.Equipar(llevando, lo.ObjetoId, lo.PiezaId);
+                _conexion.Equipar(llevando, soltada.ObjetoId, soltada.PiezaId);
                 return;
             }
 
@@ -539,7 +539,7 @@ public partial class Principal
 
             if (motivo == MotivoEquipo.Permitido)
             {
-                _conexion.Equipar(destino, lo.ObjetoId, lo.PiezaId);
+                _conexion.Equipar(destino, soltada.ObjetoId, soltada.PiezaId);
             }
             else
             {
@@ -557,7 +557,7 @@ public partial class Principal
             return;
         }
 
-        if (sobreMochila is { } cantidadDestino && idArrastrado > 0L)
+        if (sobreMochila is { } casillaDestino && idArrastrado > 0L)
         {
             if (desdeMuneco is { } soltador)
             {
@@ -566,7 +566,7 @@ public partial class Principal
 
             if (CasillasMochila.PosicionParaSoltar(
                     CasillasMochila.EnOrden(ElementosRaiz()),
-                    cantidadDestino,
+                    casillaDestino,
                     CasillasAbiertasMochila,
                     idArrastrado) is { } posicionSoltura &&
                 posicionSoltura != posicionArrastrada)
@@ -582,14 +582,14 @@ public partial class Principal
 
         if (idArrastrado > 0L &&
             CasillaMundoEn(punto) is { } casillaMundo &&
-            VistaBolsa.Libres(lo) > 0L)
+            VistaBolsa.Libres(soltada) > 0L)
         {
             _panelInteracciones.PrepararAccionDirecta();
             _conexion.Interactuar(new PeticionInteraccion(
                 AccionInteraccion.Soltar,
                 ObjetivoInteraccion.ParaObjetoInventario(idArrastrado),
                 ObjetivoInteraccion.ParaCasilla(casillaMundo),
-                VistaBolsa.Libres(lo)));
+                VistaBolsa.Libres(soltada)));
             return;
         }
 

@@ -96,9 +96,9 @@ public partial class Principal : Control
                 default:
                     if (tecla.Keycode >= Key.Key1 && tecla.Keycode <= Key.Key9)
                     {
-                        int período = (int)tecla.Keycode - (int)Key.Key1 + 1;
+                        int numero = (int)tecla.Keycode - (int)Key.Key1 + 1;
                         ResolucionAtajoNumerico resolución = AtajosNumericos.Resolver(
-                            período, _conexion.EnMundo, _conexion.BolsaAbierta);
+                            numero, _conexion.EnMundo, _conexion.BolsaAbierta);
 
                         if (resolución.Accion == AccionAtajoNumerico.Habilidad)
                             _conexion.UsarHabilidad(resolución.Indice);

@@ -22,14 +22,14 @@ public partial class Principal : Control
         var candidatas = RenderEncargosAlbor.Definiciones.Where(d => d.Objetivos.Count > 1).Take(3).ToArray();
         if (candidatas.Length < 3) return;
         string Titulo(string id) => "mision." + id + ".nombre";
-        var espadin = candidatas[0];
-        var torreon = candidatas[1];
-        var halcon = candidatas[2];
+        var empezada = candidatas[0];
+        var porEntregar = candidatas[1];
+        var completada = candidatas[2];
         ((IAplicadorMensajes)_conexion!).Aplicar(new TramaMisiones(new VistaMision[]
         {
-            new(espadin.Id, espadin.OtorganteId ?? "", Titulo(espadin.Id), "mision." + espadin.Id + ".objetivo2", 1, espadin.Objetivos.Count, false),
-            new(torreon.Id, torreon.OtorganteId ?? "", Titulo(torreon.Id), "mision.entregar", torreon.Objetivos.Count, torreon.Objetivos.Count, false),
-            new(halcon.Id, halcon.OtorganteId ?? "", Titulo(halcon.Id), "mision.entregar", halcon.Objetivos.Count, halcon.Objetivos.Count, true),
+            new(empezada.Id, empezada.OtorganteId ?? "", Titulo(empezada.Id), "mision." + empezada.Id + ".objetivo2", 1, empezada.Objetivos.Count, false),
+            new(porEntregar.Id, porEntregar.OtorganteId ?? "", Titulo(porEntregar.Id), "mision.entregar", porEntregar.Objetivos.Count, porEntregar.Objetivos.Count, false),
+            new(completada.Id, completada.OtorganteId ?? "", Titulo(completada.Id), "mision.entregar", completada.Objetivos.Count, completada.Objetivos.Count, true),
         }, Array.Empty<string>()));
     }
 

@@ -168,10 +168,10 @@ public partial class Principal
         }
         int filasMostradas = Math.Clamp(filasTotales - _primeraFilaBolsa, 1, filasVisibles);
         float zonaBolsaBottom = Math.Min(listaBolsaBottom, listaBolsaTop + filasMostradas * (ladoCasilla + 6)) + 18;
-        var masculino = enFoco ?? apuntado;
-        if (masculino is not null)
+        var destacado = enFoco ?? apuntado;
+        if (destacado is not null)
         {
-            var linea = masculino.Linea;
+            var linea = destacado.Linea;
             string resumenBolsa =
                 $"{Etiqueta(linea.ObjetoId, linea.Mejora)} ×{linea.Cantidad}"
                 + (linea.Equipados > 0 ? Tr("equipo.estado.puesto") : "")

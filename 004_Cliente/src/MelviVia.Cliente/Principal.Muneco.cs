@@ -435,15 +435,15 @@ public partial class Principal : Control
 	/// no es el de esa zona. Va guardado y se recorta mientras se siga la ruta.</summary>
 	private IReadOnlyList<Vector2> CaminoGuia(string zona, sbyte piso, Posicion yo)
 	{
-		var invitadas = ObjetivosEn(zona, piso);
-		if (invitadas.Count == 0 || _conexion.Mapa is not { } mapa
+		var objetivos = ObjetivosEn(zona, piso);
+		if (objetivos.Count == 0 || _conexion.Mapa is not { } mapa
 			|| mapa.Id != zona)
 		{
 			_caminoGuia.Item4 = Array.Empty<Vector2>();
 			return Array.Empty<Vector2>();
 		}
 		var donde = new Vector2(yo.X, yo.Y);
-		var hasta = invitadas.MinBy(o => MathF.Max(
+		var hasta = objetivos.MinBy(o => MathF.Max(
 			MathF.Abs(o.X - yo.X), MathF.Abs(o.Y - yo.Y)));
 		var g = _caminoGuia;
 		if (g.Item1 == zona && g.Item2 == piso && g.Item3 == hasta

@@ -267,7 +267,7 @@ public partial class Principal : Godot.Control
         {
             if (botonContenedor.Pressed)
             {
-                if (Activa().TiradorContenedor is not { } presion || !presion.HasPoint(botonContenedor.Position))
+                if (Activa().TiradorContenedor is not { } tirador || !tirador.HasPoint(botonContenedor.Position))
                     return false;
                 _redimensionandoContenedor = true;
                 return true;

@@ -198,12 +198,12 @@ internal sealed record SolicitudArranqueFixture(
     private static string? ValorUnico(IEnumerable<string> argumentos, string prefijo)
     {
         string? valor = null;
-        var rasgo = prefijo.TrimEnd('=');
+        var nombreOpcion = prefijo.TrimEnd('=');
         foreach (var argumento in argumentos)
         {
             // Solo cuenta una coincidencia al inicio del argumento; si no está
             // en la forma canónica exacta, se rechaza.
-            if (!argumento.StartsWith(rasgo, StringComparison.OrdinalIgnoreCase))
+            if (!argumento.StartsWith(nombreOpcion, StringComparison.OrdinalIgnoreCase))
                 continue;
             if (!argumento.StartsWith(prefijo, StringComparison.Ordinal) ||
                 valor is not null ||

@@ -55,14 +55,14 @@ public sealed class BancoDeSprites
         int[] elegidos = ColoresTenido.Elegidos(hoja.ColoresSerie, apariencia);
         int[] serie = hoja.ColoresSerie.ToArray();
         var filtro = tenido.Filtro;
-        int cuerpo = tenido.Ancho, alturaCasilla = tenido.Alto;
+        int anchoCasilla = tenido.Ancho, alturaCasilla = tenido.Alto;
         float escala = tenido.Escala;
         return Task.Run(() =>
         {
             byte[] píxeles = (byte[])datos.Pixeles.Clone();
             TenidoPiezas.Tenir(píxeles, datos.Mascara, serie, elegidos);
             var reducida = ReducirImagen(Image.CreateFromData(datos.Ancho, datos.Alto, false, Image.Format.Rgba8, píxeles),
-                cuerpo, alturaCasilla, escala);
+                anchoCasilla, alturaCasilla, escala);
             return ((Image?)reducida?.Imagen, filtro);
         });
     }
@@ -128,15 +128,15 @@ public sealed class BancoDeSprites
             [EstadoAnimacion.Quieto] = (0, 1, 0),
             [EstadoAnimacion.Andando] = (4, 4, 140),
         };
-        int ancho = 32, alto = 32, cuerpo = 32;
-        float despX = 0f, despY = 0f, sombraX = 0f;
+        int ancho = 32, alto = 32, porCasilla = 32;
+        float despX = 0f, despY = 0f, sombraAncho = 0f;
         float? sombraY = null;
         int direcciones = 4;
         float escala = 1f;
         double pasosPorCasilla = 5d / 3;
         var iniciales = new Dictionary<EstadoAnimacion, int>();
         var serie = new List<string>();
-        var records = new List<int>();
+        var coloresSerie = new List<int>();
         if (Godot.FileAccess.FileExists(json))
         {
             var raiz = Json.ParseString(Godot.FileAccess.GetFileAsString(json));
@@ -144,11 +144,11 @@ public sealed class BancoDeSprites
             {
                 if (datos.TryGetValue("ancho", out var a)) ancho = a.AsInt32();
                 if (datos.TryGetValue("alto", out var h)) alto = h.AsInt32();
-                if (datos.TryGetValue("porCasilla", out var pc)) cuerpo = pc.AsInt32();
+                if (datos.TryGetValue("porCasilla", out var pc)) porCasilla = pc.AsInt32();
                 if (datos.TryGetValue("desplazamientoX", out var dx)) despX = (float)dx.AsDouble();
                 if (datos.TryGetValue("desplazamientoY", out var dy)) despY = (float)dy.AsDouble();
                 if (datos.TryGetValue("sombraDesplazamientoY", out var sy)) sombraY = (float)sy.AsDouble();
-                if (datos.TryGetValue("sombraAncho", out var sa)) sombraX = (float)sa.AsDouble();
+                if (datos.TryGetValue("sombraAncho", out var sa)) sombraAncho = (float)sa.AsDouble();
                 if (datos.TryGetValue("escalaVisual", out var ev)) escala = (float)ev.AsDouble();
                 if (datos.TryGetValue("direcciones", out var di)) direcciones = di.AsInt32() >= 8 ? 8 : 4;
                 if (datos.TryGetValue("pasosPorCasilla", out var pp)) pasosPorCasilla = Math.Clamp(pp.AsDouble(), 1, 8);
@@ -162,7 +162,7 @@ public sealed class BancoDeSprites
                             !int.TryParse(hex[1..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int rgb)
                             || serie.Count >= 8) continue;
                         serie.Add(id.AsString());
-                        records.Add(rgb);
+                        coloresSerie.Add(rgb);
                     }
                 if (datos.TryGetValue("estados", out var estadosJson))
                 {
@@ -171,20 +171,20 @@ public sealed class BancoDeSprites
                         foreach (var (clave, valor) in estadosDict)
                             if (Enum.TryParse<EstadoAnimacion>(clave.AsString(), ignoreCase: true, out var estado))
                             {
-                                var doc_ = valor.AsGodotDictionary();
-                                if (doc_ is null) continue;
-                                estados[estado] = (doc_.TryGetValue("fila", out var f) ? f.AsInt32() : 0,
-                                                   doc_.TryGetValue("fotogramas", out var n) ? n.AsInt32() : 1,
-                                                   doc_.TryGetValue("ms", out var m) ? m.AsInt32() : 120);
-                                iniciales[estado] = doc_.TryGetValue("columna", out var c) ? Math.Max(0, c.AsInt32()) : 0;
+                                var datosEstado = valor.AsGodotDictionary();
+                                if (datosEstado is null) continue;
+                                estados[estado] = (datosEstado.TryGetValue("fila", out var f) ? f.AsInt32() : 0,
+                                                   datosEstado.TryGetValue("fotogramas", out var n) ? n.AsInt32() : 1,
+                                                   datosEstado.TryGetValue("ms", out var m) ? m.AsInt32() : 120);
+                                iniciales[estado] = datosEstado.TryGetValue("columna", out var c) ? Math.Max(0, c.AsInt32()) : 0;
                             }
                 }
             }
         }
-        cuerpo = Math.Max(1, cuerpo);
+        porCasilla = Math.Max(1, porCasilla);
         // La escala de la hoja: el mundo pinta cada casilla del cuerpo a 76,8/porCasilla px.
         escala = float.IsFinite(escala) && escala > 0 ? Math.Clamp(escala, 0.25f, 4f) : 1f;
-        float escalaHoja = 76.8f / cuerpo;
+        float escalaHoja = 76.8f / porCasilla;
         float escalaDibujo = escalaHoja * escala;
         // La máscara de piezas, si la hoja declara piezas y la trae.
         DatosTenidoHoja? tenidoHoja = null;
@@ -196,12 +196,12 @@ public sealed class BancoDeSprites
         {
             // Ya bajó la escala una vez: la textura se reemplaza sin volver a escalarla al dibujar.
             (textura.DiffuseTexture, ancho, alto) = reducida;
-            cuerpo = DensidadPantalla;
+            porCasilla = DensidadPantalla;
             escala = 1f;
             despX *= escalaHoja;
             despY *= escalaHoja;
             sombraY *= escalaHoja;
-            sombraX *= escalaHoja;
+            sombraAncho *= escalaHoja;
         }
         else
         {
@@ -212,23 +212,23 @@ public sealed class BancoDeSprites
             despX *= EscalaActores;
             despY *= EscalaActores;
             sombraY *= EscalaActores;
-            sombraX *= EscalaActores;
+            sombraAncho *= EscalaActores;
         }
         return new HojaSprites
         {
             Textura = textura,
             Ancho = ancho,
             Alto = alto,
-            PorCasilla = cuerpo,
+            PorCasilla = porCasilla,
             DesplazamientoX = despX,
             DesplazamientoY = despY,
             SombraDesplazamientoY = sombraY,
-            SombraAncho = Math.Max(0, sombraX),
+            SombraAncho = Math.Max(0, sombraAncho),
             EscalaVisual = escala,
             Direcciones = direcciones,
             PasosPorCasilla = pasosPorCasilla,
             Piezas = serie,
-            ColoresSerie = records,
+            ColoresSerie = coloresSerie,
             Tenido = tenidoHoja,
             Estados = estados,
             ColumnasIniciales = iniciales,
@@ -287,15 +287,15 @@ public sealed class BancoDeSprites
     /// </summary>
     public static Rect2 Recorte(HojaSprites hoja, EstadoAnimacion estado, Direccion mirando, ulong ahoraMs)
     {
-        if (!hoja.Estados.TryGetValue(estado, out var fila))
+        if (!hoja.Estados.TryGetValue(estado, out var secuencia))
         {
             estado = EstadoAnimacion.Quieto;
-            fila = hoja.Estados[estado];
+            secuencia = hoja.Estados[estado];
         }
-        int columna = SecuenciaAnimacion.Fotograma(ahoraMs, fila.Fotogramas, fila.Ms, estado is EstadoAnimacion.Quieto or EstadoAnimacion.Andando)
+        int columna = SecuenciaAnimacion.Fotograma(ahoraMs, secuencia.Fotogramas, secuencia.Ms, estado is EstadoAnimacion.Quieto or EstadoAnimacion.Andando)
             + hoja.ColumnasIniciales.GetValueOrDefault(estado);
         return new Rect2(columna * hoja.Ancho,
-            (fila.Fila + SecuenciaAnimacion.FilaDireccion(mirando, hoja.Direcciones)) * hoja.Alto,
+            (secuencia.Fila + SecuenciaAnimacion.FilaDireccion(mirando, hoja.Direcciones)) * hoja.Alto,
             hoja.Ancho, hoja.Alto);
     }
 }

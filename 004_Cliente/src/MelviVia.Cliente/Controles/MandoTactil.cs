@@ -238,7 +238,7 @@ public partial class MandoTactil : Godot.Control
 		}
 
 		int version = (int)cfg.GetValue("tactil", "version", 0);
-		bool conserveEsquina = version != 4;
+		bool debeGuardar = version != 4;
 		foreach (var c in new Reubicable[] { _joystick, _habilidad, _objetivo, _bolsa, _menu })
 		{
 			var predeterminado = new EstadoControlTactil(
@@ -255,12 +255,12 @@ public partial class MandoTactil : Godot.Control
 				: 1f;
 			var deseada = new Vector2(migrado.Posicion.X, migrado.Posicion.Y);
 			c.Position = Sujetar(c, deseada);
-			conserveEsquina = conserveEsquina
+			debeGuardar = debeGuardar
 				|| !c.Position.IsEqualApprox(deseada)
 				|| !Mathf.IsEqualApprox(c.Escala, scale);
 		}
 
-		if (conserveEsquina)
+		if (debeGuardar)
 		{
 			GuardarDisposicion();
 		}
@@ -529,9 +529,9 @@ public partial class MandoTactil : Godot.Control
 		private Direccion? DireccionDe(Vector2 desplazamiento)
 		{
 			if (desplazamiento.Length() < _zonaMuerta * Escala) return null;
-			float radio = Mathf.RadToDeg(Mathf.Atan2(desplazamiento.Y, desplazamiento.X));
-			if (radio < 0f) radio += 360f;
-			int sector = (int)Math.Round(radio / 45f) % 8;
+			float grados = Mathf.RadToDeg(Mathf.Atan2(desplazamiento.Y, desplazamiento.X));
+			if (grados < 0f) grados += 360f;
+			int sector = (int)Math.Round(grados / 45f) % 8;
 			return sector switch
 			{
 				0 => Direccion.Este,

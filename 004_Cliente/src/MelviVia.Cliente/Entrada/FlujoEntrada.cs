@@ -333,7 +333,7 @@ internal partial class FlujoEntrada : Control
         if (accion == AccionEntrada.PedirPersonajes)
             _conexion.PedirPersonajes();
         else if (accion == AccionEntrada.SeleccionarPersonaje)
-            _conexion.SeleccionarPersonaje(_modelo.PersonajeParaReanudar);
+            _conexion.SeleccionarPersonaje(_modelo.PersonajeEntrando);
         Renderizar();
     }
 
@@ -345,7 +345,7 @@ internal partial class FlujoEntrada : Control
         _crear!.EstablecerOcupada(false);
         if (_conexion is not null
             && _modelo.EntrarConElRecienCreado() == AccionEntrada.SeleccionarPersonaje)
-            _conexion.SeleccionarPersonaje(_modelo.PersonajeParaReanudar);
+            _conexion.SeleccionarPersonaje(_modelo.PersonajeEntrando);
         Renderizar();
     }
 

@@ -165,7 +165,7 @@ internal sealed class ModeloEntrada
     }
 
     /// <summary>El personaje con el que se esta entrando; cero fuera de Entrando.</summary>
-    internal long PersonajeParaReanudar => Estado.Fase == FaseEntrada.Entrando ? _personajePendiente : 0;
+    internal long PersonajeEntrando => Estado.Fase == FaseEntrada.Entrando ? _personajePendiente : 0;
 
     /// <summary>El mundo confirmo la entrada: el personaje pendiente queda en el mundo y la entrada se oculta.</summary>
     internal void MundoConfirmado()

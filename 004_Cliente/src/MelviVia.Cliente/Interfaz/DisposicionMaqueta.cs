@@ -55,8 +55,8 @@ public sealed class DisposicionMaqueta
         {
             var marco = r;
             var titulo = new Rect2(r.Position + new Vector2(I(10), I(6)), new Vector2(r.Size.X - I(20), I(28)));
-            var x = cierre ? new Rect2(r.End.X - I(30), r.Position.Y + I(8), I(20), I(20)) : default;
-            return new VentanaHud(marco, titulo, x,
+            var botonCabecera = cierre ? new Rect2(r.End.X - I(30), r.Position.Y + I(8), I(20), I(20)) : default;
+            return new VentanaHud(marco, titulo, botonCabecera,
                 new Rect2(r.Position + new Vector2(I(10), I(36)), r.Size - new Vector2(I(20), I(46))));
         }
 

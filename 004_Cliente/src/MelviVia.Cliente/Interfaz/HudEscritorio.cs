@@ -156,17 +156,17 @@ public static class HudEscritorio
             return new TrazadoMinimapaHud(destino, default, default, default);
 
         Vector2 mapa = new(encuadre.TamanoMapa.X, encuadre.TamanoMapa.Y);
-        var aAncho = destino.Size.X / mapa.X;
-        var alto = destino.Size.Y / mapa.Y;
-        var ajuste = MathF.Max(MathF.Min(aAncho, alto), MathF.Max(destino.Size.X, destino.Size.Y) / 64f);
+        var escalaAncho = destino.Size.X / mapa.X;
+        var escalaAlto = destino.Size.Y / mapa.Y;
+        var ajuste = MathF.Max(MathF.Min(escalaAncho, escalaAlto), MathF.Max(destino.Size.X, destino.Size.Y) / 64f);
         var zoom = Mathf.Clamp(encuadre.Zoom, 1f, 4f);
-        var aBase = ajuste * zoom;
-        Vector2 tamanoVisual = mapa * aBase;
+        var escala = ajuste * zoom;
+        Vector2 tamanoVisual = mapa * escala;
         Vector2 origen = tamanoVisual.X <= destino.Size.X + 0.01f && tamanoVisual.Y <= destino.Size.Y + 0.01f
             ? destino.Position + (destino.Size - tamanoVisual) / 2f
             : destino.GetCenter() - new Vector2(
                 Mathf.Clamp(encuadre.Centro.X, 0f, mapa.X),
-                Mathf.Clamp(encuadre.Centro.Y, 0f, mapa.Y)) * aBase;
+                Mathf.Clamp(encuadre.Centro.Y, 0f, mapa.Y)) * escala;
         var visual = new Rect2(origen, tamanoVisual);
         var izquierda = MathF.Max(visual.Position.X, destino.Position.X);
         var arriba = MathF.Max(visual.Position.Y, destino.Position.Y);
@@ -175,10 +175,10 @@ public static class HudEscritorio
         if (derecha <= izquierda || abajo <= arriba)
             return new TrazadoMinimapaHud(destino, default, default, default);
         var area = new Rect2(izquierda, arriba, derecha - izquierda, abajo - arriba);
-        var fuente = new Rect2((area.Position - visual.Position) / aBase, area.Size / aBase);
+        var fuente = new Rect2((area.Position - visual.Position) / escala, area.Size / escala);
         Vector2 posicionVentana = visual.Position +
-            (encuadre.PosicionJugador + Vector2.One / 2f) * aBase;
-        var marca = Mathf.Clamp(aBase * 1.6f, 10f, 16f);
+            (encuadre.PosicionJugador + Vector2.One / 2f) * escala;
+        var marca = Mathf.Clamp(escala * 1.6f, 10f, 16f);
         var marcaJugador = destino.HasPoint(posicionVentana)
             ? new Rect2(posicionVentana - (Vector2.One * marca) / 2f, Vector2.One * marca)
             : default;
@@ -211,13 +211,13 @@ public static class HudEscritorio
     internal static PanelEquipo.Trazado TrazadoEquipo(DisposicionHud disposicion)
     {
         ArgumentNullException.ThrowIfNull(disposicion);
-        var trocoCompleto = disposicion.EquipoInventario;
-        var escala = trocoCompleto.Size.X / 220f;
+        var equipoInventario = disposicion.EquipoInventario;
+        var escala = equipoInventario.Size.X / 220f;
         float E(float valor) => MathF.Floor(valor * escala + 0.5f);
         var sangria = E(6);
         return PanelEquipo.Calcular(new Rect2(
-            trocoCompleto.Position + new Vector2(sangria, sangria),
-            new Vector2(trocoCompleto.Size.X - 2 * sangria, 0)), escala);
+            equipoInventario.Position + new Vector2(sangria, sangria),
+            new Vector2(equipoInventario.Size.X - 2 * sangria, 0)), escala);
     }
 
     internal static Rect2 InteriorRanura(Rect2 caja)
@@ -445,14 +445,14 @@ public static class HudEscritorio
                 lienzo.DrawCircle(centro, MathF.Max(1.5f, grosor), luz);
                 break;
             case TipoAccionHud.MinimapaAlternar:
-                var havenOrigen = centro - new Vector2(radio, radio * 0.7f);
-                var havenTamano = new Vector2(radio * 2f, radio * 1.4f);
-                lienzo.DrawRect(new Rect2(havenOrigen, havenTamano), sombra, false, grosor + 2f);
-                lienzo.DrawRect(new Rect2(havenOrigen, havenTamano), luz, false, grosor);
-                Linea(new Vector2(havenOrigen.X + havenTamano.X * 0.34f, havenOrigen.Y),
-                    new Vector2(havenOrigen.X + havenTamano.X * 0.34f, havenOrigen.Y + havenTamano.Y));
-                Linea(new Vector2(havenOrigen.X + havenTamano.X * 0.67f, havenOrigen.Y),
-                    new Vector2(havenOrigen.X + havenTamano.X * 0.67f, havenOrigen.Y + havenTamano.Y));
+                var iconoOrigen = centro - new Vector2(radio, radio * 0.7f);
+                var iconoTamano = new Vector2(radio * 2f, radio * 1.4f);
+                lienzo.DrawRect(new Rect2(iconoOrigen, iconoTamano), sombra, false, grosor + 2f);
+                lienzo.DrawRect(new Rect2(iconoOrigen, iconoTamano), luz, false, grosor);
+                Linea(new Vector2(iconoOrigen.X + iconoTamano.X * 0.34f, iconoOrigen.Y),
+                    new Vector2(iconoOrigen.X + iconoTamano.X * 0.34f, iconoOrigen.Y + iconoTamano.Y));
+                Linea(new Vector2(iconoOrigen.X + iconoTamano.X * 0.67f, iconoOrigen.Y),
+                    new Vector2(iconoOrigen.X + iconoTamano.X * 0.67f, iconoOrigen.Y + iconoTamano.Y));
                 break;
         }
     }

@@ -125,20 +125,20 @@ public partial class PanelContenedores : Control, IPanelHud
 
     private Ventana CrearVentana(long id)
     {
-        var ventana = new PanelContainer
+        var panel = new PanelContainer
         {
             CustomMinimumSize = new Vector2(0, 260),
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             SizeFlagsVertical = SizeFlags.ShrinkBegin,
         };
-        ventana.AddThemeStyleboxOverride("panel", EstiloPanel());
-        _ventanas.AddChild(ventana);
+        panel.AddThemeStyleboxOverride("panel", EstiloPanel());
+        _ventanas.AddChild(panel);
         var margen = new MarginContainer();
         margen.AddThemeConstantOverride("margin_left", 10);
         margen.AddThemeConstantOverride("margin_top", 10);
         margen.AddThemeConstantOverride("margin_right", 10);
         margen.AddThemeConstantOverride("margin_bottom", 10);
-        ventana.AddChild(margen);
+        panel.AddChild(margen);
         var contenido = new VBoxContainer();
         contenido.AddThemeConstantOverride("separation", 6);
         margen.AddChild(contenido);
@@ -173,9 +173,9 @@ public partial class PanelContenedores : Control, IPanelHud
         fila.AddChild(cantidad);
         var mover = new Button { Disabled = true }.ConTraduccion(control => control.Text = _tr("contenedor.accion.mover"));
         fila.AddChild(mover);
-        var panel = new Ventana
+        var ventana = new Ventana
         {
-            Panel = ventana,
+            Panel = panel,
             Titulo = titulo,
             Estado = estado,
             Lista = lista,
@@ -185,13 +185,13 @@ public partial class PanelContenedores : Control, IPanelHud
             Cantidad = cantidad,
             Mover = mover,
         };
-        _abiertas[id] = panel;
+        _abiertas[id] = ventana;
         lista.ItemSelected += indice => Seleccionar(id, (int)indice);
         lista.ItemActivated += indice => AbrirSeleccionado(id, (int)indice);
-        abrir.Pressed += () => AbrirSeleccionado(id, panel.Seleccion);
+        abrir.Pressed += () => AbrirSeleccionado(id, ventana.Seleccion);
         acciones.Pressed += () => InteractuarSeleccionado(id);
         mover.Pressed += () => MoverSeleccionado(id);
-        return panel;
+        return ventana;
     }
 
     private void Pintar(Ventana ventana, VistaContenedor vista)

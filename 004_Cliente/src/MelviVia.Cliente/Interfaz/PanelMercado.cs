@@ -595,14 +595,14 @@ public partial class PanelMercado : Control, IPanelHud
             return;
         }
         VistaLineaMercado linea = _filasLibro[(int)indice];
-        int objeto = _objetos.IndexOf(linea.ObjetoId);
-        if (objeto < 0)
+        int indiceObjeto = _objetos.IndexOf(linea.ObjetoId);
+        if (indiceObjeto < 0)
         {
             // Una línea de un objeto que este cliente ya no comercia: no se
             // rellena nada a medias sobre un objeto que no se está mirando.
             return;
         }
-        _objeto.Select(objeto);
+        _objeto.Select(indiceObjeto);
         ActualizarPiezas();
         _filtro.Text = _tr("objeto." + linea.ObjetoId + ".nombre");
         string pedido = _consultasLibro.Elegir(linea.ObjetoId, _filtroMostrado);

@@ -72,9 +72,9 @@ public partial class PanelTienda : Control, IPanelHud
         }
 
         // Sin comerciante, en otro piso o fuera de alcance: se pide el cierre.
-        var miTratante = _conexion.Tienda;
-        if (miTratante is null ||
-            !_conexion.Otras.TryGetValue(miTratante.EntidadId, out var tratante) ||
+        var tienda = _conexion.Tienda;
+        if (tienda is null ||
+            !_conexion.Otras.TryGetValue(tienda.EntidadId, out var tratante) ||
             tratante.Posicion.Piso != _conexion.MiPosicion.Piso ||
             _conexion.MiPosicion.DistanciaEn(tratante.Posicion) > 4)
             PedirCierre();
@@ -109,19 +109,19 @@ public partial class PanelTienda : Control, IPanelHud
         raiz.AddThemeConstantOverride("separation", 10);
         _margen.AddChild(raiz);
 
-        var excelencia = new HBoxContainer();
-        raiz.AddChild(excelencia);
+        var cabecera = new HBoxContainer();
+        raiz.AddChild(cabecera);
         _monedas = Entonar(new Label { SizeFlagsHorizontal = SizeFlags.ExpandFill }, HudMaqueta.TonoRotulo);
-        excelencia.AddChild(_monedas);
+        cabecera.AddChild(_monedas);
         var cerrar = TextosLocalizados.ConTraduccion(new Button { CustomMinimumSize = new Vector2(120, 40) }, t => t.Text = _tr("tienda.accion.cerrar"));
         cerrar.Pressed += () => CierreSolicitado?.Invoke();
-        excelencia.AddChild(cerrar);
+        cabecera.AddChild(cerrar);
 
-        var dos = new HBoxContainer { SizeFlagsVertical = SizeFlags.ExpandFill };
-        dos.AddThemeConstantOverride("separation", 18);
-        raiz.AddChild(dos);
-        _vende = Columna(dos, "tienda.seccion.vende");
-        _compra = Columna(dos, "tienda.seccion.compra");
+        var columnas = new HBoxContainer { SizeFlagsVertical = SizeFlags.ExpandFill };
+        columnas.AddThemeConstantOverride("separation", 18);
+        raiz.AddChild(columnas);
+        _vende = Columna(columnas, "tienda.seccion.vende");
+        _compra = Columna(columnas, "tienda.seccion.compra");
     }
 
     private VBoxContainer Columna(HBoxContainer padre, string tituloClave)

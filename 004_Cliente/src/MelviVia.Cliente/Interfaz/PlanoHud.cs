@@ -200,9 +200,9 @@ internal static class CalculadorAccesosPanelHud
             mapa.Y + Px(12f),
             anchoInterior,
             Px(205f));
-        float anchoPilaControles = 4f * ladoControl + 3f * separacionControles;
+        float altoPilaControles = 4f * ladoControl + 3f * separacionControles;
         float yControles = mapa.Y + MathF.Floor(
-            (mapa.Alto - anchoPilaControles) / 2f + 0.5f);
+            (mapa.Alto - altoPilaControles) / 2f + 0.5f);
         RectanguloHud[] controlesMinimapa = Enumerable.Range(0, 4)
             .Select(indice => new RectanguloHud(
                 mapa.X + xMapaControles,

@@ -41,13 +41,13 @@ internal static class PoliticaIndicadorEquipo
       region.Alto - 2 * MargenInterior);
 
     // El parche se encaja en el destino con la misma escala, eje por eje, que lleva la ranura.
-    float escala = destino.Ancho / region.Ancho;
-    float alto = destino.Alto / region.Alto;
+    float escalaX = destino.Ancho / region.Ancho;
+    float escalaY = destino.Alto / region.Alto;
     var rect = new RectanguloHud(
-      destino.X + MargenInterior * escala,
-      destino.Y + MargenInterior * alto,
-      interior.Ancho * escala,
-      interior.Alto * alto);
+      destino.X + MargenInterior * escalaX,
+      destino.Y + MargenInterior * escalaY,
+      interior.Ancho * escalaX,
+      interior.Alto * escalaY);
     return new ParcheIndicadorEquipo(interior, rect);
   }
 }

@@ -47,10 +47,10 @@ public static class CalculadorCamaraMundo
 
         float anchoMapa = anchoMapaCasillas * ladoCasilla;
         float altoMapa = altoMapaCasillas * ladoCasilla;
-        float foco = (jugador.X + 0.5f) * ladoCasilla;
+        float focoX = (jugador.X + 0.5f) * ladoCasilla;
         float focoY = (jugador.Y + 0.5f) * ladoCasilla;
         return new PuntoCamara(
-            OrigenEje(areaVisible.X, areaVisible.Ancho, anchoMapa, foco),
+            OrigenEje(areaVisible.X, areaVisible.Ancho, anchoMapa, focoX),
             OrigenEje(areaVisible.Y, areaVisible.Alto, altoMapa, focoY));
     }
 

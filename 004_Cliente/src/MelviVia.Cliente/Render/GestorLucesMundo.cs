@@ -34,8 +34,8 @@ public sealed partial class GestorLucesMundo : Node2D
 
     public void Aplicar(EstadoFotogramaMundo estado, Vector2 lienzo)
     {
-        var (a, b, c) = PoliticaLuzCliente.TinteAmbiente(estado.Plano.Ambiente?.Tinte);
-        _ambiente.Color = new Color(a, b, c);
+        var (r, g, b) = PoliticaLuzCliente.TinteAmbiente(estado.Plano.Ambiente?.Tinte);
+        _ambiente.Color = new Color(r, g, b);
 
         var encendidos = 0;
         foreach (var l in estado.Plano.Luces) Encender(l, estado, lienzo, ref encendidos);

@@ -66,12 +66,12 @@ public readonly record struct EscalaEnteraMundo(
         float relacionAlto = altoPantalla / altoViewport;
         int factor = Math.Max(1, (int)MathF.Floor(MathF.Min(relacionAncho, relacionAlto) + 0.0001f));
         float interiorMaximo = CasillasMaximasPorEje * casilla;
-        float interior = MathF.Min(MathF.Floor(anchoPantalla / factor), interiorMaximo);
-        float alto = MathF.Min(MathF.Floor(altoPantalla / factor), interiorMaximo);
-        float x = MathF.Floor((anchoPantalla - interior * factor) / 2f);
-        float y = MathF.Floor((altoPantalla - alto * factor) / 2f);
+        float anchoInterior = MathF.Min(MathF.Floor(anchoPantalla / factor), interiorMaximo);
+        float altoInterior = MathF.Min(MathF.Floor(altoPantalla / factor), interiorMaximo);
+        float x = MathF.Floor((anchoPantalla - anchoInterior * factor) / 2f);
+        float y = MathF.Floor((altoPantalla - altoInterior * factor) / 2f);
         return new EscalaEnteraMundo(x / relacionAncho, y / relacionAlto,
-            factor / relacionAncho, factor / relacionAlto, interior, alto, factor);
+            factor / relacionAncho, factor / relacionAlto, anchoInterior, altoInterior, factor);
     }
 
     public PuntoCamara APantalla(PuntoCamara mundo) =>

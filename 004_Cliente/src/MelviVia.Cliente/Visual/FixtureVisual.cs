@@ -443,8 +443,8 @@ public sealed class FixtureVisual
         string[] filas = filasJson.EnumerateArray()
             .Select(f => f.GetString() ?? throw new InvalidDataException("Una fila del mapa es nula."))
             .ToArray();
-        var planoSinVisual = new MapaZona(mapaId, piso, filas, null);
-        var plano = PlanoVisualZona.DesdeJson(Propiedad(jsonMapa, "visual"), planoSinVisual);
+        var mapaSinVisual = new MapaZona(mapaId, piso, filas, null);
+        var plano = PlanoVisualZona.DesdeJson(Propiedad(jsonMapa, "visual"), mapaSinVisual);
         var mapa = new MapaZona(mapaId, piso, filas, plano);
 
         var jsonJugador = Propiedad(raiz, "jugador");
