@@ -203,7 +203,7 @@ public partial class Principal
         float desde = inventario.Position.Y + (inventario.Size.Y <= 200f ? 88f : 66f);
         float hasta = inventario.End.Y - 34f;
         float contenido = Math.Max(0f, hasta - 4f - desde);
-        float total = Math.Max(0f, filas - 1) * 18f;
+        float total = Math.Max(0f, filas - 1) * PasoFilaBolsaTactil;
         return Math.Max(0f, total - contenido);
     }
 
@@ -619,7 +619,7 @@ public partial class Principal
         }
 
         var origenMapa = OrigenDelMapa(AhoraVisualMs());
-        var casillaExacta = (AlMundo(punto) - origenMapa) / 96f;
+        var casillaExacta = (AlMundo(punto) - origenMapa) / Casilla;
         var posicion = new Posicion(
             Mathf.FloorToInt(casillaExacta.X),
             Mathf.FloorToInt(casillaExacta.Y),

@@ -101,11 +101,11 @@ public partial class Principal
             t => fuente.GetStringSize(t, HorizontalAlignment.Left, -1, cuerpoAyuda).X, 1);
         int altoAyuda = 16 * (ayuda.Count + ayudaTeclas.Count) + 10
             + (_conexion.PiezaElegida != 0 ? 36 : 0);
-        float ladoCasilla = Mathf.Floor((anchoAyuda - 24) / 5);
+        float ladoCasilla = Mathf.Floor((anchoAyuda - 24) / ColumnasBolsa);
         var zona = FilasBolsa();
         float listaBolsaBottom = panel.Position.Y + panel.Size.Y - altoAyuda - 44;
         float listaBolsaTop = y;
-        int columnas = 5;
+        int columnas = ColumnasBolsa;
         int filasTotales = (zona.Count + columnas - 1) / columnas;
         int filasVisibles = Math.Max(1, (int)((listaBolsaBottom - listaBolsaTop + 6) / (ladoCasilla + 6)));
         _primeraFilaBolsa = Math.Clamp(_primeraFilaBolsa, 0, Math.Max(0, filasTotales - filasVisibles));
@@ -123,12 +123,12 @@ public partial class Principal
             {
                 apuntado = elemento;
             }
-            int filaRelativa = i / 5 - _primeraFilaBolsa;
+            int filaRelativa = i / ColumnasBolsa - _primeraFilaBolsa;
             if (filaRelativa < 0 || filaRelativa >= filasVisibles)
             {
                 continue;
             }
-            var r = new Rect2(x + (i % 5) * (ladoCasilla + 6), listaBolsaTop + filaRelativa * (ladoCasilla + 6), ladoCasilla, ladoCasilla);
+            var r = new Rect2(x + (i % ColumnasBolsa) * (ladoCasilla + 6), listaBolsaTop + filaRelativa * (ladoCasilla + 6), ladoCasilla, ladoCasilla);
             TemaCristal.Ranura(_lienzo, r);
             // El icono del artículo lleva encima la cifra de la pila; lo que se
             // lleva encima muestra además su tecla.
@@ -288,7 +288,7 @@ public partial class Principal
             var l = elemento.Linea;
             if (yFila < y)
             {
-                yFila += 18;
+                yFila += PasoFilaBolsaTactil;
                 if (VistaBolsa.SeLleva(l))
                 {
                     lineasConsumo++;
@@ -317,18 +317,18 @@ public partial class Principal
                 : l.Equipados > 0 ? new Color(0.85f, 0.9f, 0.7f, 1f) : new Color(0.72f, 0.76f, 0.8f, 1f);
             _lienzo.DrawString(fuente, new Vector2(inventario.Position.X, yFila), texto,
                 HorizontalAlignment.Left, inventario.Size.X, 12, color);
-            RegistrarZonaBolsa(new Rect2(inventario.Position.X, yFila - 14, inventario.Size.X, 18), elemento);
+            RegistrarZonaBolsa(new Rect2(inventario.Position.X, yFila - 14, inventario.Size.X, PasoFilaBolsaTactil), elemento);
             if (VistaBolsa.SeLleva(l))
             {
                 lineasConsumo++;
             }
-            yFila += 18;
+            yFila += PasoFilaBolsaTactil;
         }
         if (desplazamientoMaximo > 0)
         {
             var barraBolsa = new Rect2(inventario.End.X - 5, y, 3, Math.Max(1, inferior - y));
             float alturaBarraBolsa = Math.Max(1, inferior - y);
-            float alturaDesplazador = Math.Max(10f, barraBolsa.Size.Y * alturaBarraBolsa / (zona.Count * 18f));
+            float alturaDesplazador = Math.Max(10f, barraBolsa.Size.Y * alturaBarraBolsa / (zona.Count * PasoFilaBolsaTactil));
             float recorrido = Math.Max(0, barraBolsa.Size.Y - alturaDesplazador);
             float posicion = barraBolsa.Position.Y + recorrido * (_desplazamientoBolsaTactil / desplazamientoMaximo);
             _lienzo.DrawRect(barraBolsa, new Color(0.12f, 0.13f, 0.16f, 1f), true, -1f);

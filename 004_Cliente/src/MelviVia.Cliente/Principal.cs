@@ -365,8 +365,8 @@ public partial class Principal : Control
                     _panelInteracciones.MenuVisible ||
                         (_panelesHud?.HayPanelAbierto ?? false),
                     _mochilaAbierta,
-                    TamanoLienzo.X / 96f / 2f,
-                    TamanoLienzo.Y / 96f / 2f,
+                    TamanoLienzo.X / Casilla / 2f,
+                    TamanoLienzo.Y / Casilla / 2f,
                     _diariosAbiertos));
         }
         else

@@ -133,7 +133,7 @@ public sealed class BancoDeSprites
         float? sombraY = null;
         int direcciones = 4;
         float escala = 1f;
-        double pasosPorCasilla = 5d / 3;
+        double pasosPorCasilla = SecuenciaAnimacion.ZancadasSinMedir;
         var iniciales = new Dictionary<EstadoAnimacion, int>();
         var serie = new List<string>();
         var coloresSerie = new List<int>();
@@ -160,7 +160,7 @@ public sealed class BancoDeSprites
                         string hex = color.AsString();
                         if (hex is null || hex.Length != 7 || hex[0] != '#' ||
                             !int.TryParse(hex[1..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int rgb)
-                            || serie.Count >= 8) continue;
+                            || serie.Count >= AparienciaPersonaje.MaximoPiezas) continue;
                         serie.Add(id.AsString());
                         coloresSerie.Add(rgb);
                     }

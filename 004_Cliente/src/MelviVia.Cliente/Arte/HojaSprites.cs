@@ -33,7 +33,7 @@ public sealed class HojaSprites
 
     public int Direcciones { get; init; } = 4;
 
-    public double PasosPorCasilla { get; init; } = 5d / 3;
+    public double PasosPorCasilla { get; init; } = SecuenciaAnimacion.ZancadasSinMedir;
 
     public IReadOnlyList<string> Piezas { get; init; } = Array.Empty<string>();
 

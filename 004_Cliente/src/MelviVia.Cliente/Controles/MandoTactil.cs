@@ -151,7 +151,7 @@ public partial class MandoTactil : Godot.Control
 		=> DisposicionTactil.MedirControles(
 			new TamanoTactil(tamano.X, tamano.Y),
 			new TamanoTactil(RadioJoystick * 2f, RadioJoystick * 2f),
-			new TamanoTactil(InicioFormularios, InicioFormularios),
+			new TamanoTactil(RadioHabilidad * 2f, RadioHabilidad * 2f),
 			new TamanoTactil(RadioObjetivo * 2f, RadioObjetivo * 2f),
 			new TamanoTactil(RadioBolsa * 2f, RadioBolsa * 2f));
 

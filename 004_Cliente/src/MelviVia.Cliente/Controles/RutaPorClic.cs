@@ -97,9 +97,9 @@ public static class RutaPorClic
 
         int diag = System.Math.Min(dx, dy);
         int rectos = System.Math.Max(dx, dy) - diag;
-        long cota = diag * 1178L + rectos * 833L;
+        long cota = diag * (long)ReglasMovimiento.MilisegundosPasoDiagonal + rectos * (long)ReglasMovimiento.MilisegundosPasoBase;
 
-        return alLado ? System.Math.Max(0, cota - 1178L) : cota;
+        return alLado ? System.Math.Max(0, cota - ReglasMovimiento.MilisegundosPasoDiagonal) : cota;
     }
 
     /// <summary>Recorre <paramref name="previa"/> desde el final hasta el origen.</summary>

@@ -113,7 +113,7 @@ internal partial class VistaCrearPersonaje : Control
         _nombreEtiqueta = EstiloEntrada.Etiqueta(string.Empty, 14, EstiloEntrada.Apagado);
         caja.AddChild(_nombreEtiqueta);
         _nombre = EstiloEntrada.Campo(string.Empty, false);
-        _nombre.MaxLength = 20;
+        _nombre.MaxLength = ReglasNombre.LongitudMaxima;
         _nombre.TextChanged += _ => Validar();
         _nombre.TextSubmitted += _ => Solicitar();
         caja.AddChild(_nombre);

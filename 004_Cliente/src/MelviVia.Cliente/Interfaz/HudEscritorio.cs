@@ -158,8 +158,8 @@ public static class HudEscritorio
         Vector2 mapa = new(encuadre.TamanoMapa.X, encuadre.TamanoMapa.Y);
         var escalaAncho = destino.Size.X / mapa.X;
         var escalaAlto = destino.Size.Y / mapa.Y;
-        var ajuste = MathF.Max(MathF.Min(escalaAncho, escalaAlto), MathF.Max(destino.Size.X, destino.Size.Y) / 64f);
-        var zoom = Mathf.Clamp(encuadre.Zoom, 1f, 4f);
+        var ajuste = MathF.Max(MathF.Min(escalaAncho, escalaAlto), MathF.Max(destino.Size.X, destino.Size.Y) / NavegacionMinimapaHud.CasillasMaximas);
+        var zoom = Mathf.Clamp(encuadre.Zoom, NavegacionMinimapaHud.ZoomMinimo, NavegacionMinimapaHud.ZoomMaximo);
         var escala = ajuste * zoom;
         Vector2 tamanoVisual = mapa * escala;
         Vector2 origen = tamanoVisual.X <= destino.Size.X + 0.01f && tamanoVisual.Y <= destino.Size.Y + 0.01f

@@ -559,7 +559,7 @@ public partial class PanelMercado : Control, IPanelHud
             _prevision.Text = TipoElegido() == TipoOrden.Venta
                 ? string.Format(CultureInfo.CurrentCulture,
                     _tr("mercado.formato.impuesto"),
-                    5, ReglasMercado.CobroNeto(cantidad, precio))
+                    ReglasMercado.PorcentajeImpuesto, ReglasMercado.CobroNeto(cantidad, precio))
                 : string.Format(CultureInfo.CurrentCulture,
                     _tr("mercado.formato.deposito"),
                     ReglasMercado.DepositoDeCompra(cantidad, precio));

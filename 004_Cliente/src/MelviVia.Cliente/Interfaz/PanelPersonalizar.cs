@@ -111,7 +111,7 @@ public partial class PanelPersonalizar : Control, IPanelHud
             StretchMode = TextureRect.StretchModeEnum.Scale,
             MouseFilter = MouseFilterEnum.Ignore,
         };
-        Ubicar(cuerpo, 0, 0, 738, 451);
+        Ubicar(cuerpo, 0, 0, TamanoDiseno.X, TamanoDiseno.Y);
         _superficie.AddChild(cuerpo);
 
         var titulo = TextosLocalizados.ConTraduccion(Etiqueta(18, Marfil),

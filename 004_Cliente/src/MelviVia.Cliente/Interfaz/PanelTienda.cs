@@ -6,6 +6,7 @@ using MelviVia.Cliente.Arte;
 using MelviVia.Cliente.Red;
 using MelviVia.Reglas;
 using MelviVia.Reglas.Protocolo;
+using MelviVia.Reglas.Tienda;
 
 namespace MelviVia.Cliente.Interfaz;
 
@@ -76,7 +77,7 @@ public partial class PanelTienda : Control, IPanelHud
         if (tienda is null ||
             !_conexion.Otras.TryGetValue(tienda.EntidadId, out var tratante) ||
             tratante.Posicion.Piso != _conexion.MiPosicion.Piso ||
-            _conexion.MiPosicion.DistanciaEn(tratante.Posicion) > 4)
+            _conexion.MiPosicion.DistanciaEn(tratante.Posicion) > ReglasTienda.DistanciaMaxima)
             PedirCierre();
     }
 
@@ -230,7 +231,7 @@ public partial class PanelTienda : Control, IPanelHud
         foreach (var oferta in tienda.Compra)
         {
             var nombre = Nombre(oferta.ObjetoId);
-            var unidades = Math.Min(oferta.Cantidad, 100);
+            var unidades = Math.Min(oferta.Cantidad, ReglasTienda.CantidadMaxima);
             var cantidad = unidades <= 1
                 ? null
                 : new SpinBox

@@ -112,7 +112,7 @@ public partial class PanelVivienda : Control, IPanelHud
         var motivo = Rejilla(raiz, 2);
         motivo.AddChild(Etiqueta("vivienda.campo.motivo"));
         _motivo = Entrada("vivienda.campo.motivo");
-        _motivo.MaxLength = 512;
+        _motivo.MaxLength = MensajesVivienda.MaximoMotivo;
         _motivo.Text = _tr("vivienda.motivo.predeterminado");
         motivo.AddChild(_motivo);
         motivo.Visible = false;

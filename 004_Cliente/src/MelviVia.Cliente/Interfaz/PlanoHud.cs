@@ -350,13 +350,13 @@ internal static class CalculadorAccesosPanelHud
             (int)MathF.Floor((maximo.Alto - alturaCabecera - alturaTirador)
                              / (lado + separacion)));
         int filas = Math.Min(filasEntrantes, filasPerfecta);
-        float anchoRejilla = 4f * lado + 3f * separacion;
+        float anchoRejilla = ColumnasContenedor * lado + 3f * separacion;
         float x0 = ventana.X + MathF.Floor((ventana.Ancho - anchoRejilla) / 2f + 0.5f);
         float inicioY = cabecera.Abajo + separacion;
-        List<RectanguloHud> celdas = new(4 * filas);
+        List<RectanguloHud> celdas = new(ColumnasContenedor * filas);
         for (int f = 0; f < filas; f++)
         {
-            for (int col = 0; col < 4; col++)
+            for (int col = 0; col < ColumnasContenedor; col++)
             {
                 celdas.Add(new RectanguloHud(
                     x0 + col * (lado + separacion),

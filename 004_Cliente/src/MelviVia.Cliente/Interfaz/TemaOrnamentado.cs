@@ -74,7 +74,7 @@ public sealed class TemaOrnamentado
         _estiloVentana = NueveCortes(texturas[RutaMarcoVentana], MargenTexturaVentana);
         _estiloTitulo = NueveCortes(texturas[RutaBarraTitulo], MargenTexturaTitulo);
         _estiloTitulo.ModulateColor = new Color(0.38f, 0.36f, 0.33f);
-        _estiloCubeta = NueveCortes(texturas[RutaCubetaBarra], 8f);
+        _estiloCubeta = NueveCortes(texturas[RutaCubetaBarra], MargenTexturaCubeta);
         _grano = GranoDeMaterial();
         _metalMarco = texturas[RutaMetalMarco];
         _metalCanto = texturas[RutaMetalCanto];

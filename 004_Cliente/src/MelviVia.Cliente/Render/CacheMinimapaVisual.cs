@@ -130,11 +130,11 @@ internal sealed class CacheMinimapaVisual
                 foreach (var coordenada in afectados)
                 {
                     for (var y = coordenada.OrigenY;
-                         y < Math.Min(coordenada.OrigenY + 32, mapa.Alto);
+                         y < Math.Min(coordenada.OrigenY + ChunkMapa.Lado, mapa.Alto);
                          y++)
                     {
                         for (var x = coordenada.OrigenX;
-                             x < Math.Min(coordenada.OrigenX + 32, mapa.Ancho);
+                             x < Math.Min(coordenada.OrigenX + ChunkMapa.Lado, mapa.Ancho);
                              x++)
                         {
                             Actualizar(x, y);

@@ -127,7 +127,7 @@ public static class RenderEncargosAlbor
             if (marca.Signo is not { } signo || !EnEstePiso(marca.Punto, estado))
                 continue;
             var caja = CajaPintada(marca, origen, casilla);
-            var baseY = caja is { } bajo ? bajo.Position.Y - SeparacionSigno : origen.Y + ((marca.Punto.Y + 1) - 0.5f) * casilla - SeparacionSigno;
+            var baseY = caja is { } bajo ? bajo.Position.Y - SeparacionSigno : origen.Y + ((marca.Punto.Y + 1) - AlturaSinPieza) * casilla - SeparacionSigno;
             var centroX = caja is { } ancho ? ancho.GetCenter().X : origen.X + (marca.Punto.X + 0.5f) * casilla;
             DibujarSigno(lienzo, fuente, signo, centroX, baseY, pantalla,
                 TapaAlPropio(estado, origen, casilla, centroX, baseY) ? SignoTapando : 1f);
@@ -242,7 +242,7 @@ public static class RenderEncargosAlbor
     // cada uno, y la fila con contenido más alta de todos ellos.
     private static (int Ancho, int Alto, int SueloBajo)? MedidaDeTrozos(string pieza)
     {
-        const int paso = 64;
+        const int paso = PiezasEncargo.PixelesPorCasilla;
         int? sueloBajo = null;
         int columnas = 0;
         int filas = 0;

@@ -29,8 +29,8 @@ internal static class SiluetaTapada
     {
         return
         [
-            (pies.X, pies.Y - (casilla * 0.6f)),
-            (pies.X, pies.Y - (casilla * 1.3f))
+            (pies.X, pies.Y - (casilla * OclusionPropio.AlturaTorso)),
+            (pies.X, pies.Y - (casilla * OclusionPropio.AlturaCabeza))
         ];
     }
 }

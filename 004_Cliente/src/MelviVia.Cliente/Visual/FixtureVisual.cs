@@ -829,7 +829,7 @@ public sealed class FixtureVisual
     {
         if (maxima <= 0 || durabilidad < 0 || durabilidad > maxima)
             throw new InvalidDataException($"La durabilidad de '{id}' queda fuera de su rango valido.");
-        if (mejora is < 0 or > 10)
+        if (mejora is < 0 or > ReglasMejora.NivelMaximo)
             throw new InvalidDataException($"La mejora de '{id}' queda fuera de su rango valido.");
     }
 
