@@ -5,7 +5,7 @@ using MelviVia.Reglas.Mundo;
 namespace MelviVia.Cliente.Render;
 
 /// <summary>
-/// Las rutas y archivos que la empaquetadora de BD-11 grabó bajo
+/// Las rutas y archivos que la empaquetadora grabó bajo
 /// <c>Arte/mapa/tilemap</c>, ya traducidos a <c>res://</c>. El enlazador ni
 /// siquiera recibe rutas: pide estos bytes por nombre y, ausentes, no hay
 /// fallback en disco sino que el cliente queda sin mundo (ADR 0014 §10).
@@ -115,7 +115,7 @@ public static class ContratoAtlasTileCliente
 
     /// <summary>
     /// El catálogo empaquetado se reconstruye con la validación por
-    /// construcción de BD-09 y su huella se compara con la firma del atlas.
+    /// construcción y su huella se compara con la firma del atlas.
     /// Nada de esto se acepta si el archivo no estaba o no coincide: el
     /// cliente no destaja un mundo contra la copia suelta del Reglas
     /// (ADR 0014 §10).
@@ -145,7 +145,7 @@ public static class ContratoAtlasTileCliente
                 error.Message, error);
         }
 
-        // Saltear la firma de BD-09 permitiría mezclar atlas y catálogos de
+        // Saltear la firma permitiría mezclar atlas y catálogos de
         // corridas distintas, con sus rectángulos y sus hashes, y dibujar
         // piezas que no son las firmadas.
         if (!StringComparer.Ordinal.Equals(

@@ -6,7 +6,7 @@ namespace MelviVia.Cliente.Render;
 /// Un dibujable del mundo cotejado primero por sus pies. A igual altura de
 /// pies desempata el grupo, y a igual grupo <see cref="Desempate"/>, que es el
 /// orden de llegada, así que el pintor nunca intercambia dos piezas que
-/// quedaron en el mismo piso visible (ADR 0014 §9, §10; BD-14w).
+/// quedaron en el mismo piso visible (ADR 0014 §9, §10).
 /// </summary>
 public readonly record struct ElementoProfundidad(
     float Pies,
@@ -83,7 +83,7 @@ public readonly record struct EscalaEnteraMundo(
 
 /// <summary>
 /// El orden de las superficies visuales del mundo como capas del nodo, medible
-/// sin abrir el juego (ADR 0014 §9 y §10; BD-14w). El terreno queda abajo y los
+/// sin abrir el juego (ADR 0014 §9 y §10). El terreno queda abajo y los
 /// efectos adelante, que es el <see cref="SuperficieMundo"/>; el frente de tiles
 /// va adelante de los actores.
 /// </summary>
