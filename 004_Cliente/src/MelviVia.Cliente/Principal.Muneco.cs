@@ -422,8 +422,7 @@ public partial class Principal : Control
 		{
 			return Array.Empty<Vector2>();
 		}
-		var c = RenderEncargosAlbor.Componer(_conexion.Misiones, _conexion.MisionesAceptables);
-		return ComposicionMarcasEncargo.SiguientesPasos(c, id =>
+		return ComposicionMarcasEncargo.SiguientesPasos(RenderEncargosAlbor.Componer(_conexion.Misiones, _conexion.MisionesAceptables), id =>
 				NpcsEmpaquetados.DeId(id)?.Casa)
 			.Where(p => p.Zona == zona && p.Piso == piso)
 			.Select(p => new Vector2(p.X, p.Y))

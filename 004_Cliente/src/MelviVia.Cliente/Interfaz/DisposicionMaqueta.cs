@@ -53,10 +53,9 @@ public sealed class DisposicionMaqueta
         Rect2 B(float margen, float y, float w, float h) => new(derecha - I(margen + w), I(y), I(w), I(h));
         VentanaHud C(Rect2 r, bool cierre)
         {
-            var marco = r;
             var titulo = new Rect2(r.Position + new Vector2(I(10), I(6)), new Vector2(r.Size.X - I(20), I(28)));
             var botonCabecera = cierre ? new Rect2(r.End.X - I(30), r.Position.Y + I(8), I(20), I(20)) : default;
-            return new VentanaHud(marco, titulo, botonCabecera,
+            return new VentanaHud(r, titulo, botonCabecera,
                 new Rect2(r.Position + new Vector2(I(10), I(36)), r.Size - new Vector2(I(20), I(46))));
         }
 

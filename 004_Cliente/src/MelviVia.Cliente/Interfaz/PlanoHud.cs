@@ -180,10 +180,7 @@ internal static class CalculadorAccesosPanelHud
         float separacionControl = Px(4f);
         float inset = Px(11f);
         float xControl = anchoBase - Px(4f) - anchoControl;
-        float ladoControl = anchoControl;
-        float separacionControles = separacionControl;
-        float xMapaControles = xControl;
-        float anchoInterior = xControl - separacionControles - inset;
+        float anchoInterior = xControl - separacionControl - inset;
         RectanguloHud minimapa = new(
             anchoViewport - margen - anchoBase,
             separacion,
@@ -200,15 +197,15 @@ internal static class CalculadorAccesosPanelHud
             mapa.Y + Px(12f),
             anchoInterior,
             Px(205f));
-        float altoPilaControles = 4f * ladoControl + 3f * separacionControles;
+        float altoPilaControles = 4f * anchoControl + 3f * separacionControl;
         float yControles = mapa.Y + MathF.Floor(
             (mapa.Alto - altoPilaControles) / 2f + 0.5f);
         RectanguloHud[] controlesMinimapa = Enumerable.Range(0, 4)
             .Select(indice => new RectanguloHud(
-                mapa.X + xMapaControles,
-                yControles + indice * (ladoControl + separacionControles),
-                ladoControl,
-                ladoControl))
+                mapa.X + xControl,
+                yControles + indice * (anchoControl + separacionControl),
+                anchoControl,
+                anchoControl))
             .ToArray();
         RectanguloHud columna = new(0f, 0f, minimapa.X, altoViewport);
 

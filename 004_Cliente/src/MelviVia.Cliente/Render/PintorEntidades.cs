@@ -314,10 +314,9 @@ internal sealed class PintorEntidades
         (estado, desdeMs) = SecuenciaAnimacion.AplicarHerido((estado, desdeMs), ahoraMs,
             ultimoDanoRecibidoMs, lanceHerido.Item2, lanceHerido.Item3);
 
-        var escala = Casilla / (float)hoja.PorCasilla;
         var factorVisual = hoja.EscalaVisual;
-        var anchoDest = hoja.Ancho * escala * factorVisual;
-        var altoDest = hoja.Alto * escala * factorVisual;
+        var anchoDest = hoja.Ancho * escalaPx * factorVisual;
+        var altoDest = hoja.Alto * escalaPx * factorVisual;
         var destino = new Rect2(
             new Vector2(centro.X - anchoDest / 2f,
                 esquina.Y + Casilla - altoDest) + desplazamiento, // Los pies del modelo quedan en el fondo de la casilla.
