@@ -48,15 +48,15 @@ public partial class Principal : Control
             Tr("encuentro.botin.recibido"), HorizontalAlignment.Left, -1, 14, new Color(0.75f, 0.8f, 0.85f));
         for (int i = 0; i < _conexion.BotinReciente.Count; i++)
         {
-            var b = _conexion.BotinReciente[i];
-            float a = b.DesapareceEnMs <= ahora
+            var botin = _conexion.BotinReciente[i];
+            float alfa = botin.DesapareceEnMs <= ahora
                 ? 0f
-                : MathF.Min(1f, (float)(b.DesapareceEnMs - ahora) / 6000f * 2f);
+                : MathF.Min(1f, (float)(botin.DesapareceEnMs - ahora) / 6000f * 2f);
             var pos = new Vector2(derecha - 250f, techo - 20f - (_conexion.BotinReciente.Count - 1 - i) * 20);
             _lienzo.DrawStringOutline(font, pos,
-                b.Texto, HorizontalAlignment.Left, -1, 15, 3, new Color(respaldo.R, respaldo.G, respaldo.B, respaldo.A * a));
+                botin.Texto, HorizontalAlignment.Left, -1, 15, 3, new Color(respaldo.R, respaldo.G, respaldo.B, respaldo.A * alfa));
             _lienzo.DrawString(font, pos,
-                b.Texto, HorizontalAlignment.Left, -1, 15, new Color(0.95f, 0.9f, 0.6f, a));
+                botin.Texto, HorizontalAlignment.Left, -1, 15, new Color(0.95f, 0.9f, 0.6f, alfa));
         }
     }
 
@@ -64,11 +64,11 @@ public partial class Principal : Control
     /// según el tiempo desde el daño, y su dirección va del golpeador hacia la víctima.</summary>
     private static Vector2 Retroceso(Posicion victima, Posicion desde, ulong danoMs, ulong ahoraMs)
     {
-        float desanimado = PoliticaDestelloGolpe.Retroceso(ahoraMs, danoMs);
-        if (desanimado <= 0f)
+        float retroceso = PoliticaDestelloGolpe.Retroceso(ahoraMs, danoMs);
+        if (retroceso <= 0f)
             return Vector2.Zero;
         var dir = new Vector2(Math.Sign(victima.X - desde.X), Math.Sign(victima.Y - desde.Y));
-        return dir == Vector2.Zero ? Vector2.Zero : dir.Normalized() * desanimado;
+        return dir == Vector2.Zero ? Vector2.Zero : dir.Normalized() * retroceso;
     }
 
     /// <summary>La posición visual de un actor dentro de su tramo de movimiento en el instante

@@ -428,47 +428,47 @@ public partial class Principal
             DisposicionMaqueta maqueta = DisposicionMarea();
             _zonasHotbar.Clear();
             _zonasHotbar.AddRange(maqueta.RanurasHotbar);
-            foreach (AccionHud linea in HudMaqueta.Dibujar(_lienzo, maqueta, estado))
+            foreach (AccionHud accion in HudMaqueta.Dibujar(_lienzo, maqueta, estado))
             {
-                if (linea.Tipo == TipoAccionHud.UsarInventario && linea.Indice >= 0)
+                if (accion.Tipo == TipoAccionHud.UsarInventario && accion.Indice >= 0)
                 {
-                    _zonasCasillasMochila.Add((linea.Zona, linea.Indice));
+                    _zonasCasillasMochila.Add((accion.Zona, accion.Indice));
                     // Cada casilla de la mochila se asocia a su elemento del árbol.
-                    ElementoContenedor? lineaCasilla = CasillasMochila.En(CasillasMochila.EnOrden(ElementosRaiz()), linea.Indice);
+                    ElementoContenedor? lineaCasilla = CasillasMochila.En(CasillasMochila.EnOrden(ElementosRaiz()), accion.Indice);
                     if (lineaCasilla != null)
                     {
-                        _zonasRejilla.Add((linea.Zona, lineaCasilla));
+                        _zonasRejilla.Add((accion.Zona, lineaCasilla));
                     }
                 }
-                if (!linea.Habilitada)
+                if (!accion.Habilitada)
                 {
                     continue;
                 }
-                AccionHud copiaMaqueta = linea;
-                _zonasMarco.Add((linea.Zona, () => Aplicar(copiaMaqueta)));
+                AccionHud copiaMaqueta = accion;
+                _zonasMarco.Add((accion.Zona, () => Aplicar(copiaMaqueta)));
             }
             RegistrarMunecoMarea(maqueta);
             return;
         }
         _zonasHotbar.Clear();
         DisposicionHud disposicion = Disposicion();
-        foreach (AccionHud linea in HudEscritorio.Dibujar(_lienzo, FotoDelHud(ahoraMs), disposicion))
+        foreach (AccionHud accion in HudEscritorio.Dibujar(_lienzo, FotoDelHud(ahoraMs), disposicion))
         {
-            if (linea.Tipo == TipoAccionHud.UsarInventario && linea.Indice >= 0)
+            if (accion.Tipo == TipoAccionHud.UsarInventario && accion.Indice >= 0)
             {
-                _zonasCasillasMochila.Add((linea.Zona, linea.Indice));
-                ElementoContenedor? casilla = CasillasMochila.En(CasillasMochila.EnOrden(ElementosRaiz()), linea.Indice);
+                _zonasCasillasMochila.Add((accion.Zona, accion.Indice));
+                ElementoContenedor? casilla = CasillasMochila.En(CasillasMochila.EnOrden(ElementosRaiz()), accion.Indice);
                 if (casilla != null)
                 {
-                    _zonasRejilla.Add((linea.Zona, casilla));
+                    _zonasRejilla.Add((accion.Zona, casilla));
                 }
             }
-            if (!linea.Habilitada)
+            if (!accion.Habilitada)
             {
                 continue;
             }
-            AccionHud copia = linea;
-            _zonasMarco.Add((linea.Zona, () => Aplicar(copia)));
+            AccionHud copia = accion;
+            _zonasMarco.Add((accion.Zona, () => Aplicar(copia)));
         }
         RegistrarMunecoDelMarco(disposicion);
     }

@@ -48,7 +48,7 @@ public partial class Principal : Control
             .TrasLaGui("clic en el mundo",                                 RutaClicEnElMundo)
             .TrasLaGui("clic derecho",                                     RutaClicDerecho)
             .TrasLaGui("sólo teclas",                                      RutaSoloTeclas)
-            .TrasLaGui("F6",                                               RutaAccesoInicialConF6)
+            .TrasLaGui("F6",                                               RutaMenuJuegoConF6)
             .TrasLaGui("Escape de la acción apuntada",                     RutaEscapeAccionApuntada)
             .TrasLaGui("teclado con panel abierto",                        RutaTecladoConPanelAbierto)
             .TrasLaGui("teclado del chat",                                 RutaTecladoDelChat)
@@ -242,7 +242,7 @@ public partial class Principal : Control
 
     private static InputEventKey Tecla(InputEvent evento) => (InputEventKey)evento;
 
-    private DecisionEntrada RutaAccesoInicialConF6(InputEvent evento)
+    private DecisionEntrada RutaMenuJuegoConF6(InputEvent evento)
     {
         if (Tecla(evento).Keycode != Key.F6) return DecisionEntrada.Seguir;
         if (this._menuJuego == null || this._conexion == null || !this._conexion.EnMundo) return DecisionEntrada.Soltar;

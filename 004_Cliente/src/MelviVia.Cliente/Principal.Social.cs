@@ -48,7 +48,7 @@ public partial class Principal : Control
         _zonaCerrarMenu = new Rect2(pos.End.X - 28f, pos.Position.Y + 4f, 24f, 24f);
         _lienzo.DrawString(fuente, _zonaCerrarMenu.Value.Position + new Vector2(8f, 18f), "X",
             fontSize: 15, modulate: new Color(0.7f, 0.7f, 0.7f));
-        bool privada = _conexion.EstaBloqueada(idSocial);
+        bool bloqueada = _conexion.EstaBloqueada(idSocial);
         _zonaPrivado = new Rect2(pos.Position.X + 8f, pos.Position.Y + 30f, 198f, 22f);
         _lienzo.DrawRect(_zonaPrivado.Value, new Color(0.14f, 0.16f, 0.2f, 0.9f));
         _lienzo.DrawString(fuente, _zonaPrivado.Value.Position + new Vector2(8f, 16f),
@@ -60,16 +60,16 @@ public partial class Principal : Control
         _zonaBloquear = new Rect2(pos.Position.X + 8f, pos.Position.Y + 78f, 198f, 22f);
         _lienzo.DrawRect(_zonaBloquear.Value, new Color(0.14f, 0.16f, 0.2f, 0.9f));
         _lienzo.DrawString(fuente, _zonaBloquear.Value.Position + new Vector2(8f, 16f),
-            Tr(privada ? "cliente.social.desbloquear" : "cliente.social.bloquear"),
-            fontSize: 14, modulate: privada ? new Color(0.7f, 0.9f, 0.7f) : new Color(0.95f, 0.75f, 0.7f));
+            Tr(bloqueada ? "cliente.social.desbloquear" : "cliente.social.bloquear"),
+            fontSize: 14, modulate: bloqueada ? new Color(0.7f, 0.9f, 0.7f) : new Color(0.95f, 0.75f, 0.7f));
         _lienzo.DrawString(fuente, pos.Position + new Vector2(10f, 118f),
             Tr("cliente.social.denunciar"), fontSize: 12, modulate: new Color(0.6f, 0.62f, 0.66f));
         float y = pos.Position.Y + 124f;
         foreach (var motivo in motivos)
         {
-            var dze = new Rect2(pos.Position.X + 8f, y, 198f, 19f);
-            _zonasDenuncia.Add((dze, motivo));
-            _lienzo.DrawString(fuente, dze.Position + new Vector2(10f, 14f), "- " + Tr(ClavesCliente.MotivoDenuncia(motivo)),
+            var zonaDenuncia = new Rect2(pos.Position.X + 8f, y, 198f, 19f);
+            _zonasDenuncia.Add((zonaDenuncia, motivo));
+            _lienzo.DrawString(fuente, zonaDenuncia.Position + new Vector2(10f, 14f), "- " + Tr(ClavesCliente.MotivoDenuncia(motivo)),
                 fontSize: 13, modulate: new Color(0.85f, 0.86f, 0.88f));
             y += 20f;
         }
@@ -294,12 +294,12 @@ public partial class Principal : Control
         _lienzo.DrawRect(caja, new Color(0.7f, 0.66f, 0.45f), false, 2f);
         _lienzo.DrawString(fuente, caja.Position + new Vector2(16f, 30f),
             $"{nombreLider} {Tr("grupo.invitado")}", fontSize: 15, modulate: new Color(0.9f, 0.88f, 0.72f));
-        var ze = new Rect2(caja.Position + new Vector2(16f, 52f), new Vector2(160f, 34f));
-        var zr = new Rect2(caja.Position + new Vector2(196f, 52f), new Vector2(160f, 34f));
+        var zonaAceptar = new Rect2(caja.Position + new Vector2(16f, 52f), new Vector2(160f, 34f));
+        var zonaRechazar = new Rect2(caja.Position + new Vector2(196f, 52f), new Vector2(160f, 34f));
         foreach (var (zona, texto, color) in (IEnumerable<(Rect2, string, Color)>)
             [
-                (ze, "Aceptar", new Color(0.35f, 0.62f, 0.4f)),
-                (zr, "Rechazar", new Color(0.55f, 0.35f, 0.33f))
+                (zonaAceptar, "Aceptar", new Color(0.35f, 0.62f, 0.4f)),
+                (zonaRechazar, "Rechazar", new Color(0.55f, 0.35f, 0.33f))
             ])
         {
             _lienzo.DrawRect(zona, color);
@@ -307,8 +307,8 @@ public partial class Principal : Control
             _lienzo.DrawString(fuente, zona.Position + new Vector2(14f, 23f), texto,
                 fontSize: 15, modulate: new Color(0.98f, 0.97f, 0.92f));
         }
-        _zonaAceptar = ze;
-        _zonaRechazar = zr;
+        _zonaAceptar = zonaAceptar;
+        _zonaRechazar = zonaRechazar;
         var capa = new CapaEntrada(caja, TocarInvitacion, () => _conexion.Invitacion != null);
         return capa;
     }

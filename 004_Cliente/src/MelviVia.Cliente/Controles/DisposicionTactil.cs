@@ -27,10 +27,10 @@ internal static class DisposicionTactil
     {
         if (!(viewport.Ancho > 0f) || !(viewport.Alto > 0f)) throw new ArgumentOutOfRangeException(nameof(viewport));
         float derecha = viewport.Ancho - 40f;
-        float accesoY = viewport.Alto - 16f - habilidad.Alto;
-        float objetivoY = accesoY - 8f - objetivo.Alto;
+        float habilidadY = viewport.Alto - 16f - habilidad.Alto;
+        float objetivoY = habilidadY - 8f - objetivo.Alto;
         float bolsaY = objetivoY - 8f - bolsa.Alto;
-        return new(new(40f, viewport.Alto - 56f - joystick.Alto), new(derecha - habilidad.Ancho, accesoY), new(derecha - objetivo.Ancho, objetivoY), new(derecha - bolsa.Ancho, bolsaY));
+        return new(new(40f, viewport.Alto - 56f - joystick.Alto), new(derecha - habilidad.Ancho, habilidadY), new(derecha - objetivo.Ancho, objetivoY), new(derecha - bolsa.Ancho, bolsaY));
     }
     internal static PlanoBolsaTactil MedirBolsa(TamanoTactil viewport)
     {
@@ -38,9 +38,9 @@ internal static class DisposicionTactil
         CajaTactil panel = new(12f, 84f, viewport.Ancho - 12f - 168f, viewport.Alto - 84f - 56f);
         if (panel.Ancho <= 196f || panel.Alto <= 24f) return MedirBolsaCompacta(viewport);
         float alto = panel.Alto - 24f;
-        CajaTactil vigentes = new(panel.X + 12f, panel.Y + 12f, 160f, alto);
-        CajaTactil consumibles = new(vigentes.Derecha + 12f, vigentes.Y, panel.Derecha - 12f - vigentes.Derecha - 12f, alto);
-        return new(panel, vigentes, consumibles);
+        CajaTactil equipo = new(panel.X + 12f, panel.Y + 12f, 160f, alto);
+        CajaTactil inventario = new(equipo.Derecha + 12f, equipo.Y, panel.Derecha - 12f - equipo.Derecha - 12f, alto);
+        return new(panel, equipo, inventario);
     }
 
     private static PlanoBolsaTactil MedirBolsaCompacta(TamanoTactil viewport)
@@ -55,9 +55,9 @@ internal static class DisposicionTactil
         float separador = Math.Min(8f, anchoDescontando / 20f);
         float anchoColumnas = Math.Max(1f, anchoDescontando - separador);
         float anchoVigentes = Math.Clamp(anchoColumnas * 0.38f, Math.Min(1f, anchoColumnas), Math.Max(1f, anchoColumnas - 1f));
-        CajaTactil vigentes = new(panel.X + relleno, panel.Y + relleno, anchoVigentes, altoDescontando);
-        CajaTactil consumibles = new(vigentes.Derecha + separador, vigentes.Y, Math.Max(1f, anchoColumnas - anchoVigentes), altoDescontando);
-        return new(panel, vigentes, consumibles);
+        CajaTactil equipo = new(panel.X + relleno, panel.Y + relleno, anchoVigentes, altoDescontando);
+        CajaTactil inventario = new(equipo.Derecha + separador, equipo.Y, Math.Max(1f, anchoColumnas - anchoVigentes), altoDescontando);
+        return new(panel, equipo, inventario);
     }
 
     internal static bool PuntoEnPanelBolsa(float viewportAncho, float viewportAlto, float puntoX, float puntoY)

@@ -373,12 +373,12 @@ internal partial class FlujoEntrada : Control
 
     internal void AlRechazar(string clave)
     {
-        FaseEntrada falloSolicitado = _modelo.Estado.Fase;
+        FaseEntrada faseAnterior = _modelo.Estado.Fase;
         AccionEntrada accion = _modelo.RechazoRecibido(clave);
-        if (falloSolicitado == FaseEntrada.Autenticando
+        if (faseAnterior == FaseEntrada.Autenticando
             && clave == "sesion.error.credenciales")
             _recuerdo.RechazarCredenciales();
-        else if (falloSolicitado is FaseEntrada.Autenticando or FaseEntrada.Registrando)
+        else if (faseAnterior is FaseEntrada.Autenticando or FaseEntrada.Registrando)
             _recuerdo.CancelarIntento();
         if (_modelo.Estado.Fase == FaseEntrada.Acceso)
         {

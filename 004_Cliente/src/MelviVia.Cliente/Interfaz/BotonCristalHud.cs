@@ -42,7 +42,7 @@ public partial class BotonCristalHud : Button {
             DrawLine(origen + new Vector2(x, y), origen + new Vector2(x2, y2), color, ancho, true);
         void Rect(float x, float y, float w, float h, bool llena = true) =>
             DrawRect(new Rect2(origen + new Vector2(x, y), new Vector2(w, h)), color, llena);
-        void Pesa(float x, float y, float escala = 1f) {
+        void Figura(float x, float y, float escala = 1f) {
             DrawCircle(origen + new Vector2(x, y), 3f * escala, color);
             DrawArc(origen + new Vector2(x, y + 9f * escala), 5f * escala, Mathf.Pi, Mathf.Tau, 16, color, 3f * escala, true);
         }
@@ -53,13 +53,13 @@ public partial class BotonCristalHud : Button {
                 Rect(15, 2, 4, 17);
                 break;
             case TipoPanelHud.Amigos:
-                Pesa(6, 5);
-                Pesa(16, 7, 0.75f);
+                Figura(6, 5);
+                Figura(16, 7, 0.75f);
                 break;
             case TipoPanelHud.Gremio:
-                Pesa(3, 7, 0.65f);
-                Pesa(17, 7, 0.65f);
-                Pesa(10, 4);
+                Figura(3, 7, 0.65f);
+                Figura(17, 7, 0.65f);
+                Figura(10, 4);
                 break;
             case TipoPanelHud.Vivienda:
                 Trazo(0, 10, 10, 1, 3f);

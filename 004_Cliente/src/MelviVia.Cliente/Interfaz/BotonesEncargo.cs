@@ -28,13 +28,13 @@ public static class BotonesEncargo {
                 && m.Paso >= m.Total)
             .Select(m => m.Id);
 
-        IEnumerable<string> aceptadles = aceptables.Where(nuestras.Contains);
+        IEnumerable<string> aceptablesPropias = aceptables.Where(nuestras.Contains);
 
         List<BotonEncargo> botones = [];
         botones.AddRange(listas
             .Order(StringComparer.Ordinal)
             .Select(id => new BotonEncargo(id, Entregar: true)));
-        botones.AddRange(aceptadles
+        botones.AddRange(aceptablesPropias
             .Order(StringComparer.Ordinal)
             .Select(id => new BotonEncargo(id, Entregar: false)));
         return botones;

@@ -262,17 +262,17 @@ public partial class BotonesPanelHud : Control
         {
             return null;
         }
-        var recorridoEnvio = CalculadorAccesosPanelHud.TiposCristal;
+        var tipos = CalculadorAccesosPanelHud.TiposCristal;
         if (!CalculadorAccesosPanelHud.LoteCompleto(controlesConstruidos))
         {
             return null;
         }
         var carriles = DisposicionHud.Medir(viewport, 1f).BotonesPanel;
-        if (carriles.Count != recorridoEnvio.Length ||
-            recorridoEnvio.Any(tipo => !carriles.ContainsKey(tipo)))
+        if (carriles.Count != tipos.Length ||
+            tipos.Any(tipo => !carriles.ContainsKey(tipo)))
         {
             throw new InvalidOperationException(
-                $"La disposición produjo {carriles.Count} zonas para {recorridoEnvio.Length} accesos.");
+                $"La disposición produjo {carriles.Count} zonas para {tipos.Length} accesos.");
         }
         return carriles;
     }

@@ -44,12 +44,12 @@ public sealed class GestorPistas
         }
 
         // El tiempo pasado detrás del diálogo no cuenta ni para la pista visible ni para la pausa.
-        if (_esperaDesdeMs is { } desdeAbreviada)
+        if (_esperaDesdeMs is { } desdeEspera)
         {
-            ulong abreviado = ahoraMs >= desdeAbreviada ? ahoraMs - desdeAbreviada : 0;
-            _visibleDesdeMs += abreviado;
+            ulong enEspera = ahoraMs >= desdeEspera ? ahoraMs - desdeEspera : 0;
+            _visibleDesdeMs += enEspera;
             if (_cerradaEnMs is { } cerrada)
-                _cerradaEnMs = cerrada + abreviado;
+                _cerradaEnMs = cerrada + enEspera;
             _esperaDesdeMs = null;
         }
 

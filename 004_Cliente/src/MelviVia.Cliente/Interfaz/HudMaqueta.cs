@@ -223,14 +223,14 @@ public static class HudMaqueta
 
     private static Vector2[] ConPunta(Rect2 caja, float punta)
     {
-        var mediah = Mathf.Min(punta, caja.Size.X);
+        var largoPunta = Mathf.Min(punta, caja.Size.X);
         var cy = caja.Position.Y + caja.Size.Y / 2f;
         return
         [
             caja.Position,
-            new Vector2(caja.End.X - mediah, caja.Position.Y),
+            new Vector2(caja.End.X - largoPunta, caja.Position.Y),
             new Vector2(caja.End.X, cy),
-            new Vector2(caja.End.X - mediah, caja.End.Y),
+            new Vector2(caja.End.X - largoPunta, caja.End.Y),
             new Vector2(caja.Position.X, caja.End.Y),
         ];
     }
@@ -457,9 +457,9 @@ public static class HudMaqueta
         var caja = new RectanguloHud(visor.Position.X, visor.Position.Y, visor.Size.X, visor.Size.Y);
         foreach (var objetivo in estado.ObjetivosMinimapa)
         {
-            var mapa = EnPantalla(objetivo);
+            var enPantalla = EnPantalla(objetivo);
             var situacion = MarcaObjetivoMinimapa.Situar(caja, 8f,
-                centroJugador.X, centroJugador.Y, mapa.X, mapa.Y);
+                centroJugador.X, centroJugador.Y, enPantalla.X, enPantalla.Y);
             var punto = new Vector2(situacion.X, situacion.Y);
             var direccion = new Vector2(situacion.DireccionX, situacion.DireccionY);
             var lateral = direccion.Orthogonal();
@@ -1264,7 +1264,7 @@ public static class HudMaqueta
         var mitad = puntas * 0.52f;
         var medio = radio * 0.20f;
         var luz = new Vector2(-0.7f, -0.7f).Normalized();
-        var celeste = new Color(0.86f, 0.80f, 0.66f, 1f);
+        var caraClara = new Color(0.86f, 0.80f, 0.66f, 1f);
         var sombra = new Color(0.14f, 0.115f, 0.075f, 1f);
 
         Vector2[] anillo = new Vector2[32];
@@ -1304,8 +1304,8 @@ public static class HudMaqueta
             var r = p % 2 == 0 ? puntas * (p % 4 == 0 ? 1.22f : 1f) : mitad;
             var puntaMed = p % 2 == 0 ? medio : medio * 0.58f;
             var pta = c + dir * r;
-            var caraA = ort.Dot(luz) > 0f ? celeste : sombra;
-            var caraB = ort.Dot(luz) > 0f ? sombra : celeste;
+            var caraA = ort.Dot(luz) > 0f ? caraClara : sombra;
+            var caraB = ort.Dot(luz) > 0f ? sombra : caraClara;
             tema.DibujarPoligonoDeMetal(lienzo, [pta, c + ort * puntaMed, c], c, puntas, caraA);
             tema.DibujarPoligonoDeMetal(lienzo, [pta, c - ort * puntaMed, c], c, puntas, caraB);
         }
@@ -1367,13 +1367,13 @@ public static class HudMaqueta
 
     private static void Grupo(CanvasItem lienzo, Rect2 caja, Color tono)
     {
-        var oscuro = tono;
-        var claro = new Color(tono.R * 0.7f, tono.G * 0.7f, tono.B * 0.7f, tono.A);
+        var pleno = tono;
+        var atenuado = new Color(tono.R * 0.7f, tono.G * 0.7f, tono.B * 0.7f, tono.A);
         var zona = caja.Grow(-caja.Size.X * 0.15f);
         var c = zona.GetCenter();
         var cabeza = zona.Size.X * 0.115f;
         // Dos figuras más pequeñas que la del centro: detrás y a los lados.
-        foreach (var (lado, alzada, escala, color) in new (float lado, float alzada, float escala, Color color)[] { (-0.26f, -0.10f, 0.8f, claro), (0.26f, -0.10f, 0.8f, claro), (0f, 0.04f, 1.3f, oscuro) })
+        foreach (var (lado, alzada, escala, color) in new (float lado, float alzada, float escala, Color color)[] { (-0.26f, -0.10f, 0.8f, atenuado), (0.26f, -0.10f, 0.8f, atenuado), (0f, 0.04f, 1.3f, pleno) })
         {
             var centro = c + new Vector2(zona.Size.X * lado, zona.Size.Y * alzada);
             var r = cabeza * escala;

@@ -345,14 +345,14 @@ public partial class PanelDiario : Control, IPanelHud
 
         // El marco estrecho de abajo: el hueco de dentro es el que se llena con el mapa.
         var hueco = ventana.Grow(-6f);
-        var zona = new Vector2(foto.Tamano.X, foto.Tamano.Y);
-        var escala = EscalaMapa(hueco.Size, zona);
+        var tamanoMapa = new Vector2(foto.Tamano.X, foto.Tamano.Y);
+        var escala = EscalaMapa(hueco.Size, tamanoMapa);
         // Lo que cabe de mapa con esa escala; si el mapa es mas pequeño que el hueco se enseña
         // entero, y si es mas grande se ve la parte que quepa, centrada donde anda el personaje.
-        var ventanaMapa = new Vector2(MathF.Min(zona.X, MathF.Floor(hueco.Size.X / escala)),
-                                      MathF.Min(zona.Y, MathF.Floor(hueco.Size.Y / escala)));
+        var ventanaMapa = new Vector2(MathF.Min(tamanoMapa.X, MathF.Floor(hueco.Size.X / escala)),
+                                      MathF.Min(tamanoMapa.Y, MathF.Floor(hueco.Size.Y / escala)));
         var desde = (foto.Posicion + new Vector2(0.5f, 0.5f) - ventanaMapa / 2).Clamp(
-            Vector2.Zero, zona - ventanaMapa).Floor();
+            Vector2.Zero, tamanoMapa - ventanaMapa).Floor();
         var destino = new Rect2(
             (hueco.Position + (hueco.Size - ventanaMapa * escala) / 2).Floor(),
             ventanaMapa * escala);
@@ -375,14 +375,14 @@ public partial class PanelDiario : Control, IPanelHud
     /// <summary>La escala del mapa vista desde un hueco: si no cabe entero a su escala natural se
     /// encoge hasta caber; si cabe, se amplía a un entero, aunque entonces se vea solo la parte que
     /// quepa.</summary>
-    internal static float EscalaMapa(Vector2 hueco, Vector2 zona)
+    internal static float EscalaMapa(Vector2 hueco, Vector2 tamanoMapa)
     {
         // La escala encajada es la que cabe entera en el hueco; la ampliada deja el mapa en un 90%
         // del hueco y se redondea hacia abajo a entero para un pixel art limpio, nunca por debajo de 1.
-        var encajada = MathF.Min(hueco.X / zona.X, hueco.Y / zona.Y);
+        var encajada = MathF.Min(hueco.X / tamanoMapa.X, hueco.Y / tamanoMapa.Y);
         if (encajada < 1)
             return encajada;
-        var ampliada = MathF.Min(hueco.X / (zona.X * 0.9f), hueco.Y / (zona.Y * 0.9f));
+        var ampliada = MathF.Min(hueco.X / (tamanoMapa.X * 0.9f), hueco.Y / (tamanoMapa.Y * 0.9f));
         return MathF.Max(1, MathF.Floor(ampliada));
     }
 

@@ -591,14 +591,14 @@ namespace MelviVia.Cliente.Interfaz
 
         private (string? Titulo, IReadOnlyList<LineaExamen> Lineas) Presentar(VistaExamen examen)
         {
-            string? nombre = _objetivo.Tipo == TipoObjetivoInteraccion.Entidad
+            string? nombreNpc = _objetivo.Tipo == TipoObjetivoInteraccion.Entidad
                 && _conexion.Otras.TryGetValue(_objetivo.Id, out var persona)
                 && FormasNpc.EsNpc(persona.Forma) ? persona.Nombre : null;
-            string? zona = _conexion.Mapa is { } mapa && _objetivo.Tipo == TipoObjetivoInteraccion.Casilla
+            string? nombreTablon = _conexion.Mapa is { } mapa && _objetivo.Tipo == TipoObjetivoInteraccion.Casilla
                 ? RenderEncargosAlbor.NombreDeTablon(new PuntoMarca(
                     mapa.Id, _objetivo.Posicion.X, _objetivo.Posicion.Y, _objetivo.Posicion.Piso))
                 : null;
-            return PresentacionExamen.Partir(examen, nombre, zona);
+            return PresentacionExamen.Partir(examen, nombreNpc, nombreTablon);
         }
 
         private string Formatear(LineaExamen linea)

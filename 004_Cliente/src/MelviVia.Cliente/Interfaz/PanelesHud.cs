@@ -157,9 +157,9 @@ public partial class PanelesHud : Control
 
     private void AplicarVisibilidad()
     {
-        IReadOnlyDictionary<TipoPanelHud, bool> extremos = CalcularVisibilidad(_abierto);
+        IReadOnlyDictionary<TipoPanelHud, bool> visibilidad = CalcularVisibilidad(_abierto);
         foreach ((TipoPanelHud tipo, (Control superficie, _)) in _paneles)
-            superficie.Visible = extremos[tipo];
+            superficie.Visible = visibilidad[tipo];
     }
 
     /// <summary>Enfoca el primer control utilizable para que el teclado opere el panel.</summary>

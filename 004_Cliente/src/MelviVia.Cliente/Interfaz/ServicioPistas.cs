@@ -35,7 +35,7 @@ public partial class ServicioPistas : Node
     private long _personaje;
     private int _version;
     private int _pasos;
-    private (int X, int Y, int Red)? _ultimaPosicion;
+    private (int X, int Y, int Piso)? _ultimaPosicion;
     private System.Func<VistaPistas> _vista;
 
     /// <summary>

@@ -108,7 +108,7 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     public void FijarObjetivo(long? id)
     {
-        if (id is long sobre && _mundo.Otras.TryGetValue(sobre, out var antes) && FormasNpc.EsNpc(antes.Forma))
+        if (id is long objetivoId && _mundo.Otras.TryGetValue(objetivoId, out var entidad) && FormasNpc.EsNpc(entidad.Forma))
             return;
         var escritor = new MelviVia.Reglas.Protocolo.EscritorBinario(MelviVia.Reglas.Protocolo.TipoMensaje.FijarObjetivo, 64);
         escritor.EscribirInt64(id ?? 0L);
@@ -144,8 +144,8 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
     private void EnviarPeticionHabilidad(int indice)
     {
         HabilidadesSolicitadas++;
-        var destino = ObjetivoId is { } objetivo && _mundo.Otras.TryGetValue(objetivo, out var posiblePosicion) && posiblePosicion.Vida > 0
-            ? posiblePosicion
+        var destino = ObjetivoId is { } objetivo && _mundo.Otras.TryGetValue(objetivo, out var entidad) && entidad.Vida > 0
+            ? entidad
             : null;
         if (destino is not null && MiPosicion.DistanciaEn(destino.Posicion) <= 2)
         {
@@ -195,8 +195,8 @@ public partial class ConexionServidor : Node, IAplicadorMensajes, IEmisorTramas,
 
     public void Interactuar(PeticionInteraccion peticion)
     {
-        var escritura = peticion.MisionId is { } uso
-            ? MensajesInteracciones.UsarEncargo(peticion.Objetivo, uso)
+        var escritura = peticion.MisionId is { } misionId
+            ? MensajesInteracciones.UsarEncargo(peticion.Objetivo, misionId)
             : MensajesInteracciones.Interactuar(peticion);
         if (EnviarConMarca(escritura, out long marca))
         {

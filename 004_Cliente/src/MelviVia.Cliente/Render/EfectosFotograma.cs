@@ -58,7 +58,7 @@ public sealed record EstadoCombateFotograma(
 /// decide aquí.
 /// </summary>
 public sealed record RepartoSuperficiesMundo(
-    IReadOnlyList<(int Fila, int Columna)> TerrenoTile,
-    IReadOnlyList<(int Fila, int Columna)> TerrenoFallback,
+    IReadOnlyList<(int X, int Y)> TerrenoTile,
+    IReadOnlyList<(int X, int Y)> TerrenoFallback,
     IReadOnlyList<int> PropsTile,
     IReadOnlyList<int> PropsFallback);

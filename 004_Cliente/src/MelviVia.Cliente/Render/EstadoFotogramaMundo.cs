@@ -365,7 +365,7 @@ public sealed class EstadoFotogramaMundo
     /// Un tile del terreno que el instante sustituye (antorcha
     /// encendida, baldosa de regreso) va a <see cref="RepartoSuperficiesMundo.TerrenoTile"/>;
     /// el resto, a
-    /// <see cref="RepartoSuperficiesMundo.TerrenoPintura"/>, donde
+    /// <see cref="RepartoSuperficiesMundo.TerrenoFallback"/>, donde
     /// vuelve a jugar el patrón.
     /// </summary>
     public RepartoSuperficiesMundo RepartirEn(RegionCasillas region)
