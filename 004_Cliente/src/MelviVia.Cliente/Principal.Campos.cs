@@ -85,7 +85,7 @@ public partial class Principal : Control
     private int _hotbarPulsada = -1;
     private float _factorAltoContenedor = 1f;
     private bool _mochilaAbierta = true;
-    private int _filasMochila = 7;
+    private int _filasMochila = DisposicionMaqueta.FilasMochilaIniciales;
     private readonly CacheDisposicionMaqueta _cacheDisposicionMarea = new();
     internal readonly Arrastre _arrastre = new();
     internal readonly List<(Rect2 Rect, long Id)> _zonasGrupo = [];
@@ -112,7 +112,7 @@ public partial class Principal : Control
         _roisCapturaFixture = [];
 
     // Cámara y militares de programación del entorno 2D
-    private readonly CamaraMundo _camara = new(96f);
+    private readonly CamaraMundo _camara = new(Casilla);
     private readonly CacheProyeccionesTile _cacheProyecciones = new();
     private readonly CacheVecindadTerreno _cacheVecindad = new();
     private readonly CacheAntorchasMundo _cacheAntorchas = new();

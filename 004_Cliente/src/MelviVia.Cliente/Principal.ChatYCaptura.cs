@@ -323,7 +323,7 @@ public partial class Principal : Control
             if (lineas.Count == 0)
                 continue;
             float ancho = lineas.Max(l => fuente.GetStringSize(l, HorizontalAlignment.Left, -1, 13).X) + 14;
-            var baseMundo = ALaPantalla(origen + new Vector2(actor.X * 96 + 48, actor.Y * 96));
+            var baseMundo = ALaPantalla(origen + new Vector2(actor.X * Casilla + Casilla / 2, actor.Y * Casilla));
             float alto = 22 + 16 * (lineas.Count - 1);
             var caja = new Rect2(baseMundo.X - ancho / 2, baseMundo.Y - 8 - alto, ancho, alto);
             // Lo que le queda de vida a la burbuja: se desvanece en sus últimos 900 ms.

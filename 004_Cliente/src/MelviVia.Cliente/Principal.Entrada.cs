@@ -69,7 +69,7 @@ public partial class Principal
         foreach (var o in _conexion.Otras.Values)
         {
             var visual = Deslizada(o.MovimientoVisual, ahora);
-            var caja = new Rect2(origen + visual * 96, Vector2.One * 96);
+            var caja = new Rect2(origen + visual * Casilla, Vector2.One * Casilla);
             caja = new Rect2(caja.Position + new Vector2(0, -57.6f), new Vector2(caja.Size.X, caja.Size.Y * 1.6f));
             if (!caja.HasPoint(m)) continue;
             var distancia = m.DistanceSquaredTo(caja.GetCenter());
@@ -92,7 +92,7 @@ public partial class Principal
         {
             if (objeto.ZonaId != mapa.Id || objeto.Posicion.Piso != mapa.Piso) continue;
             var caja = CalculadorAccesosPanelHud.MedirAreaInteraccionObjetoSuelo(
-                new RectanguloHud(origen.X + objeto.Posicion.X * Casilla, origen.Y + objeto.Posicion.Y * Casilla, 96f, 96f));
+                new RectanguloHud(origen.X + objeto.Posicion.X * Casilla, origen.Y + objeto.Posicion.Y * Casilla, Casilla, Casilla));
             var area = new Rect2(caja.X, caja.Y, caja.Ancho, caja.Alto);
             if (!area.HasPoint(m)) continue;
             var distancia = m.DistanceSquaredTo(area.GetCenter());
@@ -118,7 +118,7 @@ public partial class Principal
     {
         if (_conexion.Mapa is not { } mapa || !EsPuntoDelMundo(punto)) return null;
         var origen = OrigenDelMapa(AhoraVisualMs());
-        var mundo = (AlMundo(punto) - origen) / 96f;
+        var mundo = (AlMundo(punto) - origen) / Casilla;
         var posicion = new Posicion(Mathf.FloorToInt(mundo.X), Mathf.FloorToInt(mundo.Y), mapa.Piso);
         return mapa.Contiene(posicion) ? ObjetivoInteraccion.ParaCasilla(posicion) : null;
     }
@@ -180,7 +180,7 @@ public partial class Principal
             _ => (Vector2?)null
         };
         var cancelado = evento is InputEventScreenTouch { Canceled: true }
-            || movimiento is { } posicion && posicion.DistanceTo(toque.Posicion) > 18f;
+            || movimiento is { } posicion && posicion.DistanceTo(toque.Posicion) > DesplazamientoCancelaContexto;
         if (cancelado || PunteroSobreInteracciones(evento) || PunteroSobreTacticas(evento)) _toqueContextual = null;
     }
 
@@ -269,7 +269,7 @@ public partial class Principal
         var pantalla = GetWindow().Size;
         var lienzo = GetViewportRect().Size;
         var escala = MelviVia.Cliente.Render.EscalaEnteraMundo.Calcular(
-            pantalla.X, pantalla.Y, lienzo.X, lienzo.Y, 96f);
+            pantalla.X, pantalla.Y, lienzo.X, lienzo.Y, Casilla);
         if (escala == _escalaMundo) return;
         _escalaMundo = escala;
         _contenedorMundo.SetAnchorsPreset(LayoutPreset.TopLeft);
@@ -352,7 +352,7 @@ public partial class Principal
         var estadoZona = _cacheFotograma.De(_fotogramaVisual);
         if (estadoZona != null) return estadoZona;
         var origenMapa = OrigenDelMapa(ahoraMs);
-        var rango = MelviVia.Cliente.Render.RenderTerreno.RangoVisible(origenMapa, TamanoLienzo, mapaActual.Ancho, mapaActual.Alto, 96f, 128f);
+        var rango = MelviVia.Cliente.Render.RenderTerreno.RangoVisible(origenMapa, TamanoLienzo, mapaActual.Ancho, mapaActual.Alto, Casilla, 128f);
         SincronizarTiles(mapaActual, rango);
         var cubierta = MelviVia.Reglas.Mundo.RegionCasillas.DeMapa(mapaActual);
         var vecindad = _cacheVecindad.Obtener(mapaActual, mapaActual.Visual, _terrenoTeselado)

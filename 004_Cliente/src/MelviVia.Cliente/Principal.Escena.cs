@@ -120,8 +120,8 @@ public partial class Principal
     /// En el 200 no hay barra que llenar: manda el rótulo (`nivel_maximo`) en vez de 0/0.</summary>
     private BarraHud BarraExperiencia()
     {
-        int nivel = Math.Clamp(_conexion.Nivel, 1, 200);
-        if (nivel >= 200)
+        int nivel = Math.Clamp(_conexion.Nivel, 1, ReglasProgreso.NivelMaximo);
+        if (nivel >= ReglasProgreso.NivelMaximo)
         {
             return new BarraHud(1f, Tr("panel_estado.nivel_maximo"));
         }
@@ -142,13 +142,13 @@ public partial class Principal
             }
         }
         // `CasillasMochila` decide qué hueco lleva cada línea respetando el tamaño de cada objeto.
-        List<CasillaHud> inventario = new(28);
+        List<CasillaHud> inventario = new(ReglasMochila.CapacidadMaxima);
         IReadOnlyList<ElementoContenedor> mochila = CasillasMochila.EnOrden(ElementosRaiz());
         // Sin mochila se usa la bolsa plana, sin las monedas, que tienen su propia ficha.
         IReadOnlyList<LineaInventario> lineasBolsa = mochila.Count == 0
             ? CasillasMochila.SinMoneda(_conexion.Bolsa)
             : Array.Empty<LineaInventario>();
-        for (int i = 0; i < 28; i++)
+        for (int i = 0; i < ReglasMochila.CapacidadMaxima; i++)
         {
             LineaInventario? linea = CasillasMochila.En(mochila, i)?.Linea;
             if (linea == null && i < lineasBolsa.Count)
@@ -198,11 +198,11 @@ public partial class Principal
         }
         else
         {
-            if (Mathf.IsEqualApprox(_navegacionMinimapa.Zoom, 1f))
+            if (Mathf.IsEqualApprox(_navegacionMinimapa.Zoom, NavegacionMinimapaHud.ZoomMinimo))
             {
                 deshabilitadas.Add(TipoAccionHud.MinimapaAlejar);
             }
-            if (Mathf.IsEqualApprox(_navegacionMinimapa.Zoom, 4f))
+            if (Mathf.IsEqualApprox(_navegacionMinimapa.Zoom, NavegacionMinimapaHud.ZoomMaximo))
             {
                 deshabilitadas.Add(TipoAccionHud.MinimapaAcercar);
             }
@@ -392,7 +392,7 @@ public partial class Principal
                 _navegacionMinimapa.Aplicar(accion.Tipo, PosicionMinimapa());
                 break;
             case TipoAccionHud.Mapa:
-                AbrirDiario(0);
+                AbrirDiario(PanelDiario.PestanaMapa);
                 break;
             case TipoAccionHud.UsarHotbar:
                 // Un hueco sin habilidad no hace nada.

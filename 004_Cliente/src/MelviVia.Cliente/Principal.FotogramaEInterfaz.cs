@@ -5,6 +5,7 @@ using System.Linq;
 using MelviVia.Reglas.Mundo;
 using MelviVia.Reglas.Arte;
 using MelviVia.Reglas.Protocolo;
+using MelviVia.Reglas.Social;
 using MelviVia.VisualGodot;
 using MelviVia.Cliente.Arte;
 using MelviVia.Cliente.Controles;
@@ -155,7 +156,7 @@ public partial class Principal : Control
             _contenedorMundo.AddChild(control);
             control.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         }
-        _luces = new GestorLucesMundo(96f);
+        _luces = new GestorLucesMundo(Casilla);
         _contenedorMundo.AddChild(_luces);
         var capaHud = new CanvasLayer { Name = "CapaHud", Layer = 1 };
         AddChild(capaHud);
@@ -164,15 +165,15 @@ public partial class Principal : Control
         capaHud.AddChild(_superficieHud);
         _superficieHud.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         _renderAdornos = new RenderAdornosLegacy(
-            _superficieMundo, _suelo, 96f,
+            _superficieMundo, _suelo, Casilla,
             (centro, radio, color) => SombraElipse(centro, radio, color));
-        _renderTerreno = new RenderTerreno(_superficieFondo, _suelo, _stamps, 96f);
+        _renderTerreno = new RenderTerreno(_superficieFondo, _suelo, _stamps, Casilla);
         _renderPlanoVisual = new RenderPlanoVisual(
-            _camara, _stamps, _suelo, 96f,
+            _camara, _stamps, _suelo, Casilla,
             (centro, radio, color) => SombraElipse(centro, radio, color),
             error: null,
             alDibujarPrimerProp: AlDibujarPrimerPropFixture);
-        _renderEstados = new RenderEstadosCombate(_superficieEfectos, 96f);
+        _renderEstados = new RenderEstadosCombate(_superficieEfectos, Casilla);
         _compositor = new CompositorMundo(
             _pincel, _pintor, () => _conexion, _superficieFondo, _superficieMundo,
             _superficieEfectos, _renderTerreno, _renderPlanoVisual, _renderAdornos,
@@ -209,7 +210,7 @@ public partial class Principal : Control
         _superficieHud.AddChild(ayuda);
         _entrada = new LineEdit
         {
-            Visible = false, MaxLength = 200,
+            Visible = false, MaxLength = ReglasChat.LongitudMaxima,
             AnchorLeft = 0, AnchorRight = 1, AnchorTop = 1, AnchorBottom = 1,
             OffsetLeft = 16, OffsetRight = -16, OffsetTop = -52, OffsetBottom = -16
         };

@@ -270,9 +270,9 @@ public partial class Principal : Control
         switch (PoliticaTecladoPanelAbierto.Decidir(tecla, this._panelDiario.IsVisibleInTree())) {
             case PoliticaTecladoPanelAbierto.Decision.CerrarPaneles: this._panelesHud.Cerrar(); break;
             case PoliticaTecladoPanelAbierto.Decision.AlternarMapa:
-                AlternarDiario(0); break;
+                AlternarDiario(PanelDiario.PestanaMapa); break;
             case PoliticaTecladoPanelAbierto.Decision.AlternarDiario:
-                AlternarDiario(1); break;
+                AlternarDiario(PanelDiario.PestanaDiario); break;
             default: return DecisionEntrada.Soltar;
         }
         return DecisionEntrada.Consumir;

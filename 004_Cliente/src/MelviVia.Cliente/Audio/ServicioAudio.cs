@@ -110,7 +110,7 @@ public partial class ServicioAudio : Node
 		foreach (EntidadVista otra in _conexion!.Otras.Values)
 			if (otra.EsCriatura && otra.Vida > 0 && PoliticaSonidos.EsFormaDeJefe((byte)otra.Forma)
 				&& otra.Posicion.Piso == _conexion.MiPosicion.Piso
-				&& otra.Posicion.DistanciaEn(_conexion.MiPosicion) <= 8) return true;
+				&& otra.Posicion.DistanciaEn(_conexion.MiPosicion) <= PoliticaSonidos.DistanciaJefeALaVista) return true;
 		return false;
 	}
 
@@ -131,7 +131,7 @@ public partial class ServicioAudio : Node
         pista.Stream = recurso;
         pista.VolumeDb = SilencioDb;
         pista.Play();
-        FundirMusica(_musicaActiva, -11f, detenerAlAcabar: false);
+        FundirMusica(_musicaActiva, PoliticaSonidos.VolumenMusicaDb, detenerAlAcabar: false);
     }
 
 	/// Una vuelta acabó: se programa la siguiente tras una pausa al azar que vigila `_Process`.
@@ -149,7 +149,7 @@ public partial class ServicioAudio : Node
 		AudioStreamPlayer pista = _musicas[_musicaActiva];
 		if (pista.Stream is null) return;
 		_fundidosMusica[_musicaActiva]?.Kill();
-		pista.VolumeDb = -11f;
+		pista.VolumeDb = PoliticaSonidos.VolumenMusicaDb;
 		pista.Play();
 	}
 
@@ -204,7 +204,7 @@ public partial class ServicioAudio : Node
         entrante.Stream = recurso;
         entrante.VolumeDb = SilencioDb;
         entrante.Play();
-        Fundir(_ambienteActivo, -14f, detenerAlAcabar: false);
+        Fundir(_ambienteActivo, PoliticaSonidos.VolumenAmbienteDb, detenerAlAcabar: false);
     }
 
 	private void Fundir(int indice, float destinoDb, bool detenerAlAcabar)

@@ -65,20 +65,20 @@ internal partial class VistaAcceso : Control
         formulario.AddChild(_subtitulo);
 
         _correo = EstiloEntrada.Campo();
-        _correo.MaxLength = 254;
+        _correo.MaxLength = ReglasCredenciales.LongitudMaximaCorreo;
         _correo.Text = credencialesRecordadas?.Correo ?? correoRecordado ?? string.Empty;
         _rellenoRecordado = credencialesRecordadas != null;
         _correo.TextChanged += _ => { _rellenoRecordado = false; ValidarFormulario(false); };
         formulario.AddChild(_correo);
 
         _contrasena = EstiloEntrada.Campo(secreto: true);
-        _contrasena.MaxLength = 256;
+        _contrasena.MaxLength = ReglasCredenciales.LongitudMaximaContrasena;
         _contrasena.Text = credencialesRecordadas?.Contrasena ?? string.Empty;
         _contrasena.TextChanged += _ => { _rellenoRecordado = false; ValidarFormulario(false); };
         formulario.AddChild(_contrasena);
 
         _confirmacion = EstiloEntrada.Campo(secreto: true);
-        _confirmacion.MaxLength = 256;
+        _confirmacion.MaxLength = ReglasCredenciales.LongitudMaximaContrasena;
         _confirmacion.TextChanged += _ => ValidarFormulario(false);
         _confirmacion.Visible = false;
         formulario.AddChild(_confirmacion);

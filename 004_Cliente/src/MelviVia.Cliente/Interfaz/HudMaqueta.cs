@@ -390,7 +390,7 @@ public static class HudMaqueta
 
         var tamanoMapa = new Vector2(encuadre.TamanoMapa.X, encuadre.TamanoMapa.Y);
         var maximo = NavegacionMinimapaHud.FuenteBase(tamanoMapa, visor.Size.X / visor.Size.Y);
-        var zoom = Mathf.Clamp(encuadre.Zoom, 1f, 4f);
+        var zoom = Mathf.Clamp(encuadre.Zoom, NavegacionMinimapaHud.ZoomMinimo, NavegacionMinimapaHud.ZoomMaximo);
         var tamano = maximo / zoom;
         var esquina = new Vector2(
             Mathf.Clamp(encuadre.Centro.X - tamano.X / 2f, 0f, tamanoMapa.X - tamano.X),
@@ -826,8 +826,8 @@ public static class HudMaqueta
         lienzo.DrawRect(caja, RellenoVigor, false, 1.5f);
         for (var i = 0; i < lineas.Count; i++)
         {
-            var y = caja.Position.Y + 4f + i * 19f;
-            Rotulo(lienzo, fuente, new Rect2(new Vector2(caja.Position.X + 8, y), new Vector2(caja.Size.X - 16, 19)), lineas[i], 14, TextoTitulo, HorizontalAlignment.Left);
+            var y = caja.Position.Y + 4f + i * altoFila;
+            Rotulo(lienzo, fuente, new Rect2(new Vector2(caja.Position.X + 8, y), new Vector2(caja.Size.X - 16, altoFila)), lineas[i], 14, TextoTitulo, HorizontalAlignment.Left);
         }
     }
 

@@ -47,7 +47,7 @@ public sealed record FotoPanelEstado(
 /// </summary>
 public static class ModeloPanelEstado
 {
-    private const int NivelMaximo = 200;
+    private const int NivelMaximo = ReglasProgreso.NivelMaximo;
 
     /// <summary>
     /// Proyecta el estado sin fabricar ceros para datos aún no recibidos.

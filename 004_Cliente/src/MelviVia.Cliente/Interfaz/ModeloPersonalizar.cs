@@ -12,7 +12,7 @@ public sealed class ModeloPersonalizar
 
     public ModeloPersonalizar(IReadOnlyList<int> serie)
     {
-        _serie = serie.Take(8).ToArray();
+        _serie = serie.Take(AparienciaPersonaje.MaximoPiezas).ToArray();
         _colores = (int[])_serie.Clone();
     }
 

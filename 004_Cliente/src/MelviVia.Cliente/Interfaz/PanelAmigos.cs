@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using MelviVia.Cliente.Red;
+using MelviVia.Reglas.Cuentas;
 using MelviVia.Reglas.Protocolo;
 using MelviVia.Reglas.Social;
 using MelviVia.VisualGodot;
@@ -153,7 +154,7 @@ public partial class PanelAmigos : Control, IPanelHud
             StretchMode = TextureRect.StretchModeEnum.Scale,
             MouseFilter = MouseFilterEnum.Ignore
         };
-        Ubicar(marco, 0, 0, 738, 451);
+        Ubicar(marco, 0, 0, TamanoDiseno.X, TamanoDiseno.Y);
         _superficie.AddChild(marco);
         AgregarPanel(14, 84, 151, 324);
         AgregarPanel(168, 84, 399, 324);
@@ -424,7 +425,7 @@ public partial class PanelAmigos : Control, IPanelHud
             control.OkButtonText = _tr("social.accion.solicitar");
             control.CancelButtonText = _tr("entrada.crear.cancelar");
         });
-        _nombreAnadir = new LineEdit { MaxLength = 20 }.ConTraduccion((LineEdit control) =>
+        _nombreAnadir = new LineEdit { MaxLength = ReglasNombre.LongitudMaxima }.ConTraduccion((LineEdit control) =>
             control.PlaceholderText = _tr("social.directorio.dialogo_nombre"));
         EstilizarEntrada(_nombreAnadir, 12);
         _dialogoAnadir.AddChild(_nombreAnadir);
@@ -817,7 +818,7 @@ public partial class PanelAmigos : Control, IPanelHud
     private void ConfirmarAnadir()
     {
         var nombre = _nombreAnadir!.Text.Trim();
-        if (nombre.Length is < 2 or > 20) return;
+        if (nombre.Length is < ReglasNombre.LongitudMinima or > ReglasNombre.LongitudMaxima) return;
         _conexion!.SolicitarAmistadPorNombre(nombre);
     }
 

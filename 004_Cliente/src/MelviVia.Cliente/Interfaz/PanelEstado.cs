@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using Godot;
 using MelviVia.Cliente.Red;
+using MelviVia.Reglas.Objetos;
 
 namespace MelviVia.Cliente.Interfaz;
 
@@ -51,7 +52,7 @@ public partial class PanelEstado : Control, IPanelHud
         _superficie = new Control { Size = TamanoDiseno, MouseFilter = MouseFilterEnum.Stop };
         AddChild(_superficie);
         TextureRect marco = new() { Texture = Cargar("res://Arte/interfaz/social_marco_autorizado.png"), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.Scale, MouseFilter = MouseFilterEnum.Ignore };
-        Ubicar(marco, 0, 0, 738, 451);
+        Ubicar(marco, 0, 0, TamanoDiseno.X, TamanoDiseno.Y);
         _superficie.AddChild(marco);
         Label titulo = EtiquetaTraducida("panel_estado.titulo", 18, Marfil); Ubicar(titulo, 22, 13, 360, 27); _superficie.AddChild(titulo);
         TextureButton cerrar = BotonTextura("res://Arte/interfaz/social_boton_cerrar.png"); cerrar.ConTraduccion(control => control.TooltipText = _tr("social.accion.cerrar")); Ubicar(cerrar, 704, 12, 26, 27); cerrar.Pressed += () => CierreSolicitado?.Invoke(); _superficie.AddChild(cerrar);
@@ -119,7 +120,7 @@ public partial class PanelEstado : Control, IPanelHud
         _sinEstado.Visible = !foto.EstadoDisponible;
         Mostrar(_vida, foto.Vida, FormatoEntero(foto.Vida));
         Mostrar(_vigor, foto.Vigor, FormatoEntero(foto.Vigor));
-        string formatoExperiencia = foto.Nivel >= 200
+        string formatoExperiencia = foto.Nivel >= ReglasProgreso.NivelMaximo
             ? Formato(foto.ExperienciaTotal) + " XP · " + _tr("panel_estado.nivel_maximo")
             : $"{Formato(foto.ExperienciaEnNivel.Actual)} / {Formato(foto.ExperienciaEnNivel.Maximo)} · {Formato(foto.ExperienciaTotal)} XP";
         Mostrar(_experiencia, foto.ExperienciaEnNivel, formatoExperiencia);

@@ -159,7 +159,7 @@ public partial class PanelTacticas : Control
             AnchorRight = 1,
             OffsetLeft = tactil ? -330 : -286,
             OffsetRight = -12,
-            OffsetTop = tactil ? 92 : 12,
+            OffsetTop = tactil ? MandoTactil.InicioFormularios : 12,
             OffsetBottom = tactil ? 348 : 250
         };
         panel.AddThemeStyleboxOverride("panel", EstiloPanel());
@@ -263,7 +263,7 @@ public partial class PanelTacticas : Control
 
     private void AjustarFranja()
     {
-        var tacticas = DisposicionMaqueta.Medir(Size, 7, null).Tacticas;
+        var tacticas = DisposicionMaqueta.Medir(Size, DisposicionMaqueta.FilasMochilaIniciales, null).Tacticas;
         _panel.Position = tacticas.Marco.Position;
         _panel.Size = tacticas.Marco.Size;
         for (var indice = 0; indice < _iconos.Length && indice < tacticas.Ranuras.Count; indice++)

@@ -23,7 +23,7 @@ namespace MelviVia.Cliente.Render;
 /// </remarks>
 internal sealed class CompositorMundo
 {
-    private const int Casilla = 96;
+    private const int Casilla = Principal.Casilla;
 
     private readonly Func<ConexionServidor> _leerConexion;
     private readonly Func<EstadoFotogramaMundo?> _estadoDelFotograma;

@@ -25,7 +25,7 @@ public static class GeometriaMarcasEncargo
         int margenSuperiorPx = 0,
         int anchoCasillas = 1)
     {
-        var escala = casilla / 64f;
+        var escala = casilla / (float)PiezasEncargo.PixelesPorCasilla;
         var ancho = anchoPx * escala;
         var alto = (altoPx - margenSuperiorPx) * escala;
         var baseY = origenY + (punto.Y + 1) * casilla;

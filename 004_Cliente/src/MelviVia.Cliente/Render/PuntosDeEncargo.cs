@@ -30,14 +30,14 @@ public static class PuntosDeEncargo
         foreach (var tablon in tablones)
         {
             puntos[tablon] = new PiezaDePunto(
-                "albor_tablon_encargos", true);
+                PiezasEncargo.Tablon, true);
         }
         foreach (var definicion in definiciones)
         {
             if (definicion.OtorganteId == null)
             {
                 puntos[definicion.Inicio] = new PiezaDePunto(
-                    "albor_tablon_encargos", true);
+                    PiezasEncargo.Tablon, true);
             }
         }
         return puntos;

@@ -83,7 +83,7 @@ public sealed class RenderPlanoVisual
             if (sombra.Copa)
             {
                 foreach (var dy in PoliticaSombraPieza.CopaDy)
-                    _dibujarSombra(new Vector2(pies.X + _casilla * 0.35f, pies.Y + _casilla * dy), _casilla * 1.7f, new Color(1f, 1f, 1f, 0.9f));
+                    _dibujarSombra(new Vector2(pies.X + _casilla * PoliticaSombraPieza.CopaDx, pies.Y + _casilla * dy), _casilla * PoliticaSombraPieza.AnchoCopa, new Color(1f, 1f, 1f, PoliticaSombraPieza.OpacidadCopa));
             }
             if (sombra.Corta) _dibujarSombra(new Vector2(pies.X, pies.Y - 4f), _casilla, null);
         }
@@ -243,7 +243,7 @@ public sealed class RenderPlanoVisual
         if (_piesPropio is { } propio && SeAclara(prop.Asset) &&
             (_objetosQueTapan.Count > 0 && _objetosQueTapan.Contains(OclusionPropio.ObjetoDe(prop.Asset, prop.X, prop.Y)) ||
              OclusionPropio.Tapa((destino.Position.X, destino.Position.Y, destino.Size.X, destino.Size.Y), pies.Y, (propio.X, propio.Y), _casilla)))
-            opacidad = Mathf.Min(opacidad, 0.45f);
+            opacidad = Mathf.Min(opacidad, OclusionPropio.Opacidad);
         Color? tinte = opacidad < 1f ? new Color(1f, 1f, 1f, opacidad) : null;
 
         cola.Add(new ElementoProfundidad(

@@ -92,10 +92,10 @@ public sealed partial class SmokeTileMapHibrido : Node
 			// otra desplazada dentro del mismo chunk.
 			var celdas = new List<CeldaTileProyectada>
 			{
-				new(EstratoTile.Terreno, x * 32, 0, clave)
+				new(EstratoTile.Terreno, x * ChunkMapa.Lado, 0, clave)
 			};
 			if (columnaExtra >= 0)
-				celdas.Add(new(EstratoTile.Terreno, x * 32 + columnaExtra, 0, clave));
+				celdas.Add(new(EstratoTile.Terreno, x * ChunkMapa.Lado + columnaExtra, 0, clave));
 			return Proyeccion(new CoordenadaChunk(x, 0), celdas);
 		}
 
@@ -178,7 +178,7 @@ public sealed partial class SmokeTileMapHibrido : Node
 			.Select(chunk => ProyectorTileHibrido.Proyectar(mapa.Visual, atlas.Catalogo, atlas.Manifiesto, chunk))
 			.ToArray();
 		var captura = await CapturaCapasTileMapa.Guardar(this, atlas.Manifiesto, atlas.TileSet, proyecciones, argCaptura[PrefijoCaptura.Length..]);
-		GD.Print($"tilemap_capture_cliente=ok pixels={786432} " +
+		GD.Print($"tilemap_capture_cliente=ok pixels={CapturaCapasTileMapa.Pixeles} " +
 			$"size={captura.Ancho}x{captura.Alto} cells={captura.Celdas} " +
 			$"chunks={captura.Chunks}");
 	}
