@@ -4,12 +4,12 @@ using SysMath = System.Math;
 
 namespace MelviVia.Cliente.Arte;
 
-/// <summary>Acceso memoizado a las hojas de suelo y adorno (.6). Mantiene el patrón del resto del cliente: cargar por
+/// <summary>Acceso memoizado a las hojas de suelo y adorno. Mantiene el patrón del resto del cliente: cargar por
 /// <see cref="ResourceLoader"/> y memoizar por tipo de texel — no por casilla, que es
 /// lo que abarata un mapa grande.</summary>
-/// <remarks>HA-8: las superficies antiguas cargaban <c>res://Arte/suelo/&lt;tipo&gt;.png</c> y sus JSON. Esas rutas ya
+/// <remarks>Las superficies antiguas cargaban <c>res://Arte/suelo/&lt;tipo&gt;.png</c> y sus JSON. Esas rutas ya
 /// no son la fuente canónica. El contrato normal usa un objetivo comprimido por recurso y política de muestreo;
-/// el atlas antiguo queda únicamente como compatibilidad efímera hacia un cierre explícito de HA-27.</remarks>
+/// el atlas antiguo queda únicamente como compatibilidad efímera hacia un cierre explícito.</remarks>
 public sealed class BancoDeSuelo
 {
     private readonly Dictionary<string, HojaSuelo> _hojas = new();
@@ -20,7 +20,7 @@ public sealed class BancoDeSuelo
     private static readonly Regex AssetValido = new(@"\A[a-z0-9_]+\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>La hoja de un tipo de terreno, o <see langword="null"/> si el tipo no tiene hoja (los muros y el abismo
-    /// nunca llegan a aquí: la envolvente se encarga de su posición — .6 →2, "la envolvente es la que decide").</summary>
+    /// nunca llegan a aquí: la envolvente se encarga de su posición — "la envolvente es la que decide").</summary>
     public HojaSuelo De(char terreno)
     {
         var nombre = NombreTerreno(terreno);
@@ -54,7 +54,7 @@ public sealed class BancoDeSuelo
     }
 
     /// <summary>El nombre de la hoja de un tipo de terreno: determinista y puro (el cliente no decide reglas, pero el
-    /// mapeo es presentación — .6 §2 — y vive junto a su camarada <see cref="NombreAdorno"/> para no divergir).</summary>
+    /// mapeo es presentación y vive junto a su camarada <see cref="NombreAdorno"/> para no divergir).</summary>
     private static string NombreTerreno(char terreno) => terreno switch
     {
         '.' => "suelo",
@@ -65,7 +65,7 @@ public sealed class BancoDeSuelo
     };
 
     /// <summary>El nombre de la hoja de un adorno de mapa crudo; <see langword="null"/> si la casilla no tiene adorno
-    /// reconocido: la casilla queda del suelo de debajo (.6).</summary>
+    /// reconocido: la casilla queda del suelo de debajo.</summary>
     private static string NombreAdorno(char cruda) => cruda switch
     {
         'A' => "arbol",
@@ -77,9 +77,9 @@ public sealed class BancoDeSuelo
         _ => null,
     };
 
-    /// <summary>El <c>variante</c> determinista de una casilla (.6 §2): una función pura del nivel y la casilla — la misma
-    /// casilla pinta siempre la misma variante, en cualquier cliente y en cualquier CI. Es el <c>(x·a + y·b) mod variantes</c>
-    /// del plan, con unos multiplicadores primos grandes para que los saltos de línea no se alineen.</summary>
+    /// <summary>El <c>variante</c> determinista de una casilla: una función pura del nivel y la casilla — la misma
+    /// casilla pinta siempre la misma variante, en cualquier cliente y en cualquier CI. Es el <c>(x·a + y·b) mod variantes</c>,
+    /// con unos multiplicadores primos grandes para que los saltos de línea no se alineen.</summary>
     public static int Variante(int x, int y, int variantes)
     {
         if (variantes <= 1) return 0;
@@ -89,7 +89,7 @@ public sealed class BancoDeSuelo
         }
     }
 
-    /// <summary>El <see cref="Rect2"/> de origen de un fotograma de una casilla dentro de su hoja (.6 →2: recorte por región)
+    /// <summary>El <see cref="Rect2"/> de origen de un fotograma de una casilla dentro de su hoja (recorte por región)
     /// en el instante <paramref name="ahoraMs"/>. La animación es una función pura del reloj del render: con un solo
     /// fotograma o sin <c>ms</c> la hoja es "estática" y siempre se toma el primero; con varios, el fotograma sale
     /// de <c>ahoraMs / ms</c> módulo el número de fotogramas de la tira. La fila la da la variante de esa casilla.</summary>

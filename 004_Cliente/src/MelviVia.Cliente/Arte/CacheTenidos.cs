@@ -1,7 +1,7 @@
 using System.Linq;
 namespace MelviVia.Cliente.Arte;
 
-/// <summary>HA-42: mantiene materializada una tarea antigua mientras llega
+/// <summary>Mantiene materializada una tarea antigua mientras llega
 /// la nueva; solo indexa texturas completadas y descarta errores sin crear
 /// síntomas por cada fotograma posterior.</summary>
 public sealed class CacheTenidos<TClave, TCalculo, TValor> where TClave : notnull

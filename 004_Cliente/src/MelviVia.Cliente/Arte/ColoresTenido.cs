@@ -2,7 +2,7 @@ using MelviVia.Reglas.Arte;
 
 namespace MelviVia.Cliente.Arte;
 
-/// <summary>Resolución pura desde el contrato HA-42 y su mascara canonica.
+/// <summary>Resolución pura desde el contrato y su mascara canonica.
 /// Un RGB exacto de cualquiera de las siete series legacy conserva su espejo
 /// por inicializador; cada pieza cambiada lo sustituye de forma independiente.</summary>
 public static class ColoresTenido

@@ -10,7 +10,7 @@ using MelviVia.Reglas.Protocolo;
 
 namespace MelviVia.Cliente.Interfaz;
 
-/// <summary>El mapa y el diario de encargos (T8). Vueltos a mirar, como el resto: no mantiene
+/// <summary>El mapa y el diario de encargos. Vueltos a mirar, como el resto: no mantiene
 /// estado propio y el escaparate manda.</summary>
 public partial class PanelDiario : Control, IPanelHud
 {
@@ -230,7 +230,7 @@ public partial class PanelDiario : Control, IPanelHud
         if (sigue.Length == 0)
         {
             // Todas cumplidas sin avisar: han de seguir apareciendo en los terminados, que es por
-            // donde va el pago (T8/T9).
+            // donde va el pago.
             _diario.AddChild(Entonar(
                 new Label { Text = _tr("diario.estado.nada_en_curso") }, HudMaqueta.TonoTextoApagado));
         }

@@ -1,7 +1,7 @@
 namespace MelviVia.Cliente.Render;
 
 /// <summary>
-/// Política central del golpe recibido (WC-BARRIDO-DISENO-16-002/005). Un golpe es una ráfaga
+/// Política central del golpe recibido. Un golpe es una ráfaga
 /// corta: destello al frente → chispa que crece y se apaga → retroceso mini.
 /// No cambia el cálculo ni las animaciones de personaje; el cliente nunca es autoridad
 /// (son hitos mínimos, sin números de combate).

@@ -1,7 +1,7 @@
 namespace MelviVia.Cliente.Render;
 
 /// <summary>
-/// Parpadeo del halo de luz (WC-BARRIDO-DISENO-18-001): fase por casilla del foco y radio
+/// Parpadeo del halo de luz: fase por casilla del foco y radio
 /// local con una onda senoidal suave.
 /// </summary>
 internal static class PoliticaHaloVisual

@@ -3,7 +3,7 @@ using MelviVia.Reglas.Mundo;
 namespace MelviVia.Cliente.Render;
 
 /// <summary>
-/// Política pura de la iluminación local del cliente (WC-VISUAL-LUZ, Fase F2):
+/// Política pura de la iluminación local del cliente:
 /// de las luces visuales del mapa a focos en píxeles de pantalla. Autoridad
 /// nula: la iluminación solo decora.
 /// </summary>
@@ -27,7 +27,7 @@ public static class PoliticaLuzCliente
     /// <summary>Radio de la luz propia en casillas.</summary>
     public const float RadioPropia = 2.6f;
 
-    /// <summary>Tinte fijo claro de la luz propia (WC-VISUAL-ESPIRITUAL §5.6).</summary>
+    /// <summary>Tinte fijo claro de la luz propia.</summary>
     public const string ColorPropia = "#ffe2b8";
 
     /// <summary>Energía del halo propio: lo bastante blanda para no cegar.</summary>
@@ -71,7 +71,7 @@ public static class PoliticaLuzCliente
     public static LuzVisual AntorchaComoLuz(int x, int y)
         => new(x + 0.5f, y + 0.5f, RadioAntorcha, ColorAntorcha, EnergiaAntorcha);
 
-    /// <summary>La luz propia (WC-VISUAL-ESPIRITUAL §5.6): sin tinte ambiente no hay luz propia.</summary>
+    /// <summary>La luz propia: sin tinte ambiente no hay luz propia.</summary>
     public static LuzVisual? LuzPropia(float x, float y, string? tinteAmbiente)
         => string.IsNullOrEmpty(tinteAmbiente)
             ? null

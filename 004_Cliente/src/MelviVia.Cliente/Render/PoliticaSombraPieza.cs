@@ -3,14 +3,14 @@ using System.Text.RegularExpressions;
 namespace MelviVia.Cliente.Render;
 
 /// <summary>
-/// Qué sombra dibuja cada pieza del mundo (WC-BARRIDO-TEXTURAS-33-002): decisión por prefijo
+/// Qué sombra dibuja cada pieza del mundo: decisión por prefijo
 /// del nombre del asset, sin mirar el alfa real. Puro y headless: nombre del asset → corta/copa.
 ///
 /// · ÁRBOL → corta + COPA.
 /// · APOYADOS (toneles, bancos, tocones, carros, pozos…) → corta.
 /// · El resto → sin sombra.
 ///
-/// AUTORIDAD NULA (WC-AUTORIDAD-004): solo decoración local.
+/// AUTORIDAD NULA: solo decoración local.
 /// </summary>
 internal readonly record struct SombraPieza(bool Corta, bool Copa);
 

@@ -4,7 +4,7 @@ using MelviVia.Reglas.Interacciones;
 namespace MelviVia.Cliente.Render;
 
 /// <summary>
-/// Pintura de la caravana de junco legacy (WC-JUEGO-ORIGINAL-025): el mismo cuadro por
+/// Pintura de la caravana de junco legacy: el mismo cuadro por
 /// objetivo que el de la cueva del troll. La política vive en las reglas; esto dibuja y
 /// nada más (autoridad del cliente: cero).
 /// </summary>
