@@ -22,7 +22,6 @@ public partial class Principal : Control
         if (_conexion.BotinReciente.Count == 0)
             return;
         var font = ThemeDB.FallbackFont;
-        ulong ahora = ahoraMs;
         // En el móvil el aviso queda abajo a la derecha del lienzo. Escritorio: sobre la hotbar,
         // al borde derecho del mundo y a la izquierda de los accesos del panel.
         float techo = RectLienzo.Size.Y;
@@ -49,9 +48,9 @@ public partial class Principal : Control
         for (int i = 0; i < _conexion.BotinReciente.Count; i++)
         {
             var botin = _conexion.BotinReciente[i];
-            float alfa = botin.DesapareceEnMs <= ahora
+            float alfa = botin.DesapareceEnMs <= ahoraMs
                 ? 0f
-                : MathF.Min(1f, (float)(botin.DesapareceEnMs - ahora) / 6000f * 2f);
+                : MathF.Min(1f, (float)(botin.DesapareceEnMs - ahoraMs) / 6000f * 2f);
             var pos = new Vector2(derecha - 250f, techo - 20f - (_conexion.BotinReciente.Count - 1 - i) * 20);
             _lienzo.DrawStringOutline(font, pos,
                 botin.Texto, HorizontalAlignment.Left, -1, 15, 3, new Color(respaldo.R, respaldo.G, respaldo.B, respaldo.A * alfa));
@@ -274,8 +273,7 @@ public partial class Principal : Control
         DesconectarFramePostDrawCaptura();
         if (!_cierreCapturaConectado)
             return;
-        var ventana = GetWindow();
-        ventana.CloseRequested -= AlCerrarCapturaFixture;
+        GetWindow().CloseRequested -= AlCerrarCapturaFixture;
         _cierreCapturaConectado = false;
     }
 

@@ -444,8 +444,7 @@ public partial class Principal
                 {
                     continue;
                 }
-                AccionHud copiaMaqueta = accion;
-                _zonasMarco.Add((accion.Zona, () => Aplicar(copiaMaqueta)));
+                _zonasMarco.Add((accion.Zona, () => Aplicar(accion)));
             }
             RegistrarMunecoMarea(maqueta);
             return;
@@ -467,8 +466,7 @@ public partial class Principal
             {
                 continue;
             }
-            AccionHud copia = accion;
-            _zonasMarco.Add((accion.Zona, () => Aplicar(copia)));
+            _zonasMarco.Add((accion.Zona, () => Aplicar(accion)));
         }
         RegistrarMunecoDelMarco(disposicion);
     }

@@ -144,7 +144,7 @@ public partial class Principal : Control
         _superficiesConstruidas = true;
         (SuperficieMundo, Control)[] superficies =
         {
-            (SuperficieMundo.TerrenoTile, (Control)_superficieFondo),
+            (SuperficieMundo.TerrenoTile, _superficieFondo),
             (SuperficieMundo.Actores, _superficieMundo),
             (SuperficieMundo.Efectos, _superficieEfectos)
         };

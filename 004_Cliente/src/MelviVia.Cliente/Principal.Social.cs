@@ -73,8 +73,7 @@ public partial class Principal : Control
                 fontSize: 13, modulate: new Color(0.85f, 0.86f, 0.88f));
             y += 20f;
         }
-        var caja = new CapaEntrada(pos, TocarMenuSocial, () => true);
-        return caja;
+        return new CapaEntrada(pos, TocarMenuSocial, () => true);
     }
 
     private bool TocarMenuSocial(Vector2 punto)
@@ -164,8 +163,7 @@ public partial class Principal : Control
         }
         _lienzo.DrawString(fuente, pos.Position + new Vector2(20f, y + 14f),
             Tr("cliente.privacidad.enlace"), fontSize: 13, modulate: new Color(0.55f, 0.75f, 0.92f));
-        var caja = new CapaEntrada(pos, _ => false, () => _privacidadAbierta);
-        return caja;
+        return new CapaEntrada(pos, _ => false, () => _privacidadAbierta);
     }
 
     private static List<string> Envolver(string texto, int ancho)
@@ -309,8 +307,7 @@ public partial class Principal : Control
         }
         _zonaAceptar = zonaAceptar;
         _zonaRechazar = zonaRechazar;
-        var capa = new CapaEntrada(caja, TocarInvitacion, () => _conexion.Invitacion != null);
-        return capa;
+        return new CapaEntrada(caja, TocarInvitacion, () => _conexion.Invitacion != null);
     }
     internal Control _lienzo
     {

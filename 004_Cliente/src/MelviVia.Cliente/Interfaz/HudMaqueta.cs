@@ -724,8 +724,7 @@ public static class HudMaqueta
     private static void DibujarHotbar(CanvasItem lienzo, TemaOrnamentado tema, Font fuente, DisposicionMaqueta plano, EstadoHud estado)
     {
         lienzo.DrawRect(FondoCasillasHotbar(plano.RanurasHotbar), FondoHotbarMarea);
-        var lista = plano.Hotbar;
-        TemaCristal.Hotbar(lienzo, lista);
+        TemaCristal.Hotbar(lienzo, plano.Hotbar);
         for (var i = 0; i < plano.RanurasHotbar.Count; i++)
         {
             var zona = plano.RanurasHotbar[i];

@@ -252,9 +252,8 @@ namespace MelviVia.Cliente.Interfaz
             panelAcciones.AddChild(_botonEquipar);
             foreach (AccionInteraccion accion in System.Enum.GetValues<AccionInteraccion>())
             {
-                AccionInteraccion copia = accion;
-                Button boton = Boton(ClaveAccion(copia), () => Actuar(copia));
-                _botonesAccion[copia] = boton;
+                Button boton = Boton(ClaveAccion(accion), () => Actuar(accion));
+                _botonesAccion[accion] = boton;
                 panelAcciones.AddChild(boton);
             }
             _resultado = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(220f, 42f) };

@@ -169,17 +169,15 @@ internal sealed class CompositorMundo
         _renderPlanoVisual.EncolarVolumenes(_superficieMundo, estado, TamanoLienzo, _colaProfundidad);
         foreach (var objeto in estado.ObjetosSuelo)
         {
-            var copia = objeto;
             var pos = new Vector2(objeto.Posicion.X, objeto.Posicion.Y);
             _colaProfundidad.Add(new ElementoProfundidad(
                 PiesDe(origen, pos),
                 GrupoProfundidad.ObjetoSuelo,
                 objeto.Id,
-                () => DibujarObjetoSuelo(copia, origen)));
+                () => DibujarObjetoSuelo(objeto, origen)));
         }
         foreach (var actor in estado.Actores)
         {
-            var esa = actor;
             var suPos = new Vector2(actor.X, actor.Y);
             var suColor = actor.EsPropio
                 ? new Color(0.35f, 0.75f, 1f, 1f)
@@ -189,14 +187,14 @@ internal sealed class CompositorMundo
             _colaProfundidad.Add(new ElementoProfundidad(
                 PiesDe(origen, suPos),
                 GrupoProfundidad.Entidad,
-                esa.Id,
+                actor.Id,
                 () => _pintor.DibujarEntidad(
-                    esa.Id, origen, suPos, esa.Orientacion, suColor, esa.FraccionVida,
-                    esa.EsObjetivo, ahoraMs, esa.EsPropio, esa.Forma, esa.Moviendose,
-                    esa.UltimoAtaqueMs, null, esa.MuerteDesdeMs, esa.PreparacionDesdeMs,
-                    esa.ImpactoPrevistoMs, esa.EsquivaDesdeMs, esa.AvanceDesdeMs,
-                    esa.UltimoDanoRecibidoMs, esa.ProgresoPaso, esa.Paso, esa.Apariencia,
-                    esa.Nombre)));
+                    actor.Id, origen, suPos, actor.Orientacion, suColor, actor.FraccionVida,
+                    actor.EsObjetivo, ahoraMs, actor.EsPropio, actor.Forma, actor.Moviendose,
+                    actor.UltimoAtaqueMs, null, actor.MuerteDesdeMs, actor.PreparacionDesdeMs,
+                    actor.ImpactoPrevistoMs, actor.EsquivaDesdeMs, actor.AvanceDesdeMs,
+                    actor.UltimoDanoRecibidoMs, actor.ProgresoPaso, actor.Paso, actor.Apariencia,
+                    actor.Nombre)));
         }
         _colaProfundidad.Sort(ElementoProfundidad.Comparar);
         foreach (var elemento in _colaProfundidad)

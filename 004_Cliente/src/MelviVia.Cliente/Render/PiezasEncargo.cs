@@ -81,8 +81,7 @@ public static class PiezasEncargo
     /// </summary>
     public static IEnumerable<(int X, int Y)> Casillas(string? nombre, int x, int y)
     {
-        var tamano = Tamano(nombre);
-        var (ancho, alto) = tamano ?? (1, 1);
+        var (ancho, alto) = Tamano(nombre) ?? (1, 1);
         for (int z = 0; z < alto; z++)
             for (int c = 0; c < ancho; c++)
                 yield return (x + c, y - z);

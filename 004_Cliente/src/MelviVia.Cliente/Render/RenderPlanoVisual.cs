@@ -119,11 +119,10 @@ public sealed class RenderPlanoVisual
                 RegistrarFaltante(BancoPiezaVisual.Stamp, stamp.Asset, stamp.Variante);
                 continue;
             }
-            var orden = i;
             cola.Add(new ElementoProfundidad(
                 destino.End.Y,
                 GrupoProfundidad.StampVolumen,
-                orden,
+                i,
                 () => lienzo.DrawTextureRectRegion(recurso.Textura, destino, recurso.Region)));
         }
 
