@@ -147,7 +147,7 @@ public static class MensajesChat
             destino, destinoNombre);
     }
 
-    /// <summary>Cliente → servidor: canal, cuenta, nombre y texto.</summary>
+    /// <summary>Servidor → cliente: canal, cuenta y nombre de quien habla, y texto.</summary>
     public static EscritorBinario Dijo(Social.MensajeChat mensaje)
     {
         var m = new EscritorBinario(TipoMensaje.Dijo, 256);
@@ -158,13 +158,13 @@ public static class MensajesChat
         return m;
     }
 
-    public static (Social.CanalChat Canal, long Destino, string Nombre, string Texto) LeerDijo(ref LectorBinario lector)
+    public static (Social.CanalChat Canal, long Quien, string Nombre, string Texto) LeerDijo(ref LectorBinario lector)
     {
         var canal = lector.LeerEnum<Social.CanalChat>("canal de chat");
-        var destino = lector.LeerInt64();
+        var quien = lector.LeerInt64();
         var nombre = lector.LeerCadena(1024);
         var texto = lector.LeerCadena(800);
-        return (canal, destino, nombre, texto);
+        return (canal, quien, nombre, texto);
     }
 
     /// <summary>Servidor → cliente: cuentas ignoradas.</summary>
